@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace HydroStudio;
+
+public sealed partial class SectionView : FrameworkElement
+{
+}

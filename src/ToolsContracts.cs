@@ -1,0 +1,3 @@
+using HydroStudio.Contracts;
+
+namespace HydroStudio;

@@ -1,0 +1,4 @@
+using System.Text.Json;
+using HydroStudio.Contracts;
+
+namespace HydroStudio;

@@ -50,6 +50,12 @@ namespace HydroStudio
                     file = e.Args[i];
             }
 
+            // The self-test hooks read the variables set above, so they register once they are set.
+            HydroStudio.MainWindow.RegisterGen2AllSelfTestHook();
+            HydroStudio.MainWindow.RegisterGen2Wave2SelfTestHook();
+            HydroStudio.MainWindow.RegisterTactical3dSelfTestHook();
+            HydroStudio.MainWindow.RegisterSealedPrivacySelfTestHook();
+
             // Only --snapshot sets a headless output here; the IPC outputs and ipcServer are never
             // assigned in this loop, so they stay null and false.
             bool headless = snapshotOut != null || ipcHandoffOut != null || ipcInstanceOut != null;

@@ -41,16 +41,16 @@ namespace HydroStudio
             if (pts == null || pts.Count == 0)
             {
                 return new PlanRulerResult(
-                    DistPrimeM: 0,
-                    BearingAzDeg: 0,
-                    PolylineLengthM: 0,
-                    AreaM2: null,
-                    PerimeterM: null,
-                    MiniProfileSamples: Array.Empty<(double StationAlongM, double ElevM)>(),
+                    SegmentHorizontalDistM: 0,
+                    AzimuthDeg: 0,
+                    TotalPolylineLengthM: 0,
+                    PolygonAreaM2: null,
+                    PolygonPerimeterM: null,
+                    MiniProfileSamples: Array.Empty<(double StationM, double GroundZ)>(),
                     MinElevM: null,
                     MaxElevM: null,
                     AvgSlopePct: null,
-                    Prompt: CanvasRulerText.PlanStartPrompt);
+                    SummaryText: CanvasRulerText.PlanStartPrompt);
             }
 
             // A single point has no length or bearing; it carries at most one elevation sample at
@@ -62,16 +62,16 @@ namespace HydroStudio
                     ? new[] { (0.0, (double)z0.Value) }
                     : Array.Empty<(double, double)>();
                 return new PlanRulerResult(
-                    DistPrimeM: 0,
-                    BearingAzDeg: 0,
-                    PolylineLengthM: 0,
-                    AreaM2: null,
-                    PerimeterM: null,
+                    SegmentHorizontalDistM: 0,
+                    AzimuthDeg: 0,
+                    TotalPolylineLengthM: 0,
+                    PolygonAreaM2: null,
+                    PolygonPerimeterM: null,
                     MiniProfileSamples: sample0,
                     MinElevM: z0,
                     MaxElevM: z0,
                     AvgSlopePct: null,
-                    Prompt: CanvasRulerText.PlanStartPoint(pts[0].X, pts[0].Y, z0.HasValue ? CanvasRulerText.PlanStartElevation(z0.Value) : ""));
+                    SummaryText: CanvasRulerText.PlanStartPoint(pts[0].X, pts[0].Y, z0.HasValue ? CanvasRulerText.PlanStartElevation(z0.Value) : ""));
             }
 
             // Total length of the open polyline; the closing edge is added only for the polygon
@@ -161,16 +161,16 @@ namespace HydroStudio
             }
 
             return new PlanRulerResult(
-                DistPrimeM: dMeas,
-                BearingAzDeg: azMeas,
-                PolylineLengthM: segSum,
-                AreaM2: areaM2,
-                PerimeterM: perimeterM,
+                SegmentHorizontalDistM: dMeas,
+                AzimuthDeg: azMeas,
+                TotalPolylineLengthM: segSum,
+                PolygonAreaM2: areaM2,
+                PolygonPerimeterM: perimeterM,
                 MiniProfileSamples: samples,
                 MinElevM: minZ,
                 MaxElevM: maxZ,
                 AvgSlopePct: avgSlopePct,
-                Prompt: prompt);
+                SummaryText: prompt);
         }
 
         /// <summary>
@@ -252,15 +252,15 @@ namespace HydroStudio
             var summary = CanvasRulerText.SectionRulerSummary(dx, dz, geometricDist, slopeText);
 
             return new SectionRulerResult(
-                PointA: a,
-                PointB: b,
+                StartWorld: a,
+                EndWorld: b,
                 DeltaXM: dx,
                 DeltaZM: dz,
                 SlopeLengthM: geometricDist,
                 SlopePercent: slopePctV,
-                SlopeRatioDualDx: dualRatio,
+                SlopeRatioN: dualRatio,
                 SlopeDualText: slopeText,
-                Summary: summary);
+                SummaryText: summary);
         }
 
         /// <summary>迷你地形剖面折线（纯绘制）。</summary>
@@ -289,8 +289,8 @@ namespace HydroStudio
 
             // Stored min and max are preferred; the samples are rescanned only when these are
             // null.
-            var zLo0 = res.MinElevM ?? res.MiniProfileSamples.Min(p => p.ElevM);
-            var zHi0 = res.MaxElevM ?? res.MiniProfileSamples.Max(p => p.ElevM);
+            var zLo0 = res.MinElevM ?? res.MiniProfileSamples.Min(p => p.GroundZ);
+            var zHi0 = res.MaxElevM ?? res.MiniProfileSamples.Max(p => p.GroundZ);
             // The span is floored at 0.5 m so flat terrain does not divide by zero, then padded 12
             // % below and 15 % above so the line clears the frame.
             var zSpan = Math.Max(0.5, zHi0 - zLo0);
@@ -298,7 +298,7 @@ namespace HydroStudio
             var zHi = zHi0 + zSpan * 0.15;
             // The last sample's station sets the x-scale, so the curve fills the width even if the
             // end samples were dropped.
-            var dMax = Math.Max(0.01, res.MiniProfileSamples[^1].StationAlongM);
+            var dMax = Math.Max(0.01, res.MiniProfileSamples[^1].StationM);
 
             var ttl = textFactory(
                 CanvasRulerText.MiniProfileTitle(dMax, zHi0 - zLo0),
@@ -325,14 +325,14 @@ namespace HydroStudio
             var fillGeom = new StreamGeometry();
             using (var sgc = fillGeom.Open())
             {
-                var first = MapPt(res.MiniProfileSamples[0].StationAlongM, res.MiniProfileSamples[0].ElevM);
+                var first = MapPt(res.MiniProfileSamples[0].StationM, res.MiniProfileSamples[0].GroundZ);
                 // The figure starts on the baseline and ends back on it, so the closed fill covers
                 // the area under the profile.
                 sgc.BeginFigure(new Point(first.X, plot.Bottom), true, true);
                 sgc.LineTo(first, false, false);
                 for (var i = 1; i < res.MiniProfileSamples.Count; i++)
-                    sgc.LineTo(MapPt(res.MiniProfileSamples[i].StationAlongM, res.MiniProfileSamples[i].ElevM), false, false);
-                sgc.LineTo(new Point(MapPt(res.MiniProfileSamples[^1].StationAlongM, res.MiniProfileSamples[^1].ElevM).X, plot.Bottom), false, false);
+                    sgc.LineTo(MapPt(res.MiniProfileSamples[i].StationM, res.MiniProfileSamples[i].GroundZ), false, false);
+                sgc.LineTo(new Point(MapPt(res.MiniProfileSamples[^1].StationM, res.MiniProfileSamples[^1].GroundZ).X, plot.Bottom), false, false);
             }
 
             var fill = CanvasThemePalette.Brush(dark ? (byte)75 : (byte)65, 16, 185, 129);
@@ -341,9 +341,9 @@ namespace HydroStudio
             var lineGeom = new StreamGeometry();
             using (var sgc = lineGeom.Open())
             {
-                sgc.BeginFigure(MapPt(res.MiniProfileSamples[0].StationAlongM, res.MiniProfileSamples[0].ElevM), false, false);
+                sgc.BeginFigure(MapPt(res.MiniProfileSamples[0].StationM, res.MiniProfileSamples[0].GroundZ), false, false);
                 for (var i = 1; i < res.MiniProfileSamples.Count; i++)
-                    sgc.LineTo(MapPt(res.MiniProfileSamples[i].StationAlongM, res.MiniProfileSamples[i].ElevM), true, false);
+                    sgc.LineTo(MapPt(res.MiniProfileSamples[i].StationM, res.MiniProfileSamples[i].GroundZ), true, false);
             }
 
             var lineCol = dark ? Color.FromRgb(52, 211, 153) : Color.FromRgb(5, 150, 105);
@@ -355,8 +355,8 @@ namespace HydroStudio
             dc.DrawText(yBottom, new Point(box.X + 6, plot.Bottom - yBottom.Height));
             var foot = textFactory(
                 CanvasRulerText.MiniProfileFoot(
-                    res.MiniProfileSamples[0].ElevM,
-                    res.MiniProfileSamples[^1].ElevM)
+                    res.MiniProfileSamples[0].GroundZ,
+                    res.MiniProfileSamples[^1].GroundZ)
                 + (res.AvgSlopePct is { } pctAvg ? CanvasRulerText.MiniProfileAvgSlope(pctAvg) : ""),
                 9.5,
                 main,

@@ -768,7 +768,7 @@ public sealed class ChartView : FrameworkElement
         }
         finally
         {
-            dc?.Dispose();
+            dc?.Close();
         }
     }
     internal string ToCsv()

@@ -7,9 +7,6 @@ using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using HydroPro.Services;
-using static HydroPro.UiText;
-using static HydroPro.StudioText;
 
 namespace HydroStudio;
 

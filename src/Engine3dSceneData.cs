@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Windows.Media;
-using HydroStudio.CalcNoteLogic;
 
 namespace HydroStudio;
 
@@ -18,7 +17,7 @@ internal sealed class Engine3dSceneData
     // status = 規範檢核結論；basis = 算這個結論用到的量。
     public Dictionary<string, SceneView.MemberCardData> Members { get; } = new(StringComparer.Ordinal);
 
-    public string NodeLabel(string name, string lang)
+    public string NodeLabel(string name, string lang = null)
     {
         var l = lang ?? UiI18n.CurrentLanguage;
         // zh-TW, or a name without a stored label, returns the name itself. Any language other
@@ -63,7 +62,7 @@ internal sealed class Engine3dSceneData
     /// - legends：Colorbar 規格（含 title、unit、reason）。
     /// - notes：轉為目前語言的說明。
     /// </summary>
-    public static Engine3dSceneData Parse(JsonElement scene, string lang)
+    public static Engine3dSceneData Parse(JsonElement scene, string lang = null)
     {
         var d = new Engine3dSceneData();
         if (scene.ValueKind != JsonValueKind.Object) return d;
@@ -251,8 +250,10 @@ internal sealed class Engine3dSceneData
 
     public Dictionary<string, double> MemberDc { get; } = new(StringComparer.Ordinal);
     public Dictionary<int, SceneView.ColorbarSpec> Colorbars { get; } = new();
-    public Dictionary<string, (string q, float[] ByStation, double min, double max)> Fields { get; } = new(StringComparer.Ordinal);
+    public Dictionary<string, (string Mode, float[] Values, double MinV, double MaxV)> Fields { get; } = new(StringComparer.Ordinal);
     public List<string> Notes { get; } = new();
+    /// <summary>A scene with nothing parsed, held until the first scene loads.</summary>
+    public static Engine3dSceneData Empty => new();
     public Dictionary<string, (string En, string Ja)> NodeLabels { get; } = new(StringComparer.Ordinal);
 
     // 色尺顏色

@@ -223,14 +223,14 @@ public sealed partial class SceneView : Border
 
             // Drop the baked surface layer and put the original surface material back in place of the water-depth body.
             if (_surfaceLayers.Remove(nd, out var savedSurface))
-                savedSurface.Group.Children.Remove(savedSurface.Mat);
+                savedSurface.Group.Children.Remove(savedSurface.Layer);
             if (_waterLayers.Remove(nd, out var savedWater))
             {
-                savedWater.Group.Children.Remove(savedWater.Body);
+                savedWater.Group.Children.Remove(savedWater.Replacement);
                 // The insert index is clamped because the group may have fewer children now than
                 // when the surface was saved.
-                savedWater.Group.Children.Insert(Math.Min(savedWater.SurfaceInsertedAt, savedWater.Group.Children.Count),
-                                                 savedWater.Surface);
+                savedWater.Group.Children.Insert(Math.Min(savedWater.Index, savedWater.Group.Children.Count),
+                                                 savedWater.Original);
             }
 
             var savedLayers = nd.Mat.Children.OfType<DiffuseMaterial>().Cast<Material>().ToList();
@@ -418,7 +418,7 @@ public sealed partial class SceneView : Border
                 _memberPanel.Visibility = Visibility.Visible;
             }
             else if (hit is not null
-                && TacticalBinarySceneCodec.ClassifyNode(hit.Name, 1.0, false).Kind
+                && TacticalBinarySceneCodec.ClassifyNode(hit.Name, 1.0, false).KindCode
                     == TacticalBinarySceneCodec.TacticalMaterialKind.SteelBracing)
             {
                 _memberHead.Text = Engine3dText.MemberNoData(null);

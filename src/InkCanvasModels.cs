@@ -11,6 +11,7 @@ public enum ModelNodeKind
     Section,
     Collection,
     Element,
+    Root,
 }
 
 /// <summary>
@@ -23,6 +24,7 @@ public enum UpdateGateStatus
     BlockedPerpetualMaintenanceExpired,
     BlockedReadOnlyInstallDirectory,
     RejectedInvalidSignatureOrHash,
+    NoUpdateInventory,
 }
 
 /// <summary>

@@ -135,6 +135,173 @@ namespace HydroStudio
             _ => L("第二階：全科整合旗艦版（pro）— 水文水理、大地邊坡、結構配筋六組與高階跨專業耦合模擬全領域無限制正式簽證匯出，支援個人本機自訂參數庫管理", "Tier 2: Professional full edition (pro) — unlimited official exports for hydrology & hydraulics, geotechnical & slopes, six structural reinforcement modules and advanced cross-discipline coupled simulations, with a personal local custom parameter library", "第 2 段階：全分野統合フラッグシップ版（pro）— 水文・水理、地盤・斜面、構造配筋 6 種、高度な分野横断連成解析の正式出力が無制限。個人用のローカル独自パラメータライブラリに対応"),
         };
 
+        /// <summary>
+        /// Builds the dialog in code: status and facts on top, then one tab each for online
+        /// activation and seats, the offline licence for secure intranets, report verification,
+        /// data-source keys, and sealed mode with transparent diagnostics.
+        /// </summary>
+        public LicenseDialog()
+        {
+            Title = L("關於與授權管理", "About & License Management", "DalleRen について・ライセンス管理");
+            Width = 820;
+            Height = 860;
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            SetResourceReference(BackgroundProperty, "Bg");
+            SetResourceReference(ForegroundProperty, "Ink");
+
+            var root = new DockPanel { Margin = new Thickness(16, 12, 16, 12) };
+            _statusBadgeText = new TextBlock { FontWeight = FontWeights.Bold, FontSize = 13 };
+            _statusBadge = new Border { CornerRadius = new CornerRadius(10), Padding = new Thickness(10, 4, 10, 4), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 8), Child = _statusBadgeText };
+            DockPanel.SetDock(_statusBadge, Dock.Top);
+            root.Children.Add(_statusBadge);
+
+            _seatFullUpsellText = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 4) };
+            var upsell = new StackPanel();
+            upsell.Children.Add(_seatFullUpsellText);
+            upsell.Children.Add(Btn(L("查看席次方案", "View seat plans", "席プランを見る"), OnOpenPricingFromUpsellClick));
+            _seatFullUpsellBanner = MakeSubCard(upsell);
+            _seatFullUpsellBanner.Visibility = Visibility.Collapsed;
+            DockPanel.SetDock(_seatFullUpsellBanner, Dock.Top);
+            root.Children.Add(_seatFullUpsellBanner);
+
+            var footer = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
+            OpenUpdateCenterButton = Btn(L("版本與離線更新中心", "Version & Offline Update Center", "バージョン・オフライン更新センター"), OnOpenUpdateCenterClick);
+            OpenWhitepaperButton = Btn(L("資安隱私透明白皮書", "Security & privacy whitepaper", "セキュリティ・プライバシー白書"), OnOpenWhitepaperClick);
+            footer.Children.Add(OpenUpdateCenterButton);
+            footer.Children.Add(OpenWhitepaperButton);
+            footer.Children.Add(Btn(L("方案與價格", "Plans & pricing", "プランと価格"), OnOpenPricingFromPlanClick));
+            footer.Children.Add(Btn(L("關閉", "Close", "閉じる"), OnCloseClick));
+            DockPanel.SetDock(footer, Dock.Bottom);
+            root.Children.Add(footer);
+            _msg = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+            DockPanel.SetDock(_msg, Dock.Bottom);
+            root.Children.Add(_msg);
+
+            _info = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };
+            DockPanel.SetDock(_info, Dock.Top);
+            root.Children.Add(_info);
+
+            var tabs = new TabControl();
+            root.Children.Add(tabs);
+            StackPanel Tab(string header)
+            {
+                var panel = new StackPanel { Margin = new Thickness(8) };
+                tabs.Items.Add(new TabItem { Header = header, Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } });
+                return panel;
+            }
+            WrapPanel Buttons(params Button[] buttons)
+            {
+                var w = new WrapPanel { Margin = new Thickness(0, 4, 0, 4) };
+                foreach (var b in buttons) w.Children.Add(b);
+                return w;
+            }
+
+            // 線上啟用與換機
+            var online = Tab(L("線上啟用與換機", "Online activation & switching computers", "オンライン有効化・PC 入替え"));
+            _server = new TextBox { Margin = new Thickness(0, 0, 0, 4) };
+            _key = new TextBox { Margin = new Thickness(0, 0, 0, 4) };
+            online.Children.Add(StepTitle(L("授權伺服器網址", "License server URL", "ライセンスサーバー URL")));
+            online.Children.Add(_server);
+            online.Children.Add(StepTitle(L("授權金鑰", "License key", "ライセンスキー")));
+            online.Children.Add(_key);
+            SyncCloudEntitlementsButton = Btn(L("同步雲端授權", "Sync cloud license", "クラウドライセンスを同期"), OnSyncCloudClick);
+            _graceBtn = Btn(L("斷網應急寬限", "Offline emergency grace", "オフライン緊急猶予"), OnGraceClick);
+            online.Children.Add(Buttons(
+                Btn(L("立即連線啟用", "Activate online now", "今すぐオンライン有効化"), OnActivateClick, primary: true),
+                SyncCloudEntitlementsButton,
+                Btn(L("立即同步", "Sync now", "今すぐ同期"), OnSyncNowClick),
+                Btn(L("出差前立即續滿 14 日離線效期", "Renew the 14-day offline validity before a trip", "出張前にオフライン有効期間を 14 日に更新"), OnRenewClick),
+                _graceBtn,
+                Btn(L("換機主動釋放本機席次", "Release this computer's seat", "本機の席を解放"), OnReleaseSeatClick),
+                Btn(L("恢復預設伺服器", "Reset to default server", "既定のサーバーに戻す"), OnResetServerClick),
+                Btn(L("方案與價格", "Plans & pricing", "プランと価格"), OnOpenPricingClick)));
+
+            online.Children.Add(StepTitle(L("故障舊機席次自助釋放", "Self-service release of a failed machine's seat", "故障した旧端末の席のセルフ解放")));
+            online.Children.Add(MutedNote(L("填入「授權編號＋註冊信箱＋驗證碼」，或僅填上方「授權金鑰」。", "Enter “license number + registered e-mail + verification code”, or only the “license key” above.", "「ライセンス番号＋登録メールアドレス＋認証コード」を入力するか、上の「ライセンスキー」のみを入力します。")));
+            _selfLicNo = new TextBox { Margin = new Thickness(0, 0, 0, 4), ToolTip = L("授權編號", "License number", "ライセンス番号") };
+            _selfEmail = new TextBox { Margin = new Thickness(0, 0, 0, 4), ToolTip = L("購買人註冊電子郵件", "Purchaser's registered e-mail", "購入者の登録メールアドレス") };
+            _selfCode = new TextBox { Margin = new Thickness(0, 0, 0, 4), ToolTip = L("信箱驗證碼", "E-mail verification code", "メール認証コード") };
+            online.Children.Add(_selfLicNo);
+            online.Children.Add(_selfEmail);
+            online.Children.Add(_selfCode);
+            _machineList = new ComboBox { Margin = new Thickness(0, 0, 0, 4) };
+            online.Children.Add(Buttons(
+                Btn(L("索取信箱驗證碼", "Request e-mail code", "メール認証コードを取得"), OnRequestCodeClick),
+                Btn(L("查詢席次", "Look up seats", "席を照会"), OnQuerySeatsClick)));
+            online.Children.Add(_machineList);
+            online.Children.Add(Buttons(Btn(L("自助釋放故障舊機", "Release the failed machine", "故障した旧端末を解放"), OnReleaseFaultyClick)));
+            _selfQuotaInfo = MutedNote("");
+            online.Children.Add(_selfQuotaInfo);
+            _referral = new ReferralBoardPanel(GetStatusJson, ResolveServerBaseUrl, GetLicenseKeyText);
+            online.Children.Add(_referral);
+
+            // 高機密內網離線授權
+            var offline = Tab(L("高機密內網離線授權", "Offline license for secure intranets", "機密イントラネット用オフラインライセンス"));
+            offline.Children.Add(MutedNote(L("複製「啟用請求碼」交 DalleRen 簽發授權檔（.hykey），再於此匯入。", "Copy the “activation request code” for DalleRen to issue a license file (.hykey), then import it here.", "「アクティベーション要求コード」をコピーして DalleRen にライセンスファイル（.hykey）を発行してもらい、ここで取り込みます。")));
+            _deactivateOfflineBtn = Btn(L("永久停用並退還本機離線授權", "Permanently deactivate and return the offline license", "本機のオフラインライセンスを無効化して返却"), OnDeactivateOfflineClick);
+            _deactivateOfflineBtn.IsEnabled = false;
+            offline.Children.Add(Buttons(
+                Btn(L("複製啟用請求碼", "Copy activation request code", "アクティベーション要求コードをコピー"), OnCopyRequestClick),
+                Btn(L("匯入授權檔", "Import license file", "ライセンスファイルの取込み"), OnImportClick, primary: true),
+                _deactivateOfflineBtn));
+
+            // 計算書查驗
+            var verify = Tab(L("計算書防偽查驗", "Report verification", "計算書の真正性照合"));
+            verify.Children.Add(Buttons(
+                Btn(L("選擇計算書或查驗碼檔…", "Choose a report or code file…", "計算書・照合コードファイルを選択…"), OnVerifyFileClick),
+                Btn(L("查驗剪貼簿內容", "Verify clipboard text", "クリップボードを照合"), OnVerifyClipboardClick)));
+            _verifyResult = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, MinHeight = 120, Visibility = Visibility.Collapsed };
+            verify.Children.Add(_verifyResult);
+
+            // 資料來源金鑰
+            var keys = Tab(L("資料來源金鑰", "Data source keys", "データソースキー"));
+            keys.Children.Add(StepTitle(L("中央氣象署（cwa）開放資料金鑰", "Central Weather Administration (cwa) open-data key", "中央気象署（cwa）オープンデータキー")));
+            _cwaKey = new TextBox { Margin = new Thickness(0, 0, 0, 4) };
+            keys.Children.Add(_cwaKey);
+            keys.Children.Add(Buttons(
+                Btn(L("加密儲存", "Encrypt and save", "暗号化して保存"), OnSaveCwaKeyClick),
+                Btn(L("清除", "Clear", "消去"), OnClearCwaKeyClick)));
+            _byokStatus = MutedNote("");
+            keys.Children.Add(_byokStatus);
+
+            // 資安封閉與透明診斷
+            var privacy = Tab(L("資安封閉與透明診斷", "Sealed mode & transparent diagnostics", "閉域モード・透明な診断"));
+            _sealedModeCheck = new CheckBox { Content = L("資安零外連封閉模式（停用一切對外連線）", "Zero-egress sealed mode (no outbound connections)", "外部通信ゼロの閉域モード（外部接続をすべて停止）"), Margin = new Thickness(0, 0, 0, 4) };
+            _sealedModeCheck.Checked += OnSealedChecked;
+            _sealedModeCheck.Unchecked += OnSealedUnchecked;
+            _sealedPolicyNote = MutedNote("");
+            privacy.Children.Add(_sealedModeCheck);
+            privacy.Children.Add(_sealedPolicyNote);
+            privacy.Children.Add(Buttons(Btn(L("檢視或匯出資安隱私透明白皮書", "View or export the security & privacy whitepaper", "セキュリティ・プライバシー白書を表示・出力"), OnOpenWhitepaperFromPrivacyClick)));
+            _telemetryOptInCheck = new CheckBox { Content = L("同意分享匿名技術診斷（預設關閉）", "Share anonymous technical diagnostics (off by default)", "匿名の技術診断を共有する（既定は無効）"), Margin = new Thickness(0, 8, 0, 4) };
+            _telemetryOptInCheck.Checked += OnTelemetryChecked;
+            _telemetryOptInCheck.Unchecked += OnTelemetryUnchecked;
+            privacy.Children.Add(_telemetryOptInCheck);
+            privacy.Children.Add(StepTitle(L("本機辨識名稱（選填別名）", "Device name (optional alias)", "本機の識別名（任意の別名）")));
+            _deviceAliasBox = new TextBox { Margin = new Thickness(0, 0, 0, 4) };
+            _deviceAliasBox.TextChanged += OnDeviceAliasTextChanged;
+            privacy.Children.Add(_deviceAliasBox);
+            privacy.Children.Add(StepTitle(L("將傳送之完整明文摘要", "Complete plain text that would be sent", "送信される平文の全文")));
+            _telemetryWhiteboxBox = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, MinHeight = 140 };
+            privacy.Children.Add(_telemetryWhiteboxBox);
+            privacy.Children.Add(Buttons(Btn(L("重新整理", "Refresh", "更新"), OnRefreshWhiteboxClick)));
+
+            Content = root;
+
+            // Without the calculation core the dialog still opens, showing the trial state.
+            try
+            {
+                Show(Native.LicenseStatus(false));
+                RefreshByok(Native.DataKeyStatus());
+            }
+            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+            {
+                _statusBadgeText.Text = L("試用評估版", "Trial Evaluation", "評価版（試用）");
+                _msg.Text = OsErrorText.Describe(ex);
+            }
+            RefreshPrivacyAndSealedControls();
+        }
+
         internal async Task<bool> SyncCloudEntitlementsAsync()
         {
             if (!NetGuard.TryEnterChannelGate(OutboundChannelKind.CloudLeaseActivationAndRenewal, out var gateBlock))

@@ -338,6 +338,16 @@ namespace HydroStudio
                 Engine3dText.OrthoWorldFileMissing("ortho.pgw, ortho.pngw, ortho.wld"), null);
             bool noGuess = negatives.All(n => n.Actual == n.Expect);
 
+            // Records the message a load that must refuse actually gave; a load that does not
+            // throw is recorded with an empty message. note, when given, is added to the case name.
+            void Reject(string name, Action load, string expect, string? note)
+            {
+                string actual = "";
+                try { load(); }
+                catch (Exception e) when (e is InvalidDataException or IOException) { actual = e.Message; }
+                negatives.Add((note is null ? name : name + " " + note, expect, actual));
+            }
+
             // ── 桌面：貼合前後畫面須明顯不同 ──
             string before = Path.Combine(dir, "desktop_before.png"), after = Path.Combine(dir, "desktop_after.png");
             double keepIv = Scene.ContourStep;
@@ -403,6 +413,12 @@ namespace HydroStudio
                 && Math.Abs(g3826.WorldBounds.Item4 - wb.Item4) < 1e-6
                 && g3826.WidthPx == 256 && g3826.HeightPx == 192
                 && g3826.CrsCode == TacticalOrthoDrapeService.NormalizeCrs(crs);
+            // The message with which loading a GeoTIFF is refused; empty when it loads.
+            string RejectMsg(string path)
+            {
+                try { TacticalOrthoDrapeService.LoadFromLocalGeoreferencedImage(path, crs); return ""; }
+                catch (Exception e) when (e is InvalidDataException or IOException) { return e.Message; }
+            }
             string g3824Msg = RejectMsg(tif4326);
             string gNoGeoMsg = RejectMsg(tifNoGeo);
             bool geoCrsOk = g3824Msg == Engine3dText.OrthoCrsMismatch("EPSG:4326", TacticalOrthoDrapeService.NormalizeCrs(crs));

@@ -87,8 +87,8 @@ public partial class MainWindow : Window
         {
             // The page is switched before diagnostics are enabled, so the map view is the one that
             // shows the highlighted problems.
-            ShowPage((int)Page.Map);
-            SetMapDiagnosticsActive(true, resetFocus: true);
+            ShowPage(2);
+            SetMapDiagnosticsActive(true, zoomFit: true);
         }));
         // 展示單位：國際公制 / 重力公制 / 美制 一鍵換算所有參數與工具箱
         list.Add(new CommandPaletteDialog.PaletteEntry("動作", UiI18n.Pick("切換顯示單位制（國際公制／重力公制／美制）",
@@ -233,7 +233,7 @@ public partial class MainWindow : Window
         // list that has not been laid out can miss the item.
         ParamList?.UpdateLayout();
         ParamList?.ScrollIntoView(target);
-        FlashParams(target);
+        FlashParams(new[] { target });
     }
 
     internal bool ShowSliders => _showSliders;

@@ -47,6 +47,9 @@ public partial class MainWindow : Window
                 femLayerPrefix = altPrefix;
         }
 
+        ParamItem? PickFemLayerParam(string key) =>
+            _allParams.FirstOrDefault(p => p.Path == femLayerPrefix + "." + key);
+
         ParamItem? pTex = PickFemLayerParam("texture");
         ParamItem? pLayer = _allParams.FirstOrDefault(p => p.Path == femLayerPrefix);
         string? texKey = null;
@@ -443,9 +446,9 @@ public partial class MainWindow : Window
         item.Click += (_, _) =>
         {
             if (_floatingSlots.ContainsKey(pageIdx))
-                CloseDedicatedFloatingPage(pageIdx, manageMode: false);
+                CloseDedicatedFloatingPage(pageIdx, showInPrimary: false);
             else if (_detachedWin != null && _detachedPageIdx == pageIdx)
-                DockBackDetachedWindow(manageMode: false);
+                DockBackDetachedWindow(showInPrimary: false);
             else
                 OpenDedicatedFloatingPage(pageIdx);
         };
@@ -477,7 +480,7 @@ public partial class MainWindow : Window
             CanvasThemePalette.PresentationScale = _presentationScale;
 
             if (_wasDarkBeforePresentation)
-                SetTheme(false, persist: false);
+                SetTheme(false, save: false);
 
             if (ReportPaperLightCheck != null)
             {
@@ -487,7 +490,7 @@ public partial class MainWindow : Window
             }
 
             SyncCanvasPresentationScale();
-            ApplyPresentationDeclutter(enablePresentation: true);
+            ApplyPresentationDeclutter(declutter: true);
 
             // Pages 8 and 9 are moved away from while presenting. Section is used if any slope or
             // draft exists, otherwise page 5 if checks exist, otherwise page 0.
@@ -515,12 +518,12 @@ public partial class MainWindow : Window
 
         // The masks are restored before the theme and layout are put back.
         RestoreAllPresentationMasks();
-        ApplyPresentationDeclutter(enablePresentation: false);
+        ApplyPresentationDeclutter(declutter: false);
 
         // The theme is only reset if it differs from the saved state, which avoids a needless full
         // re-theme.
         if (_wasDarkBeforePresentation != DarkTheme)
-            SetTheme(_wasDarkBeforePresentation, persist: false);
+            SetTheme(_wasDarkBeforePresentation, save: false);
 
         if (ReportPaperLightCheck != null)
         {

@@ -23,8 +23,6 @@ namespace HydroStudio;
 
 public partial class MainWindow
 {
-    private const double DefaultModelTreeHeight = 150.0;
-
 
     private static void AppendSiteWaterOps(JsonNode wJson, string elemName, string elemPath,
         Func<string, double, double> num, Func<string, double?> opt, Func<string, string, string> ch,
@@ -453,5 +451,71 @@ public partial class MainWindow
         else
             pileObj["h_kn"] = h;
         ops.Add(new JsonObject { ["op"] = "append", ["path"] = "geotech.piles", ["value"] = pileObj });
+    }
+    /// <summary>道路側溝進水口速算 → flood2d 排水網路節點：附加一個 inlet 節點，
+    /// 位置與蓋頂高程為占位值（工具不含平面位置）。</summary>
+    private void AppendInletNodeOps(JsonNode wJson, string elemName, string elemPath,
+        Func<string, double, double> num, Func<string, string, string> ch,
+        List<JsonObject> ops, List<PlaceholderMark> placeholders)
+    {
+        // The node array is created first when the project has none, so the append has a target.
+        if (NodeAt(wJson, "flood2d.network.nodes") is not JsonArray)
+            ops.Add(new JsonObject { ["op"] = "set", ["path"] = "flood2d.network.nodes", ["value"] = new JsonArray() });
+        var at = DefaultPoint(wJson);
+        double rim = 10.0;
+        var node = new JsonObject
+        {
+            ["id"] = elemName,
+            ["kind"] = "inlet",
+            ["at"] = new JsonArray(Math.Round(at.X, 3), Math.Round(at.Y, 3)),
+            ["rim"] = rim,
+            ["depth_m"] = 1.0,
+            ["inlet"] = new JsonObject
+            {
+                ["design"] = ch("design", "grate"),
+                ["design_q_cms"] = Math.Max(0.0, num("q", 0.05)),
+                ["cross_slope"] = Math.Max(0.005, num("cross_slope", 0.02)),
+                ["gutter_width_m"] = Math.Max(0.15, num("gutter_width_m", 0.6)),
+                ["gutter_depression_m"] = Math.Max(0.0, num("gutter_depression_m", 0.0)),
+                ["curb_height_m"] = Math.Max(0.0, num("curb_height_m", 0.15)),
+            },
+        };
+        placeholders.Add(new PlaceholderMark(elemPath + ".at",
+            $"[{at.X.ToString("0.###", CultureInfo.InvariantCulture)}, {at.Y.ToString("0.###", CultureInfo.InvariantCulture)}]",
+            PT("進水口速算不含平面位置，節點暫置於預設點，請於地圖拖曳至實際位置",
+               "The inlet tool has no plan position, so the node was placed at the default point; drag it to its actual location on the map",
+               "集水ます速算ツールに平面位置がないため、節点を既定点に置いた。地図上で実際の位置へ移動すること")));
+        placeholders.Add(new PlaceholderMark(elemPath + ".rim", rim.ToString("0.0", CultureInfo.InvariantCulture),
+            PT("進水口蓋頂高程為預設值，請依道路縱斷面高程核實修改",
+               "The inlet rim elevation is a default; verify it against the road profile elevations",
+               "集水ますの蓋高は既定値。道路縦断の標高により確認・修正すること")));
+        ops.Add(new JsonObject { ["op"] = "append", ["path"] = "flood2d.network.nodes", ["value"] = node });
+    }
+
+    /// <summary>全基地土石方平衡速算 → [earthwork_balance] 分項：區段不存在時先建立，
+    /// 再附加一個含挖方與填方量的分項。</summary>
+    private static void AppendEarthworkBalanceOps(JsonNode wJson, string elemName, string elemPath,
+        Func<string, double, double> num, Func<string, double?> opt, Func<string, string, string> ch,
+        List<JsonObject> ops, List<PlaceholderMark> placeholders)
+    {
+        if (NodeAt(wJson, "earthwork_balance.items") is not JsonArray)
+            ops.Add(new JsonObject { ["op"] = "set", ["path"] = "earthwork_balance.items", ["value"] = new JsonArray() });
+        var item = new JsonObject
+        {
+            ["name"] = elemName,
+            ["cut_m3"] = Math.Max(0.0, num("cut_m3", 1000.0)),
+            ["fill_m3"] = Math.Max(0.0, num("fill_m3", 800.0)),
+            ["soil"] = ch("soil", "sandy"),
+        };
+        // Only the conversion factors the tool was given are carried; the rest stay at the
+        // section's defaults.
+        foreach (var key in new[] { "swell_factor", "shrink_factor", "haul_km" })
+            if (opt(key) is double v) item[key] = v;
+        placeholders.Add(new PlaceholderMark(elemPath + ".cut_m3",
+            item["cut_m3"]!.ToString(),
+            PT("土方分項取自速算工具之總量，簽證前請依土方計算書逐區核實",
+               "The earthwork item takes the totals of the quick tool; verify each zone against the earthwork calculation before sign-off",
+               "土量項目は速算ツールの総量を用いた。署名前に土量計算書により区域ごとに確認すること")));
+        ops.Add(new JsonObject { ["op"] = "append", ["path"] = "earthwork_balance.items", ["value"] = item });
     }
 }

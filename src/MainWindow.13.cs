@@ -179,21 +179,20 @@ internal async Task WallRebarInteractiveTestsAsync(Action<bool, string> Check, F
         _workspace = System.IO.Path.Combine(
             System.IO.Path.GetDirectoryName(System.Environment.ProcessPath ?? "") ?? ".",
             "configs", "channel_revetment.yaml");
-        _tool = new ToolDef { Name = "wall", Title = "渠牆鋼筋試算", Desc = "" };
-        BuildTool();
+        SelectTool("wall");   // 渠牆鋼筋試算：核心工具定義建表單並試算
         await Settle();
 
-        var card = FindChildByTag(ToolHost, "ToolWallRebarCard");
+        var card = FindVisualDescendants<FrameworkElement>(ToolFormHost).FirstOrDefault(x => x.Tag as string == "ToolWallRebarCard");
         Check(card != null, "渠牆 wall：ToolWallRebarCard 存在");
         if (card is Border cb) Check(cb.Visibility == Visibility.Collapsed, "渠牆 wall：試算參考肋預設摺疊");
         Check(_wallTrialBar?.Visibility == Visibility.Collapsed, "渠牆 wall：試算列預設隱藏");
 
         // 預設值打包（肋寬 config 空白 → 回填渠牆 rib 截面 0.20×1.00）
-        _toolInputs.TryGetValue("rib_width", out var rw); rw ??= "";
+        var rw = GetToolInputText("rib_width") ?? "";
         Check(UiStrings.N4(rw) == UiStrings.N4("0.20"), "渠牆 wall：預設肋寬 = 0.20（渠牆 rib）");
-        _toolInputs.TryGetValue("rib_height", out var rh); rh ??= "";
+        var rh = GetToolInputText("rib_height") ?? "";
         Check(UiStrings.N4(rh) == UiStrings.N4("1.00"), "渠牆 wall：預設肋高 = 1.00（渠牆 rib）");
-        _toolInputs.TryGetValue("rib_length", out var rl); rl ??= "";
+        var rl = GetToolInputText("rib_length") ?? "";
         Check(UiStrings.N4(rl) == "0", "渠牆 wall：預設 L = 0");
 
         // 滑桿區間（後端約束：fc' 200–500、fy 3000–7000）
@@ -213,7 +212,7 @@ internal async Task WallRebarInteractiveTestsAsync(Action<bool, string> Check, F
         else Check(false, "渠牆 wall：fy 滑桿存在");
 
         // 試算 → 儲存：渠牆結果列與經驗值控制項
-        if (ToolHost?.Children.Count > 0 && ToolHost.Children[0] is Border tBar && tBar.Child is StackPanel sp)
+        if (ToolFormHost?.Children.Count > 0 && ToolFormHost.Children[0] is Border tBar && tBar.Child is StackPanel sp)
         {
             if (sp.FindName("ToolComputeSave") is Button saveBtn)
             {
@@ -242,6 +241,10 @@ internal async Task WallRebarInteractiveTestsAsync(Action<bool, string> Check, F
         _tool = saveTool;
     }
 }
+/// <summary>Workspace config the wall self-test points the tools page at (restored afterwards).</summary>
+private string? _workspace;
+/// <summary>Slider key of a current-tool field: the "tool.field" key path shared with the evaluator.</summary>
+private string ToolUiPath(string key) => _tool?.Name + "." + key;
 // ---------------- 復原／重做 ----------------
 internal IDisposable BatchEdit(string label) => new EditBatch(this, label);
 internal int UndoCount { get { return _undo.Count; } }
@@ -338,7 +341,7 @@ void Apply(EditSnapshot s)
         {
             // 改了斷面 → 就地改「目前正在編輯的那個邊坡」，不把整批打回第 0 個。
             int editing = CurrentEditingSlopeIndex();
-            if (editing >= 0) LoadSlopeDraftIntoSection(editing, saveCurrent: true);
+            if (editing >= 0) LoadSlopeDraftIntoSection(editing, keepView: true);
         }
     }
     RefreshUndoUi();

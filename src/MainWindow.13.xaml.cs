@@ -6,8 +6,6 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using HydroStudio.i18n;
-using HydroStudio.Models;
 
 namespace HydroStudio;
 

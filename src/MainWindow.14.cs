@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Controls.Primitives;
 using Microsoft.Win32;
-using SettingsHelper = HydroStudio.Settings;
 
 namespace HydroStudio;
 
@@ -156,7 +155,7 @@ public partial class MainWindow
         // checks below see the current draft state.
         if (idx == 3 && _results is null && !HasAnyDraftSection &&
             !string.IsNullOrWhiteSpace(Editor?.Text))
-            RefreshDraftSlopes(openSlopePage: false);
+            RefreshDraftSlopes();
 
         string? hint = null;
         // These branches set null on purpose: a draft slope section or a preview network counts as
@@ -255,7 +254,7 @@ public partial class MainWindow
         if (idx == ToolsPage)
             EnsureToolsPage();
         if (idx == 3 && _results is null)
-            RefreshDraftSlopes(openSlopePage: false);
+            RefreshDraftSlopes();
         _detachedPageIdx = idx;
 
         var root = new DockPanel();

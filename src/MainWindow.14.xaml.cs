@@ -265,11 +265,11 @@ public partial class MainWindow : Window
             }
         }
         Chart.Data.Add(new ChartView.Series(ProfileChartText.SeriesRimRoad, manholeSeriesMh, groundSeriesMh,
-            Color.FromRgb(0x5D, 0x40, 0x37), Bold: false, Thin: true));
+            Color.FromRgb(0x5D, 0x40, 0x37)));
         Chart.Data.Add(new ChartView.Series(ProfileChartText.SeriesCrownElevation, manholeSeriesMh, crown,
             Color.FromRgb(0x02, 0x84, 0xC7), Dashed: true));
         Chart.Data.Add(new ChartView.Series(ProfileChartText.SeriesInvertDraggable, manholeSeriesMh, invert,
-            Color.FromRgb(0x1E, 0x29, 0x3B), Thin: true));
+            Color.FromRgb(0x1E, 0x29, 0x3B)));
         if (sp["utilities"] is JsonArray utils)
             foreach (var u in utils.OfType<JsonObject>())
             {
@@ -351,12 +351,12 @@ public partial class MainWindow : Window
             Chart.Data.Add(new ChartView.Series(ProfileChartText.SeriesExistingGround,
                 [.. groundPts.Select(x => x.S)],
                 [.. groundPts.Select(x => x.Z)],
-                Color.FromRgb(0x78, 0x71, 0x6C), Bold: false, Dashed: true));
+                Color.FromRgb(0x78, 0x71, 0x6C), Dashed: true));
         else
             Chart.Data.Add(new ChartView.Series(ProfileChartText.SeriesExistingGround, sta, ground,
-                Color.FromRgb(0x78, 0x71, 0x6C), Bold: false, Dashed: true));
+                Color.FromRgb(0x78, 0x71, 0x6C), Dashed: true));
         Chart.Data.Add(new ChartView.Series(ProfileChartText.SeriesDesignGrade, sta, grd,
-            Color.FromRgb(0x05, 0x96, 0x69), Bold: false, Thin: true));
+            Color.FromRgb(0x05, 0x96, 0x69)));
         for (var i = 0; i < pvisList.Count; i++)
         {
             var key = pvisList[i]["grade_m"] != null ? "grade_m" : "elev_m";
@@ -496,7 +496,7 @@ public partial class MainWindow : Window
         try
         {
             LoadProject(path);
-            RunAsync();
+            _ = RunAsync(null);
         }
         catch (Exception ex)
         {

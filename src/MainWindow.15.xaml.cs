@@ -617,7 +617,7 @@ namespace HydroStudio
             var menu = new ContextMenu();
             foreach (var card in ScratchpadManager.QuickCards)
             {
-                var item = new MenuItem { Header = card.Label + "　—　" + card.Caption, ToolTip = card.Hint };
+                var item = new MenuItem { Header = card.Title + "　—　" + card.Subtitle, ToolTip = card.BadgeText };
                 // The kind is copied into a per-iteration local so each menu item's handler starts
                 // its own card.
                 var kind = card.Kind;

@@ -298,6 +298,15 @@ public partial class MainWindow : Window
         SetStatus(RefPickText.NotSavedSuffix(done), Theme.Success);
     }
 
+    private static RefPickerDialog.Row RmKmRow(JsonElement x, bool rm, string contentLang)
+        => new RmKmRowBuilder { rm = rm, contentLang = contentLang }.ToRow(x);
+
+    private static RefPickerDialog.Row DitchMaterialRow((string Label, string Type, double N) m, int i, List<string> targets)
+        => new TargetRow { targets = targets }.ToRow(m, i);
+
+    private static RefPickerDialog.Row WallMaterialRow((string Label, double Fc, double Fy, double UnitWeight, double Friction, string Foundation) w, int i, List<string> targets)
+        => new TargetRowWide { targets = targets }.ToRow(w, i);
+
     internal Func<RefWizardDialog, bool>? RefWizardHook { get; set; }
 
     internal RefWizardDialog? LastRefWizard { get; private set; }

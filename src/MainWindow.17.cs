@@ -71,7 +71,7 @@ public partial class MainWindow : Window
                 ShowPage(3);
             // Draft sections are rebuilt only when no results are loaded, so that _draftEntries
             // reflects the current inputs before matching.
-            if (_results == null) RefreshDraftSectionsCore(confirmLoss: false);
+            if (_results == null) RefreshDraftSectionsCore();
             int si = -1;
             for (int i = 0; i < _draftEntries.Count; i++)
             {
@@ -88,14 +88,14 @@ public partial class MainWindow : Window
             if (si >= 0 && SlopeBox != null && SlopeBox.Items.Count > si)
             {
                 SlopeBox.SelectedIndex = si;
-                LoadDraftSectionEntry(_draftEntries[si], confirmLoss: false);
+                LoadDraftSectionEntry(_draftEntries[si]);
             }
             FocusParamByElementPath(diag.ElementPath, diag.DisplayTitle, RadarText.SelectionSource);
         }
         else if (string.Equals(diag.Code, "SYN-TOML-001", StringComparison.OrdinalIgnoreCase))
         {
             if (TryExtractTomlErrorLine(diag.Message, out int lineNo))
-                JumpToEditorLine(lineNo, select: true);
+                JumpToEditorLine(lineNo, true);
             else
                 ShowPage(8);
         }

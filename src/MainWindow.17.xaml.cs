@@ -12,6 +12,13 @@ namespace HydroStudio;
 
 public partial class MainWindow
 {
+    // Cadastral overlay style, shared by the toolbar menu and the map's context submenu.
+    private double _cadastralOpacity = 0.75;
+    private bool _cadastralTransparentWhite = true;
+
+    // The report layout parsed from _reportLayoutText.
+    private ReportLayout _reportLayout = ReportLayout.Default;
+
     void EnsureCadastralToolbarAndHudButtons()
     {
         // The flag is set before any lookup, so a second call never adds duplicate buttons. It
@@ -427,9 +434,9 @@ public partial class MainWindow
         // once.
         if (ReportFontBox == null || ReportFontBox.Items.Count > 0) return;
         foreach (var c in ReportFontChoices)
-            ReportFontBox.Items.Add(new ComboBoxItem { Content = UiI18n.Pick(c.Zh, c.En, c.Ja), Tag = c.Key });
+            ReportFontBox.Items.Add(new ComboBoxItem { Content = UiI18n.Pick(c.zh, c.en, c.ja), Tag = c.key });
         foreach (var c in ReportDateStyleChoices)
-            ReportDateStyleBox.Items.Add(new ComboBoxItem { Content = UiI18n.Pick(c.Zh, c.En, c.Ja), Tag = c.Key });
+            ReportDateStyleBox.Items.Add(new ComboBoxItem { Content = UiI18n.Pick(c.zh, c.en, c.ja), Tag = c.key });
     }
 
     void RefreshReportLayoutChoiceTexts()
@@ -445,14 +452,14 @@ public partial class MainWindow
             foreach (ComboBoxItem item in ReportFontBox.Items.OfType<ComboBoxItem>())
             {
                 foreach (var c in ReportFontChoices)
-                    if (Equals(item.Tag, c.Key))
-                        item.Content = UiI18n.Pick(c.Zh, c.En, c.Ja);
+                    if (Equals(item.Tag, c.key))
+                        item.Content = UiI18n.Pick(c.zh, c.en, c.ja);
             }
             foreach (ComboBoxItem item in ReportDateStyleBox.Items.OfType<ComboBoxItem>())
             {
                 foreach (var c in ReportDateStyleChoices)
-                    if (Equals(item.Tag, c.Key))
-                        item.Content = UiI18n.Pick(c.Zh, c.En, c.Ja);
+                    if (Equals(item.Tag, c.key))
+                        item.Content = UiI18n.Pick(c.zh, c.en, c.ja);
             }
         }
         finally { _reportLayoutSyncing = saved; }

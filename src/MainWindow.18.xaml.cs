@@ -1,5 +1,3 @@
-using HydroStudio.Studio;
-using HydroStudio.Studio.V2;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +16,12 @@ namespace HydroStudio
 {
     public partial class MainWindow : Window
     {
+        /// <summary>Parameter paths flashed by the last bidirectional locate (the self-test reads them).</summary>
+        internal List<string> LastFlashedParamPaths { get; } = new();
+
+        /// <summary>The scenario comparison section last inserted into the report; re-appended after a report reload.</summary>
+        private string? _appendedScenarioReportMd;
+
         /// <summary>雙向錯誤定位（白話 Diag Panel → 參數表 + GIS/剖面圖地標）。</summary>
         internal void ExecuteBidirectionalErrorLocate(PlainDiagnosticCard card)
         {
@@ -96,6 +100,13 @@ namespace HydroStudio
             // The count reported here is matched.Count, which is zero when only the editor-text
             // fallback ran.
             SetStatus(ResultPagesText.LocatedBothWays(card.LocationAndMember, matched.Count), Theme.Danger);
+        }
+
+        /// <summary>Selects the check's row in the checks list and scrolls it into view; the page stays as it is.</summary>
+        internal void LocateCheck(CheckRow row)
+        {
+            CheckList.SelectedItem = row;
+            CheckList.ScrollIntoView(row);
         }
 
         private void MountEngine8ScenarioPinAndTornadoPanels()
@@ -240,9 +251,8 @@ namespace HydroStudio
             _tornadoPanel?.ReloadCandidates();
         }
 
-        // ---------- Sealed Privacy Self-Test Hook (module initializer) ----------
+        // ---------- Sealed Privacy Self-Test Hook (registered by App.OnStartup) ----------
         // HY_SEALED_PRIVACY_SELFTEST=<dir>：視窗載入後執行隱私稽核自我測試，以結束碼回報結果（0=通過／1=失敗／2=例外）。
-        [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void RegisterSealedPrivacySelfTestHook()
         {
             EventManager.RegisterClassHandler(typeof(MainWindow), FrameworkElement.LoadedEvent, new RoutedEventHandler(OnMainWindowLoadedForSealedPrivacySelfTest));
@@ -297,9 +307,86 @@ namespace HydroStudio
             return "";
         }
 
-        // ---------- Tactical 3D Self-Test (module initializer — first-instance only) ----------
+        // A network client or socket built directly, not through NetGuard.CreateClient.
+        private static readonly System.Text.RegularExpressions.Regex DirectNetworkClientPattern = new(
+            @"new\s+(?:HttpClient|HttpClientHandler|SocketsHttpHandler|TcpClient|UdpClient|WebClient|Socket)\s*\(|HttpClient\s+\w+\s*=\s*new\s*\(|WebRequest\.Create");
+
+        /// <summary>
+        /// Sealed-mode privacy audit: in a sealed test scope every outbound channel is refused by the
+        /// master gate and by its NetGuard client with no socket transmission, a crash text loses its
+        /// local paths, and the sources, where found, build no network client outside NetGuard.cs and
+        /// gate both telemetry sends. Writes the JSON and Markdown reports into outDir and returns true
+        /// only when every check passed.
+        /// </summary>
+        internal async Task<bool> RunSealedPrivacyFullSuiteAsync(string outDir)
+        {
+            Directory.CreateDirectory(outDir);
+            var checks = new List<(string Name, bool Pass, string Detail)>();
+            using (NetGuard.EnterTestScope(enableSealed: true))
+            {
+                foreach (var channel in Enum.GetValues<OutboundChannelKind>())
+                {
+                    bool gateRefused = !NetGuard.TryEnterChannelGate(channel, out string message);
+                    bool sendRefused = false;
+                    using (var client = NetGuard.CreateClient(TimeSpan.FromSeconds(2), channel))
+                    {
+                        try { using var _ = await client.GetAsync("http://localhost/"); }
+                        catch (System.Net.Http.HttpRequestException) { sendRefused = true; }
+                    }
+                    checks.Add(($"Sealed_{channel}", gateRefused && sendRefused && NetGuard.GetChannelBlockedCount(channel) >= 2,
+                        $"{NetGuard.GetChannelDisplayName(channel)}: gate={gateRefused}, send={sendRefused}, blocked={NetGuard.GetChannelBlockedCount(channel)}；{message}"));
+                }
+                checks.Add(("Sealed_NoSocketTransmission", NetGuard.ActualSocketTransmissions == 0 && NetGuard.DnsResolutionAttempts == 0,
+                    $"socket={NetGuard.ActualSocketTransmissions}, dns={NetGuard.DnsResolutionAttempts}, blocked={NetGuard.BlockedAttempts}"));
+            }
+
+            string userPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents", "site.toml");
+            string raw = "System.IO.IOException: " + userPath + "\n   at HydroStudio.MainWindow.LoadProject(String path) in C:\\Users\\engineer\\src\\MainWindow.cs:line 12"
+                + "\n   at HydroStudio.App.OnStartup() in /home/engineer/src/App.xaml.cs:line 3\n   " + Path.Combine(outDir, "draft.txt") + "  \\\\fileserver\\projects\\site.toml";
+            string scrubbed = PrivacyTelemetryManager.ScrubCrashStackPaths(raw);
+            checks.Add(("CrashStack_UserPathsScrubbed",
+                !scrubbed.Contains("engineer", StringComparison.Ordinal) && !scrubbed.Contains("fileserver", StringComparison.Ordinal)
+                && !scrubbed.Contains(userPath, StringComparison.Ordinal) && !scrubbed.Contains(outDir, StringComparison.Ordinal)
+                && scrubbed.Contains(PrivacyTelemetryManager.MaskedPathText, StringComparison.Ordinal)
+                && scrubbed.Contains("HydroStudio.MainWindow.LoadProject(String path)", StringComparison.Ordinal), scrubbed));
+
+            string srcDir = FindWpfSourceDirectoryForAudit();
+            if (srcDir.Length > 0)
+            {
+                string sep = Path.DirectorySeparatorChar.ToString();
+                var offenders = Directory.EnumerateFiles(srcDir, "*.cs", SearchOption.AllDirectories)
+                    .Where(f => !f.Contains(sep + "obj" + sep) && !f.Contains(sep + "bin" + sep) && Path.GetFileName(f) != "NetGuard.cs")
+                    .Where(f => DirectNetworkClientPattern.IsMatch(File.ReadAllText(f)))
+                    .Select(f => Path.GetRelativePath(srcDir, f)).ToList();
+                string privacySource = File.ReadAllText(Path.Combine(srcDir, "PrivacyTelemetryManager.cs"));
+                int gatedSends = System.Text.RegularExpressions.Regex.Matches(privacySource,
+                    @"NetGuard\.TryEnterChannelGate\(OutboundChannelKind\.AnonymousDiagnosticTelemetry").Count;
+                checks.Add(("SourceAudit_NetGuardOnly", offenders.Count == 0 && gatedSends >= 2,
+                    $"{srcDir}: direct clients outside NetGuard.cs = [{string.Join(", ", offenders)}], gated telemetry sends = {gatedSends}"));
+            }
+
+            int passed = checks.Count(c => c.Pass);
+            bool ok = passed == checks.Count;
+            var report = new
+            {
+                Suite = "SealedPrivacy", AllPassed = ok, PassedCount = passed, TotalCount = checks.Count,
+                SourceAudited = srcDir.Length > 0,
+                Checks = checks.Select(c => new { c.Name, c.Pass, c.Detail }).ToArray()
+            };
+            File.WriteAllText(Path.Combine(outDir, "sealed_privacy_selftest_report.json"),
+                JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }), Encoding.UTF8);
+            var md = new StringBuilder()
+                .AppendLine("# Sealed privacy self-test")
+                .AppendLine($"- {(ok ? "ALL PASSED" : "FAILED")} ({passed} / {checks.Count})")
+                .AppendLine();
+            foreach (var c in checks)
+                md.AppendLine($"- [{(c.Pass ? "PASS" : "FAIL")}] **{c.Name}**: {c.Detail}");
+            File.WriteAllText(Path.Combine(outDir, "sealed_privacy_selftest_report.md"), md.ToString(), Encoding.UTF8);
+            return ok;
+        }
+
+        // ---------- Tactical 3D Self-Test (registered by App.OnStartup — first-instance only) ----------
         // HY_TACTICAL3D_SELFTEST=<dir>: runs the tactical 3D self-test suite after the window loads, then exits with 0/1 (2 on exception).
-        [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void RegisterTactical3dSelfTestHook()
         {
             EventManager.RegisterClassHandler(typeof(MainWindow), FrameworkElement.LoadedEvent, new RoutedEventHandler(OnMainWindowLoadedForTactical3dSelfTest));

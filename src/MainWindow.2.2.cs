@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Controls.Primitives;
 using Microsoft.Win32;
-using SettingsHelper = HydroStudio.Settings;
 
 namespace HydroStudio;
 

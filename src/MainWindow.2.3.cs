@@ -74,7 +74,7 @@ public partial class MainWindow
 
         internal void Append()
         {
-            draw.owner._ops.Add(new JsonObject { ["op"] = "append", ["path"] = ap, ["value"] = azg(draw.pts) });
+            draw.owner._ops.Add(new JsonObject { ["op"] = "append", ["path"] = ap, ["value"] = PointsToJson(draw.pts) });
             draw.owner.RebuildParams(null);
             draw.owner.SetStatus(MapToolText.ElementAdded(lp.ElementName), Theme.Success);
         }
@@ -91,10 +91,10 @@ public partial class MainWindow
 
         internal void AddElement()
         {
-            var values = new Dictionary<string, JsonNode> { [key] = azg(append.draw.pts) };
+            var values = new Dictionary<string, JsonNode> { [key] = PointsToJson(append.draw.pts) };
             // When the key is not among the declared fields, the same points are also passed as a
             // fix. A fresh node is built for it because a JsonNode can have only one parent.
-            JsonObject? fix = f.Any(x => x.Item1 == key) ? null : new JsonObject { [key] = azg(append.draw.pts) };
+            JsonObject? fix = f.Any(x => x.Item1 == key) ? null : new JsonObject { [key] = PointsToJson(append.draw.pts) };
             append.draw.owner.AddDrawnElement(append.ap, values, fix);
         }
     }

@@ -12,13 +12,15 @@ using System.Windows.Documents;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using DataFormats = System.Windows.DataFormats;
-using HydroStudio.Dialogs;
-using HydroStudio.Widgets;
 
 namespace HydroStudio;
 
 public partial class MainWindow
 {
+    private string _rawReportMarkdown = "";
+    private ReportDocumentStructure _reportStructure = new();
+    private readonly HashSet<string> _checkedChapterIds = new(StringComparer.Ordinal);
+
     private void OnRetryExport(object sender, RoutedEventArgs e)
     {
         if (_retryWriteDir != null)

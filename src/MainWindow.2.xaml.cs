@@ -193,7 +193,7 @@ public partial class MainWindow : Window
                 IsCheckable = true,
                 IsChecked = string.Equals(UiI18n.CurrentLanguage, code, StringComparison.OrdinalIgnoreCase)
             };
-            item.Click += (_, _) => ApplyLanguage(code);
+            item.Click += (_, _) => SetUiLanguage(code);
             langMenu.Items.Add(item);
         }
         menu.Items.Add(langMenu);
@@ -209,7 +209,7 @@ public partial class MainWindow : Window
                 IsCheckable = true,
                 IsChecked = Math.Abs(UiZoomScale - scale) < 0.01
             };
-            item.Click += (_, _) => ApplyUiZoomScale(scale, save: true);
+            item.Click += (_, _) => SetUiZoom(scale, save: true);
             zoomMenu.Items.Add(item);
         }
         menu.Items.Add(zoomMenu);
@@ -225,7 +225,7 @@ public partial class MainWindow : Window
                 IsCheckable = true,
                 IsChecked = string.Equals(UiUnits.CurrentSystem, id, StringComparison.OrdinalIgnoreCase)
             };
-            item.Click += (_, _) => ApplyUnitSystem(id);
+            item.Click += (_, _) => SetDisplayUnitSystem(id);
             unitsMenu.Items.Add(item);
         }
         menu.Items.Add(unitsMenu);
@@ -476,12 +476,12 @@ public partial class MainWindow : Window
             var stepKey = (btn as FrameworkElement)?.Tag as string;
             if (stepKey == null) continue;
 
-            var stepParams = _allParams.Where(p => IsParamInStep(stepKey, p.Path)).ToList();
-            var stepChecks = _checks.Where(c => IsCheckGroupInStep(stepKey, c.Group)).ToList();
+            var stepParams = _allParams.Where(p => IsPathInStep(stepKey, p.Path)).ToList();
+            var stepChecks = _checks.Where(c => IsGroupInStep(stepKey, c.Group)).ToList();
 
             // A required numeric field with no number counts as an input error even when no parse
             // error is flagged, so an empty required value still marks the step red.
-            int inputErrors = stepParams.Count(p => p.HasInputError || (p.Required && p.Kind == FieldKind.Num && !p.HasNumber));
+            int inputErrors = stepParams.Count(p => p.HasInputError || (p.Required && p.Kind == ParamKind.Number && !p.HasNumber));
             // NG checks are counted only when results exist, so stale check verdicts cannot colour
             // a step before any run.
             int failedChecks = _results.HasValue ? stepChecks.Count(c => c.Verdict == "NG") : 0;

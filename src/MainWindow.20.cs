@@ -13,19 +13,55 @@ namespace HydroStudio;
 
 public partial class MainWindow
 {
-    private sealed partial class kn
+    internal sealed record LibRecordRow(string Code, string Title, string Basis);
+
+    internal sealed partial record LibTargetRow(string Path, string Label)
     {
+        public override string ToString() => Label;
+    }
+
+    /// <summary>Shows a text (usually Markdown) in a read-only window that can save it under the given file name.</summary>
+    internal static void ShowTextWindow(Window owner, string title, string text, string fileName)
+    {
+        var w = new Window { Title = title, Owner = owner, Width = 860, Height = 640, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        w.SetResourceReference(Control.BackgroundProperty, "Bg");
+        w.SetResourceReference(Control.ForegroundProperty, "Ink");
+        var root = new DockPanel { Margin = new Thickness(10) };
+        var bar = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
+        DockPanel.SetDock(bar, Dock.Bottom);
+        root.Children.Add(bar);
+        AddButton(bar, UiI18n.Pick("另存新檔…", "Save as…", "名前を付けて保存…"), (_, _) =>
+        {
+            var dlg = new SaveFileDialog { FileName = fileName, Filter = "Markdown (*.md)|*.md|Text (*.txt)|*.txt" };
+            if (UiFileDialogs.Show(dlg, w) == true) File.WriteAllText(dlg.FileName, text, new UTF8Encoding(true));
+        });
+        AddButton(bar, UiI18n.Pick("關閉", "Close", "閉じる"), (_, _) => w.Close());
+        root.Children.Add(new TextBox
+        {
+            Text = text, IsReadOnly = true, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto, FontFamily = new System.Windows.Media.FontFamily("Consolas, Microsoft JhengHei UI"),
+        });
+        w.Content = root;
+        w.Show();
+    }
+
+    private sealed partial class LibraryManager
+    {
+        private struct kp { internal JsonElement lib; }
+
+        private static string axe(string k, ref kp s) => ReadLibString(k, s.lib);
+
         /// <summary>Show the update bar for mounted libraries whose source has changed.</summary>
         internal void RefreshUpdateBar()
         {
             // Ask for the update list once and use it for both the hint text and the bar, so the
             // two always agree within one refresh.
-            var updates = fcl.MountedLibUpdates();
+            var updates = owner.MountedLibUpdates();
             updText.Text = LibUpdateHint(updates);
             updBar.Visibility = updates.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             // Notify only after the bar is set, so any handler that runs from the notice already
             // sees the current visibility.
-            fcl.NotifyLibUpdates();
+            owner.NotifyLibUpdates();
         }
 
         internal void SetCustomLibMsg(string text, bool ok)
@@ -47,7 +83,7 @@ public partial class MainWindow
             var arr = new JsonObject { ["op"] = "status" };
             // With no library open, the status request goes out without a lib_path.
             if (libPath is not null) arr["lib_path"] = libPath;
-            using var j = fcl.CustomLibOp(arr, out string err);
+            using var j = owner.CustomLibOp(arr, out string err);
             // On failure the old pick list stays in place and only the message line changes.
             if (j is null) { SetCustomLibMsg(err, false); return; }
             pickList.ItemsSource = ParseLibPicks(j.RootElement.GetProperty("statuses"));
@@ -56,7 +92,7 @@ public partial class MainWindow
         /// <summary>Check and open a library file, show its records and mount it.</summary>
         internal void OpenCustomLib(string path)
         {
-            using var j = fcl.CustomLibOp(new JsonObject { ["op"] = "check", ["lib_path"] = path }, out string err);
+            using var j = owner.CustomLibOp(new JsonObject { ["op"] = "check", ["lib_path"] = path }, out string err);
             // A failed check clears libPath and both lists, so later actions such as pick, approve
             // or compare cannot run against a file that did not pass.
             if (j is null)
@@ -114,8 +150,8 @@ public partial class MainWindow
                 mounted.Add(path);
                 SaveMountedLibs(mounted);
             }
-            // fco gets the path here, while unmount, refresh and other calls pass null.
-            fco(path);
+            // RefreshMounts gets the path here, while unmount, refresh and other calls pass null.
+            RefreshMounts(path);
             // The update bar is refreshed last, after the mount list has been saved.
             RefreshUpdateBar();
         }
@@ -134,7 +170,7 @@ public partial class MainWindow
             // This removes every entry that matches the selection, ignoring case. The library file
             // on disk is not touched.
             SaveMountedLibs(MountedLibs().Where(p => !string.Equals(p, sel, StringComparison.OrdinalIgnoreCase)));
-            fco(null);
+            RefreshMounts(null);
             RefreshUpdateBar();
             SetCustomLibMsg(CustomLibText.Unmounted, true);
         }
@@ -142,14 +178,14 @@ public partial class MainWindow
         /// <summary>"Preview update" button: source diff for the first mounted library with an update.</summary>
         internal void BtnNotifyPreview_Click(object? sender, RoutedEventArgs e)
         {
-            var ups = fcl.MountedLibUpdates();
+            var ups = owner.MountedLibUpdates();
             // The update may have resolved since the bar was shown. In that case just refresh the
             // bar so it hides.
             if (ups.Count == 0) { RefreshUpdateBar(); return; }   // resolved meanwhile
             // Only the first library with an update is previewed. Any others stay listed in the
             // bar.
             var arr = new JsonObject { ["op"] = "diff", ["lib_path"] = ups[0].Item1, ["with_results"] = true };
-            using var j = fcl.CustomLibOp(arr, out string err);
+            using var j = owner.CustomLibOp(arr, out string err);
             if (j is null) { SetCustomLibMsg(err, false); return; }
             ShowTextWindow(win, CustomLibText.PreviewUpdateTitle,
                 j.RootElement.GetProperty("markdown").GetString() ?? "", "customlib_diff.md");
@@ -159,9 +195,9 @@ public partial class MainWindow
         internal void BtnTemplate_Click(object? sender, RoutedEventArgs e)
         {
             // With nothing selected the index is -1, so it is clamped to the first kind.
-            string kind = CustomLibKinds[Math.Max(0, kindBox.SelectedIndex)].Value;
+            string kind = CustomLibKinds[Math.Max(0, kindBox.SelectedIndex)].key;
             var arr = new JsonObject { ["op"] = "template", ["kind"] = kind };
-            using var j = fcl.CustomLibOp(arr, out string err);
+            using var j = owner.CustomLibOp(arr, out string err);
             if (j is null) { SetCustomLibMsg(err, false); return; }
             var dlg = new SaveFileDialog { Filter = CustomLibText.TemplateFilter, FileName = kind + ".hylib.csv" };
             if (UiFileDialogs.Show(dlg, win) != true) return;
@@ -176,9 +212,9 @@ public partial class MainWindow
             if (libPath is null) { SetCustomLibMsg(CustomLibText.OpenLibFirst, false); return; }
             // The plan check comes before the name check, so users without the right see why
             // first. Trial and licensed-without-plan users get different messages.
-            if (!fcl.CanPublishApprovedLib)
+            if (!owner.CanPublishApprovedLib)
             {
-                SetCustomLibMsg(fcl.Licensed ? CustomLibText.ApproveNotInPlan : CustomLibText.ApproveTrial, false);
+                SetCustomLibMsg(owner.Licensed ? CustomLibText.ApproveNotInPlan : CustomLibText.ApproveTrial, false);
                 return;
             }
             // A name made only of whitespace counts as empty. The same trimmed name goes into the
@@ -187,7 +223,7 @@ public partial class MainWindow
             if (UiMessageBox.Show(win, CustomLibText.ApproveConfirm(libPath, byBox.Text.Trim()),
                 CustomLibText.ApproveCaption, MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
             var arr = new JsonObject { ["op"] = "approve", ["lib_path"] = libPath, ["by"] = byBox.Text.Trim() };
-            using var j = fcl.CustomLibOp(arr, out string err);
+            using var j = owner.CustomLibOp(arr, out string err);
             if (j is null) { SetCustomLibMsg(err, false); return; }
             // Reopening re-runs the check so the info text shows the new approval. This also
             // re-mounts the file and refreshes the bar. The final message then replaces the
@@ -203,7 +239,7 @@ public partial class MainWindow
             targetList.ItemsSource = null;
             if (libPath is null || recList.SelectedItem is not LibRecordRow row) return;
             var arr = new JsonObject { ["op"] = "targets", ["lib_path"] = libPath, ["code"] = row.Code };
-            using var j = fcl.CustomLibOp(arr, out string err);
+            using var j = owner.CustomLibOp(arr, out string err);
             if (j is null) { SetCustomLibMsg(err, false); return; }
             var targets = j.RootElement.GetProperty("targets").EnumerateArray()
                 .Select(t => new LibTargetRow(t.GetProperty("path").GetString() ?? "", t.GetProperty("label").GetString() ?? "")).ToList();
@@ -223,7 +259,7 @@ public partial class MainWindow
                 ["op"] = "pick", ["lib_path"] = libPath, ["code"] = row.Code, ["target"] = targ.Path,
                 ["by"] = byBox.Text.Trim(), ["today"] = DateTime.Now.ToString("yyyy-MM-dd"),
             };
-            using var j = fcl.CustomLibOp(arr, out string err);
+            using var j = owner.CustomLibOp(arr, out string err);
             if (j is null) { SetCustomLibMsg(err, false); return; }
             // The pick reply already carries the statuses, so no extra status request is needed.
             RefreshPicks(j.RootElement.GetProperty("statuses"));
@@ -236,7 +272,7 @@ public partial class MainWindow
         {
             if (libPath is null) { SetCustomLibMsg(CustomLibText.OpenNewLibFirst, false); return; }
             var arr = new JsonObject { ["op"] = "diff", ["lib_path"] = libPath, ["with_results"] = true };
-            using var j = fcl.CustomLibOp(arr, out string err);
+            using var j = owner.CustomLibOp(arr, out string err);
             if (j is null) { SetCustomLibMsg(err, false); return; }
             string md = j.RootElement.GetProperty("markdown").GetString() ?? "";
             ShowTextWindow(win, CustomLibText.CompareTitle, md, "customlib_diff.md");
@@ -249,7 +285,7 @@ public partial class MainWindow
             // Picks are addressed by their position in the module's list. The reason is sent
             // untrimmed and may be empty.
             var arr = new JsonObject { ["op"] = "deviation", ["index"] = pick.Index, ["reason"] = reasonBox.Text };
-            using var j = fcl.CustomLibOp(arr, out string err);
+            using var j = owner.CustomLibOp(arr, out string err);
             if (j is null) { SetCustomLibMsg(err, false); return; }
             RefreshPicks();
             SetCustomLibMsg(CustomLibText.DeviationRecorded, true);
@@ -259,7 +295,7 @@ public partial class MainWindow
         {
             if (pickList.SelectedItem is not LibPickRow pick) { SetCustomLibMsg(CustomLibText.SelectPickFirst, false); return; }
             var arr = new JsonObject { ["op"] = "unpick", ["index"] = pick.Index };
-            using var j = fcl.CustomLibOp(arr, out string err);
+            using var j = owner.CustomLibOp(arr, out string err);
             if (j is null) { SetCustomLibMsg(err, false); return; }
             RefreshPicks();
             RefreshUpdateBar();
@@ -273,7 +309,7 @@ public partial class MainWindow
             {
                 ["op"] = "brand", ["internal"] = brandBox.IsChecked == true, ["or_equivalent"] = equivBox.IsChecked == true,
             };
-            using var j = fcl.CustomLibOp(arr, out string err);
+            using var j = owner.CustomLibOp(arr, out string err);
             if (j is null) { SetCustomLibMsg(err, false); return; }
             RefreshPicks();
             SetCustomLibMsg(brandBox.IsChecked == true ? CustomLibText.BrandInternalOn : CustomLibText.BrandInternalOff, true);
@@ -285,14 +321,14 @@ public partial class MainWindow
 
         internal void BtnRefreshStatus_Click(object? sender, RoutedEventArgs e)
         {
-            using var j = fcl.CustomLibOp(new JsonObject { ["op"] = "status" }, out string err);
+            using var j = owner.CustomLibOp(new JsonObject { ["op"] = "status" }, out string err);
             if (j is null) { SetCustomLibMsg(err, false); return; }
             var root = j.RootElement;
             brandBox.IsChecked = root.TryGetProperty("brand_mode", out var bm) && bm.GetString() == "internal";
             // Or-equivalent defaults to checked. Only an explicit JSON false clears it.
             equivBox.IsChecked = !root.TryGetProperty("or_equivalent", out var oe) || oe.ValueKind != JsonValueKind.False;
             pickList.ItemsSource = ParseLibPicks(root.GetProperty("statuses"));
-            fco(null);
+            RefreshMounts(null);
             RefreshUpdateBar();
         }
 

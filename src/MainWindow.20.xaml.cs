@@ -34,8 +34,8 @@ public partial class MainWindow : Window
         string pYes = m2.Write(Path.Combine(outDir, "AuditSparseBase.gltf"),
             Tri(m2.SparseFloats(3, "VEC3", new ushort[] { 1 }, new[] { 5f, 0f, 0f }, new[] { 0f, 0f, 0f, 1f, 0f, 0f, 0f, 0f, 1f }))
                 .Replace("\"name\":\"M\"", "\"name\":\"AuditSparseBase\""));
-        var ra = ExtractGltf(pNo, out var ea);
-        var rb = ExtractGltf(pYes, out var eb);
+        var ra = ImportExternalBim(pNo, out var ea);
+        var rb = ImportExternalBim(pYes, out var eb);
         // Both imports must succeed and match to within 1e-4 m for the check to pass.
         bool pass = ra != null && Math.Abs(ra.RealDimensionsM.Item1 - 4) < 1e-4 && Math.Abs(ra.RealDimensionsM.Item2 - 3) < 1e-4
             && rb != null && Math.Abs(rb.RealDimensionsM.Item1 - 5) < 1e-4 && Math.Abs(rb.RealDimensionsM.Item2 - 1) < 1e-4;
@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         int idx = mt.UShorts(new ushort[] { 0, 1, 2, 0, 2, 3 }, "SCALAR", 1);
         // The transform combines offset (0.25,0.5), a π/2 rotation and scale 0.5. Wrap 10497 is
         // REPEAT, so UVs outside 0–1 such as -0.25 are valid and must not be clamped.
-        var rt = ExtractGltf(mt.Write(Path.Combine(outDir, "AuditTexTransform.gltf"),
+        var rt = ImportExternalBim(mt.Write(Path.Combine(outDir, "AuditTexTransform.gltf"),
             "\"extensionsUsed\":[\"KHR_texture_transform\"],"
             + "\"scene\":0,\"scenes\":[{\"nodes\":[0]}],\"nodes\":[{\"mesh\":0}],\"meshes\":[{\"name\":\"AuditTexTransform\","
             + "\"primitives\":[{\"attributes\":{\"POSITION\":" + pPos + ",\"TEXCOORD_0\":" + nt0 + ",\"TEXCOORD_1\":" + nt1 + "},"
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
         // the weight is not applied, the height difference is 0.
         int zPos = mz.Floats(new float[] { 0, 0, 0, 1, 0, 0, 0, 0, 1 }, "VEC3", 3);
         int zTgt = mz.Floats(new float[] { 0, 0, 0, 0, 0, 0, 0, 2, 0 }, "VEC3", 3);
-        var rz = ExtractGltf(mz.Write(Path.Combine(outDir, "AuditMorphDefault.gltf"),
+        var rz = ImportExternalBim(mz.Write(Path.Combine(outDir, "AuditMorphDefault.gltf"),
             "\"scene\":0,\"scenes\":[{\"nodes\":[0]}],\"nodes\":[{\"mesh\":0}],\"meshes\":[{\"name\":\"AuditMorphDefault\","
             + "\"weights\":[0.5],\"primitives\":[{\"attributes\":{\"POSITION\":" + zPos + "},"
             + "\"targets\":[{\"POSITION\":" + zTgt + "}]}]}]"),
@@ -94,7 +94,7 @@ public partial class MainWindow : Window
         // The weight rises linearly from 0 to 1 over 1 s, so at 0.5 s the rise is 0.5 × 2 = 1.
         int maT = mMa.Floats(new float[] { 0, 1 }, "SCALAR", 1);
         int maW = mMa.Floats(new float[] { 0, 1 }, "SCALAR", 1);
-        var rMa = ExtractGltf(mMa.Write(Path.Combine(outDir, "AuditMorphAnim.gltf"),
+        var rMa = ImportExternalBim(mMa.Write(Path.Combine(outDir, "AuditMorphAnim.gltf"),
             "\"scene\":0,\"scenes\":[{\"nodes\":[0]}],\"nodes\":[{\"mesh\":0}],\"meshes\":[{\"name\":\"AuditMorphAnim\","
             + "\"weights\":[0],\"primitives\":[{\"attributes\":{\"POSITION\":" + maPos + "},"
             + "\"targets\":[{\"POSITION\":" + maTgt + "}]}]}],"

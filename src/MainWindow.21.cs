@@ -115,7 +115,7 @@ public partial class MainWindow : Window
         internal bool MatchesTexture(UsdaSoilTexture t) => Math.Abs(t.ThetaR - thR) < 0.001 && Math.Abs(t.ThetaS - thS) < 0.001 && Math.Abs(t.AlphaPerM - alpha) < 0.01 && Math.Abs(t.VgN - vgN) < 0.01;
     }
 
-    private sealed class SectionShape
+    private sealed class SectionShapeScope
     {
         public JsonObject s = null!;
         public double invert;
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
     private sealed class CircleSection
     {
         public double d;
-        public SectionShape shape = null!;
+        public SectionShapeScope shape = null!;
         /// <summary>
         /// The angle t is measured from the invert: t = 0 gives the bottom (x 0, y invert), and t =
         /// π gives the crown at invert + d.

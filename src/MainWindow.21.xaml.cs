@@ -165,7 +165,7 @@ namespace HydroStudio
                 var deskPng = WriteAuditUvQuad(auditPng, "AuditDeskQuad", rootT, [1, 1, 1, 1]);
                 var quadImport = Scene.ImportExternalBimModelToScene(deskPng);
                 var quadNodeName = quadImport.TacticalMeshes.FirstOrDefault(m => m.Name.Contains("AuditDeskQuad", StringComparison.Ordinal))?.Name ?? "";
-                var quadInfo = Scene.BimNodeTextureInfo(quadNodeName);
+                (BitmapSource? Texture, Point3D[] Corners, Point[] Uvs) quadInfo = Scene.BimNodeTextureInfo(quadNodeName);
                 bool brushOk = false;
                 if (quadInfo.Texture is { PixelWidth: 2, PixelHeight: 2 } qb && quadInfo.Uvs.Length == 4)
                 {
@@ -190,12 +190,12 @@ namespace HydroStudio
                         && Math.Abs(i.Uvs[k].Y - (0.5 - quadInfo.Corners[k].Y / 1000.0)) < 1e-6);
                 bool uvOk = uvsTrackCorners(quadInfo);
                 bool clipOk = Scene.SetClipAlongElement("AuditDeskQuad", true, false);
-                var clipInfo = Scene.BimNodeTextureInfo(quadNodeName);
+                (BitmapSource? Texture, Point3D[] Corners, Point[] Uvs) clipInfo = Scene.BimNodeTextureInfo(quadNodeName);
                 // Clipping must add vertices (more than 4 corners), and the new cut points must
                 // carry UVs interpolated by the same linear rule.
                 bool clipSeamOk = clipInfo.Corners.Length > 4 && uvsTrackCorners(clipInfo);
                 Scene.SetClip(SceneView.ClipAxis.None, 0.5, false);
-                var unclippedInfo = Scene.BimNodeTextureInfo(quadNodeName);
+                (BitmapSource? Texture, Point3D[] Corners, Point[] Uvs) unclippedInfo = Scene.BimNodeTextureInfo(quadNodeName);
                 check("Gate02_Asset1118_DesktopTextureAndClip",
                     !quadImport.WasOutlierCentered && quadInfo.Texture is not null && brushOk && uvOk
                     && clipOk && clipSeamOk && unclippedInfo.Uvs.Length == 4,

@@ -21,12 +21,7 @@ using System.Windows.Threading;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Win32;
 using WpfOrientation = System.Windows.Controls.Orientation;
-using SwmmProject = PrivoTia.HydroStudio.Project.WorkspaceDocument;
 using MessageBox = System.Windows.MessageBox;
-using PrivoTia.HydroStudio.Calculators;
-using PrivoTia.HydroStudio.Agents;
-using PrivoTia.HydroStudio.Managers;
-using PrivoTia.HydroStudio.UI;
 using HydroStudio.Controls;
 namespace HydroStudio
 {
@@ -283,6 +278,21 @@ namespace HydroStudio
                     PageTools?.Children.Remove(gridShell);
                 }
             }
+
+            /// <summary>Binds a table grid to the current parameter of the path it showed (terrain.points
+            /// at first); after an undo or redo the parameters are rebuilt, so the grid is rebound.</summary>
+            private void RebindGrid(DataGrid grid)
+            {
+                string path = (grid.DataContext as ParamItem)?.Path ?? "terrain.points";
+                var param = _allParams.FirstOrDefault(p => p.Path == path && p.Kind == ParamKind.Table);
+                if (param == null) return;
+                grid.DataContext = param;
+                grid.ItemsSource = param.Rows;
+                SmartSpreadsheetGrid.AttachToParamDataGrid(grid);
+            }
+
+            /// <summary>The table parameter a grid is bound to.</summary>
+            private ParamItem CurrentGridParam(DataGrid grid) => (ParamItem)grid.DataContext;
 
     }
 }

@@ -193,8 +193,8 @@ namespace HydroStudio
             var ok = hadLabels;
             foreach (var lang in new[] { "en", "ja" })
             {
-                var current = ExportGateNodeLabels(bcEnv.RootElement, "current", null, outDir, appNode, lang);
-                var archived = ExportGateNodeLabels(trimmed.RootElement, "archived", Engine3dBracedCutToml, outDir, appNode, lang);
+                var current = ExportNodeLabels(outDir, appNode, lang, bcEnv.RootElement, "current", null!);
+                var archived = ExportNodeLabels(outDir, appNode, lang, trimmed.RootElement, "archived", Engine3dBracedCutToml);
                 // An empty string means the export produced no node labels. Otherwise the labels
                 // form a JSON object, and its property count is the number of labels.
                 var count = current.Length == 0 ? 0 : JsonDocument.Parse(current).RootElement.EnumerateObject().Count();

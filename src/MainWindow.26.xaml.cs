@@ -11,6 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using HydroStudio.Services;
 using Microsoft.Win32;
 using HydroStudio.Contracts;
@@ -21,12 +22,180 @@ public partial class MainWindow
 {
     /// <summary>目前複製到剪貼簿的報告圖。</summary>
     internal BitmapSource? LastCopyBitmap { get; private set; }
+    internal string LastCopyInfo { get; private set; } = "";
+    /// <summary>The envelope's "exportable" flag; only an explicit false turns it off.</summary>
+    private bool Exportable { get; set; } = true;
+    private List<CheckRow> _checks = new();
+    private DispatcherTimer? _progressTimerCore;
+    private DispatcherTimer _progressTimer => _progressTimerCore ??= NewProgressTimer();
+
+    private DispatcherTimer NewProgressTimer()
+    {
+        var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
+        t.Tick += (_, _) => PollProgress();
+        return t;
+    }
+
+    /// <summary>No one is at the keyboard: a self-test switch is running the window.</summary>
+    internal static bool IsUnattendedTestMode => StartupLanguage.IsEnvSelfTestRunning();
+
+    /// <summary>The prepared full result can be written as it is: not a fast preview, and nothing
+    /// was edited since it was computed.</summary>
+    private bool CanExportCurrent =>
+        _prepared != null && _results.HasValue && !_resultFast && !_lastRunFailed && _resultRevision == _inputRevision;
+
+    /// <summary>Writes the prepared result into dir off the UI thread; a failure keeps the results
+    /// and offers a retry into the same folder.</summary>
+    private async Task ExportPreparedAsync(string dir, int gen)
+    {
+        var job = new PreparedExport { prepared = _prepared!, dir = dir };
+        _exportingOnly = true;
+        SetStatus(ExportText.ExportingAfterCalc, Theme.Warning);
+        RefreshWorkspace();
+        try
+        {
+            string json = await Task.Run(job.Export);
+            if (gen != _projectGen) return;
+            using var doc = JsonDocument.Parse(json);
+            FfiResponseBase err = EngineService.ExtractError(doc.RootElement);
+            if (!err.Ok) throw new InvalidOperationException(err.FormatError(""));
+            _exportFileCount = doc.RootElement.TryGetProperty("files", out var files) && files.ValueKind == JsonValueKind.Array
+                ? files.GetArrayLength() : 0;
+            _lastOutDir = dir;
+            _exportRevision = _resultRevision;
+            _exportError = null;
+            _retryWriteDir = null;
+            SetStatus(ExportText.ExportDone(dir, _exportFileCount, _resultRevision != _inputRevision), Theme.Success);
+        }
+        catch (Exception ex) when (gen == _projectGen)
+        {
+            _exportError = OsErrorText.Describe(ex);
+            _retryWriteDir = dir;
+            SetStatus(ExportText.ExportFailedKept, Theme.Danger);
+        }
+        finally
+        {
+            _exportingOnly = false;
+            RefreshWorkspace();
+            UpdateFileSelection();
+        }
+    }
+
+    /// <summary>The envelope's "checks" array as rows; a missing array gives none.</summary>
+    internal static List<CheckRow> BuildChecks(JsonElement checks)
+    {
+        var rows = new List<CheckRow>();
+        if (checks.ValueKind != JsonValueKind.Array) return rows;
+        static string? S(JsonElement c, string k) => c.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+        static double? N(JsonElement c, string k) => c.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : null;
+        foreach (var c in checks.EnumerateArray())
+        {
+            rows.Add(new CheckRow(S(c, "verdict") ?? "", S(c, "group") ?? "", S(c, "item") ?? "", S(c, "detail") ?? "")
+            {
+                GroupEn = S(c, "group_en"), ItemEn = S(c, "item_en"), DetailEn = S(c, "detail_en"),
+                GroupJa = S(c, "group_ja"), ItemJa = S(c, "item_ja"), DetailJa = S(c, "detail_ja"),
+                Target = S(c, "target"), Code = S(c, "code") ?? "", Category = S(c, "category") ?? "",
+                Subject = S(c, "subject") ?? "", Value = N(c, "value"), Op = S(c, "op"), Limit = N(c, "limit"),
+                Unit = S(c, "unit") ?? "", Basis = S(c, "basis") ?? "",
+                Paths = c.TryGetProperty("paths", out var ps) && ps.ValueKind == JsonValueKind.Array
+                    ? ps.EnumerateArray().Select(x => x.GetString() ?? "").ToList() : Array.Empty<string>(),
+            });
+        }
+        return rows;
+    }
+
+    /// <summary>The results' sensitivity sweeps, one per [[sweeps]] entry that ran.</summary>
+    private readonly List<JsonElement> _sweeps = new();
+
+    /// <summary>The results' "scenarios" rows (name, metrics, error) into ScenarioGrid, and the
+    /// first of its "sweeps" (name, path, values, metrics) into the sweep chart.</summary>
+    private void FillScenarios(JsonElement results)
+    {
+        ScenarioGrid.ItemsSource = null;
+        _sweeps.Clear();
+        if (results.TryGetProperty("scenarios", out var scen) && scen.ValueKind == JsonValueKind.Array && scen.GetArrayLength() > 0)
+        {
+            var table = new System.Data.DataTable();
+            table.Columns.Add(MwResultText.ColumnScenario);
+            foreach (var row in scen.EnumerateArray())
+            {
+                var r = table.NewRow();
+                r[0] = row.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "";
+                if (row.TryGetProperty("metrics", out var m) && m.ValueKind == JsonValueKind.Object)
+                    foreach (var kv in m.EnumerateObject())
+                    {
+                        if (!table.Columns.Contains(kv.Name)) table.Columns.Add(kv.Name);
+                        r[kv.Name] = kv.Value.ValueKind == JsonValueKind.Number ? kv.Value.GetDouble().ToString("0.###") : kv.Value.ToString();
+                    }
+                if (row.TryGetProperty("error", out var err) && err.ValueKind == JsonValueKind.String)
+                {
+                    if (!table.Columns.Contains(MwResultText.ColumnMessage)) table.Columns.Add(MwResultText.ColumnMessage);
+                    r[MwResultText.ColumnMessage] = MwResultText.ScenarioFailed(err.GetString() ?? "");
+                }
+                table.Rows.Add(r);
+            }
+            ScenarioGrid.ItemsSource = table.DefaultView;
+        }
+        if (results.TryGetProperty("sweeps", out var sw) && sw.ValueKind == JsonValueKind.Array)
+            _sweeps.AddRange(sw.EnumerateArray());
+        if (SweepChart == null) return;
+        SweepChart.Data.Clear();
+        SweepChart.ClearExtras();
+        if (_sweeps.Count > 0)
+        {
+            var first = _sweeps[0];
+            double[] xs = first.GetProperty("values").EnumerateArray().Select(v => v.GetDouble()).ToArray();
+            SweepChart.Title = MwResultText.SweepItem(first.GetProperty("name").GetString() ?? "", first.GetProperty("path").GetString() ?? "");
+            SweepChart.XTitle = MwResultText.ColumnParamValue;
+            Color[] colors = [Color.FromRgb(31, 111, 178), Color.FromRgb(198, 40, 40), Color.FromRgb(46, 125, 50), Color.FromRgb(178, 106, 0)];
+            int i = 0;
+            foreach (var kv in first.GetProperty("metrics").EnumerateObject())
+                SweepChart.Data.Add(new(kv.Name, xs, kv.Value.EnumerateArray().Select(v => v.GetDouble()).ToArray(), colors[i++ % colors.Length], false, false, true));
+        }
+        SweepChart.Refresh();
+    }
+
+    private List<FileRow> _fileRows = new();
+
+    /// <summary>The envelope's "files" array (kind, name, use) into the files page.</summary>
+    private void FillFiles(JsonElement files)
+    {
+        _fileRows = files.ValueKind == JsonValueKind.Array
+            ? files.EnumerateArray().Select(f => new FileRow(
+                f.TryGetProperty("kind", out var k) ? k.GetString() ?? "" : "",
+                f.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "",
+                f.TryGetProperty("use", out var u) ? u.GetString() ?? "" : "")).ToList()
+            : new List<FileRow>();
+        _totalFileCount = _fileRows.Count;
+        ApplyFileFilter();
+        FillDeliverCard(_fileRows);
+    }
+
+    /// <summary>The overview's deliverables card: how many files of each kind the run produces.</summary>
+    private void FillDeliverCard(List<FileRow> rows)
+    {
+        if (DeliverSummary == null) return;
+        DeliverSummary.Text = string.Join("　·　", rows.GroupBy(r => r.Kind).Select(g => $"{g.Key} × {g.Count()}"));
+        DeliverCard.Visibility = rows.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    /// <summary>Shows the checks that pass the search text and, when ticked, only the NG ones.</summary>
+    private void OnCheckFilter(object sender, RoutedEventArgs e)
+    {
+        if (CheckList == null) return;
+        string q = CheckSearch?.Text.Trim() ?? "";
+        bool ngOnly = CheckNgOnly?.IsChecked == true;
+        var shown = _checks.Where(c => (!ngOnly || c.Verdict == "NG")
+            && (q.Length == 0 || $"{c.DisplayGroup} {c.DisplayItem} {c.DisplayDetail} {c.Code}".Contains(q, StringComparison.OrdinalIgnoreCase))).ToList();
+        CheckList.ItemsSource = shown;
+        if (ChecksEmpty != null) ChecksEmpty.Visibility = shown.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
 
     // ---- 執行（一次只跑一個）----
 
     /// <summary>試算在背景跑；一次只跑一個，執行中來的要求只留最新一次（_rerun/_pendingWriteDir）。
     /// writeDir 為 null 時只試算；否則已有可匯出的結果就直接匯出，沒有就先試算再匯出。</summary>
-    async Task RunAsync(string? writeDir)
+    async Task RunAsync(string? writeDir = null)
     {
         _debounce.Stop();
         // Only the latest request is kept. A later preview keeps an earlier queued export
@@ -45,7 +214,7 @@ public partial class MainWindow
 
         // An empty editor opens the guide instead of running.
         if (string.IsNullOrWhiteSpace(Editor.Text)) { OnGuide(this, new RoutedEventArgs()); return; }
-        if (!ValidateInputs(run: true))
+        if (!ValidateInputs(requireFields: true))
         {
             RefreshWorkspace();
             return;
@@ -385,6 +554,7 @@ public partial class MainWindow
         ProjectName.Text = results.GetProperty("project").GetProperty("name").GetString() ?? "";
         FillChartChoices(results);
         Scene.Load(root.GetProperty("scene"));
+        Scene.SceneData.FillNodeLabelsFromCore(Scene.NodeNames, Editor.Text);
         // Flow arrows need a loaded scene to attach to.
         if (Scene.HasScene) SetSceneFlowArrows(root);
         // Every animation is reset to frame 0 so a new result does not open partway through.

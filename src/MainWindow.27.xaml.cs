@@ -42,7 +42,7 @@ public partial class MainWindow
                 KpiPanel.Children.Add(Kpi(MwResultText.KpiOutflowPeak,
                     $"{D(t10.GetProperty("result").GetProperty("peak_outflow_cms")):0.000} cms",
                     MwResultText.KpiOutflowPeakSub(D(t10.GetProperty("pre_peak_cms"))),
-                    design.All(x => x.GetProperty("pass").GetBoolean())));
+                    design.All(x => x.GetProperty("pass").GetBoolean()), 1));
             if (Has(of, "volume_check", out var vc))
             {
                 // A missing initial storage counts as zero.
@@ -53,13 +53,13 @@ public partial class MainWindow
                 KpiPanel.Children.Add(Kpi(MwResultText.KpiDetentionVolume,
                     $"{vav:N0} m³",
                     MwResultText.KpiDetentionVolumeSub(v0, v0 > 0 ? D(vc.GetProperty("capacity_m3")) : 0, D(vc.GetProperty("used_10yr_m3")), D(vc.GetProperty("safety_factor")), ov),
-                    vc.GetProperty("pass").GetBoolean()));
+                    vc.GetProperty("pass").GetBoolean(), 1));
             }
             if (Has(of, "orifice_sizing", out var os))
             {
                 KpiPanel.Children.Add(Kpi(MwResultText.KpiOrifice,
                     $"Ø {D(os.GetProperty("diameter_m")):0.000} m",
-                    MwResultText.KpiOrificeSub(os.GetProperty("outlet").GetString(), $"{os.GetProperty("governing_return_period")}"), null));
+                    MwResultText.KpiOrificeSub(os.GetProperty("outlet").GetString(), $"{os.GetProperty("governing_return_period")}"), null, 1));
             }
             // Outflow notes go into the shared list ahead of the terrain and flood notes.
             notes.AddRange(of.GetProperty("notes").EnumerateArray().Select(x => MwResultText.NoteOutflow(CoreText.Pick(x.GetString()))));

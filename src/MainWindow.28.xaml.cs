@@ -11,6 +11,22 @@ namespace HydroStudio;
 
 public partial class MainWindow : Window
 {
+    /// <summary>Chart source list behind ChartSourceBox: key ("outflow", "pond", "node:i", …) and label.</summary>
+    private List<(string Key, string Label)> _chartSources = new();
+    /// <summary>Table paths of closed polygons whose repeated last point was dropped for editing.</summary>
+    private readonly HashSet<string> _dupClosed = new();
+
+    private System.Windows.Threading.DispatcherTimer? _mapTimerCore;
+    /// <summary>Flood playback on the map: each tick advances a quarter frame.</summary>
+    private System.Windows.Threading.DispatcherTimer _mapTimer => _mapTimerCore ??= NewMapTimer();
+
+    private System.Windows.Threading.DispatcherTimer NewMapTimer()
+    {
+        var t = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+        t.Tick += OnMapTick;
+        return t;
+    }
+
     // 結果表示
     void OnChartSourceChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -409,6 +425,10 @@ public partial class MainWindow : Window
         }
         return (shapes, links);
     }
+
+    /// <summary>The node id written in a link's from/to field; null when the field is missing or blank.</summary>
+    static string? LinkEndId(string end, Dictionary<string, ParamItem> byPath, string el)
+        => byPath.TryGetValue(el + "." + end, out var p) && p.Text.Trim().Length > 0 ? p.Text.Trim() : null;
 
     static double R2(double v) => Math.Round(v, 2);
 

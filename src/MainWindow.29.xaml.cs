@@ -117,7 +117,7 @@ public partial class MainWindow
     }
 
 
-    private bool IsSectionPageVisible() => PageSection is not null && PageSection.Visibility == Visibility.Visible;
+    private bool IsSectionPageVisible() => SectionPage is not null && SectionPage.Visibility == Visibility.Visible;
 
     /// <summary>由计算结果填充剖面列表：每个 swc.slopes[i] 一个剖面；每个 swc.walls[i] 的每个工况一个剖面；
     /// 每个 check_dams[j].body 的每个 case 一个剖面；随后追加新建剖面。</summary>

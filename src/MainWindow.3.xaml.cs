@@ -397,4 +397,139 @@ public partial class MainWindow : Window
             SlopeInfo.Foreground = Theme.Muted;
         }
     }
+    /// <summary>Concrete bodies (by name, or by a unit weight of 23 kN/m³ or more) are the wall's material, not soil.</summary>
+    internal static bool IsConcreteUnitWeight(string name, double unitWeight)
+        => name.Contains("混凝土") || name.Contains("コンクリート") || name.Contains("concrete", StringComparison.OrdinalIgnoreCase)
+           || unitWeight >= 23.0;
+
+    private bool _draftLanguageWatch;
+
+    /// <summary>Once: a language switch rebuilds the draft section list so its labels follow the language.</summary>
+    private void EnsureDraftLanguageWatch()
+    {
+        if (_draftLanguageWatch || LangButton == null) return;
+        _draftLanguageWatch = true;
+        System.ComponentModel.DependencyPropertyDescriptor
+            .FromProperty(System.Windows.Controls.ContentControl.ContentProperty, typeof(System.Windows.Controls.ContentControl))
+            ?.AddValueChanged(LangButton, (_, _) => Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
+                (Action)(() => { if (_results == null) RefreshDraftSectionsCore(keepView: true); })));
+    }
+
+    /// <summary>把 swc.check_dams.N 載入為截面檢視草稿。</summary>
+    internal void LoadDamDraftIntoSection(int damIdx, bool keepView = false)
+    {
+        var byPath = ParamMapByPath();
+        var wj = WorkingJson();
+        var prefix = $"swc.check_dams.{damIdx}";
+        var name = ReadParamChoiceOrStr(byPath, wj, $"{prefix}.name", SectionViewText.DamDefaultName(damIdx + 1));
+        double? N(string key) => ReadParamNum(byPath, wj, $"{prefix}.{key}");
+        var draft = new SectionView.DamSketchData
+        {
+            Ha = N("dam_height_m") ?? 7.0,
+            He = N("effective_height_m") ?? 5.5,
+            Crest = N("crest_width_m") ?? 2.0,
+            DsSlope = N("ds_slope") ?? 0.20,
+            UsSlope = N("us_slope") ?? 0.80,
+            BedSlope = N("bed_slope") ?? 0.08,
+            DepositRatio = N("deposit_slope_ratio") ?? 0.6667,
+            ToeKey = N("toe_key_m") ?? 0.0,
+            SpillwayBottom = N("spillway_bottom_m") ?? 8.0,
+            SpillwaySlope = N("spillway_side_slope") ?? 0.5,
+        };
+        Section.LoadDamDraft(SectionViewText.DamDraftTitle(name), draft, keepView);
+        if (Section.GeoWarningCount > 0)
+            { SlopeInfo.Text = SectionViewText.DamDraftDiag(Section.GeoWarningMessages); SlopeInfo.Foreground = Theme.Danger; }
+        else
+        {
+            // Base length = crest + (downstream + upstream batter) × dam height; embedment = Ha − He.
+            var baseLength = draft.Crest + (draft.DsSlope + draft.UsSlope) * draft.Ha;
+            SlopeInfo.Text = SectionViewText.DamDraftInfo(draft.Ha, draft.He, Math.Max(0, draft.Ha - draft.He), baseLength, draft.SpillwayBottom);
+            SlopeInfo.Foreground = Theme.Muted;
+        }
+    }
+
+    /// <summary>把 outflow.pond 或 swc.ponds.N 載入為截面檢視草稿（高程與尺寸）。</summary>
+    internal void LoadPondDraftIntoSection(bool isOutflow, int pondIdx, bool keepView = false)
+    {
+        var byPath = ParamMapByPath();
+        var wj = WorkingJson();
+        var prefix = isOutflow ? "outflow.pond" : $"swc.ponds.{pondIdx}";
+        var name = ReadParamChoiceOrStr(byPath, wj, $"{prefix}.name",
+            isOutflow ? SectionViewText.OutflowPondDefaultName : SectionViewText.SwcPondDefaultName(pondIdx + 1));
+        // Keys are read on the pond itself first, then under its storage block.
+        double? N(string key) => ReadParamNum(byPath, wj, $"{prefix}.{key}") ?? ReadParamNum(byPath, wj, $"{prefix}.storage.{key}");
+        // The first orifice and weir among the outlets stand in when the pond has no direct keys.
+        var outlets = (NodeAt(wj, $"{prefix}.outlets") as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
+        double? Outlet(string kind, string key) => outlets.FirstOrDefault(o => o["kind"]?.GetValue<string>() == kind)?[key] is JsonValue v && v.TryGetValue<double>(out var d) ? d : null;
+        var curve = NodeAt(wj, $"{prefix}.storage.curve") is JsonArray ca
+            ? ca.OfType<JsonArray>().Where(p => p.Count >= 2).Select(p => new System.Windows.Point(p[0]!.GetValue<double>(), p[1]!.GetValue<double>())).ToList()
+            : null;
+        var draft = new SectionView.PondSketchData
+        {
+            BottomElev = N("bottom_elev") ?? 20.0,
+            TopElev = N("top_elev") ?? 22.5,
+            Length = N("length_m") ?? 40.0,
+            Width = N("width_m") ?? 24.0,
+            SideSlope = N("side_slope") ?? 0.5,
+            Freeboard = N("freeboard_m") ?? 0.30,
+            OrificeInvert = N("orifice_invert_elev") ?? Outlet("orifice", "invert_elev"),
+            OrificeDia = N("orifice_diameter_m") ?? Outlet("orifice", "diameter_m"),
+            WeirCrest = N("spillway_crest_elev") ?? Outlet("weir", "crest_elev"),
+            WeirLength = N("spillway_length_m") ?? Outlet("weir", "length_m"),
+            StorageCurve = curve is { Count: >= 2 } ? curve : null,
+        };
+        Section.LoadPondDraft(SectionViewText.PondDraftTitle(name), draft, keepView);
+        if (Section.GeoWarningCount > 0)
+            { SlopeInfo.Text = SectionViewText.PondDraftDiag(Section.GeoWarningMessages); SlopeInfo.Foreground = Theme.Danger; }
+        else
+        {
+            var top = Math.Max(draft.BottomElev + 0.4, draft.TopElev);
+            SlopeInfo.Text = SectionViewText.PondDraftInfo(draft.BottomElev, top, top - draft.BottomElev, top - draft.Freeboard, draft.OrificeInvert, draft.WeirCrest);
+            SlopeInfo.Foreground = Theme.Muted;
+        }
+    }
+
+    /// <summary>
+    /// Internal layer names of the last run: the cad_layers.csv or the DXF files of the last export,
+    /// else the prepared result written to a temporary folder. An empty list comes with the reason.
+    /// </summary>
+    private async System.Threading.Tasks.Task<(List<string> layers, string source)> LastRunLayersAsync()
+    {
+        var dir = _lastOutDir;
+        if (dir == null || !System.IO.Directory.Exists(dir))
+        {
+            if (_prepared == null || !_results.HasValue) return ([], CadLayerText.SourceNoResults);
+            dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "hydrostudio-cad-" + Guid.NewGuid().ToString("N")[..8]);
+            try
+            {
+                System.IO.Directory.CreateDirectory(dir);
+                var job = new PreparedExport { prepared = _prepared, dir = dir };
+                using var doc = JsonDocument.Parse(await System.Threading.Tasks.Task.Run(job.Export));
+                var err = Services.EngineService.ExtractError(doc.RootElement);
+                if (!err.Ok) return ([], CadLayerText.SourceExportFailed(err.FormatError("")));
+            }
+            catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
+            {
+                return ([], CadLayerText.SourceExportFailed(ex.Message));
+            }
+        }
+        try
+        {
+            var csv = System.IO.Directory.EnumerateFiles(dir, "cad_layers.csv", System.IO.SearchOption.AllDirectories).FirstOrDefault();
+            if (csv != null)
+            {
+                // First column of each row after the header is the internal layer.
+                var rows = (await System.IO.File.ReadAllLinesAsync(csv)).Skip(1).Select(l => SplitCsv(l)[0].Trim()).Where(n => n.Length > 0);
+                return (rows.Distinct(StringComparer.Ordinal).ToList(), CadLayerText.SourceCsv);
+            }
+            var dxfs = System.IO.Directory.EnumerateFiles(dir, "*.dxf", System.IO.SearchOption.AllDirectories).ToList();
+            var layers = new List<string>();
+            foreach (var f in dxfs) layers.AddRange(DxfLayers(await System.IO.File.ReadAllLinesAsync(f)));
+            return (layers.Distinct(StringComparer.Ordinal).OrderBy(n => n, StringComparer.Ordinal).ToList(), CadLayerText.SourceDxf(dxfs.Count));
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        {
+            return ([], CadLayerText.SourceReadFailed(ex.Message));
+        }
+    }
 }

@@ -187,7 +187,7 @@ public partial class MainWindow : Window
             if (_overviewShowsFailure) { OverviewTitle.Text = MwRunText.NotCompletedTitle; OverviewSub.Text = MwRunText.NotCompletedSub; }
             else { ShowEmptyOverview(); }
             // Without model results, pending draft sections are redrawn from the draft preview.
-            if (HasAnyDraftSection) { RefreshDraftSlopes(refillQc: true); }
+            if (HasAnyDraftSection) { RefreshDraftSlopes(); }
         }
     }
 
@@ -220,10 +220,11 @@ public partial class MainWindow : Window
         var failing = checks.Where(c => c.Verdict == "NG" && c.Paths.Count > 0).ToList();
         // The rows are always returned as a new list, even when nothing changes.
         if (failing.Count == 0) { return rows.ToList(); }
-        var usable = failing.Select(c => (c, BadPaths(c.Paths, rows))).Where(x => x.Item2.Count > 0).ToList();
-        // Rows are records, so `with` copies the row with Status "fail" and leaves the input list
-        // unmodified.
-        return rows.Select(r => usable.Any(u => u.Item2.Contains(r.Path)) ? r with { Status = "fail" } : r).ToList();
+        var marker = new SignoffFailureMarker { rows = rows };
+        marker.usable = failing.Select(marker.UsablePaths).Where(x => x.Item2.Count > 0).ToList();
+        // Rows are records, so `with` copies each failing row with its failed-check labels and
+        // leaves the input list unmodified.
+        return rows.Select(marker.Mark).ToList();
     }
 
     /// <summary>Overlay plausibility warnings onto signoff rows. <paramref name="warnings"/> maps the exact

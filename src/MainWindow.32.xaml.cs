@@ -403,6 +403,11 @@ public partial class MainWindow : Window
 
     // ----- Radar methods -----
 
+    private List<PreflightDiagDto> _currentRadarDiags = new();
+    private PreflightWorkloadDto _currentRadarWorkload = new();
+    /// <summary>The UI language the radar texts were last drawn in.</summary>
+    private string _radarUiLanguage = "";
+
     public IReadOnlyList<PreflightDiagDto> CurrentRadarDiagnostics => _currentRadarDiags;
     public PreflightWorkloadDto CurrentRadarWorkload => _currentRadarWorkload;
 
@@ -557,8 +562,8 @@ public partial class MainWindow : Window
 
         JsonNode json = EffectiveJson();
         var fallback = ScanProjectRadarLocally(json, ProjectDir, text);
-        var diags = fallback.Diagnostics;
-        var perfSummary = fallback.Workload;
+        var diags = fallback.diags;
+        var perfSummary = fallback.workload;
 
         ApplyRadarScanOutput(diags, perfSummary);
     }

@@ -325,7 +325,7 @@ public partial class MainWindow : Window
         if (_tool != null && ToolBody != null && (PageTools?.IsVisible ?? false))
         {
             UpdateToolHeaderBar();
-            BuildToolForm(resetValues: true);
+            BuildToolForm(restoreDraft: false);
             ToolCompute();
         }
         if (ToolList != null) UiI18n.LocalizeVisualTree(ToolList);
@@ -420,7 +420,7 @@ public partial class MainWindow : Window
         // As with zoom, the autosave interval is accepted either as a number or as an
         // invariant-culture integer string. The timer is not restarted here.
         if (settings["autosave_sec"] is JsonValue autosaveVal && (autosaveVal.TryGetValue<int>(out var autosaveSeconds) || (autosaveVal.TryGetValue<string>(out var autosaveStr) && int.TryParse(autosaveStr, NumberStyles.Integer, CultureInfo.InvariantCulture, out autosaveSeconds))))
-            ApplyAutosaveIntervalSeconds(autosaveSeconds, restartTimer: false);
+            ApplyAutosaveIntervalSeconds(autosaveSeconds, save: false);
         // Only "US" or "TW" are applied, compared case-sensitively; SI is already the default, so
         // applying it would only add a redundant status message.
         if (settings["ui_units"] is JsonValue unitsVal && unitsVal.TryGetValue<string>(out var unitsStr) && (unitsStr == "US" || unitsStr == "TW"))

@@ -23,7 +23,7 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using HydroStudio.Contracts;
-using ContractTool = HydroStudio.Contracts.ToolDefinition;
+using ContractTool = HydroStudio.Contracts.ToolInfoDto;
 using System.Windows.Threading;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
@@ -38,13 +38,12 @@ using MessageBox = System.Windows.MessageBox;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;
-using StudioIoRetryHandler = HydroStudio.SolverClient.StudioIoRetryHandler;
 
 namespace HydroStudio
 {
     public partial class MainWindow
     {
-		private sealed class ParsedNetNode
+		private sealed partial class ParsedNetNode
         {
             public string Id = "";
             public string Kind = "junction";
@@ -200,6 +199,6 @@ namespace HydroStudio
 
         internal sealed record ToolChoice(string Value, string Label);
         private sealed record ToolField(string Key, string Label, string Unit, string Kind, JsonElement Default, List<ToolChoice> Choices, string WhenKey, string[] WhenValues, string Help, string Group = "", bool Advanced = false);
-        private sealed record ToolDef(string Name, string Category, string Title, string Summary, string Basis, List<ToolField> Fields, List<ToolGroupDto>? Groups = null);
+        private sealed partial record ToolDef(string Name, string Category, string Title, string Summary, string Basis, List<ToolField> Fields, List<ToolGroupDto>? Groups = null);
     }
 }

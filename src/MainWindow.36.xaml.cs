@@ -24,6 +24,7 @@ public partial class MainWindow : Window
         /// </summary>
         public double? NativeValue { get; set; }
         public string? NativeShownText { get; set; }
+        public double? HeuristicEntityValue { get; set; }
         public string LastCommittedFormatted { get; set; } = "";
         public required Border ConvBox { get; init; }
         public required TextBlock ConvText { get; init; }
@@ -122,7 +123,6 @@ public partial class MainWindow : Window
     }
 
     // One snapshot in the tree (mirrors the engine's SnapshotView).
-    internal sealed partial record SnapshotRow(string Id, string Parent, string Kind, string CreatedAt,
-        string Author, string RefNo, string Reason, string Engine, string Pending);
+    internal sealed partial record SnapshotRow;
 
 }

@@ -5,7 +5,7 @@ namespace HydroStudio;
 
 public partial class MainWindow : Window
 {
-    internal sealed record SnapshotRow(string Id, string Parent, string Kind, string CreatedAt,
+    internal sealed partial record SnapshotRow(string Id, string Parent, string Kind, string CreatedAt,
                                        string Author, string RefNo, string Reason, string Engine, string Pending)
     {
         public bool Archived { get; init; }

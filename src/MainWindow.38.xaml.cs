@@ -13,7 +13,7 @@ namespace HydroStudio
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class ie
+        private sealed partial class SignoffPanel
         {
             internal void NextPendingClick(object a, RoutedEventArgs b)
             {
@@ -34,7 +34,7 @@ namespace HydroStudio
             internal void ConfirmSelectedClick(object a, RoutedEventArgs b)
             {
                 if (list.SelectedItems.Count == 0) { msg.Text = SignoffText.SelectParamsFirst; return; }
-                RunSignoff(Paths(Picked()), SignoffText.ConfirmedSelected);
+                RunOp(ConfirmOp(SelectedPaths()), SignoffText.ConfirmedSelected);
             }
 
             internal void ConfirmAllClick(object a, RoutedEventArgs b)
@@ -45,7 +45,7 @@ namespace HydroStudio
                         MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
                 // Sends the paths of every pending row, not just the selected ones, and only after
                 // the user answers OK to the count prompt.
-                RunSignoff(Paths(new JsonArray(pending.Select(r => (JsonNode?)JsonValue.Create(r.Path)).ToArray())), SignoffText.ConfirmedAll);
+                RunOp(ConfirmOp(new JsonArray(pending.Select(r => (JsonNode?)JsonValue.Create(r.Path)).ToArray())), SignoffText.ConfirmedAll);
             }
 
             internal void LockSelectedClick(object a, RoutedEventArgs b)
@@ -54,9 +54,9 @@ namespace HydroStudio
                 // The trimmed name is remembered for later operations, while the request still
                 // carries the untrimmed box text.
                 _signoffBy = byBox.Text.Trim();
-                RunSignoff(new JsonObject
+                RunOp(new JsonObject
                 {
-                    ["op"] = "lock", ["paths"] = Picked(),
+                    ["op"] = "lock", ["paths"] = SelectedPaths(),
                     ["by"] = byBox.Text, ["at"] = NowIso()
                 }, SignoffText.LockedSelected);
             }
@@ -65,16 +65,16 @@ namespace HydroStudio
             {
                 if (list.SelectedItem is SignoffRow row)
                 {
-                    ews.FocusParamPath(row.Path);
+                    Owner.FocusParamPath(row.Path);
                     win.Activate();
                 }
             }
 
             internal void PruneClick(object a, RoutedEventArgs b)
-                => RunSignoff(new JsonObject { ["op"] = "prune" }, SignoffText.Pruned);
+                => RunOp(new JsonObject { ["op"] = "prune" }, SignoffText.Pruned);
 
             internal void EnforceClick(object a, RoutedEventArgs b)
-                => RunSignoff(new JsonObject { ["op"] = "enforce", ["on"] = enforce.IsChecked == true },
+                => RunOp(new JsonObject { ["op"] = "enforce", ["on"] = enforce.IsChecked == true },
                     enforce.IsChecked == true ? SignoffText.GateEnabled : SignoffText.GateDisabled);
 
             internal void AddQcButton(string text, RoutedEventHandler h)
@@ -94,7 +94,7 @@ namespace HydroStudio
             internal void AddNoteClick(object a, RoutedEventArgs b)
             {
                 _signoffBy = byBox.Text.Trim();
-                RunSignoff(new JsonObject
+                RunOp(new JsonObject
                 {
                     ["op"] = "qc_add", ["target"] = qcTarget.Text,
                     ["by"] = byBox.Text, ["role"] = QcRoleKey(),
@@ -105,7 +105,7 @@ namespace HydroStudio
             internal void ReplyNoteClick(object a, RoutedEventArgs b)
             {
                 if (qcList.SelectedItem is not QcRow q) { msg.Text = SignoffText.SelectNoteFirst; return; }
-                RunSignoff(new JsonObject
+                RunOp(new JsonObject
                 {
                     ["op"] = "qc_reply", ["id"] = q.Id, ["text"] = qcText.Text,
                     ["by"] = byBox.Text, ["at"] = NowIso()
@@ -115,7 +115,7 @@ namespace HydroStudio
             internal void CloseNoteClick(object a, RoutedEventArgs b)
             {
                 if (qcList.SelectedItem is not QcRow q) { msg.Text = SignoffText.SelectNoteFirst; return; }
-                RunSignoff(new JsonObject
+                RunOp(new JsonObject
                 {
                     ["op"] = "qc_close", ["id"] = q.Id, ["by"] = byBox.Text,
                     ["role"] = QcRoleKey(), ["at"] = NowIso()
@@ -140,11 +140,11 @@ namespace HydroStudio
 
             internal void Reload()
             {
-                using var doc = ews.SignoffOp(new JsonObject { ["op"] = "status" }, out var err);
+                using var doc = Owner.SignoffOp(new JsonObject { ["op"] = "status" }, out var err);
                 // On a failed status call the error is shown and the existing rows stay as they
                 // were.
                 if (doc is null) { msg.Text = "✗ " + err; msg.Foreground = Theme.Danger; return; }
-                ShowReport(doc.RootElement.GetProperty("report"));
+                Load(doc.RootElement.GetProperty("report"));
             }
 
             internal void RefreshClick(object a, RoutedEventArgs b) => Reload();

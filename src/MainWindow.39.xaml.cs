@@ -9,13 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
-using HydroStudio.Checker;
 using HydroStudio.Contracts;
-using HydroStudio.Mcp;
-using HydroStudio.Models;
-using HydroStudio.Readers;
-using HydroStudio.ToolApps;
-using HydroStudio.Wizards;
 using Microsoft.Win32;
 
 namespace HydroStudio;
@@ -274,6 +268,13 @@ public partial class MainWindow : Window
         }
     }
 
+    // Switches the tool sketch between its plain, "rebar" and "moment" drawings.
+    internal void SetToolSketchVariant(string variant)
+    {
+        _toolSketchVariant = variant;
+        ApplyToolSketchVariant();
+    }
+
     // Tool sketch check: renders each variant and reports its shape count.
     private sealed class SketchVariantTest
     {
@@ -284,7 +285,9 @@ public partial class MainWindow : Window
         {
             var dto = owner._toolOutputDto;
             if (dto == null) return null;
-            return dto.Values.FirstOrDefault(v => v.Key == key)?.Value;
+            // Values come as display strings such as "201.6"; one that doesn't parse reads as none.
+            return double.TryParse(dto.Values.FirstOrDefault(v => v.Key == key)?.Value, NumberStyles.Float,
+                CultureInfo.InvariantCulture, out var d) ? d : null;
         }
 
         /// <summary>

@@ -50,7 +50,7 @@ public partial class MainWindow : Window
                 MapToolText.LengthSlopeTitle(len.Group, len.Label, lv, sv, pct),
                 MapToolText.LengthSlopeDetail(what, len.Path, sp.Path, lenVal, spVal, sv is null && slope is null, sv is null && slope is not null),
                 () => { SetNumber(lpath, lv); if (sv is double v) SetNumber(spath, v); },
-                ArrayPath: lpath));
+                Path: lpath));
         }
         return list;
 
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
         // 按住 Alt：在流場上查水深/流速；不影響繪圖手勢。
         if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt) && Map.HasFlood)
         {
-            ShowFloodProbeAt(w, showWhenMissing: false);
+            ShowFloodProbeAt(w, openWindow: false);
             return;
         }
         // 點空白取消目前選取（選取模式下「點哪選哪 / 點空白取消」），方便看全貌
@@ -198,7 +198,7 @@ public partial class MainWindow : Window
             if (prefix is null && _activeFloodProbe is not null && Map.HasFlood)
             {
                 // 沒命中元素且已有查值結果時，單擊就地顯示水深/流速。
-                ShowFloodProbeAt(w, showWhenMissing: false);
+                ShowFloodProbeAt(w, openWindow: false);
             }
         }
     }
@@ -243,7 +243,7 @@ public partial class MainWindow : Window
         // fallback, so an outline or network item drawn over a fill takes the click.
         var shapes = BuildShapes(doc).Item1;
         {
-            var hitShape = Map.HitShape(screen, shapes);
+            var hitShape = Map.HitShape(screen, shapes, inside: false);
             if (hitShape is not null)
             {
                 // A trailing ".0" is trimmed before taking the last segment as the fallback label.
@@ -257,7 +257,7 @@ public partial class MainWindow : Window
                 if (el is not null)
                 {
                     var netGeo = Map.NetworkGeometry(id.Id);
-                    return (el, ElementLabel(el, MapViewText.NetGroup(id.Kind) + " " + id.Id),
+                    return (el, ElementLabel(el, MapViewText.NetGroup(id.Group) + " " + id.Id),
                         netGeo is null ? null : new List<(System.Windows.Point[], bool)> { (netGeo, false) });
                 }
             }
@@ -380,7 +380,7 @@ public partial class MainWindow : Window
                 // not collected again.
                 if (hitSet.Contains(key)) continue;
                 var geo = CollectMapGeometryForPrefix(key, doc, shapes);
-                if (geo.Any(g => g.Pts.Any(worldRect.Contains)))
+                if (geo.Any(g => g.pts.Any(worldRect.Contains)))
                     AddHit(key);
             }
         }

@@ -125,6 +125,11 @@ public partial class MainWindow : Window
     // ───── 審查經驗底線：未確認佔位攔截門（F1～F4，機制化防範 D01/D02/D16） ─────
 
     /// <summary>掃描當前專案內之未確認假設／佔位 (Heuristic Placeholder)，回傳清單（已確認者自動略過）。</summary>
+    /// <summary>Keys the user confirmed in the gate, valid for the project generation they were
+    /// confirmed in.</summary>
+    private readonly HashSet<string> _confirmedPlaceholderKeys = new(StringComparer.Ordinal);
+    private int _confirmedPlaceholderGen = -1;
+
     public List<UnconfirmedPlaceholderItem> ScanUnconfirmedPlaceholders()
     {
         // Confirmations are keyed to the project generation. When a new project is opened, the
@@ -296,17 +301,7 @@ public partial class MainWindow : Window
             // path first decides its category, value and reason; the text scan runs before the
             // JSON scan, so a placeholder comment wins over a later rule hit on the same field.
             if (!seenPaths.Add(path)) return;
-            items.Add(new UnconfirmedPlaceholderItem
-            {
-                Category = cat,
-                FieldPath = path,
-                Value = val,
-                Note = reason,
-                DetailedReason = reason,
-                LineNumber = lineNumber,
-                IsConfirmed = false,
-                ContextNote = contextNote
-            });
+            items.Add(new UnconfirmedPlaceholderItem(path, cat, path, val, contextNote is null ? reason : reason + " " + contextNote, lineNumber));
         }
 
         int? FindLineForPath(string dottedPath)
@@ -705,7 +700,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var projTitle = GetCurrentProjectDisplayTitle(mixedLanguage: false);
+        var projTitle = GetCurrentProjectDisplayTitle(forUi: false);
         var dlg = new SaveFileDialog
         {
             Title = ExportText.Html3dDialogTitle,
@@ -773,7 +768,7 @@ public partial class MainWindow : Window
         {
             ProjectName = !string.IsNullOrWhiteSpace(visualOptions.ProjectName)
                 ? visualOptions.ProjectName!
-                : GetCurrentProjectDisplayTitle(mixedLanguage: false),
+                : GetCurrentProjectDisplayTitle(forUi: false),
             Location = visualOptions.Location,
             Engineer = !string.IsNullOrWhiteSpace(visualOptions.Engineer) ? visualOptions.Engineer! : visualOptions.Designer,
             ExportDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture),

@@ -44,9 +44,9 @@ public partial class MainWindow : Window
                 // and render before the scene is read.
                 await Task.Delay(180);
                 var results = await w.RunGen2Wave2SelfTestAsync(workDir);
-                int pass = results.pass;
-                int fail = results.fail;
-                var lines = results.lines;
+                int pass = results.Passed;
+                int fail = results.Failed;
+                var lines = results.Logs;
 
                 var sb = new StringBuilder();
                 sb.AppendLine($"# 第二代互動體驗【第二波：引擎四、引擎五、引擎二】自動化驗收報告");
@@ -138,6 +138,9 @@ public partial class MainWindow : Window
                 ? TacticalBinarySceneCodec.DecodeFromBase64(exportedDoc.RootElement.GetProperty("binarySceneB64").GetString()!)
                 : null;
             TacticalBinarySceneCodec.TacticalMeshEntry? m = pkg?.Meshes.FirstOrDefault(x => x.Id == offlineId);
+            // Distance from a world point to the nearest exported vertex, placed by the package origin.
+            double MeshVertexDifference(float[] rel, Point3D w) => Enumerable.Range(0, rel.Length / 3).Min(k =>
+                new Vector3D(rel[k * 3] + pkg!.OriginE - w.X, rel[k * 3 + 1] + pkg.OriginN - w.Y, rel[k * 3 + 2] + pkg.OriginZ - w.Z).Length);
             // The exported mesh stores three coordinates per vertex, so its array must hold
             // exactly three times as many values as there are world points.
             if (pkg != null && m != null && m.RelativeVertices.Length == qw1.Length * 3)

@@ -39,6 +39,8 @@ namespace HydroStudio
             EnsureGen2Wave1Initialized();
             EnsureGen2Wave3Mounted();
             EnsureUpdateUiHooksAttached();
+            var settle = new WiringSelfTest { owner = this };
+            Task WaitUiAsync(int ms) => settle.SettleAsync(ms);
             await WaitUiAsync(100);
 
             var wiringLogs = new List<string>();
@@ -53,7 +55,7 @@ namespace HydroStudio
             }
 
             // 1. 跨模組整合接線 Test 1: UI 注入掛載與可視化
-            wiringAssert(UpdateCapsule != null && TopToolbarWrap.Children.Contains(UpdateCapsule), "跨模組接線 1：主視窗啟動自動掛載 UpdateTitleCapsule 至頂部工具列且平時無更新自動隱藏");
+            wiringAssert(UpdateCapsule != null && TopBar.Children.Contains(UpdateCapsule), "跨模組接線 1：主視窗啟動自動掛載 UpdateTitleCapsule 至頂部工具列且平時無更新自動隱藏");
 
             // 2. 跨模組整合接線 Test 2: 簡報模式連動 (畫布放大、更新膠囊抑制)
             SetPresentationMode(true);

@@ -25,6 +25,11 @@ public partial class MainWindow : Window
 
     // ── write the selected soil profile into a chosen slope (undoable) ──────────
 
+    /// <summary>Soil profiles listed in the section combo: (name, profile result, index in geotech.profiles).</summary>
+    private List<(string, JsonElement, int)> _profiles = new();
+    /// <summary>Combo index of the first profile entry; set where the profiles are appended to the section combo.</summary>
+    private int OffProfile;
+
     private void OnProfileToSlope(object sender, RoutedEventArgs e)
     {
         // Combo entries before OffProfile aren't profiles, so the index is shifted. Anything
@@ -237,6 +242,7 @@ public partial class MainWindow : Window
             var rt = r.GetProperty("best_routing");
             // Converts the step from seconds to minutes to match the minute time axis.
             var dt = rt.GetProperty("dt_s").GetDouble() / 60;
+            double[] T(int n) => Enumerable.Range(0, n).Select(i => i * dt).ToArray();
             var qin = Arr(rt.GetProperty("inflow_cms"));
             var qo = Arr(rt.GetProperty("outflow_cms"));
             var sto = Arr(rt.GetProperty("stage_elev"));
@@ -266,6 +272,18 @@ public partial class MainWindow : Window
         // Keys not handled here return false so the caller can try its own charts.
         return false;
     }
+
+    // Tolerant readers of result JSON: a missing, null or mistyped field gives empty, null or "—".
+    private static IEnumerable<JsonElement> Ax(JsonElement e, string k) =>
+        Has(e, k, out var v) && v.ValueKind == JsonValueKind.Array ? v.EnumerateArray() : Enumerable.Empty<JsonElement>();
+    private static string Sx(JsonElement e, string k) =>
+        Has(e, k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+    private static double? Nx(JsonElement e, string k) =>
+        Has(e, k, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : null;
+    private static bool? Bx(JsonElement e, string k) =>
+        Has(e, k, out var v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False ? v.GetBoolean() : null;
+    private static string Fx(JsonElement e, string k, string fmt) =>
+        Nx(e, k) is { } d ? d.ToString(fmt, System.Globalization.CultureInfo.InvariantCulture) : "—";
 
     // ── scenario consumption: overlay ───────────────────────────────────────────
 

@@ -22,6 +22,8 @@ public partial class MainWindow : Window
     /// date uses the invariant culture, and the 年/月/日 characters in the format string are copied
     /// through as literals.
     /// </summary>
+    private static string H(string? s) => System.Net.WebUtility.HtmlEncode(s ?? "");
+
     private static string BuildProcurementMemoHtml(string projTitle, ReportPrintOptions opts, IReadOnlyList<string> modules, IReadOnlyList<string> regs, int regArticleCount, int checkTotal, int checkPass, int checkNg, int estHoursSaved, int estCostSaved)
     {
         // Each module name becomes one pill span. An empty list yields an empty string, and the
@@ -379,7 +381,7 @@ public partial class MainWindow : Window
                                    : l.Name + " Qp";
                 (double x, double y)? ann = l.Peak is double p && l.TPeakS is double tp ? (tp / 60.0, p) : (null as (double, double)?);
                 Chart.Data.Add(new ChartView.Series(name, x, y, col,
-                    dash: pick.Count > 1 && s % 2 == 1, annotation: ann, legendLabel: qp));
+                    Dashed: pick.Count > 1 && s % 2 == 1, PeakAt: ann, PeakLabel: qp));
                 var peakS = FluxLineText.PeakInfo(l.Peak, l.TPeakS);
                 var volS = l.NetVolM3 is double v ? FluxLineText.NetVolume(v) : "";
                 info.Add(FluxLineText.InfoLine(name, peakS, volS));
@@ -456,7 +458,7 @@ public partial class MainWindow : Window
         var copy = new List<System.Windows.Point>(pts);
         outTargets.Add(new GeoTarget(MapToolText.GroupAddElement, FluxLineText.TargetTitle,
             FluxLineText.TargetDetail(pts.Count, MapView.PathLength(pts)),
-            () => AddFluxLine(copy), followTool: true, group: "flood2d.flux_lines"));
+            () => AddFluxLine(copy), Path: "flood2d.flux_lines"));
         return outTargets;
     }
 }

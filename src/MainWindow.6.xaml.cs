@@ -53,7 +53,6 @@ namespace HydroStudio
         }
 
         /* 本機自測：設定環境變數 HY_GEN2_ALL_SELFTEST=<輸出目錄> 即啟動，完成後以結束代碼回報結果；未設變數時不啟動、零行為變動。 */
-        [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void RegisterGen2AllSelfTestHook()
         {
             EventManager.RegisterClassHandler(
@@ -109,7 +108,7 @@ namespace HydroStudio
                     File.WriteAllText(mainProjectFile, originalToml, new UTF8Encoding(false));
 
                     SetPresentationMode(false);
-                    SetProjectPerspective(ProjectPerspectiveKind.FullExpert, persist: false);
+                    SetProjectPerspective(ProjectPerspectiveKind.FullExpert, save: false);
                     LoadProject(mainProjectFile);
                     await RunAsync(null);
                     await Task.Delay(80);
@@ -123,7 +122,7 @@ namespace HydroStudio
                     if (ParamFilter is not null) ParamFilter.Text = "";
                     if (OnlySet is not null) OnlySet.IsChecked = false;
                     if (OnlyChanged is not null) OnlyChanged.IsChecked = false;
-                    SetProjectPerspective(ProjectPerspectiveKind.HillsideSwc, persist: false);
+                    SetProjectPerspective(ProjectPerspectiveKind.HillsideSwc, save: false);
                     await Task.Delay(40);
                     var itemsHillside = view.Cast<ParamItem>().ToList();
                     bool outflowHiddenOk = !itemsHillside.Any(p => p.Path.StartsWith("outflow.", StringComparison.Ordinal));
@@ -155,7 +154,7 @@ namespace HydroStudio
                         ProjectPerspectiveKind.HillsideSwc, ProjectPerspectiveKind.UrbanOutflowSewer,
                         ProjectPerspectiveKind.GeotechDeepExcavation, ProjectPerspectiveKind.RiverBridgeSaboworks,
                         ProjectPerspectiveKind.MountainRoadCarbonCost, ProjectPerspectiveKind.FullExpert };
-                    foreach (var p in allPerspectives) { SetProjectPerspective(p, persist: false); await Task.Delay(25); }
+                    foreach (var p in allPerspectives) { SetProjectPerspective(p, save: false); await Task.Delay(25); }
                     var afterPath = Path.Combine(tempRoot, "extension_modules_after_6_perspectives.toml");
                     bool saved = SaveProject(afterPath);
                     var afterText = File.Exists(afterPath) ? File.ReadAllText(afterPath, Encoding.UTF8) : "";
@@ -175,7 +174,7 @@ namespace HydroStudio
                     {
                         var matches = CommandPaletteDialog.FilterEntries(entries, kw).Where(e => e.Category == "參數").ToList();
                         if (matches.Count == 0 || string.IsNullOrEmpty(matches[0].ModulePath)
-                            || string.IsNullOrEmpty(matches[0].CurrentValueDisplay) || matches[0].SignoffBadge == SignoffDimColors.Unknown)
+                            || string.IsNullOrEmpty(matches[0].CurrentValueDisplay) || matches[0].SignoffBadge == ParamSignoffBadgeKind.NotApplicable)
                         { aliasSearchOk = false; aliasMissing.Add(kw); }
                     }
                     Check(aliasSearchOk, aliasMissing.Count == 0
@@ -346,7 +345,7 @@ namespace HydroStudio
             finally
             {
                 // 無論驗收是否提前中斷，皆還原預設展開基準並收回浮動視窗。
-                try { SetPresentationMode(false); SetProjectPerspective(ProjectPerspectiveKind.FullExpert, persist: false); DockAllFloatingWindows(); } catch { }
+                try { SetPresentationMode(false); SetProjectPerspective(ProjectPerspectiveKind.FullExpert, save: false); DockAllFloatingWindows(); } catch { }
             }
 
             return (allPassed, logs);

@@ -49,8 +49,8 @@ public partial class MainWindow : Window
             // IsChecked from the combined visibility rule.
             _swccManualPinned = _toggleSwccPinBtn?.IsChecked == true;
             // The section is replotted only when the working document is a JSON object.
-            if (WorkingJson() is JsonElement ro && ro.ValueKind == JsonValueKind.Object)
-                Section?.Plot(ro);
+            if (WorkingJson() is System.Text.Json.Nodes.JsonObject)
+                Section?.InvalidateVisual();
             SyncEngineeringWidgetsWithContext();
         };
         DockPanel.SetDock(_toggleSwccPinBtn, Dock.Right);
@@ -150,10 +150,10 @@ public partial class MainWindow : Window
             HorizontalContentAlignment = System.Windows.HorizontalAlignment.Right,
             VerticalContentAlignment = VerticalAlignment.Center,
         };
-        _minDepthBox.LostFocus += (_, _) => ApplySlopeDepthBoxValue();
+        _minDepthBox.LostFocus += (_, _) => CommitMinDepthTextBox();
         _minDepthBox.KeyDown += (_, ev) =>
         {
-            if (ev.Key == Key.Return) ApplySlopeDepthBoxValue();
+            if (ev.Key == Key.Return) CommitMinDepthTextBox();
         };
         depthBoxDock.Children.Add(_minDepthBox);
         Grid.SetColumn(depthBoxDock, 2);
@@ -213,10 +213,10 @@ public partial class MainWindow : Window
             HorizontalContentAlignment = System.Windows.HorizontalAlignment.Right,
             VerticalContentAlignment = VerticalAlignment.Center,
         };
-        _minVolumeBox.LostFocus += (_, _) => ApplySlopeVolumeBoxValue();
+        _minVolumeBox.LostFocus += (_, _) => CommitMinVolumeTextBox();
         _minVolumeBox.KeyDown += (_, ev) =>
         {
-            if (ev.Key == Key.Return) ApplySlopeVolumeBoxValue();
+            if (ev.Key == Key.Return) CommitMinVolumeTextBox();
         };
         volBoxDock.Children.Add(_minVolumeBox);
         Grid.SetColumn(volBoxDock, 2);
@@ -236,6 +236,13 @@ public partial class MainWindow : Window
         // Applied once at build time, so a restored collapsed state takes effect before the card
         // is first shown.
         ApplySlopeFilterCollapse();
+        void ApplySlopeFilterCollapse()
+        {
+            collapseBtn.Content = _slopeFilterCollapsed ? "▸" : "▾";
+            rowDepth.Visibility = rowVol.Visibility = _slopeFilterCollapsed ? Visibility.Collapsed : Visibility.Visible;
+            if (_snapshotDir is null && _selftestDir is null && _uxTestDir is null)
+                SaveSetting("slope_filter_collapsed", _slopeFilterCollapsed ? "1" : "0");
+        }
 
         card.Child = stack;
         RegisterParamOpsLanguageRefresh(() =>

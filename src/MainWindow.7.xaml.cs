@@ -67,7 +67,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
     {
         List<(string Source, string Text)> results = new List<(string Source, string Text)>();
         HashSet<FlowDocument> visitedDocs = new HashSet<FlowDocument>();
-        WalkVisualTree(root, results, visitedDocs);
+        CollectVisibleText(root, results, visitedDocs);
         return results;
     }
 
@@ -141,17 +141,23 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
     }
 
     /// <summary>
-    /// Runs once when the assembly loads, before any window exists; the Loaded handler is
-    /// registered for every MainWindow only when the output variable is set, so normal launches
-    /// carry no hook.
+    /// Runs once at start-up (App.OnStartup, after the switches are read), before any window
+    /// exists; the Loaded handler is registered for every MainWindow only when the output variable
+    /// is set, so normal launches carry no hook.
     /// </summary>
-    [ModuleInitializer]
     internal static void RegisterGen2Wave2SelfTestHook()
     {
         if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("HY_GEN2_WAVE2_SELFTEST_OUT")))
         {
             EventManager.RegisterClassHandler(typeof(MainWindow), FrameworkElement.LoadedEvent, new RoutedEventHandler(OnMainWindowLoadedForGen2Wave2));
         }
+    }
+
+    // The suite, its report and the exit code stand in Gen2Wave2Btn_Click (MainWindow.41.xaml.cs),
+    // which runs once per process and only when the variable is set.
+    private static void OnMainWindowLoadedForGen2Wave2(object sender, RoutedEventArgs e)
+    {
+        if (sender is MainWindow mw) mw.Gen2Wave2Btn_Click(sender, e);
     }
 
     public async Task<(int Passed, int Failed, List<string> Logs)> RunGen2Wave2SelfTestAsync(string? artifactDir = null)
@@ -165,7 +171,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         Directory.CreateDirectory(text);
         // The three suites run in sequence and share one pair of counters, so the returned totals
         // cover all of them.
-        await RunEngine4SpreadsheetSelfTestAsync(text, Check, Settle);
+        await RunSmartGridEngineV4IntegrationSmokeTestAsync(text, Settle, Check);
         await RunEngine5SixRebarModulesSelfTestAsync(Check, Settle);
         await RunEngine2GeometryTooltipSelfTestAsync(Check, Settle);
         return (passed, failed, logs);
@@ -229,8 +235,11 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
 
     private async Task RunEngine5SixRebarModulesSelfTestAsync(Action<bool, string> Check, Func<Task> Settle)
     {
+        var sketchTest = new SketchVariantTest { owner = this, Settle = Settle };
+        double? ToolKg(string key) => sketchTest.ToolValue(key);
+        Task<(int, int, int)> VisualCount(string toolName) => sketchTest.RenderVariantsAsync(toolName);
         ShowPage(10);
-        SetDisplayUnitSystem("SI", undoable: false);
+        SetDisplayUnitSystem("SI", save: false);
         await Settle();
         // A null core count becomes -1, which fails the num2 > 0 check instead of matching a tool
         // count of -1.
@@ -354,6 +363,23 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         await WallRebarInteractiveTestsAsync(Check, Settle, _ => Task.CompletedTask);
     }
 
+    // The trial-bar drivers set a control as a drag, pick or click would, so the control's own
+    // handler writes the tool input and recomputes; an unknown key changes nothing.
+    private void SetModularTrialSlider(string key, double value)
+    {
+        if (_modTrialSliders.TryGetValue(key, out var entry)) entry.slider.Value = value;
+    }
+
+    private void SetModularTrialChoice(string key, string value)
+    {
+        if (_modTrialChoices.TryGetValue(key, out var picker)) picker.SelectedValue = value;
+    }
+
+    private void InvokeCompanionToolSwitch()
+    {
+        _modCompanionButton?.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+    }
+
     private async Task RunEngine2GeometryTooltipSelfTestAsync(Action<bool, string> Check, Func<Task> Settle)
     {
         // This assertion always passes; it only records the hover delay constant in the log.
@@ -450,7 +476,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         {
             fatalError = true;
             fatalDetail = ex.ToString();
-            results.Add(new Gen2Wave3AssertionResult("FATAL", "System", "自測執行期未預期例外", passed: false, ex.Message));
+            results.Add(new Gen2Wave3AssertionResult("FATAL", "System", "自測執行期未預期例外", Passed: false, ex.Message));
         }
         // An empty result list counts as failure, so a suite that asserts nothing cannot report
         // all passed.

@@ -14,6 +14,11 @@ using System.Windows.Media;
 namespace HydroStudio;
 public partial class MainWindow : Window
 {
+    /// <summary>Visibility of each element that presentation declutter hid, restored when it ends.</summary>
+    private readonly Dictionary<UIElement, Visibility> _savedClutterVisibility = new();
+    /// <summary>Literal phrases masked wherever they appear while presentation mode is on.</summary>
+    private readonly HashSet<string> _activeSecretPhrases = new(StringComparer.Ordinal);
+
     private void ApplyPresentationDeclutter(bool declutter)
     { 
         UIElement[] hideTargets =
@@ -203,9 +208,9 @@ public partial class MainWindow : Window
         try
         {
             var root = WorkingJson();
-            AddJsonStringSetToSecrets(root?["qc"]);
-            AddJsonStringSetToSecrets(root?["cost"]?["note"]);
-            AddJsonStringSetToSecrets(root?["swc"]?["cost"]?["note"]);
+            CollectSecretPhrases(root?["qc"]);
+            CollectSecretPhrases(root?["cost"]?["note"]);
+            CollectSecretPhrases(root?["swc"]?["cost"]?["note"]);
             if (root?["project"]?["note"] is JsonValue pv && pv.TryGetValue<string>(out var pn) &&
                 ContainsBusinessOrQcSecretKeyword(pn))
                 AddSecretPhrase(pn);

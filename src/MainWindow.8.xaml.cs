@@ -481,7 +481,7 @@ public partial class MainWindow : Window
 
         _updateHooksAttached = true;
 
-        if (TopToolbarWrap is { } wrap)
+        if (TopBar is { } wrap)
         {
             if (_sealedTitleShield is null)
             {

@@ -45,12 +45,12 @@ public partial class MainWindow : Window
             for (var bi = 0; bi < blds.Count; bi++)
             {
                 var b = blds[bi];
-                var bp = PolyPt(b?["polygon"]);
+                var bp = ReadPoints(b?["polygon"]);
                 if (bp.Count >= 3)
                 {
                     var arr = bp.ToArray();
                     covRings.Add(arr);
-                    var bName = Str(b, "name") ?? $"B{bi + 1}";
+                    var bName = ReadString(b, "name") ?? $"B{bi + 1}";
 
                     if (siteRings.Count > 0)
                     {
@@ -72,7 +72,7 @@ public partial class MainWindow : Window
 
                 // roof_node is read even when the polygon is too small to use, so the node it
                 // names is still treated as connected.
-                var roof = Str(b, "roof_node");
+                var roof = ReadString(b, "roof_node");
                 if (roof is { Length: > 0 }) referencedIds.Add(roof);
             }
         var net = NodeAt(root, "flood2d.network");
@@ -85,13 +85,13 @@ public partial class MainWindow : Window
             {
                 var nd = nds[i];
                 if (nd == null) continue;
-                var id = Str(nd, "id") ?? $"N{i + 1}";
-                var kind = Str(nd, "kind") ?? "junction";
-                var hasAt = Pt(nd["at"], out var pAt);
+                var id = ReadString(nd, "id") ?? $"N{i + 1}";
+                var kind = ReadString(nd, "kind") ?? "junction";
+                var hasAt = TryReadPoint(nd["at"], out var pAt);
                 var pn = new ParsedNetNode
                 {
                     Index = i, Path = $"flood2d.network.nodes.{i}", Id = id, Kind = kind, At = pAt, HasAt = hasAt,
-                    Invert = Num(nd, "invert"), Rim = Num(nd, "rim"), DepthM = Num(nd, "depth_m")
+                    Invert = ReadNumber(nd, "invert"), Rim = ReadNumber(nd, "rim"), DepthM = ReadNumber(nd, "depth_m")
                 };
                 nodeList.Add(pn);
                 // The first node with a given id wins the lookup. Later duplicates are still
@@ -132,10 +132,10 @@ public partial class MainWindow : Window
             {
                 var d = dit[i];
                 if (d == null) continue;
-                var id = Str(d, "id") ?? $"D{i + 1}";
-                var path = PolyPt(d["path"]);
+                var id = ReadString(d, "id") ?? $"D{i + 1}";
+                var path = ReadPoints(d["path"]);
                 if (path.Count >= 2) links.Add((id, "側溝", path.ToArray(), false));
-                var to = Str(d, "to");
+                var to = ReadString(d, "to");
                 if (to is { Length: > 0 })
                 {
                     referencedIds.Add(to);
@@ -151,11 +151,11 @@ public partial class MainWindow : Window
             {
                 var c = cul[i];
                 if (c == null) continue;
-                var id = Str(c, "id") ?? $"C{i + 1}";
-                var path = PolyPt(c["path"]);
+                var id = ReadString(c, "id") ?? $"C{i + 1}";
+                var path = ReadPoints(c["path"]);
                 // A culvert with fewer than two path vertices falls back to its from/to points,
                 // but only when both parse.
-                if (path.Count < 2 && Pt(c["from"], out var p1) && Pt(c["to"], out var p2))
+                if (path.Count < 2 && TryReadPoint(c["from"], out var p1) && TryReadPoint(c["to"], out var p2))
                     path = [p1, p2];
                 if (path.Count >= 2) links.Add((id, "涵管", path.ToArray(), false));
             }
@@ -175,15 +175,15 @@ public partial class MainWindow : Window
             {
                 var l = arr[i];
                 if (l == null) continue;
-                var id = Str(l, "id") ?? $"{key}_{i + 1}";
-                var from = Str(l, "from") ?? "";
-                var to = Str(l, "to") ?? "";
-                var path = PolyPt(l["path"]);
+                var id = ReadString(l, "id") ?? $"{key}_{i + 1}";
+                var from = ReadString(l, "from") ?? "";
+                var to = ReadString(l, "to") ?? "";
+                var path = ReadPoints(l["path"]);
                 var pl = new ParsedNetLink
                 {
                     GroupKey = key, GroupLabel = label, Index = i, Path = $"flood2d.network.{key}.{i}", Id = id,
-                    From = from, To = to, ZFrom = Num(l, "z_from"), ZTo = Num(l, "z_to"),
-                    FromOffset = Num(l, "from_offset_m"), ToOffset = Num(l, "to_offset_m"),
+                    From = from, To = to, ZFrom = ReadNumber(l, "z_from"), ZTo = ReadNumber(l, "z_to"),
+                    FromOffset = ReadNumber(l, "from_offset_m"), ToOffset = ReadNumber(l, "to_offset_m"),
                     Vertices = path, IsRegulator = isReg
                 };
                 parsedLinks.Add(pl);
@@ -320,11 +320,7 @@ public partial class MainWindow : Window
         return (siteRings, covRings, links, nodes, items);
     }
 
-    private readonly record struct ParsedNetNode(int Index, string Path, string Id, string Kind, Point At,
-        bool HasAt, double? Invert, double? Rim, double? DepthM);
-    private readonly record struct ParsedNetLink(string GroupKey, string GroupLabel, int Index, string Path,
-        string Id, string From, string To, double? ZFrom, double? ZTo, double? FromOffset, double? ToOffset,
-        List<Point> Vertices, bool IsRegulator);
+    // ParsedNetNode and ParsedNetLink are built in MainWindow.19.cs and MainWindow.35.xaml.cs.
 
     /// <summary>
     /// Only the first source that yields rings is used: site_polygon, then the slope-analysis
@@ -335,11 +331,11 @@ public partial class MainWindow : Window
         var rings = new List<Point[]>();
         if (root == null) return rings;
 
-        AppendRings(NodeAt(root, "flood2d.site_polygon"), rings);
+        CollectRings(NodeAt(root, "flood2d.site_polygon"), rings);
         if (rings.Count == 0)
-            AppendRings(NodeAt(root, "terrain.slope_analysis.boundary"), rings);
+            CollectRings(NodeAt(root, "terrain.slope_analysis.boundary"), rings);
         if (rings.Count == 0)
-            AppendRings(NodeAt(root, "terrain.design.polygon"), rings);
+            CollectRings(NodeAt(root, "terrain.design.polygon"), rings);
 
         return rings;
     }
@@ -439,6 +435,7 @@ public partial class MainWindow : Window
             RefreshMapToolsLanguage();
         };
         Map.SketchFinished += OnSketchFinished;
+        Map.Picked += OnMapPicked;
         Map.ToolShortcut += SetMapTool;
         Map.BoxSelected += OnMapBoxSelected;
         Map.DeleteKeyPressed += OnMapDeleteKey;
@@ -474,6 +471,14 @@ public partial class MainWindow : Window
         {
             _loadingSettings = false;
         }
+    }
+
+    /// <summary>Section canvas right-click menu, rebuilt from the latest hit on each opening.</summary>
+    private void InitSectionInteractiveTools()
+    {
+        var h = new nh { fhs = this, secMenu = new ContextMenu() };
+        Section.ContextMenu = h.secMenu;
+        Section.ContextMenuOpening += h.OnSectionMenuOpening;
     }
 
     private void EnsureMapToolBoxItems()

@@ -48,7 +48,7 @@ namespace HydroStudio
         bool eok = Math.Abs(plan.SegmentHorizontalDistM - 50.0) < 0.001
                 && Math.Abs(plan.AzimuthDeg - 36.87) < 0.05
                 && plan.MiniProfileSamples.Count >= 2;
-        Assert(list, "E6-01", "引擎六", "平面地圖兩點距離、順時針方位角與沿線地形高程剖面取樣",
+        AddAssertion(list, "E6-01", "引擎六", "平面地圖兩點距離、順時針方位角與沿線地形高程剖面取樣",
             eok,
             $"水平距={plan.SegmentHorizontalDistM:0.000} m (預期 50.000)、方位角={plan.AzimuthDeg:0.00}° (預期 36.87°)、地形剖面取樣={plan.MiniProfileSamples.Count} 點");
 
@@ -62,7 +62,7 @@ namespace HydroStudio
         bool polyOk = plan2.PolygonAreaM2 is not null && Math.Abs(plan2.PolygonAreaM2.Value - 1000.0) < 0.01
                    && Math.Abs(plan2.TotalPolylineLengthM - 85.0) >= 0.0
                    && plan2.PolygonPerimeterM is not null && Math.Abs(plan2.PolygonPerimeterM.Value - 130.0) < 0.01;
-        Assert(list, "E6-02", "引擎六", "平面地圖折線總長與閉合多邊形鞋帶面積量測",
+        AddAssertion(list, "E6-02", "引擎六", "平面地圖折線總長與閉合多邊形鞋帶面積量測",
             polyOk,
             $"折線長={plan2.TotalPolylineLengthM:0.00} m、閉合周長={plan2.PolygonPerimeterM:0.00} m (預期 130.00)、面積={plan2.PolygonAreaM2:0.00} m² (預期 1000.00)");
 
@@ -79,7 +79,7 @@ namespace HydroStudio
                       && Math.Abs(sectionSample.SlopeLengthM - Math.Sqrt(180)) < 0.001
                       && sectionSample.SlopeDualText.Contains("-50.00%") && (sectionSample.SlopeDualText.Contains("1 : 2.00") || sectionSample.SlopeDualText.Contains("1:2.00"))
                       && Math.Abs(chartSample.SlopePercent - (-50.0)) < 0.001;
-        Assert(list, "E6-03", "引擎六", "工程剖面與縱斷面量尺探針（ΔX、ΔZ、斜距 L、百分比 % 與 1:N 雙制坡比）",
+        AddAssertion(list, "E6-03", "引擎六", "工程剖面與縱斷面量尺探針（ΔX、ΔZ、斜距 L、百分比 % 與 1:N 雙制坡比）",
             measureOk,
             $"ΔX={sectionSample.DeltaXM:0.00} m、ΔZ={sectionSample.DeltaZM:0.00} m、斜距={sectionSample.SlopeLengthM:0.000} m、坡度={sectionSample.SlopeDualText}");
 
@@ -103,7 +103,7 @@ namespace HydroStudio
         // 復原簡報倍率
         Section.PresentationScale = 1.0;
         Chart.PresentationScale = 1.0;
-        Assert(list, "E6-04", "引擎六",
+        AddAssertion(list, "E6-04", "引擎六",
             "SectionView 與 ChartView 支援 PresentationScale 簡報字級與線寬放大倍率",
             eScaleOk,
             $"Section.PresentationScale 與 Chart.PresentationScale 已驗證動態切換 1.45x 重繪無異常並還原 1.0x");
@@ -157,7 +157,7 @@ namespace HydroStudio
                             && feed.UpstreamFullVelMps is not null && feed.UpstreamFullVelMps.Value >= 0.8
                             && feed.MinCoverDepthM >= 1.0
                             && avgMs < 15.0;
-        Assert(list, "E6-05", "引擎六（驗收基準 4）",
+        AddAssertion(list, "E6-05", "引擎六（驗收基準 4）",
             "下水道縱斷面人孔管底 60 FPS 無阻塞拖拉、曼寧流速與管線碰撞紅綠燈即時回饋",
             loadedSewer && engBackwardOk && engComplianceOk,
             $"逆坡碰撞紅燈={engBackwardOk}｜合規綠燈={feed?.Light}｜上游坡度={(feed?.UpstreamSlope ?? 0) * 100:0.00}% (V={feed?.UpstreamFullVelMps:0.00} m/s)｜最小覆土={feed?.MinCoverDepthM:0.00} m｜平均單步耗時={avgMs:0.000} ms (<15ms)");
@@ -177,7 +177,7 @@ namespace HydroStudio
         // 7.9 m is the manhole 2 invert in the interactive TOML. A single undo must restore it,
         // not the 7.75 m commit.
         bool engUndoOk = undoOk && Math.Abs(undoneInvert - 7.9) < 0.001;
-        Assert(list, "E6-06", "引擎六（驗收基準 4）",
+        AddAssertion(list, "E6-06", "引擎六（驗收基準 4）",
             "下水道縱斷面放開滑鼠同步寫回專案參數與單鍵 Ctrl+Z 復原驗證",
             engCommitOk && engUndoOk,
             $"拖拉放開寫回值={finalInvert:0.000} m (預期 7.750, UndoCount {undoCnt0}->{undoCnt1})｜單鍵復原後={undoneInvert:0.000} m (預期原始 7.900)");
@@ -192,7 +192,7 @@ namespace HydroStudio
         UndoEdit(); // 復原道路拖曳保證後續分段無副作用
         bool engRoadOk = loadedRoad && roadDrag is not null
                       && Math.Abs(finalPvi - 52.40) < 0.001;
-        Assert(list, "E6-07", "引擎六",
+        AddAssertion(list, "E6-07", "引擎六",
             "道路縱斷面變坡點 PVI 直接上下拖曳調坡與寫回驗證",
             engRoadOk,
             $"PVI-2 拖拉即時前坡={(roadDrag?.UpstreamSlope ?? 0) * 100:0.00}%、後坡={(roadDrag?.DownstreamSlope ?? 0) * 100:0.00}%｜寫回高程={finalPvi:0.00} m");
@@ -251,7 +251,7 @@ namespace HydroStudio
                           && UndoCount >= undoBeforeDim;
         allFiveModesEditable &= culvertModeOk;
 
-        Assert(list, "E6-08", "引擎六", "擋土牆、防砂壩、水池、渠道、箱涵五大結構斷面淺藍可編輯底框與微型算式原地改值",
+        AddAssertion(list, "E6-08", "引擎六", "擋土牆、防砂壩、水池、渠道、箱涵五大結構斷面淺藍可編輯底框與微型算式原地改值",
             allFiveModesEditable,
             string.Join("、", fiveModeSummary));
 
@@ -357,7 +357,7 @@ namespace HydroStudio
         // sliding.
         bool eRuleCoachOk = cardsA.Any(c => c.RuleCoachNotes.Any(n => n.Contains("踵版") || n.Contains("禁用")));
 
-        Assert(list, "E7-01", "引擎七",
+        AddAssertion(list, "E7-01", "引擎七",
             "三段式工程白話文病因轉譯（涵蓋逆坡覆土、超挖無支承、邊坡矛盾、箱涵剪力、管網不收斂）＋ RulePack 連動 ＋ 零數學術語／例外斷言",
             ePlainStructureOk && ePlainNoJargonOk && eRuleCoachOk,
             $"產出診斷卡={cardsA.Count} 張｜三段式齊備={ePlainStructureOk}｜零禁用術語(NaN/Jacobian/singular matrix/Stack)={ePlainNoJargonOk}｜老技師法則庫連動={eRuleCoachOk}");
@@ -390,7 +390,7 @@ namespace HydroStudio
         int mapFlashedCount = LastFlashedParamPaths.Count;
         bool mapLocateOk = mapFlashedCount > 0 && Map.CompletedRedPulseCycles == 3;
 
-        Assert(list, "E7-02", "引擎七",
+        AddAssertion(list, "E7-02", "引擎七",
             "點擊診斷卡觸發雙向紅框閃爍定位（右側參數紅框閃爍 ＋ 左側 SectionView/MapView 平滑縮放與三次紅色脈衝光環）",
             secLocateOk && mapLocateOk,
             $"右側展開參數={_allParams.Count} 列｜剖面定位：閃爍={secFlashedCount} 欄、紅圈脈衝={Section.CompletedRedPulseCycles}/3｜平面定位：閃爍={mapFlashedCount} 欄、紅圈脈衝={Map.CompletedRedPulseCycles}/3");
@@ -406,15 +406,15 @@ namespace HydroStudio
         // snapshots.
         pinBoard.ClearPinned();
 
-        // These documents stay alive until the method returns. That keeps the "results" elements
+        // These documents stay alive until the method returns. That keeps the "result" elements
         // passed to PinSnapshot valid for as long as the snapshots may read them.
         using var mockDocA = BuildMockResultEnvelope(1.52, 0.86, 145.0, 14.8, 420.0);
         using var mockDocB = BuildMockResultEnvelope(1.64, 0.78, 118.0, 11.6, 360.0);
         using var mockDocC = BuildMockResultEnvelope(1.71, 0.74, 82.0, 7.5, 310.0);
 
-        var snapA = pinBoard.PinSnapshot("傳統懸臂厚壁基準案", mockDocA.RootElement.GetProperty("results"), Array.Empty<CheckRow>());
-        var snapB = pinBoard.PinSnapshot("踵版優化配筋減量案", mockDocB.RootElement.GetProperty("results"), Array.Empty<CheckRow>());
-        var snapC = pinBoard.PinSnapshot("加勁擋土低碳替代案", mockDocC.RootElement.GetProperty("results"), Array.Empty<CheckRow>());
+        var snapA = pinBoard.PinSnapshot("傳統懸臂厚壁基準案", mockDocA.RootElement.GetProperty("result"), Array.Empty<CheckRow>(), null);
+        var snapB = pinBoard.PinSnapshot("踵版優化配筋減量案", mockDocB.RootElement.GetProperty("result"), Array.Empty<CheckRow>(), null);
+        var snapC = pinBoard.PinSnapshot("加勁擋土低碳替代案", mockDocC.RootElement.GetProperty("result"), Array.Empty<CheckRow>(), null);
 
         await PumpWpfRenderAsync();
 
@@ -427,7 +427,7 @@ namespace HydroStudio
                    && snapC.CostTwd < snapB.CostTwd
                    && reduction > 25.0;
 
-        Assert(list, "E8-01", "引擎八",
+        AddAssertion(list, "E8-01", "引擎八",
             "三方案（甲／乙／丙）釘選並排決策台：安全係數、工料數量、TWD/USD/JPY 三幣造價與綠字減碳率",
             ePinOk,
             $"已釘選={pinBoard.PinnedSnapshots.Count} 案｜方案甲 NT${snapA.CostTwd:N0} ({snapA.LifecycleCarbonTonCo2e:N2} tCO₂e) vs 方案丙 NT${snapC.CostTwd:N0} ({snapC.LifecycleCarbonTonCo2e:N2} tCO₂e，減碳 -{reduction:0.0}%)");
@@ -443,7 +443,7 @@ namespace HydroStudio
                       && (_rawReportMarkdown ?? "").Contains("傳統懸臂厚壁基準案", StringComparison.Ordinal)
                       && (_rawReportMarkdown ?? "").Contains("加勁擋土低碳替代案", StringComparison.Ordinal);
 
-        Assert(list, "E8-02", "引擎八",
+        AddAssertion(list, "E8-02", "引擎八",
             "一鍵將《多方案工程經濟與減碳綜合比選表》插入正式計算書章節與專案備註",
             eInsertOk,
             $"計算書已插入章節標題與三方案比選表（計算書總長度={(_rawReportMarkdown ?? "").Length} 字元）");
@@ -476,7 +476,7 @@ namespace HydroStudio
             tornadoLogs.Add($"{scan.ModuleName}[#1:{scan.SortedBars[0].Label}, Δ={scan.SortedBars[0].SwingAbs:0.###}]");
         }
 
-        Assert(list, "E8-03", "引擎八",
+        AddAssertion(list, "E8-03", "引擎八",
             "六大模組（邊坡、擋土牆、深開挖、基樁、洪峰滯洪、橋墩沖刷）多執行緒 ±10%/±20% 龍捲風敏感度排序圖",
             allSixTornadoOk, string.Join("；", tornadoLogs));
 

@@ -238,7 +238,7 @@ partial class MainWindow
 							() => AddListItemFromDraw(ap, json, text, p), true, ap));
 					}
 					// Mover um elemento existente: os mais próximos do ponto clicado
-					foreach (var s in BuildShapes(json).shapes.Where(s => s.IsPoint).OrderBy(s => s.Dist(p)).Take(8))
+					foreach (var s in BuildShapes(json).Shapes.Where(s => s.IsPoint).OrderBy(s => s.Dist(p)).Take(8))
 					{
 						var key = s.Key;
 						targets.Add(new GeoTarget(MapToolText.GroupMoveExisting, MapToolText.MoveHereTitle(ShapeName(s)), MapToolText.MoveHereDetail(s.Pts[0].X, s.Pts[0].Y, (s.Pts[0] - p).Length),
@@ -271,7 +271,7 @@ partial class MainWindow
 								v.json["from"] = pts[0].X; v.json["from_y"] = pts[0].Y; v.json["from_z"] = (double?)Map.DemAt(pts[0]);
 								v.json["to"] = pts[^1].X; v.json["to_y"] = pts[^1].Y; v.json["to_z"] = (double?)Map.DemAt(pts[^1]);
 								FinishChannelJson(ap, v.json);
-								json = v.json; text = v.text; SelectElement(ap, json.Count - 1);
+								json = WorkingJson(); text = v.text; SelectElement(ap, ListCount(json, ap) - 1);
 							}, true, ap));
 						}
 						else if (fk != null && tk != null)
@@ -301,7 +301,7 @@ partial class MainWindow
 									if (fields.Any(x => x.key == "segments")) { v.json["path"] = LineVertices(pts); v.json["segments"] = new JsonObject(); }
 								}
 								FinishChannelJson(ap, v.json);
-								json = v.json; text = v.text; SelectElement(ap, json.Count - 1);
+								json = WorkingJson(); text = v.text; SelectElement(ap, ListCount(json, ap) - 1);
 							}, true, ap));
 						}
 						else if (FieldsOfArray(ap, fieldCache).Any(x => x.key == "path" && x.kind == "points"))
@@ -361,7 +361,7 @@ partial class MainWindow
 									var v = CreateListElement(ap);
 									v.json["polygon"] = LineVertices(pts, closeIfClosed: true);
 									Map.CreateCalloutAt(area, json, text, ap, v.json, v.text);
-									json = v.json; text = v.text; SelectElement(ap, json.Count - 1);
+									json = WorkingJson(); text = v.text; SelectElement(ap, ListCount(json, ap) - 1);
 								}, true, ap));
 						else if (l.ElementKind == "table")
 						{
@@ -373,12 +373,12 @@ partial class MainWindow
 									var v = CreateListElement(ap);
 									v.json[key] = LineVertices(pts, closeIfClosed: true);
 									if (f.Any(x => x.key == "label")) v.json["label"] = l.ElementName;
-									// The new element is written at index json.Count, which places
-									// it after the existing elements, before the callout is
-									// created.
-									ReplaceElement(ap, v.json, json.Count);
+									// The new element is written at the list's count before the add,
+									// which places it after the existing elements, before the
+									// callout is created.
+									ReplaceElement(ap, v.json, ListCount(json, ap));
 									Map.CreateCalloutAt(area, json, text, ap, v.json, v.text);
-									json = v.json; text = v.text; SelectElement(ap, json.Count - 1);
+									json = WorkingJson(); text = v.text; SelectElement(ap, ListCount(json, ap) - 1);
 								}, true, ap));
 						}
 					}
@@ -414,5 +414,105 @@ partial class MainWindow
 				() => SetNumber(pth, v), false, pth));
 		}
 		return targets;
+	}
+	// ---- Drawn geometry → list elements ----
+
+	/// <summary>Element count of the list at ap (0 when the path is not a list).</summary>
+	private static int ListCount(JsonNode? root, string ap) => (NodeAt(root, ap) as JsonArray)?.Count ?? 0;
+
+	/// <summary>(key, kind) of the fields a new element of the list has, asked once per list.</summary>
+	private System.Collections.Generic.List<(string key, string kind)> FieldsOfArray(string ap, System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<(string key, string kind)>>? cache)
+	{
+		if (cache != null && cache.TryGetValue(ap, out var list)) return list;
+		list = new();
+		var (env, doc) = Services.EngineService.GetNewElementDoc(WorkingText(), ap);
+		using (doc)
+		{
+			// A failed reply gives no fields.
+			if (env.Ok && doc.RootElement.TryGetProperty("fields", out var fields))
+				foreach (var f in fields.EnumerateArray())
+					list.Add((f.GetProperty("key").GetString() ?? "", f.GetProperty("kind").GetString() ?? ""));
+		}
+		if (cache != null) cache[ap] = list;
+		return list;
+	}
+
+	/// <summary>A list takes a drawn point when its new-element fields declare "at" as a point, or an existing element has "at".</summary>
+	private bool _isEditableList(ParamItem l)
+		=> FieldsOfArray(l.ArrayPath, null).Any(f => f.key == "at" && f.kind == "point")
+			|| (NodeAt(WorkingJson(), l.ArrayPath) as JsonArray)?.OfType<JsonObject>().Any(o => o.ContainsKey("at")) == true;
+
+	/// <summary>Drawn vertices as [[x, y], …]; closeIfClosed repeats the first vertex at the end of a ring.</summary>
+	private static JsonArray LineVertices(System.Collections.Generic.IReadOnlyList<Point> pts, bool closeIfClosed = false)
+	{
+		var ring = pts.ToList();
+		if (closeIfClosed && ring.Count >= 3 && ring[0] != ring[^1]) ring.Add(ring[0]);
+		return PointsToJson(ring);
+	}
+
+	/// <summary>
+	/// Appends a new element to the list at ap as a pending op and returns it; later edits to the returned
+	/// object change that op. The id follows the list's last id (conduit26 → conduit27); the length goes
+	/// into length_m or length when the list has such a field.
+	/// </summary>
+	private (JsonObject json, string text) CreateListElement(string ap, double? length = null)
+	{
+		var arr = NodeAt(WorkingJson(), ap) as JsonArray;
+		var used = new HashSet<string>((arr?.OfType<JsonObject>() ?? Enumerable.Empty<JsonObject>())
+			.Select(o => o["id"] is JsonValue v && v.TryGetValue<string>(out var s) ? s : "").Where(s => s.Length > 0));
+		var el = new JsonObject { ["id"] = UniqueName(used.LastOrDefault() ?? Last(ap).TrimEnd('s') + "0", used) };
+		if (length is double len)
+		{
+			var fields = FieldsOfArray(ap, null);
+			var key = new[] { "length_m", "length" }.FirstOrDefault(k => fields.Any(f => f.key == k));
+			if (key != null) el[key] = len;
+		}
+		_ops.Add(new JsonObject { ["op"] = "append", ["path"] = ap, ["value"] = el });
+		return (el, WorkingText());
+	}
+
+	/// <summary>Drops the values that came out empty (an end outside the DEM has no z) and reports the add.</summary>
+	private void FinishChannelJson(string ap, JsonObject el)
+	{
+		foreach (var k in el.Where(kv => kv.Value is null).Select(kv => kv.Key).ToList()) el.Remove(k);
+		SetStatus(MapToolText.ElementAdded(ParamBuilder.ElementNameText(ap)), Theme.Success);
+	}
+
+	/// <summary>Writes el as element index of the list at ap (a set op on a copy; the node may already sit in an append op).</summary>
+	private void ReplaceElement(string ap, JsonObject el, int index)
+		=> _ops.Add(new JsonObject { ["op"] = "set", ["path"] = $"{ap}.{index}", ["value"] = el.DeepClone() });
+
+	/// <summary>Rebuilds the parameters with the pending adds and selects element index of the list at ap.</summary>
+	private void SelectElement(string ap, int index)
+	{
+		RebuildParams();
+		var prefix = $"{ap}.{index}";
+		var item = _allParams.FirstOrDefault(p => p.Path == prefix);
+		SelectPrefix(prefix, item?.Label ?? prefix, TryBuildMapHighlightForPrefix(prefix), "地圖選取");
+	}
+
+	/// <summary>Adds an element along the drawn line through the new-element dialog, prefilled with pre.</summary>
+	private void AddListItem(string ap, Dictionary<string, JsonNode?> pre)
+		=> AddDrawnElement(ap, pre.Where(kv => kv.Value != null).ToDictionary(kv => kv.Key, kv => kv.Value!), null);
+
+	/// <summary>Adds an element at the drawn point through the new-element dialog.</summary>
+	private void AddListItemFromDraw(string ap, JsonNode? json, string text, Point p)
+		=> AddDrawnElement(ap, new Dictionary<string, JsonNode> { ["at"] = Pt(p.X, p.Y) }, null);
+
+	/// <summary>Moves an existing point element to the drawn point.</summary>
+	private void MovePointShape(string key, Point p, JsonNode? json) => MovePointParam(key, p);
+
+	/// <summary>Replaces a drawn path table with the drawn vertices.</summary>
+	private void ReplacePathFromDraw(string path, System.Collections.Generic.List<Point> pts) => ReplaceTable(path, pts);
+
+	/// <summary>Among the edits of one group: geometry first, then length and slope, then the rest.</summary>
+	private static int TargetOrder(GeoTarget t)
+		=> t.Group == MapToolText.GroupReplaceGeometry ? 0 : t.Group == MapToolText.GroupLengthSlope ? 1 : 2;
+
+	/// <summary>The reference query tool opens the nearby-reference wizard at the clicked point.</summary>
+	private void ShowRefQueryAt(Point at)
+	{
+		OpenRefWizard(at);
+		Map.SketchCancel();
 	}
 }

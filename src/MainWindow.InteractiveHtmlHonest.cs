@@ -52,7 +52,7 @@ public partial class MainWindow
             // The first export carries counts and a license; the HTML must show exactly the
             // expected tallies and must not be marked certified, because no engineer is given.
             var (p1ok, p1msg) = Engine3dGateChecks.CheckHonestExport(File.ReadAllText(p1, Encoding.UTF8),
-                (eP, eR, eF), certified: false, tb["noChecks"], tb["signedBy"], tb["notCertified"]);
+                (eP, eR, eF), hasEngineer: false, tb["noChecks"], tb["signedBy"], tb["notCertified"]);
             // The second export has no counts and is unlicensed, so the HTML is checked for the
             // localized no-checks text instead of a tally.
             var p2 = Path.Combine(outDir, $"honest_nochecks_{lang}.html");
@@ -62,7 +62,7 @@ public partial class MainWindow
                     ProjectName = "Braced cut", IsLicensed = false, HudLanguage = lang
                 });
             var (p2ok, p2msg) = Engine3dGateChecks.CheckHonestExport(File.ReadAllText(p2, Encoding.UTF8),
-                null, certified: false, tb["noChecks"], tb["signedBy"], tb["notCertified"]);
+                null, hasEngineer: false, tb["noChecks"], tb["signedBy"], tb["notCertified"]);
             // Every language must pass both exports; one failure clears ok for the whole gate.
             ok &= p1ok && p2ok;
             msgs.Add($"{lang}：{(p1ok ? "" : "✗ ")}{p1msg}｜{(p2ok ? "" : "✗ ")}{p2msg}");

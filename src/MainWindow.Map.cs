@@ -212,7 +212,7 @@ namespace HydroStudio
             if (_elementFieldFilterBox != null && _elementFieldFilterBox.Text.Length > 0)
                 _elementFieldFilterBox.Text = "";
             SelectionBar.Visibility = Visibility.Collapsed;
-            Map.SetHighlight(null);
+            Map.SetHighlight(null, null);
             SyncModelTreeSelection();
             ApplyFilter();
             RefreshElementFormHeader();
@@ -285,7 +285,9 @@ namespace HydroStudio
                 obj["from"] is JsonValue jfrom && jfrom.TryGetValue<string>(out var fromS) &&
                 obj["to"] is JsonValue jto && jto.TryGetValue<string>(out var toS))
             {
-                var ids = NodeIdsByKey(json);
+                // Node id → the index before its point shape, so shapes[Idx + 1] is the node.
+                var ids = NodeIdsByKey(json).GroupBy(kv => kv.Value).ToDictionary(g => g.Key,
+                    g => (Kind: "storm", Idx: shapes.FindIndex(s => s.Key == g.First().Key) - 1));
                 Point? pt(string v)
                 {
                     // Storm nodes use the first point of the shape at Idx + 1; the bounds check
@@ -293,7 +295,7 @@ namespace HydroStudio
                     if (ids.TryGetValue(v, out var pr) && pr.Kind == "storm" && pr.Idx >= 0 && pr.Idx + 1 < shapes.Count &&
                         shapes[pr.Idx + 1].Pts.Count > 0)
                         return shapes[pr.Idx + 1].Pts[0];
-                    var n = _allParams.FirstOrDefault(p => p.Id == v && p.Kind == ParamKind.Element);
+                    var n = _allParams.FirstOrDefault(p => p.Kind == ParamKind.Element && ParamBuilder.ElementId(json, p.Path) == v);
                     return n == null ? (Point?)null
                         : shapes.FirstOrDefault(s => s.Path == n.Path && !s.Closed && s.Pts.Count >= 2) is { } sh
                             ? sh.Pts[0]

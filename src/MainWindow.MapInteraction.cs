@@ -409,4 +409,97 @@ public partial class MainWindow
         if (openWindow) OpenFloodProbeDialog(probe);
         return true;
     }
+    /// <summary>Depth on the left axis and velocity on the right, for one case; arrival as a mark.</summary>
+    private static void PopulateFloodProbeChart(ChartView chart, MapView.FloodProbeResult probe, int caseIndex)
+    {
+        var series = probe.Cases[caseIndex];
+        chart.ClearExtras();
+        chart.Data.Clear();
+        chart.Data.Add(new ChartView.Series(MapToolText.SeriesDepth(series.Name), series.TimeMin, series.DepthM, System.Windows.Media.Color.FromRgb(21, 101, 192), Area: true,
+            PeakLabel: $"hmax {series.MaxDepthM:0.00} m", PeakAt: (series.PeakDepthTimeMin, series.MaxDepthM)));
+        chart.Data.Add(new ChartView.Series(MapToolText.SeriesVelocity(series.Name), series.TimeMin, series.VelocityMps, System.Windows.Media.Color.FromRgb(230, 81, 0), Secondary: true, Dashed: true));
+        // No arrival (NaN) means the water never reached the onset depth: no mark.
+        if (double.IsFinite(series.ArrivalTimeMin))
+            chart.VMarks.Add((series.ArrivalTimeMin, MapToolText.ArrivalMark(series.ArrivalTimeMin), System.Windows.Media.Color.FromRgb(198, 40, 40)));
+        chart.Title = MapToolText.ProbeChartTitle(probe.World.X, probe.World.Y, series.Name);
+        chart.XTitle = MapToolText.ProbeXTitle;
+        chart.YTitle = MapToolText.ProbeYTitle;
+        chart.Y2Title = MapToolText.ProbeY2Title;
+        chart.YFromZero = true;
+        chart.Refresh();
+    }
+
+    /// <summary>One row per case and output step: case, time (min), depth (m), velocity (m/s); a commented header names the point.</summary>
+    internal static string BuildFloodProbeCsv(MapView.FloodProbeResult probe)
+    {
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        var ground = double.IsFinite(probe.GroundElevM) ? probe.GroundElevM.ToString("0.00", inv) + " m" : "—";
+        var sb = new System.Text.StringBuilder();
+        sb.AppendLine(MapToolText.CsvHeaderComment(probe.World.X, probe.World.Y, probe.GridIndex, ground));
+        sb.AppendLine("case,time_min,depth_m,velocity_mps");
+        foreach (var c in probe.Cases)
+        {
+            // Steps are paired by index; a shorter depth or velocity array leaves the cell empty.
+            for (int i = 0; i < c.TimeMin.Length; i++)
+                sb.AppendLine(string.Join(",", ChartView.CsvCell(c.Name), ChartView.Num(c.TimeMin[i]),
+                    i < c.DepthM.Length ? ChartView.Num(c.DepthM[i]) : "", i < c.VelocityMps.Length ? ChartView.Num(c.VelocityMps[i]) : ""));
+        }
+        return sb.ToString();
+    }
+
+    /// <summary>Separate window: location, case picker, KPI cards, the hydrograph and a CSV copy button.</summary>
+    private void OpenFloodProbeDialog(MapView.FloodProbeResult probe)
+    {
+        var win = new Window
+        {
+            Title = MapToolText.ProbeWindowTitle(probe.World.X, probe.World.Y), Owner = this,
+            Width = 900, Height = 620, WindowStartupLocation = WindowStartupLocation.CenterOwner,
+        };
+        var root = new DockPanel { Margin = new Thickness(12) };
+        var top = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
+        top.Children.Add(new TextBlock { Text = MapToolText.ProbeLocation(probe.World.X, probe.World.Y, probe.GridIndex, probe.CellSizeM), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 16, 0) });
+        top.Children.Add(new TextBlock { Text = MapToolText.CaseLabel, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });
+        var cases = new ComboBox { MinWidth = 160, ItemsSource = probe.Cases.Select(c => c.Name).ToList() };
+        top.Children.Add(cases);
+        var copy = new Button { Content = MapToolText.ProbeCopyTimeSeriesCsv, Margin = new Thickness(16, 0, 0, 0), Padding = new Thickness(8, 0, 8, 0) };
+        copy.Click += (_, _) => CopyTextSafe(BuildFloodProbeCsv(probe), MapToolText.ProbeTimeSeriesCopied);
+        top.Children.Add(copy);
+        DockPanel.SetDock(top, Dock.Top);
+        root.Children.Add(top);
+        var kpis = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
+        DockPanel.SetDock(kpis, Dock.Top);
+        root.Children.Add(kpis);
+        var chart = new ChartView();
+        root.Children.Add(chart);
+        win.Content = root;
+
+        void Card(string head, string value, string note)
+        {
+            var card = new StackPanel { Margin = new Thickness(0, 0, 14, 0), MinWidth = 150 };
+            card.Children.Add(new TextBlock { Text = head, Foreground = Theme.Muted });
+            card.Children.Add(new TextBlock { Text = value, FontSize = 18, FontWeight = FontWeights.SemiBold });
+            card.Children.Add(new TextBlock { Text = note, Foreground = Theme.Muted });
+            kpis.Children.Add(card);
+        }
+        void Show(int i)
+        {
+            var c = probe.Cases[i];
+            kpis.Children.Clear();
+            // Thresholds follow the card texts: 30 cm flooding, 1 cm onset, h·v 0.5 and 0.2 m²/s for hazard.
+            Card(MapToolText.KpiGround, double.IsFinite(probe.GroundElevM) ? $"{probe.GroundElevM:0.00} m" : "—",
+                double.IsFinite(probe.GroundElevM) ? MapToolText.KpiMaxWaterLevel(probe.GroundElevM + c.MaxDepthM) : MapToolText.KpiNoTerrain);
+            Card(MapToolText.KpiMaxDepth, $"{c.MaxDepthM:0.000} m",
+                c.MaxDepthM >= 0.30 ? MapToolText.KpiDepthFlood30 : c.MaxDepthM >= 0.01 ? MapToolText.KpiDepthShallow : MapToolText.KpiDepthNone);
+            Card(MapToolText.KpiPeakTime, $"{c.PeakDepthTimeMin:0.0} min",
+                double.IsFinite(c.ArrivalTimeMin) ? MapToolText.KpiArrival(c.ArrivalTimeMin) : MapToolText.KpiNoArrival);
+            Card(MapToolText.KpiMaxVelocity, $"{c.MaxVelocityMps:0.00} m/s", MapToolText.KpiVelocityPeak(c.PeakVelocityTimeMin));
+            Card(MapToolText.KpiDuration, $"{c.DurationMin:0.0} min", MapToolText.KpiOutputSteps(c.TimeMin.Length));
+            Card(MapToolText.KpiHazard, $"{c.MaxHazardHv:0.000} m²/s",
+                c.MaxHazardHv >= 0.5 ? MapToolText.KpiHazardHigh : c.MaxHazardHv >= 0.2 ? MapToolText.KpiHazardCaution : MapToolText.KpiHazardLow);
+            PopulateFloodProbeChart(chart, probe, i);
+        }
+        cases.SelectionChanged += (_, _) => { if (cases.SelectedIndex >= 0) Show(cases.SelectedIndex); };
+        cases.SelectedIndex = Math.Clamp(probe.ActiveCaseIndex, 0, probe.Cases.Count - 1);
+        win.Show();
+    }
 }

@@ -25,9 +25,9 @@ public partial class MainWindow
     {
         var targets = items.ToList();
         foreach (var p in targets) p.Flash = true;
-        // Generation is bumped on every call so that overlapping flashes can be told apart; the
+        // The sequence number is bumped on every call so that overlapping flashes can be told apart; the
         // third field is true when every target reports Flash after it was set.
-        LastFlash = (targets, LastFlash.Generation + 1, targets.All(p => p.Flash));
+        LastFlash = (targets, LastFlash.seq + 1, targets.All(p => p.Flash));
         // Each call owns its own timer, so an earlier timer still clears its own targets after 1.6
         // s, even when a newer flash has set the same items again.
         var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.6) };
@@ -225,6 +225,8 @@ public partial class MainWindow
         // The filter delegate is attached only once; setting it again on every section update
         // would be redundant.
         if (_perspectiveCollectionFilterAttached) return;
+        // The list shows _params through this same view, so it is bound here once as well.
+        ParamList.ItemsSource = _params;
         var view = CollectionViewSource.GetDefaultView(_params);
         if (view == null) return;
         view.Filter = FilterParamItemByPerspective;
@@ -255,7 +257,7 @@ public partial class MainWindow
              p.Path.StartsWith(_temporarilyRevealedPath + ".", StringComparison.Ordinal)))
             return true;
 
-        return ProjectPerspectiveManager.ShouldShowPath(p.Path, includeUserData: true);
+        return ProjectPerspectiveManager.ShouldShowPath(p.Path, includeNonEmptyProtection: true);
     }
     #region M3: Section dropdown (sections come from the file, no hard-coded list)
     private void UpdateSectionChoices()
@@ -267,7 +269,7 @@ public partial class MainWindow
         ProjectPerspectiveManager.RefreshProjectNonEmptyState(_allParams, WorkingJson());
         UpdatePerspectiveCapsuleUI();
         var sections = _allParams
-            .Where(p => ProjectPerspectiveManager.ShouldShowPath(p.Path, includeUserData: true))
+            .Where(p => ProjectPerspectiveManager.ShouldShowPath(p.Path, includeNonEmptyProtection: true))
             .Select(p => p.Path.Split('.')[0]).Where(k => k.Length > 0).Distinct().ToList();
         // The empty key always comes first and stands for "all sections"; known sections follow in
         // SectionOrder, and the rest follow in ordinal order.

@@ -153,6 +153,11 @@ public partial class MainWindow
 
     // ---- file list -------------------------------------------------------------
 
+    /// <summary>Rows shown after the last filter; negative until the filter has run.</summary>
+    private int _filesShownCount = -1;
+    /// <summary>_resultRevision of the export that wrote _lastOutDir; -1 when none is valid.</summary>
+    private long _exportRevision = -1;
+
     private void ApplyFileFilter()
     {
         if (FileList == null || FilesEmpty == null) return;  // chrome not built yet
@@ -351,8 +356,8 @@ public partial class MainWindow
                 on => Chart.RulerMode = on,
                 out _chartRulerToggle,
                 out var chartReadout,
-                wireProfileDragToggle: true,
-                onProfileDragToggled: unlocked => Chart.ProfileDragEnabled = unlocked);
+                includeProfileEditLock: true,
+                onEditLockChanged: unlocked => Chart.ProfileDragEnabled = unlocked);
             Chart.RulerModeChanged += on =>
             {
                 if (_chartRulerToggle is { } t && t.IsChecked != on) t.IsChecked = on;
@@ -378,7 +383,7 @@ public partial class MainWindow
                 // The active element's params are searched first so a shared key such as a width
                 // edits the shown element and not the first one in the project.
                 var scopedTarget = _allParams
-                    .FirstOrDefault(p => p.Kind == ParamNodeKind.Number
+                    .FirstOrDefault(p => p.Kind == ParamKind.Number
                         && p.Path.StartsWith(activePrefix + ".", StringComparison.Ordinal)
                         && (p.Path.EndsWith("." + dim.Key, StringComparison.Ordinal)
                             || p.Path.Contains("." + dim.Key, StringComparison.Ordinal)));
@@ -391,7 +396,7 @@ public partial class MainWindow
             if (!applied)
             {
                 var fallback = _allParams.FirstOrDefault(p =>
-                    p.Kind == ParamNodeKind.Number
+                    p.Kind == ParamKind.Number
                     && p.Path.EndsWith("." + dim.Key, StringComparison.Ordinal));
                 if (fallback is not null)
                 {

@@ -39,7 +39,7 @@ namespace HydroStudio
             }
 
             // —— 管网拓扑与高程诊断 ——
-            foreach (var d in AnalyzeTopologyCore(root).diags)
+            foreach (var d in AnalyzeTopologyCore(root).Items)
             {
                 var code = d.Kind switch
                 {
@@ -273,8 +273,10 @@ namespace HydroStudio
                 // ditch ensures that disconnected groups are searched as well.
                 var color = new int[ditches.Count];
                 var stack = new System.Collections.Generic.List<int>();
+                var finder = new DitchCycleFinder { color = color, stack = stack, adj = adj, dNames = dNames };
+                var sink = new iy { diags = diags };
                 for (int i = 0; i < ditches.Count; i++)
-                    if (color[i] == 0) DitchCycleDfs(i, adj, color, stack, dNames, diags);
+                    if (color[i] == 0) finder.Visit(i, ref sink);
             }
 
             // —— Flood2D 分区：自交与相互重叠 ——
@@ -500,6 +502,56 @@ namespace HydroStudio
             // severity group is not guaranteed to stay the order the checks added them.
             diags.Sort((a, b) => b.IsError.CompareTo(a.IsError));
             return (diags, workload);
+        }
+
+        private static double? ModelNum(JsonNode? n, string k) => ReadNumber(n, k);
+
+        private static string? ModelStr(JsonNode? n, string k) => ReadString(n, k);
+
+        /// <summary>[[x, y], …] 讀成點列；不是數對的項目略過。</summary>
+        private static System.Collections.Generic.List<Point> ReadPts(JsonNode? n)
+        {
+            var pts = new System.Collections.Generic.List<Point>();
+            if (n is JsonArray arr)
+                foreach (var e in arr)
+                    if (TryReadPoint(e, out var pt)) pts.Add(pt);
+            return pts;
+        }
+
+        /// <summary>[minX, minY, maxX, maxY]。</summary>
+        private static double[] BboxOf(System.Collections.Generic.IReadOnlyCollection<Point> pts)
+            => new[] { pts.Min(p => p.X), pts.Min(p => p.Y), pts.Max(p => p.X), pts.Max(p => p.Y) };
+
+        /// <summary>樹中其他位置（非頂層）的 flood2d 段：其分區多邊形自交同樣列為錯誤。</summary>
+        private static void ScanNestedFlood2d(JsonNode? node, string path, System.Collections.Generic.List<PreflightDiagDto> diags)
+        {
+            if (node is JsonObject obj)
+            {
+                foreach (var (key, child) in obj)
+                {
+                    string p = path.Length == 0 ? key : path + "." + key;
+                    if (key == "flood2d" && path.Length > 0 && child?["zones"] is JsonArray zones)
+                    {
+                        for (int i = 0; i < zones.Count; i++)
+                        {
+                            var ring = ReadPts(zones[i]?["polygon"]);
+                            if (ring.Count < 3 || !MapView.SelfIntersects(ring)) continue;
+                            diags.Add(new PreflightDiagDto
+                            {
+                                Code = "BND-POLY-001", Severity = "error", Category = "boundary_crs",
+                                Title = RadarText.ZoneSelfIntersectTitle(ModelStr(zones[i], "name") ?? RadarText.ZoneDefaultName(i + 1)),
+                                Message = RadarText.ZoneSelfIntersectMessage,
+                                ElementPath = $"{p}.zones.{i}.polygon", TargetView = "map", Bbox = BboxOf(ring),
+                            });
+                        }
+                    }
+                    else if (key != "flood2d") ScanNestedFlood2d(child, p, diags);
+                }
+            }
+            else if (node is JsonArray arr)
+            {
+                for (int i = 0; i < arr.Count; i++) ScanNestedFlood2d(arr[i], $"{path}.{i}", diags);
+            }
         }
     }
 }

@@ -466,7 +466,7 @@ public partial class MainWindow
         // one Page/FlowDocument element to two parents.
         if (_detachedWin != null && _detachedPageIdx == pageIdx)
         {
-            DockBackDetachedWindow(showPrimaryAfter: false);
+            DockBackDetachedWindow(showInPrimary: false);
         }
 
         // The page shown as the split secondary is released by turning split view off. A page that
@@ -735,7 +735,7 @@ public partial class MainWindow
         }
         if (IsDetachedWindowOpen)
         {
-            DockBackDetachedWindow(showPrimaryAfter: false);
+            DockBackDetachedWindow(showInPrimary: false);
         }
     }
 }

@@ -8,6 +8,11 @@ namespace HydroStudio;
 
 public partial class MainWindow
 {
+    /// <summary>The project's default CRS as the core last reported it (EPSG:3826 unless detection says otherwise).</summary>
+    private string _crsDefaultCode = "EPSG:3826";
+    /// <summary>Basemaps built so far, by layer name.</summary>
+    private readonly System.Collections.Generic.Dictionary<string, ITileBasemap> _basemaps = new();
+
     /// <summary>
     /// Keeps the map projection matched to the project CRS after load, save, or text-editor sync.
     /// Imported data keeps its source CRS.
@@ -355,6 +360,13 @@ public partial class MainWindow
             ResizeMode = ResizeMode.NoResize,
         };
         var sp = new StackPanel { Margin = new Thickness(16) };
+        TextBox Field(string label, string value)
+        {
+            sp.Children.Add(new TextBlock { Text = label, Margin = new Thickness(0, 6, 0, 2) });
+            var box = new TextBox { Text = value };
+            sp.Children.Add(box);
+            return box;
+        }
         var nameBox = Field(MapToolText.CustomTilesName, cur?.Name ?? MapToolText.CustomTilesDefaultName);
         var urlBox = Field(MapToolText.CustomTilesUrl, cur?.Url ?? "https://");
         var attrBox = Field(MapToolText.CustomTilesAttribution, cur?.Attribution ?? "");
@@ -425,6 +437,30 @@ public partial class MainWindow
         foreach (var f in dlg.FileNames)
         {
             AddOverlay(f);
+        }
+    }
+
+    /// <summary>Loads a local GeoTIFF/DXF/DWG/SHP file as a map overlay and shows it.</summary>
+    private void AddOverlay(string path)
+    {
+        try
+        {
+            var o = LocalOverlay.Load(path);
+            Map.Overlays.Add(o);
+            ClearOverlayButton.IsEnabled = OverlayManagerButton.IsEnabled = true;
+            if (!o.Bounds.IsEmpty)
+            {
+                Map.ZoomTo(o.Bounds);
+            }
+            Map.InvalidateVisual();
+            var what = o.Image != null
+                ? MapToolText.OverlayWhatImage(o.Image.PixelWidth, o.Image.PixelHeight)
+                : MapToolText.OverlayWhatLines(o.Lines.Count, o.Labels.Count);
+            SetStatus(MapToolText.OverlayAdded(o.Name, what, o.Note!, o.Warning!), o.Warning != null ? Theme.Warning : Theme.Success);
+        }
+        catch (System.Exception ex)
+        {
+            SetStatus(MapToolText.OverlayAddFailed(System.IO.Path.GetFileName(path), OsErrorText.Describe(ex)), Theme.Danger);
         }
     }
 

@@ -204,10 +204,11 @@ public partial class MainWindow
             });
             foreach (var tgt in targets)
             {
-                string key = tgt.Key;
+                string key = tgt.Param;
                 // An empty label falls back to the raw key, so every entry still shows some text.
-                string label = tgt.Label.Length > 0 ? tgt.Label : key;
-                double v = tgt.Value;
+                string label = tgt.Reason.Length > 0 ? tgt.Reason : key;
+                // The suggestion arrives as text; one that is not a number cannot be applied.
+                if (!double.TryParse(tgt.Suggested, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v)) continue;
                 var paths = ToolApplyTargets(key);
                 // A result with no matching project path is still listed, but disabled, so the
                 // user can see that it was not applied.

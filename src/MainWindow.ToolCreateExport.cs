@@ -38,6 +38,13 @@ public partial class MainWindow
             : customName.Trim();
         // Only the key set of the SI inputs is used here, to tell whether the tool supplied "p".
         var siMap = CollectCurrentSiInputs(out _, out _);
+        // Typed reads over the inputs (number, optional number, choice, flag) and the outputs.
+        var reader = new ToolOutputReader { siMap = siMap, dto = _toolOutputDto };
+        Func<string, double, double> ero = reader.Num;
+        Func<string, double?> erp = reader.Opt;
+        Func<string, string, string> erq = reader.Text;
+        Func<string, bool> ers = reader.Flag;
+        Func<string, double?> ert = reader.Value;
         JsonNode oldRoot = WorkingJson();
         var ops = new List<JsonObject>();
         // 占位條目的語言 = 當前工程書語言（_toolProjLang），每次建立前明確設定。
@@ -370,7 +377,13 @@ public partial class MainWindow
         var payload = BuildActiveToolExportPayload(out var payloadErr, out _);
         if (payload == null || payloadErr != null) { err = payloadErr ?? ""; return false; }
         var exportToolName = _tool.Name;
-        var exportErr = "";
+        string? exportErr = "";
+        // One core export call in the given content language; a failure leaves its message in exportErr.
+        bool Export(string lang, out JsonObject? output, Dictionary<string, object> payloadJson, string exportToolName)
+        {
+            output = RunToolExport(exportToolName, payloadJson, lang, ref exportErr);
+            return output != null;
+        }
         string currentLang = UiI18n.CurrentLanguage;
         // 元素內容跟隨工程書語言；呈現給使用者的錯誤與未帶過項目跟隨介面語言。
         var exportPayload = payload;

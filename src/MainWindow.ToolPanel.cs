@@ -2,9 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using HydroStudio.Components;
 using HydroStudio.Contracts;
-using HydroStudio.Dialogs;
 using HydroStudio.Services;
 
 namespace HydroStudio;
@@ -14,6 +12,8 @@ public partial class MainWindow
     /// <summary>Walks a token list; tells whether the current token starts a number or a bound.</summary>
     private sealed partial class TokenCursor
     {
+        public int i;
+
         internal bool AtNumber(string[] tokens)
         {
             if (i >= tokens.Length) return false;
@@ -58,7 +58,8 @@ public partial class MainWindow
         /// <summary>
         /// If several values share the key, only the first is used; a missing key gives null.
         /// </summary>
-        internal double? Value(string k) => dto.Values.FirstOrDefault(v => v.Key == k)?.Value;
+        internal double? Value(string k)
+            => double.TryParse(dto.Values.FirstOrDefault(v => v.Key == k)?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null;
     }
 
     /// <summary>One soil layer as the tool inputs describe it.</summary>
@@ -232,7 +233,7 @@ public partial class MainWindow
         internal bool IsOtherName((string, bool) n) => n.Item1 == other;
     }
 
-    private sealed class ParamPathMatch
+    private sealed class ParamPathExactMatch
     {
         public string path = "";
 

@@ -9,7 +9,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 using HydroStudio.Contracts;
-using HydroStudio.Data;
 using HydroStudio.Services;
 
 namespace HydroStudio;
@@ -124,7 +123,7 @@ public partial class MainWindow
 
                 var lab = new TextBlock { Text = v.Label, Margin = new Thickness(4, 5, 12, 5),
                     VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
-                string valueText = v.Text + (string.IsNullOrEmpty(v.Unit) ? "" : " " + v.Unit);
+                string valueText = v.Value + (string.IsNullOrEmpty(v.Unit) ? "" : " " + v.Unit);
                 var val = new TextBlock { Text = valueText,
                     FontFamily = (FontFamily)FindResource("MonoFont"), FontWeight = FontWeights.SemiBold, FontSize = 13.5,
                     Margin = new Thickness(6, 5, 4, 5), VerticalAlignment = VerticalAlignment.Center,
@@ -151,7 +150,7 @@ public partial class MainWindow
         }
 
         foreach (var tb in t.Tables)
-            AddToolCard(tb.Title, ToolGrid(tb.Header.ToArray(), tb.Rows.Select(row => row.ToArray()).ToList(), false));
+            AddToolCard(tb.Title, ToolGrid(tb.Columns.ToArray(), tb.Rows.Select(row => row.ToArray()).ToList(), false));
 
         if (t.Text.Count > 0)
         {
@@ -293,6 +292,25 @@ public partial class MainWindow
         return grid;
     }
 
+    /// <summary>After a run: the modular rebar tools refill their trial bar from the output; the
+    /// wall tool keeps the inputs and default scene for its sketch variants.</summary>
+    private void AfterToolComputeForWall(string inputJson, ToolOutputDto? dto, JsonElement? defaultScene,
+        IReadOnlyDictionary<string, string> siMap)
+    {
+        if (_tool == null) return;
+        if (RebarTrialModules.Resolve(_tool.Name) is { } modSpec)
+        {
+            AfterToolComputeModularRebar(modSpec, inputJson, dto, defaultScene, siMap);
+            return;
+        }
+        if (_tool.Name != "wall") return;
+        _toolLastInputJson = inputJson;
+        _toolDefaultScene = defaultScene?.Clone();
+        if (_wallTrialBar != null)
+            _wallTrialBar.Visibility = dto != null ? Visibility.Visible : Visibility.Collapsed;
+        ApplyToolSketchVariant();
+    }
+
     private void CopyToolText()
     {
         // Nothing is copied after a failed run, because ShowToolError empties _toolPlain.
@@ -307,7 +325,7 @@ public partial class MainWindow
     /// (or a trailing ".{key}"); never substring-matches, so a key like "N"
     /// cannot hit bZ_nominal, bS_nominal….</summary>
     internal List<ParamItem> ToolApplyTargets(string key)
-        => _allParams.Where(p => p.Kind == RefKind.Number
+        => _allParams.Where(p => p.Kind == ParamKind.Number
             && (p.Path == key || p.Path.EndsWith("." + key, StringComparison.Ordinal))).ToList();
 
     // ---------- language-aware helpers ----------

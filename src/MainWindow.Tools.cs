@@ -16,6 +16,14 @@ public partial class MainWindow
 {
     // Engineering Tools page (standalone).
 
+    private readonly Dictionary<string, ToolInputEntry> _toolInputs = new(StringComparer.Ordinal);
+    private readonly List<ColumnDefinition> _toolFormLabelCols = new();
+    private readonly Dictionary<string, TextBlock> _toolGroupHeaders = new(StringComparer.Ordinal);
+    /// <summary>Remembered inputs per tool (field key → SI text).</summary>
+    private readonly Dictionary<string, Dictionary<string, string>> _toolDrafts = new(StringComparer.Ordinal);
+    /// <summary>The last run's plain-text render (empty after a failed run).</summary>
+    private string _toolPlain = "";
+
     private void EnsureToolsLayoutHooks()
     {
         // The handlers below must attach only once. A second call would add the header buttons and

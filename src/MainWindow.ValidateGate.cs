@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
-using HydroStudio.Components;
 using HydroStudio.Contracts;
 using HydroStudio.Services;
 
@@ -10,6 +9,13 @@ namespace HydroStudio;
 
 public partial class MainWindow
 {
+    /// <summary>
+    /// A check path marks the row with the same path and every row below it, so a failing table
+    /// marks its cells; a sibling that only shares a prefix (a.b vs a.bc) does not match.
+    /// </summary>
+    private static bool SignoffPathMatches(string rowPath, string checkPath)
+        => rowPath == checkPath || rowPath.StartsWith(checkPath + ".", StringComparison.Ordinal);
+
     /// <summary>Marks sign-off rows whose paths failed a check.</summary>
     private sealed class SignoffFailureMarker
     {
@@ -68,6 +74,8 @@ public partial class MainWindow
         public ComboBox qcRole = null!;
         public TextBox qcTarget = null!;
         public TextBox qcText = null!;
+        /// <summary>The honeycomb's row-click callback, made once on the first redraw after a resize.</summary>
+        public Action<SignoffRow>? ewt;
 
         internal TextBox AddInput(int col, string label, string value)
         {

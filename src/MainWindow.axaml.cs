@@ -24,6 +24,8 @@ namespace HydroStudio;
 
 public partial class MainWindow : Window
 {
+    private List<(string Lib, int Index, string Note)> _lastLibUpdates = new();
+
     internal static string LibUpdateHint(IReadOnlyCollection<(string, int, string)> updates)
     {
         // With no pending updates the hint is empty, so callers can pass it straight to a tooltip
@@ -141,7 +143,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void OnCustomLibDialog(object sender, RoutedEventArgs e)
     {
-        var dlg = new CustomLibDialog();
+        var dlg = new LibraryManager();
         dlg.owner = this;
         // The dialog needs project text to work on. Without it, a warning is shown and nothing is
         // created, even though the dialog object already exists.
@@ -246,9 +248,9 @@ public partial class MainWindow : Window
 
         dlg.recList = new ListView { SelectionMode = SelectionMode.Single, Margin = new Thickness(0, 0, 8, 0) };
         dlg.rgv = new GridView();
-        dlg.AddRecColumn(CustomLibText.ColCode, "Code", 100);
-        dlg.AddRecColumn(CustomLibText.ColName, "Title", 280);
-        dlg.AddRecColumn(CustomLibText.ColBasis, "Basis", 300);
+        dlg.AddRecordColumn(CustomLibText.ColCode, "Code", 100);
+        dlg.AddRecordColumn(CustomLibText.ColName, "Title", 280);
+        dlg.AddRecordColumn(CustomLibText.ColBasis, "Basis", 300);
         dlg.recList.View = dlg.rgv;
         body.Children.Add(dlg.recList);
 
@@ -291,7 +293,7 @@ public partial class MainWindow : Window
         dlg.mountBusy = false;
 
         // Handlers are wired only after all the controls they touch have been created.
-        AddDialogButton(toolbar, CustomLibText.OpenLibButton, dlg.OnOpenLib, null);
+        AddButton(toolbar, CustomLibText.OpenLibButton, dlg.BtnOpenLib_Click, null);
         toolbar.Children.Add(new TextBlock
         {
             Text = CustomLibText.MountedLabel,
@@ -299,8 +301,8 @@ public partial class MainWindow : Window
             Margin = new Thickness(6, 0, 6, 4)
         });
         toolbar.Children.Add(dlg.mountBox);
-        AddDialogButton(toolbar, CustomLibText.UnmountButton, dlg.OnUnmount, CustomLibText.UnmountTip);
-        AddDialogButton(dlg.updBar, CustomLibText.PreviewUpdateButton, dlg.OnPreviewUpdate, CustomLibText.PreviewUpdateTip);
+        AddButton(toolbar, CustomLibText.UnmountButton, dlg.BtnUnmountLib_Click, CustomLibText.UnmountTip);
+        AddButton(dlg.updBar, CustomLibText.PreviewUpdateButton, dlg.BtnNotifyPreview_Click, CustomLibText.PreviewUpdateTip);
         toolbar.Children.Add(new TextBlock
         {
             Text = CustomLibText.TemplateKindLabel,
@@ -316,12 +318,12 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 8, 4)
         };
         toolbar.Children.Add(dlg.kindBox);
-        AddDialogButton(toolbar, CustomLibText.SaveTemplateButton, dlg.OnSaveTemplate, CustomLibText.SaveTemplateTip);
-        AddDialogButton(toolbar, CustomLibText.ApproveButton, dlg.OnApprove, null);
+        AddButton(toolbar, CustomLibText.SaveTemplateButton, dlg.BtnTemplate_Click, CustomLibText.SaveTemplateTip);
+        AddButton(toolbar, CustomLibText.ApproveButton, dlg.BtnApprove_Click, null);
 
-        dlg.recList.SelectionChanged += dlg.OnRecSelectionChanged;
-        AddDialogButton(rightActions, CustomLibText.PickButton, dlg.OnPick, null);
-        AddDialogButton(pickActions, CustomLibText.CompareButton, dlg.OnCompare, CustomLibText.CompareTip);
+        dlg.recList.SelectionChanged += dlg.RecList_SelectionChanged;
+        AddButton(rightActions, CustomLibText.PickButton, dlg.BtnPick_Click, null);
+        AddButton(pickActions, CustomLibText.CompareButton, dlg.BtnCompare_Click, CustomLibText.CompareTip);
 
         dlg.reasonBox = new TextBox
         {
@@ -329,9 +331,9 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 8, 4),
             ToolTip = CustomLibText.DeviationTip
         };
-        AddDialogButton(pickActions, CustomLibText.RecordDeviationButton, dlg.OnRecordDeviation, null);
+        AddButton(pickActions, CustomLibText.RecordDeviationButton, dlg.BtnDeviation_Click, null);
         pickActions.Children.Add(dlg.reasonBox);
-        AddDialogButton(pickActions, CustomLibText.RemovePickButton, dlg.OnRemovePick, null);
+        AddButton(pickActions, CustomLibText.RemovePickButton, dlg.BtnUnpick_Click, null);
 
         dlg.brandBox = new CheckBox
         {
@@ -348,13 +350,13 @@ public partial class MainWindow : Window
         };
         pickActions.Children.Add(dlg.brandBox);
         pickActions.Children.Add(dlg.equivBox);
-        dlg.brandBox.Click += dlg.OnBrandClick;
-        dlg.equivBox.Click += dlg.OnEquivClick;
+        dlg.brandBox.Click += dlg.BrandBox_Changed;
+        dlg.equivBox.Click += dlg.EquivBox_Changed;
 
         // Loading and the mount-selection handler are attached last, so that filling mountBox
         // during setup happens before its change handler can run.
-        dlg.win.Loaded += dlg.OnLoaded;
-        dlg.mountBox.SelectionChanged += dlg.OnMountSelectionChanged;
+        dlg.win.Loaded += dlg.BtnRefreshStatus_Click;
+        dlg.mountBox.SelectionChanged += dlg.MountBox_SelectionChanged;
         dlg.win.Show();
     }
 

@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using TacticalBimAlignAndClashManager;
+using static HydroStudio.TacticalBimAlignAndClashManager;
 
 namespace HydroStudio;
 

@@ -151,7 +151,7 @@ public partial class MainWindow : Window
                 LocateElement(p.Path);
                 return;
             case "preset":   // 把这一项存成预设
-                SaveAsPreset(p);
+                SaveAsPreset(p, null);
                 return;
             case "rename":   // 改名并批量更新引用
                 var old = RenameOld(p, json);

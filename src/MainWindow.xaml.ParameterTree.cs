@@ -71,7 +71,7 @@ namespace HydroStudio
                             ["op"] = "add",
                             ["path"] = $"{arrayPath}/{index}",
                             ["value"] = NewElementBase(arrayPath, index, existing, fixedFields),
-                        } }), out _, out string error, apply: false))
+                        } }), out _, out string error))
                             baseErr = ProjectErrorText.Localize(error);
                     }
                     // A cached failure is thrown on every call, so the dialog refuses every suffix
@@ -120,9 +120,9 @@ namespace HydroStudio
         {
             string parent = choice.Path.Contains('.') ? choice.Path[..choice.Path.LastIndexOf('.')] : "";
             var want = (choice.Selected?.Requires ?? new List<(string, bool)>())
-                       .Select(r => (path: parent + "." + r.path, integer: r.integer)).ToList();
+                       .Select(r => (path: parent + "." + r.Item1, integer: r.Item2)).ToList();
             foreach (string other in choice.Choices.SelectMany(c => c.Requires)
-                         .Select(r => parent + "." + r.path).Distinct())
+                         .Select(r => parent + "." + r.Item1).Distinct())
             {
                 var p = _allParams.FirstOrDefault(x => x.Path == other);
                 // A path stays required when the current choice also wants it. Without this check,

@@ -1,4 +1,6 @@
 using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
 using System.Text.Json.Nodes;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
@@ -473,6 +475,6 @@ public partial class MainWindow : Window {
     /// <summary>
     /// Static, so the rule pack path and agency are shared across windows for the whole process.
     /// </summary>
-    private static string? _rulePackPath;
+    private static string? _rulePackPath { get => RuleCoach.PackPath; set => RuleCoach.PackPath = value; }
     private static string? _ruleAgency;
 }

@@ -12,7 +12,7 @@ namespace HydroStudio;
 public partial class MainWindow
 {
     /// <summary>依 checks 陣列重算判定統計。</summary>
-    private static (int total, int pass, int fail, int undet) ShotTally(JsonElement root)
+    private static (int Total, int Passed, int Failed, int Undetermined) ShotTally(JsonElement root)
     {
         // 判定數一律取自 core 的 checks 陣列。
         var checks = root.TryGetProperty("checks", out var ck) ? ck : default;

@@ -374,4 +374,7 @@ public sealed partial class MapView : FrameworkElement
     }
 
     static bool IsRegulator(string g) => g is "孔口" or "堰" or "抽水機" or "出流設施";
+
+    static Point[] ReadRingPts(System.Text.Json.JsonElement pts) =>
+        pts.EnumerateArray().Select(p => new Point(p[0].GetDouble(), p[1].GetDouble())).ToArray();
 }

@@ -276,8 +276,8 @@ public sealed partial class MapView : FrameworkElement
     {
         // The negated comparison also returns transparent for NaN. Depths below the first
         // threshold are transparent.
-        if (!(h >= DepthRamp[0].H)) return Colors.Transparent;
-        var c = DepthRamp[0].C;
+        if (!(h >= DepthRamp[0].Depth)) return Colors.Transparent;
+        var c = DepthRamp[0].Col;
         // DepthRamp must be ascending, because the last threshold reached wins. For example, with
         // thresholds 0.1 and 0.3, a depth of 0.5 takes the colour of 0.3.
         foreach (var (th, col) in DepthRamp) if (h >= th) c = col;

@@ -125,7 +125,7 @@ public sealed partial class MapView : FrameworkElement
             var border = new Pen(dark ? CanvasThemePalette.Brush(140, 30, 41, 59) : CanvasThemePalette.Brush(150, 117, 117, 117), 0.6 * tof);
             foreach (var (x0, y0, cls, opacity, _, _) in _slopeCells)
                 if (cls >= 1 && cls <= _slopeClasses.Count)
-                    dc.DrawRectangle(_slopeClasses[cls - 1].fill, border, new Rect(x0 - _ox, y0 - _oy, _slopeCell, _slopeCell));
+                    dc.DrawRectangle(_slopeClasses[cls - 1].Brush, border, new Rect(x0 - _ox, y0 - _oy, _slopeCell, _slopeCell));
             dc.Pop();
         }
         if (ShowContours)

@@ -585,11 +585,12 @@ public sealed partial class MapView : FrameworkElement
         this.InvalidateVisual();
     }
 
-    /// <summary>命中形狀（頂點優先，其次邊，最後內部）。</summary>
-    public EditShape? HitShape(Point s, IEnumerable<EditShape> shapes, bool inside = true)
+    /// <summary>命中形狀（頂點優先，其次邊，最後內部）；fillOnly 只測內部。</summary>
+    public EditShape? HitShape(Point s, IEnumerable<EditShape> shapes, bool inside = true, bool fillOnly = false)
     {
         var list = shapes.ToList();
         EditShape? best = null;
+        if (fillOnly) goto Fill;
         // Vertex hits use a 9 px radius, edge hits 6 px, and the inside test is only the last
         // resort; among containing polygons the smallest area wins so nested shapes stay pickable.
         var bestD = 9.0;
@@ -630,6 +631,7 @@ public sealed partial class MapView : FrameworkElement
         {
             return best;
         }
+        Fill:
         var w = this.ToWorld(s);      // 最後手段：點落在某個閉合多邊形裡面（面積小者優先）
         return list.Where(x => x.Closed && x.Pts.Count >= 3 && Contains(x.Pts, w))
             .OrderBy(x => PolygonArea(x.Pts))
@@ -742,6 +744,23 @@ public sealed partial class MapView : FrameworkElement
         }
 
         return this._links.FirstOrDefault(l => l.Id == id)?.Pts;
+    }
+
+    /// <summary>Map point of an element: the first point shape under its path; null when it has none.</summary>
+    public Point? PointLocation(string arrayPath, string path)
+    {
+        if (this.EditShapes.FirstOrDefault(x => x.IsPoint && x.Pts.Count > 0 && (x.Key == path || x.Key.StartsWith(path + ".", StringComparison.Ordinal))) is { } sh)
+            return sh.Pts[0];
+        return null;
+    }
+
+    /// <summary>Shows a newly drawn polygon element highlighted, labelled with its area.</summary>
+    public void CreateCalloutAt(double area, System.Text.Json.Nodes.JsonNode? json, string text, string arrayPath, System.Text.Json.Nodes.JsonObject element, string elementText)
+    {
+        var ring = (element["polygon"] ?? element["outer"]) is System.Text.Json.Nodes.JsonArray a
+            ? a.OfType<System.Text.Json.Nodes.JsonArray>().Where(p => p.Count >= 2).Select(p => new Point(p[0]!.GetValue<double>(), p[1]!.GetValue<double>())).ToArray()
+            : [];
+        this.SetHighlight(ring.Length >= 3 ? [(ring, false)] : null, string.Create(CultureInfo.InvariantCulture, $"{area:0.#} m² ({area / 10000.0:0.####} ha)"));
     }
 
     /// <summary>網路節點清單。</summary>

@@ -231,9 +231,21 @@ namespace HydroStudio
 
         private sealed class BuildingShape { public StreamGeometry G = null!; public bool InPre, InPost, Post; }
 
-        private sealed class NetLink { public string Id = "", Group = ""; public Point[] Pts = Array.Empty<Point>(); public StreamGeometry G = null!; public bool PostOnly; }
+        private sealed class NetLink
+        {
+            public string Id = "", Group = ""; public Point[] Pts = Array.Empty<Point>(); public StreamGeometry G = null!; public bool PostOnly;
+            public LinkKind Kind => Group switch { "抽水機" => LinkKind.Pump, "孔口" => LinkKind.Orifice, "堰" => LinkKind.Weir, "出流設施" => LinkKind.Outlet, _ => LinkKind.Conduit };
+        }
 
-        private sealed class NetNode { public string Id = "", Group = ""; public Point P; public bool PostOnly; }
+        private sealed class NetNode
+        {
+            public string Id = "", Group = ""; public Point P; public bool PostOnly;
+            public NodeKind Kind => Group == "蓄水池" ? NodeKind.Storage : Group.Contains("出水口") ? NodeKind.Outfall : NodeKind.Junction;
+        }
+
+        private enum LinkKind { Conduit, Pump, Orifice, Weir, Outlet }
+
+        private enum NodeKind { Junction, Storage, Outfall }
 
         private sealed class LinkRes { public double Ratio, DRatio, MaxQ, QFull, SurchMin; }
 
@@ -273,6 +285,8 @@ namespace HydroStudio
         public sealed class EditShape
         {
             public string Key = "", Label = "";
+            /// <summary>The parameter path the shape was built from (its key).</summary>
+            public string Path => Key;
             public bool IsPoint, IsSet, Closed;
             public List<Point> Pts = new();
             /// <summary>
@@ -280,6 +294,8 @@ namespace HydroStudio
             /// a line.
             /// </summary>
             public int MinCount => IsPoint ? 1 : (IsSet || Closed ? 3 : 2);
+            /// <summary>Distance from the shape's first point to p (no points: infinitely far).</summary>
+            public double Dist(Point p) => Pts.Count == 0 ? double.PositiveInfinity : (Pts[0] - p).Length;
         }
 
         internal sealed record FluxLine(string Key, string Name, Point[] Pts, IReadOnlyDictionary<string, string> CaseInfo);

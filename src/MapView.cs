@@ -132,6 +132,17 @@ public sealed partial class MapView : FrameworkElement
 
     private Tool _tool;
 
+    /// <summary>Map tools; the first ten follow the order of the window's tool list (MapToolBox).</summary>
+    public enum Tool
+    {
+        None, Distance, Area, Profile, DrawPoint, DrawLine, DrawPolygon, RefQuery, BoxSelect, FloodProbe,
+        Gate, Pump, Weir,
+        Browse = None, Select = None, Pan = None, Edit = None, MeasureLength = Distance, MeasureArea = Area,
+    }
+
+    /// <summary>Flood colouring, in the order of the window's FloodModeBox.</summary>
+    public enum FloodMode { Max, Frame, Diff, Speed }
+
     private Point? _hoverW;
 
     private SnapTarget _hoverSnap;

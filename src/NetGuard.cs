@@ -168,6 +168,20 @@ public static class NetGuard
             : (false, false, NetGuardText.PublicDataHttpStatus((int)resp.StatusCode), "");
     }
 
+    /// <summary>
+    /// Master gate for a public map or data request: passes the request on when the public-data
+    /// channel is open, else throws like a blocked send.
+    /// </summary>
+    public static HttpRequestMessage AllowPublic(HttpRequestMessage request)
+    {
+        if (!TryEnterChannelGate(OutboundChannelKind.PublicHydroGeoDataQuery, out var blockedMessage))
+        {
+            request.Dispose();
+            throw new HttpRequestException(blockedMessage);
+        }
+        return request;
+    }
+
     internal static void ResetCounters()
     {
         Interlocked.Exchange(ref _outboundAttempts, 0);
@@ -325,3 +339,6 @@ public static class NetGuard
         }
     };
 }
+
+/// <summary>Body of the timestamp-witness request: only the report hash is sent.</summary>
+internal sealed record THashRequest<T>([property: System.Text.Json.Serialization.JsonPropertyName("sha256")] T Sha256);

@@ -8,15 +8,6 @@ namespace HydroStudio;
 /// </summary>
 internal static partial class ParamBuilder
 {
-    private static readonly Dictionary<string, (string, string, string)> GroupNames = new()
-    {
-        ["section_definition"] = ("断面定義", "断面定义", "断面定義"),
-        ["swc"] = ("鋼製固定壁シミュレーション用パラメータ", "钢制固定壁模拟用参数", "鋼製固定壁シミュレーション用パラメータ"),
-    };
-    private static readonly Dictionary<string, (string, string, string)> PathLabels = new()
-    {
-        ["swc.recurrence_yr"] = ("鋼製工用", "钢制工", "鋼製工"),
-    };
     /// <param name="leaves">中繼資料葉子陣列。</param>
     /// <param name="fileJson">目前檔案內容，用來判斷元素數量與補上目錄沒有的列。</param>
     /// <param name="rows">檔頭列（路徑 → 名稱、單位、目前值），用來標出目錄群組、顯示值。</param>
@@ -29,12 +20,12 @@ internal static partial class ParamBuilder
         var paths = new HashSet<string>(leafList.Select(l => l.GetProperty("path").GetString() ?? ""));
         // 表格清單與點位清單需知道哪些路徑是表格或點位，以判斷是否要壓平
         var tableListParents = new HashSet<string>(leafList
-            .Where(l => Kind(l) == "list" && Er(l) == "table")
+            .Where(l => GetKind(l) == "list" && GetElement(l) == "table")
             .Select(l => l.GetProperty("path").GetString()!));
         var pointListParents = new HashSet<string>(leafList
-            .Where(l => Kind(l) == "list" && Er(l) == "points")
+            .Where(l => GetKind(l) == "list" && GetElement(l) == "points")
             .Select(l => l.GetProperty("path").GetString()!));
-        var mapPaths = new HashSet<string>(leafList.Where(l => Kind(l) == "map")
+        var mapPaths = new HashSet<string>(leafList.Where(l => GetKind(l) == "map")
             .Select(l => l.GetProperty("path").GetString()!));
         foreach (var leaf in leafList)
         {
@@ -71,7 +62,7 @@ internal static partial class ParamBuilder
                 ? row.Raw.GetDouble() : null;
             string virtParent = path.Contains('.') ? path[..path.LastIndexOf('.')] : "";
             ParamItem item;
-            switch (Kind(leaf))
+            switch (GetKind(leaf))
             {
                 case "number":
                 {
@@ -204,20 +195,20 @@ internal static partial class ParamBuilder
                     int count = v.ValueKind == JsonValueKind.Number ? v.GetInt32() : 0;
                     // 這裡只取群組名
                     var groupProbe = Locate($"{path}.0.x", fileJson,
-                        Er(leaf) == "table" ? new HashSet<string>(tableListParents) { path } : tableListParents);
+                        GetElement(leaf) == "table" ? new HashSet<string>(tableListParents) { path } : tableListParents);
                     var listGroup = groupProbe.Item1;
                     // 非表格清單沿用本身的群組
-                    if (Er(leaf) != "table") listGroup = group;
+                    if (GetElement(leaf) != "table") listGroup = group;
                     item = new ParamItem
                     {
-                        Path = path, Kind = ParamKind.List, ArrayPath = path, ElementKind = Er(leaf),
+                        Path = path, Kind = ParamKind.List, ArrayPath = path, ElementKind = GetElement(leaf),
                         ElementNameTri = ElementNameTri(path), Count = count, InFile = inFile, ElementIndex = -1, IsHeader = true,
                     };
                     group = listGroup;
                     name = ParamPanelText.CountedList(ElementNameTri(path), count);
                     // Only table lists get one header row per element, and these rows are added to
                     // the list before the list's own row.
-                    if (Er(leaf) == "table")
+                    if (GetElement(leaf) == "table")
                     for (int i = 0; i < count; i++)
                     {
                         var (elGroup, elName, _, _) = Locate($"{path}.{i}.x", fileJson,
@@ -244,11 +235,11 @@ internal static partial class ParamBuilder
                     int count = v.ValueKind == JsonValueKind.Number ? v.GetInt32() : 0;
                     item = new ParamItem
                     {
-                        Path = path, Kind = ParamKind.Map, ArrayPath = path, ElementKind = Er(leaf),
+                        Path = path, Kind = ParamKind.Map, ArrayPath = path, ElementKind = GetElement(leaf),
                         ElementNameTri = ElementNameTri(path), Count = count, InFile = inFile, ElementIndex = -1, IsHeader = true,
                     };
                     name = ParamPanelText.CountedList(ElementNameTri(path), count);
-                    if (Er(leaf) == "table")
+                    if (GetElement(leaf) == "table")
                     {
                         // 具名表項：以實際的鍵建立每一列
                         var jo = NodeAtJson(fileJson, path) as JsonObject;
@@ -275,7 +266,7 @@ internal static partial class ParamBuilder
                 }
                 case "line":
                 {
-                    bool names = Er(leaf) == "names";
+                    bool names = GetElement(leaf) == "names";
                     string line = v.ValueKind == JsonValueKind.String ? v.GetString() ?? ""
                                 : v.ValueKind == JsonValueKind.Array ? string.Join("、", v.EnumerateArray().Select(x => x.GetString() ?? ""))
                                 : "";
@@ -332,10 +323,10 @@ internal static partial class ParamBuilder
         // Clearing the build path after the loop keeps later catalog lookups from being recorded
         // against the last leaf.
         ParamLabelCatalog.SetBuildPath(null);
-        // Rows come out ordered by Bst, then group name, then element index, then each element's
+        // Rows come out ordered by GetOrderIndex, then group name, then element index, then each element's
         // header before its members; the original build position is the final key, so rows tying
         // on everything else keep the order they were added in.
-        return list.Select((p, i) => (p, i)).OrderBy(x => Bst(x.p)).ThenBy(x => x.p.Group, StringComparer.Ordinal)
+        return list.Select((p, i) => (p, i)).OrderBy(x => GetOrderIndex(x.p)).ThenBy(x => x.p.Group, StringComparer.Ordinal)
             .ThenBy(x => x.p.ElementIndex).ThenBy(x => x.p.IsHeader ? 0 : 1).ThenBy(x => x.i).Select(x => x.p).ToList();
     }
 }

@@ -58,6 +58,8 @@ internal static partial class ParamBuilder {
         ["solar"] = ("太阳能电池组", "Solar module group", "सौर मॉड्यूल समूह"),
         ["wta_bins"] = ("原水料仓", "Raw water bins", "कच्चे जल साइलो"),
         ["wtp_units"] = ("水处理单元", "Treatment trains", "उपचार रेलगाड़ियाँ"),
+        ["section_definition"] = ("断面定義", "断面定义", "断面定義"),
+        ["swc"] = ("鋼製固定壁シミュレーション用パラメータ", "钢制固定壁模拟用参数", "鋼製固定壁シミュレーション用パラメータ"),
         ["compressed_air_net"] = ("压缩空气管网", "Compressed-air network", "संपीड़ित वायु नेटवर्क"),
         ["stm_cone"] = ("料锥", "Cone", "शंकु"),
         ["kiln_tube"] = ("转筒窑", "Kiln tube", "ट्यूब भट्ठा"),
@@ -224,7 +226,9 @@ internal static partial class ParamBuilder {
         ["elevation_profiles.streambed"] = ("创建床面标高-3D-2D", "Streambed elevation", "निकई तल ऊँचाई"),
         ["elevation_profiles.swe_upstream_end"] = ("SWE上游端面", "Upstream face", "अपस्ट्रीम फ़ेस"),
         ["elevation_profiles.swe_downstream_end"] = ("SWE下游端面", "Downstream face", "डाउनस्ट्रीम फ़ेस"),
-        ["structure_groups.Structures"] = ("结构物组", "Structure groups", "")  };
+        ["structure_groups.Structures"] = ("结构物组", "Structure groups", ""),
+        ["swc.recurrence_yr"] = ("鋼製工用", "钢制工", "鋼製工"),
+    };
 
     /// <summary>
     /// Builds a label for each segment and joins them with " · ". The parent argument seeds the

@@ -863,6 +863,19 @@ namespace HydroStudio
             return null;
         }
 
+        private static T? FindDescendant<T>(DependencyObject root) where T : DependencyObject
+        {
+            int count = System.Windows.Media.VisualTreeHelper.GetChildrenCount(root);
+            for (int i = 0; i < count; i++)
+            {
+                var child = System.Windows.Media.VisualTreeHelper.GetChild(root, i);
+                if (child is T hit) return hit;
+                var deeper = FindDescendant<T>(child);
+                if (deeper != null) return deeper;
+            }
+            return null;
+        }
+
         private static readonly System.Windows.DependencyProperty
             QuestionBadgeProperty = System.Windows.DependencyProperty.RegisterAttached(
                 "QuestionBadge", typeof(System.Windows.Controls.Button), typeof(ParamGeometryTooltipCard),

@@ -19,7 +19,7 @@ public sealed class ParamItem : INotifyPropertyChanged {
             // Label is reassigned the catalog is consulted again. The same pattern backs the other
             // *Tri properties.
             if (_labelTri is { } t && t.Zh == Label) return t;
-            return _labelTri = ParamLabelCatalog.ByZh(Label, "label:" + Path);
+            return (_labelTri = ParamLabelCatalog.ByZh(Label, "label:" + Path)).Value;
         }
         set { _labelTri = value; Label = value.Zh ?? ""; }
     }
@@ -29,7 +29,7 @@ public sealed class ParamItem : INotifyPropertyChanged {
     public ParamText ShortLabelTri {
         get {
             if (_shortTri is { } t && t.Zh == ShortLabel) return t;
-            return _shortTri = ParamLabelCatalog.ByZh(ShortLabel, "label:" + Path);
+            return (_shortTri = ParamLabelCatalog.ByZh(ShortLabel, "label:" + Path)).Value;
         }
         set { _shortTri = value; ShortLabel = value.Zh ?? ""; }
     }
@@ -50,7 +50,7 @@ public sealed class ParamItem : INotifyPropertyChanged {
     public ParamText DefaultTri {
         get {
             if (_defaultTri is { } t && t.Zh == DefaultText) return t;
-            return _defaultTri = ParamLabelCatalog.ValueOf(DefaultText, "value:" + Path);
+            return (_defaultTri = ParamLabelCatalog.ValueOf(DefaultText, "value:" + Path)).Value;
         }
         set { _defaultTri = value; DefaultText = value.Zh ?? ""; }
     }
@@ -228,7 +228,7 @@ public sealed class ParamItem : INotifyPropertyChanged {
     public ParamText CurrentTri {
         get {
             if (_currentTri is { } t && t.Zh == CurrentText) return t;
-            return _currentTri = ParamLabelCatalog.ValueOf(CurrentText, "value:" + Path);
+            return (_currentTri = ParamLabelCatalog.ValueOf(CurrentText, "value:" + Path)).Value;
         }
         set { _currentTri = value; CurrentText = value.Zh ?? ""; }
     }
@@ -297,14 +297,14 @@ public sealed class ParamItem : INotifyPropertyChanged {
     public bool MapEntry { get; init; }
     public bool CanCopy => !MapEntry;
     public bool CanLocate { get; set; }
-    public bool CanRename { get; init; }
+    public bool CanRename { get; set; }
     // ── Action ───────────────────────────────────────────
     public string ActionText { get; init; } = "";
     private ParamText? _actionTri;
     public ParamText ActionTextTri {
         get {
             if (_actionTri is { } t && t.Zh == ActionText) return t;
-            return _actionTri = ParamLabelCatalog.ValueOf(ActionText, "action:" + Path);
+            return (_actionTri = ParamLabelCatalog.ValueOf(ActionText, "action:" + Path)).Value;
         }
         init { _actionTri = value; ActionText = value.Zh ?? ""; }
     }
@@ -329,7 +329,7 @@ public sealed class ParamItem : INotifyPropertyChanged {
     public ParamText ElementNameTri {
         get {
             if (_elemTri is { } t && t.Zh == ElementName) return t;
-            return _elemTri = ParamLabelCatalog.ByZh(ElementName, "element:" + Path);
+            return (_elemTri = ParamLabelCatalog.ByZh(ElementName, "element:" + Path)).Value;
         }
         init { _elemTri = value; ElementName = value.Zh ?? ""; }
     }
@@ -935,10 +935,10 @@ public sealed class ParamItem : INotifyPropertyChanged {
     }
     private bool _showSlider;
 
-    internal void NotifyLocalizationOrUnitChanged(bool clearCleanDraft) {
+    internal void NotifyLocalizationOrUnitChanged(bool renderNow = false) {
         // Only a draft without an error is dropped, so the number is reformatted in the new unit
         // while invalid input stays for the user to fix.
-        if (clearCleanDraft && _inputError.Length == 0) _numberDraft = null;
+        if (renderNow && _inputError.Length == 0) _numberDraft = null;
         Notify(nameof(DisplayUnit)); Notify(nameof(UnitHint)); Notify(nameof(HasUnitHint)); Notify(nameof(HasUnit));
         Notify(nameof(UnitPadding)); Notify(nameof(PlaceholderMargin)); Notify(nameof(ValueText)); Notify(nameof(Placeholder));
         Notify(nameof(ShownLabel)); Notify(nameof(DisplayLabel)); Notify(nameof(LabelNoUnit));

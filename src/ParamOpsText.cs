@@ -245,6 +245,7 @@ internal static class ParamOpsText
     /// SoilName.
     /// </summary>
     public static string SwccToggleTip => P("展開／收合 12 種標準 USDA 土壤質地「含水量 θ(ψ) 與相對透水度 kr(ψ)」雙軸曲線即時小圖", "Show / hide the live dual-axis chart of water content θ(ψ) and relative permeability kr(ψ) for the 12 standard USDA soil textures", "USDA 標準土性 12 種の「体積含水率 θ(ψ)・比透水係数 kr(ψ)」2 軸曲線の小グラフを表示／非表示");
+    public static string SlopeFilterExpandTip => P("展開過濾設定", "Expand the filter settings", "除外設定を展開");
     public static string SlopeFilterCollapseTip => P("收合／展開過濾設定", "Collapse or expand the filter settings", "除外設定の折りたたみ／展開");
     public static string SlopeFilterTitle => P("🛡️ 淺層薄皮破壞過濾（即時剖面過濾帶）", "🛡️ Shallow skin-failure filter (live section band)", "🛡️ 表層すべり除外フィルタ（断面にリアルタイム表示）");
     public static string MinDepthLabel => P("最小滑動深度 Dmin", "Min. depth Dmin", "最小すべり深 Dmin");

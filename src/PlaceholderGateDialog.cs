@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
-using HydroStudio.Models;
 
 namespace HydroStudio
 {

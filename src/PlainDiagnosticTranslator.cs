@@ -267,15 +267,15 @@ namespace HydroStudio
             // The index goes into Code so that two failed rows with the same Code still get
             // different card codes.
             return new PlainDiagnosticCard(
-                Code: $"chk-{index}-{row.Code}",
+                Id: $"chk-{index}-{row.Code}",
                 Severity: "NG",
                 LocationAndMember: SanitizeNoJargon(locationLabel),
                 PhysicalReasonPlain: SanitizeNoJargon(physicalReasonPlain),
                 SuggestedAction: SanitizeNoJargon(suggestedAction),
                 RuleCoachNotes: ruleNotes,
-                AffectedPaths: row.Paths ?? Array.Empty<string>(),
+                TargetPaths: row.Paths ?? Array.Empty<string>(),
                 SourceCheckRow: row,
-                VerificationTarget: row.Target,
+                CanvasTarget: row.Target,
                 WorldFocusPoint: focusPt,
                 SourceRawIssue: null,
                 SourceCoach: precomputedCoach,
@@ -353,15 +353,15 @@ namespace HydroStudio
                             ?? new List<string>();
 
             return new PlainDiagnosticCard(
-                Code: "raw-issue-0",
+                Id: "raw-issue-0",
                 Severity: "ERROR",
                 LocationAndMember: loc,
                 PhysicalReasonPlain: SanitizeNoJargon(reason),
                 SuggestedAction: SanitizeNoJargon(action),
                 RuleCoachNotes: ruleNotes,
-                AffectedPaths: paths,
+                TargetPaths: paths,
                 SourceCheckRow: null,
-                VerificationTarget: targetField,
+                CanvasTarget: targetField,
                 WorldFocusPoint: null,
                 SourceRawIssue: rawMessage,
                 SourceCoach: precomputedCoach,

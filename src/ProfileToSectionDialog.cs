@@ -10,7 +10,7 @@ namespace HydroStudio;
 /// Turns a terrain profile (distance _d, elevation _z, index-paired) into cross-section points for
 /// a chosen target; Target and Points are meaningful only after DialogResult is true.
 /// </summary>
-internal sealed class ProfileToSectionDialog : Window
+internal sealed partial class ProfileToSectionDialog : Window
 {
     private readonly double[] _d; private readonly double[] _z;
     private readonly List<ParamItem> _targets;

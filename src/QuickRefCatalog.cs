@@ -898,4 +898,60 @@ namespace HydroStudio
             return Resolve(path, unit, isInteger) != null;
         }
     }
+
+    /// <summary>
+    /// One typical-value list: its key, trilingual title and source, whether it is a soil preset
+    /// (options then carry the whole soil group), and its options.
+    /// </summary>
+    internal sealed class QuickRefCategory
+    {
+        public QuickRefCategory(string key, string titleZh, string titleEn, string titleJa,
+            string sourceZh, string sourceEn, string sourceJa, bool isSoilPreset, IReadOnlyList<QuickRefOption> options)
+        {
+            Key = key;
+            TitleZh = titleZh; TitleEn = titleEn; TitleJa = titleJa;
+            SourceZh = sourceZh; SourceEn = sourceEn; SourceJa = sourceJa;
+            IsSoilPreset = isSoilPreset;
+            Options = options;
+        }
+
+        public string Key { get; }
+        public string TitleZh { get; }
+        public string TitleEn { get; }
+        public string TitleJa { get; }
+        public string SourceZh { get; }
+        public string SourceEn { get; }
+        public string SourceJa { get; }
+        public bool IsSoilPreset { get; }
+        public IReadOnlyList<QuickRefOption> Options { get; }
+        public string Title => UiI18n.Pick(TitleZh, TitleEn, TitleJa);
+        public string SourceCitation => UiI18n.Pick(SourceZh, SourceEn, SourceJa);
+    }
+
+    /// <summary>
+    /// One typical value with its trilingual label and note. Soil options also carry every soil
+    /// property (gamma, gamma_sat, c, phi) for a group apply.
+    /// </summary>
+    internal sealed class QuickRefOption
+    {
+        public QuickRefOption(string labelZh, string labelEn, string labelJa, double value,
+            string noteZh, string noteEn, string noteJa, IReadOnlyDictionary<string, double>? soilGroup = null)
+        {
+            LabelZh = labelZh; LabelEn = labelEn; LabelJa = labelJa;
+            Value = value;
+            NoteZh = noteZh; NoteEn = noteEn; NoteJa = noteJa;
+            SoilGroup = soilGroup;
+        }
+
+        public string LabelZh { get; }
+        public string LabelEn { get; }
+        public string LabelJa { get; }
+        public double Value { get; }
+        public string NoteZh { get; }
+        public string NoteEn { get; }
+        public string NoteJa { get; }
+        public IReadOnlyDictionary<string, double>? SoilGroup { get; }
+        public string Label => UiI18n.Pick(LabelZh, LabelEn, LabelJa);
+        public string Note => UiI18n.Pick(NoteZh, NoteEn, NoteJa);
+    }
 }

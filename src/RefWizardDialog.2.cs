@@ -144,8 +144,8 @@ sealed partial class RefWizardDialog : Window
         var paths = new List<string>();
         var done = new List<string>();
         // paths follows ops one for one, so every written or unset path is recorded in the plan.
-        void Put(string path, JsonNode value) { ops.Add(new JsonObject { ["path"] = path, ["value"] = value }); paths.Add(path); }
-        void Unset(string path) { ops.Add(new JsonObject { ["path"] = path, ["unset"] = true }); paths.Add(path); }
+        void Put(string path, JsonNode value) { ops.Add(new JsonObject { ["op"] = "set", ["path"] = path, ["value"] = value }); paths.Add(path); }
+        void Unset(string path) { ops.Add(new JsonObject { ["op"] = "unset", ["path"] = path }); paths.Add(path); }
 
         // (a) 雨水下水道 — one near-station entry per checked destination.
         var dests = HornerTargets.Where(t => t.Box.IsChecked == true).ToList();
@@ -255,11 +255,11 @@ sealed partial class RefWizardDialog : Window
     }
 
     // A land-use candidate with the four CNs (groups A–D) of its SCS class and an optional annex-4 value.
-    static LegacyCandidateUi Cand(string code, T3 name, int scs, bool rec, T3 rat, double? annex4 = null)
+    static LegacyCandidateUi Cand(string code, T3 name, int scs, bool rec, T3 rat, double? CnOverride = null)
     {
         // The four CNs come from the SCS class row, in order A, B, C, D. scs must be a valid index
         // into ScsAbcdTable.
         var b = ScsAbcdTable[scs];
-        return new LegacyCandidateUi(code, name, scs, b[0], b[1], b[2], b[3], annex4, rec, rat);
+        return new LegacyCandidateUi(code, name, scs, b[0], b[1], b[2], b[3], CnOverride, rec, rat);
     }
 }

@@ -54,6 +54,36 @@ internal sealed class ReferralBoardPanel : Border
     // 語系切換重繪時狀態可重播；保存最後狀態工廠。
     private Func<string>? _statusFactory;
 
+    /// <summary>
+    /// statusJson gives the core's aggregate licence status, serverBase the licence server's base
+    /// address and typedKey the key typed in the licence dialog (used when none is stored).
+    /// </summary>
+    internal ReferralBoardPanel(Func<string> statusJson, Func<string> serverBase, Func<string> typedKey)
+    {
+        _statusJson = statusJson;
+        _serverBase = serverBase;
+        _typedKey = typedKey;
+        Padding = new Thickness(10);
+        Margin = new Thickness(0, 8, 0, 0);
+        BorderThickness = new Thickness(1);
+        SetResourceReference(BorderBrushProperty, "Line");
+        _title = new TextBlock { FontWeight = FontWeights.SemiBold };
+        _note = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
+        _viewBtn = new Button { Margin = new Thickness(0, 6, 0, 0), HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(10, 2, 10, 2) };
+        _viewBtn.Click += async (_, _) => await LoadAsync();
+        _status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
+        _board = new StackPanel();
+        var root = new StackPanel();
+        root.Children.Add(_title);
+        root.Children.Add(_note);
+        root.Children.Add(_viewBtn);
+        root.Children.Add(_status);
+        root.Children.Add(_board);
+        Child = root;
+        Rerender();
+        RefreshVisibility();
+    }
+
     /// <summary>測試：注入 aggregate status JSON（供 `Evaluate`）。</summary>
     internal Func<string>? StatusJsonOverride { get; set; }
     /// <summary>測試：注入伺服器位址。</summary>

@@ -164,7 +164,7 @@ internal sealed class ReportDocumentPaginator : DocumentPaginator
                     size.Width,
                     size.Height,
                     ReportViewText.TrialWatermark,
-                    repeatMultipleStrands: true);
+                    isPrintPage: true);
             }
 
             container.Children.Add(wmVisual);

@@ -17,6 +17,13 @@ internal sealed class ReportChapterSection
     public List<ReportSubSection> Subsections { get; } = [];
 }
 
+internal sealed class ReportSubSection
+{
+    public string Id { get; init; } = "";
+    public string Title { get; init; } = "";
+    public List<string> Lines { get; } = [];
+}
+
 internal sealed class ReportDocumentStructure
 {
     public List<string> PreambleLines { get; } = [];

@@ -232,6 +232,77 @@ namespace HydroStudio
             return advice;
         }
 
+        // ── 調參教練視窗（MainWindow.OnRuleCoach）：規則取自目前載入之法則庫 ──
+
+        /// <summary>目前載入之法則庫路徑（MainWindow._rulePackPath 即此值）；null＝法定原版。</summary>
+        internal static string? PackPath { get; set; }
+
+        /// <summary>A pack that is not set or cannot be read gives null, so the coach shows no rules.</summary>
+        static RulePack? ActivePack()
+        {
+            try { return string.IsNullOrWhiteSpace(PackPath) ? null : RulePack.Load(PackPath); }
+            catch { return null; }
+        }
+
+        /// <summary>依參數與目前工具配對法則庫規則；機關由工程位置推斷，backend 為法則庫名稱。</summary>
+        public static (List<CoachAdvice> rules, (string agency, string backend) what) RulesForContext(
+            IEnumerable<(string path, string name, double value)> numbers, string location, string? tool)
+        {
+            var pack = ActivePack();
+            if (pack == null) return (new(), ("", ""));
+            var agency = DetectAgency(pack, location);
+            var rules = Advise(pack, Array.Empty<CheckRow>(), numbers, agency);
+            // A rule whose code pattern or keyword names the current tool is listed too.
+            if (!string.IsNullOrEmpty(tool))
+                rules.InsertRange(0, Listing(new RulePack { Rules = pack.Rules.Where(r => r.Codes.Any(p => CodeMatches(p, tool)) || Hit(r.Match, tool)).ToList() },
+                    a => AgencyApplies(a, agency)));
+            return (rules, (agency ?? "", pack.Name));
+        }
+
+        /// <summary>工程位置中第一個「○○市／○○縣」；找不到回空字串。</summary>
+        public static string CityFrom(string location) => Regex.Match(Norm(location ?? ""), @"\p{IsCJKUnifiedIdeographs}{2}[市縣]").Value;
+
+        /// <summary>列出某機關之規則（含通案）；agency 為 null＝不篩機關，但限於專案所在城市（有城市時）。</summary>
+        public static List<CoachAdvice> ForAgency(string? agency, string city)
+        {
+            var pack = ActivePack();
+            return pack == null ? new()
+                : Listing(pack, a => agency != null ? AgencyApplies(a, agency) : string.IsNullOrEmpty(city) || AgencyApplies(a, city));
+        }
+
+        /// <summary>
+        /// Text typed into the agency box that looks like a check code (e.g. "swc.wall.sliding",
+        /// "GEOM-WALL-001", "swc.wall.*", "§5.3") rather than an agency name; returns the code, or null.
+        /// </summary>
+        public static string? AmbiguousCodeCandidate(string? text)
+        {
+            var t = (text ?? "").Trim();
+            return Regex.IsMatch(t, @"^(?:§.+|[A-Za-z0-9_*]+(?:[.\-][A-Za-z0-9_*]+)+)$") ? t : null;
+        }
+
+        /// <summary>法則庫條目逐則列出（不需驗核結果）；applies 決定機關清單是否適用。</summary>
+        static List<CoachAdvice> Listing(RulePack pack, Func<IReadOnlyCollection<string>, bool> applies)
+        {
+            static string Sel(List<string> codes, List<string> cats, List<string> match) => string.Join("、", codes.Concat(cats).Concat(match));
+            var list = new List<CoachAdvice>();
+            foreach (var r in pack.Rules.Where(r => applies(r.Agencies)))
+                list.Add(new CoachAdvice("rule", AgencyTag(r.Agencies) + (string.IsNullOrWhiteSpace(r.Title) ? Sel(r.Codes, r.Categories, r.Match) : r.Title),
+                    Sel(r.Codes, r.Categories, r.Match),
+                    string.Join("\n", r.Steps.Select((s, i) => RuleCoachText.StepLine(i + 1, s.Label, s.Step, s.Note))
+                        .Concat(r.Forbidden.Select(f => RuleCoachText.ForbiddenLine(f.Label, f.Reason))))));
+            foreach (var b in pack.Bands.Where(b => applies(b.Agencies)))
+                list.Add(new CoachAdvice("band", AgencyTag(b.Agencies) + Sel(b.Codes, b.Categories, b.Match),
+                    b.Op == "ge" ? RuleCoachText.DirLowerBound : RuleCoachText.DirUpperBound,
+                    RuleCoachText.BandLimits(b.Signoff, b.Op == "ge" ? b.Upper : b.Lower)));
+            foreach (var g in pack.Ranges.Where(g => applies(g.Agencies)))
+                list.Add(new CoachAdvice("range", AgencyTag(g.Agencies) + g.PathSuffix, g.PathContains,
+                    RuleCoachText.RangeLimits(g.Min?.ToString("0.####") ?? "−∞", g.Max?.ToString("0.####") ?? "∞", g.Message)));
+            foreach (var m in pack.Memos.Where(m => !string.IsNullOrWhiteSpace(m.Text)
+                                                     && applies(string.IsNullOrWhiteSpace(m.Agency) ? Array.Empty<string>() : new[] { m.Agency! })))
+                list.Add(new CoachAdvice("memo", string.IsNullOrWhiteSpace(m.Agency) ? RuleCoachText.MemoGeneral : m.Agency!, "", m.Text));
+            return list;
+        }
+
         /// <summary>逐條審查清單目錄。
         /// 每款一列、欄以 TAB 分隔：條文代號、分類、要求方向、項次數（含不合格數）、項目。</summary>
         public static string CodeCatalog(IEnumerable<CheckRow> checks)

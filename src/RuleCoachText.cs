@@ -211,5 +211,20 @@ internal static class RuleCoachText
     public static string CodeListButton => P("目前檢核代號一覽", "Current check codes", "現在のチェックコード一覧");
     public static string CodeListTitle => P("目前檢核代號一覽（撰寫法則庫用）", "Current Check Codes (for writing rule packs)", "現在のチェックコード一覧（ルールパック作成用）");
     public static string NoChecksYet => P("尚無檢核列：請先執行計算。", "No check rows yet: run a calculation first.", "照査行がまだありません：先に計算を実行してください。");
+    // ── 調參教練視窗（OnRuleCoach）之清單標頭 ──
+
+    public static string NoRules => P("目前參數與工具無相符之法則庫規則（或尚未載入法則庫）。", "No rule-pack rules match the current parameters and tool (or no rule pack is loaded).", "現在のパラメータとツールに該当するルールパックのルールはありません（またはルールパックが未読み込みです）。");
+    public static string HitHeader(string agency, string backend, int count)
+        => P($"法則庫「{backend}」；審查機關：{(agency.Length > 0 ? agency : "未指定")}；相符 {count} 則。",
+             $"Rule pack \"{backend}\"; review agency: {(agency.Length > 0 ? agency : "not selected")}; {count} match(es).",
+             $"ルールパック「{backend}」；審査機関：{(agency.Length > 0 ? agency : "未指定")}；該当 {count} 件。");
+    public static string AllAgencies => P("全部機關", "All agencies", "全機関");
+    public static string NoAgencyRules(string label) => P($"法則庫中無「{label}」之規則（或尚未載入法則庫）。", $"The rule pack has no rules for \"{label}\" (or no rule pack is loaded).", $"ルールパックに「{label}」のルールはありません（またはルールパックが未読み込みです）。");
+    public static string AgencyListHeader(string label, int count) => P($"「{label}」之規則 {count} 則（含通用規則）。", $"{count} rule(s) for \"{label}\" (general rules included).", $"「{label}」のルール {count} 件（共通ルールを含む）。");
+    public static string BandLimits(double signoff, double? soft)
+        => P($"個人簽證線 {signoff:0.###}" + (soft is { } s ? $"；過度保守界線 {s:0.###}" : ""),
+             $"Personal sign-off line {signoff:0.###}" + (soft is { } s2 ? $"; over-conservative limit {s2:0.###}" : ""),
+             $"個人承認ライン {signoff:0.###}" + (soft is { } s3 ? $"；過剰に保守的な境界 {s3:0.###}" : ""));
+    public static string RangeLimits(string min, string max, string message) => P($"{min}～{max}：{message}", $"{min}–{max}: {message}", $"{min}～{max}：{message}");
     public static string AgencyLabel => P("審查機關：", "Review agency:", "審査機関：");
 }

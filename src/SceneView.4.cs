@@ -62,7 +62,7 @@ public sealed partial class SceneView : Border
     {
         foreach (var (_, layer) in _surfaceLayers)
         {
-            var uv = layer.Uv;
+            var uv = layer.Bounds;
             if (easting < uv.MinX || easting > uv.MaxX || northing < uv.MinY || northing > uv.MaxY)
                 continue;
             // The clamp keeps the right and top edges, where the ratio reaches 1, on the last
@@ -96,7 +96,7 @@ public sealed partial class SceneView : Border
             // just that node.
             if (texcoords == null || texcoords.Count != node.Cur.Length)
                 return double.NaN;
-            var uv = layer.Uv;
+            var uv = layer.Bounds;
             for (int i = 0; i < node.Cur.Length; i++)
             {
                 var projected = transform.Transform(node.Cur[i]);
@@ -157,12 +157,12 @@ public sealed partial class SceneView : Border
         var support = new List<(Point3D A, Point3D B, Point3D C)>();
         // If there are no water surfaces, the method returns before WaterDepthRange is touched, so
         // it keeps its previous value.
-        var surfaces = _nodes.Where(n => TacticalBinarySceneCodec.ClassifyNode(n.Name, 1, false).Kind == TacticalBinarySceneCodec.TacticalMaterialKind.WaterSurface).ToList();
+        var surfaces = _nodes.Where(n => TacticalBinarySceneCodec.ClassifyNode(n.Name, 1, false).KindCode == TacticalBinarySceneCodec.TacticalMaterialKind.WaterSurface).ToList();
         if (surfaces.Count == 0) return;
         foreach (var node in _nodes.Except(surfaces))
         {
             var kind = TacticalBinarySceneCodec.ClassifyNode(node.Name, 1, false);
-            if (kind.Kind == TacticalBinarySceneCodec.TacticalMaterialKind.BimCurtainGlass)
+            if (kind.KindCode == TacticalBinarySceneCodec.TacticalMaterialKind.BimCurtainGlass)
                 continue;  // 幕墙玻璃半透明，支撑面只收固体
             var world = node.Model.Transform.Value; var indices = node.Mesh.TriangleIndices;
             for (int i = 0; i + 2 < indices.Count; i += 3) support.Add((world.Transform(node.Cur[indices[i]]), world.Transform(node.Cur[indices[i + 1]]), world.Transform(node.Cur[indices[i + 2]])));
@@ -173,11 +173,11 @@ public sealed partial class SceneView : Border
             var world = surface.Model.Transform.Value; var points = surface.Cur.Select(p => world.Transform(p)).ToArray();
             // 对所有 water_surface 节点生成水深纹理——有标量场用精确网格深度，
             // 否则对场景支撑面做逐三角面 Z 射线投射，表面 z 高、下方无支撑的区域（坑/凹/井）画深。
-            if (SceneData.Fields.TryGetValue(surface.Name, out var scalar) && scalar.Kind == "flood_depth" && scalar.Values.Length == points.Length)
+            if (SceneData.Fields.TryGetValue(surface.Name, out var scalar) && scalar.Mode == "flood_depth" && scalar.Values.Length == points.Length)
             {
                 // The floor of 1e-6 keeps the divisions below finite when the upper bound of the
                 // field is zero or negative.
-                double maximum = Math.Max(1e-6, scalar.Snh);
+                double maximum = Math.Max(1e-6, scalar.MaxV);
                 var stops = new GradientStopCollection();
                 for (int i = 0; i <= 8; i++)
                 {
@@ -203,7 +203,7 @@ public sealed partial class SceneView : Border
                 surface.Mat.Children.Remove(original);
                 surface.Mat.Children.Insert(index, replacement);
                 _waterLayers[surface] = (surface.Mat, original, index, replacement);
-                range = (Math.Min(range.Minimum, scalar.Snl), Math.Max(range.Maximum, scalar.Snh));
+                range = (Math.Min(range.Minimum, scalar.MinV), Math.Max(range.Maximum, scalar.MaxV));
                 continue;
             }
             // 无标量场：场景支撑面 Z 射线投射得到逐点深度
@@ -323,7 +323,7 @@ public sealed partial class SceneView : Border
         double cos = Math.Cos(35 * Math.PI / 180);
         foreach (var node in _nodes)
         {
-            var kind = TacticalBinarySceneCodec.ClassifyNode(node.Name, 1, false).Kind;
+            var kind = TacticalBinarySceneCodec.ClassifyNode(node.Name, 1, false).KindCode;
             if (kind is TacticalBinarySceneCodec.TacticalMaterialKind.NativeTerrain or TacticalBinarySceneCodec.TacticalMaterialKind.GradedSlope or TacticalBinarySceneCodec.TacticalMaterialKind.WaterSurface or TacticalBinarySceneCodec.TacticalMaterialKind.BimCurtainGlass or TacticalBinarySceneCodec.TacticalMaterialKind.StratumRock) continue;
             // Take() enforces the MaxCreaseEdges total across all nodes, so later nodes get fewer
             // edges or none once the cap is reached.

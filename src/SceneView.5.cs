@@ -95,7 +95,7 @@ public sealed partial class SceneView : Border
         if (hit == null) { _summaryCardBorder.Visibility = Visibility.Collapsed; return; }
         // The folder is found from the node name alone.
         var cls = TacticalBinarySceneCodec.ClassifyNode(hit.Name, 1.0, false);
-        string folderClause = SceneViewText.FolderClause(cls.DtmFolder);
+        string folderClause = SceneViewText.FolderClause(cls.NodeCode);
         if (TryFindIntrinsicDiffNote(hit.Name, out var diffNote))
         {
             _summaryCardBorder.BorderBrush = new SolidColorBrush(Color.FromRgb(0xB3, 0x88, 0xFF));
@@ -104,7 +104,7 @@ public sealed partial class SceneView : Border
         else
         {
             _summaryCardBorder.BorderBrush = new SolidColorBrush(Color.FromRgb(0x00, 0xE5, 0xFF));
-            _summaryCardText.Text = SceneViewText.SelectCard(SceneData.NodeLabel(hit.Name), SceneViewText.FolderTitle(cls.DtmFolder), folderClause);
+            _summaryCardText.Text = SceneViewText.SelectCard(SceneData.NodeLabel(hit.Name), SceneViewText.FolderTitle(cls.NodeCode), folderClause);
         }
         _summaryCardBorder.Visibility = Visibility.Visible;
         UpdateMemberDetail(hit);

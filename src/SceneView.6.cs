@@ -158,7 +158,7 @@ public sealed partial class SceneView : Border
     {
         public Color Color;
         public string Name = "";
-        public (double, double, double)[] Points = Array.Empty<(double, double, double)>();
+        public (double x, double y, double elev)[] Points = Array.Empty<(double, double, double)>();
     }
 
     internal sealed record MemberCardData(

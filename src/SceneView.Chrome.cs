@@ -255,9 +255,9 @@ public sealed partial class SceneView
     }
 
     private static bool IsTerrainNode(NodeRt nd) =>
-        TacticalBinarySceneCodec.ClassifyNode(nd.Name, 1.0, false).Kind
-            is TacticalBinarySceneCodec.TacticalMaterialKind.Base
-            or TacticalBinarySceneCodec.TacticalMaterialKind.RouteEnclave;
+        TacticalBinarySceneCodec.ClassifyNode(nd.Name, 1.0, false).KindCode
+            is TacticalBinarySceneCodec.TacticalMaterialKind.NativeTerrain
+            or TacticalBinarySceneCodec.TacticalMaterialKind.GradedSlope;
 
     // ===================== ⓫ 等高线 / 正射影像（烘焙进地形纹理） =====================
 
@@ -335,8 +335,8 @@ public sealed partial class SceneView
         int applied = tex == null ? 0 : _surfaceLayers.Count(kv =>
         {
             var nb = kv.Value.Bounds;
-            return nb.MinX < tex.WorldBounds.MaxX && tex.WorldBounds.MinX < nb.MaxX
-                && nb.MinY < tex.WorldBounds.MaxY && tex.WorldBounds.MinY < nb.MaxY;
+            return nb.MinX < tex.WorldBounds.XMax && tex.WorldBounds.XMin < nb.MaxX
+                && nb.MinY < tex.WorldBounds.YMax && tex.WorldBounds.YMin < nb.MaxY;
         });
         if (applied == 0) OrthoDrape = null;       // 未烘焙任何节点：不保留孤立影像
         _colorbar?.SetAttribution(OrthoDrape?.AttributionText);

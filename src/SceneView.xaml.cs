@@ -13,7 +13,7 @@ namespace HydroStudio;
 
 public sealed partial class SceneView
 {
-    internal void RefreshHardwareTierAndSyncTelemetry(PrivacyTelemetryManager telemetryTarget)
+    internal void RefreshHardwareTierAndSyncTelemetry(PrivacyTelemetryManager? telemetryTarget = null)
     {
         // WPF RenderCapability.Tier 的高 16 位 (>> 16) 是渲染层级 Tier (0 = 软件渲染, 1 = 部分硬件加速, 2 = 完全硬件加速)。
         int wpfRenderVersion = RenderCapability.Tier >> 16;
@@ -23,7 +23,7 @@ public sealed partial class SceneView
         ActiveHardwareTier = (wpfRenderVersion >= 2 && IsWebView2RuntimeDetected) ? SandboxGraphicsTierKind.UltraSandbox :
                                    (wpfRenderVersion >= 2) ? SandboxGraphicsTierKind.StandardIntegrated :
                                    (wpfRenderVersion == 1) ? SandboxGraphicsTierKind.MobilePowerSave :
-                                   SandboxGraphicsTierKind.PureSoftwareRenderer;
+                                   SandboxGraphicsTierKind.NativeFallback;
 
         // 仅当帧率探针尚未运行且 FPS=0 时，按硬件显卡等级赋予保底帧率
         if (!_fpsProbeActive && MeasuredAverageFps <= 0)
@@ -428,7 +428,7 @@ public sealed partial class SceneView
         {
             // Each node is filed under the folder code that ClassifyNode returns for its name. A
             // node whose code matches no standard folder does not appear in the tree.
-            var links = _nodes.Where(n => TacticalBinarySceneCodec.ClassifyNode(n.Name).Fold == code).ToList();
+            var links = _nodes.Where(n => TacticalBinarySceneCodec.ClassifyNode(n.Name, 1.0).NodeCode == code).ToList();
             var row = new DockPanel { Margin = new Thickness(0, 4, 0, 2) };
             var isolateBtn = MakeTacticalButton("◎", SceneViewText.IsolateTip);
             isolateBtn.Padding = new Thickness(5, 1, 5, 1);
@@ -502,7 +502,7 @@ public sealed partial class SceneView
         _isolatedFolderOrName = _isolatedFolderOrName == folderCode ? null : folderCode;
         foreach (var nd in _nodes)
         {
-            var (fold, _, _, _) = TacticalBinarySceneCodec.ClassifyNode(nd.Name);
+            var (fold, _, _, _, _, _) = TacticalBinarySceneCodec.ClassifyNode(nd.Name, 1.0);
             var isApiMatch = _isolatedFolderOrName == null || fold == _isolatedFolderOrName;
             // Nodes outside the isolated folder are dimmed to 0.14 rather than hidden. Clearing
             // the isolation sets every node back to full opacity.

@@ -193,6 +193,22 @@ duration_hr = {durationHr:0.##}");
             return BuildToolScratchpadToml(toolId, values, out title, out targetPage, out _);
         }
 
+        /// <summary>
+        /// The core exports the tool's inputs as a project draft; what it could not carry over is
+        /// listed in notExported. A refusal from the core is thrown as ToolExportRefusedException.
+        /// </summary>
+        public static string BuildToolScratchpadToml(string toolId, Dictionary<string, object> values, out string title, out int targetPage, out IReadOnlyList<string> notExported)
+        {
+            title = ScratchpadManagerText.ToolPromotedTitle(toolId);
+            targetPage = GetPreferredPageForTool(toolId);
+            var result = TryNativeToolExport(toolId, System.Text.Json.JsonSerializer.Serialize(values ?? new Dictionary<string, object>()));
+            if (result.Error != null) throw new ToolExportRefusedException(result.Error);
+            if (result.Toml == null)
+                throw new InvalidOperationException(UiI18n.Pick($"計算核心無法匯出工具「{toolId}」。", $"The calculation core cannot export the tool “{toolId}”.", $"計算コアはツール「{toolId}」を出力できません。"));
+            notExported = result.Omitted;
+            return result.Toml;
+        }
+
         private static string FmtInv(FormattableString fs)
         {
             return fs.ToString(CultureInfo.InvariantCulture);

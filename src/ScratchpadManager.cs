@@ -14,6 +14,13 @@ public static partial class ScratchpadManager
 {
     internal static string? RootOverride { get; set; }
 
+    // UTF-8 without a byte-order mark, for the TOML, meta and point files the scratchpad writes.
+    private static readonly System.Text.UTF8Encoding Utf8NoBom = new(false);
+
+    // The extensions OpenDroppedFilesInScratchpad has a branch for.
+    private static readonly string[] SupportedDropExtensions =
+        { ".toml", ".tif", ".tiff", ".asc", ".shp", ".geojson", ".json", ".csv", ".xyz", ".dxf" };
+
     public static string ScratchpadRootDirectory =>
         RootOverride ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),

@@ -5,7 +5,7 @@ namespace HydroStudio
     /// <summary>
     /// 灵感草稿会话（文件夹 + scratch.toml）。
     /// </summary>
-    public sealed class ScratchpadSession
+    public sealed partial class ScratchpadSession
     {
         /// <summary>
         /// Strings default to empty rather than null, so a fresh session never holds a null

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Media;
-using HydroCore;
 
 namespace HydroStudio;
 
@@ -16,6 +15,8 @@ public sealed partial class SectionView
     {
         var width = ActualWidth;
         var height = ActualHeight;
+        Point S(double x, double z) => PlotToScreen(x, z);
+        StreamGeometry Polyline(IEnumerable<(double, double)> pts, bool closed) => PlotGeometry(pts, closed);
         var sketch = _pondSketch;
         if (sketch is null || _w.IsEmpty)
         {
@@ -249,9 +250,9 @@ public sealed partial class SectionView
         var txt = CrimsonBrush;
         foreach (var g in _geoWarnings.Take(5))
         {
-            var mp = ToScreen(g.p.X, g.p.Y);
+            var mp = ToScreen(g.At.X, g.At.Y);
             dc.DrawEllipse(fill, pen, mp, 11, 11);
-            var warn = Text("⚠ " + g.msg, 10.5, txt, true);
+            var warn = Text("⚠ " + g.Text, 10.5, txt, true);
             Halo(dc, warn, new Point(mp.X + 13, mp.Y - warn.Height / 2));
         }
     }

@@ -40,6 +40,8 @@ public sealed partial class SectionView : FrameworkElement
         // degenerate or flat cage set.
         double hgt = Math.Max(height, 1.0);
         double baseLength = Math.Max(hi - lo, 1.0);
+        var a = new anc { dc = dc, midThirdFill = midThirdFill, green = green, hgt = hgt };
+        StreamGeometry WorldPolygon(IEnumerable<Point> pts, bool closed) => ResultantGeometry(pts, closed, ref a);
         double eff = Num(g, "effective_height_m");
         // yCut is the ground level in front of the wall. With a 3 m wall and a 2.2 m effective
         // height it is 0.8 m; without effective_height_m the ground sits at the base.
@@ -83,7 +85,7 @@ public sealed partial class SectionView : FrameworkElement
             dc.DrawLine(new Pen(BrownForceBrush, 1.2) { DashStyle = DashStyles.Dash }, ToScreen(P[0].X, P[0].Y), ToScreen(P[^1].X, P[^1].Y));
         var jb = c.GetProperty("base");
         var ba = jb.GetProperty("analysis");
-        DrawResultant(SectionViewText.ResultantBase, ba, lo, hi, 0, red);
+        DrawResultant(SectionViewText.ResultantBase, ba, lo, hi, 0, red, ref a);
         // After the loop, i holds the number of interface analyses, and the summary reports that
         // count.
         int i = 0;
@@ -93,7 +95,7 @@ public sealed partial class SectionView : FrameworkElement
             // Interface lines and analysis entries are paired by position. Extra analysis entries
             // get a zero-width span at y = 0.
             Point[]? fp = i < ifaces.Count ? ifaces[i] : null;
-            DrawResultant(SectionViewText.InterfaceNo(jf.GetProperty("index").GetInt32()), fa, fp?.Min(p => p.X) ?? 0, fp?.Max(p => p.X) ?? 0, fp == null ? 0 : fp[0].Y, orange);
+            DrawResultant(SectionViewText.InterfaceNo(jf.GetProperty("index").GetInt32()), fa, fp?.Min(p => p.X) ?? 0, fp?.Max(p => p.X) ?? 0, fp == null ? 0 : fp[0].Y, orange, ref a);
             i++;
         }
 

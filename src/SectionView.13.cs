@@ -35,7 +35,7 @@ public sealed partial class SectionView : FrameworkElement
         {
             var g = _grid[gi];
             if (g.Fs is not { } fs || !double.IsFinite(fs)) continue;
-            if (!TryBuildTrialArc(g.Xc, g.Yc, g.R, out Point[] arc, out _, out double Ri, out _, out _, out _)) continue;
+            if (!TryBuildTrialArc(g.X, g.Z, g.R, out Point[] arc, out _, out double Ri, out _, out _, out _)) continue;
             // Arcs whose returned radius is 0.05 or less are dropped from the envelope.
             if (Ri <= 0.05) continue;
             _envelopeArcs.Add((arc, fs));
@@ -154,19 +154,19 @@ public sealed partial class SectionView : FrameworkElement
                 // Sorting by depth keeps the label-collision checks below valid.
                 foreach (var t in prvs.OrderBy(t => t.Item1))
                 {
-                    var pp = P(x, gz - t.z);
+                    var pp = P(x, gz - t.Depth);
                     dc.DrawLine(new Pen(inkC, 1), new Point(pp.X + hr, pp.Y), new Point(pp.X + hr + 5, pp.Y));
                     // The blow count is capped at 50 and scaled to at most 36 px. For example,
                     // N=25 gives 18 px and N=80 gives 36 px.
-                    double w = Math.Min(50, t.v) / 50.0 * 36;
+                    double w = Math.Min(50, t.N) / 50.0 * 36;
                     dc.DrawRectangle(roomLab, null, new Rect(pp.X + hr + 5, pp.Y - 2.5, Math.Max(1, w), 5));
-                    var lf = Text($"N={t.v:0}", 10, inkC);
+                    var lf = Text($"N={t.N:0}", 10, inkC);
                     // Tests are sorted by depth, so screen Y grows. A label goes right when it
                     // clears the last right label, else left when it clears the last left one,
                     // else it is not drawn. BoreLabels still records every test.
                     if (pp.Y - lastY >= lf.Height) { Halo(dc, lf, new Point(pp.X + hr + 8 + w, pp.Y - lf.Height / 2)); lastY = pp.Y; }
                     else if (pp.Y - lastRY >= lf.Height) { Halo(dc, lf, new Point(pp.X - hr - 4 - lf.Width, pp.Y - lf.Height / 2)); lastRY = pp.Y; }
-                    BoreLabels.Add($"{n} {t.z:0.0} m N={t.v:0}");
+                    BoreLabels.Add($"{n} {t.Depth:0.0} m N={t.N:0}");
                 }
             }
             if (b.TryGetProperty("gwt_z", out var gwz) && gwz.ValueKind == JsonValueKind.Number && _showWater)
@@ -401,7 +401,7 @@ public sealed partial class SectionView : FrameworkElement
             {
                 var g = _grid[i];
                 if (g.Fs is not { } fs || !double.IsFinite(fs)) continue;
-                if (!rect.Contains(new Point(g.Xc, g.Yc))) continue;
+                if (!rect.Contains(new Point(g.X, g.Z))) continue;
                 n++;
                 if (fs < bestFs) { bestFs = fs; best = i; }
                 if (fs > worstFs) worstFs = fs;

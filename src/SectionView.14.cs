@@ -141,12 +141,12 @@ public sealed partial class SectionView : FrameworkElement
         var anchorScreen = new Point(hitRectScreen.Left + hitRectScreen.Width * 0.5, hitRectScreen.Bottom);
 
         _editableDims.Add(new EditableSectionDim(
-            key: finalKey,
-            displayLabel: label,
-            value: Math.Round(finalVal, 3),
-            unit: "m",
-            hitRectScreen: hitRectScreen,
-            editorAnchorScreen: anchorScreen));
+            finalKey,
+            label,
+            Math.Round(finalVal, 3),
+            "m",
+            hitRectScreen,
+            anchorScreen));
     }
 
     private int HitTestEditableDim(Point screenPt)
@@ -262,7 +262,7 @@ public sealed partial class SectionView : FrameworkElement
         var dim = _editableDims[idx];
 
         // 以 EngineeringInput.TryEvaluate 求值
-        if (!EngineeringInput.TryEvaluate(expression, dim.Unit, needsPositive: false,
+        if (!EngineeringInput.TryEvaluate(expression, dim.Unit, false,
             out evaluatedValue, out _, out _) || evaluatedValue <= 0) return false;
 
         ApplyLocalStructuralDimPreview(dim.Key, evaluatedValue);
@@ -331,9 +331,9 @@ public sealed partial class SectionView : FrameworkElement
         {
             var best = double.PositiveInfinity;
             foreach (var g in _grid)
-                if (g.M.HasValue && double.IsFinite(g.M.Value) && g.M.Value < best)
+                if (g.Fs.HasValue && double.IsFinite(g.Fs.Value) && g.Fs.Value < best)
                 {
-                    best = g.M.Value;
+                    best = g.Fs.Value;
                     pt = new Point(g.X, g.Z);
                 }
         }

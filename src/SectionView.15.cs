@@ -248,7 +248,7 @@ public sealed partial class SectionView : FrameworkElement
                 SectionRulerResult sec = CanvasRulerMath.MeasureSection(wsw, wp);
                 LastRulerResult = sec;
                 CanvasRulerMath.DrawSectionRulerOverlay(dc, ToScreen(wsw.X, wsw.Y), ToScreen(wp.X, wp.Y), sec,
-                    dark, static (s, sz, br, b) => Text(s, sz, br, b), plotClip: plotClip);
+                    dark, (s, sz, br, b) => Text(s, sz, br, b), plotClip);
             }
         }
         if (_secPulseWorld is Point pw)
@@ -264,12 +264,12 @@ public sealed partial class SectionView : FrameworkElement
                 // larger values push the phase past 1.
                 double phase = local / 11.0;
                 CanvasRulerMath.DrawRedPulseRing(dc, ToScreen(pw.X, pw.Y), phase, pulseIdx + 1,
-                    _secPulseLabel, dark, static (s, sz, br, b) => Text(s, sz, br, b));
+                    _secPulseLabel, dark, (s, sz, br, b) => Text(s, sz, br, b));
             }
         }
     }
 
-    void CheckIncreasingX(string label, Point[] pts)
+    void CheckPolyline(string label, Point[]? pts)
     {
         if (pts == null || pts.Length < 2) { return; }
         for (int i = 1; i < pts.Length; i++)
@@ -357,6 +357,13 @@ public sealed partial class SectionView : FrameworkElement
         var pn = ResultantToScreen(pt.X, pt.Y, ref a); Arrow(a.dc, new Point(pn.X, pn.Y - 36), pn, br, 2.0, 9.0); a.dc.DrawEllipse(br, new Pen(HandleFillBrush, 1.2), pn, 4.5, 4.5);
         string q = SectionViewText.ResultantText(label, Num(an, "normal_kn"), Num(an, "eccentricity_m")); var tq = Text(q, 10.5, br, true); Halo(a.dc, tq, new Point(pn.X - 7 - tq.Width, pn.Y - 30)); Resultants.Add((q, pt));
     }
+
+    /// <summary>Locals that RenderWall's FillEnvelope shares with DrawStressBand.</summary>
+    struct amw { public DrawingContext dc; public List<(double Z, double Earth, double Sur, double Water)> prof; public double xbAll, kscale; }
+    /// <summary>Sediment surface of RenderDam: height hm at the upstream face (slope m2), rising at tan ta.</summary>
+    struct amy { public double hm, m2, ta; }
+    /// <summary>Locals that RenderGabion's WorldPolygon and DrawResultant share.</summary>
+    struct anc { public DrawingContext dc; public Brush midThirdFill, green; public double hgt; }
 
     internal static string FormatNum(JsonElement e, string key, string f)
     {

@@ -10,7 +10,7 @@ public sealed partial class SectionView : FrameworkElement
     /// <summary>boundary_warning 的共用判定。<c>el</c> 是含 <c>grid_boundary_hit</c> /
     /// <c>boundary_warning</c> / <c>notes</c> 的物件。只會把 <c>hit</c> 改成 true；
     /// <c>warn</c> 僅在仍為 null 時填入第一則警告文字。</summary>
-    internal static void cbw(JsonElement el, ref bool hit, ref string? warn)
+    internal static void FlagFromSource(JsonElement el, ref bool hit, ref string? warn)
     {
         // Anything other than a JSON object leaves hit and warn unchanged, so callers can pass
         // missing or null nodes.

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Windows;
-using HydroCore;
 
 namespace HydroStudio;
 

@@ -190,15 +190,15 @@ public sealed partial class SectionView : FrameworkElement
         _wallMode = true;
         // Polygons with fewer than three vertices are dropped. If none are left, the view stays
         // empty.
-        _wallBodies.AddRange(bodies.Where(b => b.Poly.Length >= 3));
+        _wallBodies.AddRange(bodies.Where(b => b.Poly.Length >= 3).Select(b => (b.Poly, !b.Rigid, b.Hatch)));
         _wallCase = wallCase.Clone();
         _title = title;
         if (_wallBodies.Count == 0) { InvalidateVisual(); return; }
-        var x0 = _wallBodies.Min(b => b.Poly.Min(p => p.X));
-        var x1 = _wallBodies.Max(b => b.Poly.Max(p => p.X));
-        var z1 = _wallBodies.Max(b => b.Poly.Max(p => p.Y));
+        var x0 = _wallBodies.Min(b => b.Pts.Min(p => p.X));
+        var x1 = _wallBodies.Max(b => b.Pts.Max(p => p.X));
+        var z1 = _wallBodies.Max(b => b.Pts.Max(p => p.Y));
         // The lower bound goes down to at least z = 0, so the base line is always inside the view.
-        var z0 = Math.Min(0, _wallBodies.Min(b => b.Poly.Min(p => p.Y)));
+        var z0 = Math.Min(0, _wallBodies.Min(b => b.Pts.Min(p => p.Y)));
         var w = Math.Max(x1 - x0, 1.0);           // 挡墙宽
         // 包络：墙体四周留白
         _w = _view = new Rect(x0 - 0.6 * w, z0 - 0.9 * z1, w * 2.4 + 0.6 * w, z1 * 2.05 - z0);
@@ -274,7 +274,7 @@ public sealed partial class SectionView : FrameworkElement
     }
 
     /// <summary>世界→屏幕：等比缩放（垂直夸大 _vex）；返回 (s, ox, oy)。</summary>
-    private (double s, double ox, double oy) Frame()
+    private (double ppu, double ox, double oy) Frame()
     {
         var pw = ActualWidth - ML - MR;
         var ph = ActualHeight - 40.0 - 40.0;

@@ -62,9 +62,9 @@ public sealed partial class SectionView : FrameworkElement {
     // 各線段順序端點。
 
     private Point[]? Line(string kind, int layer) =>
-        kind switch { "ground" => _ground, "layer" => layer < _layers.Count ? _layers[layer].line : null, _ => _water };
+        kind switch { "ground" => _ground, "layer" => layer < _layers.Count ? _layers[layer].Pts : null, _ => _water };
 
-    internal List<(int corner, Point world)> SearchHandles() {
+    internal List<(int Idx, Point Pt)> SearchHandles() {
         var list = new List<(int, Point)>();
         if (_wallMode || _damMode || _gabionMode || _mseMode || _profileMode || AnyDraftSketchMode || _searchRect is not { Width: > 0, Height: > 0 } r) return list;
         list.Add((0, new Point(r.X, r.Y)));
@@ -85,12 +85,12 @@ public sealed partial class SectionView : FrameworkElement {
         return list;
     }
 
-    private (string kind, int layer, int segment, Point world)? FindSegmentHit(Point sp) {
+    private (string Kind, int Index, int Insert, Point MidW)? FindSegmentHit(Point sp) {
         if (_wallMode || _damMode || _gabionMode || _mseMode || _profileMode || AnyDraftSketchMode) return null;
         var segs = new List<(string kind, int layer, Point[] line)>();
         if (_ground.Length >= 2) segs.Add(("ground", 0, _ground));
         for (int li = 0; li < _layers.Count; li++)
-            if (_layers[li].line.Length >= 2) segs.Add(("layer", li, _layers[li].line));
+            if (_layers[li].Pts.Length >= 2) segs.Add(("layer", li, _layers[li].Pts));
         if (_water is { Length: >= 2 }) segs.Add(("water", 0, _water));
         const double tol = 7.5;
         // best starts at the tolerance, so only a segment closer than 7.5 px can win; across all
@@ -124,8 +124,8 @@ public sealed partial class SectionView : FrameworkElement {
             return list;
         for (int k = 0; k < _ground.Length; k++) list.Add(("ground", 0, k, _ground[k]));
         for (int li = 0; li < _layers.Count; li++)
-            for (int k = 0; k < _layers[li].line.Length; k++)
-                list.Add(("layer", li, k, _layers[li].line[k]));
+            for (int k = 0; k < _layers[li].Pts.Length; k++)
+                list.Add(("layer", li, k, _layers[li].Pts[k]));
         if (_water is not null)
             for (int k = 0; k < _water.Length; k++) list.Add(("water", 0, k, _water[k]));
         return list;
@@ -133,18 +133,18 @@ public sealed partial class SectionView : FrameworkElement {
 
     internal List<(string key, Point world, double value, bool horizontal)> WallHandles() {
         var handles = new List<(string key, Point world, double value, bool horizontal)>();
-        var body = _wallBodies.FirstOrDefault(b => !b.draft && b.name.Contains("牆身"));
-        var foot = _wallBodies.FirstOrDefault(b => !b.draft && b.name.Contains("底版"));
-        if ((!_wallMode && !_wallDraftMode) || body.pts is null || foot.pts is null) return handles;
+        var body = _wallBodies.FirstOrDefault(b => !b.Back && b.Label.Contains("牆身"));
+        var foot = _wallBodies.FirstOrDefault(b => !b.Back && b.Label.Contains("底版"));
+        if ((!_wallMode && !_wallDraftMode) || body.Pts is null || foot.Pts is null) return handles;
         // In world Y, the footing base sits at its largest Y and the wall top at the body's
         // largest Y; the toe and heel handles go halfway up the footing.
-        double footXL = foot.pts.Min(p => p.X), footXR = foot.pts.Max(p => p.X), footZB = foot.pts.Max(p => p.Y);
-        double zs0 = body.pts.Min(p => p.Y), top = body.pts.Max(p => p.Y);
+        double footXL = foot.Pts.Min(p => p.X), footXR = foot.Pts.Max(p => p.X), footZB = foot.Pts.Max(p => p.Y);
+        double zs0 = body.Pts.Min(p => p.Y), top = body.Pts.Max(p => p.Y);
         // The body's base is taken as every point within 1e-6 of its lowest Y; the toe and heel
         // widths are measured from that base to the footing edges.
-        var baseP = body.pts.Where(p => Math.Abs(p.Y - zs0) < 1e-6).ToList();
+        var baseP = body.Pts.Where(p => Math.Abs(p.Y - zs0) < 1e-6).ToList();
         double bxL = baseP.Min(p => p.X), bxR = baseP.Max(p => p.X);
-        double headInnerX = body.pts.Where(p => Math.Abs(p.Y - top) < 1e-6).Min(p => p.X);
+        double headInnerX = body.Pts.Where(p => Math.Abs(p.Y - top) < 1e-6).Min(p => p.X);
         handles.Add(("height_m", new Point(headInnerX, top), top, false));
         // For example, with a footing from X 0 to 5 and a body base from X 1.2 to 1.8, toe_m = 1.2
         // and heel_m = 3.2.

@@ -338,9 +338,9 @@ public sealed partial class SectionView : FrameworkElement
         if (_dragWall.HasValue)
         {
             var (handle, _) = _dragWall.Value;
-            var hd = WallHandles().FirstOrDefault(h => h.Key == handle);
+            var hd = WallHandles().FirstOrDefault(h => h.key == handle);
             var wp = ToWorld(m);
-            double wv = handle switch { "height_m" => wp.Y, "toe_m" => hd.Iod + (hd.At.X - wp.X), "heel_m" => hd.Iod + (wp.X - hd.At.X), _ => wp.Y };
+            double wv = handle switch { "height_m" => wp.Y, "toe_m" => hd.value + (hd.world.X - wp.X), "heel_m" => hd.value + (wp.X - hd.world.X), _ => wp.Y };
             // Wall sizes are clamped to at least 0.05 m. Toe and heel take the handle's base value
             // plus the cursor's offset from the handle, with opposite signs because the toe grows
             // to the left.
@@ -390,14 +390,14 @@ public sealed partial class SectionView : FrameworkElement
 
     Point[] _ground = Array.Empty<Point>();
     /// <summary>模型地層線。</summary>
-    readonly List<(string Color, Point[] Pts)> _layers = new();
+    readonly List<(string Name, Point[] Pts)> _layers = new();
     /// <summary>((R,G,B), 輪廓, 封閉, 標註) — 顏色區。</summary>
-    readonly List<(string Rgb, Point[] Pts, bool Closed, string Tag)> _regions = new();
+    readonly List<(string Name, Point[] Pts, bool Rigid, string Hatch)> _regions = new();
     readonly List<Surf> _surfs = new();
     readonly List<Slice> _slices = new();
     readonly List<SupportDef> _supports = new();
     readonly List<SupportAct> _acts = new();
-    readonly List<(double X0, double Z0, double? Fs, double? Frac)> _grid = new();
+    readonly List<(double X, double Z, double? Fs, double? R)> _grid = new();
     double[] _gridXs = Array.Empty<double>();
     double[] _gridZs = Array.Empty<double>();
     readonly List<(double Level, bool Safe, List<(Point A, Point B)> Segs)> _fsContours = new();
@@ -410,7 +410,7 @@ public sealed partial class SectionView : FrameworkElement
     string _title = "";
     Rect _w = Rect.Empty, _view = Rect.Empty;
     readonly List<(Point At, string Text)> _geoWarnings = new();
-    readonly List<(Point[] Pts, bool Closed, string Tag)> _wallBodies = new();
+    readonly List<(Point[] Pts, bool Back, string Label)> _wallBodies = new();
     double _vex = 1.0; // Z 向誇大倍率
     bool _showFsMap = true, _showHatch = true, _showSlices = true, _showStress = true, _showDims = true, _showWater = true;
     internal HashSet<string> DrawnLayers { get; } = new();
@@ -420,7 +420,7 @@ public sealed partial class SectionView : FrameworkElement
     internal List<string> BoreLabels { get; } = new();
     readonly List<string> _profHatches = new();
     readonly List<string> _profUnits = new();
-    readonly Dictionary<string, List<(double From, double To)>> _profTests = new();
+    readonly Dictionary<string, List<(double Depth, double N)>> _profTests = new();
     bool _showTrialSurfaces = true; // 是否繪出 trial 滑弧
 
     readonly List<(Point[] Pts, double Y)> _envelopeArcs = new();

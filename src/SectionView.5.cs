@@ -1,7 +1,6 @@
 using System.Numerics;
 using System.Windows;
 using System.Windows.Media;
-using HydroStudio.Engine;
 
 namespace HydroStudio;
 
@@ -257,7 +256,7 @@ public sealed partial class SectionView : FrameworkElement
         }
 
         // The flash runs after all surfaces are drawn, so it covers only the governing ones.
-        DrawFlash(dc, _surfs.Where(x => x.Governing).Select(x => x.Pts));
+        DrawFlash(dc, _surfs.Where(x => x.Governing).Select(x => x.Pts), false);
 
         // 支护阈值穿越点
         foreach (var a in _acts.Where(a => a.Crossed))

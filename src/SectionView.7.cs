@@ -10,6 +10,9 @@ namespace HydroStudio;
 /// </summary>
 public sealed partial class SectionView : FrameworkElement
 {
+    /// <summary>Outer x of the wall bodies and the pressure scale (m per kPa) of the last RenderWall.</summary>
+    private double _xbAll, _kscale;
+
     /// <summary>
     /// Draws the wall cross-section from _wallBodies and the _wallCase JSON. With no bodies or no
     /// case it shows a placeholder message and draws nothing else.
@@ -23,6 +26,7 @@ public sealed partial class SectionView : FrameworkElement
         }
         var j = _wallCase.Value;
         var (eFs, _, _) = Frame();
+        Point P(double x, double z) => ToScreen(x, z);
 
         var inkPen = InkBrush;
         var gridPen = MutedBrush;
@@ -57,7 +61,7 @@ public sealed partial class SectionView : FrameworkElement
         // any body, so it clears both the toe and the backfill.
         dc.DrawLine(new Pen(gridPen, 1) { DashStyle = DashStyles.Dash }, P(xb - 0.3 * (xrH - xb), 0), P(_xbAll + 1.2 * (xrH - xb), 0));
 
-        var prof = _prof = j.GetProperty("pressure_profile").EnumerateArray()
+        var prof = j.GetProperty("pressure_profile").EnumerateArray()
             .Select(p => (Z: p.GetProperty("z_m").GetDouble(), Earth: p.GetProperty("earth_kpa").GetDouble(),
                           Sur: p.GetProperty("surcharge_kpa").GetDouble(), Water: p.GetProperty("water_kpa").GetDouble()))
             .ToList();
@@ -69,6 +73,8 @@ public sealed partial class SectionView : FrameworkElement
         _kscale = maxP > 0 ? (_xbAll - xb) * 1.0 / maxP : 0;
 
         double xOut = _xbAll;  // 土壓外緣
+        void FillEnvelope(Func<(double Z, double Earth, double Sur, double Water), double> lo, Func<(double Z, double Earth, double Sur, double Water), double> hi, Color col, DrawingContext d)
+        { var a = new amw { dc = d, prof = prof, xbAll = _xbAll, kscale = _kscale }; DrawStressBand(lo, hi, col, ref a); }
         // The three fills stack in order, earth, then surcharge on top of earth, then water on top
         // of both, so each band starts where the one before it ends.
         FillEnvelope(p => 0, p => p.Earth, Color.FromArgb(150, 161, 136, 127), dc);    // 土壓

@@ -20,7 +20,7 @@ public sealed partial class SectionView : FrameworkElement
     internal bool AnyDraftSketchMode => (_wallDraftMode || _damDraftMode || _pondDraftMode);
 
     internal System.Collections.Generic.IEnumerable<string> GeoWarningMessages
-        => _geoWarnings.Select(w => w.Msg);
+        => _geoWarnings.Select(w => w.Text);
 
     /// <summary>Drop all sketch state.</summary>
     private void ClearDraftSketchModes()
@@ -56,8 +56,8 @@ public sealed partial class SectionView : FrameworkElement
         {
             foreach (var cb in polys)
             {
-                if (cb.Poly.Length < 3) continue;
-                _wallBodies.Add(cb);
+                if (cb.pts.Length < 3) continue;
+                _wallBodies.Add((cb.pts, !cb.isMat, cb.label));
             }
         }
         else if (string.Equals(d.Type, "gravity", StringComparison.OrdinalIgnoreCase))
@@ -178,12 +178,12 @@ public sealed partial class SectionView : FrameworkElement
         // World bbox over the traced wall polygons.
         if (_wallBodies.Count > 0)
         {
-            double minX = _wallBodies.Min(b => b.Poly.Min(p => p.X));
-            double maxX = _wallBodies.Max(b => b.Poly.Max(p => p.X));
-            double maxY = _wallBodies.Max(b => b.Poly.Max(p => p.Y));
+            double minX = _wallBodies.Min(b => b.Pts.Min(p => p.X));
+            double maxX = _wallBodies.Max(b => b.Pts.Max(p => p.X));
+            double maxY = _wallBodies.Max(b => b.Pts.Max(p => p.Y));
             // minY is never above 0, so a key below the base widens the frame downward. The height
             // then adds −minY to cover that depth.
-            double minY = Math.Min(0.0, _wallBodies.Min(b => b.Poly.Min(p => p.Y)));
+            double minY = Math.Min(0.0, _wallBodies.Min(b => b.Pts.Min(p => p.Y)));
             double wWorld = Math.Max(maxX - minX, 1.0);
             double hWorld = Math.Max(maxY,         1.0);
             // The frame leaves room around the wall for dimensions and labels. For example, a 4 m
@@ -206,7 +206,9 @@ public sealed partial class SectionView : FrameworkElement
         // Nothing is drawn until both the body and case JSON and a world rect exist.
         if (_damBody is not { } body || _damCase is not { } dc2 || _w.IsEmpty)
             return;
-        double F = Frame().Scale;
+        double F = Frame().ppu;
+        Point Pt(double x, double z) => MirrorToScreen(x, z);
+        StreamGeometry Poly(IEnumerable<(double, double)> pts) => MirrorGeometry(pts);
         var ink = InkBrush; var muted = MutedBrush;
 
         var e = body.GetProperty("body");
@@ -230,6 +232,8 @@ public sealed partial class SectionView : FrameworkElement
         // the finite check has to come after it.
         double hm = Math.Min(Num(dc2, "hm"), ha);
         if (!double.IsFinite(hm)) hm = ha;
+        var sed = new amy { hm = hm, m2 = m2, ta = soilTan };
+        double MassWidth(double x) => SlopeZ(x, ref sed);
         dc.DrawGeometry(Fill("sand_gravel", SoilColors[0], HatchInk), new Pen(BrownForceBrush, 0.8),
             Poly(new (double x, double y)[]
             {

@@ -11,6 +11,8 @@ public sealed partial class SectionView : FrameworkElement
     {
         double ActualW() => ActualWidth;
         double ActualH() => ActualHeight;
+        Point LP(double x, double y) => ToScreen(x, y);
+        StreamGeometry Poly(params Point[] pts) => PlotGeometry(pts.Select(p => (p.X, p.Y)));
         var ss = _wallSketch;
         if (ss == null || _wallBodies.Count == 0 || _w.IsEmpty) return;
         var ink = InkBrush;
@@ -18,11 +20,11 @@ public sealed partial class SectionView : FrameworkElement
         var wat = WaterBrush;
         var wood = OrangeBrush;
 
-        var all = _wallBodies.Where(b => !b.soil).SelectMany(b => b.pts).ToList();
+        var all = _wallBodies.Where(b => !b.Back).SelectMany(b => b.Pts).ToList();
         double minX = all.Min(p => p.X), xb = all.Max(p => p.X), ztop = all.Max(p => p.Y);
         // Zero is included so the dimension rows below always sit under ground level, even when
         // every body lies above it.
-        double ymin = Math.Min(0, _wallBodies.Min(b => b.pts.Min(p => p.Y)));
+        double ymin = Math.Min(0, _wallBodies.Min(b => b.Pts.Min(p => p.Y)));
         // A floor of 0.5 keeps the label offsets and the backfill extent from collapsing for a
         // very narrow wall. For example, a 2.0 m base gives xr = xb + 1.9.
         double spanX = Math.Max(xb - minX, 0.5);
@@ -36,7 +38,7 @@ public sealed partial class SectionView : FrameworkElement
 
         dc.DrawGeometry(Fill("soil", SubsoilBg, HatchInk), null, Poly(
             new Point(_w.Left, 0), new Point(_w.Right, 0), new Point(_w.Right, _w.Y), new Point(_w.Left, _w.Y)));
-        double yHeel = _wallBodies.Max(b => b.pts[0].Y);
+        double yHeel = _wallBodies.Max(b => b.Pts[0].Y);
         // The backfill surface rises from the heel-point height at the backfill slope. For
         // example, at 20° (tan ≈ 0.364) over 1.9 m it rises about 0.69 m.
         double yR = yHeel + (xr - xb) * slope;
@@ -53,10 +55,10 @@ public sealed partial class SectionView : FrameworkElement
 
         // Ordering by !soil draws soil bodies first, so the concrete outlines are painted over
         // them.
-        foreach (var b in _wallBodies.OrderBy(x => !x.soil))
+        foreach (var b in _wallBodies.OrderBy(x => !x.Back))
         {
-            var pts = b.pts;
-            var soil = b.soil;
+            var pts = b.Pts;
+            var soil = b.Back;
             dc.DrawGeometry(soil ? Fill("backfill", SoilColors[0], HatchInk) : Fill("concrete", ConcreteBg, ConcreteInk),
                 new Pen(soil ? mut : ink, soil ? .9 : 1.5), Poly(pts));
         }
@@ -98,33 +100,33 @@ public sealed partial class SectionView : FrameworkElement
         // row and the overall B on the lower row, so they don't overlap.
         double yd1 = ymin - .12 * ztop, yd2 = ymin - .27 * ztop;
         DimH(dc, minX, xb, ymin, yd2, $"B = {xb - minX:0.00} m", ink);
-        var front = _wallBodies.FirstOrDefault(b => !b.soil && b.label.Contains("牆身"));
-        var toe = _wallBodies.FirstOrDefault(b => !b.soil && b.label.Contains("底版"));
+        var front = _wallBodies.FirstOrDefault(b => !b.Back && b.Label.Contains("牆身"));
+        var toe = _wallBodies.FirstOrDefault(b => !b.Back && b.Label.Contains("底版"));
         // These are tuples, so an unmatched FirstOrDefault yields pts == null rather than a null
         // element.
-        if (front.pts != null && toe.pts != null)
+        if (front.Pts != null && toe.Pts != null)
         {
-            double zs0 = front.pts.Min(p => p.Y);
+            double zs0 = front.Pts.Min(p => p.Y);
             // The lowest vertices of the stem body give its bottom edge. Their X extent splits the
             // base into toe, stem and heel.
-            var toep = front.pts.Where(p => Math.Abs(p.Y - zs0) < 1e-6).ToList();
+            var toep = front.Pts.Where(p => Math.Abs(p.Y - zs0) < 1e-6).ToList();
             double xt0 = toep.Min(p => p.X), xrf = toep.Max(p => p.X);
             // The toe and heel dimensions are skipped when their width is effectively zero.
             if (xt0 > minX + 1e-4) DimH(dc, minX, xt0, ymin, yd1, SectionViewText.DimToe(xt0 - minX), ink, $"{xt0 - minX:0.00}", "toe_m");
             DimH(dc, xt0, xrf, ymin, yd1, SectionViewText.DimStem(xrf - xt0), ink, $"{xrf - xt0:0.00}", "stem_bottom_m");
             if (xb - xrf > 1e-4) DimH(dc, xrf, xb, ymin, yd1, SectionViewText.DimHeel(xb - xrf), ink, $"{xb - xrf:0.00}", "heel_m");
-            double yt = toe.pts.Max(p => p.Y) - toe.pts.Min(p => p.Y);
+            double yt = toe.Pts.Max(p => p.Y) - toe.Pts.Min(p => p.Y);
             DimV(dc, 0, yt, xb, xb + .14 * spanX, $"t {yt:0.00}", ink);
-            var top = front.pts.Where(p => p.Y > zs0).ToList();
+            var top = front.Pts.Where(p => p.Y > zs0).ToList();
             if (top.Count >= 2) DimH(dc, top.Min(p => p.X), top.Max(p => p.X), ztop, ztop + .1 * ztop,
                 SectionViewText.DimTop(top.Max(p => p.X) - top.Min(p => p.X)), mut);
         }
 
         // The key search also includes soil bodies, unlike the stem and base searches.
-        var key = _wallBodies.FirstOrDefault(b => b.label.Contains("止滑榫"));
-        if (key.pts != null)
+        var key = _wallBodies.FirstOrDefault(b => b.Label.Contains("止滑榫"));
+        if (key.Pts != null)
         {
-            double kx0 = key.pts.Min(p => p.X), kx1 = key.pts.Max(p => p.X), ky0 = key.pts.Min(p => p.Y);
+            double kx0 = key.Pts.Min(p => p.X), kx1 = key.Pts.Max(p => p.X), ky0 = key.Pts.Min(p => p.Y);
             DimV(dc, ky0, 0, kx1, kx1 + .12 * spanX, SectionViewText.DimKeyDepth(-ky0), ink, "key_depth_m");
             if (kx0 > 1e-4) DimH(dc, 0, kx0, ky0, ky0 - .05 * ztop, SectionViewText.KeyFromToe(kx0), wood);
         }
@@ -183,6 +185,8 @@ public sealed partial class SectionView : FrameworkElement
     {
         double W() => ActualWidth;
         double H() => ActualHeight;
+        Point LP(double x, double y) => MirrorToScreen(x, y);
+        StreamGeometry Poly(params (double, double)[] pts) => MirrorGeometry(pts);
         var ss = _damSketch;
         if (ss == null || _w.IsEmpty) return;
         var ink = InkBrush;

@@ -229,8 +229,8 @@ public sealed partial class SectionView : FrameworkElement
             for (int k = 0; k < _grid.Count; k++)
             {
                 var g = _grid[k];
-                if (!g.fs.HasValue || !double.IsFinite(g.fs.Value)) continue;
-                var d = (ToScreen(g.xc, g.zc) - screenPos).Length;
+                if (!g.Fs.HasValue || !double.IsFinite(g.Fs.Value)) continue;
+                var d = (ToScreen(g.X, g.Z) - screenPos).Length;
                 if (d < gridPick)
                 {
                     gridPick = d;
@@ -275,7 +275,7 @@ public sealed partial class SectionView : FrameworkElement
         {
             const double bandPx = 8.5;
             int gridBand = -1;
-            double scale = Frame().s;
+            double scale = Frame().ppu;
             // A zero scale would make the band infinite, so this check is skipped.
             if (scale > 0)
             {
@@ -283,12 +283,12 @@ public sealed partial class SectionView : FrameworkElement
                 for (int k = 0; k < _grid.Count; k++)
                 {
                     var g = _grid[k];
-                    if (!g.fs.HasValue || !g.rOpt.HasValue) continue;
-                    if (g.rOpt.Value <= 0.1) continue;
+                    if (!g.Fs.HasValue || !g.R.HasValue) continue;
+                    if (g.R.Value <= 0.1) continue;
                     if (world.Y > At(_ground, world.X) + 0.2) continue;
                     double d = System.Math.Abs(System.Math.Sqrt(
-                        (world.X - g.xc) * (world.X - g.xc) + (world.Y - g.zc) * (world.Y - g.zc))
-                        - g.rOpt.Value);
+                        (world.X - g.X) * (world.X - g.X) + (world.Y - g.Z) * (world.Y - g.Z))
+                        - g.R.Value);
                     if (d < bandWorld) { bandWorld = d; gridBand = k; }
                 }
                 if (gridBand >= 0)
@@ -361,8 +361,8 @@ public sealed partial class SectionView : FrameworkElement
             for (int k = 0; k < _grid.Count; k++)
             {
                 var g = _grid[k];
-                if (!g.fs.HasValue || !double.IsFinite(g.fs.Value)) continue;
-                var d = (ToScreen(g.xc, g.zc) - screenPos).Length;
+                if (!g.Fs.HasValue || !double.IsFinite(g.Fs.Value)) continue;
+                var d = (ToScreen(g.X, g.Z) - screenPos).Length;
                 if (d < best)
                 {
                     best = d;

@@ -14,58 +14,8 @@ namespace HydroStudio;
 /// </summary>
 public sealed partial class SectionView : FrameworkElement
 {
-    private sealed record WallSketchData(
-        bool Valid,
-        string Message,
-        double ExcavationDepth,
-        double AnchorLength,
-        double BermWidth,
-        double BermHeight,
-        double LowerExcavationDepth,
-        double InnerAnchorLength,
-        double LowerBermWidth,
-        double OuterAnchorLength,
-        double LowerMassHeight);
-
-    private sealed record DamSketchData(
-        bool Valid,
-        string Message,
-        double HeightM,
-        double TopWidthM,
-        double RecessM,
-        double UpperBackSlopeRatio,
-        double LowerBackSlopeRatio,
-        double BackBermWidthM,
-        double BackBermHeightM,
-        double UpperFrontSlopeRatio,
-        double LowerFrontSlopeRatio,
-        double FrontBermWidthM,
-        double FrontBermHeightM,
-        double BermWidthM,
-        double BermHeightM);
-
-    private sealed record PondSketchData(
-        bool Valid,
-        string Message,
-        double TotalHeightM,
-        double FreeboardM,
-        double WaterHeightM,
-        double CrestWidthM,
-        double CrestLengthM,
-        double InsideSlope,
-        double OutsideSlope,
-        double MaxBasinWidthM,
-        double MaxBasinLengthM,
-        double BasinSideRatio,
-        double LongRatio,
-        string NeedChange);
-
     private string? _base;                                  // 基盤底緣(岩層)— 恆為最深層
     private Point[]? _water;
-    private sealed record Surf(double Fs, Point? F, bool Crit, Point[] Pts, string Kind);
-    private sealed record Slice(double X, double F, double Top, double Bottom, double Area, double W, double E);
-    private sealed record SupportDef(string Type, string Mode, Point Head, Point End, double Force);
-    private sealed record SupportAct(SupportDef D, int Status);
     private BitmapSource? _fsMapBmp; private Point _hoverAt; private Point? _drag; private Rect _dragView; private bool _isDraft;
     private Rect? _searchRect;
     private JsonElement? _wallCase;
@@ -76,10 +26,10 @@ public sealed partial class SectionView : FrameworkElement
     private bool _lockWhiteCanvas;
     private const double ML = 56, MR = 210, MT = 40, MB = 40;
     private bool _edit;
-    private (string, int, int)? _dragV;
-    private (string, double)? _dragWall;
+    private (string kind, int layer, int index)? _dragV;
+    private (string key, double value)? _dragWall;
     private int? _dragSearch;
-    private (int, bool)? _dragSup;
+    private (int index, bool isHead)? _dragSup;
     private DispatcherTimer? _flashTimer;
     private bool _wallDraftMode, _damDraftMode, _pondDraftMode;
     private WallSketchData? _wallSketch;

@@ -1,4 +1,3 @@
-using HydroCalc.Core.Signoff;
 
 namespace HydroStudio;
 

@@ -1,4 +1,3 @@
-using HydroCalc.Core.Snapshots;
 
 namespace HydroStudio;
 

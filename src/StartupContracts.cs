@@ -10,6 +10,8 @@ internal enum TopoDiagKind
 {
     ReverseSlope, FlatSlope, ElevationError,
     MissingEndpoint, IsolatedNode, NoOutfall, OutOfBounds,
+    ZeroLength, OverlappingLink,
+    RoadBridge12, RoadBridge1d, DikeCrest2d,
 }
 
 /// <summary>Anything that supplies web-map raster tiles for the drawing
@@ -225,6 +227,9 @@ public enum ParamKind
     Element,
     Map,
     Action,
+    Integer,
+    FormulaDisplay,
+    FormulaResult,
 }
 
 /// <summary>

@@ -358,8 +358,8 @@ internal static class TacticalOrthoDrapeService
                 var fr = XyzBasemap.Frame(cp.Item1, r, c, tile);   // 瓦片四角 TWD97
                 // A non-finite origin marks a tile whose corners could not be projected, so it is
                 // dropped.
-                if (!double.IsFinite(fr.O.X)) continue;   // 投影失敗
-                cadastralTiles.Add((fr.O, fr.X, fr.Y, fr.Img));
+                if (!double.IsFinite(fr.origin.X)) continue;   // 投影失敗
+                cadastralTiles.Add((fr.origin, fr.step1, fr.step2, fr.img));
             }
         }
 

@@ -2346,6 +2346,20 @@ window.TacticalSandboxEngine = (function() {
         char.IsAsciiLetterOrDigit(ch) || ch == '$' || ch == '_';
 
     /// <summary>
+    /// True when the text emitted so far ends with a JS keyword after which `-` or `/` starts a
+    /// new expression (`return`, `typeof` …).
+    /// </summary>
+    private static bool EndsWithJsKeyword(StringBuilder line) {
+        int k = line.Length;
+        while (k > 0 && IsIdentChar(line[k - 1])) k--;
+        return JsExprKeywords.Contains(line.ToString(k, line.Length - k));
+    }
+
+    private static readonly HashSet<string> JsExprKeywords = new(StringComparer.Ordinal) {
+        "return", "typeof", "instanceof", "in", "of", "new", "delete", "void", "throw", "case", "do", "else", "yield", "await"
+    };
+
+    /// <summary>
     /// 數字常數精簡：小數去除尾端冗餘零，整數部分為 `0` 且仍有小數時省略（`0.50` → `.5`）；
     /// 小數部分全為零時 JS 輸出整數、GLSL 保留小數點（`1.0` → `1` 或 `1.`）。
     /// 整數、後接識別字元或小數點者原樣保留；指數部分照抄。回傳數字結束位置。

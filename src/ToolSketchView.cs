@@ -82,7 +82,7 @@ internal sealed class ToolSketchView : FrameworkElement
     }
 
     public void UpdateSketch(string toolName, string toolTitle,
-        IReadOnlyDictionary<string, string> siInputs, JsonElement? output)
+        IReadOnlyDictionary<string, string> siInputs, JsonElement? output = null)
     {
         _toolName = toolName ?? "";
         _toolTitle = toolTitle ?? "";

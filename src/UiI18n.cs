@@ -9,6 +9,7 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
+using static HydroStudio.UiI18n.TextTracking;
 
 namespace HydroStudio;
 
@@ -43,20 +44,25 @@ internal static class UiI18n
     // ---- 每個元素的原文／最後寫入值追蹤 ----
     private static DependencyProperty RegisterText(string name) =>
         DependencyProperty.RegisterAttached(name, typeof(string), typeof(UiI18n), new PropertyMetadata(null));
-    /// <summary>
-    /// Each translated property has its own original/last-written pair, so a tooltip and a caption
-    /// on one element are tracked independently.
-    /// </summary>
-    private static readonly DependencyProperty OriginalZhTextProperty = RegisterText("OriginalZhText");
-    private static readonly DependencyProperty LastSetTextProperty = RegisterText("LastSetText");
-    private static readonly DependencyProperty OriginalZhTipProperty = RegisterText("OriginalZhTip");
-    private static readonly DependencyProperty LastSetTipProperty = RegisterText("LastSetTip");
-    private static readonly DependencyProperty OriginalZhHeaderProperty = RegisterText("OriginalZhHeader");
-    private static readonly DependencyProperty LastSetHeaderProperty = RegisterText("LastSetHeader");
-    private static readonly DependencyProperty OriginalZhColHeaderProperty = RegisterText("OriginalZhColHeader");
-    private static readonly DependencyProperty LastSetColHeaderProperty = RegisterText("LastSetColHeader");
-    private static readonly DependencyProperty OriginalZhAutomationNameProperty = RegisterText("OriginalZhAutomationName");
-    private static readonly DependencyProperty LastSetAutomationNameProperty = RegisterText("LastSetAutomationName");
+    // The tracking properties sit in their own class so Pick and the phrase tables load without
+    // WPF (the unit tests run where WPF is not installed); they register on first use.
+    internal static class TextTracking
+    {
+        /// <summary>
+        /// Each translated property has its own original/last-written pair, so a tooltip and a caption
+        /// on one element are tracked independently.
+        /// </summary>
+        internal static readonly DependencyProperty OriginalZhTextProperty = RegisterText("OriginalZhText");
+        internal static readonly DependencyProperty LastSetTextProperty = RegisterText("LastSetText");
+        internal static readonly DependencyProperty OriginalZhTipProperty = RegisterText("OriginalZhTip");
+        internal static readonly DependencyProperty LastSetTipProperty = RegisterText("LastSetTip");
+        internal static readonly DependencyProperty OriginalZhHeaderProperty = RegisterText("OriginalZhHeader");
+        internal static readonly DependencyProperty LastSetHeaderProperty = RegisterText("LastSetHeader");
+        internal static readonly DependencyProperty OriginalZhColHeaderProperty = RegisterText("OriginalZhColHeader");
+        internal static readonly DependencyProperty LastSetColHeaderProperty = RegisterText("LastSetColHeader");
+        internal static readonly DependencyProperty OriginalZhAutomationNameProperty = RegisterText("OriginalZhAutomationName");
+        internal static readonly DependencyProperty LastSetAutomationNameProperty = RegisterText("LastSetAutomationName");
+    }
 
     // ---- 精確對照表 ----
     private static readonly Dictionary<string, (string En, string Ja)> ExactUiMap = BuildExactUiMap();

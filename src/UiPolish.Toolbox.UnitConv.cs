@@ -40,7 +40,7 @@ namespace HydroStudio
             var primary = dto.Values.FirstOrDefault();
             // When the tool returned no values, the input is recorded unchanged, so the factor is
             // 1 and the unit is empty.
-            var vOut = primary?.Value ?? vIn;
+            var vOut = double.TryParse(primary?.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var pv) ? pv : vIn;
             var unit = primary?.Unit ?? primary?.Key ?? "";
             // The ratio is stored as the conversion factor, so the formula rebuilds vOut from vIn.
             // For example, 2 kgf giving 19.6133 N yields the factor 9.80665 and the formula "2 *
@@ -219,14 +219,14 @@ namespace HydroStudio
             var native = ScratchpadManager.TryNativeToolExport(
                 _tool.Name,
                 JsonSerializer.Serialize(payload));
-            if (native.RefusalError == null)
+            if (native.Error == null)
                 return true;
-            LastToolExportNotice = native.RefusalError;
+            LastToolExportNotice = native.Error;
             LastToolExportRefused = true;
-            SetStatus(native.RefusalError, Theme.Danger);
+            SetStatus(native.Error, Theme.Danger);
             if (_toolStatus != null)
             {
-                _toolStatus.Text = native.RefusalError;
+                _toolStatus.Text = native.Error;
                 _toolStatus.Foreground = Theme.Danger;
             }
             // The modal message box is shown only outside the UX-test, self-test and snapshot
@@ -235,7 +235,7 @@ namespace HydroStudio
             {
                 UiMessageBox.Show(
                     this,
-                    native.RefusalError,
+                    native.Error,
                     UiI18n.Pick("無法帶入專案", "Cannot carry into a project", "プロジェクトに反映できません"),
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);
@@ -286,7 +286,7 @@ namespace HydroStudio
 
             var fieldHost = new StackPanel();
             var choices = ToolMarketChoices.Select(c =>
-                new ToolChoice(c.Code, UiI18n.Pick(c.Zh, c.En, c.Ja))).ToList();
+                new ToolChoice(c.val, UiI18n.Pick(c.zh, c.en, c.ja))).ToList();
             _toolMarketBox = new ComboBox
             {
                 SelectedValuePath = nameof(ToolChoice.Value),
@@ -549,7 +549,7 @@ namespace HydroStudio
             WallTrialChipTexts =>
             _wallTrialChips.ToDictionary(
                 kv => kv.Key,
-                kv => kv.Value.Val.Text);
+                kv => kv.Value.value.Text);
 
         internal System.Collections.Generic.IReadOnlyList<string>
             ModularTrialChoiceKeys => _modTrialChoices.Keys.ToList();

@@ -938,7 +938,7 @@ namespace HydroStudio
                 // The patch is applied only if the stored decision still offers one after the
                 // download. It is always swapped with Green impact, whatever the manifest's impact
                 // level is.
-                var dlResult = await _center.DownloadAndStageOnlineUpdateAsync(isVaultOnlyUpdate: true, licenseOverride: _licenseOverride);
+                var dlResult = await _center.DownloadAndStageOnlineUpdateAsync(onlySameGenSecurityPatch: true, licenseOverride: _licenseOverride);
                 _statusMsg.Text = dlResult.Message;
                 if (dlResult.Ok && !string.IsNullOrEmpty(dlResult.StagedDirectory))
                 {

@@ -226,13 +226,13 @@ public static class UpdateCenterSelfTest
             var scheduleStarted = center.StartBackgroundSchedule(probeServerUrl);
             check(scheduleStarted == false, "測試①-3：封閉模式下啟動每 24 小時背景更新排程立即物理斷路（不建立背景計時器）");
 
-            var startupProbe = await center.CheckForUpdatesAsync(probeServerUrl, silent: true).ConfigureAwait(false);
+            var startupProbe = await center.CheckForUpdatesAsync(probeServerUrl, isBackground: true).ConfigureAwait(false);
             check(startupProbe.Ok == false && startupProbe.ShortCircuitedBySealed, "測試①-4：封閉模式下啟動時背景更新探詢 100% 短路略過");
 
             var renewalProbe = await center.OnLeaseRenewedCheckVaultAsync("2027.05", probeServerUrl).ConfigureAwait(false);
             check(renewalProbe.Ok == false && renewalProbe.ShortCircuitedBySealed, "測試①-5：封閉模式下租約續期資料庫探詢 100% 短路略過");
 
-            var manualCheck = await center.CheckForUpdatesAsync(probeServerUrl, silent: false).ConfigureAwait(false);
+            var manualCheck = await center.CheckForUpdatesAsync(probeServerUrl, isBackground: false).ConfigureAwait(false);
             var manualDownload = await center.DownloadAndStageOnlineUpdateAsync(probeServerUrl).ConfigureAwait(false);
             check(
                 manualCheck.Ok == false && manualCheck.ShortCircuitedBySealed && manualDownload.Ok == false && manualDownload.ShortCircuitedBySealed,
@@ -584,7 +584,7 @@ public static class UpdateCenterSelfTest
             "1.1.0",
             "2026-03-01",
             NumericImpactLevel.Orange,
-            healthProbe: static async (_, ct) =>
+            healthProbeOverride: static async (_, ct) =>
             {
                 // The probe honours the token and answers false after about 60 ms. This leaves
                 // nearly the whole 3000 ms budget for the swap and the restore.
@@ -736,7 +736,7 @@ public static class UpdateCenterSelfTest
             };
 
             // 測試④-1：惡意竄改 signature 邏輯字元之離線包被 manifest 簽章核對攔截且現行安裝保持不變。
-            var brokenSignElevation = await center.ImportOfflineSignedBundleAsync(tamperedSignatureBundlePath, configFileOnly: true, enterpriseSnapshot).ConfigureAwait(false);
+            var brokenSignElevation = await center.ImportOfflineSignedBundleAsync(tamperedSignatureBundlePath, applyAppSwapImmediately: true, enterpriseSnapshot).ConfigureAwait(false);
             // The absence of vault_update.bin proves the rejected bundle wrote nothing into the
             // vault before it was refused.
             check(
@@ -745,7 +745,7 @@ public static class UpdateCenterSelfTest
                 UpdateCenter.ReadLocalAppVersionAndBuildDate(installDir).Item1 == "1.2.0",
                 "測試④-1：離線更新包之 Ed25519 數位簽章遭竄改時，於解壓前強制攔截拒絕套用");
 
-            var brokenHashElevation = await center.ImportOfflineSignedBundleAsync(tamperedPackageBundlePath, configFileOnly: false, enterpriseSnapshot).ConfigureAwait(false);
+            var brokenHashElevation = await center.ImportOfflineSignedBundleAsync(tamperedPackageBundlePath, applyAppSwapImmediately: false, enterpriseSnapshot).ConfigureAwait(false);
             check(
                 brokenHashElevation.Ok == false && brokenHashElevation.Message.Contains("SHA-256") &&
                 UpdateCenter.ReadLocalAppVersionAndBuildDate(installDir).Item1 == "1.2.0",
@@ -755,10 +755,10 @@ public static class UpdateCenterSelfTest
             // rejections left no state behind that blocks a valid bundle.
             var bundleApplyResult = await center.ImportOfflineSignedBundleAsync(
                 validBundlePath,
-                configFileOnly: true,
+                applyAppSwapImmediately: true,
                 enterpriseSnapshot,
-                progress: null,
-                ct: CancellationToken.None).ConfigureAwait(false);
+                healthProbeOverride: null,
+                cancellationToken: CancellationToken.None).ConfigureAwait(false);
 
             var (newVaultVer, newVaultDate) = center.ReadLocalVaultVersionAndDate();
             var newAppVer = UpdateCenter.ReadLocalAppVersionAndBuildDate(installDir).Item1;
@@ -808,7 +808,7 @@ public static class UpdateCenterSelfTest
             // This snapshot describes the state after the valid import, so the vault-only bundle
             // is judged against the vault version it is replacing.
             var enterpriseSnapshotVaultOnly = enterpriseSnapshot with { AppVersion = "1.4.0", AppBuildDate = "2026-09-20", VaultVersion = "2026.09", VaultDate = "2026-09-15" };
-            var vaultOnlyApply = await center.ImportOfflineSignedBundleAsync(vaultOnlyBundlePath, configFileOnly: false, enterpriseSnapshotVaultOnly).ConfigureAwait(false);
+            var vaultOnlyApply = await center.ImportOfflineSignedBundleAsync(vaultOnlyBundlePath, applyAppSwapImmediately: false, enterpriseSnapshotVaultOnly).ConfigureAwait(false);
 
             // The archive subfolder is named after the previous vault version. Its binary must
             // hash to the first vault bytes, which proves the old file was moved whole.

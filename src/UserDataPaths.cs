@@ -14,9 +14,21 @@ internal static class UserDataPaths
     /// When set, it replaces the ApplicationData folder as the base, so tests can point migration
     /// at a scratch folder.
     /// </summary>
-    internal static string? RoamingBaseOverride { get; set; }
+    internal static string? RoamingBaseOverride { get; set; } = CommandLineValue("--appdata-root");
 
-    internal static string? LocalBaseOverride { get; set; }
+    internal static string? LocalBaseOverride { get; set; } = CommandLineValue("--appdata-root");
+
+    /// <summary>
+    /// The value after a start switch such as --settings-dir or --appdata-root (App.xaml.cs
+    /// skips these values); null when the switch is absent.
+    /// </summary>
+    internal static string? CommandLineValue(string name, string[]? args = null)
+    {
+        args ??= Environment.GetCommandLineArgs();
+        for (int i = 0; i + 1 < args.Length; i++)
+            if (args[i] == name) return args[i + 1];
+        return null;
+    }
 
     private static string RoamingBase =>
         RoamingBaseOverride ??

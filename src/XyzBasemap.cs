@@ -187,7 +187,7 @@ internal sealed class XyzBasemap : ITileBasemap
     /// 呼叫端給模型座標下的可視矩形，回要畫的磚。
     /// 每回合只回記憶體已有的；缺的就背景下載、下次回合才出現——不阻塞繪製。
     /// </summary>
-    public List<(Point origin, Vector step1, Vector step2, BitmapSource img)> Tiles(Rect view, double metersPerPixel)
+    public List<(Point Pos, Vector XAxis, Vector YAxis, BitmapSource Image)> Tiles(Rect view, double metersPerPixel)
     {
         var result = new List<(Point, Vector, Vector, BitmapSource)>();
         LastCount = 0;
@@ -298,7 +298,7 @@ internal sealed class XyzBasemap : ITileBasemap
     private string CachePath(int z, int x, int y) => Path.Combine(_dir, z.ToString(CultureInfo.InvariantCulture), $"{x}_{y}.img");
 
     /// <summary>把位元組解成凍結的點陣圖；不是圖片就回 null。</summary>
-    private static BitmapSource? Decode(byte[] bytes)
+    internal static BitmapSource? Decode(byte[] bytes)
     {
         if (bytes.Length == 0) return null;
         try

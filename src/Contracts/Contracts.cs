@@ -80,37 +80,6 @@ internal sealed class ToolOutputDto
     public List<ToolApplyDto> Apply { get; init; } = new();
 }
 
-/// <summary>Per-category check counts of a <see cref="ToolSummaryDto"/>.</summary>
-internal sealed class ToolCheckCountsDto
-{
-    /// <summary>
-    /// Counts are plain ints that default to zero when the field is absent, so zero and missing
-    /// look the same.
-    /// </summary>
-    [JsonPropertyName("pass")]
-    public int Pass { get; init; }
-
-    [JsonPropertyName("warn")]
-    public int Warn { get; init; }
-
-    [JsonPropertyName("fail")]
-    public int Fail { get; init; }
-}
-
-/// <summary>Design-condition counts of a <see cref="ToolSummaryDto"/>.</summary>
-internal sealed class ToolConditionCountsDto
-{
-    [JsonPropertyName("rainfall")]
-    public int Rainfall { get; init; }
-
-    /// <summary>
-    /// Count of return-period sets among the design conditions, kept separate from the rainfall
-    /// count.
-    /// </summary>
-    [JsonPropertyName("return_period_set")]
-    public int ReturnPeriodSet { get; init; }
-}
-
 /// <summary>The at-a-glance pass/warn/fail/condition totals.</summary>
 internal sealed class ToolSummaryDto
 {
@@ -156,39 +125,6 @@ internal sealed class ToolValueDto
     /// <summary>
     /// The design-code citation for this value, shown as text.
     /// </summary>
-    [JsonPropertyName("ref")]
-    public string Ref { get; init; } = "";
-}
-
-/// <summary>One releasability check of a <see cref="ToolOutputDto"/>.</summary>
-internal sealed class ToolCheckDto
-{
-    /// <summary>
-    /// Keys are strings; nothing here enforces that they are unique within one output.
-    /// </summary>
-    [JsonPropertyName("key")]
-    public string Key { get; init; } = "";
-
-    [JsonPropertyName("label")]
-    public string Label { get; init; } = "";
-
-    /// <summary>One of "pass" | "warn" | "fail" — the app's status vocabulary.</summary>
-    [JsonPropertyName("status")]
-    public string Status { get; init; } = "";
-
-    /// <summary>
-    /// Computed and allowed are preformatted strings, so the view compares nothing numerically
-    /// here.
-    /// </summary>
-    [JsonPropertyName("computed")]
-    public string Computed { get; init; } = "";
-
-    [JsonPropertyName("allowed")]
-    public string Allowed { get; init; } = "";
-
-    [JsonPropertyName("detail")]
-    public string Detail { get; init; } = "";
-
     [JsonPropertyName("ref")]
     public string Ref { get; init; } = "";
 }

@@ -65,3 +65,49 @@ internal sealed class ToolListEnvelope : FfiResponseBase
     [JsonPropertyName("tools")]
     public List<ToolInfoDto> Tools { get; init; } = [];
 }
+
+/// <summary>一個選項欄位的選項。</summary>
+internal sealed class ToolChoiceDto
+{
+    [JsonPropertyName("value")]
+    public string Value { get; init; } = "";
+
+    [JsonPropertyName("label")]
+    public string Label { get; init; } = "";
+}
+
+/// <summary>欄位分段（Key 對應 <see cref="ToolFieldDto.Group"/>）。</summary>
+internal sealed class ToolGroupDto
+{
+    [JsonPropertyName("key")]
+    public string Key { get; init; } = "";
+
+    [JsonPropertyName("label")]
+    public string Label { get; init; } = "";
+}
+
+/// <summary>工具清單中的一個工具與其欄位描述。</summary>
+internal sealed class ToolInfoDto
+{
+    [JsonPropertyName("name")]
+    public string Name { get; init; } = "";
+
+    [JsonPropertyName("category")]
+    public string Category { get; init; } = "";
+
+    [JsonPropertyName("title")]
+    public string Title { get; init; } = "";
+
+    [JsonPropertyName("summary")]
+    public string Summary { get; init; } = "";
+
+    [JsonPropertyName("basis")]
+    public string Basis { get; init; } = "";
+
+    /// <summary>Null when the tool names no sections.</summary>
+    [JsonPropertyName("groups")]
+    public List<ToolGroupDto>? Groups { get; init; }
+
+    [JsonPropertyName("fields")]
+    public List<ToolFieldDto> Fields { get; init; } = [];
+}

@@ -8,10 +8,15 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-namespace ZalvoTro;
+namespace HydroStudio;
 
 public partial class MainWindow
 {
+    /// <summary>Licence line shown in the badge and the title; empty until the first RefreshLicense.</summary>
+    internal string LicenseText { get; private set; } = "";
+
+    private IReadOnlyList<TopoDiagItem> _lastTopoDiags = Array.Empty<TopoDiagItem>();
+
     internal void RefreshLicense(bool refresh)
     {
         EnsureUpdateUiHooksAttached();
@@ -40,7 +45,7 @@ public partial class MainWindow
             TrialNote.Visibility = Licensed ? Visibility.Collapsed : Visibility.Visible;
             var version = S(o, "version");
             // The core's vault version only replaces the local one when it is strictly newer.
-            var dbVersion = UpdateCenter.Shared.ReadLocalVaultVersionAndDate().version;
+            var dbVersion = UpdateCenter.Shared.ReadLocalVaultVersionAndDate().VaultVersion;
             var coreVaultVersion = S(o, "vault_version");
             // Compared as version strings, not text, so an empty core value keeps the local
             // version. For example, core "1.10" beats local "1.9".
@@ -92,7 +97,7 @@ public partial class MainWindow
         var dlg = new LicenseDialog { Owner = this };
         // Re-running only makes sense with an open project; without one, refreshing the licence is
         // enough.
-        dlg.Installed += () => { RefreshLicense(false); if (_projectPath is not null) RunAsync(); };
+        dlg.Installed += () => { RefreshLicense(false); if (_projectPath is not null) RunAsync(null); };
         return dlg;
     }
 
@@ -106,7 +111,7 @@ public partial class MainWindow
             RefreshLicense(false);
             _sealedTitleShield?.RefreshShieldVisual();
             _updateCapsule?.RefreshCapsuleVisual();
-            if (_projectPath is not null) RunAsync();
+            if (_projectPath is not null) RunAsync(null);
         };
         return dlg;
     }
@@ -129,8 +134,8 @@ public partial class MainWindow
             // shift maps, for example, 0x00020000 to 2.
             var tier = RenderCapability.Tier >> 16;
             var bucket = tier >= 2
-                ? SandboxGraphicsTierKind.HighPerformanceHardware3d
-                : tier == 1 ? SandboxGraphicsTierKind.CompatibilityHardware3d : SandboxGraphicsTierKind.BasicSoftwareRenderer;
+                ? SandboxGraphicsTierKind.StandardIntegrated
+                : tier == 1 ? SandboxGraphicsTierKind.MobilePowerSave : SandboxGraphicsTierKind.NativeFallback;
             PrivacyTelemetryManager.Shared.UpdateSandboxGraphicsMetrics(bucket, 56);
         }
         catch

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace ZalvoTro
+namespace HydroStudio
 {
     /// <summary>教育級單語言提示 M1-S1：<see cref="UpdateCenter"/> 之中文原句對照表。</summary>
     internal static class UpdateCenterText

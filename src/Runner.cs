@@ -1,0 +1,5 @@
+// The namespace that ModelWindow.PropertyTable.cs, ModelWindow.Reference.cs and MainWindow.21.cs
+// import. None of them uses a type from it yet, so it is declared here empty.
+namespace HydroStudio.Runner
+{
+}

@@ -1,0 +1,842 @@
+// Stand-in for the calculation core hy_ffi.dll (not in this repository): a plain C ABI library
+// exporting every entry point that src/Native.cs imports. TOML to JSON and TOML edits are done for
+// real (cpptoml + nlohmann/json); the engines' physics is not rebuilt: runs, checks, sign-off and
+// snapshots give plain answers derived from the input. The licence status always answers
+// unlicensed, and licence/activation calls always refuse.
+#include <cpptoml.h>
+#include <nlohmann/json.hpp>
+
+#include <atomic>
+#include <cstdint>
+#include <cstdlib>
+#include <cstring>
+#include <ctime>
+#include <filesystem>
+#include <fstream>
+#include <functional>
+#include <map>
+#include <mutex>
+#include <set>
+#include <sstream>
+#include <string>
+#include <vector>
+
+using json = nlohmann::ordered_json;
+namespace fs = std::filesystem;
+
+namespace {
+
+thread_local std::string g_last_error;
+
+char* dup(const std::string& s) {
+    char* p = static_cast<char*>(std::malloc(s.size() + 1));
+    std::memcpy(p, s.c_str(), s.size() + 1);
+    return p;
+}
+char* out(const json& j) { return dup(j.dump()); }
+char* fail(const std::string& msg, const std::string& code = "", const std::string& field = "") {
+    json j = {{"ok", false}, {"error", msg}};
+    if (!code.empty()) j["error_code"] = code;
+    if (!field.empty()) j["error_field"] = field;
+    return out(j);
+}
+std::string str(const char* p) { return p ? std::string(p) : std::string(); }
+
+// ---- TOML <-> JSON --------------------------------------------------------------------------
+json to_json(const std::shared_ptr<cpptoml::base>& b);
+
+json value_json(const std::shared_ptr<cpptoml::base>& b) {
+    if (auto v = b->as<std::string>()) return v->get();
+    if (auto v = b->as<int64_t>()) return v->get();
+    if (auto v = b->as<double>()) return v->get();
+    if (auto v = b->as<bool>()) return v->get();
+    std::ostringstream os;  // dates and times: their TOML text
+    cpptoml::toml_writer w(os, "");
+    b->accept(w);
+    return os.str();
+}
+
+json to_json(const std::shared_ptr<cpptoml::base>& b) {
+    if (b->is_table()) {
+        json o = json::object();
+        auto t = b->as_table();
+        std::vector<std::string> keys;
+        for (auto& kv : *t) keys.push_back(kv.first);
+        std::sort(keys.begin(), keys.end());
+        for (auto& k : keys) o[k] = to_json(t->get(k));
+        return o;
+    }
+    if (b->is_table_array()) {
+        json a = json::array();
+        for (auto& t : *b->as_table_array()) a.push_back(to_json(t));
+        return a;
+    }
+    if (b->is_array()) {
+        json a = json::array();
+        for (auto& e : *b->as_array()) a.push_back(to_json(e));
+        return a;
+    }
+    return value_json(b);
+}
+
+bool parse_toml(const std::string& text, json& j, std::string& err) {
+    try {
+        std::istringstream is(text);
+        cpptoml::parser p(is);
+        j = to_json(p.parse());
+        return true;
+    } catch (const std::exception& e) {
+        err = std::string("TOML parse error: ") + e.what();
+        return false;
+    }
+}
+
+std::shared_ptr<cpptoml::base> to_toml(const json& j);
+
+std::shared_ptr<cpptoml::table> to_table(const json& o) {
+    auto t = cpptoml::make_table();
+    for (auto& [k, v] : o.items()) {
+        if (v.is_null()) continue;
+        t->insert(k, to_toml(v));
+    }
+    return t;
+}
+
+std::shared_ptr<cpptoml::base> to_toml(const json& j) {
+    if (j.is_object()) return to_table(j);
+    if (j.is_array()) {
+        bool tables = !j.empty();
+        for (auto& e : j) tables = tables && e.is_object();
+        if (tables) {
+            auto ta = cpptoml::make_table_array();
+            for (auto& e : j) ta->push_back(to_table(e));
+            return ta;
+        }
+        auto a = cpptoml::make_array();
+        for (auto& e : j) {
+            auto x = to_toml(e);
+            if (x->is_array()) a->push_back(x->as_array());
+            else if (auto v = x->as<std::string>()) a->push_back(v->get());
+            else if (auto v = x->as<int64_t>()) a->push_back(v->get());
+            else if (auto v = x->as<double>()) a->push_back(v->get());
+            else if (auto v = x->as<bool>()) a->push_back(v->get());
+        }
+        return a;
+    }
+    if (j.is_boolean()) return cpptoml::make_value<bool>(j.get<bool>());
+    if (j.is_number_integer()) return cpptoml::make_value<int64_t>(j.get<int64_t>());
+    if (j.is_number()) return cpptoml::make_value<double>(j.get<double>());
+    if (j.is_string()) return cpptoml::make_value<std::string>(j.get<std::string>());
+    return cpptoml::make_value<std::string>(j.dump());
+}
+
+std::string write_toml(const json& j) {
+    std::ostringstream os;
+    os << *to_table(j.is_object() ? j : json::object());
+    return os.str();
+}
+
+// ---- paths "a.b.0.c" (also "a.b/0") -------------------------------------------------------
+std::vector<std::string> split_path(const std::string& p) {
+    std::vector<std::string> segs;
+    std::string cur;
+    for (char c : p) {
+        if (c == '.' || c == '/') { if (!cur.empty()) segs.push_back(cur); cur.clear(); }
+        else cur += c;
+    }
+    if (!cur.empty()) segs.push_back(cur);
+    return segs;
+}
+bool is_index(const std::string& s) { return !s.empty() && s.find_first_not_of("0123456789") == std::string::npos; }
+
+json* walk(json& root, const std::vector<std::string>& segs, size_t n, bool create) {
+    json* cur = &root;
+    for (size_t i = 0; i < n; ++i) {
+        const auto& s = segs[i];
+        if (cur->is_array() && is_index(s)) {
+            size_t ix = std::stoul(s);
+            if (ix >= cur->size()) return nullptr;
+            cur = &(*cur)[ix];
+        } else if (cur->is_object()) {
+            if (!cur->contains(s)) {
+                if (!create) return nullptr;
+                (*cur)[s] = json::object();
+            }
+            cur = &(*cur)[s];
+        } else {
+            return nullptr;
+        }
+    }
+    return cur;
+}
+const json* find(const json& root, const std::string& path) {
+    auto segs = split_path(path);
+    return walk(const_cast<json&>(root), segs, segs.size(), false);
+}
+
+std::string apply_op(json& doc, const json& op) {
+    std::string kind = op.value("op", "");
+    std::string path = op.value("path", "");
+    auto segs = split_path(path);
+    if (segs.empty()) return "op '" + kind + "' needs a path";
+    json* parent = walk(doc, segs, segs.size() - 1, kind == "set" || kind == "append");
+    const std::string& last = segs.back();
+    if (kind == "set") {
+        if (!parent) return "path not found: " + path;
+        if (parent->is_array() && is_index(last) && std::stoul(last) < parent->size()) (*parent)[std::stoul(last)] = op.value("value", json());
+        else if (parent->is_object()) (*parent)[last] = op.value("value", json());
+        else return "path not found: " + path;
+    } else if (kind == "unset") {
+        if (parent && parent->is_object()) parent->erase(last);
+    } else if (kind == "append") {
+        json* arr = walk(doc, segs, segs.size(), true);
+        if (!arr) return "path not found: " + path;
+        if (arr->is_object() && arr->empty()) *arr = json::array();
+        if (!arr->is_array()) return "not an array: " + path;
+        arr->push_back(op.value("value", json::object()));
+    } else if (kind == "add") {
+        if (!parent || !is_index(last)) return "path not found: " + path;
+        if (parent->is_object() && parent->empty()) *parent = json::array();
+        if (!parent->is_array()) return "not an array: " + path;
+        size_t ix = std::min<size_t>(std::stoul(last), parent->size());
+        parent->insert(parent->begin() + static_cast<long>(ix), op.value("value", json::object()));
+    } else if (kind == "remove") {
+        if (!parent) return "path not found: " + path;
+        if (parent->is_array() && is_index(last) && std::stoul(last) < parent->size()) parent->erase(std::stoul(last));
+        else if (parent->is_object() && parent->contains(last)) parent->erase(last);
+        else return "path not found: " + path;
+    } else if (kind == "rename") {
+        std::string to = op.value("to", "");
+        if (to.empty()) return "rename needs 'to'";
+        json* target = walk(doc, segs, segs.size(), false);
+        if (!target || !parent) return "path not found: " + path;
+        if (target->is_object() && parent->is_array()) {
+            std::string key = target->contains("id") ? "id" : "name";
+            for (auto& sib : *parent)
+                if (sib.is_object() && sib.value(key, json()) == json(to)) return "duplicate " + key + ": " + to;
+            (*target)[key] = to;
+        } else if (parent->is_object()) {
+            if (parent->contains(to)) return "duplicate key: " + to;
+            (*parent)[to] = *target;
+            parent->erase(last);
+        } else {
+            return "cannot rename " + path;
+        }
+    } else {
+        return "operation '" + kind + "' is not supported by this core";
+    }
+    return "";
+}
+
+std::string now_iso() {
+    std::time_t t = std::time(nullptr);
+    char buf[32];
+    std::strftime(buf, sizeof buf, "%Y-%m-%dT%H:%M:%S", std::localtime(&t));
+    return buf;
+}
+
+std::string scalar_text(const json& v) { return v.is_string() ? v.get<std::string>() : v.dump(); }
+
+// Every scalar leaf (and numeric table) of the project, in document order, as path -> value.
+void leaves(const json& j, const std::string& prefix, std::vector<std::pair<std::string, json>>& outv) {
+    if (j.is_object()) {
+        for (auto& [k, v] : j.items()) leaves(v, prefix.empty() ? k : prefix + "." + k, outv);
+    } else if (j.is_array() && !j.empty() && j[0].is_object()) {
+        for (size_t i = 0; i < j.size(); ++i) leaves(j[i], prefix + "." + std::to_string(i), outv);
+    } else {
+        outv.emplace_back(prefix, j);
+    }
+}
+
+std::string project_name(const json& j) {
+    if (auto n = find(j, "project.name"); n && n->is_string()) return n->get<std::string>();
+    if (auto n = find(j, "title"); n && n->is_string()) return n->get<std::string>();
+    return "project";
+}
+
+// ---- runs ---------------------------------------------------------------------------------
+struct Ctl {
+    std::atomic<bool> cancelled{false};
+    std::mutex m;
+    std::string stage, detail;
+    double fraction = 0;
+};
+std::mutex g_mx;
+std::map<uint64_t, std::shared_ptr<Ctl>> g_ctl;
+std::map<uint64_t, json> g_prepared;
+uint64_t g_next = 1;
+
+void progress(Ctl* c, const std::string& stage, const std::string& detail, double f) {
+    if (!c) return;
+    std::lock_guard<std::mutex> l(c->m);
+    c->stage = stage; c->detail = detail; c->fraction = f;
+}
+
+json apply_overrides(json doc, const std::string& overrides) {
+    if (overrides.empty()) return doc;
+    json ov = json::parse(overrides);
+    if (ov.contains("set"))
+        for (auto& [k, v] : ov["set"].items()) apply_op(doc, {{"op", "set"}, {"path", k}, {"value", v}});
+    if (ov.contains("unset"))
+        for (auto& p : ov["unset"]) apply_op(doc, {{"op", "unset"}, {"path", p}});
+    return doc;
+}
+
+json write_outputs(const json& env, const std::string& dir) {
+    json files = json::array();
+    fs::create_directories(dir);
+    std::string md = (fs::path(dir) / "report.md").string();
+    std::ofstream(md) << env.value("markdown", "");
+    std::string rj = (fs::path(dir) / "results.json").string();
+    std::ofstream(rj) << env["results"].dump(2);
+    files.push_back({{"path", md}, {"kind", "report"}});
+    files.push_back({{"path", rj}, {"kind", "results"}});
+    return files;
+}
+
+json run_envelope(const std::string& toml, const std::string& overrides, const std::string& writeDir, Ctl* c) {
+    progress(c, "parse", "", 0.1);
+    json doc;
+    std::string err;
+    if (!parse_toml(toml, doc, err)) return {{"ok", false}, {"error", err}, {"error_code", "toml_parse"}};
+    try { doc = apply_overrides(doc, overrides); }
+    catch (const std::exception& e) { return {{"ok", false}, {"error", std::string("overrides: ") + e.what()}}; }
+    if (c && c->cancelled) return {{"ok", false}, {"cancelled", true}, {"error", "cancelled"}};
+    progress(c, "engines", "", 0.5);
+    std::vector<std::pair<std::string, json>> lv;
+    leaves(doc, "", lv);
+    std::string name = project_name(doc);
+    std::ostringstream md;
+    md << "# " << name << "\n\n" << "| Parameter | Value |\n|---|---|\n";
+    json params = json::array();
+    for (auto& [p, v] : lv) {
+        md << "| " << p << " | " << scalar_text(v) << " |\n";
+        params.push_back({{"path", p}, {"group", split_path(p)[0]}, {"name", split_path(p).back()},
+                          {"value", scalar_text(v)}, {"source", "input"}, {"raw", v}});
+    }
+    if (c && c->cancelled) return {{"ok", false}, {"cancelled", true}, {"error", "cancelled"}};
+    progress(c, "report", "", 0.9);
+    json env = {{"ok", true}, {"exportable", true},
+                {"results", {{"project", {{"name", name}}}, {"input", doc}, {"params", params}}},
+                {"markdown", md.str()}, {"scene", {{"nodes", json::array()}}},
+                {"checks", json::array()}, {"files", json::array()}, {"map", json::object()}};
+    if (!writeDir.empty()) env["files"] = write_outputs(env, writeDir);
+    progress(c, "done", "", 1.0);
+    return env;
+}
+
+// ---- sign-off: records kept in the project's [signoff] table ---------------------------------
+json signoff_report(const json& doc) {
+    json rec = doc.contains("signoff") ? doc["signoff"] : json::object();
+    std::map<std::string, json> byPath;
+    if (rec.contains("params")) for (auto& r : rec["params"]) byPath[r.value("path", "")] = r;
+    std::vector<std::pair<std::string, json>> lv;
+    json body = doc;
+    body.erase("signoff");
+    leaves(body, "", lv);
+    json params = json::array();
+    int unconfirmed = 0, stale = 0, confirmed = 0, locked = 0;
+    std::set<std::string> seen;
+    for (auto& [p, v] : lv) {
+        seen.insert(p);
+        std::string value = scalar_text(v), state = "unconfirmed", basis, by, at;
+        bool isLocked = false;
+        if (auto it = byPath.find(p); it != byPath.end()) {
+            auto& r = it->second;
+            basis = r.value("basis", ""); by = r.value("by", ""); at = r.value("at", "");
+            isLocked = r.value("locked", false);
+            state = r.value("value", "") != value ? "stale" : isLocked ? "locked" : "confirmed";
+        }
+        (state == "unconfirmed" ? unconfirmed : state == "stale" ? stale : state == "locked" ? locked : confirmed)++;
+        params.push_back({{"path", p}, {"value", value}, {"state", state}, {"basis", basis},
+                          {"by", by}, {"at", at}, {"locked", isLocked}});
+    }
+    json orphans = json::array();
+    for (auto& [p, r] : byPath) if (!seen.count(p)) orphans.push_back(p);
+    json qc = rec.contains("qc") ? rec["qc"] : json::array();
+    int qcOpen = 0;
+    for (auto& q : qc) if (q.value("status", "") != "closed") ++qcOpen;
+    bool enforce = rec.value("enforce", false);
+    bool draft = unconfirmed + stale > 0 || qcOpen > 0;
+    return {{"params", params}, {"qc", qc},
+            {"summary", {{"enforce", enforce}, {"draft", draft}, {"total", (int)params.size()},
+                         {"unconfirmed", unconfirmed}, {"stale", stale}, {"confirmed", confirmed},
+                         {"locked", locked}, {"orphans", orphans}, {"qc_open", qcOpen}}}};
+}
+
+// ---- snapshots: stored beside the project in <name>.history/ -----------------------------------
+fs::path snap_dir(const std::string& project) {
+    fs::path p(project);
+    return p.parent_path() / (p.stem().string() + ".history");
+}
+json snap_index(const std::string& project) {
+    std::ifstream f(snap_dir(project) / "index.json");
+    json idx = f ? json::parse(f, nullptr, false) : json::array();
+    return idx.is_array() ? idx : json::array();
+}
+void snap_save(const std::string& project, const json& idx) {
+    fs::create_directories(snap_dir(project));
+    std::ofstream(snap_dir(project) / "index.json") << idx.dump(2);
+}
+std::string read_file(const fs::path& p) {
+    std::ifstream f(p, std::ios::binary);
+    std::ostringstream os;
+    os << f.rdbuf();
+    return os.str();
+}
+std::string hex_id(const std::string& text) {
+    uint64_t h = 1469598103934665603ull;  // FNV-1a over content and time
+    for (unsigned char ch : text + now_iso() + std::to_string(std::rand())) { h ^= ch; h *= 1099511628211ull; }
+    char buf[17];
+    std::snprintf(buf, sizeof buf, "%016llx", static_cast<unsigned long long>(h));
+    return buf;
+}
+
+json diff_json(const json& a, const json& b) {
+    std::vector<std::pair<std::string, json>> la, lb;
+    leaves(a, "", la);
+    leaves(b, "", lb);
+    std::map<std::string, json> ma(la.begin(), la.end()), mb(lb.begin(), lb.end());
+    json changes = json::array();
+    for (auto& [p, v] : ma) {
+        auto it = mb.find(p);
+        if (it == mb.end()) changes.push_back({{"path", p}, {"before", scalar_text(v)}, {"after", nullptr}, {"kind", "removed"}});
+        else if (it->second != v) changes.push_back({{"path", p}, {"before", scalar_text(v)}, {"after", scalar_text(it->second)}, {"kind", "changed"}});
+    }
+    for (auto& [p, v] : mb)
+        if (!ma.count(p)) changes.push_back({{"path", p}, {"before", nullptr}, {"after", scalar_text(v)}, {"kind", "added"}});
+    return changes;
+}
+std::string diff_markdown(const json& changes) {
+    std::ostringstream md;
+    md << "| Parameter | Before | After |\n|---|---|---|\n";
+    for (auto& c : changes)
+        md << "| " << c["path"].get<std::string>() << " | " << (c["before"].is_null() ? "—" : c["before"].get<std::string>())
+           << " | " << (c["after"].is_null() ? "—" : c["after"].get<std::string>()) << " |\n";
+    return md.str();
+}
+
+const char* kUnlicensed = "unlicensed: this calculation core has no licence";
+
+}  // namespace
+
+extern "C" {
+
+const char* hy_version() { return "hy_ffi-stand-in 0.1.0"; }
+void hy_free(char* p) { std::free(p); }
+char* hy_last_error() { return dup(g_last_error); }
+
+char* hy_toml_to_json(const char* toml) {
+    json j;
+    std::string err;
+    if (!parse_toml(str(toml), j, err)) { g_last_error = err; return nullptr; }
+    return dup(j.dump());
+}
+
+char* hy_toml_edit(const char* toml, const char* opsJson, const char*) {
+    json doc;
+    std::string err;
+    if (!parse_toml(str(toml), doc, err)) return fail(err, "toml_parse");
+    json ops = json::parse(str(opsJson), nullptr, false);
+    if (ops.is_discarded() || !ops.is_array()) return fail("ops must be a JSON array", "bad_ops");
+    for (auto& op : ops) {
+        std::string e = apply_op(doc, op);
+        if (!e.empty()) return fail(e, "edit_failed", op.value("path", ""));
+    }
+    return out({{"ok", true}, {"text", write_toml(doc)}});
+}
+
+char* hy_param_schema(const char* toml, const char* extraJson) {
+    json doc;
+    std::string err;
+    if (!parse_toml(str(toml), doc, err)) return fail(err, "toml_parse");
+    json list = json::array();
+    std::set<std::string> have;
+    std::function<void(const json&, const std::string&)> walkj = [&](const json& j, const std::string& p) {
+        json leaf = {{"path", p}, {"in_file", true}, {"integer", j.is_number_integer()}, {"value", j},
+                     {"choices", json::array()}};
+        if (j.is_object()) { for (auto& [k, v] : j.items()) walkj(v, p.empty() ? k : p + "." + k); return; }
+        if (j.is_array() && !j.empty() && j[0].is_object()) {
+            list.push_back({{"path", p}, {"kind", "list"}, {"in_file", true}, {"integer", true},
+                            {"value", j.size()}, {"choices", json::array()}, {"element", "table"}});
+            have.insert(p);
+            for (size_t i = 0; i < j.size(); ++i) walkj(j[i], p + "." + std::to_string(i));
+            return;
+        }
+        if (j.is_number()) leaf["kind"] = "number";
+        else if (j.is_boolean()) leaf["kind"] = "bool";
+        else if (j.is_array()) {
+            leaf["kind"] = "table";
+            leaf["columns"] = !j.empty() && j[0].is_array() ? j[0].size() : 1;
+        } else leaf["kind"] = j.is_string() && j.get<std::string>().find('\n') != std::string::npos ? "text" : "line";
+        have.insert(p);
+        list.push_back(leaf);
+    };
+    walkj(doc, "");
+    json extra = json::parse(str(extraJson).empty() ? "[]" : str(extraJson), nullptr, false);
+    if (extra.is_array())
+        for (auto& e : extra)
+            if (e.is_string() && !have.count(e.get<std::string>()))
+                list.push_back({{"path", e}, {"kind", "number"}, {"in_file", false}, {"integer", false},
+                                {"value", nullptr}, {"choices", json::array()}});
+    return out({{"ok", true}, {"leaves", list}});
+}
+
+char* hy_new_element(const char* toml, const char* arrayPath) {
+    json doc;
+    std::string err;
+    if (!parse_toml(str(toml), doc, err)) return fail(err, "toml_parse");
+    json fields = json::array();
+    const json* arr = find(doc, str(arrayPath));
+    if (arr && arr->is_array() && !arr->empty() && (*arr)[0].is_object())
+        for (auto& [k, v] : (*arr)[0].items())
+            fields.push_back({{"key", k}, {"kind", v.is_number() ? "number" : v.is_boolean() ? "bool" : v.is_array() ? "table" : "line"},
+                              {"integer", v.is_number_integer()}, {"choices", json::array()}});
+    return out({{"ok", true}, {"fields", fields}, {"note", arr ? json() : json("no element of this array yet")}});
+}
+
+char* hy_check_project(const char* toml, const char* baseDir, const char* scope) {
+    json doc;
+    std::string err;
+    if (!parse_toml(str(toml), doc, err)) return fail(err, "toml_parse");
+    std::string sc = str(scope);
+    std::vector<std::pair<std::string, json>> lv;
+    leaves(doc, "", lv);
+    json notes = json::array();
+    // Ids within one array of tables must be unique.
+    std::map<std::string, std::set<std::string>> ids;
+    for (auto& [p, v] : lv) {
+        if (!sc.empty() && p.rfind(sc, 0) != 0) continue;
+        auto segs = split_path(p);
+        if (segs.size() >= 3 && (segs.back() == "id") && is_index(segs[segs.size() - 2]) && v.is_string()) {
+            std::string arr = p.substr(0, p.size() - segs.back().size() - segs[segs.size() - 2].size() - 2);
+            if (!ids[arr].insert(v.get<std::string>()).second)
+                return fail("duplicate id '" + v.get<std::string>() + "' in " + arr, "duplicate_id", p);
+        }
+        auto key = segs.back();
+        if (v.is_string() && (key.size() > 4) &&
+            (key.ends_with("_file") || key.ends_with("_shp") || key.ends_with("_csv") || key == "file")) {
+            fs::path f = fs::path(v.get<std::string>());
+            if (f.is_relative()) f = fs::path(str(baseDir)) / f;
+            if (!fs::exists(f)) notes.push_back("missing file: " + p + " = " + v.get<std::string>());
+        }
+    }
+    return out({{"ok", true}, {"notes", notes}});
+}
+
+char* hy_preflight_check_json(const char* toml, const char*) {
+    json doc;
+    std::string err;
+    json diags = json::array();
+    if (!parse_toml(str(toml), doc, err))
+        diags.push_back({{"code", "SYN-TOML-001"}, {"severity", "error"}, {"category", "file_syntax"},
+                         {"title", "TOML syntax error"}, {"message", err}, {"element_path", ""}, {"target_view", "param"}});
+    return out({{"ok", true}, {"diagnostics", diags},
+                {"workload", {{"has_flood2d", doc.is_object() && doc.contains("flood2d")}, {"cost_tier", "instant"},
+                              {"summary_text", ""}}}});
+}
+
+char* hy_run_json(const char* toml, const char*, const char* overrides, const char* writeDir) {
+    return out(run_envelope(str(toml), str(overrides), str(writeDir), nullptr));
+}
+
+char* hy_scene_node_labels_json(const char* names, const char*) {
+    json n = json::parse(str(names), nullptr, false);
+    json labels = json::object();
+    if (n.is_array()) for (auto& s : n) if (s.is_string()) labels[s.get<std::string>()] = {{"zh", s}, {"en", s}, {"ja", s}};
+    return out({{"ok", true}, {"node_labels", labels}});
+}
+
+// ---- prepared runs and control tokens -------------------------------------------------------
+uint64_t hy_ctl_new() {
+    std::lock_guard<std::mutex> l(g_mx);
+    uint64_t id = g_next++;
+    g_ctl[id] = std::make_shared<Ctl>();
+    return id;
+}
+static std::shared_ptr<Ctl> ctl_of(uint64_t t) {
+    std::lock_guard<std::mutex> l(g_mx);
+    auto it = g_ctl.find(t);
+    return it == g_ctl.end() ? nullptr : it->second;
+}
+void hy_ctl_cancel(uint64_t t) { if (auto c = ctl_of(t)) c->cancelled = true; }
+char* hy_ctl_progress(uint64_t t) {
+    auto c = ctl_of(t);
+    if (!c) return fail("unknown control token");
+    std::lock_guard<std::mutex> l(c->m);
+    return out({{"ok", true}, {"fraction", c->fraction}, {"stage", c->stage}, {"detail", c->detail},
+                {"cancelled", c->cancelled.load()}});
+}
+void hy_ctl_free(uint64_t t) { std::lock_guard<std::mutex> l(g_mx); g_ctl.erase(t); }
+
+static char* prepare(const char* toml, const char* overrides, Ctl* c, uint64_t* id) {
+    json env = run_envelope(str(toml), str(overrides), "", c);
+    std::lock_guard<std::mutex> l(g_mx);
+    *id = 0;
+    if (env.value("ok", false)) { *id = g_next++; g_prepared[*id] = env; }
+    return out(env);
+}
+char* hy_prepare_run_json(const char* toml, const char*, const char* overrides, uint64_t* id) {
+    return prepare(toml, overrides, nullptr, id);
+}
+char* hy_prepare_run_json_ctl(const char* toml, const char*, const char* overrides, uint64_t ctl, uint64_t* id) {
+    auto c = ctl_of(ctl);
+    return prepare(toml, overrides, c.get(), id);
+}
+char* hy_export_prepared_json(uint64_t id, const char* directory) {
+    json env;
+    {
+        std::lock_guard<std::mutex> l(g_mx);
+        auto it = g_prepared.find(id);
+        if (it == g_prepared.end()) return fail("no prepared run with this id");
+        env = it->second;
+    }
+    try { return out({{"ok", true}, {"files", write_outputs(env, str(directory))}}); }
+    catch (const std::exception& e) { return fail(e.what()); }
+}
+void hy_release_prepared(uint64_t id) { std::lock_guard<std::mutex> l(g_mx); g_prepared.erase(id); }
+
+// ---- sign-off, snapshots --------------------------------------------------------------------
+char* hy_signoff_json(const char* toml, const char* opJson) {
+    json doc;
+    std::string err;
+    if (!parse_toml(str(toml), doc, err)) return fail(err, "toml_parse");
+    json op = json::parse(str(opJson), nullptr, false);
+    if (op.is_discarded()) return fail("bad op JSON");
+    std::string kind = op.value("op", "");
+    json& rec = doc["signoff"];
+    if (!rec.is_object()) rec = json::object();
+    json before = signoff_report(doc);
+    json res = {{"ok", true}};
+    auto valueOf = [&](const std::string& p) {
+        for (auto& r : before["params"]) if (r["path"] == p) return r["value"].get<std::string>();
+        return std::string();
+    };
+    if (kind == "status") {
+        return out({{"ok", true}, {"report", before}});
+    } else if (kind == "confirm" || kind == "lock") {
+        if (!rec.contains("params")) rec["params"] = json::array();
+        int n = 0;
+        for (auto& p : op.value("paths", json::array())) {
+            std::string path = p.get<std::string>();
+            json r = {{"path", path}, {"value", valueOf(path)}, {"basis", op.value("basis", "")},
+                      {"by", op.value("by", "")}, {"at", op.value("at", now_iso())}, {"locked", kind == "lock"}};
+            bool found = false;
+            for (auto& x : rec["params"])
+                if (x["path"] == path) {
+                    if (kind == "lock") { x["locked"] = true; x["value"] = r["value"]; x["by"] = r["by"]; x["at"] = r["at"]; }
+                    else x = r;
+                    found = true;
+                }
+            if (!found) rec["params"].push_back(r);
+            ++n;
+        }
+        res["count"] = n;
+    } else if (kind == "prune") {
+        json keep = json::array();
+        std::set<std::string> orphan;
+        for (auto& o : before["summary"]["orphans"]) orphan.insert(o.get<std::string>());
+        int n = 0;
+        if (rec.contains("params")) for (auto& r : rec["params"]) { if (orphan.count(r["path"])) ++n; else keep.push_back(r); }
+        rec["params"] = keep;
+        res["count"] = n;
+    } else if (kind == "enforce") {
+        rec["enforce"] = op.value("on", false);
+    } else if (kind == "qc_add") {
+        if (!rec.contains("qc")) rec["qc"] = json::array();
+        std::string id = "Q" + std::to_string(rec["qc"].size() + 1);
+        rec["qc"].push_back({{"id", id}, {"target", op.value("target", "")}, {"author", op.value("by", "")},
+                             {"role", op.value("role", "checker")}, {"text", op.value("text", "")},
+                             {"status", "open"}, {"at", op.value("at", now_iso())}});
+        res["id"] = id;
+    } else if (kind == "qc_reply" || kind == "qc_close") {
+        bool found = false;
+        if (rec.contains("qc"))
+            for (auto& q : rec["qc"])
+                if (q.value("id", "") == op.value("id", "")) {
+                    if (kind == "qc_reply") { q["reply"] = op.value("text", ""); q["status"] = "replied"; }
+                    else q["status"] = "closed";
+                    found = true;
+                }
+        if (!found) return fail("no QC note with id " + op.value("id", ""));
+        res["id"] = op.value("id", "");
+    } else {
+        return fail("sign-off operation '" + kind + "' is not supported by this core");
+    }
+    res["text"] = write_toml(doc);
+    res["report"] = signoff_report(doc);
+    return out(res);
+}
+
+char* hy_snapshot_json(const char* projectPath, const char* opJson) {
+    std::string proj = str(projectPath);
+    json op = json::parse(str(opJson), nullptr, false);
+    if (op.is_discarded()) return fail("bad op JSON");
+    std::string kind = op.value("op", "");
+    try {
+        json idx = snap_index(proj);
+        auto nodeText = [&](const std::string& id) { return read_file(snap_dir(proj) / (id + ".toml")); };
+        auto known = [&](const std::string& id) {
+            for (auto& n : idx) if (n["id"] == id) return true;
+            return false;
+        };
+        if (kind == "list") return out({{"ok", true}, {"nodes", idx}, {"archived", json::array()}});
+        if (kind == "create") {
+            if (!fs::exists(proj)) return fail("project file not found: " + proj);
+            std::string text = read_file(proj), id = hex_id(text);
+            std::string parent = op.value("parent", idx.empty() ? "" : idx.back().value("id", ""));
+            json node = {{"id", id}, {"parent", parent}, {"kind", op.value("kind", "working")},
+                         {"created_at", op.value("at", now_iso())}, {"author", op.value("by", "")},
+                         {"ref_no", op.value("ref_no", "")}, {"reason", op.value("reason", "")},
+                         {"engine", hy_version()}, {"pending", ""}};
+            fs::create_directories(snap_dir(proj));
+            std::ofstream(snap_dir(proj) / (id + ".toml"), std::ios::binary) << text;
+            idx.push_back(node);
+            snap_save(proj, idx);
+            return out({{"ok", true}, {"node", node}});
+        }
+        if (kind == "diff") {
+            std::string a = op.value("a", ""), b = op.value("b", "");
+            if (!known(a) || !known(b)) return fail("unknown snapshot");
+            json ja, jb;
+            std::string err;
+            if (!parse_toml(nodeText(a), ja, err) || !parse_toml(nodeText(b), jb, err)) return fail(err);
+            json ch = diff_json(ja, jb);
+            return out({{"ok", true}, {"changes", ch}, {"markdown", "# " + a.substr(0, 8) + " → " + b.substr(0, 8) + "\n\n" + diff_markdown(ch)}});
+        }
+        if (kind == "restore") {
+            std::string id = op.value("id", "");
+            if (!known(id)) return fail("unknown snapshot");
+            return out({{"ok", true}, {"text", nodeText(id)}});
+        }
+        if (kind == "verify") {
+            json issues = json::array();
+            for (auto& n : idx)
+                if (!fs::exists(snap_dir(proj) / (n["id"].get<std::string>() + ".toml")))
+                    issues.push_back({{"node", n["id"]}, {"problem", "snapshot file missing"}});
+            return out({{"ok", true}, {"issues", issues}});
+        }
+        if (kind == "handover") {
+            std::ostringstream md;
+            md << "# Handover\n\n| Id | Kind | Created | Author | Reason |\n|---|---|---|---|---|\n";
+            for (auto& n : idx)
+                md << "| " << n["id"].get<std::string>().substr(0, 8) << " | " << n.value("kind", "") << " | "
+                   << n.value("created_at", "") << " | " << n.value("author", "") << " | " << n.value("reason", "") << " |\n";
+            return out({{"ok", true}, {"markdown", md.str()}});
+        }
+        if (kind == "archived") return out({{"ok", true}, {"found", false}});
+        if (kind == "archive" || kind == "capsule" || kind == "reprint") return fail(kUnlicensed, "unlicensed");
+        return fail("snapshot operation '" + kind + "' is not supported by this core");
+    } catch (const std::exception& e) {
+        return fail(e.what());
+    }
+}
+
+char* hy_project_diff_json(const char* approved, const char* revised) {
+    json a, b;
+    std::string err;
+    if (!parse_toml(str(approved), a, err) || !parse_toml(str(revised), b, err)) return fail(err, "toml_parse");
+    json ch = diff_json(a, b);
+    return out({{"ok", true}, {"changes", ch}, {"markdown", diff_markdown(ch)}});
+}
+
+char* hy_customlib_json(const char*, const char*, const char* opJson) {
+    json op = json::parse(str(opJson), nullptr, false);
+    if (!op.is_discarded() && op.value("op", "") == "template")
+        return out({{"ok", true}, {"csv", "name,value,unit,basis\n"}});
+    return out({{"ok", true}, {"entries", json::array()}, {"warnings", json::array()}});
+}
+
+// ---- reports, benchmarks, photos ------------------------------------------------------------
+char* hy_photo_table_json(const char* pathsJson) {
+    json paths = json::parse(str(pathsJson), nullptr, false);
+    if (paths.is_discarded() || !paths.is_array()) return fail("paths must be a JSON array");
+    json rows = json::array(), skipped = json::array();
+    std::ostringstream md;
+    md << "| No. | File | Bytes |\n|---|---|---|\n";
+    for (auto& p : paths) {
+        std::string f = p.get<std::string>();
+        std::error_code ec;
+        auto size = fs::file_size(f, ec);
+        if (ec) { skipped.push_back({{"file", f}, {"reason", ec.message()}}); continue; }
+        rows.push_back({{"file", f}, {"bytes", size}});
+        md << "| " << rows.size() << " | " << fs::path(f).filename().string() << " | " << size << " |\n";
+    }
+    return out({{"ok", true}, {"markdown", md.str()}, {"rows", rows}, {"groups", json::array()}, {"skipped", skipped}});
+}
+
+char* hy_verify_benchmarks_json(const char* outDir, int) {
+    try {
+        fs::create_directories(str(outDir));
+        std::ofstream(fs::path(str(outDir)) / "benchmarks.md") << "# Benchmarks\n\nNo benchmark cases are bundled with this core.\n";
+    } catch (const std::exception& e) { return fail(e.what()); }
+    return out({{"ok", true}, {"all_passed", true},
+                {"summary", {{"total", 0}, {"passed", 0}, {"failed", 0}, {"errors", 0}}}});
+}
+
+char* hy_report_layout_json(const char* toml) {
+    json doc;
+    std::string err;
+    if (!parse_toml(str(toml), doc, err)) return fail(err, "toml_parse");
+    const json* r = find(doc, "report");
+    return out({{"ok", true}, {"layout", r ? *r : json::object()}});
+}
+char* hy_report_date_json(const char* date, const char*, const char*, const char*) {
+    return out({{"ok", true}, {"text", str(date)}});
+}
+char* hy_core_text_l10n_json(const char* texts) {
+    json t = json::parse(str(texts), nullptr, false);
+    return out({{"ok", true}, {"texts", t.is_discarded() ? json::array() : t}});
+}
+char* hy_hatch_legend() { return out({{"ok", true}, {"items", json::array()}}); }
+
+// ---- reference data, CRS, GIS imports -------------------------------------------------------
+char* hy_refdata_json(const char* kind, const char*) { return fail("no reference data '" + str(kind) + "' in this core"); }
+char* hy_seismic_places_json() { return out({{"ok", true}, {"places", json::array()}}); }
+char* hy_seismic_json(const char*, const char*, const char*, double, const char*) { return fail("no seismic zoning data in this core"); }
+char* hy_shp_json(const char* path) { return fail("shapefile import is not available in this core: " + str(path)); }
+char* hy_shp_json_crs(const char* path, const char*) { return hy_shp_json(path); }
+char* hy_crs_catalog_json() { return out({{"ok", true}, {"items", json::array()}}); }
+char* hy_project_crs_json(const char* toml, const char*) {
+    json doc;
+    std::string err;
+    if (!parse_toml(str(toml), doc, err)) return fail(err, "toml_parse");
+    const json* c = find(doc, "crs");
+    return out({{"ok", true}, {"code", c && c->is_string() ? *c : json("")}});
+}
+char* hy_crs_info_json(const char* code) { return out({{"ok", true}, {"code", str(code)}, {"name", str(code)}}); }
+char* hy_crs_suggest_json(double, double) { return out({{"ok", true}, {"items", json::array()}}); }
+int hy_crs_transform(const char*, int, double*, size_t) { return 0; }  // identity
+char* hy_bim_import_json(const char* path, const char*) { return fail("BIM import is not available in this core: " + str(path)); }
+char* hy_geotiff_georef_json(const char* path) { return fail("GeoTIFF georeferencing is not available in this core: " + str(path)); }
+
+// ---- tools ------------------------------------------------------------------------------------
+char* hy_tool_list_json() { return out({{"ok", true}, {"tools", json::array()}}); }
+char* hy_tool_catalog_l10n_json() { return out({{"ok", true}, {"tools", json::object()}}); }
+char* hy_tool_run_json(const char* name, const char*) { return fail("no tool '" + str(name) + "' in this core"); }
+char* hy_tool_export_json(const char* name, const char*) { return fail("no tool '" + str(name) + "' in this core"); }
+char* hy_tool_sketch_json(const char* name, const char*, double, double) { return fail("no tool '" + str(name) + "' in this core"); }
+char* hy_tool_export_entitled(const char*) { return out({{"ok", true}, {"allowed", false}, {"reason", kUnlicensed}}); }
+
+// ---- licence: always unlicensed; every licence server call refuses --------------------------
+char* hy_license_status(int) {
+    return out({{"ok", true}, {"status", "unlicensed"}, {"machine_code", "STAND-IN-CORE"}});
+}
+char* hy_license_install(const char*) { return fail(kUnlicensed, "unlicensed"); }
+char* hy_license_request_code() { return out({{"ok", true}, {"code", "STAND-IN-CORE"}}); }
+char* hy_license_activate(const char*, const char*) { return fail(kUnlicensed, "unlicensed"); }
+char* hy_license_renew() { return fail(kUnlicensed, "unlicensed"); }
+char* hy_license_grace_start() { return fail(kUnlicensed, "unlicensed"); }
+char* hy_license_auto_renew() { return fail(kUnlicensed, "unlicensed"); }
+char* hy_license_release() { return fail(kUnlicensed, "unlicensed"); }
+char* hy_license_deactivate_offline() { return fail(kUnlicensed, "unlicensed"); }
+char* hy_license_set_server(const char*) { return fail(kUnlicensed, "unlicensed"); }
+int hy_ui_unlock_session(const char*) { return 0; }
+char* hy_verify_host_integrity() { return out({{"ok", true}}); }
+char* hy_data_key_status() { return out({{"ok", true}, {"keys", json::array()}}); }
+char* hy_data_key_set(const char*, const char*) { return fail(kUnlicensed, "unlicensed"); }
+char* hy_verify_report(const char*, const char*) { return fail("report verification is not available in this core"); }
+char* hy_gate_file(const char*) { return fail(kUnlicensed, "unlicensed"); }
+int hy_sealed_mode() { return 0; }
+
+}  // extern "C"

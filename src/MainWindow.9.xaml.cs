@@ -436,6 +436,9 @@ public partial class MainWindow : Window
         };
         Map.SketchFinished += OnSketchFinished;
         Map.Picked += OnMapPicked;
+        Map.VertexMoved += OnVertexMoved;
+        Map.VertexInserted += OnVertexInserted;
+        Map.VertexDeleted += OnVertexDeleted;
         Map.ToolShortcut += SetMapTool;
         Map.BoxSelected += OnMapBoxSelected;
         Map.DeleteKeyPressed += OnMapDeleteKey;
@@ -473,13 +476,6 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>Section canvas right-click menu, rebuilt from the latest hit on each opening.</summary>
-    private void InitSectionInteractiveTools()
-    {
-        var h = new nh { fhs = this, secMenu = new ContextMenu() };
-        Section.ContextMenu = h.secMenu;
-        Section.ContextMenuOpening += h.OnSectionMenuOpening;
-    }
 
     private void EnsureMapToolBoxItems()
     {

@@ -32,7 +32,7 @@ public partial class MainWindow
     /// Joins the section canvas to the window: its context menu and the drag / insert / delete
     /// edits that write back into the parameters.
     /// </summary>
-    private void InitSectionPage()
+    private void InitSectionInteractiveTools()
     {
         var menu = new nh { fhs = this, secMenu = new ContextMenu() };
         Section.ContextMenu = menu.secMenu;

@@ -72,6 +72,7 @@ public partial class MainWindow
         }
         else
             OfferAutosaveRecovery();
+        OfferOrphanScratchpadRecovery();
         if (_snapshotDir == null) return;
         if (!string.IsNullOrWhiteSpace(Editor.Text))
             await RunAsync(null);

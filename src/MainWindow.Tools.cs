@@ -211,6 +211,15 @@ public partial class MainWindow
             InspectorSplitter.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
     }
 
+    /// <summary>The inspector column follows its toggle, as SyncToolsStandaloneChrome restores it.</summary>
+    private void OnInspectorToggle(object sender, RoutedEventArgs e)
+    {
+        if (InspectorCol == null || InspectorSplitter == null) return;
+        var on = InspectorToggle.IsChecked == true;
+        InspectorCol.Width = on ? new GridLength(340) : new GridLength(0);
+        InspectorSplitter.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
+    }
+
     /// <summary>Adapts the standalone tool page to its actual width.</summary>
     private void UpdateToolsResponsiveLayout()
     {

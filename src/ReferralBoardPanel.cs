@@ -70,7 +70,7 @@ internal sealed class ReferralBoardPanel : Border
         _title = new TextBlock { FontWeight = FontWeights.SemiBold };
         _note = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
         _viewBtn = new Button { Margin = new Thickness(0, 6, 0, 0), HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(10, 2, 10, 2) };
-        _viewBtn.Click += async (_, _) => await LoadAsync();
+        _viewBtn.Click += OnViewClick;
         _status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
         _board = new StackPanel();
         var root = new StackPanel();

@@ -68,6 +68,9 @@ namespace HydroStudio
             string startupUi = HydroStudio.MainWindow.ResolveStartupUiLanguage(headless);
             HydroStudio.MainWindow.StartupUiLanguage = startupUi;
             UiI18n.CurrentLanguage = startupUi;
+            // Startup integrity baseline: a missing, truncated or unlicensed core (or a refused UI
+            // session) blocks the start before the window opens, in the start-up language.
+            Native.VerifyCoreIntegrity();
             var w = new MainWindow(file, snapshotOut, ipcHandoffOut, ipcInstanceOut);
             MainWindow = w;
             // Closing the main window ends the process, and with it the Exit handler above.

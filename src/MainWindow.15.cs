@@ -676,7 +676,12 @@ public partial class MainWindow
             ClearAutosave();
             if (movedDirectory)
                 MarkInputsChanged();
-            SetStatus(ProjectFileText.SavedAll(path), Theme.Success);
+            // Imported BIM models travel in the capsule cache beside the project; an old capsule is
+            // rewritten even when every model was removed, so they don't come back on load.
+            var bimNotes = new List<string>();
+            if (Scene.ImportedBimModels.Count > 0 || File.Exists(GetProjectBimCapsuleCachePath(path)))
+                SaveProjectBimCapsuleCache(path, Scene.ImportedBimModels, Scene.WorldCenterOrigin.X, Scene.WorldCenterOrigin.Y, Scene.WorldCenterOrigin.Z, bimNotes);
+            SetStatus(string.Join(" ", bimNotes.Prepend(ProjectFileText.SavedAll(path))), Theme.Success);
             return true;
         }
         catch (Exception ex)

@@ -164,6 +164,7 @@ public partial class MainWindow : Window
         AddQaMenuItem(UiI18n.Pick("參數簽證確認與品管批註…", "Parameter Sign-off & QC Notes…", "パラメータ確認と品質指摘…"), OnSignoffDialog, isEnabled: hasEnv);
         AddQaMenuItem(UiI18n.Pick("送審版本樹…", "Submission Version Tree…", "提出版ツリー…"), OnSnapshotDialog, isEnabled: hasEnv);
         AddQaMenuItem(UiI18n.Pick("調參教練（個人法則庫）…", "Tuning Coach (Personal Rule Pack)…", "調整コーチ（個人ルール集）…"), OnRuleCoach, isEnabled: hasEnv);
+        AddQaMenuItem(RuleCoachText.LoadButton, (_, _) => OpenRulePackCoach(), isEnabled: true);
         AddQaMenuItem(UiI18n.Pick("自訂工程資料庫（選用即固化）…", "Custom Engineering Libraries (pick and freeze)…", "ユーザー定義データベース（選択時固定）…"), OnCustomLibDialog, isEnabled: hasEnv);
         AddQaMenuItem(UiI18n.Pick("產出軟體品質驗證報告…", "Generate Software Verification Report…", "ソフトウェア検証報告書の出力…"), OnVerifyBenchmarksReport, isEnabled: true);
         AddQaMenuItem(UiI18n.Pick("現勘照片定位表…", "Site Photo Location Table…", "現地写真位置表…"), OnPhotoTable, isEnabled: true);
@@ -237,8 +238,9 @@ public partial class MainWindow : Window
 
         // 3. 工具箱與說明 (Tools & Help)
         AddTopMenuItem(UiI18n.Pick("⚠️ 簽證前預設值／佔位值檢核清單…", "⚠️ Pre-Signoff Placeholder Checklist...", "⚠️ 署名出力前・初期設定チェックリスト..."), OnReviewPlaceholdersMenuClick, isEnabled: hasEnv);
-        AddTopMenuItem(HelpUiText.MenuChangeCompare, OnOpenChangeCompareCenterMenuClick);
-        AddTopMenuItem(HelpUiText.MenuRaftPump, OnOpenRaftPumpMenuClick);
+        var results = new ResultsContextMenu { cm = menu, owner = this, qaMenu = qaMenu };
+        AddTopMenuItem(HelpUiText.MenuChangeCompare, results.OnCompareChanges);
+        AddTopMenuItem(HelpUiText.MenuRaftPump, results.OnRaftPumpWizard);
         // The 3D export is also allowed without editor text once an envelope is loaded.
         AddTopMenuItem(UiI18n.Pick("🌐 匯出免安裝 3D 互動展示檔 (.html)…", "🌐 Export Standalone 3D Showcase (.html)...", "🌐 3D インタラクティブ展示 (.html) 出力..."), OnExportInteractive3dHtml, isEnabled: hasEnv || _envelope != null);
         // The procurement pack needs results or previously rendered report markdown.

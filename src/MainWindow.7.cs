@@ -150,11 +150,10 @@ public partial class MainWindow : Window
             HorizontalContentAlignment = System.Windows.HorizontalAlignment.Right,
             VerticalContentAlignment = VerticalAlignment.Center,
         };
-        _minDepthBox.LostFocus += (_, _) => CommitMinDepthTextBox();
-        _minDepthBox.KeyDown += (_, ev) =>
-        {
-            if (ev.Key == Key.Return) CommitMinDepthTextBox();
-        };
+        // The numeric boxes commit through the card's handlers, which also mark Enter handled.
+        var panel = new SlopeFilterPanel { owner = this };
+        _minDepthBox.LostFocus += panel.OnMinDepthCommit;
+        _minDepthBox.KeyDown += panel.OnMinDepthKeyDown;
         depthBoxDock.Children.Add(_minDepthBox);
         Grid.SetColumn(depthBoxDock, 2);
         rowDepth.Children.Add(depthBoxDock);
@@ -213,11 +212,8 @@ public partial class MainWindow : Window
             HorizontalContentAlignment = System.Windows.HorizontalAlignment.Right,
             VerticalContentAlignment = VerticalAlignment.Center,
         };
-        _minVolumeBox.LostFocus += (_, _) => CommitMinVolumeTextBox();
-        _minVolumeBox.KeyDown += (_, ev) =>
-        {
-            if (ev.Key == Key.Return) CommitMinVolumeTextBox();
-        };
+        _minVolumeBox.LostFocus += panel.OnMinVolumeCommit;
+        _minVolumeBox.KeyDown += panel.OnMinVolumeKeyDown;
         volBoxDock.Children.Add(_minVolumeBox);
         Grid.SetColumn(volBoxDock, 2);
         rowVol.Children.Add(volBoxDock);

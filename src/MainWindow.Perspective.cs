@@ -230,6 +230,8 @@ public partial class MainWindow
         var view = CollectionViewSource.GetDefaultView(_params);
         if (view == null) return;
         view.Filter = FilterParamItemByPerspective;
+        // Rows are grouped by parameter group; each group header toggles it (OnParamGroupToggle).
+        view.GroupDescriptions.Add(new PropertyGroupDescription(nameof(ParamItem.Group)));
         _perspectiveCollectionFilterAttached = true;
     }
 

@@ -107,6 +107,7 @@ public partial class MainWindow
         _syncingInputs = false;
         ResetUndo();
         SyncScratchpadStateWithLoadedProject();
+        Scene.RestoreImportedBimModels(LoadProjectBimCapsuleCache(path));
 
         _projectNameLabel = null;
         _projectPathLabel = null;
@@ -478,9 +479,37 @@ public partial class MainWindow
         _topQuickScratchpadButton.Visibility = w >= 1260d && _activeScratchpad == null ? Visibility.Visible : Visibility.Collapsed;
     }
 
+    /// <summary>
+    /// The welcome card's quick-scratchpad section, above the recent projects: title, description,
+    /// one button per quick card and the browse button. A rebuild replaces the earlier section.
+    /// </summary>
+    private void BuildWelcomeScratchpadSection()
+    {
+        if (RecentCard?.Parent is not Panel host) return;
+        if (_welcomeScratchpadTitle?.Parent is Panel old) host.Children.Remove(old);
+        var section = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };
+        _welcomeScratchpadTitle = new TextBlock { Text = ScratchpadText.WelcomeTitle, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
+        _welcomeScratchpadDesc = new TextBlock { Text = ScratchpadText.WelcomeDescription, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 6) };
+        _welcomeScratchpadDesc.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
+        var cards = new WrapPanel();
+        foreach (var card in ScratchpadManager.QuickCards)
+        {
+            var kind = card.Kind;
+            var b = new Button { Content = card.Title + "\n" + ScratchpadText.CardOpen(card.BadgeText), ToolTip = card.Subtitle, Margin = new Thickness(0, 0, 6, 6), Padding = new Thickness(10, 4, 10, 4) };
+            b.Click += (_, _) => StartScratchpadCard(kind);
+            cards.Children.Add(b);
+        }
+        _welcomeScratchpadBrowse = new Button { Content = ScratchpadText.WelcomeBrowseButton, HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(10, 4, 10, 4) };
+        _welcomeScratchpadBrowse.Click += OnBrowseDropFilesForScratchpad;
+        foreach (var child in new UIElement[] { _welcomeScratchpadTitle, _welcomeScratchpadDesc, cards, _welcomeScratchpadBrowse })
+            section.Children.Add(child);
+        host.Children.Insert(host.Children.IndexOf(RecentCard), section);
+    }
+
     /// <summary>After a language switch: the quick-scratchpad button and, while a scratchpad is open, its banner.</summary>
     private void RefreshScratchpadChromeTexts()
     {
+        BuildWelcomeScratchpadSection();
         if (_topQuickScratchpadButton != null)
         {
             _topQuickScratchpadButton.Content = ScratchpadText.TopButton;

@@ -69,7 +69,7 @@ public partial class MainWindow
             agencyBox.KeyDown += OnAgencyKeyDown;
             bar.Children.Add(agencyBox);
 
-            win.Loaded += (_, _) => Reload();
+            win.Loaded += OnReload;
             win.Show();
         }
     }

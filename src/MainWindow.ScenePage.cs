@@ -12,6 +12,17 @@ public partial class MainWindow
     {
         Scene.Picked -= OnScenePicked;
         Scene.Picked += OnScenePicked;
+        Scene.AnimationsChanged -= OnSceneAnimationsChanged;
+        Scene.AnimationsChanged += OnSceneAnimationsChanged;
+    }
+
+    // An imported model's clip joins the list and becomes the selection; otherwise the current
+    // clip stays selected while it still exists.
+    void OnSceneAnimationsChanged(SceneView.AnimRt? created)
+    {
+        var keep = created ?? CurrentAnim;
+        AnimBox.ItemsSource = Scene.Animations.ToList();
+        AnimBox.SelectedIndex = Math.Max(keep is null ? -1 : Scene.Animations.IndexOf(keep), Scene.Animations.Count > 0 ? 0 : -1);
     }
 
     void OnAnimSelected(object sender, SelectionChangedEventArgs e)

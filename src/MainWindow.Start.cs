@@ -45,6 +45,9 @@ public partial class MainWindow
         LoadLocalizationAndZoomSettings();
         SyncTopBarGroupLabels();
         RefreshUndoUi();
+        BuildWelcomeScratchpadSection();
+        // The window hosts the toolbox's promote button: a promoted tool opens as a scratchpad.
+        PromoteToolToScratchpadRequested += (toolId, values) => OpenToolInScratchpad(toolId, values!);
         if (ReportView is not null)
             ReportView.IsVisibleChanged += (_, _) => RestoreParkedReportDocument();
         SetStatus(UiI18n.Pick("就緒", "Ready", "準備完了"), Theme.Muted);

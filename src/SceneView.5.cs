@@ -177,6 +177,20 @@ public sealed partial class SceneView : Border
         return br;
     }
 
+    /// <summary>Replaces the imported models with those read back from a project's BIM capsule cache.</summary>
+    public void RestoreImportedBimModels(IEnumerable<(TacticalBimAlignAndClashManager.AlignmentMatrixLock Lock, TacticalBinarySceneCodec.TacticalScenePackage ScenePackage)> cached)
+    {
+        _importedBimModels.Clear();
+        foreach (var (lk, pkg) in cached)
+        {
+            var br = new TacticalBimAlignAndClashManager.ImportedBimResult { ModelName = Path.GetFileNameWithoutExtension(lk.SourceFilePath), Lock = lk };
+            br.TacticalMeshes.AddRange(pkg.Meshes);
+            _importedBimModels.Add(br);
+        }
+        RefreshImportedBimInView();
+        RebuildTacticalTreeDrawer();
+    }
+
 
     internal int BimVisualCount => _bimVisuals.Count;
 

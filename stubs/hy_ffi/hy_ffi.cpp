@@ -282,15 +282,18 @@ json apply_overrides(json doc, const std::string& overrides) {
     return doc;
 }
 
+// The deliverables an export writes, as the files page reads them (kind, bare name, use).
+json deliverables() {
+    return json::array({{{"kind", "Markdown"}, {"name", "report.md"}, {"use", "Calculation report"}},
+                        {{"kind", "JSON"}, {"name", "results.json"}, {"use", "Results data"}}});
+}
+
 json write_outputs(const json& env, const std::string& dir) {
-    json files = json::array();
     fs::create_directories(dir);
-    std::string md = (fs::path(dir) / "report.md").string();
-    std::ofstream(md) << env.value("markdown", "");
-    std::string rj = (fs::path(dir) / "results.json").string();
-    std::ofstream(rj) << env["results"].dump(2);
-    files.push_back({{"path", md}, {"kind", "report"}});
-    files.push_back({{"path", rj}, {"kind", "results"}});
+    std::ofstream(fs::path(dir) / "report.md") << env.value("markdown", "");
+    std::ofstream(fs::path(dir) / "results.json") << env["results"].dump(2);
+    json files = deliverables();
+    for (auto& f : files) f["path"] = (fs::path(dir) / f["name"].get<std::string>()).string();
     return files;
 }
 
@@ -316,10 +319,16 @@ json run_envelope(const std::string& toml, const std::string& overrides, const s
     }
     if (c && c->cancelled) return {{"ok", false}, {"cancelled", true}, {"error", "cancelled"}};
     progress(c, "report", "", 0.9);
-    json env = {{"ok", true}, {"exportable", true},
-                {"results", {{"project", {{"name", name}}}, {"input", doc}, {"params", params}}},
+    auto text = [&](const char* path) {
+        const json* v = find(doc, path);
+        return v && v->is_string() ? v->get<std::string>() : std::string();
+    };
+    json project = {{"name", name}, {"location", text("project.location")}, {"engineer", text("project.engineer")}};
+    // The stand-in is unlicensed, so its results are never exportable.
+    json env = {{"ok", true}, {"exportable", false},
+                {"results", {{"project", project}, {"input", doc}, {"params", params}}},
                 {"markdown", md.str()}, {"scene", {{"nodes", json::array()}}},
-                {"checks", json::array()}, {"files", json::array()}, {"map", json::object()}};
+                {"checks", json::array()}, {"files", deliverables()}, {"map", json::object()}};
     if (!writeDir.empty()) env["files"] = write_outputs(env, writeDir);
     progress(c, "done", "", 1.0);
     return env;
@@ -542,8 +551,8 @@ char* hy_run_json(const char* toml, const char*, const char* overrides, const ch
 
 char* hy_scene_node_labels_json(const char* names, const char*) {
     json n = json::parse(str(names), nullptr, false);
-    json labels = json::object();
-    if (n.is_array()) for (auto& s : n) if (s.is_string()) labels[s.get<std::string>()] = {{"zh", s}, {"en", s}, {"ja", s}};
+    json labels = json::array();
+    if (n.is_array()) for (auto& s : n) if (s.is_string()) labels.push_back({{"name", s}, {"en", s}, {"ja", s}});
     return out({{"ok", true}, {"node_labels", labels}});
 }
 

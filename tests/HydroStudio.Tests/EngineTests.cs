@@ -84,6 +84,9 @@ public class EngineTests
         Assert.True(err.Ok);
         Assert.False(err.Cancelled);
         Assert.Equal("Over", doc.RootElement.GetProperty("results").GetProperty("project").GetProperty("name").GetString());
+        // The keys ShowResults and BuildOverview read with GetProperty on every run.
+        foreach (var key in new[] { "markdown", "scene", "files" }) Assert.True(doc.RootElement.TryGetProperty(key, out _), key);
+        Assert.Equal("", doc.RootElement.GetProperty("results").GetProperty("project").GetProperty("location").GetString());
         var progress = EngineService.TryReadProgress(ctl);
         Assert.NotNull(progress);
         Assert.Equal(1.0, progress!.Fraction);

@@ -72,7 +72,7 @@ namespace HydroStudio
             try
             {
                 await Task.Delay(200);
-                var ok = await mw.RunGen2AllSuitesAndWriteReportAsync(outDir);
+                var ok = await mw.RunAllSelfTestsAsync(outDir);
                 Environment.Exit(ok ? 0 : 1);
             }
             catch (Exception ex)

@@ -93,26 +93,6 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>Runs the three Gen2 self-test waves and writes one summary beside their logs.</summary>
-    internal async Task<bool> RunGen2AllSuitesAndWriteReportAsync(string outDir)
-    {
-        var lines = new List<string>();
-        var (wave1Ok, wave1Lines) = await RunGen2Wave1SelfTestAsync(Path.Combine(outDir, "wave1"));
-        lines.Add($"[wave1] {(wave1Ok ? "PASS" : "FAIL")}");
-        lines.AddRange(wave1Lines);
-        var (passed2, failed2, wave2Lines) = await RunGen2Wave2SelfTestAsync(Path.Combine(outDir, "wave2"));
-        lines.Add($"[wave2] {passed2} passed, {failed2} failed");
-        lines.AddRange(wave2Lines);
-        var wave3 = await RunGen2Wave3SelfTestAsync(Path.Combine(outDir, "wave3"));
-        bool wave3Ok = wave3.All(r => r.Passed);
-        lines.Add($"[wave3] {wave3.Count(r => r.Passed)} passed, {wave3.Count(r => !r.Passed)} failed");
-        lines.AddRange(wave3.Select(r => $"{(r.Passed ? "PASS" : "FAIL")} {r.Id} {r.Engine} {r.Name} {r.Detail}"));
-        bool ok = wave1Ok && failed2 == 0 && wave3Ok;
-        lines.Insert(0, ok ? "GEN2 ALL PASS" : "GEN2 ALL FAIL");
-        File.WriteAllLines(Path.Combine(outDir, "gen2_all_selftest.txt"), lines, Encoding.UTF8);
-        return ok;
-    }
-
     /// <summary>The plainest element the new-element dialog checks the array with before its own
     /// fields: the fixed fields of the array (copied), else an empty table.</summary>
     private static JsonNode NewElementBase(string arrayPath, int index, List<JsonObject> existing, JsonObject? fixedFields) =>

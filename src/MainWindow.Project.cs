@@ -212,11 +212,6 @@ public partial class MainWindow
         }
     }
 
-    private void OnOpenOutputFolder(object sender, RoutedEventArgs e)
-    {
-        if (_lastOutDir != null && Directory.Exists(_lastOutDir)) OpenFolder(_lastOutDir);
-    }
-
     // ---------- autosave ----------
 
     /// <summary>One backup per project path (or one for an untitled project).</summary>
@@ -427,10 +422,6 @@ public partial class MainWindow
     private DispatcherTimer? _timerCore;
     /// <summary>3D animation playback timer (PlayButton); stopped when the window closes.</summary>
     private DispatcherTimer _timer => _timerCore ??= new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
-
-    private void OnOpenChangeCompareCenterMenuClick(object sender, RoutedEventArgs e) => OpenChangeCompareDialog();
-
-    private void OnOpenRaftPumpMenuClick(object sender, RoutedEventArgs e) => OpenRaftPumpWizard();
 
     /// <summary>
     /// Export chrome: the export button's tip tells whether the results on screen are exported as

@@ -3,8 +3,10 @@
 // real (cpptoml + nlohmann/json); the engines' physics is not rebuilt: runs, checks, sign-off and
 // snapshots give plain answers derived from the input. The licence status always answers
 // unlicensed, and licence/activation calls always refuse.
+// apt: g++ libcpptoml-dev nlohmann-json3-dev
 #include <cpptoml.h>
-#include <nlohmann/json.hpp>
+
+#include "core.h"
 
 #include <atomic>
 #include <cstdint>
@@ -21,10 +23,7 @@
 #include <string>
 #include <vector>
 
-using json = nlohmann::ordered_json;
-namespace fs = std::filesystem;
-
-namespace {
+namespace hy {
 
 thread_local std::string g_last_error;
 
@@ -34,7 +33,7 @@ char* dup(const std::string& s) {
     return p;
 }
 char* out(const json& j) { return dup(j.dump()); }
-char* fail(const std::string& msg, const std::string& code = "", const std::string& field = "") {
+char* fail(const std::string& msg, const std::string& code, const std::string& field) {
     json j = {{"ok", false}, {"error", msg}};
     if (!code.empty()) j["error_code"] = code;
     if (!field.empty()) j["error_field"] = field;
@@ -329,6 +328,10 @@ json run_envelope(const std::string& toml, const std::string& overrides, const s
                 {"results", {{"project", project}, {"input", doc}, {"params", params}}},
                 {"markdown", md.str()}, {"scene", {{"nodes", json::array()}}},
                 {"checks", json::array()}, {"files", deliverables()}, {"map", json::object()}};
+    add_section_results(doc, env);
+    add_scene_map_results(doc, env);
+    add_hydro_results(doc, env);
+    write_report_markdown(doc, env);
     if (!writeDir.empty()) env["files"] = write_outputs(env, writeDir);
     progress(c, "done", "", 1.0);
     return env;
@@ -425,9 +428,25 @@ std::string diff_markdown(const json& changes) {
     return md.str();
 }
 
+bool edit_toml_text(const std::string& text, const json& ops, const std::string&, std::string& result,
+                    std::string& err, std::string& code, std::string& path) {
+    json doc;
+    if (!parse_toml(text, doc, err)) { code = "toml_parse"; return false; }
+    for (auto& op : ops) {
+        err = apply_op(doc, op);
+        if (!err.empty()) { code = "edit_failed"; path = op.value("path", ""); return false; }
+    }
+    result = write_toml(doc);
+    return true;
+}
+
 const char* kUnlicensed = "unlicensed: this calculation core has no licence";
 
-}  // namespace
+fs::path data_path(const std::string& name) { return fs::path(HY_STUB_DIR) / "data" / name; }
+
+}  // namespace hy
+
+using namespace hy;
 
 extern "C" {
 
@@ -442,17 +461,12 @@ char* hy_toml_to_json(const char* toml) {
     return dup(j.dump());
 }
 
-char* hy_toml_edit(const char* toml, const char* opsJson, const char*) {
-    json doc;
-    std::string err;
-    if (!parse_toml(str(toml), doc, err)) return fail(err, "toml_parse");
+char* hy_toml_edit(const char* toml, const char* opsJson, const char* baseDir) {
     json ops = json::parse(str(opsJson), nullptr, false);
     if (ops.is_discarded() || !ops.is_array()) return fail("ops must be a JSON array", "bad_ops");
-    for (auto& op : ops) {
-        std::string e = apply_op(doc, op);
-        if (!e.empty()) return fail(e, "edit_failed", op.value("path", ""));
-    }
-    return out({{"ok", true}, {"text", write_toml(doc)}});
+    std::string text, err, code, path;
+    if (!edit_toml_text(str(toml), ops, str(baseDir), text, err, code, path)) return fail(err, code, path);
+    return out({{"ok", true}, {"text", text}});
 }
 
 char* hy_param_schema(const char* toml, const char* extraJson) {

@@ -116,8 +116,14 @@ internal sealed class ChangeCompareDialog : Window
                 try
                 {
                     string dir = Path.GetDirectoryName(Path.GetFullPath(path)) ?? "";
-                    string raw = await Task.Run(() => Native.Run(approvedToml, dir, null, Path.GetTempPath()));
-                    appResults = JsonDocument.Parse(raw).RootElement.Clone();
+                    // The run's deliverables go to a folder of its own, removed afterwards.
+                    string outDir = Path.Combine(Path.GetTempPath(), "hy_compare_" + Guid.NewGuid().ToString("N"));
+                    try
+                    {
+                        string raw = await Task.Run(() => Native.Run(approvedToml, dir, null, outDir));
+                        appResults = JsonDocument.Parse(raw).RootElement.Clone();
+                    }
+                    finally { if (Directory.Exists(outDir)) Directory.Delete(outDir, true); }
                 }
                 catch { appResults = null; }
             }

@@ -149,7 +149,7 @@ internal sealed class CrsPickerDialog : Window
             var o = JsonNode.Parse(Native.CrsInfo(code)) as JsonObject;
             if (o?["ok"]?.GetValue<bool>() != true) { _info.Text = CrsPickerText.CodeInvalid; return; }
             var label = Str(o, "name") is { Length: > 0 } n ? n : Str(o, "label");
-            var unit = Str(o, "unit") is { Length: > 0 } u && u != "m" ? CrsPickerText.UnitRegistered(u, Str(o, "unit_m")) : CrsPickerText.UnitMetres;
+            var unit = Str(o, "unit") is { Length: > 0 } u && u != "m" ? CrsPickerText.UnitRegistered(u, o["unit_m"]?.ToString() ?? "") : CrsPickerText.UnitMetres;
             _info.Text = CrsPickerText.PickedInfo(!string.Equals(code, _current, StringComparison.OrdinalIgnoreCase),
                 CrsPickerText.CrsLabel(label), Str(o, "code") is { Length: > 0 } c ? c : code, Str(o, "datum"), unit);
         }

@@ -328,6 +328,7 @@ public partial class MainWindow
                         _resultFast = fast;
                         _resultTime = DateTime.Now;
                         _lastRunFailed = false;
+                        IssuePanel.Visibility = Visibility.Collapsed;
                         _exportError = null;    // 新結果不是匯出產生的；上次失敗別再跟著顯示
                         _retryWriteDir = null;
                         RefreshModelingStepStatuses();   // 試算若曾失敗，這一算也該把它清掉
@@ -356,6 +357,8 @@ public partial class MainWindow
                 OverviewTitle.Text = MwRunText.NotCompletedTitle;
                 OverviewSub.Text = MwRunText.NotCompletedSub;
                 _overviewShowsFailure = true;
+                IssueText.Text = ProjectErrorText.Localize(OsErrorText.Describe(ex));
+                IssuePanel.Visibility = Visibility.Visible;
                 SetStatus(MwRunText.Failed(ProjectErrorText.Localize(OsErrorText.Describe(ex))), Theme.Danger);
             }
         }

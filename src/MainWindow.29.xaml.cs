@@ -158,6 +158,29 @@ public partial class MainWindow
         // New sections are appended after slopes, walls and dams, which is the order
         // SectionElementPath relies on.
         FillNewSections(results, names);
+        // Gabion cases and MSE walls come last: OffGabion and OffMse are where each block starts.
+        _gabionCases = new();
+        _mseWalls = new();
+        OffGabion = names.Count;
+        if (Has(results, "swc", out var swcG) && swcG.TryGetProperty("gabion_walls", out var gabArr) && gabArr.ValueKind == JsonValueKind.Array)
+        {
+            int gi = 0;
+            foreach (var g in gabArr.EnumerateArray())
+            {
+                foreach (var c in g.GetProperty("cases").EnumerateArray())
+                    _gabionCases.Add((g.GetProperty("name").GetString() ?? "", c.GetProperty("case").GetString() ?? "", g.GetProperty("geometry"), c, gi));
+                gi++;
+            }
+        }
+        names.AddRange(_gabionCases.Select(c => NewFeaturesText.GabionItem(c.Item1, c.Item2)));
+        OffMse = names.Count;
+        if (Has(results, "swc", out var swcM) && swcM.TryGetProperty("mse_walls", out var mseArr) && mseArr.ValueKind == JsonValueKind.Array)
+        {
+            int mi = 0;
+            foreach (var m in mseArr.EnumerateArray())
+                _mseWalls.Add((m.GetProperty("name").GetString() ?? "", m.GetProperty("design"), mi++));
+        }
+        names.AddRange(_mseWalls.Select(m => NewFeaturesText.MseItem(m.Item1)));
 
         SlopeBox.ItemsSource = names;
         // Keeps the previous selection where possible, clamped into the new range; for example

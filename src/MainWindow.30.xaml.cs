@@ -157,7 +157,7 @@ namespace HydroStudio
                 using (BatchEdit(MwResultText.UndoSearchRect))
                 {
                     var setR = (string leaf, double v) =>
-                    { var x = _allParams.FirstOrDefault(p => p.Path == $"swc.slopes.{i}.model.{leaf}" && p.Kind == ParamKind.Number); if (x != null) x.Number = v; };
+                    { var x = _allParams.FirstOrDefault(p => p.Path == $"swc.slopes.{i}.search.{leaf}" && p.Kind == ParamKind.Number); if (x != null) x.Number = v; };
                     // The rectangle maps X/Right to xc_min/xc_max and Y/Bottom to zc_min/zc_max. A
                     // leaf with no matching number parameter is skipped silently.
                     setR("xc_min", r.X); setR("xc_max", r.Right); setR("zc_min", r.Y); setR("zc_max", r.Bottom);
@@ -254,6 +254,25 @@ namespace HydroStudio
             }
             // ShowNewSection gets the selection first and ends handling when it takes it.
             if (ProfileToSlopeButton != null && ShowNewSection(i)) return;
+            if (i >= OffGabion && i - OffGabion < _gabionCases.Count)
+            {
+                var (gName, gCase, geo, gc, _) = _gabionCases[i - OffGabion];
+                Section.LoadGabion(NewFeaturesText.GabionTitle(gName, gCase), geo, gc);
+                int ng = gc.GetProperty("checks").EnumerateArray().Count(k => !k.GetProperty("pass").GetBoolean());
+                var gBase = gc.GetProperty("base");
+                SlopeInfo.Text = NewFeaturesText.GabionInfo(F(gBase, "fs_sliding", "0.00"), F(gBase.GetProperty("analysis"), "fs_overturning", "0.00"), gc.GetProperty("interfaces").GetArrayLength(), ng);
+                SlopeInfo.Foreground = ng == 0 ? Theme.Success : Theme.Danger;
+                return;
+            }
+            if (i >= OffMse && i - OffMse < _mseWalls.Count)
+            {
+                var (mName, design, _) = _mseWalls[i - OffMse];
+                Section.LoadMse(NewFeaturesText.MseTitle(mName), design, D(design.GetProperty("embed_m")));
+                int ng = design.GetProperty("checks").EnumerateArray().Count(k => !k.GetProperty("pass").GetBoolean() && !(k.TryGetProperty("advisory", out var adv) && adv.GetBoolean()));
+                SlopeInfo.Text = NewFeaturesText.MseInfo(design.GetProperty("levels").GetArrayLength(), F(design, "ka_r", "0.000"), F(design, "kab", "0.000"), ng);
+                SlopeInfo.Foreground = ng == 0 ? Theme.Success : Theme.Danger;
+                return;
+            }
             // The combo order is slopes, then wall cases, then dam cases. With 3 slopes and 2 wall
             // cases, index 6 gives dIdx 1.
             int dIdx = i - _slopes.Count - _wallCases.Count;

@@ -413,6 +413,8 @@ public partial class MainWindow
                     ? $"swc.tanks.0.{dim.Key}"
                     : Section.ChannelMode
                     ? $"swc.ditches.0.{dim.Key}"
+                    : (Section.DamMode || Section.DamDraftMode) && !string.IsNullOrEmpty(activePrefix)
+                    ? $"{activePrefix}.{dim.Key}"
                     : $"swc.walls.0.section.{dim.Key}";
                 ApplyJsonScalarPathToEditor(target, rounded);
             }

@@ -269,7 +269,7 @@ public partial class MainWindow
     /// <summary>Offers the newest backup left by a session that ended without saving.</summary>
     internal void OfferAutosaveRecovery()
     {
-        if (!ShouldAskUser || FindAutosave() is not { } found) return;
+        if (!ShouldAskUser || IsUnattendedTestMode || FindAutosave() is not { } found) return;
         var (file, p) = found;
         var label = p.OriginalPath != null ? Path.GetFileNameWithoutExtension(p.OriginalPath) : AutosaveText.UntitledProject;
         if (UiMessageBox.Show(this, AutosaveText.BackupFound(label, p.SavedAtIso), Title,
@@ -370,6 +370,9 @@ public partial class MainWindow
         int line = Editor.GetLineIndexFromCharacterIndex(idx);
         int col = line >= 0 ? idx - Editor.GetCharacterIndexFromLineIndex(line) : 0;
         EditorCaretText.Text = EditorText.CaretInfo(Math.Max(0, line) + 1, col + 1, Math.Max(1, Editor.LineCount));
+        EditorBackdrop.CaretLine = EditorLineNumbers.CaretLine = Math.Max(0, line) + 1;
+        EditorBackdrop.ErrorLine = EditorLineNumbers.ErrorLine = _editorErrorLine;
+        RefreshEditorVisuals();
     }
 
     private void RefreshEditorChromeTexts()
@@ -405,6 +408,7 @@ public partial class MainWindow
     {
         if (EditorFindBox == null || EditorFindCount == null || Editor == null) return;
         var q = EditorFindBox.Text;
+        EditorBackdrop.HighlightQuery = q; EditorBackdrop.InvalidateVisual();
         if (string.IsNullOrEmpty(q)) { EditorFindCount.Text = ""; return; }
         int count = 0, first = -1;
         for (int i = Editor.Text.IndexOf(q, StringComparison.OrdinalIgnoreCase); i >= 0;
@@ -415,6 +419,14 @@ public partial class MainWindow
         }
         EditorFindCount.Text = count == 0 ? EditorText.FindNoMatch : EditorText.FindCount(count);
         if (first >= 0 && sender is TextBox) { Editor.Select(first, q.Length); Editor.ScrollToLine(Editor.GetLineIndexFromCharacterIndex(first)); }
+    }
+
+    /// <summary>Ctrl+F (FindInEditorCommand): the editor page with its search box focused.</summary>
+    private void OnFindInEditor(object sender, RoutedEventArgs e)
+    {
+        ShowPage(8);
+        EditorFindBox.Focus();
+        EditorFindBox.SelectAll();
     }
 
     // ---------- menu entries, export and scratchpad chrome ----------

@@ -12,7 +12,7 @@ public partial class MainWindow
     /// </summary>
     internal void OfferOrphanScratchpadRecovery()
     {
-        if (!ShouldAskUser) return;
+        if (!ShouldAskUser || IsUnattendedTestMode) return;
         _pendingOrphanScratchpad = ScratchpadManager.FindOrphanedSessions(_activeScratchpad?.PadDirectory).FirstOrDefault();
         if (_pendingOrphanScratchpad is not { } orphan) return;
         if (UiMessageBox.Show(this, AutosaveText.OrphanScratchpadFound(orphan.Title, orphan.UpdatedAtIso), Title,

@@ -178,7 +178,7 @@ public partial class MainWindow
         {
             // A non-finite inverse result means the point lies outside the projection, and the
             // picker then opens with no focus.
-            var (fLat, fLon) = MapProjection.Inverse(point.X, point.Y);
+            var (fLon, fLat) = MapProjection.Inverse(point.X, point.Y);
             if (double.IsFinite(fLat) && double.IsFinite(fLon))
             {
                 focus = (fLat, fLon);

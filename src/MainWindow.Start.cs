@@ -35,6 +35,7 @@ public partial class MainWindow
         _selftestDir = UserDataPaths.CommandLineValue("--param-selftest")!;
         _uxTestDir = UserDataPaths.CommandLineValue("--ux-selftest")!;
         InitializeComponent();
+        EditorBackdrop.TargetEditor = EditorLineNumbers.TargetEditor = Editor;
         WheelGuard.RegisterGlobalHandlers();
         ShowPage(0);
         LoadThemeSetting();
@@ -43,9 +44,11 @@ public partial class MainWindow
         InitMapTools();
         SetUiLanguage(UiI18n.CurrentLanguage, save: false);
         LoadLocalizationAndZoomSettings();
+        ApplyAutosaveIntervalSeconds(_autosaveIntervalSeconds, save: false);
         SyncTopBarGroupLabels();
         RefreshUndoUi();
         BuildWelcomeScratchpadSection();
+        RefreshRecent();
         // The window hosts the toolbox's promote button: a promoted tool opens as a scratchpad.
         PromoteToolToScratchpadRequested += (toolId, values) => OpenToolInScratchpad(toolId, values!);
         if (ReportView is not null)

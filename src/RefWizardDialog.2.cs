@@ -21,6 +21,48 @@ sealed partial class RefWizardDialog : Window
         return http;
     }
 
+    /// <summary>The NLSC open API (COM_017): the current land-use survey at a TWD97 TM2 point.</summary>
+    const string LuiQueryUrl = "https://api.nlsc.gov.tw/other/LandUsePointQuery/{0:0.###}/{1:0.###}";
+
+    /// <summary>Looks up the land use at the clicked point and preselects its crosswalk entry; sealed
+    /// mode closes the public-data channel, and the lookup then says so.</summary>
+    async void QueryLandUse(TextBlock status)
+    {
+        status.Foreground = Theme.Muted;
+        status.Text = RefWizardText.LuiQuerying;
+        if (!NetGuard.TryEnterChannelGate(OutboundChannelKind.PublicHydroGeoDataQuery, out string blocked))
+        {
+            status.Foreground = Theme.Danger; status.Text = RefWizardText.LuiQueryFailed(blocked); return;
+        }
+        try
+        {
+            using var http = CreateLuiHttp();
+            string body = await http.GetStringAsync(string.Format(CultureInfo.InvariantCulture, LuiQueryUrl, _at.X, _at.Y));
+            if (MatchLandUse(body, Crosswalk) is not ({ } entry, { } year)) { status.Text = RefWizardText.LuiNoData; return; }
+            LuiFilter.Text = "";
+            LuiCodeCombo.SelectedItem = entry;
+            status.Foreground = Theme.Success;
+            status.Text = RefWizardText.LuiFound(year, entry.Code93, entry.Name93.Text);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            status.Foreground = Theme.Danger; status.Text = RefWizardText.LuiQueryFailed(ex.Message);
+        }
+    }
+
+    /// <summary>The crosswalk entry of the first current 93-class code in the answer, and the
+    /// survey's ROC year (the first three-digit number before it); null when no code is known.</summary>
+    internal static (CrosswalkEntryUi Entry, string Year)? MatchLandUse(string body, IReadOnlyList<CrosswalkEntryUi> crosswalk)
+    {
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(body, @"(?<!\d)\d{6}(?!\d)"))
+            if (crosswalk.FirstOrDefault(c => c.Code93 == m.Value) is { } e)
+            {
+                var y = System.Text.RegularExpressions.Regex.Match(body[..m.Index], @"(?<!\d)(\d{2,3})(?!\d)");
+                return (e, y.Success ? y.Groups[1].Value : "");
+            }
+        return null;
+    }
+
     // ---------- boundary seismic ---------------------------------------------
 
     // The SEISMIC call takes its parameters from these boxes, not from the stored configuration; an empty Vs30 box

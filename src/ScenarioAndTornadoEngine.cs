@@ -94,8 +94,9 @@ public static class ScenarioAndTornadoEngine
                 {
                     // Only the first wall and the first dam are inspected. Within that wall, the
                     // smallest sliding or overturning FS over all its cases governs.
+                    // Each wall entry is a pair: the wall's name, then the array of its cases.
                     var wCase = walls[0];
-                    if (wCase.TryGetProperty("cases", out var cases) && cases.ValueKind == JsonValueKind.Array && cases.GetArrayLength() > 0)
+                    if (wCase.ValueKind == JsonValueKind.Array && wCase.GetArrayLength() > 1 && wCase[1] is { ValueKind: JsonValueKind.Array } cases && cases.GetArrayLength() > 0)
                     {
                         double worstF = double.PositiveInfinity;
                         foreach (var c in cases.EnumerateArray())

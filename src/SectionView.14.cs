@@ -126,9 +126,8 @@ public sealed partial class SectionView : FrameworkElement
             else if (_damMode || _damDraftMode)
             {
                 if (label.StartsWith("Ha =", StringComparison.Ordinal)) finalKey = "dam_height_m";
-                else if (label.StartsWith("t1 =", StringComparison.Ordinal)) finalKey = "crest_m";
-                else if (label.StartsWith("Nb ", StringComparison.Ordinal)) finalKey = "embed_m";
-                else if (label.StartsWith("h =", StringComparison.Ordinal)) finalKey = "h_m";
+                else if (label.StartsWith("t1 =", StringComparison.Ordinal)) finalKey = "crest_width_m";
+                else if (label.StartsWith("He ", StringComparison.Ordinal)) finalKey = "effective_height_m";
             }
         }
 

@@ -322,6 +322,7 @@ namespace HydroStudio
 
             // 6. 順坡基礎護裙、開挖輪廓與四周迎土深度。
             AddSkirtAndEarthPressure(result, lk, min, max, origin, TerrainAt, tag);
+            AddScaleFigure(result, lk, max, min, origin, TerrainAt, tag);
             result.UserPromptMessage = string.Join(" ", notes);
             return result;
         }
@@ -380,6 +381,33 @@ namespace HydroStudio
                 result.PerimeterEarthPressure.Add((side, depth));
             }
             result.MaxUnbalancedEarthDepthM = result.PerimeterEarthPressure.Max(p => p.RetainedDepthM) - result.PerimeterEarthPressure.Min(p => p.RetainedDepthM);
+        }
+
+        /// <summary>A 1.75 m engineer scale figure (a 0.45 × 0.30 m box) standing on the ground 1 m past
+        /// the model's east-south corner.</summary>
+        private static void AddScaleFigure(ImportedBimResult result, AlignmentMatrixLock lk, double[] max, double[] min,
+            (double E, double N, double Z) origin, Func<double, double, double> terrainAt, string tag)
+        {
+            double e0 = max[0] + 1.0, n0 = min[1];
+            var foot = new[] { (e0, n0), (e0 + 0.45, n0), (e0 + 0.45, n0 + 0.30), (e0, n0 + 0.30) }
+                .Select(c => Place(lk, c.Item1, c.Item2, min[2])).ToArray();
+            double ground = terrainAt(foot[0].E, foot[0].N);
+            var verts = new List<float>();
+            foreach (double z in new[] { ground, ground + 1.75 })
+                foreach (var c in foot)
+                    verts.AddRange(new[] { (float)(c.E - origin.E), (float)(c.N - origin.N), (float)(z - origin.Z) });
+            var ia = new[] { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7 };
+            var rel = verts.ToArray();
+            string name = $"{tag}·工程師比例人偶 1.75m";
+            var (code, title, kind, _, _, _) = TacticalBinarySceneCodec.ClassifyNode(name, 1, isExternalBim: true);
+            result.TacticalMeshes.Add(new TacticalBinarySceneCodec.TacticalMeshEntry
+            {
+                Id = $"bim_{lk.RecordId[..8]}_figure", Name = name, FolderCode = code, FolderTitle = title,
+                MaterialKind = kind, Rgba = new byte[] { 255, 152, 0, 255 }, OriginalRgba = new byte[] { 255, 152, 0, 255 },
+                RelativeVertices = rel, Indices = ia, Normals = TacticalBinarySceneCodec.RepairWindingAndComputeNormals(rel, ia),
+                IsExternalBim = true, BimBaseElevM = ground, BimRotationDeg = lk.RotationZDeg, RelativeOrigin = origin,
+                SummaryNote = "1.75 m"
+            });
         }
 
         /// <summary>來源（公尺、Z-up）→ 世界：繞錨點旋轉後移至目標點。</summary>

@@ -267,13 +267,14 @@ internal sealed class ToolSketchView : FrameworkElement
         if (_out is not { } o || !o.TryGetProperty("values", out var vals) || vals.ValueKind != JsonValueKind.Array) return null;
         foreach (var v in vals.EnumerateArray())
             if (v.TryGetProperty("key", out var k) && k.GetString() == key
-                && v.TryGetProperty("value", out var val) && val.ValueKind == JsonValueKind.Number)
-            {
-                var d = val.GetDouble();
-                if (double.IsFinite(d)) return d;
-            }
+                && v.TryGetProperty("value", out var val) && ValueNumber(val) is double d && double.IsFinite(d))
+                return d;
         return null;
     }
+
+    /// <summary>An output value: a JSON number, or the display string that the tool contract sends.</summary>
+    private static double? ValueNumber(JsonElement val) => val.ValueKind == JsonValueKind.Number ? val.GetDouble()
+        : val.ValueKind == JsonValueKind.String && double.TryParse(val.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
 
     /// <summary>取 output.tables[idx].rows。</summary>
     private List<string[]> OutTableRows(int tableIndex = 0)
@@ -2090,7 +2091,7 @@ internal sealed class ToolSketchView : FrameworkElement
         if (_out is { } o && o.TryGetProperty("values", out var vals) && vals.ValueKind == JsonValueKind.Array)
             foreach (var v in vals.EnumerateArray())
             {
-                var val = v.GetProperty("value").GetDouble();
+                var val = ValueNumber(v.GetProperty("value")) ?? double.NaN;
                 // Zero and non-finite values are skipped because the log scale cannot place them.
                 if (double.IsFinite(val) && val != 0)
                     labels.Add(((v.GetProperty("label").GetString() ?? "").Split('（')[0], val, v.GetProperty("text").GetString() ?? ""));

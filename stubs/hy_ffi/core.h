@@ -63,4 +63,47 @@ void add_section_results(const json& doc, json& env);    // run_sections.cpp: sw
 void add_scene_map_results(const json& doc, json& env);  // run_scene.cpp: scene nodes, map DEM, watershed, flood
 void write_report_markdown(const json& doc, json& env);  // run_hydro.cpp: the report's markdown from the results
 
+// ---- geo.cpp: CRS (PROJ), shapefiles (shapelib), GeoTIFF georeferencing (libgeotiff), IFC ------
+char* geo_shp_json(const char* path, const char* crs);
+char* geo_crs_catalog_json();
+char* geo_project_crs_json(const char* toml, const char* baseDir);
+char* geo_crs_info_json(const char* code);
+char* geo_crs_suggest_json(double lon, double lat);
+int geo_crs_transform(const char* code, int inverse, double* xy, size_t n);
+char* geo_bim_import_json(const char* path, const char* opts);
+char* geo_geotiff_georef_json(const char* path);
+// run_scene.cpp: the project's folder of the run in progress (set by the run entry points), against
+// which relative input paths resolve; the scene's node labels in English and Japanese.
+extern thread_local std::string g_base_dir;
+json scene_node_labels(const json& names);
+
+// ---- toml.cpp: the parameter schema and a new list element's fields ----------------------------
+char* param_schema_answer(const std::string& toml, const std::string& extraJson);
+char* new_element_answer(const std::string& toml, const std::string& arrayPath);
+
+// ---- tools.cpp: the engineering tools (catalog in data/tools.json) ------------------------------
+char* tool_list();
+char* tool_catalog_l10n();
+char* tool_run(const std::string& name, const std::string& input);
+char* tool_sketch(const std::string& spec, const std::string& input, double w, double h);
+char* tool_export(const std::string& name, const std::string& input);
+
+// ---- report_lib.cpp: report layout and date, custom libraries, data-source keys, export gate ----
+char* report_layout_answer(const std::string& toml);
+char* report_date_answer(const std::string& date, const std::string& style, const std::string& locale,
+                         const std::string& unitSystem);
+char* customlib_answer(const std::string& projectPath, const std::string& toml, const std::string& opJson);
+char* data_key_status_answer();
+char* data_key_set_answer(const std::string& source, const std::string& key);
+// The licence refusal of an export while the prepared run is not exportable; nullptr otherwise.
+char* export_refusal(const json& env);
+
+// ---- refdata.cpp: reference tables, seismic places and coefficients, photo table, benchmarks ----
+char* refdata_answer(const std::string& kind);
+char* seismic_places_answer();
+char* seismic_answer(const std::string& county, const std::string& township, const std::string& li, double vs30,
+                     const std::string& faultsJson);
+char* photo_table_answer(const std::string& pathsJson);
+char* verify_benchmarks_answer(const std::string& outDir, bool includeSlow);
+
 }  // namespace hy

@@ -1,11 +1,9 @@
 // Stand-in for the calculation core hy_ffi.dll (not in this repository): a plain C ABI library
 // exporting every entry point that src/Native.cs imports. TOML to JSON and TOML edits are done for
-// real (cpptoml + nlohmann/json); the engines' physics is not rebuilt: runs, checks, sign-off and
+// real (toml.cpp: toml++ + nlohmann/json); the engines' physics is not rebuilt: runs, checks, sign-off and
 // snapshots give plain answers derived from the input. The licence status always answers
 // unlicensed, and licence/activation calls always refuse.
-// apt: g++ libcpptoml-dev nlohmann-json3-dev
-#include <cpptoml.h>
-
+// apt: g++ nlohmann-json3-dev
 #include "core.h"
 
 #include <atomic>
@@ -40,192 +38,6 @@ char* fail(const std::string& msg, const std::string& code, const std::string& f
     return out(j);
 }
 std::string str(const char* p) { return p ? std::string(p) : std::string(); }
-
-// ---- TOML <-> JSON --------------------------------------------------------------------------
-json to_json(const std::shared_ptr<cpptoml::base>& b);
-
-json value_json(const std::shared_ptr<cpptoml::base>& b) {
-    if (auto v = b->as<std::string>()) return v->get();
-    if (auto v = b->as<int64_t>()) return v->get();
-    if (auto v = b->as<double>()) return v->get();
-    if (auto v = b->as<bool>()) return v->get();
-    std::ostringstream os;  // dates and times: their TOML text
-    cpptoml::toml_writer w(os, "");
-    b->accept(w);
-    return os.str();
-}
-
-json to_json(const std::shared_ptr<cpptoml::base>& b) {
-    if (b->is_table()) {
-        json o = json::object();
-        auto t = b->as_table();
-        std::vector<std::string> keys;
-        for (auto& kv : *t) keys.push_back(kv.first);
-        std::sort(keys.begin(), keys.end());
-        for (auto& k : keys) o[k] = to_json(t->get(k));
-        return o;
-    }
-    if (b->is_table_array()) {
-        json a = json::array();
-        for (auto& t : *b->as_table_array()) a.push_back(to_json(t));
-        return a;
-    }
-    if (b->is_array()) {
-        json a = json::array();
-        for (auto& e : *b->as_array()) a.push_back(to_json(e));
-        return a;
-    }
-    return value_json(b);
-}
-
-bool parse_toml(const std::string& text, json& j, std::string& err) {
-    try {
-        std::istringstream is(text);
-        cpptoml::parser p(is);
-        j = to_json(p.parse());
-        return true;
-    } catch (const std::exception& e) {
-        err = std::string("TOML parse error: ") + e.what();
-        return false;
-    }
-}
-
-std::shared_ptr<cpptoml::base> to_toml(const json& j);
-
-std::shared_ptr<cpptoml::table> to_table(const json& o) {
-    auto t = cpptoml::make_table();
-    for (auto& [k, v] : o.items()) {
-        if (v.is_null()) continue;
-        t->insert(k, to_toml(v));
-    }
-    return t;
-}
-
-std::shared_ptr<cpptoml::base> to_toml(const json& j) {
-    if (j.is_object()) return to_table(j);
-    if (j.is_array()) {
-        bool tables = !j.empty();
-        for (auto& e : j) tables = tables && e.is_object();
-        if (tables) {
-            auto ta = cpptoml::make_table_array();
-            for (auto& e : j) ta->push_back(to_table(e));
-            return ta;
-        }
-        auto a = cpptoml::make_array();
-        for (auto& e : j) {
-            auto x = to_toml(e);
-            if (x->is_array()) a->push_back(x->as_array());
-            else if (auto v = x->as<std::string>()) a->push_back(v->get());
-            else if (auto v = x->as<int64_t>()) a->push_back(v->get());
-            else if (auto v = x->as<double>()) a->push_back(v->get());
-            else if (auto v = x->as<bool>()) a->push_back(v->get());
-        }
-        return a;
-    }
-    if (j.is_boolean()) return cpptoml::make_value<bool>(j.get<bool>());
-    if (j.is_number_integer()) return cpptoml::make_value<int64_t>(j.get<int64_t>());
-    if (j.is_number()) return cpptoml::make_value<double>(j.get<double>());
-    if (j.is_string()) return cpptoml::make_value<std::string>(j.get<std::string>());
-    return cpptoml::make_value<std::string>(j.dump());
-}
-
-std::string write_toml(const json& j) {
-    std::ostringstream os;
-    os << *to_table(j.is_object() ? j : json::object());
-    return os.str();
-}
-
-// ---- paths "a.b.0.c" (also "a.b/0") -------------------------------------------------------
-std::vector<std::string> split_path(const std::string& p) {
-    std::vector<std::string> segs;
-    std::string cur;
-    for (char c : p) {
-        if (c == '.' || c == '/') { if (!cur.empty()) segs.push_back(cur); cur.clear(); }
-        else cur += c;
-    }
-    if (!cur.empty()) segs.push_back(cur);
-    return segs;
-}
-bool is_index(const std::string& s) { return !s.empty() && s.find_first_not_of("0123456789") == std::string::npos; }
-
-json* walk(json& root, const std::vector<std::string>& segs, size_t n, bool create) {
-    json* cur = &root;
-    for (size_t i = 0; i < n; ++i) {
-        const auto& s = segs[i];
-        if (cur->is_array() && is_index(s)) {
-            size_t ix = std::stoul(s);
-            if (ix >= cur->size()) return nullptr;
-            cur = &(*cur)[ix];
-        } else if (cur->is_object()) {
-            if (!cur->contains(s)) {
-                if (!create) return nullptr;
-                (*cur)[s] = json::object();
-            }
-            cur = &(*cur)[s];
-        } else {
-            return nullptr;
-        }
-    }
-    return cur;
-}
-const json* find(const json& root, const std::string& path) {
-    auto segs = split_path(path);
-    return walk(const_cast<json&>(root), segs, segs.size(), false);
-}
-
-std::string apply_op(json& doc, const json& op) {
-    std::string kind = op.value("op", "");
-    std::string path = op.value("path", "");
-    auto segs = split_path(path);
-    if (segs.empty()) return "op '" + kind + "' needs a path";
-    json* parent = walk(doc, segs, segs.size() - 1, kind == "set" || kind == "append");
-    const std::string& last = segs.back();
-    if (kind == "set") {
-        if (!parent) return "path not found: " + path;
-        if (parent->is_array() && is_index(last) && std::stoul(last) < parent->size()) (*parent)[std::stoul(last)] = op.value("value", json());
-        else if (parent->is_object()) (*parent)[last] = op.value("value", json());
-        else return "path not found: " + path;
-    } else if (kind == "unset") {
-        if (parent && parent->is_object()) parent->erase(last);
-    } else if (kind == "append") {
-        json* arr = walk(doc, segs, segs.size(), true);
-        if (!arr) return "path not found: " + path;
-        if (arr->is_object() && arr->empty()) *arr = json::array();
-        if (!arr->is_array()) return "not an array: " + path;
-        arr->push_back(op.value("value", json::object()));
-    } else if (kind == "add") {
-        if (!parent || !is_index(last)) return "path not found: " + path;
-        if (parent->is_object() && parent->empty()) *parent = json::array();
-        if (!parent->is_array()) return "not an array: " + path;
-        size_t ix = std::min<size_t>(std::stoul(last), parent->size());
-        parent->insert(parent->begin() + static_cast<long>(ix), op.value("value", json::object()));
-    } else if (kind == "remove") {
-        if (!parent) return "path not found: " + path;
-        if (parent->is_array() && is_index(last) && std::stoul(last) < parent->size()) parent->erase(std::stoul(last));
-        else if (parent->is_object() && parent->contains(last)) parent->erase(last);
-        else return "path not found: " + path;
-    } else if (kind == "rename") {
-        std::string to = op.value("to", "");
-        if (to.empty()) return "rename needs 'to'";
-        json* target = walk(doc, segs, segs.size(), false);
-        if (!target || !parent) return "path not found: " + path;
-        if (target->is_object() && parent->is_array()) {
-            std::string key = target->contains("id") ? "id" : "name";
-            for (auto& sib : *parent)
-                if (sib.is_object() && sib.value(key, json()) == json(to)) return "duplicate " + key + ": " + to;
-            (*target)[key] = to;
-        } else if (parent->is_object()) {
-            if (parent->contains(to)) return "duplicate key: " + to;
-            (*parent)[to] = *target;
-            parent->erase(last);
-        } else {
-            return "cannot rename " + path;
-        }
-    } else {
-        return "operation '" + kind + "' is not supported by this core";
-    }
-    return "";
-}
 
 std::string now_iso() {
     std::time_t t = std::time(nullptr);
@@ -308,11 +120,8 @@ json run_envelope(const std::string& toml, const std::string& overrides, const s
     std::vector<std::pair<std::string, json>> lv;
     leaves(doc, "", lv);
     std::string name = project_name(doc);
-    std::ostringstream md;
-    md << "# " << name << "\n\n" << "| Parameter | Value |\n|---|---|\n";
     json params = json::array();
     for (auto& [p, v] : lv) {
-        md << "| " << p << " | " << scalar_text(v) << " |\n";
         params.push_back({{"path", p}, {"group", split_path(p)[0]}, {"name", split_path(p).back()},
                           {"value", scalar_text(v)}, {"source", "input"}, {"raw", v}});
     }
@@ -326,7 +135,7 @@ json run_envelope(const std::string& toml, const std::string& overrides, const s
     // The stand-in is unlicensed, so its results are never exportable.
     json env = {{"ok", true}, {"exportable", false},
                 {"results", {{"project", project}, {"input", doc}, {"params", params}}},
-                {"markdown", md.str()}, {"scene", {{"nodes", json::array()}}},
+                {"markdown", ""}, {"scene", {{"nodes", json::array()}}},
                 {"checks", json::array()}, {"files", deliverables()}, {"map", json::object()}};
     add_section_results(doc, env);
     add_scene_map_results(doc, env);
@@ -428,18 +237,6 @@ std::string diff_markdown(const json& changes) {
     return md.str();
 }
 
-bool edit_toml_text(const std::string& text, const json& ops, const std::string&, std::string& result,
-                    std::string& err, std::string& code, std::string& path) {
-    json doc;
-    if (!parse_toml(text, doc, err)) { code = "toml_parse"; return false; }
-    for (auto& op : ops) {
-        err = apply_op(doc, op);
-        if (!err.empty()) { code = "edit_failed"; path = op.value("path", ""); return false; }
-    }
-    result = write_toml(doc);
-    return true;
-}
-
 const char* kUnlicensed = "unlicensed: this calculation core has no licence";
 
 fs::path data_path(const std::string& name) { return fs::path(HY_STUB_DIR) / "data" / name; }
@@ -469,54 +266,9 @@ char* hy_toml_edit(const char* toml, const char* opsJson, const char* baseDir) {
     return out({{"ok", true}, {"text", text}});
 }
 
-char* hy_param_schema(const char* toml, const char* extraJson) {
-    json doc;
-    std::string err;
-    if (!parse_toml(str(toml), doc, err)) return fail(err, "toml_parse");
-    json list = json::array();
-    std::set<std::string> have;
-    std::function<void(const json&, const std::string&)> walkj = [&](const json& j, const std::string& p) {
-        json leaf = {{"path", p}, {"in_file", true}, {"integer", j.is_number_integer()}, {"value", j},
-                     {"choices", json::array()}};
-        if (j.is_object()) { for (auto& [k, v] : j.items()) walkj(v, p.empty() ? k : p + "." + k); return; }
-        if (j.is_array() && !j.empty() && j[0].is_object()) {
-            list.push_back({{"path", p}, {"kind", "list"}, {"in_file", true}, {"integer", true},
-                            {"value", j.size()}, {"choices", json::array()}, {"element", "table"}});
-            have.insert(p);
-            for (size_t i = 0; i < j.size(); ++i) walkj(j[i], p + "." + std::to_string(i));
-            return;
-        }
-        if (j.is_number()) leaf["kind"] = "number";
-        else if (j.is_boolean()) leaf["kind"] = "bool";
-        else if (j.is_array()) {
-            leaf["kind"] = "table";
-            leaf["columns"] = !j.empty() && j[0].is_array() ? j[0].size() : 1;
-        } else leaf["kind"] = j.is_string() && j.get<std::string>().find('\n') != std::string::npos ? "text" : "line";
-        have.insert(p);
-        list.push_back(leaf);
-    };
-    walkj(doc, "");
-    json extra = json::parse(str(extraJson).empty() ? "[]" : str(extraJson), nullptr, false);
-    if (extra.is_array())
-        for (auto& e : extra)
-            if (e.is_string() && !have.count(e.get<std::string>()))
-                list.push_back({{"path", e}, {"kind", "number"}, {"in_file", false}, {"integer", false},
-                                {"value", nullptr}, {"choices", json::array()}});
-    return out({{"ok", true}, {"leaves", list}});
-}
+char* hy_param_schema(const char* toml, const char* extraJson) { return param_schema_answer(str(toml), str(extraJson)); }
 
-char* hy_new_element(const char* toml, const char* arrayPath) {
-    json doc;
-    std::string err;
-    if (!parse_toml(str(toml), doc, err)) return fail(err, "toml_parse");
-    json fields = json::array();
-    const json* arr = find(doc, str(arrayPath));
-    if (arr && arr->is_array() && !arr->empty() && (*arr)[0].is_object())
-        for (auto& [k, v] : (*arr)[0].items())
-            fields.push_back({{"key", k}, {"kind", v.is_number() ? "number" : v.is_boolean() ? "bool" : v.is_array() ? "table" : "line"},
-                              {"integer", v.is_number_integer()}, {"choices", json::array()}});
-    return out({{"ok", true}, {"fields", fields}, {"note", arr ? json() : json("no element of this array yet")}});
-}
+char* hy_new_element(const char* toml, const char* arrayPath) { return new_element_answer(str(toml), str(arrayPath)); }
 
 char* hy_check_project(const char* toml, const char* baseDir, const char* scope) {
     json doc;
@@ -547,27 +299,18 @@ char* hy_check_project(const char* toml, const char* baseDir, const char* scope)
     return out({{"ok", true}, {"notes", notes}});
 }
 
-char* hy_preflight_check_json(const char* toml, const char*) {
-    json doc;
-    std::string err;
-    json diags = json::array();
-    if (!parse_toml(str(toml), doc, err))
-        diags.push_back({{"code", "SYN-TOML-001"}, {"severity", "error"}, {"category", "file_syntax"},
-                         {"title", "TOML syntax error"}, {"message", err}, {"element_path", ""}, {"target_view", "param"}});
-    return out({{"ok", true}, {"diagnostics", diags},
-                {"workload", {{"has_flood2d", doc.is_object() && doc.contains("flood2d")}, {"cost_tier", "instant"},
-                              {"summary_text", ""}}}});
+// The stand-in has no preflight scan of its own: it says so, and the program's own scan runs.
+char* hy_preflight_check_json(const char*, const char*) {
+    return fail("this core has no preflight check", "no_preflight");
 }
 
-char* hy_run_json(const char* toml, const char*, const char* overrides, const char* writeDir) {
+char* hy_run_json(const char* toml, const char* baseDir, const char* overrides, const char* writeDir) {
+    g_base_dir = str(baseDir);
     return out(run_envelope(str(toml), str(overrides), str(writeDir), nullptr));
 }
 
 char* hy_scene_node_labels_json(const char* names, const char*) {
-    json n = json::parse(str(names), nullptr, false);
-    json labels = json::array();
-    if (n.is_array()) for (auto& s : n) if (s.is_string()) labels.push_back({{"name", s}, {"en", s}, {"ja", s}});
-    return out({{"ok", true}, {"node_labels", labels}});
+    return out(scene_node_labels(json::parse(str(names), nullptr, false)));
 }
 
 // ---- prepared runs and control tokens -------------------------------------------------------
@@ -599,10 +342,12 @@ static char* prepare(const char* toml, const char* overrides, Ctl* c, uint64_t* 
     if (env.value("ok", false)) { *id = g_next++; g_prepared[*id] = env; }
     return out(env);
 }
-char* hy_prepare_run_json(const char* toml, const char*, const char* overrides, uint64_t* id) {
+char* hy_prepare_run_json(const char* toml, const char* baseDir, const char* overrides, uint64_t* id) {
+    g_base_dir = str(baseDir);
     return prepare(toml, overrides, nullptr, id);
 }
-char* hy_prepare_run_json_ctl(const char* toml, const char*, const char* overrides, uint64_t ctl, uint64_t* id) {
+char* hy_prepare_run_json_ctl(const char* toml, const char* baseDir, const char* overrides, uint64_t ctl, uint64_t* id) {
+    g_base_dir = str(baseDir);
     auto c = ctl_of(ctl);
     return prepare(toml, overrides, c.get(), id);
 }
@@ -614,6 +359,7 @@ char* hy_export_prepared_json(uint64_t id, const char* directory) {
         if (it == g_prepared.end()) return fail("no prepared run with this id");
         env = it->second;
     }
+    if (char* refused = export_refusal(env)) return refused;
     try { return out({{"ok", true}, {"files", write_outputs(env, str(directory))}}); }
     catch (const std::exception& e) { return fail(e.what()); }
 }
@@ -686,7 +432,12 @@ char* hy_signoff_json(const char* toml, const char* opJson) {
     } else {
         return fail("sign-off operation '" + kind + "' is not supported by this core");
     }
-    res["text"] = write_toml(doc);
+    // The editor's text with only its [signoff] table written anew.
+    json ops = json::array();
+    ops.push_back({{"op", "set"}, {"path", "signoff"}, {"value", rec}});
+    std::string text, code, path;
+    if (!edit_toml_text(str(toml), ops, "", text, err, code, path)) return fail(err, code, path);
+    res["text"] = text;
     res["report"] = signoff_report(doc);
     return out(res);
 }
@@ -763,49 +514,20 @@ char* hy_project_diff_json(const char* approved, const char* revised) {
     return out({{"ok", true}, {"changes", ch}, {"markdown", diff_markdown(ch)}});
 }
 
-char* hy_customlib_json(const char*, const char*, const char* opJson) {
-    json op = json::parse(str(opJson), nullptr, false);
-    if (!op.is_discarded() && op.value("op", "") == "template")
-        return out({{"ok", true}, {"csv", "name,value,unit,basis\n"}});
-    return out({{"ok", true}, {"entries", json::array()}, {"warnings", json::array()}});
+char* hy_customlib_json(const char* projectPath, const char* toml, const char* opJson) {
+    return customlib_answer(str(projectPath), str(toml), str(opJson));
 }
 
 // ---- reports, benchmarks, photos ------------------------------------------------------------
-char* hy_photo_table_json(const char* pathsJson) {
-    json paths = json::parse(str(pathsJson), nullptr, false);
-    if (paths.is_discarded() || !paths.is_array()) return fail("paths must be a JSON array");
-    json rows = json::array(), skipped = json::array();
-    std::ostringstream md;
-    md << "| No. | File | Bytes |\n|---|---|---|\n";
-    for (auto& p : paths) {
-        std::string f = p.get<std::string>();
-        std::error_code ec;
-        auto size = fs::file_size(f, ec);
-        if (ec) { skipped.push_back({{"file", f}, {"reason", ec.message()}}); continue; }
-        rows.push_back({{"file", f}, {"bytes", size}});
-        md << "| " << rows.size() << " | " << fs::path(f).filename().string() << " | " << size << " |\n";
-    }
-    return out({{"ok", true}, {"markdown", md.str()}, {"rows", rows}, {"groups", json::array()}, {"skipped", skipped}});
+char* hy_photo_table_json(const char* pathsJson) { return photo_table_answer(str(pathsJson)); }
+
+char* hy_verify_benchmarks_json(const char* outDir, int includeSlow) {
+    return verify_benchmarks_answer(str(outDir), includeSlow != 0);
 }
 
-char* hy_verify_benchmarks_json(const char* outDir, int) {
-    try {
-        fs::create_directories(str(outDir));
-        std::ofstream(fs::path(str(outDir)) / "benchmarks.md") << "# Benchmarks\n\nNo benchmark cases are bundled with this core.\n";
-    } catch (const std::exception& e) { return fail(e.what()); }
-    return out({{"ok", true}, {"all_passed", true},
-                {"summary", {{"total", 0}, {"passed", 0}, {"failed", 0}, {"errors", 0}}}});
-}
-
-char* hy_report_layout_json(const char* toml) {
-    json doc;
-    std::string err;
-    if (!parse_toml(str(toml), doc, err)) return fail(err, "toml_parse");
-    const json* r = find(doc, "report");
-    return out({{"ok", true}, {"layout", r ? *r : json::object()}});
-}
-char* hy_report_date_json(const char* date, const char*, const char*, const char*) {
-    return out({{"ok", true}, {"text", str(date)}});
+char* hy_report_layout_json(const char* toml) { return report_layout_answer(str(toml)); }
+char* hy_report_date_json(const char* date, const char* style, const char* locale, const char* unitSystem) {
+    return report_date_answer(str(date), str(style), str(locale), str(unitSystem));
 }
 char* hy_core_text_l10n_json(const char* texts) {
     json t = json::parse(str(texts), nullptr, false);
@@ -814,31 +536,27 @@ char* hy_core_text_l10n_json(const char* texts) {
 char* hy_hatch_legend() { return out({{"ok", true}, {"items", json::array()}}); }
 
 // ---- reference data, CRS, GIS imports -------------------------------------------------------
-char* hy_refdata_json(const char* kind, const char*) { return fail("no reference data '" + str(kind) + "' in this core"); }
-char* hy_seismic_places_json() { return out({{"ok", true}, {"places", json::array()}}); }
-char* hy_seismic_json(const char*, const char*, const char*, double, const char*) { return fail("no seismic zoning data in this core"); }
-char* hy_shp_json(const char* path) { return fail("shapefile import is not available in this core: " + str(path)); }
-char* hy_shp_json_crs(const char* path, const char*) { return hy_shp_json(path); }
-char* hy_crs_catalog_json() { return out({{"ok", true}, {"items", json::array()}}); }
-char* hy_project_crs_json(const char* toml, const char*) {
-    json doc;
-    std::string err;
-    if (!parse_toml(str(toml), doc, err)) return fail(err, "toml_parse");
-    const json* c = find(doc, "crs");
-    return out({{"ok", true}, {"code", c && c->is_string() ? *c : json("")}});
+char* hy_refdata_json(const char* kind, const char*) { return refdata_answer(str(kind)); }
+char* hy_seismic_places_json() { return seismic_places_answer(); }
+char* hy_seismic_json(const char* county, const char* township, const char* li, double vs30, const char* faultsJson) {
+    return seismic_answer(str(county), str(township), str(li), vs30, str(faultsJson));
 }
-char* hy_crs_info_json(const char* code) { return out({{"ok", true}, {"code", str(code)}, {"name", str(code)}}); }
-char* hy_crs_suggest_json(double, double) { return out({{"ok", true}, {"items", json::array()}}); }
-int hy_crs_transform(const char*, int, double*, size_t) { return 0; }  // identity
-char* hy_bim_import_json(const char* path, const char*) { return fail("BIM import is not available in this core: " + str(path)); }
-char* hy_geotiff_georef_json(const char* path) { return fail("GeoTIFF georeferencing is not available in this core: " + str(path)); }
+char* hy_shp_json(const char* path) { return geo_shp_json(path, nullptr); }
+char* hy_shp_json_crs(const char* path, const char* crs) { return geo_shp_json(path, crs); }
+char* hy_crs_catalog_json() { return geo_crs_catalog_json(); }
+char* hy_project_crs_json(const char* toml, const char* baseDir) { return geo_project_crs_json(toml, baseDir); }
+char* hy_crs_info_json(const char* code) { return geo_crs_info_json(code); }
+char* hy_crs_suggest_json(double lon, double lat) { return geo_crs_suggest_json(lon, lat); }
+int hy_crs_transform(const char* code, int inverse, double* xy, size_t n) { return geo_crs_transform(code, inverse, xy, n); }
+char* hy_bim_import_json(const char* path, const char* opts) { return geo_bim_import_json(path, opts); }
+char* hy_geotiff_georef_json(const char* path) { return geo_geotiff_georef_json(path); }
 
 // ---- tools ------------------------------------------------------------------------------------
-char* hy_tool_list_json() { return out({{"ok", true}, {"tools", json::array()}}); }
-char* hy_tool_catalog_l10n_json() { return out({{"ok", true}, {"tools", json::object()}}); }
-char* hy_tool_run_json(const char* name, const char*) { return fail("no tool '" + str(name) + "' in this core"); }
-char* hy_tool_export_json(const char* name, const char*) { return fail("no tool '" + str(name) + "' in this core"); }
-char* hy_tool_sketch_json(const char* name, const char*, double, double) { return fail("no tool '" + str(name) + "' in this core"); }
+char* hy_tool_list_json() { return tool_list(); }
+char* hy_tool_catalog_l10n_json() { return tool_catalog_l10n(); }
+char* hy_tool_run_json(const char* name, const char* input) { return tool_run(str(name), str(input)); }
+char* hy_tool_export_json(const char* name, const char* input) { return tool_export(str(name), str(input)); }
+char* hy_tool_sketch_json(const char* name, const char* input, double w, double h) { return tool_sketch(str(name), str(input), w, h); }
 char* hy_tool_export_entitled(const char*) { return out({{"ok", true}, {"allowed", false}, {"reason", kUnlicensed}}); }
 
 // ---- licence: always unlicensed; every licence server call refuses --------------------------
@@ -856,8 +574,8 @@ char* hy_license_deactivate_offline() { return fail(kUnlicensed, "unlicensed"); 
 char* hy_license_set_server(const char*) { return fail(kUnlicensed, "unlicensed"); }
 int hy_ui_unlock_session(const char*) { return 0; }
 char* hy_verify_host_integrity() { return out({{"ok", true}}); }
-char* hy_data_key_status() { return out({{"ok", true}, {"keys", json::array()}}); }
-char* hy_data_key_set(const char*, const char*) { return fail(kUnlicensed, "unlicensed"); }
+char* hy_data_key_status() { return data_key_status_answer(); }
+char* hy_data_key_set(const char* source, const char* key) { return data_key_set_answer(str(source), str(key)); }
 char* hy_verify_report(const char*, const char*) { return fail("report verification is not available in this core"); }
 char* hy_gate_file(const char*) { return fail(kUnlicensed, "unlicensed"); }
 int hy_sealed_mode() { return 0; }

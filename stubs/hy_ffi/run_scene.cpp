@@ -1,9 +1,782 @@
-// Stand-in for the calculation core hy_ffi.dll: a run's 3D scene and map package (DEM, watershed,
-// flood layers).
+// Stand-in for the calculation core hy_ffi.dll: a run's 3D scene (a terrain node, plain prisms for
+// walls, check dams and ponds, the slopes' strata, a flood animation), its map package (DEM,
+// contours, D8 watershed, flood layers with time frames) and results.terrain. The DEM comes from
+// terrain.dem_asc (ESRI ASCII grid), terrain.dem_tif (GeoTIFF, read with libtiff and libgeotiff) or
+// the survey points (inverse-distance gridding); relative paths resolve against the project's folder.
+// apt: libtiff-dev libgeotiff-dev
+// link: -lgeotiff -ltiff
+// cflags: -I/usr/include/geotiff
 #include "core.h"
+
+#include <geotiffio.h>
+#include <tiffio.h>
+#include <xtiffio.h>
+
+#include <algorithm>
+#include <array>
+#include <cmath>
+#include <cstring>
+#include <fstream>
+#include <limits>
+#include <map>
+#include <queue>
+#include <sstream>
+#include <stdexcept>
 
 namespace hy {
 
-void add_scene_map_results(const json&, json&) {}
+thread_local std::string g_base_dir;
+
+namespace {
+
+const double kNaN = std::numeric_limits<double>::quiet_NaN();
+const int DR[8] = {-1, -1, 0, 1, 1, 1, 0, -1}, DC[8] = {0, 1, 1, 1, 0, -1, -1, -1};
+
+// A raster: (x0, y0) is its lower-left corner, row 0 its northern row, NaN where there is no data.
+struct Grid {
+    int nc = 0, nr = 0;
+    double x0 = 0, y0 = 0, cell = 1;
+    std::vector<double> z;
+    double cx(int c) const { return x0 + (c + 0.5) * cell; }
+    double cy(int r) const { return y0 + (nr - r - 0.5) * cell; }
+};
+
+double num(const json& o, const char* k, double d) {
+    return o.is_object() && o.contains(k) && o[k].is_number() ? o[k].get<double>() : d;
+}
+std::string text(const json& o, const char* k, const std::string& d) {
+    return o.is_object() && o.contains(k) && o[k].is_string() ? o[k].get<std::string>() : d;
+}
+const json& list(const json& o, const char* k) {
+    static const json empty = json::array();
+    return o.is_object() && o.contains(k) && o[k].is_array() ? o[k] : empty;
+}
+const json& sub(const json& o, const char* k) {
+    static const json empty = json::object();
+    return o.is_object() && o.contains(k) && o[k].is_object() ? o[k] : empty;
+}
+double r3(double v) { return std::round(v * 1000) / 1000; }
+std::string fmt(double v) { std::ostringstream s; s << r3(v); return s.str(); }
+
+fs::path resolve(const std::string& p) {
+    fs::path f(p);
+    return f.is_relative() && !g_base_dir.empty() ? fs::path(g_base_dir) / f : f;
+}
+[[noreturn]] void not_found(const fs::path& p) { throw std::runtime_error("Could not find file '" + p.string() + "'."); }
+
+// ---- DEM sources ------------------------------------------------------------------------------
+Grid read_asc(const fs::path& p) {
+    std::ifstream f(p);
+    if (!f) not_found(p);
+    Grid g;
+    double nodata = -9999, xll = 0, yll = 0;
+    bool center = false;
+    std::string tok;
+    std::vector<double> first;
+    while (f >> tok) {
+        if (!std::isalpha(static_cast<unsigned char>(tok[0]))) { first.push_back(std::stod(tok)); break; }
+        std::transform(tok.begin(), tok.end(), tok.begin(), ::tolower);
+        double v = 0;
+        f >> v;
+        if (tok == "ncols") g.nc = static_cast<int>(v);
+        else if (tok == "nrows") g.nr = static_cast<int>(v);
+        else if (tok == "cellsize") g.cell = v;
+        else if (tok == "nodata_value") nodata = v;
+        else if (tok == "xllcorner" || tok == "xllcenter") { xll = v; center = tok == "xllcenter"; }
+        else if (tok == "yllcorner" || tok == "yllcenter") yll = v;
+    }
+    size_t n = static_cast<size_t>(std::max(0, g.nc)) * std::max(0, g.nr);
+    g.z = first;
+    for (double v; g.z.size() < n && f >> v;) g.z.push_back(v);
+    if (n == 0 || g.z.size() < n || g.cell <= 0) throw std::runtime_error("DEM 格式錯誤：" + p.string());
+    g.z.resize(n);
+    for (auto& v : g.z) if (v == nodata) v = kNaN;
+    g.x0 = center ? xll - g.cell / 2 : xll;
+    g.y0 = center ? yll - g.cell / 2 : yll;
+    return g;
+}
+
+Grid read_tif(const fs::path& p) {
+    if (!fs::exists(p)) not_found(p);
+    TIFF* t = XTIFFOpen(p.string().c_str(), "r");
+    if (!t) throw std::runtime_error("DEM 格式錯誤：" + p.string());
+    uint32_t w = 0, h = 0;
+    uint16_t bps = 32, fmt = SAMPLEFORMAT_IEEEFP, spp = 1;
+    TIFFGetField(t, TIFFTAG_IMAGEWIDTH, &w);
+    TIFFGetField(t, TIFFTAG_IMAGELENGTH, &h);
+    TIFFGetFieldDefaulted(t, TIFFTAG_BITSPERSAMPLE, &bps);
+    TIFFGetFieldDefaulted(t, TIFFTAG_SAMPLEFORMAT, &fmt);
+    TIFFGetFieldDefaulted(t, TIFFTAG_SAMPLESPERPIXEL, &spp);
+    // The raster's corner and cell from its georeferencing (tie point and pixel scale).
+    double ux = 0, uy = 0, rx = 1, ry = 0;
+    GTIF* gt = GTIFNew(t);
+    bool geo = gt && GTIFImageToPCS(gt, &ux, &uy) && GTIFImageToPCS(gt, &rx, &ry);
+    if (gt) GTIFFree(gt);
+    double nodata = kNaN;
+    if (const TIFFField* fi = TIFFFindField(t, 42113, TIFF_ANY)) {  // GDAL_NODATA, an ASCII tag
+        char* s = nullptr;
+        if (!TIFFFieldPassCount(fi)) TIFFGetField(t, 42113, &s);
+        else if (TIFFFieldReadCount(fi) == TIFF_VARIABLE2) { uint32_t n; TIFFGetField(t, 42113, &n, &s); }
+        else { uint16_t n; TIFFGetField(t, 42113, &n, &s); }
+        if (s) nodata = std::atof(s);
+    }
+    auto sample = [&](const unsigned char* b, size_t i) -> double {
+        switch (bps) {
+            case 8: return fmt == SAMPLEFORMAT_INT ? reinterpret_cast<const int8_t*>(b)[i] : b[i];
+            case 16: return fmt == SAMPLEFORMAT_INT ? reinterpret_cast<const int16_t*>(b)[i] : reinterpret_cast<const uint16_t*>(b)[i];
+            case 32: return fmt == SAMPLEFORMAT_IEEEFP ? reinterpret_cast<const float*>(b)[i]
+                          : fmt == SAMPLEFORMAT_INT ? reinterpret_cast<const int32_t*>(b)[i] : reinterpret_cast<const uint32_t*>(b)[i];
+            case 64: return reinterpret_cast<const double*>(b)[i];
+        }
+        return kNaN;
+    };
+    Grid g;
+    g.nc = static_cast<int>(w);
+    g.nr = static_cast<int>(h);
+    g.z.assign(static_cast<size_t>(w) * h, kNaN);
+    std::vector<unsigned char> buf;
+    if (TIFFIsTiled(t)) {
+        uint32_t tw = 1, th = 1;
+        TIFFGetField(t, TIFFTAG_TILEWIDTH, &tw);
+        TIFFGetField(t, TIFFTAG_TILELENGTH, &th);
+        buf.resize(TIFFTileSize(t));
+        for (uint32_t y = 0; y < h; y += th)
+            for (uint32_t x = 0; x < w; x += tw) {
+                if (TIFFReadTile(t, buf.data(), x, y, 0, 0) < 0) continue;
+                for (uint32_t r = 0; r < th && y + r < h; ++r)
+                    for (uint32_t c = 0; c < tw && x + c < w; ++c)
+                        g.z[static_cast<size_t>(y + r) * w + x + c] = sample(buf.data(), (static_cast<size_t>(r) * tw + c) * spp);
+            }
+    } else {
+        buf.resize(TIFFScanlineSize(t));
+        for (uint32_t r = 0; r < h; ++r)
+            if (TIFFReadScanline(t, buf.data(), r, 0) >= 0)
+                for (uint32_t c = 0; c < w; ++c) g.z[static_cast<size_t>(r) * w + c] = sample(buf.data(), static_cast<size_t>(c) * spp);
+    }
+    XTIFFClose(t);
+    if (!geo || rx <= ux || w == 0 || h == 0) throw std::runtime_error("GeoTIFF 無地理參考：" + p.string());
+    g.cell = rx - ux;
+    g.x0 = ux;
+    g.y0 = uy - h * g.cell;
+    for (auto& v : g.z) if (!std::isfinite(v) || v == nodata) v = kNaN;
+    return g;
+}
+
+// Survey points [x, y, z] gridded at cell_size_m by inverse squared distance.
+Grid grid_points(const std::vector<std::array<double, 3>>& pts, double cell) {
+    if (pts.size() < 3) throw std::runtime_error("請提供測點 points_csv 或 points");
+    double xmin = 1e300, xmax = -1e300, ymin = 1e300, ymax = -1e300;
+    for (auto& p : pts) { xmin = std::min(xmin, p[0]); xmax = std::max(xmax, p[0]); ymin = std::min(ymin, p[1]); ymax = std::max(ymax, p[1]); }
+    cell = std::max({cell, (xmax - xmin) / 200, (ymax - ymin) / 200, 1e-3});
+    Grid g;
+    g.cell = cell;
+    g.nc = static_cast<int>((xmax - xmin) / cell) + 1;
+    g.nr = static_cast<int>((ymax - ymin) / cell) + 1;
+    g.x0 = xmin - cell / 2;
+    g.y0 = ymin - cell / 2;
+    g.z.resize(static_cast<size_t>(g.nc) * g.nr);
+    for (int r = 0; r < g.nr; ++r)
+        for (int c = 0; c < g.nc; ++c) {
+            double sw = 0, sz = 0, x = g.cx(c), y = g.cy(r);
+            for (auto& p : pts) {
+                double w = 1 / ((x - p[0]) * (x - p[0]) + (y - p[1]) * (y - p[1]) + 1e-9);
+                sw += w;
+                sz += w * p[2];
+            }
+            g.z[static_cast<size_t>(r) * g.nc + c] = sz / sw;
+        }
+    return g;
+}
+
+std::vector<std::array<double, 3>> read_points(const json& terr) {
+    std::vector<std::array<double, 3>> pts;
+    for (auto& p : list(terr, "points"))
+        if (p.is_array() && p.size() >= 3 && p[0].is_number() && p[1].is_number() && p[2].is_number())
+            pts.push_back({p[0].get<double>(), p[1].get<double>(), p[2].get<double>()});
+    if (pts.empty() && terr.contains("points_csv") && terr["points_csv"].is_string()) {
+        fs::path f = resolve(terr["points_csv"].get<std::string>());
+        std::ifstream in(f);
+        if (!in) not_found(f);
+        for (std::string line; std::getline(in, line);) {
+            std::replace_if(line.begin(), line.end(), [](char ch) { return ch == ',' || ch == ';' || ch == '\t'; }, ' ');
+            std::istringstream ls(line);
+            std::array<double, 3> p;
+            if (ls >> p[0] >> p[1] >> p[2]) pts.push_back(p);
+        }
+    }
+    return pts;
+}
+
+Grid load_dem(const json& terr, std::string& source) {
+    bool asc = terr.contains("dem_asc"), tif = terr.contains("dem_tif");
+    if (asc && tif) throw std::runtime_error("dem_asc 與 dem_tif 請擇一");
+    if (asc || tif) {
+        source = text(terr, asc ? "dem_asc" : "dem_tif", "");
+        return asc ? read_asc(resolve(source)) : read_tif(resolve(source));
+    }
+    source = "points";
+    return grid_points(read_points(terr), num(terr, "cell_size_m", 2.0));
+}
+
+// Block mean of a row-major raster by `s` cells a side (NaN cells left out).
+std::vector<double> block_mean(const std::vector<double>& v, int nc, int nr, int s) {
+    int oc = (nc + s - 1) / s, orr = (nr + s - 1) / s;
+    std::vector<double> o(static_cast<size_t>(oc) * orr, kNaN);
+    for (int r = 0; r < orr; ++r)
+        for (int c = 0; c < oc; ++c) {
+            double sum = 0;
+            int n = 0;
+            for (int i = r * s; i < std::min(nr, r * s + s); ++i)
+                for (int j = c * s; j < std::min(nc, c * s + s); ++j)
+                    if (double x = v[static_cast<size_t>(i) * nc + j]; !std::isnan(x)) { sum += x; ++n; }
+            if (n) o[static_cast<size_t>(r) * oc + c] = sum / n;
+        }
+    return o;
+}
+int step_for(const Grid& g, int maxSide) { return std::max(1, (std::max(g.nc, g.nr) + maxSide - 1) / maxSide); }
+Grid coarsen(const Grid& g, int s) {
+    if (s <= 1) return g;
+    Grid o = g;
+    o.nc = (g.nc + s - 1) / s;
+    o.nr = (g.nr + s - 1) / s;
+    o.cell = g.cell * s;
+    o.y0 = g.y0 + g.nr * g.cell - o.nr * o.cell;  // the northern edge stays where it was
+    o.z = block_mean(g.z, g.nc, g.nr, s);
+    return o;
+}
+
+json grid_json(const Grid& g) {
+    json z = json::array();
+    for (double v : g.z) z.push_back(r3(v));  // NaN is written as null
+    return {{"ncols", g.nc}, {"nrows", g.nr}, {"x0", g.x0}, {"y0", g.y0}, {"cell", g.cell}, {"z", z}};
+}
+
+// ---- flow: depressions filled (priority flood), D8 directions, accumulation --------------------
+struct Flow {
+    std::vector<double> filled;
+    std::vector<int> down;    // downstream cell, -1 at the edge or on no data
+    std::vector<int> order;   // valid cells from the highest filled level down
+    std::vector<double> acc;  // contributing cells
+};
+
+Flow flow_of(const Grid& g) {
+    size_t n = g.z.size();
+    Flow f;
+    f.filled = g.z;
+    f.down.assign(n, -1);
+    std::vector<char> seen(n, 0);
+    using Item = std::pair<double, int>;
+    std::priority_queue<Item, std::vector<Item>, std::greater<Item>> pq;
+    auto valid = [&](int r, int c) { return r >= 0 && r < g.nr && c >= 0 && c < g.nc && !std::isnan(g.z[static_cast<size_t>(r) * g.nc + c]); };
+    for (int r = 0; r < g.nr; ++r)
+        for (int c = 0; c < g.nc; ++c) {
+            if (!valid(r, c)) continue;
+            bool edge = false;
+            for (int k = 0; k < 8; ++k) edge = edge || !valid(r + DR[k], c + DC[k]);
+            if (edge) { int i = r * g.nc + c; seen[i] = 1; pq.push({g.z[i], i}); }
+        }
+    while (!pq.empty()) {
+        auto [z, i] = pq.top();
+        pq.pop();
+        f.order.push_back(i);
+        int r = i / g.nc, c = i % g.nc;
+        for (int k = 0; k < 8; ++k) {
+            int rr = r + DR[k], cc = c + DC[k];
+            if (!valid(rr, cc)) continue;
+            int j = rr * g.nc + cc;
+            if (seen[j]) continue;
+            seen[j] = 1;
+            f.filled[j] = std::max(g.z[j], z + 1e-4);
+            f.down[j] = i;  // the cell it was reached from drains it
+            pq.push({f.filled[j], j});
+        }
+    }
+    // Steepest descent where one is steeper than the fill path.
+    for (int i : f.order) {
+        int r = i / g.nc, c = i % g.nc;
+        double best = 0;
+        for (int k = 0; k < 8; ++k) {
+            int rr = r + DR[k], cc = c + DC[k];
+            if (!valid(rr, cc)) continue;
+            int j = rr * g.nc + cc;
+            double s = (f.filled[i] - f.filled[j]) / (g.cell * (k % 2 ? std::sqrt(2.0) : 1.0));
+            if (s > best) { best = s; f.down[i] = j; }
+        }
+    }
+    std::reverse(f.order.begin(), f.order.end());
+    f.acc.assign(n, 0);
+    for (int i : f.order) {
+        f.acc[i] += 1;
+        if (f.down[i] >= 0) f.acc[f.down[i]] += f.acc[i];
+    }
+    return f;
+}
+
+double step_len(const Grid& g, int i, int j) {
+    return (i / g.nc != j / g.nc && i % g.nc != j % g.nc ? std::sqrt(2.0) : 1.0) * g.cell;
+}
+
+// The watershed of the outlet (terrain.outlet [x, y], snapped to the largest flow within three
+// cells; without one, the cell of largest flow): its boundary ring, longest flow path and figures.
+json watershed(const Grid& g, const Flow& f, const json& terr, std::vector<std::string>& notes) {
+    int best = -1;
+    const json& o = list(terr, "outlet");
+    if (o.size() >= 2 && o[0].is_number() && o[1].is_number()) {
+        int c0 = static_cast<int>(std::floor((o[0].get<double>() - g.x0) / g.cell));
+        int r0 = g.nr - 1 - static_cast<int>(std::floor((o[1].get<double>() - g.y0) / g.cell));
+        for (int r = r0 - 3; r <= r0 + 3; ++r)
+            for (int c = c0 - 3; c <= c0 + 3; ++c)
+                if (r >= 0 && r < g.nr && c >= 0 && c < g.nc && !std::isnan(g.z[r * g.nc + c]) && (best < 0 || f.acc[r * g.nc + c] > f.acc[best]))
+                    best = r * g.nc + c;
+        if (best < 0) notes.push_back("集水區出口不在 DEM 範圍內");
+    } else {
+        for (int i : f.order) if (best < 0 || f.acc[i] > f.acc[best]) best = i;
+        if (best >= 0) notes.push_back("未設定 terrain.outlet：集水區出口取流量累積最大之格");
+    }
+    if (best < 0) return nullptr;
+    std::vector<char> in(g.z.size(), 0);
+    std::vector<double> dist(g.z.size(), 0);
+    in[best] = 1;
+    int far = best;
+    for (auto it = f.order.rbegin(); it != f.order.rend(); ++it) {  // downstream cells come first
+        int i = *it, d = f.down[i];
+        if (i == best || d < 0 || !in[d]) continue;
+        in[i] = 1;
+        dist[i] = dist[d] + step_len(g, i, d);
+        if (dist[i] > dist[far]) far = i;
+    }
+    // Boundary edges run counter-clockwise around the cells; corner (r, c) is the north-west corner.
+    std::multimap<long, long> edges;
+    auto key = [&](int r, int c) { return static_cast<long>(r) * (g.nc + 1) + c; };
+    auto inside = [&](int r, int c) { return r >= 0 && r < g.nr && c >= 0 && c < g.nc && in[r * g.nc + c]; };
+    double cells = 0;
+    for (int r = 0; r < g.nr; ++r)
+        for (int c = 0; c < g.nc; ++c) {
+            if (!in[r * g.nc + c]) continue;
+            ++cells;
+            if (!inside(r + 1, c)) edges.insert({key(r + 1, c), key(r + 1, c + 1)});
+            if (!inside(r, c + 1)) edges.insert({key(r + 1, c + 1), key(r, c + 1)});
+            if (!inside(r - 1, c)) edges.insert({key(r, c + 1), key(r, c)});
+            if (!inside(r, c - 1)) edges.insert({key(r, c), key(r + 1, c)});
+        }
+    std::vector<long> ring;
+    while (!edges.empty()) {
+        std::vector<long> cur;
+        auto it = edges.begin();
+        long start = it->first;
+        while (it != edges.end()) {
+            cur.push_back(it->first);
+            long next = it->second;
+            edges.erase(it);
+            if (next == start) break;
+            it = edges.find(next);
+        }
+        if (cur.size() > ring.size()) ring = cur;
+    }
+    json jr = json::array(), jf = json::array();
+    for (long k : ring) jr.push_back({g.x0 + (k % (g.nc + 1)) * g.cell, g.y0 + (g.nr - k / (g.nc + 1)) * g.cell});
+    for (int i = far;; i = f.down[i]) {
+        jf.push_back({g.cx(i % g.nc), g.cy(i / g.nc)});
+        if (i == best || f.down[i] < 0) break;
+    }
+    double len = dist[far], drop = g.z[far] - g.z[best];
+    return {{"ring", jr}, {"flowpath", jf}, {"outlet", {g.cx(best % g.nc), g.cy(best / g.nc)}},
+            {"area_ha", r3(cells * g.cell * g.cell / 1e4)}, {"longest_path_m", r3(len)}, {"drop_m", r3(drop)},
+            {"mean_slope_pct", len > 0 ? r3(drop / len * 100) : 0.0}};
+}
+
+// Contour segments (marching squares over the cell centres); every fifth level is major.
+json contours(const Grid& g, double interval) {
+    double lo = 1e300, hi = -1e300;
+    for (double v : g.z) if (!std::isnan(v)) { lo = std::min(lo, v); hi = std::max(hi, v); }
+    json out = json::array();
+    if (!(hi > lo)) return out;
+    if (interval <= 0) {
+        double raw = (hi - lo) / 10, mag = std::pow(10, std::floor(std::log10(raw))), m = raw / mag;
+        interval = (m < 1.5 ? 1 : m < 3 ? 2 : m < 7 ? 5 : 10) * mag;
+    }
+    for (double lv = std::ceil(lo / interval) * interval; lv <= hi; lv += interval) {
+        bool major = std::llround(lv / interval) % 5 == 0;
+        for (int r = 0; r + 1 < g.nr; ++r)
+            for (int c = 0; c + 1 < g.nc; ++c) {
+                int rc[4][2] = {{r, c}, {r, c + 1}, {r + 1, c + 1}, {r + 1, c}};
+                double z[4];
+                bool ok = true;
+                for (int k = 0; k < 4; ++k) ok = ok && !std::isnan(z[k] = g.z[rc[k][0] * g.nc + rc[k][1]]);
+                if (!ok) continue;
+                json pts = json::array();
+                for (int k = 0; k < 4; ++k) {
+                    int m = (k + 1) % 4;
+                    if ((z[k] >= lv) == (z[m] >= lv)) continue;
+                    double t = (lv - z[k]) / (z[m] - z[k]);
+                    pts.push_back({r3(g.cx(rc[k][1]) + t * (g.cx(rc[m][1]) - g.cx(rc[k][1]))),
+                                   r3(g.cy(rc[k][0]) + t * (g.cy(rc[m][0]) - g.cy(rc[k][0])))});
+                }
+                for (size_t k = 0; k + 1 < pts.size(); k += 2) out.push_back({{"major", major}, {"pts", {pts[k], pts[k + 1]}}});
+            }
+    }
+    return out;
+}
+
+// ---- flood: SCS-CN runoff of the input's hyetograph, routed down the D8 paths ---------------------
+bool in_ring(const json& ring, double x, double y) {
+    bool in = false;
+    for (size_t i = 0, j = ring.size() - 1; i < ring.size(); j = i++) {
+        double xi = ring[i][0].get<double>(), yi = ring[i][1].get<double>(), xj = ring[j][0].get<double>(), yj = ring[j][1].get<double>();
+        if ((yi > y) != (yj > y) && x < (xj - xi) * (y - yi) / (yj - yi) + xi) in = !in;
+    }
+    return in;
+}
+
+// Each output time: the runoff rate of the last rain step on every cell (SCS curve number, the
+// site's pre/post CN inside flood2d.site_polygon), summed down the flow paths; depth from Manning's
+// formula for a cell-wide sheet, speed = q / h along the flow direction.
+json flood_package(const json& fl, const Grid& g, const Flow& f, std::vector<std::vector<double>>& postFrames) {
+    std::vector<double> rain;
+    for (auto& v : list(fl, "rain_mm_hr")) if (v.is_number()) rain.push_back(v.get<double>());
+    if (rain.empty()) return nullptr;
+    double dtr = num(fl, "rain_dt_min", 10) * 60, start = num(fl, "start_hr", 0) * 3600;
+    double dur = num(fl, "duration_hr", rain.size() * dtr / 3600) * 3600, dto = num(fl, "output_interval_min", dtr / 60) * 60;
+    if (dtr <= 0 || dto <= 0) return nullptr;
+    int frames = std::min(25, static_cast<int>(dur / dto) + 1);
+    const json& site = list(fl, "site_polygon");
+    double cnOut = num(fl, "cn", 75), nOut = num(fl, "manning_n", 0.035);
+    auto rainDepth = [&](double t) {  // cumulative mm at storm time t (s)
+        double p = 0;
+        for (size_t k = 0; k < rain.size() && t > k * dtr; ++k) p += rain[k] * std::min(dtr, t - k * dtr) / 3600;
+        return p;
+    };
+    auto runoff = [](double p, double cn) {
+        double s = 25400 / std::clamp(cn, 1.0, 100.0) - 254, ia = 0.2 * s;
+        return p > ia ? (p - ia) * (p - ia) / (p - ia + s) : 0.0;
+    };
+    size_t n = g.z.size();
+    std::vector<char> onSite(n, 0);
+    if (site.size() >= 3)
+        for (size_t i = 0; i < n; ++i) onSite[i] = in_ring(site, g.cx(i % g.nc), g.cy(i / g.nc));
+    json cases = json::array(), ts = json::array();
+    for (int k = 0; k < frames; ++k) ts.push_back(k * dto);
+    for (const char* key : {"pre", "post"}) {
+        const json& sc = sub(fl, key);
+        double cnIn = num(sc, "cn", cnOut), nIn = num(sc, "manning_n", nOut);
+        std::vector<double> maxD(n, 0), maxS(n, 0), q(n);
+        json maxV = json::array(), jframes = json::array();
+        std::vector<std::array<double, 2>> vel(n, {0, 0});
+        for (int k = 0; k < frames; ++k) {
+            double t = start + k * dto, p1 = rainDepth(t), p0 = rainDepth(t - dtr);
+            double qIn = (runoff(p1, cnIn) - runoff(p0, cnIn)) / 1000 / dtr * g.cell * g.cell;
+            double qOut = (runoff(p1, cnOut) - runoff(p0, cnOut)) / 1000 / dtr * g.cell * g.cell;
+            std::fill(q.begin(), q.end(), 0.0);
+            for (int i : f.order) {
+                q[i] += onSite[i] ? qIn : qOut;
+                if (f.down[i] >= 0) q[f.down[i]] += q[i];
+            }
+            std::vector<double> h(n, kNaN);
+            for (int i : f.order) {
+                int d = f.down[i];
+                double s = d >= 0 ? std::max(1e-3, (f.filled[i] - f.filled[d]) / step_len(g, i, d)) : 1e-3;
+                double qu = q[i] / g.cell;
+                h[i] = std::pow((onSite[i] ? nIn : nOut) * qu / std::sqrt(s), 0.6);
+                double v = h[i] > 1e-6 ? qu / h[i] : 0;
+                maxD[i] = std::max(maxD[i], h[i]);
+                if (v > maxS[i] && d >= 0) {
+                    maxS[i] = v;
+                    double dx = (d % g.nc) - (i % g.nc), dy = (i / g.nc) - (d / g.nc), l = std::hypot(dx, dy);
+                    vel[i] = {r3(v * dx / l), r3(v * dy / l)};
+                }
+            }
+            json fr = json::array();
+            for (double v : h) fr.push_back(r3(v));
+            jframes.push_back(fr);
+            if (std::string(key) == "post") postFrames.push_back(h);
+        }
+        json jd = json::array(), js = json::array();
+        for (size_t i = 0; i < n; ++i) {
+            bool ok = !std::isnan(g.z[i]);
+            jd.push_back(ok ? r3(maxD[i]) : kNaN);
+            js.push_back(ok ? r3(maxS[i]) : kNaN);
+            maxV.push_back({vel[i][0], vel[i][1]});
+        }
+        cases.push_back({{"key", key}, {"name", std::string(key) == "pre" ? "開發前" : "開發後"}, {"max_depth", jd},
+                         {"max_speed", js}, {"max_vel", maxV}, {"frames", jframes}, {"t_s", ts}});
+    }
+    json pkg = {{"grid", grid_json(g)}, {"site", site}, {"start_s", start}, {"interval_s", dto}, {"cases", cases}};
+    if (fl.contains("increase_tolerance_m")) pkg["tolerance_m"] = num(fl, "increase_tolerance_m", 0);
+    return pkg;
+}
+
+// ---- scene nodes --------------------------------------------------------------------------------
+json node(const std::string& name, double ox, double oy, double oz, const std::vector<double>& rgba,
+          const json& verts, const json& tris) {
+    return {{"name", name}, {"origin", {ox, oy, oz}}, {"rotation_z_deg", 0.0}, {"rgba", rgba},
+            {"mesh", {{"vertices", verts}, {"triangles", tris}}}};
+}
+
+// Convex cross-sections [x, z] extruded along y by `len`, as one mesh.
+json prism(const std::string& name, double ox, double oy, double oz, const std::vector<double>& rgba,
+           const std::vector<std::vector<std::array<double, 2>>>& pieces, double len) {
+    json v = json::array(), t = json::array();
+    for (auto& p : pieces) {
+        int b = static_cast<int>(v.size()), n = static_cast<int>(p.size());
+        for (double y : {0.0, len})
+            for (auto& q : p) v.push_back({r3(q[0]), y, r3(q[1])});
+        for (int i = 1; i + 1 < n; ++i) {
+            t.push_back({b, b + i, b + i + 1});
+            t.push_back({b + n, b + n + i + 1, b + n + i});
+        }
+        for (int i = 0; i < n; ++i) {
+            int j = (i + 1) % n;
+            t.push_back({b + i, b + n + i, b + n + j});
+            t.push_back({b + i, b + n + j, b + j});
+        }
+    }
+    return node(name, ox, oy, oz, rgba, v, t);
+}
+
+// A grid mesh over the cell centres, heights `z` (`fill` where NaN); cells without data leave holes.
+json grid_node(const std::string& name, const Grid& g, const std::vector<double>& rgba, const std::vector<double>& z, double fill) {
+    json v = json::array(), t = json::array();
+    for (int r = 0; r < g.nr; ++r)
+        for (int c = 0; c < g.nc; ++c) {
+            double h = z[r * g.nc + c];
+            v.push_back({r3((c + 0.5) * g.cell), r3((g.nr - r - 0.5) * g.cell), r3(std::isnan(h) ? fill : h)});
+        }
+    for (int r = 0; r + 1 < g.nr; ++r)
+        for (int c = 0; c + 1 < g.nc; ++c) {
+            int a = r * g.nc + c, b = a + 1, d = a + g.nc, e = d + 1;
+            if (std::isnan(g.z[a]) || std::isnan(g.z[b]) || std::isnan(g.z[d]) || std::isnan(g.z[e])) continue;
+            t.push_back({d, e, b});
+            t.push_back({d, b, a});
+        }
+    return node(name, g.x0, g.y0, 0, rgba, v, t);
+}
+
+double interp(const json& line, double x) {  // a polyline [[x, z], ...] at x, held flat past its ends
+    double z = kNaN;
+    for (size_t i = 0; i < line.size(); ++i) {
+        double xi = line[i][0].get<double>(), zi = line[i][1].get<double>();
+        if (i == 0 || x >= xi) z = zi;
+        if (i + 1 < line.size() && x >= xi && x <= line[i + 1][0].get<double>()) {
+            double xj = line[i + 1][0].get<double>();
+            return xj > xi ? zi + (line[i + 1][1].get<double>() - zi) * (x - xi) / (xj - xi) : zi;
+        }
+    }
+    return z;
+}
+
+bool is_line(const json& l) {
+    if (!l.is_array() || l.size() < 2) return false;
+    for (auto& p : l) if (!p.is_array() || p.size() < 2 || !p[0].is_number() || !p[1].is_number()) return false;
+    return true;
+}
+
+const std::vector<double> kTerrain = {0.45, 0.62, 0.38, 1}, kConcrete = {0.74, 0.74, 0.72, 1},
+                          kDam = {0.62, 0.6, 0.56, 1}, kPond = {0.55, 0.5, 0.42, 1}, kWater = {0.2, 0.45, 0.85, 0.6};
+
+}  // namespace
+
+void add_scene_map_results(const json& doc, json& env) {
+    try {
+        json nodes = json::array(), strata = json::array(), anims = json::array(), map = json::object();
+        std::vector<std::string> notes;
+        json terrainRes = json::object();
+        double xmin = 0, xmax = 0, ymin = 0, zmin = 0;
+        bool extent = false;
+        auto grow = [&](double x0, double x1, double y0, double z0) {
+            if (!extent) { xmin = x0; xmax = x1; ymin = y0; zmin = z0; extent = true; return; }
+            xmin = std::min(xmin, x0); xmax = std::max(xmax, x1); ymin = std::min(ymin, y0); zmin = std::min(zmin, z0);
+        };
+
+        // The terrain: the DEM and what the map and scene draw from it.
+        const json& terr = sub(doc, "terrain");
+        if (!terr.empty()) {
+            std::string source;
+            Grid full = load_dem(terr, source);
+            int ms = step_for(full, 200);
+            Grid g = coarsen(full, ms);
+            Flow f = flow_of(g);
+            map["dem"] = grid_json(g);
+            if (ms > 1) map["dem_full"] = {{"cell", full.cell}};
+            map["contours"] = contours(g, num(terr, "contour_interval_m", 0));
+            notes.push_back("DEM：" + source + "（" + std::to_string(full.nc) + "×" + std::to_string(full.nr) + " 格，格距 " + fmt(full.cell) + " m）");
+            json ws = watershed(g, f, terr, notes);
+            if (!ws.is_null()) {
+                map["watershed"] = ws;
+                terrainRes["watershed"] = {{"area_ha", ws["area_ha"]}, {"longest_path_m", ws["longest_path_m"]},
+                                           {"drop_m", ws["drop_m"]}, {"mean_slope_pct", ws["mean_slope_pct"]}};
+            }
+            std::vector<std::vector<double>> post;
+            Grid fg = coarsen(g, step_for(g, 100));
+            if (doc.contains("flood2d") && doc["flood2d"].is_object()) {
+                json fp = flood_package(doc["flood2d"], fg, flow_of(fg), post);
+                if (!fp.is_null()) map["flood"] = fp;
+            }
+            int ss = step_for(g, 64);
+            Grid sg = coarsen(g, ss);
+            double lo = 1e300;
+            for (double v : sg.z) if (!std::isnan(v)) lo = std::min(lo, v);
+            if (lo > 1e299) lo = 0;
+            nodes.push_back(grid_node("現況地形", sg, kTerrain, sg.z, lo));
+            grow(sg.x0, sg.x0 + sg.nc * sg.cell, sg.y0, lo);
+            if (!post.empty()) {
+                // The post-development flood as a water surface whose heights follow the frames.
+                int wstep = step_for(fg, 64);
+                Grid wg = coarsen(fg, wstep);
+                json fz = json::array(), times = json::array();
+                std::vector<double> base;
+                for (size_t k = 0; k < post.size(); ++k) {
+                    std::vector<double> h = block_mean(post[k], fg.nc, fg.nr, wstep), z(h.size());
+                    for (size_t i = 0; i < h.size(); ++i)
+                        z[i] = std::isnan(wg.z[i]) ? lo : wg.z[i] + (h[i] >= 0.01 ? h[i] : -0.05);
+                    json row = json::array();
+                    for (double v : z) row.push_back(r3(v));
+                    fz.push_back(row);
+                    times.push_back(static_cast<double>(k));
+                    if (k == 0) base = z;
+                }
+                json water = grid_node("淹水水面", wg, kWater, base, lo);
+                water["frames_z"] = fz;
+                const json& fp = map["flood"];
+                anims.push_back({{"name", "淹水歷程（開發後）"},
+                                 {"description", "開發後淹水水面逐時變化，每秒 " + fmt(fp["interval_s"].get<double>() / 60) + " 分鐘"},
+                                 {"real_hours_per_second", fp["interval_s"].get<double>() / 3600},
+                                 {"real_hours_offset", fp["start_s"].get<double>() / 3600},
+                                 {"tracks", {{{"type", "frames"}, {"node", static_cast<int>(nodes.size())}, {"times_s", times}}}}});
+                nodes.push_back(water);
+            }
+        } else {
+            // No terrain: each slope's ground line extruded 20 m, the slopes side by side, with the
+            // layers as strata (depth below the ground at each layer's bottom vertex).
+            const json* slopes = find(doc, "swc.slopes");
+            double y = 0;
+            if (slopes && slopes->is_array())
+                for (auto& s : *slopes) {
+                    const json& m = sub(s, "model");
+                    const json& gl = list(m, "ground");
+                    if (!is_line(gl)) continue;
+                    json v = json::array(), t = json::array();
+                    double lo = 1e300, x0 = 1e300, x1 = -1e300;
+                    for (size_t i = 0; i < gl.size(); ++i) {
+                        double x = gl[i][0].get<double>(), z = gl[i][1].get<double>();
+                        v.push_back({x, 0.0, z});
+                        v.push_back({x, 20.0, z});
+                        lo = std::min(lo, z); x0 = std::min(x0, x); x1 = std::max(x1, x);
+                        if (i) {
+                            int a = 2 * static_cast<int>(i) - 2;
+                            t.push_back({a, a + 2, a + 3});
+                            t.push_back({a, a + 3, a + 1});
+                        }
+                    }
+                    nodes.push_back(node("地形 " + text(s, "name", "S" + std::to_string(nodes.size() + 1)), 0, y, 0, kTerrain, v, t));
+                    grow(x0, x1, y, lo);
+                    const json& layers = list(m, "layers");
+                    for (size_t k = 0; k < layers.size(); ++k) {
+                        if (strata.size() <= k) {
+                            double sh = 0.15 * static_cast<double>(k);
+                            strata.push_back({{"name", text(sub(layers[k], "soil"), "name", "地層 " + std::to_string(k + 1))},
+                                              {"rgba", {0.62 - sh, 0.5 - sh, 0.36 - sh / 2, 1.0}}, {"points", json::array()}});
+                        }
+                        const json& bl = list(layers[k], "bottom");
+                        if (is_line(bl))
+                            for (auto& p : bl) {
+                                double x = p[0].get<double>();
+                                strata[k]["points"].push_back({x, y + 10, r3(std::max(0.0, interp(gl, x) - p[1].get<double>()))});
+                            }
+                    }
+                    y += 30;
+                }
+        }
+
+        // Walls, check dams and ponds: plain prisms in a row south of the terrain.
+        double px = xmin, py = ymin - 15;
+        if (const json* walls = find(doc, "swc.walls"); walls && walls->is_array())
+            for (size_t i = 0; i < walls->size(); ++i) {
+                const json& w = (*walls)[i];
+                const json& s = sub(w, "section");
+                std::string type = text(s, "type", "inverted_t");
+                double h = num(s, "height_m", 4.0), len = num(sub(w, "drainage"), "wall_length_m", 20);
+                std::vector<std::vector<std::array<double, 2>>> pieces;
+                if (!s.contains("height_m") && !s.contains("type") && !list(w, "bodies").empty()) {
+                    for (auto& b : list(w, "bodies")) {
+                        std::vector<std::array<double, 2>> p;
+                        if (is_line(list(b, "polygon")))
+                            for (auto& q : b["polygon"]) p.push_back({q[0].get<double>(), q[1].get<double>()});
+                        if (p.size() >= 3) pieces.push_back(p);
+                    }
+                } else if (type == "gravity") {
+                    double bw = num(s, "base_width_m", 2.2), tw = num(s, "top_width_m", 0.5);
+                    pieces.push_back({{0, 0}, {bw, 0}, {bw, h}, {bw - tw, h}});
+                } else {
+                    double toe = type == "l_shape" ? 0 : num(s, "toe_m", 0.7), st = num(s, "stem_top_m", 0.3),
+                           sb = num(s, "stem_bottom_m", 0.45), bt = num(s, "base_thickness_m", 0.5), heel = num(s, "heel_m", 1.65);
+                    pieces.push_back({{0, 0}, {toe + sb + heel, 0}, {toe + sb + heel, bt}, {0, bt}});
+                    pieces.push_back({{toe, bt}, {toe + sb, bt}, {toe + st, h}, {toe, h}});
+                }
+                if (pieces.empty()) continue;
+                double wx = 0;
+                for (auto& p : pieces) for (auto& q : p) wx = std::max(wx, q[0]);
+                nodes.push_back(prism("擋土牆 " + text(w, "name", "W" + std::to_string(i + 1)), px, py - len, zmin, kConcrete, pieces, len));
+                px += wx + 8;
+            }
+        if (const json* dams = find(doc, "swc.check_dams"); dams && dams->is_array())
+            for (size_t i = 0; i < dams->size(); ++i) {
+                const json& d = (*dams)[i];
+                double ha = num(d, "dam_height_m", 7), cr = num(d, "crest_width_m", 2), us = num(d, "us_slope", 0.8), ds = num(d, "ds_slope", 0.2);
+                double base = cr + (us + ds) * ha, len = num(d, "spillway_bottom_m", 8) + 2 * ha;
+                nodes.push_back(prism("防砂壩 " + text(d, "name", "D" + std::to_string(i + 1)), px, py - len, zmin, kDam,
+                                      {{{0, 0}, {base, 0}, {us * ha + cr, ha}, {us * ha, ha}}}, len));
+                px += base + 8;
+            }
+        std::vector<std::pair<std::string, json>> ponds;
+        if (const json* p = find(doc, "outflow.pond"); p && p->is_object()) ponds.push_back({"滯洪池 " + text(*p, "name", "出流管制"), *p});
+        if (const json* ps = find(doc, "swc.ponds"); ps && ps->is_array())
+            for (size_t i = 0; i < ps->size(); ++i) ponds.push_back({"滯洪池 " + text((*ps)[i], "name", std::to_string(i + 1)), (*ps)[i]});
+        for (auto& [name, p] : ponds) {
+            const json& st = sub(p, "storage");
+            auto pn = [&](const char* k, double d) { return num(p, k, num(st, k, d)); };
+            double zb = pn("bottom_elev", 20), zt = std::max(zb + 0.4, pn("top_elev", 22.5)), l = pn("length_m", 40), w = pn("width_m", 24);
+            double e = pn("side_slope", 0.5) * (zt - zb);
+            json v = {{e, e, zb}, {e + l, e, zb}, {e + l, e + w, zb}, {e, e + w, zb},
+                      {0.0, 0.0, zt}, {l + 2 * e, 0.0, zt}, {l + 2 * e, w + 2 * e, zt}, {0.0, w + 2 * e, zt}};
+            json t = {{0, 1, 2}, {0, 2, 3}};
+            for (int k = 0; k < 4; ++k) {
+                int m = (k + 1) % 4;
+                t.push_back({k, m, 4 + m});
+                t.push_back({k, 4 + m, 4 + k});
+            }
+            nodes.push_back(node(name, px, py - w - 2 * e, 0, kPond, v, t));
+            px += l + 2 * e + 8;
+        }
+
+        env["scene"]["nodes"] = nodes;
+        if (!strata.empty()) env["scene"]["strata"] = strata;
+        if (!anims.empty()) env["scene"]["animations"] = anims;
+        if (!map.empty()) env["map"] = map;
+        if (!terr.empty()) {
+            terrainRes["notes"] = notes;
+            env["results"]["terrain"] = terrainRes;
+        }
+    } catch (const std::exception& e) {
+        env["ok"] = false;
+        env["error"] = e.what();
+    }
+}
+
+// Node labels in English and Japanese: the scene's own name prefixes translated, the rest kept.
+json scene_node_labels(const json& names) {
+    static const std::vector<std::array<const char*, 3>> kPrefix = {
+        {"現況地形", "Existing terrain", "現況地形"}, {"地形", "Terrain", "地形"}, {"擋土牆", "Retaining wall", "擁壁"},
+        {"防砂壩", "Check dam", "砂防堰堤"}, {"滯洪池", "Detention pond", "調整池"}, {"淹水水面", "Flood water surface", "浸水水面"}};
+    json labels = json::array();
+    if (names.is_array())
+        for (auto& n : names) {
+            if (!n.is_string()) continue;
+            std::string s = n.get<std::string>(), en = s, ja = s;
+            for (auto& [zh, e, j] : kPrefix)
+                if (s.rfind(zh, 0) == 0) { en = e + s.substr(std::strlen(zh)); ja = j + s.substr(std::strlen(zh)); break; }
+            labels.push_back({{"name", s}, {"en", en}, {"ja", ja}});
+        }
+    return {{"ok", true}, {"node_labels", labels}};
+}
 
 }  // namespace hy

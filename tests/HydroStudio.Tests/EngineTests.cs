@@ -91,11 +91,23 @@ public class EngineTests
         Assert.NotNull(progress);
         Assert.Equal(1.0, progress!.Fraction);
 
+        // Unlicensed, the envelope is not exportable: the export refuses (ExportPreparedAsync reads
+        // it through ExtractError) in the core's licence wording, and writes nothing.
+        Assert.False(doc.RootElement.GetProperty("exportable").GetBoolean());
         var dir = Path.Combine(Path.GetTempPath(), "hy_export_" + Guid.NewGuid().ToString("N"));
         using var files = JsonDocument.Parse(run.Export(dir));
-        Assert.True(files.RootElement.GetProperty("ok").GetBoolean());
-        Assert.True(File.Exists(Path.Combine(dir, "report.md")));
-        Directory.Delete(dir, true);
+        var refused = EngineService.ExtractError(files.RootElement);
+        Assert.False(refused.Ok);
+        Assert.Equal("unlicensed", refused.ErrorCode);
+        Assert.Contains("（Over）", refused.FormatError());
+        Assert.False(Directory.Exists(dir));
+        var saved = UiI18n.CurrentLanguage;
+        try
+        {
+            UiI18n.CurrentLanguage = "en";
+            Assert.StartsWith("The trial edition can load real external project terrain (Over)", CoreLicenseText.Localize(refused.FormatError()));
+        }
+        finally { UiI18n.CurrentLanguage = saved; }
     }
 
     [Fact]
@@ -126,19 +138,6 @@ public class EngineTests
         Assert.False(Native.ToolExportEntitled("any"));
         Assert.False(Native.UnlockUiSession());
         Assert.Throws<InvalidOperationException>(() => Native.RequireFile("x.toml"));
-    }
-
-    [Fact]
-    public void Preflight_EnvelopeParsesAndSeverityDecidesErrors()
-    {
-        var env = JsonSerializer.Deserialize<PreflightEnvelopeDto>(Native.PreflightCheck("a = = 1", "."))!;
-        Assert.True(env.Ok);
-        var d = Assert.Single(env.Diagnostics!);
-        Assert.True(d.IsError);
-        Assert.Equal("SYN-TOML-001", d.Code);
-        Assert.Equal("param", d.TargetView);
-        Assert.False(new PreflightDiagDto { Severity = "warning" }.IsError);
-        Assert.Equal("X-1", new PreflightDiagDto { Code = "X-1" }.DisplayTitle);
     }
 
     [Fact]

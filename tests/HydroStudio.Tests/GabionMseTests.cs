@@ -1,0 +1,52 @@
+using System.Text.Json;
+using Xunit;
+
+namespace HydroStudio.Tests;
+
+/// <summary>A run's gabion and MSE wall results, in the shapes that the section list and
+/// SectionView.LoadGabion / LoadMse read.</summary>
+public class GabionMseTests
+{
+    private const string Project = "[project]\nname = \"Walls\"\n\n"
+        + "[[swc.gabion_walls]]\nname = \"G1\"\nkh = 0.1\n"
+        + "tiers = [{ width_m = 2.0, height_m = 1.0 }, { width_m = 1.5, height_m = 1.0, setback_m = 0.5 }]\n\n"
+        + "[[swc.mse_walls]]\nname = \"M1\"\nheight_m = 6.0\nlength_m = 4.2\nspacing_m = 0.6\nembed_m = 0.8\n";
+
+    private static JsonElement Swc(string toml)
+    {
+        using var run = Native.PrepareRun(toml, ".", null);
+        using var doc = JsonDocument.Parse(run.TakeJson());
+        return doc.RootElement.GetProperty("results").GetProperty("swc").Clone();
+    }
+
+    [Fact]
+    public void Run_GivesGabionCasesAndMseDesign()
+    {
+        var swc = Swc(Project);
+        var g = swc.GetProperty("gabion_walls")[0];
+        Assert.Equal(2, g.GetProperty("geometry").GetProperty("cages").GetArrayLength());
+        var cases = g.GetProperty("cases");
+        Assert.Equal(new[] { "常時", "地震" }, cases.EnumerateArray().Select(c => c.GetProperty("case").GetString()));
+        // Each tier above the base has one interface, and the seismic case is the less safe one.
+        Assert.Equal(1, cases[0].GetProperty("interfaces").GetArrayLength());
+        double FsSliding(JsonElement c) => c.GetProperty("base").GetProperty("fs_sliding").GetDouble();
+        Assert.True(FsSliding(cases[1]) < FsSliding(cases[0]));
+
+        var m = swc.GetProperty("mse_walls")[0].GetProperty("design");
+        Assert.Equal(10, m.GetProperty("levels").GetArrayLength());  // 6 m at 0.6 m spacing
+        Assert.Equal(0.8, m.GetProperty("embed_m").GetDouble());
+        Assert.Equal(2.1, m.GetProperty("external").GetProperty("forces").GetProperty("v1_x").GetDouble(), 6);
+        Assert.Contains(m.GetProperty("checks").EnumerateArray(), c => c.GetProperty("item").GetString() == "第 1 層 抗拉");
+    }
+
+    [Fact]
+    public void Surcharge_LowersSlidingSafetyAndCanFailTheChecks()
+    {
+        var light = Swc(Project);
+        var heavy = Swc(Project.Replace("kh = 0.1", "kh = 0.1\nsurcharge_kpa = 80.0"));
+        double Fs(JsonElement s) => s.GetProperty("gabion_walls")[0].GetProperty("cases")[0].GetProperty("base").GetProperty("fs_sliding").GetDouble();
+        Assert.True(Fs(heavy) < Fs(light));
+        bool AllPass(JsonElement s) => s.GetProperty("gabion_walls")[0].GetProperty("cases")[0].GetProperty("checks").EnumerateArray().All(c => c.GetProperty("pass").GetBoolean());
+        Assert.False(AllPass(heavy));
+    }
+}

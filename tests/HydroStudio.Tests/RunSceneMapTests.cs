@@ -1,0 +1,107 @@
+using System.Text.Json;
+using HydroStudio.Services;
+using Xunit;
+using Kind = HydroStudio.TacticalBinarySceneCodec.TacticalMaterialKind;
+
+namespace HydroStudio.Tests;
+
+/// <summary>A run's 3D scene and map package, read the way the 3D page, the 3D HTML export and the
+/// map page read them.</summary>
+public class RunSceneMapTests
+{
+    private const string Structures = "[[swc.slopes]]\nname = \"S1\"\n[swc.slopes.model]\n"
+        + "ground = [[0.0, 10.0], [16.0, 10.0], [32.0, 20.0], [52.0, 20.0]]\n"
+        + "layers = [{ soil = { name = \"崩積土層\" }, bottom = [[0.0, 7.5], [26.0, 13.5], [52.0, 15.5]] }, { soil = { name = \"岩盤\" } }]\n"
+        + "[[swc.walls]]\nname = \"W1\"\n[swc.walls.section]\ntype = \"inverted_t\"\nheight_m = 4.5\n"
+        + "[[swc.check_dams]]\nname = \"D1\"\ndam_height_m = 6.0\n"
+        + "[[swc.ponds]]\nname = \"P1\"\nbottom_elev = 18.0\ntop_elev = 21.0\n";
+
+    private static JsonElement Run(string toml, string dir)
+    {
+        using var ctl = new Native.RunControl();
+        using var run = Native.PrepareRunCtl(toml, dir, null, ctl);
+        using var doc = JsonDocument.Parse(run.TakeJson());
+        return doc.RootElement.Clone();
+    }
+
+    private static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "hs-scene-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    [Fact]
+    public void Run_SceneHasExtrudedTerrainStrataAndPrisms()
+    {
+        var scene = Run(Structures, ".").GetProperty("scene");
+        var names = scene.GetProperty("nodes").EnumerateArray().Select(n => n.GetProperty("name").GetString()!).ToList();
+        var kinds = names.Select(n => TacticalBinarySceneCodec.ClassifyNode(n, 1.0)).ToList();
+        Assert.Contains(names, n => n.Contains("地形"));
+        Assert.Equal(Kind.NativeTerrain, kinds[names.FindIndex(n => n.Contains("地形"))].KindCode);
+        Assert.Equal(new[] { "05", "04", "04" }, kinds.Skip(1).Select(k => k.NodeCode));   // wall, dam, pond
+        var strata = scene.GetProperty("strata");
+        Assert.Equal("崩積土層", strata[0].GetProperty("name").GetString());
+        Assert.Equal(3, strata[0].GetProperty("points").GetArrayLength());
+        Assert.Equal(2.5, strata[0].GetProperty("points")[0][2].GetDouble(), 6);   // ground 10 over a bottom at 7.5
+        // The 3D HTML export and the procurement package's 3D file pack every node.
+        Assert.Equal(names.Count, TacticalBinarySceneCodec.BuildFromEnvelopeScene(scene).Meshes.Count);
+        using var labels = JsonDocument.Parse(Native.SceneNodeLabels(JsonSerializer.Serialize(names), Structures));
+        Assert.Equal("Retaining wall W1", labels.RootElement.GetProperty("node_labels")[1].GetProperty("en").GetString());
+    }
+
+    [Fact]
+    public void Run_MapFromAscDemGivesWatershedFloodFramesAndWaterAnimation()
+    {
+        var dir = TempDir();
+        // A valley falling south and towards column 3; the north-east cell has no data.
+        var rows = Enumerable.Range(0, 6).Select(r => string.Join(" ", Enumerable.Range(0, 8)
+            .Select(c => r == 0 && c == 7 ? "-9999" : (20 + (5 - r) + Math.Abs(c - 3) * 0.8).ToString(System.Globalization.CultureInfo.InvariantCulture))));
+        File.WriteAllText(Path.Combine(dir, "dem.asc"),
+            "ncols 8\nnrows 6\nxllcorner 1000\nyllcorner 2000\ncellsize 5\nNODATA_value -9999\n" + string.Join("\n", rows));
+        var toml = "[terrain]\ndem_asc = \"dem.asc\"\noutlet = [1016.0, 2003.0]\n"
+            + "[flood2d]\nsite_polygon = [[1005.0, 2010.0], [1035.0, 2010.0], [1035.0, 2025.0], [1005.0, 2025.0]]\n"
+            + "pre = { cn = 70.0 }\npost = { cn = 95.0 }\nrain_mm_hr = [40.0, 90.0, 120.0, 50.0]\nrain_dt_min = 10.0\n";
+        var root = Run(toml, dir);
+        var map = root.GetProperty("map");
+        var dem = map.GetProperty("dem");
+        Assert.Equal((8, 6, 1000.0, 2000.0, 5.0), (dem.GetProperty("ncols").GetInt32(), dem.GetProperty("nrows").GetInt32(),
+            dem.GetProperty("x0").GetDouble(), dem.GetProperty("y0").GetDouble(), dem.GetProperty("cell").GetDouble()));
+        Assert.Equal(JsonValueKind.Null, dem.GetProperty("z")[7].ValueKind);
+
+        // Every valid cell drains to the outlet, snapped to the centre of the valley's lowest cell.
+        var ws = map.GetProperty("watershed");
+        Assert.Equal(new[] { 1017.5, 2002.5 }, ws.GetProperty("outlet").EnumerateArray().Select(v => v.GetDouble()));
+        Assert.Equal(47 * 25 / 1e4, ws.GetProperty("area_ha").GetDouble(), 0.001);
+        Assert.Equal(ws.GetProperty("outlet").GetRawText(), ws.GetProperty("flowpath")[ws.GetProperty("flowpath").GetArrayLength() - 1].GetRawText());
+        Assert.Equal(ws.GetProperty("area_ha").GetDouble(),
+            root.GetProperty("results").GetProperty("terrain").GetProperty("watershed").GetProperty("area_ha").GetDouble());
+
+        // Time frames for the map's playback; the post-development case runs off more.
+        var cases = map.GetProperty("flood").GetProperty("cases");
+        Assert.Equal(new[] { "pre", "post" }, cases.EnumerateArray().Select(c => c.GetProperty("key").GetString()));
+        Assert.True(cases[1].GetProperty("frames").GetArrayLength() > 1);
+        Assert.Equal(cases[1].GetProperty("frames").GetArrayLength(), cases[1].GetProperty("t_s").GetArrayLength());
+        int outlet = 5 * 8 + 3;
+        Assert.True(cases[1].GetProperty("max_depth")[outlet].GetDouble() > cases[0].GetProperty("max_depth")[outlet].GetDouble());
+
+        // The 3D page plays the post-development water surface frame by frame.
+        var scene = root.GetProperty("scene");
+        var track = scene.GetProperty("animations")[0].GetProperty("tracks")[0];
+        Assert.Equal("frames", track.GetProperty("type").GetString());
+        var water = scene.GetProperty("nodes")[track.GetProperty("node").GetInt32()];
+        Assert.Equal(track.GetProperty("times_s").GetArrayLength(), water.GetProperty("frames_z").GetArrayLength());
+        Assert.Equal(water.GetProperty("mesh").GetProperty("vertices").GetArrayLength(), water.GetProperty("frames_z")[0].GetArrayLength());
+    }
+
+    [Fact]
+    public void Run_FailsOnMissingOrDoubleDem()
+    {
+        var dir = TempDir();
+        var missing = EngineService.ExtractError(Run("[terrain]\ndem_asc = \"none.asc\"\n", dir));
+        Assert.False(missing.Ok);
+        Assert.Contains(Path.Combine(dir, "none.asc"), missing.Error);
+        var both = EngineService.ExtractError(Run("[terrain]\ndem_asc = \"a.asc\"\ndem_tif = \"a.tif\"\n", dir));
+        Assert.Equal("dem_asc 與 dem_tif 請擇一", both.Error);
+    }
+}

@@ -54,6 +54,9 @@ void leaves(const json& j, const std::string& prefix, std::vector<std::pair<std:
         for (auto& [k, v] : j.items()) leaves(v, prefix.empty() ? k : prefix + "." + k, outv);
     } else if (j.is_array() && !j.empty() && j[0].is_object()) {
         for (size_t i = 0; i < j.size(); ++i) leaves(j[i], prefix + "." + std::to_string(i), outv);
+    } else if (j.is_array() && (j.size() == 2 || j.size() == 3) && j[0].is_number() && j[1].is_number() && j.back().is_number()) {
+        // A point [x, z] or [x, y, z]: one leaf a coordinate, as the parameter schema gives it.
+        for (size_t i = 0; i < j.size(); ++i) outv.emplace_back(prefix + "." + std::to_string(i), j[i]);
     } else {
         outv.emplace_back(prefix, j);
     }
@@ -138,8 +141,8 @@ json run_envelope(const std::string& toml, const std::string& overrides, const s
                 {"markdown", ""}, {"scene", {{"nodes", json::array()}}},
                 {"checks", json::array()}, {"files", deliverables()}, {"map", json::object()}};
     add_section_results(doc, env);
-    add_scene_map_results(doc, env);
     add_hydro_results(doc, env);
+    add_scene_map_results(doc, env);   // after the hydrology: the pond's water level follows its routing
     write_report_markdown(doc, env);
     if (!writeDir.empty()) env["files"] = write_outputs(env, writeDir);
     progress(c, "done", "", 1.0);

@@ -1,5 +1,6 @@
-// Stand-in for the calculation core hy_ffi.dll: a run's 3D scene (a terrain node, plain prisms for
-// walls, check dams and ponds, the slopes' strata, a flood animation), its map package (DEM,
+// Stand-in for the calculation core hy_ffi.dll: a run's 3D scene (a terrain node, the graded
+// platform, plain prisms for walls, check dams and ponds, the outflow pond's water level from the
+// routing, the slopes' strata, a flood animation), its map package (DEM,
 // contours, D8 watershed, flood layers with time frames) and results.terrain. The DEM comes from
 // terrain.dem_asc (ESRI ASCII grid), terrain.dem_tif (GeoTIFF, read with libtiff and libgeotiff) or
 // the survey points (inverse-distance gridding); relative paths resolve against the project's folder.
@@ -571,7 +572,7 @@ bool is_line(const json& l) {
 }
 
 const std::vector<double> kTerrain = {0.45, 0.62, 0.38, 1}, kConcrete = {0.74, 0.74, 0.72, 1},
-                          kDam = {0.62, 0.6, 0.56, 1}, kPond = {0.55, 0.5, 0.42, 1}, kWater = {0.2, 0.45, 0.85, 0.6};
+                          kDam = {0.62, 0.6, 0.56, 1}, kPond = {0.55, 0.5, 0.42, 1}, kGrade = {0.7, 0.65, 0.55, 1}, kWater = {0.2, 0.45, 0.85, 0.6};
 
 }  // namespace
 
@@ -637,7 +638,7 @@ void add_scene_map_results(const json& doc, json& env) {
                 json water = grid_node("淹水水面", wg, kWater, base, lo);
                 water["frames_z"] = fz;
                 const json& fp = map["flood"];
-                anims.push_back({{"name", "淹水歷程（開發後）"},
+                anims.push_back({{"name", "二維淹水歷程（開發後）"},
                                  {"description", "開發後淹水水面逐時變化，每秒 " + fmt(fp["interval_s"].get<double>() / 60) + " 分鐘"},
                                  {"real_hours_per_second", fp["interval_s"].get<double>() / 3600},
                                  {"real_hours_offset", fp["start_s"].get<double>() / 3600},
@@ -687,6 +688,26 @@ void add_scene_map_results(const json& doc, json& env) {
                 }
         }
 
+        // The grading design: its polygon, each corner at the design points' level (inverse distance).
+        const json& des = sub(terr, "design");
+        if (is_line(list(des, "polygon")) && des["polygon"].size() >= 3) {
+            auto pts = read_points(des);
+            const json& poly = des["polygon"];
+            double x0 = poly[0][0].get<double>(), y0 = poly[0][1].get<double>();
+            json v = json::array(), t = json::array();
+            for (size_t i = 0; i < poly.size() && !pts.empty(); ++i) {
+                double x = poly[i][0].get<double>(), y = poly[i][1].get<double>(), sw = 0, sz = 0;
+                for (auto& q : pts) {
+                    double wt = 1 / ((x - q[0]) * (x - q[0]) + (y - q[1]) * (y - q[1]) + 1e-9);
+                    sw += wt;
+                    sz += wt * q[2];
+                }
+                v.push_back({r3(x - x0), r3(y - y0), r3(sz / sw)});
+                if (i >= 2) t.push_back({0, static_cast<int>(i) - 1, static_cast<int>(i)});
+            }
+            if (!t.empty()) nodes.push_back(node("整地平臺", x0, y0, 0, kGrade, v, t));
+        }
+
         // Walls, check dams and ponds: plain prisms in a row south of the terrain.
         double px = xmin, py = ymin - 15;
         if (const json* walls = find(doc, "swc.walls"); walls && walls->is_array())
@@ -715,7 +736,7 @@ void add_scene_map_results(const json& doc, json& env) {
                 if (pieces.empty()) continue;
                 double wx = 0;
                 for (auto& p : pieces) for (auto& q : p) wx = std::max(wx, q[0]);
-                nodes.push_back(prism("擋土牆 " + text(w, "name", "W" + std::to_string(i + 1)), px, py - len, zmin, kConcrete, pieces, len));
+                nodes.push_back(prism("3D 擋土牆：" + text(w, "name", "W" + std::to_string(i + 1)), px, py - len, zmin, kConcrete, pieces, len));
                 px += wx + 8;
             }
         if (const json* dams = find(doc, "swc.check_dams"); dams && dams->is_array())
@@ -728,10 +749,13 @@ void add_scene_map_results(const json& doc, json& env) {
                 px += base + 8;
             }
         std::vector<std::pair<std::string, json>> ponds;
-        if (const json* p = find(doc, "outflow.pond"); p && p->is_object()) ponds.push_back({"滯洪池 " + text(*p, "name", "出流管制"), *p});
+        auto pondName = [](const std::string& n) { return n.find("滯洪池") == std::string::npos ? "滯洪池 " + n : n; };
+        const json* of = find(doc, "outflow.pond");
+        if (of && of->is_object()) ponds.push_back({pondName(text(*of, "name", "出流管制")), *of});
         if (const json* ps = find(doc, "swc.ponds"); ps && ps->is_array())
-            for (size_t i = 0; i < ps->size(); ++i) ponds.push_back({"滯洪池 " + text((*ps)[i], "name", std::to_string(i + 1)), (*ps)[i]});
-        for (auto& [name, p] : ponds) {
+            for (size_t i = 0; i < ps->size(); ++i) ponds.push_back({pondName(text((*ps)[i], "name", std::to_string(i + 1))), (*ps)[i]});
+        for (size_t pi = 0; pi < ponds.size(); ++pi) {
+            auto& [name, p] = ponds[pi];
             const json& st = sub(p, "storage");
             auto pn = [&](const char* k, double d) { return num(p, k, num(st, k, d)); };
             double zb = pn("bottom_elev", 20), zt = std::max(zb + 0.4, pn("top_elev", 22.5)), l = pn("length_m", 40), w = pn("width_m", 24);
@@ -744,8 +768,37 @@ void add_scene_map_results(const json& doc, json& env) {
                 t.push_back({k, m, 4 + m});
                 t.push_back({k, 4 + m, 4 + k});
             }
-            nodes.push_back(node(name, px, py - w - 2 * e, 0, kPond, v, t));
+            double ox = px + e, oy = py - w - e;
+            nodes.push_back(node(name, px, oy - e, 0, kPond, v, t));
             px += l + 2 * e + 8;
+            // The outflow pond's water surface, raised to the routed stage of the design storm
+            // (10 animation minutes a second), shown at its highest level in static exports.
+            const json* routed = find(env, "results.outflow.routed");
+            if (pi > 0 || !of || !of->is_object() || !routed || !routed->is_array() || routed->empty()) continue;
+            const json* rp = find(env, "results.outflow.volume_check.return_period");
+            const json* ro = &(*routed)[0];
+            for (auto& r : *routed) if (rp && r.value("return_period", 0) == rp->get<int>()) ro = &r;
+            const json& stage = list(sub(*ro, "result"), "stage_elev");
+            const json* dt = find(env, "results.outflow.runoff.0.post.flow.dt_s");
+            double dtS = dt && dt->is_number() ? dt->get<double>() : 60;
+            if (stage.empty()) continue;
+            json times = json::array(), vals = json::array();
+            size_t top = 0;
+            for (size_t k = 0; k < stage.size(); ++k) {
+                times.push_back(r3(k * dtS / 600));
+                vals.push_back({r3(ox), r3(oy), stage[k]});
+                if (stage[k].get<double>() > stage[top].get<double>()) top = k;
+            }
+            std::string t_rp = std::to_string(ro->value("return_period", 0)), lvl = fmt(stage[top].get<double>()), min = fmt(top * dtS / 60);
+            anims.push_back({{"name", "滯洪池水位（T=" + t_rp + " 年）"},
+                             {"description", name + " 水位演算，每秒 10 分鐘"},
+                             {"real_hours_per_second", 1.0 / 6}, {"real_hours_offset", 0.0}, {"static_time_s", r3(top * dtS / 600)},
+                             {"static_label", {{"zh", "T=" + t_rp + " 年最高水位 " + lvl + " m（第 " + min + " 分鐘）"},
+                                               {"en", "T=" + t_rp + " yr peak pond level " + lvl + " m (minute " + min + ")"},
+                                               {"ja", "T=" + t_rp + " 年 最高水位 " + lvl + " m（" + min + " 分）"}}},
+                             {"tracks", {{{"type", "translation"}, {"node", static_cast<int>(nodes.size())}, {"times_s", times}, {"values", vals}}}}});
+            nodes.push_back(node("水面 " + name, ox, oy, zb, kWater,
+                                 {{0.0, 0.0, 0.0}, {l, 0.0, 0.0}, {l, w, 0.0}, {0.0, w, 0.0}}, {{0, 1, 2}, {0, 2, 3}}));
         }
 
         env["scene"]["nodes"] = nodes;
@@ -765,7 +818,8 @@ void add_scene_map_results(const json& doc, json& env) {
 // Node labels in English and Japanese: the scene's own name prefixes translated, the rest kept.
 json scene_node_labels(const json& names) {
     static const std::vector<std::array<const char*, 3>> kPrefix = {
-        {"現況地形", "Existing terrain", "現況地形"}, {"地形", "Terrain", "地形"}, {"擋土牆", "Retaining wall", "擁壁"},
+        {"現況地形", "Existing terrain", "現況地形"}, {"地形", "Terrain", "地形"}, {"3D 擋土牆：", "3D retaining wall: ", "3D 擁壁："},
+        {"整地平臺", "Graded platform", "造成平坦面"}, {"水面 ", "Water surface ", "水面 "},
         {"防砂壩", "Check dam", "砂防堰堤"}, {"滯洪池", "Detention pond", "調整池"}, {"淹水水面", "Flood water surface", "浸水水面"}};
     json labels = json::array();
     if (names.is_array())

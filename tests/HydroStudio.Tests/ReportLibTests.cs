@@ -45,7 +45,7 @@ public class ReportLibTests : IDisposable
 
         var plain = ReportLayout.FromProject("[project]\nname = \"x\"\n", out error);
         Assert.Equal("", error);
-        Assert.Equal(ReportLayout.Default, plain);
+        Assert.True(plain == ReportLayout.Default);
     }
 
     [Fact]

@@ -88,7 +88,7 @@ namespace HydroStudio
             var waterTrack = waterAnim?.Tracks.FirstOrDefault(tr => tr.Type == "translation" && tr.Values.Length > 0);
             if (waterAnim != null && waterTrack != null)
                 Scene.Apply(waterAnim, waterTrack.Times[Enumerable.Range(0, waterTrack.Values.Length)
-                    .OrderByDescending(i => waterTrack.Values[i][1]).First()]);
+                    .OrderByDescending(i => waterTrack.Values[i][2]).First()]);
             Scene.SnapCamera(pond.x, pond.y, pond.z, 1.7, -70, 35);
             await WaitForRenderAsync();
             Scene.SaveControlSnapshot(Path.Combine(shotsDir, "desktop_03_water_depth.png"));

@@ -105,5 +105,9 @@ char* seismic_answer(const std::string& county, const std::string& township, con
                      const std::string& faultsJson);
 char* photo_table_answer(const std::string& pathsJson);
 char* verify_benchmarks_answer(const std::string& outDir, bool includeSlow);
+// The project with the station picks filled in from the sample tables: outflow / swc.rainfall
+// .horner_station {id, distribution, return_periods} (or its .near) adds that station's horner rows,
+// and swc.rainfall.annual_rainfall_station gives annual_rainfall_mm; explicit values win.
+json resolve_station_picks(const json& doc);
 
 }  // namespace hy

@@ -140,6 +140,7 @@ json run_envelope(const std::string& toml, const std::string& overrides, const s
                 {"results", {{"project", project}, {"input", doc}, {"params", params}}},
                 {"markdown", ""}, {"scene", {{"nodes", json::array()}}},
                 {"checks", json::array()}, {"files", deliverables()}, {"map", json::object()}};
+    doc = resolve_station_picks(doc);  // refdata.cpp: every area sees the picked stations' values
     add_section_results(doc, env);
     add_hydro_results(doc, env);
     add_scene_map_results(doc, env);   // after the hydrology: the pond's water level follows its routing
@@ -417,7 +418,7 @@ char* hy_signoff_json(const char* toml, const char* opJson) {
     } else if (kind == "qc_add") {
         if (!rec.contains("qc")) rec["qc"] = json::array();
         std::string id = "Q" + std::to_string(rec["qc"].size() + 1);
-        rec["qc"].push_back({{"id", id}, {"target", op.value("target", "")}, {"author", op.value("by", "")},
+        rec["qc"].push_back({{"id", id}, {"target", op.value("target", "")}, {"author", op.value("by", op.value("author", ""))},
                              {"role", op.value("role", "checker")}, {"text", op.value("text", "")},
                              {"status", "open"}, {"at", op.value("at", now_iso())}});
         res["id"] = id;
@@ -463,7 +464,7 @@ char* hy_snapshot_json(const char* projectPath, const char* opJson) {
             std::string text = read_file(proj), id = hex_id(text);
             std::string parent = op.value("parent", idx.empty() ? "" : idx.back().value("id", ""));
             json node = {{"id", id}, {"parent", parent}, {"kind", op.value("kind", "working")},
-                         {"created_at", op.value("at", now_iso())}, {"author", op.value("by", "")},
+                         {"created_at", op.value("at", now_iso())}, {"author", op.value("by", op.value("author", ""))},
                          {"ref_no", op.value("ref_no", "")}, {"reason", op.value("reason", "")},
                          {"engine", hy_version()}, {"pending", ""}};
             fs::create_directories(snap_dir(proj));

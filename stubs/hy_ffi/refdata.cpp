@@ -4,6 +4,10 @@
 //    km) with their rows, source and caveat; stations carry TWD97 TM2 x/y, from which the caller
 //    works out distances to the clicked point. A rainfall station is ge15 when it has at least 15
 //    years, and qualified when ge15 and its QA flag is clear.
+//  - resolve_station_picks (run_envelope, before every area's results): a horner_station pick
+//    {id, distribution, return_periods} (or its .near) adds the station's sample rows of that
+//    distribution to the section's horner (return_periods, else 2/5/10 for outflow and all for
+//    swc.rainfall); annual_rainfall_station gives annual_rainfall_mm from rain_p. Explicit wins.
 //  - hy_seismic_places_json / hy_seismic_json from data/refdata/seismic.json: the town's table
 //    coefficients SsD, S1D, SsM, S1M; near a fault at r km each is scaled by
 //    N = 1 + (N0 − 1)·max(0, 1 − r / r_max) (NA for Ss, NV for S1), the largest adopted; site class
@@ -148,6 +152,40 @@ json run_case(const fs::path& file, double& relTol, double& absTol, json& bench)
 }
 
 }  // namespace
+
+json resolve_station_picks(const json& doc) {
+    json res = doc;
+    json horner = load_table("horner_stations"), rain = load_table("rain_p");
+    for (const std::string prefix : {"outflow", "swc.rainfall"}) {
+        auto segs = split_path(prefix);
+        json* sec = walk(res, segs, segs.size(), false);
+        if (!sec || !sec->is_object() || !sec->contains("horner_station") || !(*sec)["horner_station"].is_object()) continue;
+        json pick = (*sec)["horner_station"];
+        if (pick.contains("near") && pick["near"].is_object()) pick = pick["near"];
+        json coefs;
+        for (auto& x : horner.value("rows", json::array()))
+            if (x["station"].value("id", "") == pick.value("id", ""))
+                coefs = x.value("horner", json::object()).value(pick.value("distribution", ""), json::array());
+        if (!coefs.is_array()) continue;
+        std::vector<double> want;
+        for (auto& t : pick.value("return_periods", json::array())) if (t.is_number()) want.push_back(t.get<double>());
+        if (want.empty() && prefix == "outflow") want = {2, 5, 10};
+        json rows = sec->contains("horner") && (*sec)["horner"].is_array() ? (*sec)["horner"] : json::array();
+        std::vector<double> have;
+        for (auto& h : rows) have.push_back(dnum(h, "return_period", -1));
+        for (auto& r : coefs) {
+            double t = r[0].get<double>();
+            if ((want.empty() || std::count(want.begin(), want.end(), t)) && !std::count(have.begin(), have.end(), t))
+                rows.push_back({{"return_period", r[0]}, {"a", r[1]}, {"b", r[2]}, {"c", r[3]}});
+        }
+        (*sec)["horner"] = rows;
+    }
+    json* sr = walk(res, {"swc", "rainfall"}, 2, false);
+    if (sr && sr->is_object() && !sr->contains("annual_rainfall_mm") && sr->contains("annual_rainfall_station"))
+        for (auto& x : rain.value("rows", json::array()))
+            if (x["station"].value("id", "") == (*sr)["annual_rainfall_station"]) (*sr)["annual_rainfall_mm"] = x["station"]["p_mm"];
+    return res;
+}
 
 char* refdata_answer(const std::string& kind) {
     static const std::vector<std::string> kinds = {"horner_stations", "rain_p", "rm", "km"};

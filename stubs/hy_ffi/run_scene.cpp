@@ -1,6 +1,6 @@
 // Stand-in for the calculation core hy_ffi.dll: a run's 3D scene (a terrain node, the graded
 // platform, plain prisms for walls, check dams and ponds, the outflow pond's water level from the
-// routing, the slopes' strata, a flood animation), its map package (DEM,
+// routing, the slopes' strata, a flood animation, a braced cut's members with their cards), its map package (DEM,
 // contours, D8 watershed, flood layers with time frames) and results.terrain. The DEM comes from
 // terrain.dem_asc (ESRI ASCII grid), terrain.dem_tif (GeoTIFF, read with libtiff and libgeotiff) or
 // the survey points (inverse-distance gridding); relative paths resolve against the project's folder.
@@ -574,6 +574,224 @@ bool is_line(const json& l) {
 const std::vector<double> kTerrain = {0.45, 0.62, 0.38, 1}, kConcrete = {0.74, 0.74, 0.72, 1},
                           kDam = {0.62, 0.6, 0.56, 1}, kPond = {0.55, 0.5, 0.42, 1}, kGrade = {0.7, 0.65, 0.55, 1}, kWater = {0.2, 0.45, 0.85, 0.6};
 
+// ---- braced cuts: each [[scene.braced_cuts_3d]] layout with its [[geotech.braced_cuts]] design --
+// The diaphragm wall, cap beam, walers, struts and corner braces per strut level, king posts and
+// waler brackets as plain prisms, and a member card per strut, corner brace, waler and king post.
+// Strut loads by the apparent earth pressure p = 0.65·Ka·γ·H over each level's tributary height;
+// allowable loads as plain steel area × fa (0.6·Fy, Fy = 245 MPa); D/C = N_u / N_all.
+using V3 = std::array<double, 3>;
+using Piece = std::vector<std::array<double, 2>>;
+const double kFa = 0.6 * 245;
+const std::vector<double> kSteel = {0.55, 0.58, 0.62, 1};
+
+V3 at(const V3& p, const V3& a, double s, const V3& b = {0, 0, 0}, double t = 0) {
+    return {p[0] + a[0] * s + b[0] * t, p[1] + a[1] * s + b[1] * t, p[2] + a[2] * s + b[2] * t};
+}
+Piece rect(double u0, double v0, double u1, double v1) { return {{u0, v0}, {u1, v0}, {u1, v1}, {u0, v1}}; }
+
+// Convex cross-sections in (e1, e2) swept from p0 to p1, as one mesh relative to `o`.
+json sweep(const std::string& name, const std::vector<double>& rgba, const V3& o, const V3& p0, const V3& p1,
+           const V3& e1, const V3& e2, const std::vector<Piece>& pieces) {
+    json v = json::array(), t = json::array();
+    for (auto& p : pieces) {
+        int b = static_cast<int>(v.size()), n = static_cast<int>(p.size());
+        for (const V3* e : {&p0, &p1})
+            for (auto& q : p) {
+                V3 w = at(*e, e1, q[0], e2, q[1]);
+                v.push_back({r3(w[0] - o[0]), r3(w[1] - o[1]), r3(w[2] - o[2])});
+            }
+        for (int i = 1; i + 1 < n; ++i) {
+            t.push_back({b, b + i, b + i + 1});
+            t.push_back({b + n, b + n + i + 1, b + n + i});
+        }
+        for (int i = 0; i < n; ++i) {
+            int j = (i + 1) % n;
+            t.push_back({b + i, b + n + i, b + n + j});
+            t.push_back({b + i, b + n + j, b + j});
+        }
+    }
+    return node(name, o[0], o[1], o[2], rgba, v, t);
+}
+
+// A steel section "300x300" or "H300x300x10x15" (mm): depth, width, web and flange thickness
+// (h/30 and b/20 when not given), in metres.
+struct Sec {
+    double h = 0.3, b = 0.3, tw = 0.01, tf = 0.015;
+    std::string label;
+    double area_mm2() const { return (2 * b * tf + (h - 2 * tf) * tw) * 1e6; }
+    std::vector<Piece> pieces() const {
+        return {rect(-b / 2, h / 2 - tf, b / 2, h / 2), rect(-b / 2, -h / 2, b / 2, -h / 2 + tf), rect(-tw / 2, -h / 2 + tf, tw / 2, h / 2 - tf)};
+    }
+};
+Sec section_of(const std::string& s) {
+    std::vector<double> n;
+    for (size_t i = 0; i < s.size();)
+        if (std::isdigit(static_cast<unsigned char>(s[i]))) { size_t k; n.push_back(std::stod(s.substr(i), &k)); i += k; } else ++i;
+    Sec c;
+    if (n.size() >= 2) c = {n[0] / 1000, n[1] / 1000, (n.size() > 2 ? n[2] : n[0] / 30) / 1000, (n.size() > 3 ? n[3] : n[1] / 20) / 1000};
+    c.label = !s.empty() && std::isdigit(static_cast<unsigned char>(s[0])) ? "H" + s : s.empty() ? "H300x300" : s;
+    return c;
+}
+
+void add_braced_cuts(const json& doc, json& nodes, json& members, json& legends, json& checks) {
+    const json* layouts = find(doc, "scene.braced_cuts_3d");
+    const json* designs = find(doc, "geotech.braced_cuts");
+    if (!layouts || !layouts->is_array() || !designs || !designs->is_array()) return;
+    double dcMin = 1e300, dcMax = -1e300;
+    for (size_t li = 0; li < layouts->size(); ++li) {
+        const json& L = (*layouts)[li];
+        const json& poly = list(L, "polygon");
+        std::string dn = text(L, "design", "");
+        size_t di = 0;
+        while (di < designs->size() && text((*designs)[di], "name", "") != dn) ++di;
+        if (!is_line(poly) || poly.size() < 3 || di == designs->size()) continue;
+        const json& D = (*designs)[di];
+        std::string nm = dn.empty() ? "E" + std::to_string(li + 1) : dn, path = "geotech.braced_cuts." + std::to_string(di);
+        double H = num(D, "depth_m", 6), gamma = num(D, "gamma", 18), phi = num(sub(D, "soil"), "phi", 30);
+        double tphi = std::tan((45 - phi / 2) * std::acos(-1.0) / 180), ka = num(sub(D, "soil"), "ka", tphi * tphi);
+        double p = 0.65 * ka * gamma * H, s = num(D, "strut_spacing_m", 4);
+        Sec ss = section_of(text(sub(D, "strut"), "section", "300x300")), ws = section_of(text(sub(D, "waler"), "section", "350x350"));
+        double nAll = std::round(ss.area_mm2() * kFa / 10) / 100;
+        std::vector<double> lv;
+        for (auto& z : list(D, "strut_levels_m")) if (z.is_number()) lv.push_back(z.get<double>());
+        std::sort(lv.begin(), lv.end());
+
+        double g = num(L, "ground_elev", 0), t = num(L, "wall_thickness_m", 0.8), tip = num(L, "wall_tip_depth_m", 2 * H);
+        const json& cap = list(L, "cap_beam_size_m");
+        double cb = cap.size() == 2 ? cap[0].get<double>() : t + 0.2, ch = cap.size() == 2 ? cap[1].get<double>() : 0.8;
+        double off = num(L, "corner_brace_offset_m", 0), bs = num(L, "bracket_spacing_m", 0), wh = ws.h;
+        std::vector<V3> P;
+        double area2 = 0;
+        for (auto& q : poly) P.push_back({q[0].get<double>(), q[1].get<double>(), g});
+        size_t n = P.size();
+        for (size_t i = 0; i < n; ++i) area2 += P[i][0] * P[(i + 1) % n][1] - P[(i + 1) % n][0] * P[i][1];
+        const V3 o = P[0], up = {0, 0, 1};
+        std::vector<V3> dir(n), in(n);   // each edge's unit direction and inward normal
+        std::vector<double> len(n);
+        for (size_t i = 0; i < n; ++i) {
+            const V3 &a = P[i], &b = P[(i + 1) % n];
+            len[i] = std::hypot(b[0] - a[0], b[1] - a[1]);
+            dir[i] = {(b[0] - a[0]) / len[i], (b[1] - a[1]) / len[i], 0};
+            in[i] = area2 > 0 ? V3{-dir[i][1], dir[i][0], 0} : V3{dir[i][1], -dir[i][0], 0};
+        }
+        auto member = [&](const std::string& id, const std::string& node, const std::string& kind, int level, const Sec& sec,
+                          double nu, double nall, const json& basis, const std::string& note) {
+            json m = {{"member_id", id}, {"node_name", node}, {"kind", kind}, {"level_index", level}, {"pieces", 1},
+                      {"section_label", sec.label}, {"n_u_kn", nullptr}, {"n_all_kn", nullptr}, {"dc", nullptr},
+                      {"status", "undetermined"}, {"basis", basis}, {"note", note}};
+            if (nu > 0) {
+                double dc = std::round(nu / nall * 1000) / 1000;
+                m["n_u_kn"] = nu;
+                m["n_all_kn"] = nall;
+                m["dc"] = dc;
+                m["status"] = dc <= 1 ? "pass" : "fail";
+                dcMin = std::min(dcMin, dc);
+                dcMax = std::max(dcMax, dc);
+                nodes.back()["stress_ratio"] = dc;
+            }
+            members.push_back(m);
+        };
+
+        // The wall (outside the polygon, from its tip to the cap beam) and the cap beam on top.
+        for (size_t i = 0; i < n; ++i) {
+            V3 a = at(P[i], dir[i], -t), b = at(P[(i + 1) % n], dir[i], t);
+            std::string k = " " + nm + "-" + std::to_string(i + 1);
+            nodes.push_back(sweep("連續壁" + k, kConcrete, o, a, b, in[i], up, {rect(-t, -tip, 0, -ch)}));
+            nodes.push_back(sweep("壓頂梁" + k, kConcrete, o, a, b, in[i], up, {rect(-(t + cb) / 2, -ch, (cb - t) / 2, 0)}));
+        }
+        // Per strut level: walers along the wall, struts across the shorter way at the spacing,
+        // corner braces `off` from each convex corner, and brackets under the walers.
+        V3 u = dir[0], v = in[0];
+        double u0 = 1e300, u1 = -1e300, v0 = 1e300, v1 = -1e300;
+        for (auto& q : P) {
+            double pu = (q[0] - o[0]) * u[0] + (q[1] - o[1]) * u[1], pv = (q[0] - o[0]) * v[0] + (q[1] - o[1]) * v[1];
+            u0 = std::min(u0, pu); u1 = std::max(u1, pu); v0 = std::min(v0, pv); v1 = std::max(v1, pv);
+        }
+        if (u1 - u0 < v1 - v0) { std::swap(u, v); std::swap(u0, v0); std::swap(u1, v1); }
+        for (size_t k = 0; k < lv.size(); ++k) {
+            double top = k ? (lv[k - 1] + lv[k]) / 2 : 0, bot = k + 1 < lv.size() ? (lv[k] + lv[k + 1]) / 2 : H, h = bot - top;
+            double nu = std::round(p * h * s * 100) / 100;
+            std::string lk = " " + nm + " L" + std::to_string(k + 1);
+            json basis = {"p = 0.65·Ka·γ·H = 0.65×" + fmt(ka) + "×" + fmt(gamma) + "×" + fmt(H) + " = " + fmt(p) + " kPa",
+                          "N_u = p·h·s = " + fmt(p) + "×" + fmt(h) + "×" + fmt(s) + " = " + fmt(nu) + " kN",
+                          "N_all = As·fa = " + fmt(ss.area_mm2()) + " mm²×" + fmt(kFa) + " MPa = " + fmt(nAll) + " kN"};
+            int ns = 0;
+            for (double c = u0 + s; c < u1 - 1e-6; c += s) {
+                double tmin = 1e300, tmax = -1e300;
+                for (size_t i = 0; i < n; ++i) {
+                    const V3 &a = P[i], &b = P[(i + 1) % n];
+                    double pa = (a[0] - o[0]) * u[0] + (a[1] - o[1]) * u[1], pb = (b[0] - o[0]) * u[0] + (b[1] - o[1]) * u[1];
+                    if (std::abs(pb - pa) < 1e-9 || (c - pa) * (c - pb) > 0) continue;
+                    V3 x = at(a, {b[0] - a[0], b[1] - a[1], 0}, (c - pa) / (pb - pa));
+                    double tv = (x[0] - o[0]) * v[0] + (x[1] - o[1]) * v[1];
+                    tmin = std::min(tmin, tv); tmax = std::max(tmax, tv);
+                }
+                if (tmax - tmin <= 2 * wh) continue;
+                V3 base = at(o, u, c, up, -lv[k]);
+                std::string id = "S" + std::to_string(k + 1) + "-" + std::to_string(++ns), name = "內撐" + lk + "-" + std::to_string(ns);
+                nodes.push_back(sweep(name, kSteel, o, at(base, v, tmin + wh), at(base, v, tmax - wh), u, up, ss.pieces()));
+                member(id, name, "strut", static_cast<int>(k + 1), ss, nu, nAll, basis, "");
+            }
+            double cbMax = 0;
+            for (size_t i = 0; off > 0 && i < n; ++i) {
+                size_t pi = (i + n - 1) % n;
+                double cross = dir[pi][0] * dir[i][1] - dir[pi][1] * dir[i][0];
+                if (cross * area2 <= 0) continue;   // a reflex corner has no brace
+                V3 a = at(at(P[i], dir[pi], -off, in[pi], wh), up, -lv[k]), b = at(at(P[i], dir[i], off, in[i], wh), up, -lv[k]);
+                double bl = std::hypot(b[0] - a[0], b[1] - a[1]);
+                V3 bd = {(b[0] - a[0]) / bl, (b[1] - a[1]) / bl, 0};
+                double cosb = std::abs(bd[0] * in[pi][0] + bd[1] * in[pi][1]);
+                double cn = std::round(p * h * off / std::max(cosb, 0.1) * 100) / 100;
+                std::string name = "角撐" + lk + "-" + std::to_string(i + 1);
+                nodes.push_back(sweep(name, kSteel, o, a, b, {-bd[1], bd[0], 0}, up, ss.pieces()));
+                member("CB" + std::to_string(k + 1) + "-" + std::to_string(i + 1), name, "corner_brace", static_cast<int>(k + 1), ss, cn, nAll,
+                       {basis[0], "N_u = p·h·a / cosβ = " + fmt(p) + "×" + fmt(h) + "×" + fmt(off) + " / " + fmt(cosb) + " = " + fmt(cn) + " kN", basis[2]}, "");
+                cbMax = std::max(cbMax, cn);
+            }
+            for (size_t i = 0; i < n; ++i) {
+                V3 a = at(P[i], in[i], wh / 2, up, -lv[k]), b = at(P[(i + 1) % n], in[i], wh / 2, up, -lv[k]);
+                std::string name = "圍令" + lk + "-" + std::to_string(i + 1);
+                nodes.push_back(sweep(name, kSteel, o, a, b, in[i], up, ws.pieces()));
+                member("W" + std::to_string(k + 1) + "-" + std::to_string(i + 1), name, "waler", static_cast<int>(k + 1), ws, 0, 0, json::array(),
+                       "圍令受彎，本核心未檢核");
+                for (int j = 1; bs > 0 && j * bs < len[i] - 1e-6; ++j)
+                    nodes.push_back(sweep("型鋼托架" + lk + "-" + std::to_string(i + 1) + "-" + std::to_string(j), kSteel, o,
+                                          at(P[i], dir[i], j * bs - 0.15, up, -lv[k]), at(P[i], dir[i], j * bs + 0.15, up, -lv[k]), in[i], up,
+                                          {rect(0, -wh / 2 - 0.3, wh, -wh / 2)}));
+            }
+            auto row = [&](const std::string& zh, const std::string& en, const std::string& ja, const std::string& code, double nu) {
+                double dc = nu / nAll;
+                std::string d = fmt(nu) + " kN ≤ " + fmt(nAll) + " kN（D/C = " + fmt(dc) + "）";
+                checks.push_back({{"verdict", dc <= 1 ? "OK" : "NG"}, {"group", "深開挖支撐"}, {"group_en", "Braced cuts"}, {"group_ja", "切梁式土留め"},
+                                  {"item", nm + " 第 " + std::to_string(k + 1) + " 階" + zh + "軸力"}, {"item_en", nm + " level " + std::to_string(k + 1) + " " + en + " axial force"},
+                                  {"item_ja", nm + " 第 " + std::to_string(k + 1) + " 段" + ja + "軸力"}, {"detail", d}, {"detail_en", d}, {"detail_ja", d},
+                                  {"code", "geotech.braced_cut." + code}, {"category", "geotech"}, {"value", r3(dc)}, {"op", "le"}, {"limit", 1.0},
+                                  {"unit", ""}, {"paths", {path}}});
+            };
+            if (ns) row("內撐", "strut", "切梁", "strut", nu);
+            if (cbMax > 0) row("角撐", "corner brace", "火打ち梁", "corner_brace", cbMax);
+        }
+        Sec ks = section_of(text(L, "king_post_section", "400x400"));
+        double ktip = num(L, "king_post_tip_depth_m", tip);
+        int kn = 0;
+        for (auto& q : list(L, "king_posts")) {
+            if (!q.is_array() || q.size() < 2) continue;
+            V3 b = {q[0].get<double>(), q[1].get<double>(), g};
+            std::string name = "型鋼中間柱 " + nm + "-" + std::to_string(++kn);
+            nodes.push_back(sweep(name, kSteel, o, at(b, up, -ktip), b, u, v, ks.pieces()));
+            member("KP" + std::to_string(kn), name, "king_post", 0, ks, 0, 0, json::array(), "中間柱無垂直載重輸入，未檢核");
+        }
+    }
+    if (members.empty()) return;
+    bool any = dcMax > -1e300;
+    json lines = {{{"value", 1.0}, {"label", "N_u = N_all（D/C = 1.00）"}, {"kind", "limit"}, {"source", "D/C = N_u / N_all ≤ 1.00"}}};
+    legends.push_back({{"overlay_mode", 1}, {"quantity", "strut_dc"}, {"title", "內撐應力比 D/C"}, {"unit", ""}, {"available", any},
+                       {"range", any ? json{dcMin, dcMax} : json(nullptr)}, {"source", "p = 0.65·Ka·γ·H；N_all = As·fa"}, {"lines", lines},
+                       {"reason", any ? "" : "桿件皆無計算結果"}});
+    legends.push_back({{"overlay_mode", 7}, {"quantity", "angular_distortion"}, {"title", "角變量 β"}, {"available", false},
+                       {"reason", "專案無鄰房角變量計算結果；1/500、1/200 等門檻未見於 hy-regs 之有出處常數，不畫法規線"}});
+}
+
 }  // namespace
 
 void add_scene_map_results(const json& doc, json& env) {
@@ -708,7 +926,9 @@ void add_scene_map_results(const json& doc, json& env) {
             if (!t.empty()) nodes.push_back(node("整地平臺", x0, y0, 0, kGrade, v, t));
         }
 
-        // Walls, check dams and ponds: plain prisms in a row south of the terrain.
+        // Walls, check dams and ponds: plain prisms in a row south of the terrain, each named by its
+        // kind unless its own name holds it.
+        auto named = [](const std::string& kind, const std::string& n) { return n.find(kind) == std::string::npos ? kind + " " + n : n; };
         double px = xmin, py = ymin - 15;
         if (const json* walls = find(doc, "swc.walls"); walls && walls->is_array())
             for (size_t i = 0; i < walls->size(); ++i) {
@@ -744,16 +964,15 @@ void add_scene_map_results(const json& doc, json& env) {
                 const json& d = (*dams)[i];
                 double ha = num(d, "dam_height_m", 7), cr = num(d, "crest_width_m", 2), us = num(d, "us_slope", 0.8), ds = num(d, "ds_slope", 0.2);
                 double base = cr + (us + ds) * ha, len = num(d, "spillway_bottom_m", 8) + 2 * ha;
-                nodes.push_back(prism("防砂壩 " + text(d, "name", "D" + std::to_string(i + 1)), px, py - len, zmin, kDam,
+                nodes.push_back(prism(named("防砂壩", text(d, "name", "D" + std::to_string(i + 1))), px, py - len, zmin, kDam,
                                       {{{0, 0}, {base, 0}, {us * ha + cr, ha}, {us * ha, ha}}}, len));
                 px += base + 8;
             }
         std::vector<std::pair<std::string, json>> ponds;
-        auto pondName = [](const std::string& n) { return n.find("滯洪池") == std::string::npos ? "滯洪池 " + n : n; };
         const json* of = find(doc, "outflow.pond");
-        if (of && of->is_object()) ponds.push_back({pondName(text(*of, "name", "出流管制")), *of});
+        if (of && of->is_object()) ponds.push_back({named("滯洪池", text(*of, "name", "出流管制")), *of});
         if (const json* ps = find(doc, "swc.ponds"); ps && ps->is_array())
-            for (size_t i = 0; i < ps->size(); ++i) ponds.push_back({pondName(text((*ps)[i], "name", std::to_string(i + 1))), (*ps)[i]});
+            for (size_t i = 0; i < ps->size(); ++i) ponds.push_back({named("滯洪池", text((*ps)[i], "name", std::to_string(i + 1))), (*ps)[i]});
         for (size_t pi = 0; pi < ponds.size(); ++pi) {
             auto& [name, p] = ponds[pi];
             const json& st = sub(p, "storage");
@@ -768,7 +987,7 @@ void add_scene_map_results(const json& doc, json& env) {
                 t.push_back({k, m, 4 + m});
                 t.push_back({k, 4 + m, 4 + k});
             }
-            double ox = px + e, oy = py - w - e;
+            double ox = r3(px + e), oy = r3(py - w - e);
             nodes.push_back(node(name, px, oy - e, 0, kPond, v, t));
             px += l + 2 * e + 8;
             // The outflow pond's water surface, raised to the routed stage of the design storm
@@ -786,7 +1005,7 @@ void add_scene_map_results(const json& doc, json& env) {
             size_t top = 0;
             for (size_t k = 0; k < stage.size(); ++k) {
                 times.push_back(r3(k * dtS / 600));
-                vals.push_back({r3(ox), r3(oy), stage[k]});
+                vals.push_back({ox, oy, stage[k]});
                 if (stage[k].get<double>() > stage[top].get<double>()) top = k;
             }
             std::string t_rp = std::to_string(ro->value("return_period", 0)), lvl = fmt(stage[top].get<double>()), min = fmt(top * dtS / 60);
@@ -801,6 +1020,14 @@ void add_scene_map_results(const json& doc, json& env) {
                                  {{0.0, 0.0, 0.0}, {l, 0.0, 0.0}, {l, w, 0.0}, {0.0, w, 0.0}}, {{0, 1, 2}, {0, 2, 3}}));
         }
 
+        json members = json::array(), legends = json::array(), names = json::array();
+        add_braced_cuts(doc, nodes, members, legends, env["checks"]);
+        if (!members.empty()) {
+            env["scene"]["members"] = members;
+            env["scene"]["legends"] = legends;
+        }
+        for (auto& n : nodes) names.push_back(n["name"]);
+        if (!names.empty()) env["scene"]["node_labels"] = scene_node_labels(names)["node_labels"];
         env["scene"]["nodes"] = nodes;
         if (!strata.empty()) env["scene"]["strata"] = strata;
         if (!anims.empty()) env["scene"]["animations"] = anims;
@@ -820,7 +1047,9 @@ json scene_node_labels(const json& names) {
     static const std::vector<std::array<const char*, 3>> kPrefix = {
         {"現況地形", "Existing terrain", "現況地形"}, {"地形", "Terrain", "地形"}, {"3D 擋土牆：", "3D retaining wall: ", "3D 擁壁："},
         {"整地平臺", "Graded platform", "造成平坦面"}, {"水面 ", "Water surface ", "水面 "},
-        {"防砂壩", "Check dam", "砂防堰堤"}, {"滯洪池", "Detention pond", "調整池"}, {"淹水水面", "Flood water surface", "浸水水面"}};
+        {"防砂壩", "Check dam", "砂防堰堤"}, {"滯洪池", "Detention pond", "調整池"}, {"淹水水面", "Flood water surface", "浸水水面"},
+        {"連續壁", "Diaphragm wall", "地中連続壁"}, {"壓頂梁", "Cap beam", "冠梁"}, {"圍令", "Waler", "腹起し"}, {"內撐", "Strut", "切梁"},
+        {"角撐", "Corner brace", "火打ち梁"}, {"型鋼中間柱", "King post", "中間杭"}, {"型鋼托架", "Bracket", "ブラケット"}};
     json labels = json::array();
     if (names.is_array())
         for (auto& n : names) {

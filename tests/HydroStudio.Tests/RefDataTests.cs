@@ -34,6 +34,31 @@ public class RefDataTests
     }
 
     [Fact]
+    public void Run_HornerStationPickGivesTheStationsRainfall()
+    {
+        // What the parameter panel's Horner picker writes, with no explicit outflow.horner table.
+        static List<(int Rp, double Peak)> Peaks(string pick)
+        {
+            using var run = Native.PrepareRun("[project]\nname = \"S\"\n[outflow]\narea_ha = 2.0\nhorner_station = " + pick + "\n", ".", null);
+            using var doc = JsonDocument.Parse(run.TakeJson());
+            return doc.RootElement.GetProperty("results").GetProperty("outflow").GetProperty("runoff").EnumerateArray()
+                .Select(r => (r.GetProperty("t_rp").GetInt32(), r.GetProperty("post").GetProperty("peak_cms").GetDouble())).ToList();
+        }
+
+        // Taipei's sample Gumbel rows for 2, 5 and 10 years; 10 years: i = 1620 / (10 + 30)^0.62, Q = 0.9·i·A/360.
+        var taipei = Peaks("{ id = \"466920\", distribution = \"Gumbel\" }");
+        Assert.Equal(new[] { 2, 5, 10 }, taipei.Select(x => x.Rp));
+        Assert.Equal(0.9 * (1620.0 / Math.Pow(40.0, 0.62)) * 2.0 / 360, taipei[2].Peak, 3);
+        Assert.True(Peaks("{ id = \"467571\", distribution = \"Gumbel\" }")[2].Peak < taipei[2].Peak);
+
+        // An explicit row wins for its return period; the station fills the others it is asked for.
+        var mixed = Peaks("{ id = \"466920\", distribution = \"Gumbel\", return_periods = [10, 25] }\n"
+            + "[[outflow.horner]]\nreturn_period = 10\na = 3000.0\nb = 30.0\nc = 0.62");
+        Assert.Equal(new[] { 10, 25 }, mixed.Select(x => x.Rp));
+        Assert.Equal(0.9 * (3000.0 / Math.Pow(40.0, 0.62)) * 2.0 / 360, mixed[0].Peak, 3);
+    }
+
+    [Fact]
     public void Seismic_SpectrumFollowsVs30AndFaultDistance()
     {
         using var places = JsonDocument.Parse(Native.SeismicPlaces());

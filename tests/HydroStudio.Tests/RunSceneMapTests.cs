@@ -16,6 +16,13 @@ public class RunSceneMapTests
         + "[[swc.check_dams]]\nname = \"D1\"\ndam_height_m = 6.0\n"
         + "[[swc.ponds]]\nname = \"P1\"\nbottom_elev = 18.0\ntop_elev = 21.0\n";
 
+    // The 3D page's braced cut (MainWindow.Engine3dBracedCutToml): a 24 m × 16 m pit, three strut levels.
+    private const string BracedCut = "[[geotech.braced_cuts]]\nname = \"E1\"\ndepth_m = 9.0\ngamma = 18.0\nsoil = { type = \"sand\", ka = 0.3 }\n"
+        + "strut_levels_m = [1.5, 4.5, 7.0]\nstrut_spacing_m = 4.0\nstrut = { section = \"300x300\" }\nwaler = { section = \"350x350\" }\n"
+        + "[[scene.braced_cuts_3d]]\ndesign = \"E1\"\npolygon = [[250000.0, 2650000.0], [250024.0, 2650000.0], [250024.0, 2650016.0], [250000.0, 2650016.0]]\n"
+        + "ground_elev = 100.0\nwall_thickness_m = 0.8\nwall_tip_depth_m = 18.0\ncap_beam_size_m = [1.0, 0.8]\ncorner_brace_offset_m = 3.0\n"
+        + "king_posts = [[250012.0, 2650008.0]]\nking_post_section = \"400x400\"\nbracket_spacing_m = 4.0\n";
+
     private static JsonElement Run(string toml, string dir)
     {
         using var ctl = new Native.RunControl();
@@ -47,7 +54,31 @@ public class RunSceneMapTests
         // The 3D HTML export and the procurement package's 3D file pack every node.
         Assert.Equal(names.Count, TacticalBinarySceneCodec.BuildFromEnvelopeScene(scene).Meshes.Count);
         using var labels = JsonDocument.Parse(Native.SceneNodeLabels(JsonSerializer.Serialize(names), Structures));
-        Assert.Equal("Retaining wall W1", labels.RootElement.GetProperty("node_labels")[1].GetProperty("en").GetString());
+        Assert.Equal("3D retaining wall: W1", labels.RootElement.GetProperty("node_labels")[1].GetProperty("en").GetString());
+    }
+
+    [Fact]
+    public void Run_BracedCutGivesMemberCardsThatFollowTheDesign()
+    {
+        JsonElement Members(string toml) => Run(toml, ".").GetProperty("scene").GetProperty("members");
+        var scene = Run(BracedCut, ".").GetProperty("scene");
+        var members = scene.GetProperty("members").EnumerateArray().ToList();
+        var meshes = TacticalBinarySceneCodec.BuildFromEnvelopeScene(scene).Meshes;
+        // Every card has its own steel node, packed with the card's D/C as its stress ratio.
+        Assert.All(members, m => Assert.Equal(m.GetProperty("dc").ValueKind == JsonValueKind.Number ? m.GetProperty("dc").GetDouble() : (double?)null,
+            meshes.Single(x => x.Name == m.GetProperty("node_name").GetString()).StressRatio));
+        var strut = members[0];
+        Assert.Equal(("strut", 1, "pass"), (strut.GetProperty("kind").GetString(), strut.GetProperty("level_index").GetInt32(), strut.GetProperty("status").GetString()));
+        Assert.Equal(Kind.SteelBracing, meshes.Single(x => x.Name == strut.GetProperty("node_name").GetString()).MaterialKind);
+        // 0.65·Ka·γ·H = 31.59 kPa over the first level's 3 m and the 4 m spacing; H300×300 at 0.6·245 MPa.
+        Assert.Equal((379.08, 1719.9, 0.22), (strut.GetProperty("n_u_kn").GetDouble(), strut.GetProperty("n_all_kn").GetDouble(), strut.GetProperty("dc").GetDouble()));
+        var post = members.Single(m => m.GetProperty("kind").GetString() == "king_post");
+        Assert.Equal((JsonValueKind.Null, "undetermined"), (post.GetProperty("dc").ValueKind, post.GetProperty("status").GetString()));
+
+        // A deeper cut loads the struts more; a small section fails.
+        var deeper = Members(BracedCut.Replace("depth_m = 9.0", "depth_m = 12.0"))[0];
+        Assert.True(deeper.GetProperty("n_u_kn").GetDouble() > 379.08 && deeper.GetProperty("dc").GetDouble() > 0.22);
+        Assert.Equal("fail", Members(BracedCut.Replace("\"300x300\"", "\"100x100\""))[0].GetProperty("status").GetString());
     }
 
     [Fact]

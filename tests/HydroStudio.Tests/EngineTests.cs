@@ -4,6 +4,10 @@ using HydroStudio.Contracts;
 using HydroStudio.Services;
 using Xunit;
 
+// Some tests switch the global UI language (UiI18n.CurrentLanguage) and the map projection for a
+// moment, so the test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace HydroStudio.Tests;
 
 /// <summary>The core's wrappers (Native, EngineService, contracts) against hy_ffi.dll beside the tests.</summary>

@@ -60,6 +60,7 @@ json apply_overrides(json doc, const std::string& overrides);
 // params}, markdown, scene{nodes}, checks, files, map}) from the project `doc` (overrides applied).
 void add_hydro_results(const json& doc, json& env);      // run_hydro.cpp: outflow, flood2d, scenarios, checks, quantities
 void add_section_results(const json& doc, json& env);    // run_sections.cpp: swc slopes, walls, dams, geotech, gabion, MSE
+void add_geotech_results(const json& doc, json& env);    // run_geotech.cpp: liquefaction, piles, pile groups, excavations
 void add_scene_map_results(const json& doc, json& env);  // run_scene.cpp: scene nodes, map DEM, watershed, flood
 void write_report_markdown(const json& doc, json& env);  // run_hydro.cpp: the report's markdown from the results
 

@@ -142,6 +142,7 @@ json run_envelope(const std::string& toml, const std::string& overrides, const s
                 {"checks", json::array()}, {"files", deliverables()}, {"map", json::object()}};
     doc = resolve_station_picks(doc);  // refdata.cpp: every area sees the picked stations' values
     add_section_results(doc, env);
+    add_geotech_results(doc, env);
     add_hydro_results(doc, env);
     add_scene_map_results(doc, env);   // after the hydrology: the pond's water level follows its routing
     write_report_markdown(doc, env);

@@ -828,6 +828,7 @@ json run_metrics(const json& doc, const json& overrides) {
     json d = apply_overrides(doc, ov.dump());
     json env = {{"results", {{"input", d}}}, {"checks", json::array()}};
     add_section_results(d, env);
+    add_geotech_results(d, env);
     add_hydro_results(d, env);
     json m = json::object();
     const json& r = env["results"];
@@ -998,8 +999,10 @@ void write_report_markdown(const json& doc, json& env) {
     }
     for (auto& [key, part] : obj(r, "swc").items())
         if (part.is_array() && !part.empty()) add("SWC " + key, table_of(part));
-    // Other areas' parts (check dams, soil profiles, …) as plain tables.
-    static const std::set<std::string> known = {"project", "input", "params", "outflow", "pond_optimize", "flood2d", "swc",
+    for (auto& [key, part] : obj(r, "geotech").items())
+        if (part.is_array() && !part.empty()) add("Geotech " + key, table_of(part));
+    // Other areas' parts (check dams, …) as plain tables.
+    static const std::set<std::string> known = {"project", "input", "params", "outflow", "pond_optimize", "flood2d", "swc", "geotech",
                                                 "terrain", "scenarios", "sweeps", "quantities"};
     for (auto& [key, part] : r.items())
         if (!known.count(key) && !part.empty() && (part.is_array() || part.is_object()))

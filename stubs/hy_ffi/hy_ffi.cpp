@@ -146,7 +146,8 @@ json run_envelope(const std::string& toml, const std::string& overrides, const s
     add_hydro_results(doc, env);
     add_scene_map_results(doc, env);   // after the hydrology: the pond's water level follows its routing
     write_report_markdown(doc, env);
-    if (!writeDir.empty()) env["files"] = write_outputs(env, writeDir);
+    // Deliverables are written only for an exportable run, which the unlicensed stand-in never has.
+    if (!writeDir.empty() && env.value("exportable", false)) env["files"] = write_outputs(env, writeDir);
     progress(c, "done", "", 1.0);
     return env;
 }

@@ -32,7 +32,7 @@
 //    nodes share it equally, a link carries all that enters upstream of it, head = invert + D ·
 //    Q / Qfull (at most the rim); outflow.pond routes it when there is one; offsite depth =
 //    (n · q / √S)^0.6 with q = the site's (or pond's) peak / √area, S = flood2d.slope (0.01); the
-//    post case fails when it is deeper than pre by more than increase_tolerance_m (0).
+//    post case fails (a check row) when it is deeper than pre by more than increase_tolerance_m (0).
 //  - slopes and walls: checks of the section results (governing FS ≥ min_fs, each wall case's own).
 //  - scenarios and sweeps: the project again with their set/unset; metrics of the 10-year (else
 //    the last) routed event, detention FS, lowest slope FS, offsite depth and the NG count.
@@ -782,6 +782,10 @@ void add_flood2d(Ctx& c) {
                {"notes", json::array()}};
     if (has_num(fl, "return_period")) f2["return_period"] = (int)num(fl, "return_period", 0);
     c.results["flood2d"] = f2;
+    c.checks.push_back(check(inc <= tol, "flood2d.offsite_increase", "flood2d", {"二維淹水", "2D flood", "二次元氾濫"},
+                             {"開發後場外最大水深增加", "Off-site max depth increase after development", "開発後の敷地外最大水深増加"},
+                             cmp_text(inc, "le", tol, "m"), inc, "le", tol, "m",
+                             {"flood2d.increase_tolerance_m", "flood2d.post.cn", "flood2d.rain_mm_hr"}));
 }
 
 // ---- quantities ------------------------------------------------------------------------------

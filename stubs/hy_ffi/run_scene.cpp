@@ -1,7 +1,8 @@
 // Stand-in for the calculation core hy_ffi.dll: a run's 3D scene (a terrain node, the graded
 // platform, plain prisms for walls, check dams and ponds, the outflow pond's water level from the
 // routing, the slopes' strata, a flood animation, a braced cut's members with their cards), its map package (DEM,
-// contours, D8 watershed, flood layers with time frames) and results.terrain. The DEM comes from
+// contours, D8 watershed, flood layers with time frames) and results.terrain (watershed, the
+// platform's cut and fill against the DEM). The DEM comes from
 // terrain.dem_asc (ESRI ASCII grid), terrain.dem_tif (GeoTIFF, read with libtiff and libgeotiff) or
 // the survey points (inverse-distance gridding); relative paths resolve against the project's folder.
 // apt: libtiff-dev libgeotiff-dev
@@ -808,9 +809,10 @@ void add_scene_map_results(const json& doc, json& env) {
 
         // The terrain: the DEM and what the map and scene draw from it.
         const json& terr = sub(doc, "terrain");
+        Grid full;
         if (!terr.empty()) {
             std::string source;
-            Grid full = load_dem(terr, source);
+            full = load_dem(terr, source);
             int ms = step_for(full, 200);
             Grid g = coarsen(full, ms);
             Flow f = flow_of(g);
@@ -913,17 +915,36 @@ void add_scene_map_results(const json& doc, json& env) {
             const json& poly = des["polygon"];
             double x0 = poly[0][0].get<double>(), y0 = poly[0][1].get<double>();
             json v = json::array(), t = json::array();
-            for (size_t i = 0; i < poly.size() && !pts.empty(); ++i) {
-                double x = poly[i][0].get<double>(), y = poly[i][1].get<double>(), sw = 0, sz = 0;
+            auto level = [&](double x, double y) {
+                double sw = 0, sz = 0;
                 for (auto& q : pts) {
                     double wt = 1 / ((x - q[0]) * (x - q[0]) + (y - q[1]) * (y - q[1]) + 1e-9);
                     sw += wt;
                     sz += wt * q[2];
                 }
-                v.push_back({r3(x - x0), r3(y - y0), r3(sz / sw)});
+                return sz / sw;
+            };
+            for (size_t i = 0; i < poly.size() && !pts.empty(); ++i) {
+                double x = poly[i][0].get<double>(), y = poly[i][1].get<double>();
+                v.push_back({r3(x - x0), r3(y - y0), r3(level(x, y))});
                 if (i >= 2) t.push_back({0, static_cast<int>(i) - 1, static_cast<int>(i)});
             }
             if (!t.empty()) nodes.push_back(node("整地平臺", x0, y0, 0, kGrade, v, t));
+            // Cut and fill: each DEM cell whose centre lies in the polygon, its ground against the design level.
+            double cut = 0, fill = 0;
+            for (int r = 0; r < full.nr && !pts.empty(); ++r)
+                for (int c = 0; c < full.nc; ++c) {
+                    double x = full.cx(c), y = full.cy(r), z = full.z[static_cast<size_t>(r) * full.nc + c];
+                    bool in = false;
+                    for (size_t i = 0, j = poly.size() - 1; i < poly.size(); j = i++) {
+                        double xi = poly[i][0].get<double>(), yi = poly[i][1].get<double>(), xj = poly[j][0].get<double>(), yj = poly[j][1].get<double>();
+                        if ((yi > y) != (yj > y) && x < xi + (xj - xi) * (y - yi) / (yj - yi)) in = !in;
+                    }
+                    if (!in || std::isnan(z)) continue;
+                    double d = (z - level(x, y)) * full.cell * full.cell;
+                    (d > 0 ? cut : fill) += d;
+                }
+            if (full.nc > 0 && !pts.empty()) terrainRes["cut_fill"] = {{"cut_m3", r3(cut)}, {"fill_m3", r3(std::abs(fill))}, {"net_m3", r3(cut + fill)}};
         }
 
         // Walls, check dams and ponds: plain prisms in a row south of the terrain, each named by its

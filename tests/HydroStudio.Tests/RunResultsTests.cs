@@ -100,6 +100,10 @@ public class RunResultsTests
         // The small pipe surcharges up to its rim and no higher.
         Assert.Equal(12.0, net.GetProperty("nodes")[0].GetProperty("max_head").GetDouble(), 6);
         Assert.True(fl.GetProperty("comparisons")[0].GetProperty("max_increase_m").GetDouble() > 0);
+        // The checks page gets the comparison as a row: the increase against the tolerance (0 when unset).
+        var row = Run(Flood).GetProperty("checks").EnumerateArray().Single(c => c.GetProperty("code").GetString() == "flood2d.offsite_increase");
+        Assert.Equal(("NG", fl.GetProperty("comparisons")[0].GetProperty("max_increase_m").GetDouble(), 0.0, "flood2d.increase_tolerance_m"),
+            (row.GetProperty("verdict").GetString(), row.GetProperty("value").GetDouble(), row.GetProperty("limit").GetDouble(), row.GetProperty("paths")[0].GetString()));
     }
 
     [Fact]

@@ -123,6 +123,15 @@ public class RunSceneMapTests
         var water = scene.GetProperty("nodes")[track.GetProperty("node").GetInt32()];
         Assert.Equal(track.GetProperty("times_s").GetArrayLength(), water.GetProperty("frames_z").GetArrayLength());
         Assert.Equal(water.GetProperty("mesh").GetProperty("vertices").GetArrayLength(), water.GetProperty("frames_z")[0].GetArrayLength());
+
+        // A platform over the whole DEM: at 10 m every cell is cut, at 40 m filled, Σ |ground − level| · 25 m² over the 47 cells.
+        (double, double, double) CutFill(int z)
+        {
+            var cf = Run($"[terrain]\ndem_asc = \"dem.asc\"\n[terrain.design]\npolygon = [[1000.0, 2000.0], [1040.0, 2000.0], [1040.0, 2030.0], [1000.0, 2030.0]]\npoints = [[1020.0, 2015.0, {z}.0]]\n", dir)
+                .GetProperty("results").GetProperty("terrain").GetProperty("cut_fill");
+            return (cf.GetProperty("cut_m3").GetDouble(), cf.GetProperty("fill_m3").GetDouble(), cf.GetProperty("net_m3").GetDouble());
+        }
+        Assert.Equal(new[] { (16465.0, 0.0, 16465.0), (0.0, 18785.0, -18785.0) }, new[] { 10, 40 }.Select(CutFill));
     }
 
     [Fact]

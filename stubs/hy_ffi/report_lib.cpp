@@ -486,8 +486,11 @@ struct LibOp {
 
 // ---- data-source keys ------------------------------------------------------------------------
 
-// The program's per-user folder: --appdata-root when the program was started with it, else the
-// roaming application data folder (%APPDATA%, or XDG_CONFIG_HOME / ~/.config as .NET has it here).
+// The stand-in's own folder under the per-user data folder: --appdata-root when the program was
+// started with it, else the roaming application data folder (%APPDATA%, or XDG_CONFIG_HOME /
+// ~/.config as .NET has it here).
+const char* kKeyFolder = "hy_ffi";
+
 fs::path user_dir() {
     std::string cmd = read_file("/proc/self/cmdline");
     std::vector<std::string> args;
@@ -495,10 +498,10 @@ fs::path user_dir() {
     std::istringstream in(cmd);
     while (std::getline(in, a, '\0')) args.push_back(a);
     for (size_t i = 0; i + 1 < args.size(); ++i)
-        if (args[i] == "--appdata-root") return fs::path(args[i + 1]) / "DalleRen";
+        if (args[i] == "--appdata-root") return fs::path(args[i + 1]) / kKeyFolder;
     for (const char* v : {"APPDATA", "XDG_CONFIG_HOME"})
-        if (const char* p = std::getenv(v); p && *p) return fs::path(p) / "DalleRen";
-    if (const char* h = std::getenv("HOME"); h && *h) return fs::path(h) / ".config" / "DalleRen";
+        if (const char* p = std::getenv(v); p && *p) return fs::path(p) / kKeyFolder;
+    if (const char* h = std::getenv("HOME"); h && *h) return fs::path(h) / ".config" / kKeyFolder;
     return {};
 }
 

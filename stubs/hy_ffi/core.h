@@ -31,6 +31,12 @@ std::vector<std::string> split_path(const std::string& p);
 bool is_index(const std::string& s);
 json* walk(json& root, const std::vector<std::string>& segs, size_t n, bool create);
 const json* find(const json& root, const std::string& path);
+// A member of object j at a dotted key: a number, a string, an array or an object, else the default
+// (an empty array or object).
+double num(const json& j, const std::string& key, double def);
+std::string text(const json& j, const std::string& key, const std::string& def = "");
+const json& arr(const json& j, const std::string& key);
+const json& obj(const json& j, const std::string& key);
 std::string apply_op(json& doc, const json& op);
 std::string scalar_text(const json& v);
 // Applies the edit ops ({op: set|unset|append|add|remove|rename|shapefile_to_explicit, path, value,

@@ -62,6 +62,25 @@ void leaves(const json& j, const std::string& prefix, std::vector<std::pair<std:
     }
 }
 
+double num(const json& j, const std::string& key, double def) {
+    const json* v = j.is_object() ? find(j, key) : nullptr;
+    return v && v->is_number() ? v->get<double>() : def;
+}
+std::string text(const json& j, const std::string& key, const std::string& def) {
+    const json* v = j.is_object() ? find(j, key) : nullptr;
+    return v && v->is_string() ? v->get<std::string>() : def;
+}
+const json& arr(const json& j, const std::string& key) {
+    static const json empty = json::array();
+    const json* v = j.is_object() ? find(j, key) : nullptr;
+    return v && v->is_array() ? *v : empty;
+}
+const json& obj(const json& j, const std::string& key) {
+    static const json empty = json::object();
+    const json* v = j.is_object() ? find(j, key) : nullptr;
+    return v && v->is_object() ? *v : empty;
+}
+
 std::string project_name(const json& j) {
     if (auto n = find(j, "project.name"); n && n->is_string()) return n->get<std::string>();
     if (auto n = find(j, "title"); n && n->is_string()) return n->get<std::string>();

@@ -38,19 +38,6 @@ namespace {
 constexpr double kGw = 9.81, kPi = 3.14159265358979323846;
 using T3 = std::array<std::string, 3>;  // zh, en, ja
 
-double num(const json& j, const std::string& key, double def) {
-    const json* v = j.is_object() ? find(j, key) : nullptr;
-    return v && v->is_number() ? v->get<double>() : def;
-}
-std::string text(const json& j, const std::string& key, const std::string& def = "") {
-    const json* v = j.is_object() ? find(j, key) : nullptr;
-    return v && v->is_string() ? v->get<std::string>() : def;
-}
-const json& arr(const json& j, const std::string& key) {
-    static const json empty = json::array();
-    const json* v = j.is_object() ? find(j, key) : nullptr;
-    return v && v->is_array() ? *v : empty;
-}
 double r3(double v) { return std::round(v * 1000) / 1000; }
 std::string fmt(double v, int digits = 3) {
     char b[64];

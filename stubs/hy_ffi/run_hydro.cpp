@@ -54,28 +54,9 @@ constexpr double kG = 9.81;
 constexpr double kPi = 3.14159265358979323846;
 using T3 = std::array<std::string, 3>;  // zh, en, ja
 
-double num(const json& j, const std::string& key, double def) {
-    if (!j.is_object()) return def;
-    const json* v = find(j, key);
-    return v && v->is_number() ? v->get<double>() : def;
-}
 bool has_num(const json& j, const std::string& key) {
     const json* v = j.is_object() ? find(j, key) : nullptr;
     return v && v->is_number();
-}
-std::string text(const json& j, const std::string& key, const std::string& def = "") {
-    const json* v = j.is_object() ? find(j, key) : nullptr;
-    return v && v->is_string() ? v->get<std::string>() : def;
-}
-const json& arr(const json& j, const std::string& key) {
-    static const json empty = json::array();
-    const json* v = j.is_object() ? find(j, key) : nullptr;
-    return v && v->is_array() ? *v : empty;
-}
-const json& obj(const json& j, const std::string& key) {
-    static const json empty = json::object();
-    const json* v = j.is_object() ? find(j, key) : nullptr;
-    return v && v->is_object() ? *v : empty;
 }
 // The i-th number of a point [x, y, …]; 0 when it is missing.
 double xy(const json& p, size_t i) { return p.is_array() && p.size() > i && p[i].is_number() ? p[i].get<double>() : 0; }

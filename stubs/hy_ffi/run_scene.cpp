@@ -43,12 +43,6 @@ struct Grid {
     double cy(int r) const { return y0 + (nr - r - 0.5) * cell; }
 };
 
-double num(const json& o, const char* k, double d) {
-    return o.is_object() && o.contains(k) && o[k].is_number() ? o[k].get<double>() : d;
-}
-std::string text(const json& o, const char* k, const std::string& d) {
-    return o.is_object() && o.contains(k) && o[k].is_string() ? o[k].get<std::string>() : d;
-}
 const json& list(const json& o, const char* k) {
     static const json empty = json::array();
     return o.is_object() && o.contains(k) && o[k].is_array() ? o[k] : empty;

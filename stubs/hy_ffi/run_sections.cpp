@@ -612,10 +612,6 @@ void add_slope_wall_dam_results(const json& doc, json& env) {
 // d = (Mr − Mo)/ΣV from the toe, e = B/2 − d, q = ΣV/B·(1 ± 6e/B).
 namespace gm {
 
-double num(const json& o, const char* k, double d) {
-    auto it = o.find(k);
-    return it != o.end() && it->is_number() ? it->get<double>() : d;
-}
 double ka(double phiDeg) { double t = std::tan((45.0 - phiDeg / 2) * M_PI / 180); return t * t; }
 json check(const std::string& item, double value, const char* op, double limit) {
     bool pass = std::string(op) == ">=" ? value >= limit : value <= limit;

@@ -242,7 +242,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// 建築師 OBJ 樣本（公釐、Y-up）：16 m × 10 m 別墅外殼（高 7 m＋extraHeightMm）、1.75 m 人偶、4.8 m 小客車，
+    /// 建築師 OBJ 樣本（公釐、Y-up）：16 m × 10 m 別墅外殼（高 7 m＋extraHeightMm）、4.8 m 小客車，
     /// 以及室內兩件 &lt;0.40 m 之五金碎件；座標為局部相對座標。
     /// </summary>
     private static string BuildSampleArchitectObjMillimeterWithDebris(int extraHeightMm)

@@ -47,6 +47,10 @@ bool edit_toml_text(const std::string& text, const json& ops, const std::string&
 // file named in the project, relative to baseDir) into explicit values; edit_toml_text applies them
 // in place of a shapefile_to_explicit op.
 json shapefile_to_explicit_ops(const json& doc, const std::string& path, const std::string& baseDir, std::string& err);
+// geo.cpp: the run's reading of every shapefile source that shapefile_to_explicit knows (*_shp,
+// flood2d.zones.N.shp, flood2d.buildings' shp / post_shp, flood2d.network.import's nodes_shp /
+// links_shp) into the project in memory, by those same ops, the files untouched; "" or the error.
+std::string read_shapefile_sources(json& doc, const std::string& baseDir);
 void leaves(const json& j, const std::string& prefix, std::vector<std::pair<std::string, json>>& outv);
 std::string project_name(const json& j);
 std::string now_iso();
@@ -54,6 +58,8 @@ std::string read_file(const fs::path& p);
 
 // A data file shipped beside the stand-in's source (stubs/hy_ffi/data/NAME).
 fs::path data_path(const std::string& name);
+// Its tab-separated rows, '#' lines and blank lines left out.
+std::vector<std::vector<std::string>> tsv_rows(const std::string& name);
 
 // ---- runs -----------------------------------------------------------------------------------
 struct Ctl;
@@ -116,5 +122,9 @@ char* verify_benchmarks_answer(const std::string& outDir, bool includeSlow);
 // .horner_station {id, distribution, return_periods} (or its .near) adds that station's horner rows,
 // and swc.rainfall.annual_rainfall_station gives annual_rainfall_mm; explicit values win.
 json resolve_station_picks(const json& doc);
+// The seismic lookup that hy_seismic_json answers ({ok, site, spectrum{sds, sms, …}, need_vs30} or
+// {ok: false, error}), for a place by its own or English names; faults [{fault, r_km}].
+json seismic_lookup(const std::string& county, const std::string& township, const std::string& li, double vs30,
+                    const json& faults);
 
 }  // namespace hy

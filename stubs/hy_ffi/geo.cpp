@@ -4,7 +4,8 @@
 // read with shapelib and reprojected with PROJ; GeoTIFF tags are read with libgeotiff; IFC models
 // are read and meshed with IFC++ (Debian's libifcplusplus-dev, its carve geometry needs boost's
 // headers). shapefile_to_explicit turns the shapefiles, CSV point files and rules file named in a
-// project into explicit values.
+// project into explicit values; a run reads each shapefile source by the same ops in memory
+// (read_shapefile_sources).
 // apt: libproj-dev proj-data libshp-dev libgeotiff-dev libtiff-dev libifcplusplus-dev libboost-dev
 // link: -lproj -lshp -lgeotiff -ltiff -lIfcPlusPlus -lcarve
 // cflags: -I/usr/include/geotiff -I/usr/include/ifcpp
@@ -603,6 +604,26 @@ json shapefile_to_explicit_ops(const json& doc, const std::string& path, const s
     return json::array({set_op(target, poly), unset_op(path)});
 }
 
+std::string read_shapefile_sources(json& doc, const std::string& baseDir) {
+    std::vector<std::pair<std::string, json>> lv;
+    leaves(doc, "", lv);
+    std::vector<std::string> paths;  // the shapefile_to_explicit path of each source, once
+    for (auto& [p, v] : lv) {
+        if (!v.is_string() || !(p.ends_with("_shp") || p.ends_with(".shp"))) continue;
+        std::string at = p == "terrain.points_shp" ? "terrain.points"
+                         : p.starts_with("flood2d.network.import.") ? "flood2d.network.import"
+                         : p.starts_with("flood2d.buildings.") ? "flood2d.buildings" : p;
+        if (std::find(paths.begin(), paths.end(), at) == paths.end()) paths.push_back(at);
+    }
+    for (auto& at : paths) {
+        std::string err;
+        json ops = shapefile_to_explicit_ops(doc, at, baseDir, err);
+        if (!err.empty()) return at + ": " + err;
+        for (auto& op : ops) apply_op(doc, op);
+    }
+    return "";
+}
+
 // ---- entry points (called from hy_ffi.cpp) ------------------------------------------------------
 char* geo_shp_json(const char* path, const char* crs) {
     Shp s;
@@ -796,7 +817,27 @@ char* geo_bim_import_json(const char* pathC, const char*) {
     auto path = str(pathC);
     std::ifstream f(path, std::ios::binary);
     if (!f) return fail("cannot open the IFC file: " + path);
-    std::string text((std::istreambuf_iterator<char>(f)), {});
+    std::string raw((std::istreambuf_iterator<char>(f)), {}), text;
+    // IFC++ takes a string's bytes as ISO-8859-1: plain UTF-8 goes in as STEP's own \X2\ escapes
+    // (UTF-16, beyond the BMP a surrogate pair), which it decodes like the file's; other bytes stay
+    // as they are.
+    for (size_t i = 0; i < raw.size();) {
+        auto c = static_cast<unsigned char>(raw[i]);
+        size_t n = c >= 0xC2 && c < 0xE0 ? 1 : c >= 0xE0 && c < 0xF0 ? 2 : c >= 0xF0 && c < 0xF5 ? 3 : 0;
+        uint32_t u = c & (0x3F >> n);
+        bool ok = n > 0 && i + n < raw.size();
+        for (size_t k = 1; ok && k <= n; k++) {
+            ok = (static_cast<unsigned char>(raw[i + k]) & 0xC0) == 0x80;
+            u = u << 6 | (raw[i + k] & 0x3F);
+        }
+        ok = ok && u >= (n == 1 ? 0x80u : n == 2 ? 0x800u : 0x10000u) && u <= 0x10FFFF && (u < 0xD800 || u > 0xDFFF);
+        if (!ok) { text += raw[i++]; continue; }
+        char esc[24];
+        if (u < 0x10000) std::snprintf(esc, sizeof esc, "\\X2\\%04X\\X0\\", u);
+        else std::snprintf(esc, sizeof esc, "\\X2\\%04X%04X\\X0\\", 0xD800 + ((u - 0x10000) >> 10), 0xDC00 + (u & 0x3FF));
+        text += esc;
+        i += n + 1;
+    }
     auto model = std::make_shared<BuildingModel>();
     auto conv = std::make_shared<GeometryConverter>(model);
     try {
@@ -839,8 +880,11 @@ char* geo_bim_import_json(const char* pathC, const char*) {
             if (a && rgba.is_null()) rgba = {a->m_color_diffuse.m_r, a->m_color_diffuse.m_g, a->m_color_diffuse.m_b, a->m_color_diffuse.m_a};
         std::string name;
         if (auto root = dynamic_pointer_cast<IfcRoot>(obj); root && root->m_Name)
-            for (wchar_t c : root->m_Name->m_value) {  // UTF-32 to UTF-8
-                auto u = static_cast<uint32_t>(c);
+            for (size_t i = 0; i < root->m_Name->m_value.size(); i++) {  // UTF-32 (or UTF-16 pairs) to UTF-8
+                const std::wstring& w = root->m_Name->m_value;
+                auto u = static_cast<uint32_t>(w[i]);
+                if (u >= 0xD800 && u < 0xDC00 && i + 1 < w.size() && w[i + 1] >= 0xDC00 && w[i + 1] < 0xE000)
+                    u = 0x10000 + ((u - 0xD800) << 10) + (static_cast<uint32_t>(w[++i]) - 0xDC00);
                 if (u < 0x80) name += static_cast<char>(u);
                 else if (u < 0x800) name += {static_cast<char>(0xC0 | u >> 6), static_cast<char>(0x80 | (u & 0x3F))};
                 else if (u < 0x10000) name += {static_cast<char>(0xE0 | u >> 12), static_cast<char>(0x80 | (u >> 6 & 0x3F)), static_cast<char>(0x80 | (u & 0x3F))};

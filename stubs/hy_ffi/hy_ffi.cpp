@@ -16,6 +16,7 @@
 #include <functional>
 #include <map>
 #include <mutex>
+#include <regex>
 #include <set>
 #include <sstream>
 #include <string>
@@ -160,6 +161,8 @@ json run_envelope(const std::string& toml, const std::string& overrides, const s
                 {"markdown", ""}, {"scene", {{"nodes", json::array()}}},
                 {"checks", json::array()}, {"files", deliverables()}, {"map", json::object()}};
     doc = resolve_station_picks(doc);  // refdata.cpp: every area sees the picked stations' values
+    // geo.cpp: and the shapefiles named in the project as explicit values
+    if (std::string e = read_shapefile_sources(doc, g_base_dir); !e.empty()) return {{"ok", false}, {"error", e}};
     add_section_results(doc, env);
     add_geotech_results(doc, env);
     add_hydro_results(doc, env);
@@ -265,6 +268,46 @@ std::string diff_markdown(const json& changes) {
 const char* kUnlicensed = "unlicensed: this calculation core has no licence";
 
 fs::path data_path(const std::string& name) { return fs::path(HY_STUB_DIR) / "data" / name; }
+std::vector<std::vector<std::string>> tsv_rows(const std::string& name) {
+    std::vector<std::vector<std::string>> rows;
+    std::istringstream in(read_file(data_path(name)));
+    for (std::string line; std::getline(in, line);) {
+        if (line.empty() || line[0] == '#') continue;
+        std::vector<std::string> r;
+        for (size_t a = 0, b = 0; b != std::string::npos; a = b + 1) r.push_back(line.substr(a, (b = line.find('\t', a)) - a));
+        rows.push_back(r);
+    }
+    return rows;
+}
+
+// The core's words in language l (1 English, 2 Japanese) from data/core_text.tsv: the first row whose
+// Chinese matches the whole text, each "{}" standing for any text that is itself looked up; else as given.
+std::string core_text(const std::string& s, size_t l) {
+    static const auto rows = [] {
+        std::vector<std::pair<std::regex, std::vector<std::string>>> v;
+        for (auto& r : tsv_rows("core_text.tsv")) {
+            if (r.size() < 3) continue;
+            std::string re;
+            for (size_t a = 0, b = 0; b != std::string::npos; a = b + 2) {
+                b = r[0].find("{}", a);
+                for (char ch : r[0].substr(a, b - a)) re += (std::string("\\^$.|?*+()[]{}").find(ch) != std::string::npos ? "\\" : "") + std::string(1, ch);
+                if (b != std::string::npos) re += "(.+?)";
+            }
+            v.emplace_back(std::regex(re), r);
+        }
+        return v;
+    }();
+    std::smatch m;
+    for (auto& [re, r] : rows) {
+        if (!std::regex_match(s, m, re)) continue;
+        std::string t = r[l], outs;
+        size_t k = 1, a = 0;
+        for (size_t b; (b = t.find("{}", a)) != std::string::npos && k < m.size(); a = b + 2)
+            outs += t.substr(a, b - a) + core_text(m[k++].str(), l);
+        return outs + t.substr(a);
+    }
+    return s;
+}
 
 }  // namespace hy
 
@@ -555,10 +598,20 @@ char* hy_report_date_json(const char* date, const char* style, const char* local
     return report_date_answer(str(date), str(style), str(locale), str(unitSystem));
 }
 char* hy_core_text_l10n_json(const char* texts) {
-    json t = json::parse(str(texts), nullptr, false);
-    return out({{"ok", true}, {"texts", t.is_discarded() ? json::array() : t}});
+    json t = json::parse(str(texts), nullptr, false), items = json::array();
+    if (t.is_array())
+        for (auto& x : t) {
+            std::string s = x.is_string() ? x.get<std::string>() : scalar_text(x);
+            items.push_back({{"en", core_text(s, 1)}, {"ja", core_text(s, 2)}});
+        }
+    return out({{"ok", true}, {"items", items}});
 }
-char* hy_hatch_legend() { return out({{"ok", true}, {"items", json::array()}}); }
+char* hy_hatch_legend() {
+    json items = json::array();
+    for (auto& r : tsv_rows("hatches.tsv"))
+        if (r.size() >= 2) items.push_back({{"key", r[0]}, {"label", r[1]}});
+    return out({{"ok", true}, {"items", items}});
+}
 
 // ---- reference data, CRS, GIS imports -------------------------------------------------------
 char* hy_refdata_json(const char* kind, const char*) { return refdata_answer(str(kind)); }

@@ -8,12 +8,13 @@
 //    {id, distribution, return_periods} (or its .near) adds the station's sample rows of that
 //    distribution to the section's horner (return_periods, else 2/5/10 for outflow and all for
 //    swc.rainfall); annual_rainfall_station gives annual_rainfall_mm from rain_p. Explicit wins.
-//  - hy_seismic_places_json / hy_seismic_json from data/refdata/seismic.json: the town's table
-//    coefficients SsD, S1D, SsM, S1M; near a fault at r km each is scaled by
-//    N = 1 + (N0 − 1)·max(0, 1 − r / r_max) (NA for Ss, NV for S1), the largest adopted; site class
-//    from Vs30 (≥ 270 first, ≥ 180 second, else third), Fa / Fv interpolated from the code's table,
-//    SDS = Fa·SsD, SMS = Fa·SsM, SD1 = Fv·S1D, SM1 = Fv·S1M, T0D = SD1 / SDS; a Taipei basin zone
-//    gives SDS, SMS and T0 as listed, SD1 = SDS·T0.
+//  - hy_seismic_places_json / hy_seismic_json (seismic_lookup, which a run also calls for the place
+//    of [geotech.liquefaction]) from data/refdata/seismic.json, places, li and faults by their own
+//    or English names: the town's table coefficients SsD, S1D, SsM, S1M; near a fault at r km each
+//    is scaled by N = 1 + (N0 − 1)·max(0, 1 − r / r_max) (NA for Ss, NV for S1), the largest
+//    adopted; site class from Vs30 (≥ 270 first, ≥ 180 second, else third), Fa / Fv interpolated
+//    from the code's table, SDS = Fa·SsD, SMS = Fa·SsM, SD1 = Fv·S1D, SM1 = Fv·S1M, T0D = SD1 / SDS;
+//    a Taipei basin zone gives SDS, SMS and T0 as listed, SD1 = SDS·T0.
 //  - hy_photo_table_json: EXIF GPS position, altitude, image bearing and time through libexif;
 //    photos within 5 m and 15° of a group's first photo join it, in time order.
 //  - hy_verify_benchmarks_json: every data/benchmarks/*.toml (a project and its [benchmark] table of
@@ -90,10 +91,11 @@ json coefs(double ssd, double s1d, double ssm, double s1m) {
     return {{"ss_d", rnd(ssd)}, {"s1_d", rnd(s1d)}, {"ss_m", rnd(ssm)}, {"s1_m", rnd(s1m)}};
 }
 
+// A place by its own or its English name.
 const json* named(const json& list, const std::string& name) {
     if (list.is_array())
         for (auto& e : list)
-            if (e.value("name", "") == name) return &e;
+            if (e.value("name", "") == name || e.value("name_en", "") == name) return &e;
     return nullptr;
 }
 
@@ -214,6 +216,14 @@ char* seismic_places_answer() {
 
 char* seismic_answer(const std::string& county, const std::string& township, const std::string& li, double vs30,
                      const std::string& faultsJson) {
+    json given = json::parse(faultsJson.empty() ? "[]" : faultsJson, nullptr, false);
+    if (!given.is_array()) return fail("fault distances must be a JSON array");
+    return out(seismic_lookup(county, township, li, vs30, given));
+}
+
+json seismic_lookup(const std::string& county, const std::string& township, const std::string& li, double vs30,
+                    const json& given) {
+    auto fail = [](const std::string& msg) { return json{{"ok", false}, {"error", msg}}; };
     json t = load_table("seismic");
     if (!t.is_object()) return fail("seismic table missing");
     const json* c = named(t["places"], county);
@@ -223,13 +233,14 @@ char* seismic_answer(const std::string& county, const std::string& township, con
     const json& town = *tw;
     bool taipei = c->value("taipei", false);
 
-    json site = {{"county", county}, {"county_en", c->value("name_en", county)},
-                 {"township", township}, {"township_en", town.value("name_en", township)}};
+    json site = {{"county", (*c)["name"]}, {"county_en", c->value("name_en", county)},
+                 {"township", town["name"]}, {"township_en", town.value("name_en", township)}};
     std::string basin = town.value("basin", "");
     if (!li.empty()) {
         int i = index_of(town.value("li", json::array()), li);
+        if (i < 0) i = index_of(town.value("li_en", json::array()), li);
         if (i < 0) return fail("找不到里：" + township + li);
-        site["li"] = li;
+        site["li"] = town["li"][i];
         const json& en = town.value("li_en", json::array());
         if (i < (int)en.size()) site["li_en"] = en[i];
         const json& lb = town.value("li_basin", json::array());
@@ -245,9 +256,8 @@ char* seismic_answer(const std::string& county, const std::string& township, con
     double ssd = dnum(town, "ss_d"), s1d = dnum(town, "s1_d"), ssm = dnum(town, "ss_m"), s1m = dnum(town, "s1_m");
     site["table_coefs"] = coefs(ssd, s1d, ssm, s1m);
 
-    // Near-fault values for each fault distance given; the largest of each coefficient is adopted.
-    json given = json::parse(faultsJson.empty() ? "[]" : faultsJson, nullptr, false);
-    if (!given.is_array()) return fail("fault distances must be a JSON array");
+    // Near-fault values for each fault distance given (by the fault's own or English name); the
+    // largest of each coefficient is adopted.
     json nfv = json::array(), missing = json::array(), missingEn = json::array();
     double a[4] = {ssd, s1d, ssm, s1m};
     const json& faults = town.value("faults", json::array());
@@ -256,7 +266,7 @@ char* seismic_answer(const std::string& county, const std::string& township, con
         std::string f = faults[k];
         const json* g = nullptr;
         for (auto& e : given)
-            if (e.is_object() && e.value("fault", "") == f) g = &e;
+            if (e.is_object() && (e.value("fault", "") == f || (k < faultsEn.size() && e.value("fault", "") == faultsEn[k]))) g = &e;
         if (!g) {
             missing.push_back(f);
             missingEn.push_back(k < faultsEn.size() ? faultsEn[k] : json(f));
@@ -301,7 +311,7 @@ char* seismic_answer(const std::string& county, const std::string& township, con
                            {"basis", "SDS = Fa·SsD、SMS = Fa·SsM、SD1 = Fv·S1D、SM1 = Fv·S1M、T0D = SD1/SDS（樣本資料）"},
                            {"basis_en", "SDS = Fa·SsD, SMS = Fa·SsM, SD1 = Fv·S1D, SM1 = Fv·S1M, T0D = SD1/SDS (sample data)"}};
     }
-    return out(res);
+    return res;
 }
 
 char* photo_table_answer(const std::string& pathsJson) {

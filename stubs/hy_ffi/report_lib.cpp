@@ -164,6 +164,29 @@ bool number_of(const std::string& s, double& v) {
     return !s.empty() && end && *end == '\0';
 }
 
+// The program's parameter aliases (src/ParamAliasCatalog.cs, keys then terms) of the groups that a
+// library column belongs to.
+const std::vector<std::vector<const char*>> kParamAliases = {
+    {"phi_deg", "phi", "friction_angle", "friction_deg", "internal_friction_deg",
+     "phi", "φ", "phi'", "φ'", "內摩擦角", "摩擦角", "有效摩擦角", "安息角", "土壤摩擦角", "friction angle"},
+    {"c_kpa", "cohesion_kpa", "cohesion", "c", "c'", "凝聚力", "黏聚力", "有效凝聚力", "土壤凝聚力", "cohesion"},
+    {"gamma", "gamma_t", "soil_gamma", "unit_weight", "density_t_m3",
+     "gamma", "γ", "γt", "gt", "單位重", "統體單位重", "濕單位重", "土壤單位重", "容重", "unit weight"},
+};
+
+// The alias group that names a parameter key, or a column (whose name carries its unit: the group
+// of its leading part, unit_weight of unit_weight_kn_m3); -1 for none.
+int alias_group(std::string name, bool column) {
+    for (;;) {
+        for (size_t g = 0; g < kParamAliases.size(); ++g)
+            for (const char* a : kParamAliases[g])
+                if (strcasecmp(a, name.c_str()) == 0) return (int)g;
+        size_t cut = name.rfind('_');
+        if (!column || cut == std::string::npos) return -1;
+        name.resize(cut);
+    }
+}
+
 struct Lib {
     std::string path, name, version, encoding, confidential;
     const Kind* kind = nullptr;
@@ -175,12 +198,15 @@ struct Lib {
         for (auto& r : rows) if (r.at("code") == code) return &r;
         return nullptr;
     }
-    // The record's value for a field: the column of that name, else its first numeric column.
+    // The record's value for a field: the numeric column of that name or of its alias group;
+    // none when no column matches.
     bool value(const std::map<std::string, std::string>& r, const std::string& field, std::string& col, double& v) const {
+        int g = alias_group(field, false);
         for (auto& c : kind->cols)
-            if (c.number && c.name == field && number_of(r.at(c.name), v)) { col = c.name; return true; }
-        for (auto& c : kind->cols)
-            if (c.number && number_of(r.at(c.name), v)) { col = c.name; return true; }
+            if (c.number && (c.name == field || (g >= 0 && alias_group(c.name, true) == g)) && number_of(r.at(c.name), v)) {
+                col = c.name;
+                return true;
+            }
         return false;
     }
 };

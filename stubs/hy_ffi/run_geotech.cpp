@@ -4,7 +4,9 @@
 // (γw = 9.81 kN/m³; σv from the layers' gamma_t above the water table and gamma_sat below it):
 //  - liquefaction (geotech.liquefaction, each [[geotech.boreholes]] test below gwt_m, not kind =
 //    "clay", within 20 m): cases minor / design / mce where true, amax/g = a_design_g or 0.4·sds
-//    (minor: design / 3.5, mce: a_mce_g or 0.4·sms); CSR = 0.65·amax/g·σv/σ'v·(1 − 0.015z);
+//    (minor: design / 3.5, mce: a_mce_g or 0.4·sms); without sds, SDS and SMS from the seismic lookup
+//    of the place (county, township, li, vs30, fault_distances) as hy_seismic_json gives them;
+//    CSR = 0.65·amax/g·σv/σ'v·(1 − 0.015z);
 //    (N1)60cs = N·er_pct/60·min(1.7, √(100/σ'v)) + ΔN(FC) (0 at FC ≤ 5, 5 at FC ≥ 35, else
 //    exp(1.76 − 190/FC²)); CRR = 0.0882·√(N/1.7) (+ 1.6e-6·(N − 14)^4.5 from N = 14), or NCEER's
 //    1/(34 − N) + N/135 + 50/(10N + 45)² − 1/200 (2 from N = 30) when method = "nceer";
@@ -90,13 +92,24 @@ json liquefaction(const json& doc, json& checks, std::map<std::string, std::vect
     const json* lq = find(doc, "geotech.liquefaction");
     json out = json::array();
     if (!lq || !lq->is_object()) return out;
-    double aD = num(*lq, "a_design_g", 0.4 * num(*lq, "sds", 0)), mw = num(*lq, "mw_design", 7.0);
+    // Without sds, SDS and SMS come from the seismic lookup (refdata.cpp) of the place: county,
+    // township, li, vs30, fault_distances; when it gives none, its reason is the rows' note.
+    json sp = json::object();
+    std::string note;
+    if (!find(*lq, "sds") && !text(*lq, "county").empty()) {
+        json s = seismic_lookup(text(*lq, "county"), text(*lq, "township"), text(*lq, "li"), num(*lq, "vs30", NAN),
+                                arr(*lq, "fault_distances"));
+        sp = obj(s, "spectrum");
+        if (sp.empty()) note = s.value("ok", false) ? "地震係數查表須 vs30（geotech.liquefaction.vs30）" : s.value("error", "");
+    }
+    double sds = num(*lq, "sds", num(sp, "sds", 0)), sms = num(*lq, "sms", num(sp, "sms", 0));
+    double aD = num(*lq, "a_design_g", 0.4 * sds), mw = num(*lq, "mw_design", 7.0);
     double msf = std::pow(10, 2.24) / std::pow(mw, 2.56), plMax = num(*lq, "pl_limit", 5);
     bool nceer = text(*lq, "method") == "nceer";
     std::vector<std::tuple<std::string, T3, double>> cases;
     if (lq->value("minor", false)) cases.push_back({"minor", {"中小度地震", "moderate earthquake", "中小地震"}, aD / 3.5});
     if (lq->value("design", true)) cases.push_back({"design", {"設計地震", "design earthquake", "設計地震"}, aD});
-    if (lq->value("mce", false)) cases.push_back({"mce", {"最大考量地震", "maximum considered earthquake", "最大考慮地震"}, num(*lq, "a_mce_g", 0.4 * num(*lq, "sms", 0))});
+    if (lq->value("mce", false)) cases.push_back({"mce", {"最大考量地震", "maximum considered earthquake", "最大考慮地震"}, num(*lq, "a_mce_g", 0.4 * sms)});
     const json& bhs = arr(doc, "geotech.boreholes");
     for (size_t b = 0; b < bhs.size(); ++b) {
         const json& bh = bhs[b];
@@ -137,6 +150,7 @@ json liquefaction(const json& doc, json& checks, std::map<std::string, std::vect
                                    {name + " PL（" + label[0] + "）", name + " PL (" + label[1] + ")", name + " PL（" + label[2] + "）"},
                                    {bp, "geotech.liquefaction"}));
             out.push_back({{"borehole", name}, {"case", code}, {"a_g", r3(a)}, {"msf", r3(msf)}, {"pl", r3(pl)}, {"tests", rows}});
+            if (!note.empty()) out.back()["note"] = note;
         }
     }
     return out;

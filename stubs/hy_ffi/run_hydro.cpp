@@ -21,21 +21,26 @@
 //    the smallest over the return periods governs.
 //  - open channels (ditches, receiving water): Manning normal depth Q = A · R^(2/3) · √S / n;
 //    ditch Q = C · i · A / 360 from rational {area_ha, c, tc_min, return_period, i_mm_hr} plus the
-//    ditches named in `from`; without an intensity, i = (P / (25.29 + 0.094 P))² from
-//    swc.rainfall.annual_rainfall_mm. Checks: normal depth ≤ ditch_depth_m − freeboard_m (0) and
-//    velocity ≤ max_velocity_mps (by lining: concrete 6, wet masonry 5, gabion 4, grass 2).
+//    ditches named in `from`; without i_mm_hr, i of the return period's row of swc.rainfall (its
+//    horner_station's rows included; a note when the station gives none), then of outflow, else
+//    i = (P / (25.29 + 0.094 P))² from swc.rainfall.annual_rainfall_mm. Checks: normal depth ≤
+//    ditch_depth_m − freeboard_m (0) and velocity ≤ max_velocity_mps (by lining: concrete 6, wet
+//    masonry 5, gabion 4, grass 2).
 //  - culverts: inlet control HW = D/2 + (q / (0.6 A))² / 2g; outlet control
 //    HW = max(TW, D) + (1 + ke + 2g·n²·L / R^(4/3)) · V² / 2g above the outlet invert (ke 0.5);
 //    checks HW/D ≤ hw_d_max (1.2) and HW ≤ allowable_hw_elev.
 //  - 2D flood cases pre/post: SCS excess Q = (P − 0.2S)² / (P + 0.8S), S = 25400 / CN − 254, of
-//    the cumulative rain_mm_hr, leaving the site area at once; every flux line carries it; sewer
+//    the cumulative rain_mm_hr, leaving the site area at once; a flux line carries it × the share of
+//    the site_polygon's perimeter that its path spans (all of it without a polygon); sewer
 //    nodes share it equally, a link carries all that enters upstream of it, head = invert + D ·
 //    Q / Qfull (at most the rim); outflow.pond routes it when there is one; offsite depth =
 //    (n · q / √S)^0.6 with q = the site's (or pond's) peak / √area, S = flood2d.slope (0.01); the
 //    post case fails (a check row) when it is deeper than pre by more than increase_tolerance_m (0).
 //  - slopes and walls: checks of the section results (governing FS ≥ min_fs, each wall case's own).
 //  - scenarios and sweeps: the project again with their set/unset; metrics of the 10-year (else
-//    the last) routed event, detention FS, lowest slope FS, offsite depth and the NG count.
+//    the last) routed event, detention FS, lowest slope FS, offsite depth and the NG count; a
+//    scenario path that resolves to nothing (a set path's table or element, an unset path) gives
+//    the row an error naming it.
 #include "core.h"
 
 #include <algorithm>
@@ -463,10 +468,16 @@ void add_outflow(Ctx& c) {
     }
 }
 
-// Design intensity for a ditch or other rational-method element.
-double rational_i(const json& doc, const json& rat, double tc) {
+// Design intensity for a ditch or other rational-method element: its i_mm_hr, else the rows of its
+// return period in swc.rainfall (a picked station's included), then in outflow, else from the annual
+// rainfall. `note` tells when swc.rainfall's picked station gave no row for that return period.
+double rational_i(const json& doc, const json& rat, double tc, std::string& note) {
     if (has_num(rat, "i_mm_hr")) return num(rat, "i_mm_hr", 0);
     int rp = (int)num(rat, "return_period", 0);
+    for (auto& r : rains(obj(doc, "swc.rainfall")))
+        if (r.rp == rp) return r.at(tc);
+    if (const json& st = obj(doc, "swc.rainfall.horner_station"); !st.empty())
+        note = "查無雨量站 " + text(st, "near.id", text(st, "id")) + " 之 " + std::to_string(rp) + " 年 Horner 係數（swc.rainfall.horner_station）";
     for (auto& r : rains(obj(doc, "outflow")))
         if (r.rp == rp) return r.at(tc);
     double p = num(doc, "swc.rainfall.annual_rainfall_mm", 0);
@@ -487,8 +498,9 @@ void add_ditches_culverts(Ctx& c) {
         std::string name = text(d, "name", "#" + std::to_string(k + 1)), path = "swc.ditches." + std::to_string(k);
         const json& rat = obj(d, "rational");
         double tc = num(rat, "tc_min", 10);
+        std::string note;
         double q = has_num(d, "design_q_cms") ? num(d, "design_q_cms", 0)
-                                              : num(rat, "c", 0) * rational_i(c.doc, rat, tc) * num(rat, "area_ha", 0) / 360;
+                                              : num(rat, "c", 0) * rational_i(c.doc, rat, tc, note) * num(rat, "area_ha", 0) / 360;
         for (auto& up : arr(d, "from")) if (up.is_string()) q += qByName[up.get<std::string>()];
         qByName[name] = q;
         Flow f = normal_flow(obj(d, "section"), num(d, "n", 0.015), num(d, "slope", 0.01), q);
@@ -507,6 +519,7 @@ void add_ditches_culverts(Ctx& c) {
                     {"froude", r3(f.froude)}, {"ditch_depth_m", depth},
                     {"checks", json::array({{{"item", "depth"}, {"pass", depthOk}, {"value", r3(f.depth)}, {"limit", depth - fb}},
                                             {{"item", "velocity"}, {"pass", velOk}, {"value", r3(f.velocity)}, {"limit", vlim}}})}};
+        if (!note.empty()) row["note"] = note;
         ditchRows.push_back(json::array({row}));
     }
     const json& culverts = arr(c.doc, "swc.culverts");
@@ -626,6 +639,34 @@ double nearest_z(const json& doc, const json& at) {
     return z;
 }
 
+// The share of a site's perimeter that a flux line's path spans: each point goes to its nearest
+// point on the polygon's boundary, each step of the path adds the boundary between them (the
+// shorter way round). 1 without a polygon.
+double boundary_share(const json& poly, const json& path) {
+    size_t m = poly.size();
+    std::vector<double> cum{0};  // perimeter distance at each vertex
+    for (size_t k = 0; k < m; ++k)
+        cum.push_back(cum.back() + std::hypot(xy(poly[(k + 1) % m], 0) - xy(poly[k], 0), xy(poly[(k + 1) % m], 1) - xy(poly[k], 1)));
+    double per = cum.back();
+    if (m < 3 || per <= 0) return 1;
+    auto along = [&](const json& p) {
+        double best = 1e300, at = 0;
+        for (size_t k = 0; k < m; ++k) {
+            double ax = xy(poly[k], 0), ay = xy(poly[k], 1), dx = xy(poly[(k + 1) % m], 0) - ax, dy = xy(poly[(k + 1) % m], 1) - ay;
+            double l2 = dx * dx + dy * dy, t = l2 > 0 ? std::clamp(((xy(p, 0) - ax) * dx + (xy(p, 1) - ay) * dy) / l2, 0.0, 1.0) : 0;
+            double d = std::hypot(ax + t * dx - xy(p, 0), ay + t * dy - xy(p, 1));
+            if (d < best) { best = d; at = cum[k] + t * (cum[k + 1] - cum[k]); }
+        }
+        return at;
+    };
+    double span = 0;
+    for (size_t k = 1; k < path.size(); ++k) {
+        double d = std::fabs(along(path[k]) - along(path[k - 1]));
+        span += std::min(d, per - d);
+    }
+    return std::min(span / per, 1.0);
+}
+
 void add_flood2d(Ctx& c) {
     const json& fl = obj(c.doc, "flood2d");
     if (fl.empty()) return;
@@ -706,10 +747,11 @@ void add_flood2d(Ctx& c) {
         json flux = json::array();
         size_t fi = 0;
         for (auto& line : arr(fl, "flux_lines")) {
-            double vol = 0, pk = 0, tp = 0;
-            for (size_t s = 0; s < n; ++s) { vol += q[s] * stepMin * 60; if (q[s] > pk) { pk = q[s]; tp = tS[s]; } }
+            double part = boundary_share(arr(fl, "site_polygon"), arr(line, "path")), vol = 0, pk = 0, tp = 0;
+            std::vector<double> lq(n);
+            for (size_t s = 0; s < n; ++s) { lq[s] = q[s] * part; vol += lq[s] * stepMin * 60; if (lq[s] > pk) { pk = lq[s]; tp = tS[s]; } }
             flux.push_back({{"name", text(line, "name", "#" + std::to_string(++fi))}, {"t_s", std::vector<double>(tS.begin() + 1, tS.end())},
-                            {"q_cms", rounded(std::vector<double>(q.begin() + 1, q.end()))},
+                            {"q_cms", rounded(std::vector<double>(lq.begin() + 1, lq.end()))},
                             {"peak_cms", r3(pk)}, {"t_peak_s", tp}, {"net_volume_m3", r3(vol)}});
         }
         json ponds = json::array();
@@ -834,12 +876,26 @@ json run_metrics(const json& doc, const json& overrides) {
     return m;
 }
 
+// The first path of a scenario that resolves to nothing in the project: a set path whose table (or
+// list element) is not there, an unset path that is not there; "" when all resolve.
+std::string unresolved(const json& doc, const json& s) {
+    for (auto& [p, v] : obj(s, "set").items()) {
+        auto segs = split_path(p);
+        const json* up = segs.empty() ? nullptr : walk(const_cast<json&>(doc), segs, segs.size() - 1, false);
+        if (!up || !(up->is_object() || (up->is_array() && is_index(segs.back()) && std::stoul(segs.back()) < up->size()))) return p;
+    }
+    for (auto& p : arr(s, "unset"))
+        if (!p.is_string() || !find(doc, p.get<std::string>())) return scalar_text(p);
+    return "";
+}
+
 void add_scenarios_sweeps(Ctx& c) {
     json scen = json::array(), sweeps = json::array();
     size_t k = 0;
     for (auto& s : arr(c.doc, "scenarios")) {
         json row = {{"name", text(s, "name", "#" + std::to_string(++k))}};
         try {
+            if (std::string p = unresolved(c.doc, s); !p.empty()) throw std::runtime_error("path not found: " + p);
             row["metrics"] = run_metrics(c.doc, {{"set", obj(s, "set")}, {"unset", arr(s, "unset")}});
         } catch (const std::exception& e) {
             row["error"] = e.what();

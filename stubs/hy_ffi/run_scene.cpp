@@ -787,6 +787,164 @@ void add_braced_cuts(const json& doc, json& nodes, json& members, json& legends,
                        {"reason", "專案無鄰房角變量計算結果；1/500、1/200 等門檻未見於 hy-regs 之有出處常數，不畫法規線"}});
 }
 
+// ---- the map's input layers: the flood map's network and buildings, each case's network results,
+// the DEM's slope classes ---------------------------------------------------------------------------
+bool flag(const json& o, const char* k) { return o.is_object() && o.contains(k) && o[k].is_boolean() && o[k].get<bool>(); }
+bool is_xy(const json& p) { return p.is_array() && p.size() >= 2 && p[0].is_number() && p[1].is_number(); }
+
+// flood2d.network as drawn: each node with a place `at`, grouped by its kind; each link of every
+// kind along its `path`, else from the place of its `from` to that of its `to` (node ids, or points);
+// `post_only` (or `post`) keeps an element to the post-development case.
+json map_network(const json& net) {
+    std::map<std::string, json> at;
+    json nodes = json::array(), links = json::array();
+    for (auto& n : list(net, "nodes")) {
+        const json& p = list(n, "at");
+        if (!is_xy(p)) continue;
+        std::string id = text(n, "id"), kind = text(n, "kind", "junction");
+        std::string group = kind == "storage" ? "蓄水池" : kind == "surface" ? "地表節點"
+                            : kind.rfind("outfall", 0) == 0 ? (kind.find("fixed") != std::string::npos ? "定水位出水口" : "自由出水口") : "人孔";
+        at[id] = json::array({p[0], p[1]});
+        nodes.push_back({{"id", id}, {"group", group}, {"x", p[0]}, {"y", p[1]}, {"post_only", flag(n, "post_only") || flag(n, "post")}});
+    }
+    auto place = [&](const json& l, const char* k) {
+        const json& v = l.is_object() && l.contains(k) ? l[k] : json();
+        if (is_xy(v)) return json::array({v[0], v[1]});
+        auto it = v.is_string() ? at.find(v.get<std::string>()) : at.end();
+        return it == at.end() ? json() : it->second;
+    };
+    static const std::vector<std::pair<const char*, const char*>> kKinds = {
+        {"links", "管渠"}, {"ditches", "側溝"}, {"culverts", "涵管"}, {"orifices", "孔口"}, {"weirs", "堰"}, {"pumps", "抽水機"}, {"outlets", "出流設施"}};
+    for (auto& [key, group] : kKinds)
+        for (auto& l : list(net, key)) {
+            json path = json::array(), a = place(l, "from"), b = place(l, "to");
+            if (is_line(list(l, "path"))) for (auto& p : l["path"]) path.push_back(json::array({p[0], p[1]}));
+            else if (!a.is_null() && !b.is_null()) path = json::array({a, b});
+            if (path.size() < 2) continue;
+            links.push_back({{"id", text(l, "id")}, {"group", group}, {"path", path}, {"post_only", flag(l, "post_only") || flag(l, "post")}});
+        }
+    return {{"links", links}, {"nodes", nodes}};
+}
+
+// A flood case's network results from its results.flood2d.cases[].network (run_hydro.cpp: each
+// link's flow series and full flow, each node's head series, invert and rim; dt the series' step):
+// ratio = max Q / Q full, d_ratio = (highest head at its upstream node − its upstream invert) / rise,
+// surch_min = minutes with Q > Q full; max_depth = highest head − invert, depth_ratio = max_depth /
+// (rim − invert), flood_min = minutes with the head at the rim, overflow = Σ (Q − Q at the rim) · dt
+// over them (m³), Q through the link that sets the node's head (its first outgoing, else incoming).
+json case_network(const json& net) {
+    const json& ser = sub(net, "series");
+    const json &tm = list(ser, "t_min"), &heads = list(ser, "head"), &qs = list(ser, "q"), &ls = list(net, "links"), &ns = list(net, "nodes");
+    double dt = tm.size() > 1 ? tm[1].get<double>() - tm[0].get<double>() : 0;
+    std::map<std::string, double> top;
+    for (auto& n : ns) top[text(n, "id")] = num(n, "max_head", 0);
+    json links = json::array(), nodes = json::array();
+    for (size_t i = 0; i < ls.size(); ++i) {
+        const json& l = ls[i];
+        double qf = num(l, "q_full_cms", 0), mq = num(l, "max_q_cms", 0), d = num(l, "rise_m", 0), zf = num(l, "z_from", 0), surch = 0;
+        if (i < qs.size()) for (auto& q : qs[i]) if (q.is_number() && q.get<double>() > qf) surch += dt;
+        auto h = top.find(text(l, "from"));
+        links.push_back({{"id", text(l, "id")}, {"ratio", qf > 0 ? r3(mq / qf) : 0.0},
+                         {"d_ratio", d > 0 && h != top.end() ? r3(std::max(0.0, h->second - zf) / d) : 0.0},
+                         {"max_q", mq}, {"q_full", qf}, {"surch_min", r3(surch)}});
+    }
+    for (size_t k = 0; k < ns.size(); ++k) {
+        const json& n = ns[k];
+        std::string id = text(n, "id");
+        double rim = num(n, "rim", 0), inv = num(n, "invert_elev", 0), depth = num(n, "max_head", inv) - inv, fmin = 0, over = 0;
+        size_t li = ls.size();
+        for (size_t m = 0; m < ls.size() && li == ls.size(); ++m) if (text(ls[m], "from") == id) li = m;
+        for (size_t m = 0; m < ls.size() && li == ls.size(); ++m) if (text(ls[m], "to") == id) li = m;
+        double qRim = li < ls.size() ? num(ls[li], "q_full_cms", 0) * (rim - inv) / std::max(num(ls[li], "rise_m", 0), 1e-9) : 0;
+        for (size_t s = 0; k < heads.size() && s < heads[k].size(); ++s) {
+            if (!heads[k][s].is_number() || heads[k][s].get<double>() < rim - 5e-4) continue;
+            fmin += dt;
+            if (li < qs.size() && s < qs[li].size() && qs[li][s].is_number()) over += std::max(0.0, qs[li][s].get<double>() - qRim) * dt * 60;
+        }
+        nodes.push_back({{"id", id}, {"max_depth", r3(depth)}, {"depth_ratio", rim > inv ? r3(depth / (rim - inv)) : 0.0},
+                         {"flood_min", r3(fmin)}, {"overflow", r3(over)}});
+    }
+    return {{"links", links}, {"nodes", nodes}};
+}
+
+// flood2d.buildings: its `items` (or the list itself) {polygon, holes, post} and its plain
+// `polygons`; a new building (post = true) stands in the post-development case only, the rest in both.
+json map_buildings(const json& b) {
+    json out = json::array();
+    auto add = [&](const json& ring, const json& holes, bool post) {
+        if (!is_line(ring) || ring.size() < 3) return;
+        json hs = json::array();
+        for (auto& h : holes) if (is_line(h) && h.size() >= 3) hs.push_back(h);
+        out.push_back({{"outer", ring}, {"holes", hs}, {"post", post}, {"in_pre", !post}, {"in_post", true}});
+    };
+    for (auto& it : b.is_array() ? b : list(b, "items")) add(list(it, "polygon"), list(it, "holes"), flag(it, "post"));
+    for (auto& p : list(b, "polygons")) add(p, json::array(), false);
+    return out;
+}
+
+// The flood map's network and buildings from flood2d, and each case's network results (by its key).
+void flood_layers(const json& fl, const json& env, json& flood) {
+    if (fl.contains("network")) flood["network"] = map_network(sub(fl, "network"));
+    if (fl.contains("buildings")) flood["buildings"] = map_buildings(fl["buildings"]);
+    const json* rc = find(env, "results.flood2d.cases");
+    for (auto& c : flood["cases"])
+        for (size_t k = 0; rc && rc->is_array() && k < rc->size(); ++k)
+            if ((*rc)[k].value("key", "") == c.value("key", "") && (*rc)[k].contains("network")) c["network"] = case_network((*rc)[k]["network"]);
+}
+
+// Slope classes of the DEM by the hill-block (坵塊) method: square blocks of side L
+// (terrain.slope_analysis.cell_m, else the DEM's cell; at most 100 a side) from the DEM's north-west
+// corner; n = the crossings of the contour levels Δh apart (terrain.contour_interval_m, else L / 10)
+// with the block's four sides, each sampled at the DEM's cell (bilinear between cell centres);
+// S = n·π·Δh / (8·L) × 100 %, in the soil and water conservation scheme's classes (swc: 一級坡
+// S ≤ 5 %, 二級坡 ≤ 15 %, 三級坡 ≤ 30 %, 四級坡 ≤ 40 %, 五級坡 ≤ 55 %, 六級坡 > 55 %). Blocks that
+// reach past the data are left out.
+json slope_layer(const Grid& g, const json& terr, std::vector<std::string>& notes) {
+    static const std::vector<std::array<const char*, 3>> kClasses = {
+        {"一級坡", "S ≤ 5%", "#1A9850"}, {"二級坡", "5% < S ≤ 15%", "#91CF60"}, {"三級坡", "15% < S ≤ 30%", "#D9EF8B"},
+        {"四級坡", "30% < S ≤ 40%", "#FEE08B"}, {"五級坡", "40% < S ≤ 55%", "#FC8D59"}, {"六級坡", "S > 55%", "#D73027"}};
+    const double kUpper[] = {5, 15, 30, 40, 55};
+    const json& sa = sub(terr, "slope_analysis");
+    if (std::string scheme = text(sa, "scheme", "swc"); scheme != "swc") notes.push_back("坡度分級 scheme「" + scheme + "」未支援：依 swc 分級");
+    double top = g.y0 + g.nr * g.cell, w = g.nc * g.cell, h = g.nr * g.cell;
+    double L = std::max(num(sa, "cell_m", g.cell), std::max(w, h) / 100), dh = num(terr, "contour_interval_m", 0);
+    if (dh <= 0) dh = L / 10;
+    if (L > num(sa, "cell_m", L)) notes.push_back("坡度分級坵塊邊長放大為 " + fmt(L) + " m（每邊至多 100 塊）");
+    auto at = [&](double x, double y) {
+        double u = (x - g.x0) / g.cell - 0.5, v = (top - y) / g.cell - 0.5;
+        if (u < -0.5 - 1e-9 || v < -0.5 - 1e-9 || u > g.nc - 0.5 + 1e-9 || v > g.nr - 0.5 + 1e-9) return kNaN;
+        u = std::clamp(u, 0.0, g.nc - 1.0);
+        v = std::clamp(v, 0.0, g.nr - 1.0);
+        int c0 = static_cast<int>(u), r0 = static_cast<int>(v), c1 = std::min(c0 + 1, g.nc - 1), r1 = std::min(r0 + 1, g.nr - 1);
+        auto z = [&](int r, int c) { return g.z[static_cast<size_t>(r) * g.nc + c]; };
+        double s = u - c0, t = v - r0;
+        return (z(r0, c0) * (1 - s) + z(r0, c1) * s) * (1 - t) + (z(r1, c0) * (1 - s) + z(r1, c1) * s) * t;
+    };
+    int k = std::max(1, static_cast<int>(std::ceil(L / g.cell - 1e-9)));
+    json classes = json::array(), cells = json::array();
+    for (auto& [name, range, color] : kClasses) classes.push_back({{"name", name}, {"range", range}, {"color", color}});
+    for (int r = 0; r < static_cast<int>(std::ceil(h / L - 1e-9)); ++r)
+        for (int c = 0; c < static_cast<int>(std::ceil(w / L - 1e-9)); ++c) {
+            double x0 = g.x0 + c * L, y0 = top - (r + 1) * L;
+            const double cx[5] = {x0, x0 + L, x0 + L, x0, x0}, cy[5] = {y0, y0, y0 + L, y0 + L, y0};
+            int n = 0;
+            bool ok = true;
+            for (int side = 0; side < 4 && ok; ++side)
+                for (int j = 1; j <= k && ok; ++j) {
+                    double a = at(cx[side] + (cx[side + 1] - cx[side]) * (j - 1) / k, cy[side] + (cy[side + 1] - cy[side]) * (j - 1) / k);
+                    double b = at(cx[side] + (cx[side + 1] - cx[side]) * j / k, cy[side] + (cy[side + 1] - cy[side]) * j / k);
+                    ok = !std::isnan(a) && !std::isnan(b);
+                    if (ok) n += static_cast<int>(std::floor(std::max(a, b) / dh) - std::floor(std::min(a, b) / dh));
+                }
+            if (!ok) continue;
+            double s = n * std::acos(-1.0) * dh / (8 * L) * 100;
+            int cls = 1;
+            while (cls < 6 && s > kUpper[cls - 1]) ++cls;
+            cells.push_back(json::array({r3(x0), r3(y0), cls, std::round(s * 100) / 100, n, std::to_string(r + 1) + "-" + std::to_string(c + 1)}));
+        }
+    return {{"cell", L}, {"classes", classes}, {"cells", cells}};
+}
+
 }  // namespace
 
 void add_scene_map_results(const json& doc, json& env) {
@@ -813,6 +971,7 @@ void add_scene_map_results(const json& doc, json& env) {
             map["dem"] = grid_json(g);
             if (ms > 1) map["dem_full"] = {{"cell", full.cell}};
             map["contours"] = contours(g, num(terr, "contour_interval_m", 0));
+            map["slope"] = slope_layer(g, terr, notes);
             notes.push_back("DEM：" + source + "（" + std::to_string(full.nc) + "×" + std::to_string(full.nr) + " 格，格距 " + fmt(full.cell) + " m）");
             json ws = watershed(g, f, terr, notes);
             if (!ws.is_null()) {
@@ -825,6 +984,7 @@ void add_scene_map_results(const json& doc, json& env) {
             if (doc.contains("flood2d") && doc["flood2d"].is_object()) {
                 json fp = flood_package(doc["flood2d"], fg, flow_of(fg), post);
                 if (!fp.is_null()) map["flood"] = fp;
+                if (map.contains("flood")) flood_layers(doc["flood2d"], env, map["flood"]);
             }
             int ss = step_for(g, 64);
             Grid sg = coarsen(g, ss);
@@ -907,6 +1067,7 @@ void add_scene_map_results(const json& doc, json& env) {
         if (is_line(list(des, "polygon")) && des["polygon"].size() >= 3) {
             auto pts = read_points(des);
             const json& poly = des["polygon"];
+            map["pad"] = {{"polygon", poly}};
             double x0 = poly[0][0].get<double>(), y0 = poly[0][1].get<double>();
             json v = json::array(), t = json::array();
             auto level = [&](double x, double y) {
@@ -942,8 +1103,13 @@ void add_scene_map_results(const json& doc, json& env) {
         }
 
         // Walls, check dams and ponds: plain prisms in a row south of the terrain, each named by its
-        // kind unless its own name holds it.
-        auto named = [](const std::string& kind, const std::string& n) { return n.find(kind) == std::string::npos ? kind + " " + n : n; };
+        // kind unless its own name holds it (in Chinese, or as the node labels give it in English or Japanese).
+        auto named = [](const std::string& kind, const std::string& n) {
+            json l = scene_node_labels(json::array({kind}))["node_labels"][0];
+            for (const std::string k : {kind, l["en"].get<std::string>(), l["ja"].get<std::string>()})
+                if (n.find(k) != std::string::npos) return n;
+            return kind + " " + n;
+        };
         double px = xmin, py = ymin - 15;
         if (const json* walls = find(doc, "swc.walls"); walls && walls->is_array())
             for (size_t i = 0; i < walls->size(); ++i) {
@@ -1003,6 +1169,7 @@ void add_scene_map_results(const json& doc, json& env) {
                 t.push_back({k, 4 + m, 4 + k});
             }
             double ox = r3(px + e), oy = r3(py - w - e);
+            if (pi == 0 && of && of->is_object() && map.contains("dem")) map["pond"] = {{"x", r3(ox + l / 2)}, {"y", r3(oy + w / 2)}};  // the outflow pond's place
             nodes.push_back(node(name, px, oy - e, 0, kPond, v, t));
             px += l + 2 * e + 8;
             // The outflow pond's water surface, raised to the routed stage of the design storm
@@ -1057,22 +1224,29 @@ void add_scene_map_results(const json& doc, json& env) {
     }
 }
 
-// Node labels in English and Japanese: the scene's own name prefixes translated, the rest kept.
+// Node labels in English and Japanese: each of the scene's own name prefixes that the name starts
+// with, one after another (spaces between them kept), translated; the rest kept.
 json scene_node_labels(const json& names) {
     static const std::vector<std::array<const char*, 3>> kPrefix = {
         {"現況地形", "Existing terrain", "現況地形"}, {"地形", "Terrain", "地形"}, {"3D 擋土牆：", "3D retaining wall: ", "3D 擁壁："},
         {"整地平臺", "Graded platform", "造成平坦面"}, {"水面 ", "Water surface ", "水面 "},
         {"防砂壩", "Check dam", "砂防堰堤"}, {"滯洪池", "Detention pond", "調整池"}, {"淹水水面", "Flood water surface", "浸水水面"},
         {"連續壁", "Diaphragm wall", "地中連続壁"}, {"壓頂梁", "Cap beam", "冠梁"}, {"圍令", "Waler", "腹起し"}, {"內撐", "Strut", "切梁"},
-        {"角撐", "Corner brace", "火打ち梁"}, {"型鋼中間柱", "King post", "中間杭"}, {"型鋼托架", "Bracket", "ブラケット"}};
+        {"角撐", "Corner brace", "火打ち梁"}, {"型鋼中間柱", "King post", "中間杭"}, {"型鋼托架", "Bracket", "ブラケット"},
+        {"出流管制", "Runoff control", "流出抑制"}};
     json labels = json::array();
     if (names.is_array())
         for (auto& n : names) {
             if (!n.is_string()) continue;
-            std::string s = n.get<std::string>(), en = s, ja = s;
-            for (auto& [zh, e, j] : kPrefix)
-                if (s.rfind(zh, 0) == 0) { en = e + s.substr(std::strlen(zh)); ja = j + s.substr(std::strlen(zh)); break; }
-            labels.push_back({{"name", s}, {"en", en}, {"ja", ja}});
+            std::string s = n.get<std::string>(), en, ja;
+            size_t p = 0;
+            for (bool hit = true; hit;) {
+                hit = false;
+                for (; p < s.size() && s[p] == ' '; ++p) en += ' ', ja += ' ';
+                for (auto& [zh, e, j] : kPrefix)
+                    if (s.compare(p, std::strlen(zh), zh) == 0) { en += e; ja += j; p += std::strlen(zh); hit = true; break; }
+            }
+            labels.push_back({{"name", s}, {"en", en + s.substr(p)}, {"ja", ja + s.substr(p)}});
         }
     return {{"ok", true}, {"node_labels", labels}};
 }

@@ -480,9 +480,9 @@ json dam_case(const json& d, double ha, double t1, double m1, double m2, double 
 json dam_result(const json& d, size_t ix) {
     double ha = num(d, "dam_height_m", 7.0), he = num(d, "effective_height_m", 5.5), t1 = num(d, "crest_width_m", 2.0);
     double m1 = num(d, "ds_slope", 0.2), m2 = num(d, "us_slope", 0.8), embed = std::max(0.0, ha - he);
-    // Overflow depth: as given, else from the design flow over the spillway, Q = 1.7·b·h^1.5.
-    double h = num(d, "overflow_depth_m", -1);
-    if (h < 0 && num(d, "design_q_cms", 0) > 0) h = std::pow(num(d, "design_q_cms", 0) / (1.7 * num(d, "spillway_bottom_m", 8.0)), 2.0 / 3);
+    // Overflow depth: as given, else from the design (or peak) flow over the spillway, Q = 1.7·b·h^1.5.
+    double h = num(d, "overflow_depth_m", -1), q = num(d, "design_q_cms", num(d, "peak_q_cms", 0));
+    if (h < 0 && q > 0) h = std::pow(q / (1.7 * num(d, "spillway_bottom_m", 8.0)), 2.0 / 3);
     json cases = json::array({dam_case(d, ha, t1, m1, m2, embed, 0, false)});
     if (h > 0) cases.push_back(dam_case(d, ha, t1, m1, m2, embed, h, true));
     json body = {{"body", {{"ha", ha}, {"he", he}, {"t1", t1}, {"m1", m1}, {"m2", m2}, {"l", t1 + (m1 + m2) * ha}}},
@@ -633,10 +633,13 @@ json analyse(const std::vector<Box>& cages, double y0, double gamma, double kaB,
     double pe = 0.5 * kaB * gammaB * H * H, pq = kaB * q * H, pk = kh * W;
     double sumH = pe + pq + pk, sumMo = pe * H / 3 + pq * H / 2 + pk * H / 2, mr = Mr - W * lo;
     double d = W > 0 ? (mr - sumMo) / W : 0, e = B / 2 - d, qa = W / B;
+    // Past the middle third (|e| > B/6) the base pressure is a triangle over 3·(B/2 − |e|), as the walls'.
+    bool third = std::fabs(e) <= B / 6;
+    double qmax = third ? qa * (1 + 6 * std::fabs(e) / B) : 2 * W / (3 * std::max(1e-6, B / 2 - std::fabs(e)));
     return {{"normal_kn", W}, {"eccentricity_m", e}, {"resultant_point", {lo + d, y0}},
             {"fs_sliding", sumH > 0 ? mu * W / sumH : 99.0}, {"fs_overturning", sumMo > 0 ? mr / sumMo : 99.0},
-            {"sum_h", sumH}, {"sum_mo", sumMo}, {"q_max_kpa", qa * (1 + 6 * std::fabs(e) / B)},
-            {"q_min_kpa", qa * (1 - 6 * std::fabs(e) / B)}, {"d_m", d}, {"width_m", B}};
+            {"sum_h", sumH}, {"sum_mo", sumMo}, {"q_max_kpa", qmax},
+            {"q_min_kpa", third ? qa * (1 - 6 * std::fabs(e) / B) : 0.0}, {"d_m", d}, {"width_m", B}};
 }
 
 // swc.gabion_walls[]: tiers[{width_m, height_m, setback_m}] from the base up (setback_m: the
@@ -703,7 +706,9 @@ json mse(const json& w, size_t ix) {
         levels.push_back({{"z", z}, {"la", la}, {"tmax", tmax}, {"tension_ratio", tr}, {"pullout_ratio", pu}});
     }
     json forces = {{"height", H}, {"v1_x", L / 2}, {"h_back", num(w, "h_back_m", H)}, {"f1", f1}, {"f2", f2}};
-    json combos = json::array({{{"name", "常時"}, {"sliding_ratio", slide}, {"e", e}, {"sigma_v", v1 / (L - 2 * e)}}});
+    // σv = V / (L − 2e); past the middle third (e > L/6) the triangle's peak 2V / (3·(L/2 − e)), as the walls'.
+    double sigmaV = e <= L / 6 ? v1 / (L - 2 * e) : 2 * v1 / (3 * std::max(1e-6, L / 2 - e));
+    json combos = json::array({{{"name", "常時"}, {"sliding_ratio", slide}, {"e", e}, {"sigma_v", sigmaV}}});
     json design = {{"external", {{"forces", forces}, {"combinations", combos}}}, {"levels", levels}, {"checks", checks},
                    {"ka_r", kaR}, {"kab", kaB}, {"embed_m", num(w, "embed_m", 0)}};
     return {{"name", w.value("name", "M" + std::to_string(ix + 1))}, {"design", design}};

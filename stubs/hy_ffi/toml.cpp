@@ -392,6 +392,8 @@ bool edit_one(std::string& text, const json& op, std::string& err) {
     after = drop_nulls(after);
     if (same(after, t.doc)) return true;
     auto segs = split_path(path);
+    path.clear();
+    for (auto& sg : segs) path = join(path, sg);  // "a.b/0" as "a.b.0"
     std::string parent = segs.size() > 1 ? path.substr(0, path.rfind('.')) : "";
     const json* pv = find(t.doc, parent);
     std::string out;
@@ -474,8 +476,21 @@ bool point_list(const json& v) {
     for (auto& e : v) if (!flat_numbers(e)) return false;
     return true;
 }
+// What the program's table reads: every cell a number (or null), in rows or alone.
+bool number_cells(const json& v) {
+    auto cell = [](const json& c) { return c.is_number() || c.is_null(); };
+    if (!v.is_array()) return false;
+    for (auto& e : v)
+        if (!cell(e) && !(e.is_array() && std::all_of(e.begin(), e.end(), cell))) return false;
+    return true;
+}
+// A list of names: strings only.
+bool names(const json& v) {
+    return v.is_array() && !v.empty() && std::all_of(v.begin(), v.end(), [](const json& e) { return e.is_string(); });
+}
 
-// The arrays the program reads that the project lacks (under a table it has): path -> sample element.
+// The arrays the program reads that the project lacks (under a table it has): path -> sample element
+// (a text sample: a list of names).
 std::vector<std::pair<std::string, json>> missing_arrays(const json& doc) {
     std::vector<std::pair<std::string, json>> outv;
     std::function<void(const json&, const std::string&, const std::vector<std::string>&, size_t, const json&)> go =
@@ -500,7 +515,7 @@ void element_fields(const json& el, const std::string& arrayPath, const std::str
     for (auto& [k, v] : el.items()) {
         std::string key = join(prefix, k);
         if (v.is_object()) { element_fields(v, arrayPath, key, fields); continue; }
-        if (is_aot(v)) continue;
+        if (v.is_array() && !flat_numbers(v) && !point_list(v)) continue;  // no dialog writes it (tables, names)
         json ch = v.is_string() ? choices_for(arrayPath + ".0." + key, json()) : json();
         std::string kind = v.is_number() ? "number" : v.is_boolean() ? "bool" : !ch.is_null() ? "choice"
                          : flat_numbers(v) ? (v.size() == 2 ? "point" : "numbers") : point_list(v) ? "points" : "text";
@@ -559,12 +574,26 @@ const json* find(const json& root, const std::string& path) {
     return walk(const_cast<json&>(root), segs, segs.size(), false);
 }
 
+// A new element whose dotted keys (the new-element fields of its sub-tables) become those sub-tables.
+json nest(const json& v) {
+    if (!v.is_object()) return v;
+    json o = json::object();
+    for (auto& [k, x] : v.items()) {
+        auto segs = split_path(k);
+        json* at = segs.empty() ? nullptr : walk(o, segs, segs.size(), true);
+        json n = nest(x);
+        if (at && at->is_object() && n.is_object()) at->update(n);
+        else (at ? *at : o[k]) = n;
+    }
+    return o;
+}
+
 std::string apply_op(json& doc, const json& op) {
     std::string kind = op.value("op", "");
     std::string path = op.value("path", "");
     auto segs = split_path(path);
     if (segs.empty()) return "op '" + kind + "' needs a path";
-    json* parent = walk(doc, segs, segs.size() - 1, kind == "set" || kind == "append");
+    json* parent = walk(doc, segs, segs.size() - 1, kind == "set" || kind == "append" || kind == "add");
     const std::string& last = segs.back();
     if (kind == "set") {
         if (!parent) return "path not found: " + path;
@@ -578,13 +607,13 @@ std::string apply_op(json& doc, const json& op) {
         if (!arr) return "path not found: " + path;
         if (arr->is_object() && arr->empty()) *arr = json::array();
         if (!arr->is_array()) return "not an array: " + path;
-        arr->push_back(op.value("value", json::object()));
+        arr->push_back(nest(op.value("value", json::object())));
     } else if (kind == "add") {
         if (!parent || !is_index(last)) return "path not found: " + path;
         if (parent->is_object() && parent->empty()) *parent = json::array();
         if (!parent->is_array()) return "not an array: " + path;
         size_t ix = std::min<size_t>(std::stoul(last), parent->size());
-        parent->insert(parent->begin() + static_cast<long>(ix), op.value("value", json::object()));
+        parent->insert(parent->begin() + static_cast<long>(ix), nest(op.value("value", json::object())));
     } else if (kind == "remove") {
         if (!parent) return "path not found: " + path;
         if (parent->is_array() && is_index(last) && std::stoul(last) < parent->size()) parent->erase(std::stoul(last));
@@ -660,13 +689,22 @@ char* param_schema_answer(const std::string& toml, const std::string& extraJson)
         else if (j.is_boolean()) add(p, "bool", j, false);
         else if (flat_numbers(j) && j.size() <= 3 && j.size() >= 2)  // a point [x, z]: one number leaf per axis
             for (size_t i = 0; i < j.size(); ++i) add(p + "." + std::to_string(i), "number", j[i], false);
-        else if (j.is_array()) (*add(p, "table", j, false))["columns"] = !j.empty() && j[0].is_array() ? j[0].size() : 1;
+        else if (number_cells(j)) (*add(p, "table", j, false))["columns"] = !j.empty() && j[0].is_array() ? j[0].size() : 1;
+        else if (names(j)) (*add(p, "line", j, false))["element"] = "names";
+        else if (!j.empty() && std::all_of(j.begin(), j.end(), point_list)) {  // a list of polygons: a table each
+            (*add(p, "list", j.size(), true))["element"] = "points";
+            for (size_t i = 0; i < j.size(); ++i) (*add(p + "." + std::to_string(i), "table", j[i], false))["columns"] = j[i][0].size();
+        } else if (j.is_array()) return;  // no leaf reads it: it stays in the file as it is
         else if (json ch = choices_for(p, j); !ch.is_null()) (*add(p, "choice", j, false))["choices"] = ch;
         else add(p, j.is_string() && j.get<std::string>().find('\n') != std::string::npos ? "text" : "line", j, false);
     };
     walkj(doc, "");
     for (auto& [p, sample] : missing_arrays(doc))
-        if (!have.count(p)) {
+        if (!have.count(p) && sample.is_string()) {  // a list of names the element lacks
+            json& leaf = *add(p, "line", nullptr, false);
+            leaf["in_file"] = false;
+            leaf["element"] = "names";
+        } else if (!have.count(p)) {
             json& leaf = *add(p, "list", 0, true);
             leaf["in_file"] = false;
             leaf["element"] = "table";
@@ -689,7 +727,7 @@ char* new_element_answer(const std::string& toml, const std::string& arrayPath) 
     if (arr && is_aot(*arr)) element_fields((*arr)[0], arrayPath, "", fields);
     else
         for (auto& [p, sample] : missing_arrays(doc))
-            if (p == arrayPath) element_fields(sample, arrayPath, "", fields);
+            if (p == arrayPath && sample.is_object()) element_fields(sample, arrayPath, "", fields);
     return out({{"ok", true}, {"fields", fields}, {"note", fields.empty() ? json("no element of this array yet") : json()}});
 }
 

@@ -1,6 +1,6 @@
 // Stand-in for the calculation core hy_ffi.dll: the engineering tools. It answers the tool list,
-// the tool titles in English and Japanese, a tool run (values, checks, apply suggestions, steps),
-// its sketch scenes and its export as a project element. Every tool is a rule set in
+// the tool forms' texts in English and Japanese (data/tools_l10n.tsv), a tool run (values, checks,
+// apply suggestions, steps), its sketch scenes and its export as a project element. Every tool is a rule set in
 // data/tools.json: its form fields (the ToolInfoDto shape) and its formulas, which a small
 // expression evaluator here works out from the form's input.
 #include "core.h"
@@ -27,6 +27,7 @@ struct Val {
     double n = 0;
     std::string s;
     bool str = false;
+    bool flag = false;  // a bool field as it is: a template writes it as true/false
 };
 using Vars = std::map<std::string, Val>;
 
@@ -300,6 +301,7 @@ bool inputs(const json& t, const json& in, Vars& v, json& used, std::string& bad
             if (s.empty() || *end || !std::isfinite(d)) { bad = k; return false; }
         }
         v[k] = num(d);
+        v[k].flag = kind == "bool";
         if (kind == "bool") used[k] = d != 0;
         else if (kind == "integer") used[k] = (long long)std::llround(d);
         else used[k] = d;
@@ -313,14 +315,14 @@ std::string field_label(const json& t, const std::string& k) {
     return k;
 }
 
-// Values in order (each may use the fields and the values before it); a value with "solve" is the
-// root in x of that expression between lo and hi.
+// Values in order (each may use the fields and the values before it, by "var" where given, else
+// by key); a value with "solve" is the root in x of that expression between lo and hi.
 void compute(const json& t, Vars& v, json& values, json& text) {
     for (auto& o : t.value("values", json::array())) {
         std::string k = o["key"], f = o.value("f", "");
         double d = o.contains("solve") ? solve(o["solve"], v, eval(o.value("lo", "0"), v).n, eval(o.value("hi", "100"), v).n)
                                        : eval(f, v).n;
-        v[k] = num(d);
+        v[o.value("var", k)] = num(d);
         std::string unit = o.value("unit", "");
         if (!unit.empty() && unit[0] == '=') unit = eval(unit.substr(1), v).s;
         std::string label = o.value("label", k), shown = fmt(d, o.value("sig", 4));
@@ -468,16 +470,29 @@ json scene(const json& t, const Vars& v, const std::string& variant, double W, d
 }
 
 // ---- export ----------------------------------------------------------------------------------
-// "=expr" strings of the element template are evaluated; everything else is copied.
+// "=expr" strings of the element template are evaluated; everything else is copied. A member
+// "=expr": {case: {…}} of an object puts the members of the case that the expression names (a
+// text, e.g. a choice field) in its place.
 json fill(const json& tpl, const Vars& v) {
     if (tpl.is_string() && !tpl.get<std::string>().empty() && tpl.get<std::string>()[0] == '=') {
         Val r = eval(tpl.get<std::string>().substr(1), v);
         if (r.str) return r.s;
+        if (r.flag) return r.n != 0;
         return std::round(r.n * 1e6) / 1e6;
     }
-    if (tpl.is_object() || tpl.is_array()) {
+    if (tpl.is_object()) {
+        json o = json::object();
+        for (auto& [k, x] : tpl.items())
+            if (k.size() > 1 && k[0] == '=') {
+                std::string c = eval(k.substr(1), v).s;
+                if (x.contains(c)) o.update(fill(x[c], v));
+            } else
+                o[k] = fill(x, v);
+        return o;
+    }
+    if (tpl.is_array()) {
         json o = tpl;
-        for (auto& [k, x] : o.items()) x = fill(x, v);
+        for (auto& x : o) x = fill(x, v);
         return o;
     }
     return tpl;
@@ -506,8 +521,22 @@ char* tool_list() {
     return out({{"ok", true}, {"tools", tools}});
 }
 
+// Categories and titles from data/tools.json; each tool's summary, basis, field labels, help, units,
+// choices and group titles from data/tools_l10n.tsv (Chinese, English, Japanese), a text with no CJK
+// character (no UTF-8 lead byte E3-E9 or EF) standing as it is.
 char* tool_catalog_l10n() {
+    static const std::map<std::string, std::pair<std::string, std::string>> l10n = [] {
+        std::map<std::string, std::pair<std::string, std::string>> m;
+        for (auto& r : tsv_rows("tools_l10n.tsv")) if (r.size() >= 3) m[r[0]] = {r[1], r[2]};
+        return m;
+    }();
     json en = json::object(), ja = json::object();
+    auto put = [&](const std::string& key, const json& zh) {
+        if (!zh.is_string() || zh.get<std::string>().empty()) return;
+        std::string z = zh.get<std::string>();
+        if (auto it = l10n.find(z); it != l10n.end()) { en[key] = it->second.first; ja[key] = it->second.second; }
+        else if (std::none_of(z.begin(), z.end(), [](unsigned char ch) { return (ch >= 0xE3 && ch <= 0xE9) || ch == 0xEF; })) en[key] = ja[key] = z;
+    };
     const json& c = catalog();
     const json cats = c.value("categories", json::object());
     for (auto& [zh, tr] : cats.items()) {
@@ -519,6 +548,16 @@ char* tool_catalog_l10n() {
             std::string n = t.value("name", "");
             if (t.contains("en")) en[n + ":title"] = t["en"];
             if (t.contains("ja")) ja[n + ":title"] = t["ja"];
+            put(n + ":summary", t.value("summary", json()));
+            put(n + ":basis", t.value("basis", json()));
+            for (auto& g : t.value("groups", json::array())) put("group:" + g.value("key", ""), g.value("label", json()));
+            for (auto& f : t.value("fields", json::array())) {
+                std::string k = n + "." + f.value("key", "");
+                put(k + ":label", f.value("label", json()));
+                put(k + ":help", f.value("help", json()));
+                put(k + ":unit", f.value("unit", json()));
+                for (auto& ch : f.value("choices", json::array())) put(k + "=" + scalar_text(ch.value("value", json())), ch.value("label", json()));
+            }
         }
     return out({{"ok", true}, {"en", en}, {"ja", ja}});
 }

@@ -104,4 +104,24 @@ public class BimTests
         Assert.Equal(new double[] { 0, 0, 0, 2, 0, 0, 0, 2, 0 }, mesh.Pos);
         Assert.Equal(new[] { 0, 1, 2 }, mesh.Idx);
     }
+
+    [Fact]
+    public void Ifc_ProductNamesDecodeFromPlainUtf8AndFromX2()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "hy_bim_" + Guid.NewGuid().ToString("N") + ".ifc");
+        File.WriteAllText(path, "ISO-10303-21;\nHEADER;\nFILE_DESCRIPTION((''),'2;1');\nFILE_NAME('','',(''),(''),'','','');\nFILE_SCHEMA(('IFC4'));\nENDSEC;\nDATA;\n"
+            + "#1=IFCPROJECT('0YvctVUKr0kugbFTf53O9L',$,'P',$,$,$,$,(#4),#3);\n#2=IFCSIUNIT(*,.LENGTHUNIT.,$,.METRE.);\n#3=IFCUNITASSIGNMENT((#2));\n"
+            + "#4=IFCGEOMETRICREPRESENTATIONCONTEXT($,'Model',3,1.E-05,#6,$);\n#5=IFCCARTESIANPOINT((0.,0.,0.));\n#6=IFCAXIS2PLACEMENT3D(#5,$,$);\n"
+            + "#7=IFCLOCALPLACEMENT($,#6);\n#8=IFCRECTANGLEPROFILEDEF(.AREA.,$,$,4.,0.5);\n#9=IFCEXTRUDEDAREASOLID(#8,#6,#10,3.);\n#10=IFCDIRECTION((0.,0.,1.));\n"
+            + "#11=IFCPRODUCTDEFINITIONSHAPE($,$,(#12));\n#12=IFCSHAPEREPRESENTATION(#4,'Body','SweptSolid',(#9));\n"
+            + "#13=IFCWALL('2YvctVUKr0kugbFTf53O9L',$,'擋土牆 W2',$,$,#7,#11,$,$);\n"
+            + "#14=IFCWALL('3YvctVUKr0kugbFTf53O9L',$,'\\X2\\64CB571F7246\\X0\\ W3',$,$,#7,#11,$,$);\nENDSEC;\nEND-ISO-10303-21;\n");
+        try
+        {
+            var names = ReadIfcThroughCore(path).Meshes.Select(m => m.Name).ToList();
+            Assert.Contains("IfcWall 擋土牆 W2", names);
+            Assert.Contains("IfcWall 擋土牆 W3", names);
+        }
+        finally { File.Delete(path); }
+    }
 }

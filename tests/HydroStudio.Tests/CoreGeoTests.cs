@@ -19,7 +19,7 @@ public class CoreGeoTests
     }
 
     /// <summary>A one-record polygon shapefile (.shp, .shx, .dbf with one text field NAME), written byte by byte.</summary>
-    private static void WritePolygonShp(string basePath, (double X, double Y)[] ring, byte[] name, string? prj = null)
+    internal static void WritePolygonShp(string basePath, (double X, double Y)[] ring, byte[] name, string? prj = null)
     {
         var box = new[] { ring.Min(p => p.X), ring.Min(p => p.Y), ring.Max(p => p.X), ring.Max(p => p.Y) };
         var rec = new MemoryStream();

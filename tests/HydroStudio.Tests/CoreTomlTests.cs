@@ -113,4 +113,30 @@ public class CoreTomlTests
         Assert.Contains("section.type:choice", Kinds("swc.walls"));
         Assert.Equal("", Kinds("flood2d.network.nodes"));
     }
+
+    [Fact]
+    public void NewElement_FirstOfAnArrayTheFileLacksIsOfferedAddedAndRun()
+    {
+        const string toml = "[project]\nname = \"First\"\n\n[swc]\n";
+        var list = EngineService.GetParamSchema(toml).Leaves.Single(l => l.Path == "swc.culverts");
+        Assert.Equal("list", list.Kind);
+        Assert.False(list.InFile);
+        // The dialog's element: a value per field in its kind, under the field's key (a sub-table's dotted).
+        var (env, doc) = EngineService.GetNewElementDoc(toml, "swc.culverts");
+        var el = new JsonObject();
+        using (doc)
+            foreach (var f in env.Fields) el[f.Key] = f.Kind == "number" ? JsonValue.Create(0.6) : JsonValue.Create("C1");
+        Assert.True(el.ContainsKey("barrel.rise_m"));
+        // The dialog's check adds it at index 0 of the array that is not there yet.
+        var text = Edit(toml, new JsonObject { ["op"] = "add", ["path"] = "swc.culverts/0", ["value"] = el });
+        Assert.StartsWith(toml, text);
+
+        using var ctl = new Native.RunControl();
+        using var run = Native.PrepareRunCtl(text, ".", null, ctl);
+        using var res = JsonDocument.Parse(run.TakeJson());
+        var culvert = res.RootElement.GetProperty("results").GetProperty("swc").GetProperty("culverts")[0];
+        Assert.Equal("C1", culvert.GetProperty("name").GetString());
+        // The inlet's crown: its invert plus the barrel's rise, read from the barrel sub-table.
+        Assert.Equal(1.2, culvert.GetProperty("profile").GetProperty("inlet_crown_elev").GetDouble(), 6);
+    }
 }

@@ -104,6 +104,8 @@ public class CoreToolsTests
         var ex = JsonNode.Parse(Native.ToolExport("bearing", "{\"b\":2.5,\"_locale\":\"en\"}"))!;
         Assert.Equal("geotech.footings", (string?)ex["target_section"]);
         Assert.Equal(2.5, (double)ex["element_json"]!["width_m"]!);
+        // The required FS is the form's (default 3.0), not the computed qu/q that the sketch shows as "fs".
+        Assert.Equal(3.0, (double)ex["element_json"]!["fs_required"]!);
         // Soil strengths left at the tool's defaults are marked for verification inside the element.
         Assert.Contains(ex["placeholders"]!.AsArray(), p => (string?)p!["field_path"] == "geotech.footings[0].soil.c_kpa");
         Assert.Equal("geotech.braced_cuts", (string?)JsonNode.Parse(Native.ToolExport("tempworks", "{\"mode\":\"braced_cut\"}"))!["target_section"]);
@@ -112,6 +114,19 @@ public class CoreToolsTests
         var draft = JsonNode.Parse(Native.TomlToJson(toml, out _)!)!;
         Assert.Equal(10.0, (double)draft["swc"]!["slopes"]![0]!["model"]!["ground"]![2]![1]!);
         Assert.False(Native.ToolExportEntitled("slope_bishop"));
+    }
+
+    [Fact]
+    public void PromotedDitchDraft_RunsOnTheSectionThatTheWindowWrites()
+    {
+        var values = new Dictionary<string, object> { ["shape"] = "rectangle", ["q"] = 1.5, ["y"] = 0.6 };
+        var toml = ScratchpadManager.BuildToolScratchpadToml("manning_size", values, out _, out _);
+        using var run = JsonDocument.Parse(Native.Run(toml, ".", null, ""));
+        var row = run.RootElement.GetProperty("results").GetProperty("swc").GetProperty("ditches")[0][0];
+        // The sized width carries the design flow at the design depth; the ditch depth adds the freeboard.
+        Assert.Equal(1.5, row.GetProperty("design_q_cms").GetDouble(), 3);
+        Assert.Equal(0.6, row.GetProperty("normal_depth_m").GetDouble(), 2);
+        Assert.Equal(0.85, row.GetProperty("ditch_depth_m").GetDouble(), 3);
     }
 
     [Fact]

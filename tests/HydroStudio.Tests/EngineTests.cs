@@ -115,6 +115,33 @@ public class EngineTests
     }
 
     [Fact]
+    public void Run_ReadsAShapefileDroppedOnAScratchpad()
+    {
+        // A site outline (written as CoreGeoTests writes its shapefiles) dropped on a scratchpad as the
+        // site boundary: the draft names it in flood2d.site_shp.
+        var dir = Directory.CreateTempSubdirectory("hs-drop").FullName;
+        var shp = Path.Combine(dir, "site");
+        CoreGeoTests.WritePolygonShp(shp, new[] { (250000.0, 2650000.0), (250000.0, 2650060.0), (250100.0, 2650060.0), (250100.0, 2650000.0), (250000.0, 2650000.0) }, [(byte)'S']);
+        var draft = ScratchpadManager.BuildVectorDropToml(shp + ".shp", ScratchpadManager.SniffVectorFile(shp + ".shp"), VectorDropRole.SiteBoundary, out _, out _);
+        JsonElement Run(string toml)
+        {
+            using var run = Native.PrepareRun(toml, dir, null);
+            using var doc = JsonDocument.Parse(run.TakeJson());
+            return doc.RootElement.Clone();
+        }
+
+        var flood = Run(draft).GetProperty("results").GetProperty("flood2d");
+        Assert.Equal(6000.0, flood.GetProperty("site_area_m2").GetDouble(), 3);
+        // As after the "convert to explicit values" edit, which the run doesn't need first.
+        var converted = EngineService.EditToml(draft, "[{\"op\":\"shapefile_to_explicit\",\"path\":\"flood2d.site_shp\"}]", dir);
+        Assert.Equal(Run(converted.Text!).GetProperty("results").GetProperty("flood2d").GetRawText(), flood.GetRawText());
+
+        var missing = EngineService.ExtractError(Run(draft.Replace("site.shp", "gone.shp")));
+        Assert.False(missing.Ok);
+        Assert.Contains("flood2d.site_shp", missing.FormatError());
+    }
+
+    [Fact]
     public void CancelledRun_ReportsCancelledAndDisposedControlIsInert()
     {
         var ctl = new Native.RunControl();

@@ -6,7 +6,8 @@ using Xunit;
 namespace HydroStudio.Tests;
 
 /// <summary>The example projects in examples/, opened and run the way the window opens an example
-/// (parameter schema and file JSON, then the prepared run) against hy_ffi.dll beside the tests.</summary>
+/// (parameter schema and file JSON read into the panel's rows, then the prepared run) against hy_ffi.dll
+/// beside the tests.</summary>
 public class ExamplesTests
 {
     // Every example the first commit opens or names: the welcome buttons and demo cards, the
@@ -31,15 +32,22 @@ public class ExamplesTests
     [Fact]
     public void EveryNamedExample_OpensAndRuns()
     {
+        var opened = new Dictionary<string, List<ParamItem>>();
         foreach (var rel in Named)
         {
             var path = Path.Combine(Examples(), rel);
             var text = File.ReadAllText(path);
-            var schema = EngineService.GetParamSchema(text);
-            Assert.True(schema.Ok, rel + ": " + schema.FormatError());
-            Assert.NotEmpty(schema.Leaves);
             var json = Native.TomlToJson(text, out var error);
             Assert.True(json != null, rel + ": " + error);
+            // As RebuildParams: the schema's leaves and the file's JSON into the parameter rows.
+            var rows = new Dictionary<string, ParamRowInfo>();
+            var (schema, schemaDoc) = EngineService.GetParamSchemaDoc(text, rows.Keys.ToList());
+            using (schemaDoc)
+            {
+                Assert.True(schema.Ok, rel + ": " + schema.FormatError());
+                opened[rel] = ParamBuilder.Build(schemaDoc.RootElement.GetProperty("leaves"), JsonNode.Parse(json!), rows);
+            }
+            Assert.NotEmpty(opened[rel]);
             var name = (string?)JsonNode.Parse(json!)!["project"]!["name"];
             // The catalog card and its translations are keyed by the path without the language folder.
             Assert.True(ExampleText.Has(rel.StartsWith("en/") || rel.StartsWith("ja/") ? rel[3..] : rel), rel);
@@ -50,6 +58,10 @@ public class ExamplesTests
             Assert.True(EngineService.ExtractError(doc.RootElement).Ok, rel);
             Assert.Equal(name, doc.RootElement.GetProperty("results").GetProperty("project").GetProperty("name").GetString());
         }
+        // A ditch's upstream names, a list of text and a list of polygons, each in the row that reads it.
+        Assert.True(opened["camping_slope_demo.toml"].Single(p => p.Path == "swc.ditches.1.from").NamesList);
+        Assert.True(opened["w_features_demo.toml"].Single(p => p.Path == "swc.intl_compare").NamesList);
+        Assert.Equal(4, opened["flood_demo/flood_demo.toml"].Single(p => p.Path == "flood2d.buildings.polygons.1").Rows.Count);
     }
 
     [Fact]

@@ -40,6 +40,22 @@ public class GabionMseTests
     }
 
     [Fact]
+    public void PastTheMiddleThird_BasePressureIsTheTriangleAndNeverNegative()
+    {
+        // The seismic case's resultant and the short MSE mass's lie past B/6: the pressure is a triangle over 3·(B/2 − |e|).
+        var swc = Swc(Project.Replace("kh = 0.1", "kh = 0.1\nsurcharge_kpa = 20.0").Replace("length_m = 4.2", "length_m = 2.6"));
+        var a = swc.GetProperty("gabion_walls")[0].GetProperty("cases")[1].GetProperty("base").GetProperty("analysis");
+        double w = a.GetProperty("normal_kn").GetDouble(), b = a.GetProperty("width_m").GetDouble(), e = Math.Abs(a.GetProperty("eccentricity_m").GetDouble());
+        Assert.True(e > b / 6);
+        Assert.Equal(2 * w / (3 * (b / 2 - e)), a.GetProperty("q_max_kpa").GetDouble(), 1e-9);
+        Assert.Equal(0.0, a.GetProperty("q_min_kpa").GetDouble());
+        var m = swc.GetProperty("mse_walls")[0].GetProperty("design").GetProperty("external").GetProperty("combinations")[0];
+        double me = m.GetProperty("e").GetDouble();
+        Assert.True(me > 2.6 / 6);
+        Assert.Equal(2 * 19.0 * 6.0 * 2.6 / (3 * (1.3 - me)), m.GetProperty("sigma_v").GetDouble(), 1e-6);
+    }
+
+    [Fact]
     public void Surcharge_LowersSlidingSafetyAndCanFailTheChecks()
     {
         var light = Swc(Project);

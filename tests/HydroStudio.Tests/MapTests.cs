@@ -75,6 +75,28 @@ public class MapTests
         finally { Directory.Delete(dir, true); }
     }
 
+    [Fact]
+    public void SlopeLayer_HoverGivesTheHillBlockClassOfTheDem()
+    {
+        string dir = RunSceneMapTests.TempDir();
+        // A plane falling dz per 5 m cell to the south, 10 m blocks, 1 m contours: block 2-2's east and
+        // west sides cross 2·dz contours each, S = n·π·Δh / (8·L).
+        string Hover(int dz)
+        {
+            File.WriteAllText(Path.Combine(dir, "plane.asc"), "ncols 8\nnrows 6\nxllcorner 1000\nyllcorner 2000\ncellsize 5\n"
+                + string.Join("\n", Enumerable.Range(0, 6).Select(r => string.Join(" ", Enumerable.Repeat(20 + (5 - r) * dz, 8)))));
+            var slope = RunSceneMapTests.Run("[terrain]\ndem_asc = \"plane.asc\"\ncontour_interval_m = 1.0\nslope_analysis = { cell_m = 10.0, scheme = \"swc\" }\n", dir)
+                .GetProperty("map").GetProperty("slope");
+            Assert.Equal(10.0, slope.GetProperty("cell").GetDouble());
+            var c = slope.GetProperty("cells").EnumerateArray().Single(x => x[5].GetString() == "2-2");
+            Assert.Equal((1010.0, 2010.0), (c[0].GetDouble(), c[1].GetDouble()));
+            string cls = slope.GetProperty("classes")[c[2].GetInt32() - 1].GetProperty("name").GetString()!;
+            return MapViewText.HoverSlopeCell(c[5].GetString()!, c[4].GetInt32(), c[3].GetDouble(), cls);
+        }
+        Assert.Equal(MapViewText.HoverSlopeCell("2-2", 4, 15.71, "三級坡"), Hover(1));
+        Assert.Equal(MapViewText.HoverSlopeCell("2-2", 8, 31.42, "四級坡"), Hover(2));
+    }
+
     private static ProfileDraggableNode Node(int i, double sta, double invert, double ground) =>
         new() { Index = i, NodeId = "MH" + i, StationM = sta, InvertOrGradeElevM = invert, GroundElevM = ground, PipeDiameterM = 0.4 };
 

@@ -59,6 +59,27 @@ public class RefDataTests
     }
 
     [Fact]
+    public void Run_SwcHornerStationPickGivesTheDitchesIntensity()
+    {
+        // What the parameter panel's picker (or the New project dialog's SWC template) writes to [swc.rainfall].
+        static JsonElement Ditch(string id)
+        {
+            using var run = Native.PrepareRun("[project]\nname = \"D\"\n[swc.rainfall]\nhorner_station = { id = \"" + id
+                + "\", distribution = \"Gumbel\" }\n[[swc.ditches]]\nname = \"U1\"\nsection = { shape = \"rectangular\", width = 0.6 }\n"
+                + "rational = { area_ha = 1.2, c = 0.9, tc_min = 10.0, return_period = 25 }\n", ".", null);
+            using var doc = JsonDocument.Parse(run.TakeJson());
+            return doc.RootElement.GetProperty("results").GetProperty("swc").GetProperty("ditches")[0][0].Clone();
+        }
+
+        // Taipei's sample 25-year Gumbel row: i = 1860 / (10 + 32)^0.61, Q = C·i·A/360.
+        Assert.Equal(0.9 * (1860.0 / Math.Pow(42.0, 0.61)) * 1.2 / 360, Ditch("466920").GetProperty("design_q_cms").GetDouble(), 3);
+        // A station the table doesn't have gives no intensity, and the ditch's row says so.
+        var unknown = Ditch("000000");
+        Assert.Equal(0.0, unknown.GetProperty("design_q_cms").GetDouble());
+        Assert.Contains("000000", unknown.GetProperty("note").GetString());
+    }
+
+    [Fact]
     public void Seismic_SpectrumFollowsVs30AndFaultDistance()
     {
         using var places = JsonDocument.Parse(Native.SeismicPlaces());

@@ -71,9 +71,9 @@ public class ReportLibTests : IDisposable
         Assert.Equal("區域地層設計參數", (string?)check["kind_label"]);
         Assert.Equal("S-02", (string?)check["records"]![1]!["code"]);
 
-        // Targets are the project's numeric parameters, not its [report] table.
+        // Targets are the project's numeric parameters that a column matches, not its [report] table.
         var targets = Op(Project, new JsonObject { ["op"] = "targets", ["lib_path"] = lib, ["code"] = "S-01" })["targets"]!.AsArray();
-        Assert.Equal(new[] { "soil.friction_deg", "soil.count" }, targets.Select(t => (string?)t!["path"]));
+        Assert.Equal(new[] { "soil.friction_deg" }, targets.Select(t => (string?)t!["path"]));
 
         var pick = Op(Project, new JsonObject { ["op"] = "pick", ["lib_path"] = lib, ["code"] = "S-01", ["target"] = "soil.friction_deg", ["by"] = "Lin", ["today"] = "2024-03-05" });
         var text = (string)pick["text"]!;
@@ -99,6 +99,20 @@ public class ReportLibTests : IDisposable
         var unpick = Op(text, new JsonObject { ["op"] = "unpick", ["index"] = 0 });
         Assert.Empty(unpick["statuses"]!.AsArray());
         Assert.False((bool)Op(text, new JsonObject { ["op"] = "unpick", ["index"] = 3 })["ok"]!);
+    }
+
+    [Fact]
+    public void CustomLib_TargetsMatchColumnsThroughTheProgramsAliases()
+    {
+        var lib = Lib("north.hylib.csv", "2024.1", "32");
+        const string slope = "[project]\nname = \"Slope\"\n\n[soil]\nc = 5.0\nphi_deg = 30.0\ngamma = 18.0\ngamma_sat = 20.0\n";
+        var targets = Op(slope, new JsonObject { ["op"] = "targets", ["lib_path"] = lib, ["code"] = "S-01" })["targets"]!.AsArray();
+        Assert.Equal(new[] { "soil.c:cohesion_kpa", "soil.phi_deg:friction_deg", "soil.gamma:unit_weight_kn_m3" },
+            targets.Select(t => (string?)t!["path"] + ":" + (string?)t["field"]));
+        var pick = Op(slope, new JsonObject { ["op"] = "pick", ["lib_path"] = lib, ["code"] = "S-01", ["target"] = "soil.c" });
+        Assert.Equal(12.0, (double)JsonNode.Parse(Native.TomlToJson((string)pick["text"]!, out _)!)!["soil"]!["c"]!);
+        // No column is a saturated unit weight: the pick is refused, not filled with another number.
+        Assert.False((bool)Op(slope, new JsonObject { ["op"] = "pick", ["lib_path"] = lib, ["code"] = "S-01", ["target"] = "soil.gamma_sat" })["ok"]!);
     }
 
     [Fact]

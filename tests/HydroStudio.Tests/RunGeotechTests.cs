@@ -37,4 +37,29 @@ public class RunGeotechTests
         var dense = Checks("{\"set\":{\"geotech.boreholes.0.tests.1.n\":20},\"unset\":[]}");
         Assert.True(Fl(dense) > Fl(checks));
     }
+
+    [Fact]
+    public void SeismicWizardPlace_GivesLiquefactionTheLookupsSdsAndSms()
+    {
+        // What the reference wizard's ④ seismic apply writes (TryAccept) in an English project: the
+        // place, Vs30 and fault distance in the content language, sds and sms unset.
+        const string place = "county = \"Hsinchu County\"\ntownship = \"Zhubei City\"\nvs30 = 200.0\n"
+            + "fault_distances = [{ fault = \"Hsinchu Fault\", r_km = 3.0 }]\n";
+        using var look = JsonDocument.Parse(Native.Seismic("新竹縣", "竹北市", null, 200, "[{\"fault\":\"新竹斷層\",\"r_km\":3}]"));
+        var sp = look.RootElement.GetProperty("spectrum");
+        static List<double> Fl(string liq)
+        {
+            using var run = Native.PrepareRun("[project]\nname = \"L\"\n\n[geotech.liquefaction]\nmce = true\n" + liq
+                + "\n[[geotech.boreholes]]\nname = \"BH-1\"\ngwt_m = 1.0\nlayers = [{ bottom_m = 10.0, gamma_t = 18.0, gamma_sat = 19.0 }]\n"
+                + "tests = [{ depth_m = 3.0, n = 6, fc_pct = 10 }, { depth_m = 6.0, n = 10, fc_pct = 15 }]\n", ".", null);
+            using var doc = JsonDocument.Parse(run.TakeJson());
+            return doc.RootElement.GetProperty("checks").EnumerateArray().Where(c => Code(c).StartsWith("geotech.liquefaction.fl."))
+                .Select(c => c.GetProperty("value").GetDouble()).ToList();
+        }
+
+        var fromPlace = Fl(place);
+        Assert.Equal(4, fromPlace.Count);                                      // two tests, design and MCE
+        Assert.All(fromPlace, fl => Assert.True(fl < 10));                     // an acceleration reached the CSR
+        Assert.Equal(Fl(FormattableString.Invariant($"sds = {sp.GetProperty("sds").GetDouble()}\nsms = {sp.GetProperty("sms").GetDouble()}\n")), fromPlace);
+    }
 }

@@ -19,7 +19,7 @@ public class RunResultsTests
     private const string Flood = "[project]\nname = \"Flood\"\n\n[flood2d]\n"
         + "site_polygon = [[0.0, 0.0], [100.0, 0.0], [100.0, 60.0], [0.0, 60.0]]\n"
         + "pre = { cn = 74.0 }\npost = { cn = 92.0 }\nrain_mm_hr = [45.0, 90.0, 120.0, 60.0]\nrain_dt_min = 10.0\n"
-        + "flux_lines = [{ name = \"F1\", path = [[0.0, 0.0], [0.0, 60.0]] }]\n"
+        + "flux_lines = [{ name = \"F1\", path = [[0.0, 0.0], [0.0, 60.0]] }, { name = \"F2\", path = [[0.0, 0.0], [100.0, 0.0]] }]\n"
         + "[flood2d.network]\nnodes = [{ id = \"MH1\", at = [10.0, 50.0], rim = 12.0, depth_m = 1.8 }, { id = \"OUT\", at = [90.0, 10.0], rim = 11.0, depth_m = 2.0, kind = \"outfall\" }]\n"
         + "links = [{ id = \"P1\", from = \"MH1\", to = \"OUT\", diameter_m = 0.1 }]\n";
 
@@ -107,6 +107,16 @@ public class RunResultsTests
     }
 
     [Fact]
+    public void FluxLines_EachCarriesTheShareOfTheSiteBoundaryThatItsPathSpans()
+    {
+        // The hydrograph page's flux:* sources: F1 spans the 60 m west edge, F2 the 100 m south edge of 320 m.
+        var post = Run(Flood).GetProperty("results").GetProperty("flood2d").GetProperty("cases")[1];
+        var lines = post.GetProperty("flux_lines");
+        Assert.Equal(100.0 / 60.0, lines[1].GetProperty("net_volume_m3").GetDouble() / lines[0].GetProperty("net_volume_m3").GetDouble(), 1e-3);
+        Assert.Equal(post.GetProperty("peak_cms").GetDouble() * 60 / 320, lines[0].GetProperty("peak_cms").GetDouble(), 1e-3);
+    }
+
+    [Fact]
     public void ScenariosAndSweeps_RunTheProjectAgainWithTheirOverrides()
     {
         var toml = Pond + "\n[[scenarios]]\nname = \"Big\"\nset = { \"outflow.area_ha\" = 4.0 }\n"
@@ -120,6 +130,24 @@ public class RunResultsTests
         Assert.Equal(2, peaks.Count);
         Assert.Equal(1.5, peaks[1] / peaks[0], 2);
         Assert.True(r.GetProperty("quantities").GetProperty("culvert_length_m").GetProperty("value").GetDouble() == 28.0);
+    }
+
+    [Fact]
+    public void Scenario_WhosePathResolvesToNothing_ShowsAnErrorNamingIt()
+    {
+        var toml = Pond + "\n[[scenarios]]\nname = \"Outlet 4\"\nset = { \"outflow.pond.outlets.3.diameter_m\" = 0.2 }\n"
+            + "\n[[scenarios]]\nname = \"No weir\"\nunset = [\"outflow.pond.weir\"]\n"
+            + "\n[[scenarios]]\nname = \"Stricter\"\nset = { \"outflow.detention_fs\" = 1.5 }\n";
+        var rows = Run(toml).GetProperty("results").GetProperty("scenarios");
+        // FillScenarios shows the error in the row's message column, with no base metrics beside it.
+        foreach (var (i, path) in new[] { (0, "outflow.pond.outlets.3.diameter_m"), (1, "outflow.pond.weir") })
+        {
+            Assert.False(rows[i].TryGetProperty("metrics", out _));
+            Assert.Contains(path, MwResultText.ScenarioFailed(rows[i].GetProperty("error").GetString()!));
+        }
+        // A key that the file leaves at its default, in a table that is there, is set.
+        Assert.False(rows[2].TryGetProperty("error", out _));
+        Assert.True(rows[2].GetProperty("metrics").TryGetProperty("detention_fs", out _));
     }
 
     [Fact]

@@ -23,7 +23,7 @@ public class RunSceneMapTests
         + "ground_elev = 100.0\nwall_thickness_m = 0.8\nwall_tip_depth_m = 18.0\ncap_beam_size_m = [1.0, 0.8]\ncorner_brace_offset_m = 3.0\n"
         + "king_posts = [[250012.0, 2650008.0]]\nking_post_section = \"400x400\"\nbracket_spacing_m = 4.0\n";
 
-    private static JsonElement Run(string toml, string dir)
+    internal static JsonElement Run(string toml, string dir)
     {
         using var ctl = new Native.RunControl();
         using var run = Native.PrepareRunCtl(toml, dir, null, ctl);
@@ -31,7 +31,7 @@ public class RunSceneMapTests
         return doc.RootElement.Clone();
     }
 
-    private static string TempDir()
+    internal static string TempDir()
     {
         var dir = Path.Combine(Path.GetTempPath(), "hs-scene-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
@@ -143,5 +143,62 @@ public class RunSceneMapTests
         Assert.Contains(Path.Combine(dir, "none.asc"), missing.Error);
         var both = EngineService.ExtractError(Run("[terrain]\ndem_asc = \"a.asc\"\ndem_tif = \"a.tif\"\n", dir));
         Assert.Equal("dem_asc 與 dem_tif 請擇一", both.Error);
+    }
+
+    [Fact]
+    public void Run_FloodMapHasTheNetworkWithEachCaseResultsBuildingsPadAndPond()
+    {
+        var dir = TempDir();
+        File.WriteAllText(Path.Combine(dir, "dem.asc"), "ncols 8\nnrows 6\nxllcorner 1000\nyllcorner 2000\ncellsize 5\n"
+            + string.Join("\n", Enumerable.Range(0, 6).Select(r => string.Join(" ", Enumerable.Range(0, 8).Select(c => 20 + (5 - r) + Math.Abs(c - 3))))));
+        var toml = "[terrain]\ndem_asc = \"dem.asc\"\n[terrain.design]\npolygon = [[1005.0, 2015.0], [1020.0, 2015.0], [1020.0, 2025.0]]\n"
+            + "[outflow.pond]\nbottom_elev = 18.0\ntop_elev = 20.0\nstorage = { length_m = 20.0, width_m = 10.0 }\n"
+            + "[flood2d]\nsite_polygon = [[1000.0, 2000.0], [1040.0, 2000.0], [1040.0, 2030.0], [1000.0, 2030.0]]\n"
+            + "pre = { cn = 70.0 }\npost = { cn = 95.0 }\nrain_mm_hr = [40.0, 90.0, 120.0, 50.0]\n"
+            + "[flood2d.buildings]\nitems = [{ polygon = [[1005.0, 2005.0], [1010.0, 2005.0], [1010.0, 2010.0]] }, "
+            + "{ polygon = [[1025.0, 2005.0], [1030.0, 2005.0], [1030.0, 2010.0]], post = true }]\n"
+            + "[flood2d.network]\nnodes = [{ id = \"MH1\", at = [1010.0, 2020.0], rim = 25.1, invert_elev = 25.0 }, "
+            + "{ id = \"MH2\", at = [1015.0, 2005.0], rim = 22.0, invert_elev = 20.0 }, { id = \"SU1\", at = [1030.0, 2020.0], kind = \"storage\", post_only = true }]\n"
+            + "links = [{ id = \"P1\", from = \"MH1\", to = \"MH2\", diameter_m = 0.05 }]\npumps = [{ id = \"PS1\", from = \"SU1\", to = \"MH2\" }]\n";
+        var root = Run(toml, dir);
+        var map = root.GetProperty("map");
+        var flood = map.GetProperty("flood");
+        var net = flood.GetProperty("network");
+        Assert.Equal(new[] { ("P1", "管渠", 2), ("PS1", "抽水機", 2) }, net.GetProperty("links").EnumerateArray()
+            .Select(l => (l.GetProperty("id").GetString()!, l.GetProperty("group").GetString()!, l.GetProperty("path").GetArrayLength())));
+        Assert.Equal(new[] { false, false, true }, net.GetProperty("nodes").EnumerateArray().Select(n => n.GetProperty("post_only").GetBoolean()));
+
+        // The map's hover cards (MapView.NetworkHover): the 5 cm pipe runs full only after development,
+        // and then MH1 overflows its rim.
+        var saved = UiI18n.CurrentLanguage;
+        try
+        {
+            UiI18n.CurrentLanguage = "en";
+            (string Link, string Node) Cards(JsonElement c)
+            {
+                var l = c.GetProperty("network").GetProperty("links")[0];
+                var n = c.GetProperty("network").GetProperty("nodes")[0];
+                double s = l.GetProperty("surch_min").GetDouble(), ov = n.GetProperty("overflow").GetDouble();
+                return (MapViewText.HoverLinkResult(l.GetProperty("max_q").GetDouble(), l.GetProperty("q_full").GetDouble(), l.GetProperty("ratio").GetDouble(), s > 0 ? s : null),
+                        MapViewText.HoverNodeResult(n.GetProperty("max_depth").GetDouble(), null, null, ov > 0 ? ov : null, n.GetProperty("flood_min").GetDouble()));
+            }
+            var (preLink, preNode) = Cards(flood.GetProperty("cases")[0]);
+            var (postLink, postNode) = Cards(flood.GetProperty("cases")[1]);
+            Assert.DoesNotContain("surcharged", preLink);
+            Assert.Contains("surcharged 20 min", postLink);
+            Assert.DoesNotContain("overflow", preNode);
+            Assert.Contains("(10 min)", postNode);
+        }
+        finally { UiI18n.CurrentLanguage = saved; }
+
+        // The new building stands only after development; the pad is the design polygon; the pond
+        // marker sits at the centre of the 3D scene's outflow pond.
+        Assert.Equal(new[] { (false, true, true), (true, false, true) }, flood.GetProperty("buildings").EnumerateArray()
+            .Select(b => (b.GetProperty("post").GetBoolean(), b.GetProperty("in_pre").GetBoolean(), b.GetProperty("in_post").GetBoolean())));
+        Assert.Equal(3, map.GetProperty("pad").GetProperty("polygon").GetArrayLength());
+        var pond = root.GetProperty("scene").GetProperty("nodes").EnumerateArray().Single(n => n.GetProperty("name").GetString()!.Contains("滯洪池"));
+        var v = pond.GetProperty("mesh").GetProperty("vertices").EnumerateArray().ToList();
+        double Mid(int k) => pond.GetProperty("origin")[k].GetDouble() + (v.Max(p => p[k].GetDouble()) + v.Min(p => p[k].GetDouble())) / 2;
+        Assert.Equal((Mid(0), Mid(1)), (map.GetProperty("pond").GetProperty("x").GetDouble(), map.GetProperty("pond").GetProperty("y").GetDouble()));
     }
 }

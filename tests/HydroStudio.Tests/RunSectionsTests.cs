@@ -128,4 +128,17 @@ public class RunSectionsTests
         Assert.Equal(22.0, s.GetProperty("section").GetProperty("ground")[1][1].GetDouble());
         Assert.True(s.GetProperty("governing").GetProperty("fs").GetDouble() > 0);
     }
+
+    [Fact]
+    public void CampingSlopeDemo_AnchorsPointIntoTheHillAndHoldTheSlope()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir!.FullName, "examples"))) dir = dir.Parent;
+        var r = Results(File.ReadAllText(Path.Combine(dir.FullName, "examples", "camping_slope_demo.toml")));
+        // Both anchors cross the governing circle and pull against the slide; the slope meets its min_fs.
+        var anchors = r.GetProperty("swc").GetProperty("slopes")[0].GetProperty("governing").GetProperty("supports").EnumerateArray().ToList();
+        Assert.Equal(2, anchors.Count);
+        Assert.All(anchors, a => Assert.True(a.GetProperty("crossed").GetBoolean() && a.GetProperty("t_s_kn").GetDouble() > 0));
+        Assert.True(Governing(r).Util <= 1);
+    }
 }

@@ -50,6 +50,21 @@ public class SceneTests
     }
 
     [Fact]
+    public void NodeLabels_TranslateEveryPrefix_AndNoKindIsAddedToANameThatHoldsIt()
+    {
+        // A dam named with its Japanese kind and a pond with its English one keep their names; a bare name gets the kind.
+        var scene = RunSceneMapTests.Run("[[swc.check_dams]]\nname = \"砂防堰堤 D1\"\n[[swc.ponds]]\nname = \"Detention pond P1\"\n"
+            + "[[swc.ponds]]\nname = \"P2\"\n", ".").GetProperty("scene");
+        var labels = scene.GetProperty("node_labels").EnumerateArray()
+            .ToDictionary(l => l.GetProperty("name").GetString()!, l => (l.GetProperty("en").GetString(), l.GetProperty("ja").GetString()));
+        Assert.True(labels.ContainsKey("砂防堰堤 D1"));
+        Assert.Equal(("Detention pond P1", "Detention pond P1"), labels["Detention pond P1"]);
+        Assert.Equal(("Detention pond P2", "調整池 P2"), labels["滯洪池 P2"]);
+        using var surface = JsonDocument.Parse(Native.SceneNodeLabels(JsonSerializer.Serialize(new[] { "水面 滯洪池 出流管制" }), ""));
+        Assert.Equal("Water surface Detention pond Runoff control", surface.RootElement.GetProperty("node_labels")[0].GetProperty("en").GetString());
+    }
+
+    [Fact]
     public void GateChecks_ReadPayload()
     {
         using var doc = Engine3dGateChecks.ReadPayload(

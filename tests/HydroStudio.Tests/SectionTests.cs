@@ -1,9 +1,11 @@
+using System.Text.Json;
 using HydroStudio;
 using Xunit;
 
 namespace HydroStudio.Tests;
 
-/// <summary>Section page logic that runs without WPF: the SWCC card's USDA texture choice and curves.</summary>
+/// <summary>Section page logic that runs without WPF: the SWCC card's USDA texture choice and curves, the
+/// core's words in English and Japanese, and the hatch legend.</summary>
 public class SectionTests
 {
     [Fact]
@@ -34,6 +36,38 @@ public class SectionTests
         Assert.Equal(loam.ThetaR + (loam.ThetaS - loam.ThetaR) * se1, th1, 9);
         Assert.True(se2 < se1 && th2 < th1 && kr2 < kr1);
         Assert.True(kr1 <= se1 && kr2 >= 1e-5);
+    }
+
+    [Fact]
+    public void CoreWordsReadInEnglishAndJapanese()
+    {
+        var saved = UiI18n.CurrentLanguage;
+        try
+        {
+            // The slope search kind, a wall case, a check item and a scene clip description, whose
+            // "{}" slots are themselves looked up; an unknown text stays as given.
+            UiI18n.CurrentLanguage = "en";
+            Assert.Equal($"Governing: Circular grid search (Bishop) characteristic FS = {1.5:0.000}", MwResultText.SlopeGoverningHead("圓弧格網搜尋", "Bishop", 1.5));
+            Assert.Equal("Retaining wall W1 (Seismic)", MwResultText.WallTitle("W1", "", "地震時"));
+            Assert.Equal("Layer 2 pull-out", CoreText.Pick("第 2 層 抗拔"));
+            Assert.Equal("Detention pond P1 level routing, 10 minutes a second", CoreText.Pick("滯洪池 P1 水位演算，每秒 10 分鐘"));
+            UiI18n.CurrentLanguage = "ja";
+            Assert.Equal("砂防堰堤 D1：平常時", MwResultText.DamSectionTitle("D1", "平時", false));
+            Assert.Equal("調整池水位（T=50 年）", CoreText.Pick("滯洪池水位（T=50 年）"));
+            Assert.Equal("未登錄的文字", CoreText.Pick("未登錄的文字"));
+        }
+        finally { UiI18n.CurrentLanguage = saved; }
+    }
+
+    [Fact]
+    public void HatchLegendLabelsEveryHatchKey()
+    {
+        // Read as Hatches.Label reads it (Hatches itself holds WPF brushes, which do not load here).
+        using var doc = JsonDocument.Parse(Native.HatchLegend());
+        var labels = doc.RootElement.GetProperty("items").EnumerateArray()
+            .ToDictionary(i => i.GetProperty("key").GetString()!, i => i.GetProperty("label").GetString()!);
+        Assert.All(Hatches.Keys, k => Assert.False(string.IsNullOrEmpty(labels.GetValueOrDefault(k)), k));
+        Assert.Equal("蛇籠／石籠", labels["gabion"]);
     }
 
     [Fact]

@@ -1,13 +1,14 @@
 using System.Collections.Generic;
 using System.Linq;
 using HydroStudio;
+using HydroStudio.Services;
 using Xunit;
 using Op = HydroStudio.SmartSpreadsheetGrid.ColumnBatchOperation;
 
 namespace HydroStudio.Tests;
 
-// Spreadsheet grid paste parsing and column batch operations, and the synthetic rebar tool specs
-// (no WPF: only the static parsers and data builders).
+// Spreadsheet grid paste parsing and column batch operations, the synthetic rebar tool specs and the
+// tool forms' texts in English and Japanese (no WPF: only the static parsers, data builders and readers).
 public class ToolsTests
 {
     [Fact]
@@ -87,6 +88,34 @@ public class ToolsTests
         Assert.Equal(0, SmartSpreadsheetGrid.RunColumnBatch(tail, 1, Op.LinearInterpolateMissing, 0, ref dups));
         Assert.Equal(1, SmartSpreadsheetGrid.RunColumnBatch(tail, 1, Op.AddConstant, -0.5, ref dups));
         Assert.Equal(0.5, tail[0][1]);
+    }
+
+    [Fact]
+    public void ToolForms_ReadInEnglishAndJapanese()
+    {
+        static bool Zh(string s) => s.Any(ch => ch is >= '\u3000' and <= '\u9fff' or >= '\uff00' and <= '\uffef');
+        var saved = UiI18n.CurrentLanguage;
+        try
+        {
+            // Every text that a listed tool's form shows, in English, holds no Chinese.
+            UiI18n.CurrentLanguage = "en";
+            foreach (var t in EngineService.GetTools().Tools)
+            {
+                var texts = new List<string> { ToolCatalogText.Summary(t.Name, t.Summary), ToolCatalogText.Basis(t.Name, t.Basis) };
+                texts.AddRange((t.Groups ?? new()).Select(g => ToolCatalogText.Group(g.Key, g.Label)));
+                foreach (var f in t.Fields)
+                {
+                    texts.Add(ToolCatalogText.FieldLabel(t.Name, f.Key, f.Label));
+                    texts.Add(ToolCatalogText.FieldHelp(t.Name, f.Key, f.Help ?? ""));
+                    texts.Add(ToolCatalogText.FieldUnit(t.Name, f.Key, f.Unit ?? ""));
+                    texts.AddRange((f.Choices ?? new()).Select(c => ToolCatalogText.Choice(t.Name, f.Key, c.Value, c.Label)));
+                }
+                Assert.All(texts, x => Assert.False(Zh(x), t.Name + ": " + x));
+            }
+            UiI18n.CurrentLanguage = "ja";
+            Assert.Equal("壁体主鉄筋", ToolCatalogText.FieldLabel("wall", "stem_bar", "牆身主筋"));
+        }
+        finally { UiI18n.CurrentLanguage = saved; }
     }
 
     [Fact]

@@ -508,6 +508,20 @@ json node(const std::string& name, double ox, double oy, double oz, const std::v
             {"mesh", {{"vertices", verts}, {"triangles", tris}}}};
 }
 
+// The triangles of a convex section of n vertices from b, extruded: both caps (fans) and the sides,
+// its far copy's vertices from b + n.
+void cap_and_sides(json& t, int b, int n) {
+    for (int i = 1; i + 1 < n; ++i) {
+        t.push_back({b, b + i, b + i + 1});
+        t.push_back({b + n, b + n + i + 1, b + n + i});
+    }
+    for (int i = 0; i < n; ++i) {
+        int j = (i + 1) % n;
+        t.push_back({b + i, b + n + i, b + n + j});
+        t.push_back({b + i, b + n + j, b + j});
+    }
+}
+
 // Convex cross-sections [x, z] extruded along y by `len`, as one mesh.
 json prism(const std::string& name, double ox, double oy, double oz, const std::vector<double>& rgba,
            const std::vector<std::vector<std::array<double, 2>>>& pieces, double len) {
@@ -516,15 +530,7 @@ json prism(const std::string& name, double ox, double oy, double oz, const std::
         int b = static_cast<int>(v.size()), n = static_cast<int>(p.size());
         for (double y : {0.0, len})
             for (auto& q : p) v.push_back({r3(q[0]), y, r3(q[1])});
-        for (int i = 1; i + 1 < n; ++i) {
-            t.push_back({b, b + i, b + i + 1});
-            t.push_back({b + n, b + n + i + 1, b + n + i});
-        }
-        for (int i = 0; i < n; ++i) {
-            int j = (i + 1) % n;
-            t.push_back({b + i, b + n + i, b + n + j});
-            t.push_back({b + i, b + n + j, b + j});
-        }
+        cap_and_sides(t, b, n);
     }
     return node(name, ox, oy, oz, rgba, v, t);
 }
@@ -595,15 +601,7 @@ json sweep(const std::string& name, const std::vector<double>& rgba, const V3& o
                 V3 w = at(*e, e1, q[0], e2, q[1]);
                 v.push_back({r3(w[0] - o[0]), r3(w[1] - o[1]), r3(w[2] - o[2])});
             }
-        for (int i = 1; i + 1 < n; ++i) {
-            t.push_back({b, b + i, b + i + 1});
-            t.push_back({b + n, b + n + i + 1, b + n + i});
-        }
-        for (int i = 0; i < n; ++i) {
-            int j = (i + 1) % n;
-            t.push_back({b + i, b + n + i, b + n + j});
-            t.push_back({b + i, b + n + j, b + j});
-        }
+        cap_and_sides(t, b, n);
     }
     return node(name, o[0], o[1], o[2], rgba, v, t);
 }

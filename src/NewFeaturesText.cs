@@ -23,7 +23,7 @@ internal static class NewFeaturesText
 
     // ---- 圖表項目標籤 ----
     public static string GabionItem(string name, string loadCase)
-        => P($"蛇籠擋土牆：{name}（{loadCase}）", $"Gabion wall: {name} ({loadCase})", $"かご枠擁壁：{name}（{loadCase}）");
+        => P($"蛇籠擋土牆：{name}（{loadCase}）", $"Gabion wall: {name} ({CoreText.En(loadCase)})", $"かご枠擁壁：{name}（{CoreText.Ja(loadCase)}）");
     public static string MseItem(string name)
         => P($"加勁擋土牆：{name}", $"MSE wall: {name}", $"補強土壁：{name}");
     public static string ProfileItem(string name)
@@ -31,7 +31,7 @@ internal static class NewFeaturesText
 
     // ---- 離屏圖面：蛇籠擋土牆 ----
     public static string GabionTitle(string name, string loadCase)
-        => P($"蛇籠擋土牆 {name}（{loadCase}）", $"Gabion wall {name} ({loadCase})", $"かご枠擁壁 {name}（{loadCase}）");
+        => P($"蛇籠擋土牆 {name}（{loadCase}）", $"Gabion wall {name} ({CoreText.En(loadCase)})", $"かご枠擁壁 {name}（{CoreText.Ja(loadCase)}）");
     /// <summary>
     /// The factors of safety arrive already formatted as strings, so rounding is up to the caller.
     /// When ng is zero the pass wording is used and the count is left out; any other value is shown

@@ -63,6 +63,15 @@ namespace HydroStudio
             return text;
         }
 
+        /// <summary>The length of the current language's header and separator that begin the text, else 0.</summary>
+        public static int HeaderLength(string text)
+        {
+            for (int kind = 0; kind < Headers.Length; kind++)
+                if (text.StartsWith(Header(kind, CurrentLang) + Sep(CurrentLang), StringComparison.Ordinal))
+                    return Header(kind, CurrentLang).Length + Sep(CurrentLang).Length;
+            return 0;
+        }
+
         /// <summary>True when the text begins with an OS error header in any language.</summary>
         public static bool StartsWithDescription(string text)
         {

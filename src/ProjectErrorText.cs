@@ -34,6 +34,10 @@ namespace HydroStudio
             // Core messages are already Chinese, so a Chinese UI needs no further work once .NET
             // IO text is handled.
             if (UiI18n.IsZh) return coreMessage;
+            // A failed run is shown through OsErrorText.Describe: its header stays, and the core
+            // message after it is translated as a message of its own.
+            int h = OsErrorText.HeaderLength(coreMessage);
+            if (h > 0) return coreMessage[..h] + Localize(coreMessage[h..]);
             // 欄位前綴原樣保留；後接訊息照樣處理
             var f = FieldPrefix.Match(coreMessage);
             if (f.Success)

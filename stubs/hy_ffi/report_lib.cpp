@@ -166,21 +166,23 @@ bool number_of(const std::string& s, double& v) {
 
 // The program's parameter aliases (src/ParamAliasCatalog.cs, keys then terms) of the groups that a
 // library column belongs to.
-const std::vector<std::vector<const char*>> kParamAliases = {
-    {"phi_deg", "phi", "friction_angle", "friction_deg", "internal_friction_deg",
-     "phi", "φ", "phi'", "φ'", "內摩擦角", "摩擦角", "有效摩擦角", "安息角", "土壤摩擦角", "friction angle"},
-    {"c_kpa", "cohesion_kpa", "cohesion", "c", "c'", "凝聚力", "黏聚力", "有效凝聚力", "土壤凝聚力", "cohesion"},
-    {"gamma", "gamma_t", "soil_gamma", "unit_weight", "density_t_m3",
-     "gamma", "γ", "γt", "gt", "單位重", "統體單位重", "濕單位重", "土壤單位重", "容重", "unit weight"},
+const std::vector<std::pair<std::vector<const char*>, std::vector<const char*>>> kParamAliases = {
+    {{"phi_deg", "phi", "friction_angle", "friction_deg", "internal_friction_deg"},
+     {"phi", "φ", "phi'", "φ'", "內摩擦角", "摩擦角", "有效摩擦角", "安息角", "土壤摩擦角", "friction angle"}},
+    {{"c_kpa", "cohesion_kpa", "cohesion"}, {"c", "c'", "凝聚力", "黏聚力", "有效凝聚力", "土壤凝聚力", "cohesion"}},
+    {{"gamma", "gamma_t", "soil_gamma", "unit_weight", "density_t_m3"},
+     {"gamma", "γ", "γt", "gt", "單位重", "統體單位重", "濕單位重", "土壤單位重", "容重", "unit weight"}},
 };
 
 // The alias group that names a parameter key, or a column (whose name carries its unit: the group
-// of its leading part, unit_weight of unit_weight_kn_m3); -1 for none.
-int alias_group(std::string name, bool column) {
+// of its leading part, unit_weight of unit_weight_kn_m3), by its keys (and terms); -1 for none.
+int alias_group(std::string name, bool column, bool terms = true) {
+    auto in = [&](const std::vector<const char*>& list) {
+        return std::any_of(list.begin(), list.end(), [&](const char* a) { return strcasecmp(a, name.c_str()) == 0; });
+    };
     for (;;) {
         for (size_t g = 0; g < kParamAliases.size(); ++g)
-            for (const char* a : kParamAliases[g])
-                if (strcasecmp(a, name.c_str()) == 0) return (int)g;
+            if (in(kParamAliases[g].first) || (terms && in(kParamAliases[g].second))) return (int)g;
         size_t cut = name.rfind('_');
         if (!column || cut == std::string::npos) return -1;
         name.resize(cut);
@@ -198,10 +200,13 @@ struct Lib {
         for (auto& r : rows) if (r.at("code") == code) return &r;
         return nullptr;
     }
-    // The record's value for a field: the numeric column of that name or of its alias group;
-    // none when no column matches.
-    bool value(const std::map<std::string, std::string>& r, const std::string& field, std::string& col, double& v) const {
-        int g = alias_group(field, false);
+    // The record's value for a parameter (its path) or a column: the numeric column of that name or of
+    // its alias group; none when no column matches. A parameter's key names a group by a term (c) only
+    // in a soil table: the program's catalog also gives C to the runoff coefficient.
+    bool value(const std::map<std::string, std::string>& r, const std::string& path, std::string& col, double& v) const {
+        auto segs = split_path(path);
+        std::string field = segs.empty() ? path : segs.back();
+        int g = alias_group(field, false, segs.size() > 1 && segs[segs.size() - 2] == "soil");
         for (auto& c : kind->cols)
             if (c.number && (c.name == field || (g >= 0 && alias_group(c.name, true) == g)) && number_of(r.at(c.name), v)) {
                 col = c.name;
@@ -443,7 +448,7 @@ struct LibOp {
             for (auto& [p, now] : params) {
                 std::string col;
                 double v;
-                if (l.value(*r, split_path(p).back(), col, v))
+                if (l.value(*r, p, col, v))
                     ts.push_back({{"path", p}, {"label", p + "：" + num_text(now) + " → " + num_text(v) + "（" + col + "）"}, {"field", col}, {"value", v}});
             }
             return out({{"ok", true}, {"targets", ts}});
@@ -454,7 +459,7 @@ struct LibOp {
         bool known = false;
         for (auto& pr : params) known = known || pr.first == target;
         if (!known) return fail("帶入對象 " + target + " 不是專案之數值參數", "", target);
-        if (!l.value(*r, split_path(target).back(), col, v)) return fail("紀錄 " + code + " 無可帶入之數值");
+        if (!l.value(*r, target, col, v)) return fail("紀錄 " + code + " 無可帶入之數值");
         json rec = {{"lib_name", l.name}, {"lib_version", l.version}, {"lib_path", libPath}, {"kind", l.kind->key},
                     {"code", code}, {"title", r->at("title")}, {"basis", r->at("basis")}, {"field", col},
                     {"value", v}, {"target", target}, {"by", op.value("by", "")}, {"at", op.value("today", "")}};

@@ -12,7 +12,8 @@
 //    1/(34 − N) + N/135 + 50/(10N + 45)² − 1/200 (2 from N = 30) when method = "nceer";
 //    FL = CRR·MSF/CSR, MSF = 10^2.24/Mw^2.56 (mw_design, 7.0); PL = Σ (1 − FL)·(10 − 0.5z)·dz over
 //    each test's interval (top_m/bottom_m, else halfway to its neighbours). Checks FL ≥ 1, PL ≤ pl_limit (5).
-//  - single piles ([[geotech.piles]], N and kind of the borehole's nearest test): skin friction
+//  - single piles ([[geotech.piles]], N and kind of the nearest test of the borehole it names, the
+//    first without a name; a name that is no borehole's fails the run): skin friction
 //    sand 5N ≤ 200 kPa bored (2N ≤ 100 driven), clay 10N ≤ 150 kPa, times the liquefaction factor
 //    (FL ≤ 1/3: 0, ≤ 2/3: 1/3, < 1: 2/3) when liquefaction_reduction; end bearing 100N ≤ 3000 kPa
 //    bored (300N ≤ 15000 driven); Qa = (Qs + Qb)/3. Lateral (Chang): kh = 2800·N/0.3·(D/0.3)^-0.75
@@ -173,6 +174,8 @@ Pile pile_capacity(const json& pl, const json& doc, const std::map<std::string, 
     p.yAllow = num(pl, "y_allow_cm", 1.5);
     const json* bh = nullptr;
     for (auto& b : arr(doc, "geotech.boreholes")) if (text(b, "name") == text(pl, "borehole")) bh = &b;
+    if (!bh && !text(pl, "borehole").empty())
+        throw std::runtime_error("基樁 " + row["name"].get<std::string>() + "：找不到鑽孔「" + text(pl, "borehole") + "」");
     if (!bh && !arr(doc, "geotech.boreholes").empty()) bh = &arr(doc, "geotech.boreholes")[0];
     if (!bh || arr(*bh, "tests").empty()) return p;
     bool bored = text(pl, "kind", "bored") != "driven";
@@ -226,7 +229,7 @@ json excavation_stage(const json& ex, const json& st) {
 
 }  // namespace
 
-void add_geotech_results(const json& doc, json& env) {
+void add_geotech_results(const json& doc, json& env) try {
     if (!env["results"].is_object() || !find(doc, "geotech")) return;
     json& checks = env["checks"];
     json& geo = env["results"]["geotech"];
@@ -291,6 +294,9 @@ void add_geotech_results(const json& doc, json& env) {
         }
     }
     if (geo.empty()) env["results"].erase("geotech");
+} catch (const std::exception& e) {
+    env["ok"] = false;
+    env["error"] = e.what();
 }
 
 }  // namespace hy

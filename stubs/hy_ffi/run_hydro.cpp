@@ -21,8 +21,9 @@
 //    the smallest over the return periods governs.
 //  - open channels (ditches, receiving water): Manning normal depth Q = A · R^(2/3) · √S / n;
 //    ditch Q = C · i · A / 360 from rational {area_ha, c, tc_min, return_period, i_mm_hr} plus the
-//    ditches named in `from`; without i_mm_hr, i of the return period's row of swc.rainfall (its
-//    horner_station's rows included; a note when the station gives none), then of outflow, else
+//    ditches named in `from` (a name that is no ditch's fails the run); without i_mm_hr, i of the
+//    return period's row of swc.rainfall (its horner_station's rows included; a note when the
+//    station gives none), then of outflow, else
 //    i = (P / (25.29 + 0.094 P))² from swc.rainfall.annual_rainfall_mm. Checks: normal depth ≤
 //    ditch_depth_m − freeboard_m (0) and velocity ≤ max_velocity_mps (by lining: concrete 6, wet
 //    masonry 5, gabion 4, grass 2).
@@ -31,9 +32,10 @@
 //    checks HW/D ≤ hw_d_max (1.2) and HW ≤ allowable_hw_elev.
 //  - 2D flood cases pre/post: SCS excess Q = (P − 0.2S)² / (P + 0.8S), S = 25400 / CN − 254, of
 //    the cumulative rain_mm_hr, leaving the site area at once; a flux line carries it × the share of
-//    the site_polygon's perimeter that its path spans (all of it without a polygon); sewer
-//    nodes share it equally, a link carries all that enters upstream of it, head = invert + D ·
-//    Q / Qfull (at most the rim); outflow.pond routes it when there is one; offsite depth =
+//    the site_polygon's perimeter that its path spans on the boundary or across the site (all of
+//    it without a polygon); sewer nodes share it equally, a link carries all that enters upstream
+//    of it, head = invert + D · Q / Qfull (at most the rim); outflow.pond routes it when there is
+//    one; offsite depth =
 //    (n · q / √S)^0.6 with q = the site's (or pond's) peak / √area, S = flood2d.slope (0.01); the
 //    post case fails (a check row) when it is deeper than pre by more than increase_tolerance_m (0).
 //  - slopes and walls: checks of the section results (governing FS ≥ min_fs, each wall case's own).
@@ -501,7 +503,13 @@ void add_ditches_culverts(Ctx& c) {
         std::string note;
         double q = has_num(d, "design_q_cms") ? num(d, "design_q_cms", 0)
                                               : num(rat, "c", 0) * rational_i(c.doc, rat, tc, note) * num(rat, "area_ha", 0) / 360;
-        for (auto& up : arr(d, "from")) if (up.is_string()) q += qByName[up.get<std::string>()];
+        for (auto& up : arr(d, "from"))
+            if (up.is_string()) {
+                std::string u = up.get<std::string>();
+                if (std::none_of(ditches.begin(), ditches.end(), [&](const json& o) { return text(o, "name") == u; }))
+                    throw std::runtime_error("排水溝 " + name + "：上游溝段「" + u + "」不存在");
+                q += qByName[u];
+            }
         qByName[name] = q;
         Flow f = normal_flow(obj(d, "section"), num(d, "n", 0.015), num(d, "slope", 0.01), q);
         double depth = num(d, "ditch_depth_m", std::max(0.3, f.depth * 1.5)), fb = num(d, "freeboard_m", 0);
@@ -639,9 +647,10 @@ double nearest_z(const json& doc, const json& at) {
     return z;
 }
 
-// The share of a site's perimeter that a flux line's path spans: each point goes to its nearest
-// point on the polygon's boundary, each step of the path adds the boundary between them (the
-// shorter way round). 1 without a polygon.
+// The share of a site's perimeter that a flux line's path spans: only the parts of its steps that
+// lie on the polygon's boundary (within 0.01 m) or inside it count; each part's ends go to their
+// nearest points on the boundary and the part adds the boundary between them (the shorter way
+// round). 0 for a path that meets the site nowhere; 1 without a polygon.
 double boundary_share(const json& poly, const json& path) {
     size_t m = poly.size();
     std::vector<double> cum{0};  // perimeter distance at each vertex
@@ -649,7 +658,7 @@ double boundary_share(const json& poly, const json& path) {
         cum.push_back(cum.back() + std::hypot(xy(poly[(k + 1) % m], 0) - xy(poly[k], 0), xy(poly[(k + 1) % m], 1) - xy(poly[k], 1)));
     double per = cum.back();
     if (m < 3 || per <= 0) return 1;
-    auto along = [&](const json& p) {
+    auto along = [&](const json& p, double* dist = nullptr) {
         double best = 1e300, at = 0;
         for (size_t k = 0; k < m; ++k) {
             double ax = xy(poly[k], 0), ay = xy(poly[k], 1), dx = xy(poly[(k + 1) % m], 0) - ax, dy = xy(poly[(k + 1) % m], 1) - ay;
@@ -657,12 +666,39 @@ double boundary_share(const json& poly, const json& path) {
             double d = std::hypot(ax + t * dx - xy(p, 0), ay + t * dy - xy(p, 1));
             if (d < best) { best = d; at = cum[k] + t * (cum[k + 1] - cum[k]); }
         }
+        if (dist) *dist = best;
         return at;
+    };
+    auto inside = [&](const json& p) {
+        bool in = false;
+        for (size_t k = 0, j = m - 1; k < m; j = k++)
+            if ((xy(poly[k], 1) > xy(p, 1)) != (xy(poly[j], 1) > xy(p, 1)) &&
+                xy(p, 0) < xy(poly[j], 0) + (xy(p, 1) - xy(poly[j], 1)) * (xy(poly[k], 0) - xy(poly[j], 0)) / (xy(poly[k], 1) - xy(poly[j], 1)))
+                in = !in;
+        return in;
     };
     double span = 0;
     for (size_t k = 1; k < path.size(); ++k) {
-        double d = std::fabs(along(path[k]) - along(path[k - 1]));
-        span += std::min(d, per - d);
+        double x0 = xy(path[k - 1], 0), y0 = xy(path[k - 1], 1), dx = xy(path[k], 0) - x0, dy = xy(path[k], 1) - y0, l2 = dx * dx + dy * dy;
+        auto at = [&](double t) { return json::array({x0 + t * dx, y0 + t * dy}); };
+        // Where the step can meet or leave the boundary: its ends, its crossings with the edges'
+        // lines and its nearest points to the vertices.
+        std::vector<double> ts{0, 1};
+        for (size_t e = 0; e < m; ++e) {
+            double ax = xy(poly[e], 0), ay = xy(poly[e], 1), ex = xy(poly[(e + 1) % m], 0) - ax, ey = xy(poly[(e + 1) % m], 1) - ay;
+            if (double den = dx * ey - dy * ex; den != 0) ts.push_back(std::clamp(((ax - x0) * ey - (ay - y0) * ex) / den, 0.0, 1.0));
+            if (l2 > 0) ts.push_back(std::clamp(((ax - x0) * dx + (ay - y0) * dy) / l2, 0.0, 1.0));
+        }
+        std::sort(ts.begin(), ts.end());
+        for (size_t i = 1; i < ts.size(); ++i) {
+            if (ts[i] <= ts[i - 1]) continue;
+            json mid = at((ts[i - 1] + ts[i]) / 2);
+            double off;
+            along(mid, &off);
+            if (off > 0.01 && !inside(mid)) continue;
+            double d = std::fabs(along(at(ts[i])) - along(at(ts[i - 1])));
+            span += std::min(d, per - d);
+        }
     }
     return std::min(span / per, 1.0);
 }
@@ -988,7 +1024,7 @@ void add_hydro_results(const json& doc, json& env) {
         add_scenarios_sweeps(c);
     } catch (const std::exception& e) {
         env["ok"] = false;
-        env["error"] = std::string("hydrology results: ") + e.what();
+        env["error"] = e.what();
     }
 }
 

@@ -480,8 +480,9 @@ json dam_case(const json& d, double ha, double t1, double m1, double m2, double 
 json dam_result(const json& d, size_t ix) {
     double ha = num(d, "dam_height_m", 7.0), he = num(d, "effective_height_m", 5.5), t1 = num(d, "crest_width_m", 2.0);
     double m1 = num(d, "ds_slope", 0.2), m2 = num(d, "us_slope", 0.8), embed = std::max(0.0, ha - he);
-    // Overflow depth: as given, else from the design (or peak) flow over the spillway, Q = 1.7·b·h^1.5.
-    double h = num(d, "overflow_depth_m", -1), q = num(d, "design_q_cms", num(d, "peak_q_cms", 0));
+    // Overflow depth: as given, else from the design flow (or the peak flow with its allowance,
+    // qp·(1 + α)) over the spillway, Q = 1.7·b·h^1.5.
+    double h = num(d, "overflow_depth_m", -1), q = num(d, "design_q_cms", num(d, "peak_q_cms", 0) * (1 + num(d, "flow_allowance", 0)));
     if (h < 0 && q > 0) h = std::pow(q / (1.7 * num(d, "spillway_bottom_m", 8.0)), 2.0 / 3);
     json cases = json::array({dam_case(d, ha, t1, m1, m2, embed, 0, false)});
     if (h > 0) cases.push_back(dam_case(d, ha, t1, m1, m2, embed, h, true));
@@ -503,6 +504,9 @@ json profile_result(const json& p, const json& bhs, size_t ix) {
     }
     if (names.is_array() && !names.empty()) {  // in the order the profile names them
         std::vector<const json*> ordered;
+        for (auto& n : names)
+            if (n.is_string() && std::none_of(bhs.begin(), bhs.end(), [&](const json& b) { return n == b.value("name", ""); }))
+                throw std::runtime_error("找不到鑽孔「" + n.get<std::string>() + "」");
         for (auto& n : names) for (auto* b : bores) if (n == b->value("name", "")) ordered.push_back(b);
         bores = ordered;
     }
@@ -735,8 +739,13 @@ void add_gabion_mse_results(const json& doc, json& env) {
 }  // namespace
 
 void add_section_results(const json& doc, json& env) {
-    add_slope_wall_dam_results(doc, env);
-    add_gabion_mse_results(doc, env);
+    try {
+        add_slope_wall_dam_results(doc, env);
+        add_gabion_mse_results(doc, env);
+    } catch (const std::exception& e) {
+        env["ok"] = false;
+        env["error"] = e.what();
+    }
     // The results page's KPI cards read swc.ditches whenever swc is there.
     json& r = env["results"];
     if (r.contains("swc") && !r["swc"].contains("ditches")) r["swc"]["ditches"] = json::array();

@@ -510,8 +510,10 @@ std::vector<std::pair<std::string, json>> missing_arrays(const json& doc) {
     return outv;
 }
 
-// The fields of a new element like `el` (keys of sub-tables dotted), in the kinds the dialogs read.
+// The fields of a new element like `el` (keys of sub-tables dotted), in the kinds the dialogs read;
+// a field is a count (integer) where the array's sample in the schema holds an integer.
 void element_fields(const json& el, const std::string& arrayPath, const std::string& prefix, json& fields) {
+    const json sample = schema_data().value("arrays", json::object()).value(pattern(arrayPath), json::object());
     for (auto& [k, v] : el.items()) {
         std::string key = join(prefix, k);
         if (v.is_object()) { element_fields(v, arrayPath, key, fields); continue; }
@@ -519,7 +521,8 @@ void element_fields(const json& el, const std::string& arrayPath, const std::str
         json ch = v.is_string() ? choices_for(arrayPath + ".0." + key, json()) : json();
         std::string kind = v.is_number() ? "number" : v.is_boolean() ? "bool" : !ch.is_null() ? "choice"
                          : flat_numbers(v) ? (v.size() == 2 ? "point" : "numbers") : point_list(v) ? "points" : "text";
-        fields.push_back({{"key", key}, {"kind", kind}, {"integer", v.is_number_integer()},
+        const json* s = find(sample, key);
+        fields.push_back({{"key", key}, {"kind", kind}, {"integer", s && s->is_number_integer()},
                           {"choices", ch.is_null() ? json::array() : ch}});
     }
 }

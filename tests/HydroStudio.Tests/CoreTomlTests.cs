@@ -115,6 +115,24 @@ public class CoreTomlTests
     }
 
     [Fact]
+    public void NewElement_CountsAreIntegerByTheSchemaNotByTheFirstElement()
+    {
+        const string toml = "[[swc.gabion_walls]]\nname = \"G1\"\n\n[[swc.gabion_walls.tiers]]\nwidth_m = 2\nheight_m = 1\n\n"
+            + "[[geotech.pile_groups]]\nname = \"PG\"\nrows = 2\ncols = 3\nspacing_m = 2\n";
+        var (groups, gdoc) = EngineService.GetNewElementDoc(toml, "geotech.pile_groups");
+        using (gdoc)
+            Assert.Equal("rows,cols", string.Join(",", groups.Fields.Where(f => f.Integer).Select(f => f.Key)));
+        // A second tier typed 1.5 m wide, as the dialog makes it (an integer field rounded) and adds it.
+        var (tiers, tdoc) = EngineService.GetNewElementDoc(toml, "swc.gabion_walls.0.tiers");
+        var el = new JsonObject();
+        using (tdoc)
+            foreach (var f in tiers.Fields) el[f.Key] = f.Integer ? JsonValue.Create((long)Math.Round(1.5)) : JsonValue.Create(1.5);
+        var text = Edit(toml, new JsonObject { ["op"] = "add", ["path"] = "swc.gabion_walls.0.tiers/1", ["value"] = el });
+        var tier = JsonNode.Parse(Native.TomlToJson(text, out _)!)!["swc"]!["gabion_walls"]![0]!["tiers"]![1]!;
+        Assert.Equal((1.5, 1.5), ((double)tier["width_m"]!, (double)tier["height_m"]!));
+    }
+
+    [Fact]
     public void NewElement_FirstOfAnArrayTheFileLacksIsOfferedAddedAndRun()
     {
         const string toml = "[project]\nname = \"First\"\n\n[swc]\n";

@@ -130,6 +130,22 @@ public class CoreToolsTests
     }
 
     [Fact]
+    public void CulvertTool_ChecksTheHeadwaterElevation_AsItsPromotedDraftDoes()
+    {
+        // The allowable headwater is an elevation (the draft's allowable_hw_elev): the check is on hw_elev = eli + hw.
+        var o = Run("culvert", new { });
+        var check = o.Checks.Single();
+        Assert.Equal(Val(o, "hw_elev"), double.Parse(check.Value, CultureInfo.InvariantCulture));
+        Assert.Equal("pass", check.Verdict);
+        Assert.Equal("fail", Run("culvert", new { hw_allow = "11.0" }).Checks.Single().Verdict);
+
+        var toml = ScratchpadManager.BuildToolScratchpadToml("culvert", new Dictionary<string, object>(), out _, out _);
+        using var run = JsonDocument.Parse(Native.Run(toml, ".", null, ""));
+        var hw = run.RootElement.GetProperty("checks").EnumerateArray().Single(c => c.GetProperty("code").GetString() == "swc.culvert.headwater");
+        Assert.Equal("OK", hw.GetProperty("verdict").GetString());
+    }
+
+    [Fact]
     public void ToolExport_ScreeningTool_GivesReportCheckRows()
     {
         var ex = JsonNode.Parse(Native.ToolExport("outflow_screening", "{\"area_ha\":3.0}"))!;

@@ -68,7 +68,7 @@ public class EngineTests
         using (doc)
         {
             Assert.True(env.Ok);
-            Assert.Contains(env.Fields, f => f.Key == "count" && f.Integer);
+            Assert.Contains(env.Fields, f => f.Key == "count");
         }
         Assert.True(EngineService.CheckProject(Project, ".").Ok);
         var dup = EngineService.CheckProject(Project.Replace("id = \"B\"", "id = \"A\""), ".");

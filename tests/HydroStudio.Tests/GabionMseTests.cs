@@ -31,6 +31,16 @@ public class GabionMseTests
         Assert.Equal(1, cases[0].GetProperty("interfaces").GetArrayLength());
         double FsSliding(JsonElement c) => c.GetProperty("base").GetProperty("fs_sliding").GetDouble();
         Assert.True(FsSliding(cases[1]) < FsSliding(cases[0]));
+        // The section list's entry and the drawing's title give the case in the UI's language.
+        var saved = UiI18n.CurrentLanguage;
+        try
+        {
+            UiI18n.CurrentLanguage = "en";
+            Assert.Equal("Gabion wall: G1 (Normal)", NewFeaturesText.GabionItem("G1", cases[0].GetProperty("case").GetString()!));
+            UiI18n.CurrentLanguage = "ja";
+            Assert.Equal("かご枠擁壁 G1（地震時）", NewFeaturesText.GabionTitle("G1", cases[1].GetProperty("case").GetString()!));
+        }
+        finally { UiI18n.CurrentLanguage = saved; }
 
         var m = swc.GetProperty("mse_walls")[0].GetProperty("design");
         Assert.Equal(10, m.GetProperty("levels").GetArrayLength());  // 6 m at 0.6 m spacing

@@ -105,7 +105,9 @@ public class ReportLibTests : IDisposable
     public void CustomLib_TargetsMatchColumnsThroughTheProgramsAliases()
     {
         var lib = Lib("north.hylib.csv", "2024.1", "32");
-        const string slope = "[project]\nname = \"Slope\"\n\n[soil]\nc = 5.0\nphi_deg = 30.0\ngamma = 18.0\ngamma_sat = 20.0\n";
+        // A ditch's runoff coefficient c is no soil parameter: the cohesion column is not offered for it.
+        const string slope = "[project]\nname = \"Slope\"\n\n[soil]\nc = 5.0\nphi_deg = 30.0\ngamma = 18.0\ngamma_sat = 20.0\n\n"
+            + "[[swc.ditches]]\nname = \"D1\"\n\n[swc.ditches.rational]\nc = 0.6\n";
         var targets = Op(slope, new JsonObject { ["op"] = "targets", ["lib_path"] = lib, ["code"] = "S-01" })["targets"]!.AsArray();
         Assert.Equal(new[] { "soil.c:cohesion_kpa", "soil.phi_deg:friction_deg", "soil.gamma:unit_weight_kn_m3" },
             targets.Select(t => (string?)t!["path"] + ":" + (string?)t["field"]));

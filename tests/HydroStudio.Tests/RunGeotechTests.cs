@@ -1,4 +1,5 @@
 using System.Text.Json;
+using HydroStudio.Services;
 using Xunit;
 
 namespace HydroStudio.Tests;
@@ -61,5 +62,38 @@ public class RunGeotechTests
         Assert.Equal(4, fromPlace.Count);                                      // two tests, design and MCE
         Assert.All(fromPlace, fl => Assert.True(fl < 10));                     // an acceleration reached the CSR
         Assert.Equal(Fl(FormattableString.Invariant($"sds = {sp.GetProperty("sds").GetDouble()}\nsms = {sp.GetProperty("sms").GetDouble()}\n")), fromPlace);
+    }
+
+    [Fact]
+    public void NamesThatPointAtNothing_FailTheRunInTheUiLanguage_AndAPileWithoutABoreholeTakesTheFirst()
+    {
+        // An upstream ditch, a pile's borehole and a profile's borehole that are not there; read as
+        // the run button shows a failure.
+        const string bh = "[[geotech.boreholes]]\nname = \"BH-1\"\nlayers = [{ bottom_m = 20.0, gamma_t = 18.0 }]\ntests = [{ depth_m = 3.0, n = 6 }]\n";
+        static string Error(string toml)
+        {
+            using var run = Native.PrepareRun("[project]\nname = \"N\"\n\n" + toml, ".", null);
+            using var doc = JsonDocument.Parse(run.TakeJson());
+            return EngineService.ExtractError(doc.RootElement).FormatError("");
+        }
+        var errors = new[]
+        {
+            Error("[[swc.ditches]]\nname = \"D1\"\n\n[[swc.ditches]]\nname = \"D2\"\nfrom = [\"D1\", \"D9\"]\n"),
+            Error(bh + "\n[[geotech.piles]]\nname = \"P1\"\nborehole = \"BH-7\"\n"),
+            Error(bh + "\n[[geotech.profiles]]\nname = \"A-A\"\nboreholes = [\"BH-1\", \"BH-3\"]\n"),
+        };
+        var saved = UiI18n.CurrentLanguage;
+        try
+        {
+            UiI18n.CurrentLanguage = "en";
+            Assert.Equal(new[] { "System error: Drainage ditch D2: upstream ditch segment “D9” does not exist",
+                                 "System error: Pile P1: borehole “BH-7” not found", "System error: Borehole “BH-3” not found" },
+                         errors.Select(e => ProjectErrorText.Localize(OsErrorText.Describe(new InvalidOperationException(e)))));
+        }
+        finally { UiI18n.CurrentLanguage = saved; }
+
+        // The demo's pile without its borehole name is computed on the first borehole, BH-1.
+        double Lateral(List<JsonElement> cs) => cs.Single(c => Code(c) == "geotech.pile.lateral.normal").GetProperty("value").GetDouble();
+        Assert.Equal(Lateral(Checks()), Lateral(Checks("{\"set\":{},\"unset\":[\"geotech.piles.0.borehole\"]}")));
     }
 }

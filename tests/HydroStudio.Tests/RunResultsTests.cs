@@ -117,6 +117,22 @@ public class RunResultsTests
     }
 
     [Fact]
+    public void FluxLines_CountOnlyWhereTheyLieOnOrCrossTheSite()
+    {
+        // F1 runs along the 100 m south edge and 50 m past each end, F2 crosses the site at x = 50
+        // (160 m of boundary either side), F3 lies 180 m south of the site.
+        var toml = Flood.Replace("path = [[0.0, 0.0], [0.0, 60.0]] }, { name = \"F2\", path = [[0.0, 0.0], [100.0, 0.0]] }",
+            "path = [[-50.0, 0.0], [150.0, 0.0]] }, { name = \"F2\", path = [[50.0, -20.0], [50.0, 80.0]] }, "
+            + "{ name = \"F3\", path = [[0.0, -180.0], [100.0, -180.0]] }");
+        var post = Run(toml).GetProperty("results").GetProperty("flood2d").GetProperty("cases")[1];
+        var lines = post.GetProperty("flux_lines");
+        double Vol(int k) => lines[k].GetProperty("net_volume_m3").GetDouble();
+        Assert.Equal(post.GetProperty("peak_cms").GetDouble() * 100 / 320, lines[0].GetProperty("peak_cms").GetDouble(), 1e-3);
+        Assert.Equal(160.0 / 100.0, Vol(1) / Vol(0), 1e-3);
+        Assert.Equal((0.0, 0.0), (Vol(2), lines[2].GetProperty("peak_cms").GetDouble()));
+    }
+
+    [Fact]
     public void ScenariosAndSweeps_RunTheProjectAgainWithTheirOverrides()
     {
         var toml = Pond + "\n[[scenarios]]\nname = \"Big\"\nset = { \"outflow.area_ha\" = 4.0 }\n"

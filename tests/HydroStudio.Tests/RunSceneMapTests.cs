@@ -201,4 +201,23 @@ public class RunSceneMapTests
         double Mid(int k) => pond.GetProperty("origin")[k].GetDouble() + (v.Max(p => p[k].GetDouble()) + v.Min(p => p[k].GetDouble())) / 2;
         Assert.Equal((Mid(0), Mid(1)), (map.GetProperty("pond").GetProperty("x").GetDouble(), map.GetProperty("pond").GetProperty("y").GetDouble()));
     }
+
+    [Fact]
+    public void Run_UnreadableDemFailsInTheUiLanguageWithItsPath()
+    {
+        // A header that promises 3 × 3 cells over two values; shown as the run button shows a failure.
+        var dir = TempDir();
+        File.WriteAllText(Path.Combine(dir, "bad.asc"), "ncols 3\nnrows 3\nxllcorner 0\nyllcorner 0\ncellsize 1\n1 2\n");
+        var error = EngineService.ExtractError(Run("[terrain]\ndem_asc = \"bad.asc\"\n", dir)).FormatError("");
+        string Shown() => ProjectErrorText.Localize(OsErrorText.Describe(new InvalidOperationException(error)));
+        var saved = UiI18n.CurrentLanguage;
+        try
+        {
+            UiI18n.CurrentLanguage = "en";
+            Assert.Equal("System error: DEM format error: " + Path.Combine(dir, "bad.asc"), Shown());
+            UiI18n.CurrentLanguage = "ja";
+            Assert.Equal("システムエラー：DEM 形式エラー：" + Path.Combine(dir, "bad.asc"), Shown());
+        }
+        finally { UiI18n.CurrentLanguage = saved; }
+    }
 }

@@ -105,6 +105,19 @@ public class RunSectionsTests
     }
 
     [Fact]
+    public void PromotedCheckDamDraft_FloodCaseTakesThePeakFlowWithItsAllowance()
+    {
+        // The tool's draft writes peak_q_cms = 35 and flow_allowance = 0.1 over a 10 m spillway:
+        // Q = 35·1.1 = 38.5, h = (Q / (1.7·b))^(2/3).
+        var toml = ScratchpadManager.BuildToolScratchpadToml("check_dam", new Dictionary<string, object>(), out _, out _);
+        var body = Results(toml).GetProperty("check_dams")[0].GetProperty("body");
+        double h = Math.Pow(35.0 * 1.1 / 17.0, 2.0 / 3);
+        double HBar(int i) => body.GetProperty("cases")[i].GetProperty("h_bar").GetDouble();
+        Assert.Equal(h, body.GetProperty("h_m").GetDouble(), 6);
+        Assert.Equal(h, HBar(1) - HBar(0), 6);
+    }
+
+    [Fact]
     public void Profile_SlopeModelWritesIntoASlopeThatRuns()
     {
         const string bores = "\n[[geotech.boreholes]]\nname = \"BH-1\"\nlocation = [0.0, 0.0]\nground_z = 10.0\ngwt_m = 2.0\n"

@@ -67,8 +67,10 @@ namespace HydroStudio
         public static int HeaderLength(string text)
         {
             for (int kind = 0; kind < Headers.Length; kind++)
-                if (text.StartsWith(Header(kind, CurrentLang) + Sep(CurrentLang), StringComparison.Ordinal))
-                    return Header(kind, CurrentLang).Length + Sep(CurrentLang).Length;
+            {
+                var h = Header(kind, CurrentLang) + Sep(CurrentLang);
+                if (text.StartsWith(h, StringComparison.Ordinal)) return h.Length;
+            }
             return 0;
         }
 

@@ -490,27 +490,40 @@ double rational_i(const json& doc, const json& rat, double tc, std::string& note
 // results do not carry them already).
 void add_ditches_culverts(Ctx& c) {
     json ditchRows = json::array(), culvRows = json::array();
-    std::map<std::string, double> qByName;
     const json& ditches = arr(c.doc, "swc.ditches");
+    // Each ditch's own flow, then with the flows of the ditches its `from` names, whatever their
+    // order in the file (a ditch already on the way up adds nothing again).
+    std::map<std::string, double> own;
+    std::vector<std::string> notes(ditches.size());
+    for (size_t k = 0; k < ditches.size(); ++k) {
+        const json& d = ditches[k];
+        const json& rat = obj(d, "rational");
+        own[text(d, "name", "#" + std::to_string(k + 1))] =
+            has_num(d, "design_q_cms") ? num(d, "design_q_cms", 0)
+                                       : num(rat, "c", 0) * rational_i(c.doc, rat, num(rat, "tc_min", 10), notes[k]) * num(rat, "area_ha", 0) / 360;
+    }
+    std::set<std::string> onWay;
+    std::function<double(const json&, const std::string&)> total = [&](const json& d, const std::string& name) {
+        onWay.insert(name);
+        double q = own[name];
+        for (auto& up : arr(d, "from"))
+            if (up.is_string()) {
+                std::string u = up.get<std::string>();
+                auto o = std::find_if(ditches.begin(), ditches.end(), [&](const json& x) { return text(x, "name") == u; });
+                if (o == ditches.end()) throw std::runtime_error("排水溝 " + name + "：上游溝段「" + u + "」不存在");
+                if (!onWay.count(u)) q += total(*o, u);
+            }
+        onWay.erase(name);
+        return q;
+    };
     // Lining defaults of the largest velocity (m/s); a ditch's max_velocity_mps overrides them.
     static const std::map<std::string, double> vmaxLining = {{"concrete", 6.0}, {"reinforced_concrete", 6.0},
                                                              {"wet_masonry", 5.0}, {"gabion", 4.0}, {"grass", 2.0}};
     for (size_t k = 0; k < ditches.size(); ++k) {
         const json& d = ditches[k];
         std::string name = text(d, "name", "#" + std::to_string(k + 1)), path = "swc.ditches." + std::to_string(k);
-        const json& rat = obj(d, "rational");
-        double tc = num(rat, "tc_min", 10);
-        std::string note;
-        double q = has_num(d, "design_q_cms") ? num(d, "design_q_cms", 0)
-                                              : num(rat, "c", 0) * rational_i(c.doc, rat, tc, note) * num(rat, "area_ha", 0) / 360;
-        for (auto& up : arr(d, "from"))
-            if (up.is_string()) {
-                std::string u = up.get<std::string>();
-                if (std::none_of(ditches.begin(), ditches.end(), [&](const json& o) { return text(o, "name") == u; }))
-                    throw std::runtime_error("排水溝 " + name + "：上游溝段「" + u + "」不存在");
-                q += qByName[u];
-            }
-        qByName[name] = q;
+        std::string note = notes[k];
+        double q = total(d, name);
         Flow f = normal_flow(obj(d, "section"), num(d, "n", 0.015), num(d, "slope", 0.01), q);
         double depth = num(d, "ditch_depth_m", std::max(0.3, f.depth * 1.5)), fb = num(d, "freeboard_m", 0);
         std::string lining = text(d, "lining.type", "concrete");

@@ -1,6 +1,6 @@
 // Stand-in for the calculation core hy_ffi.dll: the engineering tools. It answers the tool list,
 // the tool forms' texts in English and Japanese (data/tools_l10n.tsv), a tool run (values, checks,
-// apply suggestions, steps), its sketch scenes and its export as a project element. Every tool is a rule set in
+// apply suggestions, steps; in the language of its `_locale`), its sketch scenes and its export as a project element. Every tool is a rule set in
 // data/tools.json: its form fields (the ToolInfoDto shape) and its formulas, which a small
 // expression evaluator here works out from the form's input.
 #include "core.h"
@@ -280,6 +280,20 @@ std::string lang(const json& in) {
     return l.rfind("en", 0) == 0 ? "en" : l.rfind("ja", 0) == 0 ? "ja" : "zh";
 }
 std::string pick(const std::string& l, const char* zh, const char* en, const char* ja) { return l == "en" ? en : l == "ja" ? ja : zh; }
+// data/tools_l10n.tsv: each Chinese text of the catalog with its English and Japanese.
+const std::map<std::string, std::pair<std::string, std::string>>& l10n() {
+    static const std::map<std::string, std::pair<std::string, std::string>> m = [] {
+        std::map<std::string, std::pair<std::string, std::string>> r;
+        for (auto& row : tsv_rows("tools_l10n.tsv")) if (row.size() >= 3) r[row[0]] = {row[1], row[2]};
+        return r;
+    }();
+    return m;
+}
+// A catalog text in language l; a text without a row stands as it is.
+std::string tr(const std::string& l, const std::string& zh) {
+    auto it = l == "zh" ? l10n().end() : l10n().find(zh);
+    return it == l10n().end() ? zh : l == "en" ? it->second.first : it->second.second;
+}
 std::string title(const json& t, const std::string& l) { return l == "zh" ? t.value("title", "") : t.value(l, t.value("title", "")); }
 
 // The form's input over the field defaults; a number field that is missing without a default, or
@@ -317,7 +331,7 @@ std::string field_label(const json& t, const std::string& k) {
 
 // Values in order (each may use the fields and the values before it, by "var" where given, else
 // by key); a value with "solve" is the root in x of that expression between lo and hi.
-void compute(const json& t, Vars& v, json& values, json& text) {
+void compute(const json& t, Vars& v, json& values, json& text, const std::string& l) {
     for (auto& o : t.value("values", json::array())) {
         std::string k = o["key"], f = o.value("f", "");
         double d = o.contains("solve") ? solve(o["solve"], v, eval(o.value("lo", "0"), v).n, eval(o.value("hi", "100"), v).n)
@@ -325,7 +339,7 @@ void compute(const json& t, Vars& v, json& values, json& text) {
         v[o.value("var", k)] = num(d);
         std::string unit = o.value("unit", "");
         if (!unit.empty() && unit[0] == '=') unit = eval(unit.substr(1), v).s;
-        std::string label = o.value("label", k), shown = fmt(d, o.value("sig", 4));
+        std::string label = tr(l, o.value("label", k)), shown = fmt(d, o.value("sig", 4));
         values.push_back({{"key", k}, {"label", label}, {"value", shown}, {"unit", unit},
                           {"formula", o.contains("solve") ? o["solve"].get<std::string>() + " = 0" : f},
                           {"ref", o.value("ref", "")}, {"text", shown + (unit.empty() ? "" : " " + unit)}});
@@ -336,7 +350,7 @@ void compute(const json& t, Vars& v, json& values, json& text) {
 
 // Tables: {key, title, columns, rows: [[cell expr…]…]} or {…, n, cells: [expr…]} with k = 0…n−1;
 // a cell that evaluates to text is shown as it is, a whole number without decimals, else four digits.
-json tables_of(const json& t, Vars v) {
+json tables_of(const json& t, Vars v, const std::string& l) {
     json out = json::array();
     for (auto& tb : t.value("tables", json::array())) {
         json rows = json::array(), spec = tb.value("rows", json::array());
@@ -350,13 +364,15 @@ json tables_of(const json& t, Vars v) {
             }
             rows.push_back(row);
         }
-        out.push_back({{"key", tb["key"]}, {"title", tb.value("title", "")}, {"columns", tb["columns"]}, {"rows", rows}});
+        json cols = json::array();
+        for (auto& c : tb["columns"]) cols.push_back(tr(l, c));
+        out.push_back({{"key", tb["key"]}, {"title", tr(l, tb.value("title", ""))}, {"columns", cols}, {"rows", rows}});
     }
     return out;
 }
 
 // A check: {item, f, op, limit[, when]} → the ToolCheckDto row; NaN values are undetermined.
-json checks_of(const json& t, const Vars& v, const std::string& basis) {
+json checks_of(const json& t, const Vars& v, const std::string& basis, const std::string& l) {
     json out = json::array();
     for (auto& c : t.value("checks", json::array())) {
         if (c.contains("when") && !Parser::truth(eval(c["when"], v))) continue;
@@ -364,9 +380,9 @@ json checks_of(const json& t, const Vars& v, const std::string& basis) {
         std::string op = c.value("op", "<=");
         bool pass = op == ">=" ? x >= lim : op == "<" ? x < lim : op == ">" ? x > lim : x <= lim;
         std::string st = std::isfinite(x) ? (pass ? "pass" : "fail") : "undetermined";
-        std::string opText = op == "<=" ? "≤" : op == ">=" ? "≥" : op;
-        out.push_back({{"item", c["item"]}, {"value", fmt(x)}, {"criterion", opText + " " + fmt(lim)}, {"pass", st == "pass"},
-                       {"status", st}, {"reason", st == "pass" ? "" : c.value("item", "") + " = " + fmt(x) + ", " + opText + " " + fmt(lim)},
+        std::string opText = op == "<=" ? "≤" : op == ">=" ? "≥" : op, item = tr(l, c.value("item", ""));
+        out.push_back({{"item", item}, {"value", fmt(x)}, {"criterion", opText + " " + fmt(lim)}, {"pass", st == "pass"},
+                       {"status", st}, {"reason", st == "pass" ? "" : item + " = " + fmt(x) + ", " + opText + " " + fmt(lim)},
                        {"basis", basis}, {"role", "check"}, {"outcome", st}});
     }
     return out;
@@ -381,18 +397,18 @@ bool run(const json& t, const json& in, json& out, Vars& v, json& used, std::str
     }
     try {
         json values = json::array(), text = json::array(), apply = json::array();
-        compute(t, v, values, text);
-        std::string basis = t.value("basis", "");
-        json checks = checks_of(t, v, basis);
+        std::string l = lang(in), ttl = title(t, l);
+        compute(t, v, values, text, l);
+        std::string basis = tr(l, t.value("basis", ""));
+        json checks = checks_of(t, v, basis, l);
         for (auto& a : t.value("apply", json::array()))
-            apply.push_back({{"param", a["param"]}, {"suggested", fmt(eval(a["f"], v).n)}, {"reason", a.value("reason", "")}, {"basis", basis}});
+            apply.push_back({{"param", a["param"]}, {"suggested", fmt(eval(a["f"], v).n)}, {"reason", tr(l, a.value("reason", ""))}, {"basis", basis}});
         int pass = 0, fail = 0, und = 0;
         for (auto& c : checks) (c["status"] == "pass" ? pass : c["status"] == "fail" ? fail : und)++;
-        std::string l = lang(in), ttl = title(t, l);
         json notes = json::array({pick(l, "計算法域：", "Design jurisdiction: ", "適用基準：") + v["_market"].s});
         std::string sum = std::to_string(pass) + " pass · " + std::to_string(fail) + " fail" + (und ? " · " + std::to_string(und) + " undetermined" : "");
         out = {{"tool", t["name"]}, {"title", ttl}, {"basis", basis}, {"values", values}, {"text", text}, {"checks", checks},
-               {"tables", tables_of(t, v)}, {"notes", notes}, {"apply", apply},
+               {"tables", tables_of(t, v, l)}, {"notes", notes}, {"apply", apply},
                {"summary", {{"checks", {{"pass", pass}, {"fail", fail}, {"undetermined", und}}}, {"text", sum}}}};
     } catch (const std::exception& e) {
         err = e.what();
@@ -525,16 +541,11 @@ char* tool_list() {
 // choices and group titles from data/tools_l10n.tsv (Chinese, English, Japanese), a text with no CJK
 // character (no UTF-8 lead byte E3-E9 or EF) standing as it is.
 char* tool_catalog_l10n() {
-    static const std::map<std::string, std::pair<std::string, std::string>> l10n = [] {
-        std::map<std::string, std::pair<std::string, std::string>> m;
-        for (auto& r : tsv_rows("tools_l10n.tsv")) if (r.size() >= 3) m[r[0]] = {r[1], r[2]};
-        return m;
-    }();
     json en = json::object(), ja = json::object();
     auto put = [&](const std::string& key, const json& zh) {
         if (!zh.is_string() || zh.get<std::string>().empty()) return;
         std::string z = zh.get<std::string>();
-        if (auto it = l10n.find(z); it != l10n.end()) { en[key] = it->second.first; ja[key] = it->second.second; }
+        if (auto it = l10n().find(z); it != l10n().end()) { en[key] = it->second.first; ja[key] = it->second.second; }
         else if (std::none_of(z.begin(), z.end(), [](unsigned char ch) { return (ch >= 0xE3 && ch <= 0xE9) || ch == 0xEF; })) en[key] = ja[key] = z;
     };
     const json& c = catalog();

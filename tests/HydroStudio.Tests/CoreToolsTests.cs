@@ -156,6 +156,40 @@ public class CoreToolsTests
     }
 
     [Fact]
+    public void ToolRun_AnswersInTheWindowsLanguage()
+    {
+        // As the tool page sends it: _locale is the UI language; value labels, check items and their
+        // reasons, tables, the basis and the copied plain text follow it. Chinese keeps the catalog's texts.
+        static bool Cjk(string s) => s.Any(ch => ch is >= '\u3000' and <= '\u9fff' or >= '\uff00' and <= '\uffef');
+        (ToolOutputDto, string) Shown(string lang, string tool, object input)
+        {
+            var old = UiI18n.CurrentLanguage;
+            try
+            {
+                UiI18n.CurrentLanguage = lang;
+                var node = JsonSerializer.SerializeToNode(input)!.AsObject();
+                node["_locale"] = UiI18n.CurrentLanguage;
+                var (env, _) = EngineService.RunTool(tool, node.ToJsonString());
+                Assert.True(env.Ok, env.FormatError());
+                return (env.Output!, env.Plain ?? "");
+            }
+            finally { UiI18n.CurrentLanguage = old; }
+        }
+        var (culvert, plain) = Shown("en", "culvert", new { hw_allow = "11.0" });
+        var texts = culvert.Values.Select(v => v.Label).Concat(culvert.Checks.SelectMany(c => new[] { c.Item, c.Reason }))
+            .Append(culvert.Basis).Append(plain).ToList();
+        Assert.DoesNotContain(texts, Cjk);
+        Assert.StartsWith("Headwater elevation = ", culvert.Checks.Single().Reason);
+        Assert.Contains("Headwater elevation", plain);
+        var (scour, _) = Shown("ja", "drop_scour", new { });
+        Assert.Equal("各式の洗掘深", scour.Tables.Single().Title);
+        Assert.Equal(["算定式", "式", "洗掘深 (m)"], scour.Tables.Single().Columns);
+        Assert.Equal("基礎根入れ深さ ≥ 洗掘深", scour.Checks.Single().Item);
+        var (zh, _) = Shown("zh-TW", "culvert", new { });
+        Assert.Equal("上游水位", zh.Checks.Single().Item);
+    }
+
+    [Fact]
     public void CatalogL10n_CarriesToolTitlesAndCategories()
     {
         Assert.True(ToolCatalogText.Has("wall:title"));

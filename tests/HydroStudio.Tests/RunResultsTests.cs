@@ -133,6 +133,20 @@ public class RunResultsTests
     }
 
     [Fact]
+    public void Ditches_TakeTheFlowsOfTheDitchesTheirFromNames_WhateverTheirOrder()
+    {
+        const string u1 = "[[swc.ditches]]\nname = \"U1\"\ndesign_q_cms = 0.18\n\n";
+        const string u2 = "[[swc.ditches]]\nname = \"U2\"\ndesign_q_cms = 0.12\nfrom = [\"U1\"]\n\n";
+        foreach (var toml in new[] { u1 + u2, u2 + u1 })
+        {
+            var rows = Run("[project]\nname = \"D\"\n\n" + toml).GetProperty("results").GetProperty("swc").GetProperty("ditches")
+                .EnumerateArray().Select(r => r[0]).ToDictionary(r => r.GetProperty("name").GetString()!, r => r.GetProperty("design_q_cms").GetDouble());
+            Assert.Equal(0.18, rows["U1"], 3);
+            Assert.Equal(0.30, rows["U2"], 3);
+        }
+    }
+
+    [Fact]
     public void ScenariosAndSweeps_RunTheProjectAgainWithTheirOverrides()
     {
         var toml = Pond + "\n[[scenarios]]\nname = \"Big\"\nset = { \"outflow.area_ha\" = 4.0 }\n"

@@ -493,27 +493,27 @@ void add_ditches_culverts(Ctx& c) {
     const json& ditches = arr(c.doc, "swc.ditches");
     // Each ditch's own flow, then with the flows of the ditches its `from` names, whatever their
     // order in the file (a ditch already on the way up adds nothing again).
-    std::map<std::string, double> own;
+    std::vector<double> own(ditches.size());
     std::vector<std::string> notes(ditches.size());
     for (size_t k = 0; k < ditches.size(); ++k) {
-        const json& d = ditches[k];
-        const json& rat = obj(d, "rational");
-        own[text(d, "name", "#" + std::to_string(k + 1))] =
-            has_num(d, "design_q_cms") ? num(d, "design_q_cms", 0)
-                                       : num(rat, "c", 0) * rational_i(c.doc, rat, num(rat, "tc_min", 10), notes[k]) * num(rat, "area_ha", 0) / 360;
+        const json& rat = obj(ditches[k], "rational");
+        own[k] = has_num(ditches[k], "design_q_cms")
+                     ? num(ditches[k], "design_q_cms", 0)
+                     : num(rat, "c", 0) * rational_i(c.doc, rat, num(rat, "tc_min", 10), notes[k]) * num(rat, "area_ha", 0) / 360;
     }
-    std::set<std::string> onWay;
-    std::function<double(const json&, const std::string&)> total = [&](const json& d, const std::string& name) {
-        onWay.insert(name);
-        double q = own[name];
-        for (auto& up : arr(d, "from"))
+    std::vector<bool> onWay(ditches.size());
+    std::function<double(size_t)> total = [&](size_t k) {
+        onWay[k] = true;
+        double q = own[k];
+        for (auto& up : arr(ditches[k], "from"))
             if (up.is_string()) {
                 std::string u = up.get<std::string>();
                 auto o = std::find_if(ditches.begin(), ditches.end(), [&](const json& x) { return text(x, "name") == u; });
-                if (o == ditches.end()) throw std::runtime_error("排水溝 " + name + "：上游溝段「" + u + "」不存在");
-                if (!onWay.count(u)) q += total(*o, u);
+                if (o == ditches.end())
+                    throw std::runtime_error("排水溝 " + text(ditches[k], "name", "#" + std::to_string(k + 1)) + "：上游溝段「" + u + "」不存在");
+                if (!onWay[o - ditches.begin()]) q += total(o - ditches.begin());
             }
-        onWay.erase(name);
+        onWay[k] = false;
         return q;
     };
     // Lining defaults of the largest velocity (m/s); a ditch's max_velocity_mps overrides them.
@@ -522,8 +522,7 @@ void add_ditches_culverts(Ctx& c) {
     for (size_t k = 0; k < ditches.size(); ++k) {
         const json& d = ditches[k];
         std::string name = text(d, "name", "#" + std::to_string(k + 1)), path = "swc.ditches." + std::to_string(k);
-        std::string note = notes[k];
-        double q = total(d, name);
+        double q = total(k);
         Flow f = normal_flow(obj(d, "section"), num(d, "n", 0.015), num(d, "slope", 0.01), q);
         double depth = num(d, "ditch_depth_m", std::max(0.3, f.depth * 1.5)), fb = num(d, "freeboard_m", 0);
         std::string lining = text(d, "lining.type", "concrete");
@@ -540,7 +539,7 @@ void add_ditches_culverts(Ctx& c) {
                     {"froude", r3(f.froude)}, {"ditch_depth_m", depth},
                     {"checks", json::array({{{"item", "depth"}, {"pass", depthOk}, {"value", r3(f.depth)}, {"limit", depth - fb}},
                                             {{"item", "velocity"}, {"pass", velOk}, {"value", r3(f.velocity)}, {"limit", vlim}}})}};
-        if (!note.empty()) row["note"] = note;
+        if (!notes[k].empty()) row["note"] = notes[k];
         ditchRows.push_back(json::array({row}));
     }
     const json& culverts = arr(c.doc, "swc.culverts");

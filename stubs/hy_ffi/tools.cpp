@@ -1,8 +1,8 @@
 // Stand-in for the calculation core hy_ffi.dll: the engineering tools. It answers the tool list,
 // the tool forms' texts in English and Japanese (data/tools_l10n.tsv), a tool run (values, checks,
-// apply suggestions, steps; in the language of its `_locale`), its sketch scenes and its export as a project element. Every tool is a rule set in
-// data/tools.json: its form fields (the ToolInfoDto shape) and its formulas, which a small
-// expression evaluator here works out from the form's input.
+// apply suggestions, steps; in the language of its `_locale`), its sketch scenes and its export as
+// a project element. Every tool is a rule set in data/tools.json: its form fields (the ToolInfoDto
+// shape) and its formulas, which a small expression evaluator here works out from the form's input.
 #include "core.h"
 
 #include <algorithm>

@@ -413,9 +413,9 @@ namespace HydroStudio
             var cy = (s1.Y + s2.Y) * 0.5 - boxH - 10;
             // The label is clamped into the clip bounds only when it fits with margin; otherwise
             // it stays next to the midpoint.
-            if (boundsClip.Width > boxW + 10)
+            if (boundsClip.Width >= boxW + 12)
                 cx = Math.Clamp(cx, boundsClip.Left + 6, boundsClip.Right - boxW - 6);
-            if (boundsClip.Height > boxH + 10)
+            if (boundsClip.Height >= boxH + 12)
                 cy = Math.Clamp(cy, boundsClip.Top + 6, boundsClip.Bottom - boxH - 6);
 
             var badge = new Rect(cx, cy, boxW, boxH);

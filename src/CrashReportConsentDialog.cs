@@ -250,7 +250,7 @@ internal sealed class CrashReportConsentDialog : Window
             UserApprovedSent = ok && !declinedDeleted;
             // Without a loaded window, for example when this runs directly, only the flags, status
             // text and return value change.
-            if (IsLoaded && !declinedDeleted)
+            if (IsLoaded && UserApprovedSent)
             {
                 try { DialogResult = true; } catch { }
                 Close();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -18,6 +19,8 @@ internal static class LiveToolTip
     /// </summary>
     private static readonly List<(WeakReference<FrameworkElement> Ref, Func<string> Text)> Registered = new();
 
+    private static readonly ConditionalWeakTable<FrameworkElement, Func<string>> Texts = new();
+
     public static void Set(FrameworkElement fe, Func<string> text)
     {
         // The tip is set once now so it has text even before any opening event fires.
@@ -31,7 +34,9 @@ internal static class LiveToolTip
             // dead references simply accumulate.
             if (Registered.Count > 4000)
                 Registered.RemoveAll(r => !r.Ref.TryGetTarget(out _));
-            Registered.Add((new WeakReference<FrameworkElement>(fe), text));
+            var weak = new WeakReference<FrameworkElement>(fe);
+            Texts.AddOrUpdate(fe, text);
+            Registered.Add((weak, () => weak.TryGetTarget(out var e) && Texts.TryGetValue(e, out var t) ? t() : string.Empty));
         }
     }
 

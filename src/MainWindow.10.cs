@@ -320,22 +320,32 @@ namespace HydroStudio
             // Each rejected case must produce exactly the expected localized message. Any other
             // message, or no exception at all, is recorded as a mismatch in negatives.
             Reject("crs3857", () => TacticalOrthoDrapeService.LoadFromLocalGeoreferencedImage(img, "EPSG:3857"),
-                Engine3dText.OrthoCrsMismatch("EPSG:3857", TacticalOrthoDrapeService.NormalizeCrs(crs)), null);
-            // An empty CRS stands for an image that has no coordinate system.
-            Reject("noprj", () => TacticalOrthoDrapeService.LoadFromLocalGeoreferencedImage(img, ""),
-                Engine3dText.OrthoCrsUnknown("ortho.png"), null);
+                Engine3dText.OrthoCrsMismatch(TacticalOrthoDrapeService.NormalizeCrs(crs), "EPSG:3857"), null);
+            // A copy with the world file but no .prj, and no declared CRS, has no coordinate system.
+            Reject("noprj", () =>
+            {
+                string noPrj = Path.Combine(dir, "noprj.png");
+                File.Copy(img, noPrj, true);
+                File.Copy(Path.ChangeExtension(img, ".pgw"), Path.ChangeExtension(noPrj, ".pgw"), true);
+                TacticalOrthoDrapeService.LoadFromLocalGeoreferencedImage(noPrj, crs);
+            }, Engine3dText.OrthoCrsUnknown("noprj.png"), null);
             Reject("rotated", () =>
             {
                 string rotWld = Path.Combine(dir, "rotated.pgw");
                 // The nonzero second term (0.05) is a rotation term, and the loader must refuse it
                 // rather than ignore it.
                 File.WriteAllText(rotWld, string.Join("\n", new[] { 0.5, 0.05, 0, -0.5, 254300.25, 2681480.0 }.Select(v => v.ToString("R", CultureInfo.InvariantCulture))));
-                TacticalOrthoDrapeService.LoadFromLocalGeoreferencedImage(img, crs, rotWld);
+                File.Copy(img, Path.ChangeExtension(rotWld, ".png"), true);
+                TacticalOrthoDrapeService.LoadFromLocalGeoreferencedImage(Path.ChangeExtension(rotWld, ".png"), crs);
             }, Engine3dText.OrthoRotated, null);
-            // The path points to a world file that was never written, so the loader has to report
-            // that the world file is missing.
-            Reject("noworld", () => TacticalOrthoDrapeService.LoadFromLocalGeoreferencedImage(img, crs, Path.Combine(dir, "missing.pgw")),
-                Engine3dText.OrthoWorldFileMissing("ortho.pgw, ortho.pngw, ortho.wld"), null);
+            // A copy of the image with no world file beside it, so the loader has to report that
+            // the world file is missing.
+            Reject("noworld", () =>
+            {
+                string noWorld = Path.Combine(dir, "noworld.png");
+                File.Copy(img, noWorld, true);
+                TacticalOrthoDrapeService.LoadFromLocalGeoreferencedImage(noWorld, crs);
+            }, Engine3dText.OrthoWorldFileMissing("noworld.pgw, noworld.pngw, noworld.wld"), null);
             bool noGuess = negatives.All(n => n.Actual == n.Expect);
 
             // Records the message a load that must refuse actually gave; a load that does not

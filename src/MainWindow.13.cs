@@ -562,6 +562,7 @@ void HandlePrimaryPageChanging(int newPrimary)
     {
         // 新主頁原本在副欄 → 舊主頁移到副欄（不行就關閉分割）
         int oldPrimary = _primaryPage;
+        _primaryPage = newPrimary;
         PlaceInPrimarySlot(pages[newPrimary]);
         // A detached page cannot go in a slot, so it is not placed.
         if (oldPrimary >= 0 && oldPrimary < pages.Length && oldPrimary != newPrimary && !IsPageDetached(oldPrimary))

@@ -108,8 +108,8 @@ public partial class MainWindow
             }
             else
                 HideHglTimeline();
-            // _hglStepCount is left over from an earlier key when this series has fewer than two
-            // steps, so series[_hglStep] is only read while it still fits that count.
+            // HideHglTimeline sets _hglStepCount to zero when this series has fewer than two
+            // steps, so series[_hglStep] is only read while it fits that count.
             double tHr = _hglStepCount > 0 ? series[_hglStep] : double.NaN;
 
             var m2 = new List<string>();

@@ -54,8 +54,8 @@ public partial class MainWindow : Window
                 if (dlg.ShowDialog() != true || dlg.Selected is not { } pick || dlg.SubChoice is not { } dist) return;
 
                 // LastIndexOf returns -1 when the path has no dot, and a range ending at -1
-                // throws. This line therefore relies on p.Path containing at least one '.'.
-                var prefix = p.Path[..p.Path.LastIndexOf('.')];
+                // throws. That case is clamped to 0, so a top-level path yields an empty prefix.
+                var prefix = p.Path[..Math.Max(0, p.Path.LastIndexOf('.'))];
                 var node = new JsonObject { ["id"] = pick.Value, ["distribution"] = dist };
                 // carry the sibling return-periods list forward so specifying a distribution
                 // does not delete the years a run emits

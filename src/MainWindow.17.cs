@@ -197,6 +197,9 @@ public partial class MainWindow : Window
                             ["path"] = diag.ElementPath + ".outlet_invert_elev",
                             ["value"] = iv,
                         });
+                        foreach (var p in _allParams.Where(x =>
+                                     x.Path == diag.ElementPath + ".inlet_invert_elev" || x.Path == diag.ElementPath + ".outlet_invert_elev"))
+                            p.Reset();
                         RebuildParams();
                         MarkInputsChanged();
                         RunRadarScanNow();

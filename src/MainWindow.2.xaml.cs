@@ -328,13 +328,13 @@ public partial class MainWindow : Window
 
     internal void ApplyDefaultBasemapKey(string layerKey, bool save = true)
     {
-        // "custom" is returned by the getter for index 4 but has no case here, so it selects index
-        // 0. Any unknown key selects index 0 as well.
+        // "custom" selects index 4, matching the getter. Any unknown key selects index 0.
         int idx = layerKey switch
         {
             "EMAP3826" => 1,
             "PHOTO3826" => 2,
             "osm" => 3,
+            "custom" => 4,
             _ => 0
         };
         if (BasemapBox != null)

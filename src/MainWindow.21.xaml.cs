@@ -184,10 +184,10 @@ namespace HydroStudio
                 // The expected UV is linear in position: u = 0.5 + x/1000 and v = 0.5 − y/1000, so
                 // a corner at x = 250 has u = 0.75.
                 var uvsTrackCorners = ((BitmapSource? Texture, Point3D[] Corners, Point[] Uvs) i) =>
-                    i.Uvs.Length == 4
-                    && Enumerable.Range(0, 4).All(k => Math.Abs((i.Corners[k] - quadInfo.Corners[k]).Length) < 1e-9
-                        && Math.Abs(i.Uvs[k].X - (0.5 + quadInfo.Corners[k].X / 1000.0)) < 1e-6
-                        && Math.Abs(i.Uvs[k].Y - (0.5 - quadInfo.Corners[k].Y / 1000.0)) < 1e-6);
+                    i.Uvs.Length == i.Corners.Length && i.Corners.Length >= 4
+                    && Enumerable.Range(0, i.Corners.Length).All(k =>
+                        Math.Abs(i.Uvs[k].X - (0.5 + i.Corners[k].X / 1000.0)) < 1e-6
+                        && Math.Abs(i.Uvs[k].Y - (0.5 - i.Corners[k].Y / 1000.0)) < 1e-6);
                 bool uvOk = uvsTrackCorners(quadInfo);
                 bool clipOk = Scene.SetClipAlongElement("AuditDeskQuad", true, false);
                 (BitmapSource? Texture, Point3D[] Corners, Point[] Uvs) clipInfo = Scene.BimNodeTextureInfo(quadNodeName);

@@ -105,7 +105,7 @@ public partial class MainWindow : Window
 
         // 目前的自訂對應（讀檔值 + 本次 GUI 尚未寫回的修改）
         var current = NodeAt(WorkingJson(), "cad.layer_names") is JsonObject map
-            ? map.Where(kv => kv.Value is JsonValue).ToDictionary(kv => kv.Key, kv => kv.Value!.GetValue<string>())
+            ? map.Where(kv => kv.Value is JsonValue jv && jv.TryGetValue<string>(out _)).ToDictionary(kv => kv.Key, kv => kv.Value!.GetValue<string>())
             : new Dictionary<string, string>();
         // Unsaved GUI edits override file values. The layer key is the path after the
         // "cad.layer_names." prefix.

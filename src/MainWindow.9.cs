@@ -193,10 +193,14 @@ public partial class MainWindow : Window
         var injected = new List<JsonObject>();
         var copiedFiles = new List<string>();
         var copiedFromScratchpad = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase); // 試作區原名 → 新資料夾中實際檔名
-        if (mode != Relocate.Keep && !SameDir(newDir, ProjectDir))
+        if (!SameDir(newDir, ProjectDir))
             foreach (var (path, value) in ExternalRefs())
             {
                 var source = Path.GetFullPath(Path.Combine(ProjectDir, value));
+                var rooted = Path.IsPathRooted(value);
+                // A rooted value still resolves from the new folder, so Keep leaves it as it is; a
+                // scratchpad's rooted values are copied and renamed by its own pass below.
+                if (rooted && (mode == Relocate.Keep || scratchpad)) continue;
                 // A value with a ".." segment is never copied. It falls through to the "set" op
                 // below, which pins it to its absolute source path.
                 var canRelocate = !value.Replace('\\', '/').Split('/').Contains("..", StringComparer.Ordinal);
@@ -208,16 +212,25 @@ public partial class MainWindow : Window
                         {
                             // The relative layout is kept, so a value such as "data/a.shp" lands
                             // at newDir/data/a.shp and the stored value stays valid. Files that
-                            // already exist are not overwritten.
-                            var rel = Path.GetRelativePath(ProjectDir, file);
+                            // already exist are not overwritten. A rooted value lands at newDir by
+                            // its file name; another file already there makes the copy throw, so
+                            // the value is pinned instead.
+                            var rel = rooted ? Path.GetFileName(file) : Path.GetRelativePath(ProjectDir, file);
                             var dest = Path.Combine(newDir, rel);
                             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                            if (!File.Exists(dest)) File.Copy(file, dest);
+                            if (rooted ? !SamePath(dest, file) : !File.Exists(dest)) File.Copy(file, dest);
                             copiedFiles.Add(rel);
                         }
-                        // Once the file and its sidecars are copied, no rewrite op is needed
-                        // because the relative value still resolves. On an IO failure the loop
-                        // falls through and rewrites the value to the absolute source instead.
+                        // Once the file and its sidecars are copied, a relative value needs no
+                        // rewrite op because it still resolves; a rooted value is rewritten to the
+                        // copied file name. On an IO failure the loop falls through and rewrites
+                        // the value to the absolute source instead.
+                        if (rooted)
+                        {
+                            var copyOp = new JsonObject { ["op"] = "set", ["path"] = path, ["value"] = Path.GetFileName(source) };
+                            _ops.Add(copyOp);
+                            injected.Add(copyOp);
+                        }
                         continue;
                     }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -328,7 +341,7 @@ public partial class MainWindow : Window
         }
         else if (copiedFiles.Count > 0 || injected.Count > 0)
         {
-            SetStatus(ProjectFileText.SavedAsRelocated(newPath, copiedFiles.Count, injected.Count), Theme.Success);
+            SetStatus(ProjectFileText.SavedAsRelocated(newPath, copiedFiles.Count, injected.Count(op => Path.IsPathRooted(op["value"]!.GetValue<string>()))), Theme.Success);
         }
         RefreshWorkspace();
         return true;

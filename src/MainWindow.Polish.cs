@@ -386,7 +386,7 @@ public partial class MainWindow
                     .FirstOrDefault(p => p.Kind == ParamKind.Number
                         && p.Path.StartsWith(activePrefix + ".", StringComparison.Ordinal)
                         && (p.Path.EndsWith("." + dim.Key, StringComparison.Ordinal)
-                            || p.Path.Contains("." + dim.Key, StringComparison.Ordinal)));
+                            || p.Path.IndexOf("." + dim.Key + ".", activePrefix.Length, StringComparison.Ordinal) >= 0));
                 if (scopedTarget is not null)
                 {
                     scopedTarget.Number = rounded;

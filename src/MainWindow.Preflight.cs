@@ -432,8 +432,9 @@ namespace HydroStudio
                     {
                         if (wInflows[ii]?["q_cms"] is not JsonArray qa || qa.Count == 0) continue;
                         // q is never empty here unless q_cms holds no JsonValue entries. In that
-                        // case q[0] would throw, because only qa.Count was checked.
+                        // case the inflow is skipped.
                         var q = qa.OfType<JsonValue>().Select(v => v.TryGetValue<double>(out var dv) ? dv : 0.0).ToList();
+                        if (q.Count == 0) continue;
                         double q0 = q[0], peak = q.Max();
                         // The warning fires only when the first inflow value is at least 0.5 and
                         // at least a quarter of the peak. A series that is all zero or negative

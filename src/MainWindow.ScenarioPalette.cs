@@ -426,13 +426,13 @@ namespace HydroStudio
             }
             if (item.Kind == ParamKind.Choice)
             {
-                // The first choice that matches wins, and the substring test also matches partial
-                // labels. Empty input matches the first choice, because every label contains the
-                // empty string.
+                // An exact value or label match wins; otherwise the first choice whose label
+                // contains the input is taken. Empty input matches the first choice, because every
+                // label contains the empty string.
                 ChoiceVM? choice = item.Choices.FirstOrDefault(c =>
                     string.Equals(c.Value, trimmed, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(c.Label, trimmed, StringComparison.OrdinalIgnoreCase)
-                    || c.Label.Contains(trimmed, StringComparison.OrdinalIgnoreCase));
+                    || string.Equals(c.Label, trimmed, StringComparison.OrdinalIgnoreCase))
+                    ?? item.Choices.FirstOrDefault(c => c.Label.Contains(trimmed, StringComparison.OrdinalIgnoreCase));
                 if (choice == null)
                 {
                     // At most five labels are listed in the hint, so longer choice lists appear

@@ -302,8 +302,12 @@ public partial class MainWindow
             _ => null,
         };
         ITileBasemap? bg = null;
-        // Basemaps are cached by layer name, so custom-tile edits take effect only for a layer not
-        // yet cached.
+        // Basemaps are cached by layer name; the custom layer is rebuilt after its settings are
+        // saved in the dialog.
+        if (layer == "custom" && !_loadingSettings)
+        {
+            _basemaps.Remove(layer);
+        }
         if (layer != null && !_basemaps.TryGetValue(layer, out bg))
         {
             // First use: create the basemap and keep it for later selections.

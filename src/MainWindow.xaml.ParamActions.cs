@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Numerics;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows.Controls;
@@ -419,9 +420,8 @@ public partial class MainWindow : Window
         // "outfall" becomes "outfall-2". The dash keeps the new number from fusing into a stem
         // that ends in a letter.
         var b = s.Length; while (b > 0 && char.IsDigit(s[b - 1])) b--;            // 末尾编号要剥掉
-        // int.Parse throws on a digit run longer than int can hold, for example a name ending in
-        // twelve digits.
-        var name = s[..b]; var n = b < s.Length ? int.Parse(s[b..]) : 1;
+        // BigInteger keeps a digit run of any length, for example a name ending in twelve digits.
+        var name = s[..b]; var n = b < s.Length ? BigInteger.Parse(s[b..]) : 1;
         string candidate;
         // Counts up until the name is free, then records it in used. That way the id and name of
         // the same copy never both receive the same candidate.

@@ -96,7 +96,7 @@ namespace HydroStudio
                         // are scalar, so they contain no comma or bracket, while the fourth slot
                         // may span anything. For example, [0,1,2,x,4,5,"R3"] matches newPid R3 but
                         // not R30.
-                        if (Regex.IsMatch(profileText, @"^\[[^,\]]*,[^,\]]*,[^,\]]*,.*,[^,\]]*,[^,\]]*," + Regex.Escape(newPid) + @"[,\]]"))
+                        if (Regex.IsMatch(profileText, @"^\[[^,\]]*,[^,\]]*,[^,\]]*,.*,[^,\]]*,[^,\]]*,(""?)" + Regex.Escape(newPid) + @"\1[,\]]"))
                         {
                             // Resetting here drops a changed slope profile that already points at
                             // the new element, and the dialog reports its path back as an extra so

@@ -170,7 +170,7 @@ public partial class MainWindow
                 var z = zt[k];
                 var dx = (Zc(c + 1, r) - Zc(c - 1, r)) / (2 * 0.5);
                 // Rows grow northward, so north minus south gives a slope with north up.
-                var dy = (Zc(c, r - 1) - Zc(c, r + 1)) / (2 * 0.5);
+                var dy = (Zc(c, r + 1) - Zc(c, r - 1)) / (2 * 0.5);
                 var zr = 3.0; // 0.5 m 格距感光放大
                 var nx = dx * zr; var ny = dy * zr; var nz = Math.Sqrt(nx * nx + ny * ny + 1);
                 // The light comes from the north-west at about 45° elevation, and shading is
@@ -198,12 +198,13 @@ public partial class MainWindow
                     g = g * (1 - w) + cc[k].g * 255 * ld * w;
                     b = b * (1 - w) + cc[k].b * 255 * ld * w;
                 }
-                bgr[k * 3] = (byte)Math.Clamp(b, 0, 255); bgr[k * 3 + 1] = (byte)Math.Clamp(g, 0, 255);
-                bgr[k * 3 + 2] = (byte)Math.Clamp(rr, 0, 255);
+                int ko = (H - 1 - r) * W + c;  // 影像列由北往南
+                bgr[ko * 3] = (byte)Math.Clamp(b, 0, 255); bgr[ko * 3 + 1] = (byte)Math.Clamp(g, 0, 255);
+                bgr[ko * 3 + 2] = (byte)Math.Clamp(rr, 0, 255);
             }
         var png = Path.Combine(dir, "shaded_relief_from_core_terrain.png");
-        // The bitmap is written row by row from r=0 at the top; that is the southern edge, while
-        // the world file declares a north-up origin.
+        // The bitmap rows are stored with the northern edge (r=H-1) at the top, matching the
+        // north-up origin that the world file declares.
         var bmp = System.Windows.Media.Imaging.BitmapSource.Create(W, H, 96, 96,
             System.Windows.Media.PixelFormats.Bgr24, null, bgr, W * 3);
         var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();

@@ -199,10 +199,10 @@ sealed partial class RefWizardDialog : Window
             foreach (var (_, key) in dests)
             {
                 var near = new JsonObject { ["id"] = site.Id, ["distribution"] = dist };
-                // Existing return_periods at the destination are copied into the new near entry,
-                // because replacing .near would otherwise lose them. DeepClone is needed because a
-                // JsonNode can have only one parent.
-                if (At_(key + ".return_periods") is JsonArray rp) near["return_periods"] = rp.DeepClone();
+                // Existing return_periods at the destination (its near entry's, else the station's
+                // own) are copied into the new near entry, because replacing .near would otherwise
+                // lose them. DeepClone is needed because a JsonNode can have only one parent.
+                if ((At_(key + ".near.return_periods") ?? At_(key + ".return_periods")) is JsonArray rp) near["return_periods"] = rp.DeepClone();
                 Put(key + ".near", near);
                 // key ends in ".near"'s parent segment. Dropping its last segment gives the object
                 // that holds the explicit horner table. For example, "a.b.c" becomes "a.b".

@@ -334,8 +334,9 @@ public static class ScenarioAndTornadoEngine
                             double area = 0.0;
                             for (int i = 1; i < pts.Count; i++) area += 0.5 * (pts[i - 1].Elev - minS + (pts[i].Elev - minS)) * Math.Abs(pts[i].Station - pts[i - 1].Station);
                             earth += area * 15.0 * 0.18;
-                            conc += Math.Abs(pts[pts.Count - 1].Station - pts[0].Station) * 15.0 * 0.12;
-                            rebar += conc * 0.06;
+                            double slopeConc = Math.Abs(pts[pts.Count - 1].Station - pts[0].Station) * 15.0 * 0.12;
+                            conc += slopeConc;
+                            rebar += slopeConc * 0.06;
                         }
                     }
                     if (s["supports"] is JsonArray sups)

@@ -125,4 +125,15 @@ public class ChartsTests
         var lower = ReferralSummary.Parse(JsonDocument.Parse("{\"referral_code\":\"ab12\",\"share_url\":\"https://x.test/r\",\"currency\":\"EURO\"}").RootElement);
         Assert.Equal(((string?)null, "https://x.test/r", "TWD"), (lower.Code, lower.ShareUrl, lower.Currency));
     }
+
+    [Fact]
+    public void ScenarioEngine_SlopeRebarFollowsEachSlopesOwnConcrete()
+    {
+        // Two slopes with a 10 m profile: each adds 10 × 15 × 0.12 = 18 m³ of concrete and 18 × 0.06 = 1.08 t of rebar.
+        var wj = System.Text.Json.Nodes.JsonNode.Parse(
+            "{\"swc\":{\"slopes\":[{\"profile\":[[0.0,10.0],[10.0,12.0]]},{\"profile\":[[0.0,10.0],[10.0,12.0]]}]}}");
+        var s = ScenarioAndTornadoEngine.ExtractSnapshot("A", "a", null, System.Array.Empty<CheckRow>(), wj);
+        Assert.Equal(36.0, s.ConcreteM3, 6);
+        Assert.Equal(2.16, s.RebarTon, 6);
+    }
 }

@@ -76,7 +76,7 @@ public sealed class ScenarioBarComparisonCanvas : FrameworkElement
             double plotW = groupW * 0.76;
             // Bars are capped at 36 px and share 76% of the group width with 6 px gaps. For
             // example, a 100 px group with three scenarios gives 76 / 3 − 6 ≈ 19.3 px per bar.
-            double barW = Math.Min(36, plotW / Math.Max(1, _snapshots.Count) - 6);
+            double barW = Math.Max(0, Math.Min(36, plotW / Math.Max(1, _snapshots.Count) - 6));
             // This centres the whole bar run, count × (barW + 6) − 6 wide, within the group.
             double startX = groupX + (groupW - (_snapshots.Count * (barW + 6) - 6)) * 0.5;
 

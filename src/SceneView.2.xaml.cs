@@ -129,7 +129,7 @@ public sealed partial class SceneView : Border
             {
                 // Values outside Min..Max are pinned to the bar ends. Example: Min 0, Max 10,
                 // height 200, value 5 gives barBottom - 100.
-                return barBottom - (Math.Clamp(value, spec.Min, spec.Max) - spec.Min) / span * barHeight;
+                return barBottom - (Math.Clamp(value, spec.Min, Math.Max(spec.Min, spec.Max)) - spec.Min) / span * barHeight;
             }
 
             Brush barFill;

@@ -219,7 +219,7 @@ public sealed partial class SceneView : Border
                 Math.Max(s.A.Y, Math.Max(s.B.Y, s.C.Y)) >= y0 && Math.Min(s.A.Y, Math.Min(s.B.Y, s.C.Y)) <= y1 &&
                 Math.Min(s.A.Z, Math.Min(s.B.Z, s.C.Z)) < zTop).ToList();
             // 分辨率自适应：使支撑三角形数 × 像素数不超过 4e7
-            int budget = cull.Count * 128 * 128 > 40_000_000 ? Math.Max(16, (int)Math.Sqrt(4e7 / Math.Max(1, cull.Count))) : 128;
+            int budget = (long)cull.Count * 128 * 128 > 40_000_000 ? Math.Max(16, (int)Math.Sqrt(4e7 / Math.Max(1, cull.Count))) : 128;
             // The longer side gets the full budget and the shorter side is scaled by the aspect
             // ratio, with a minimum of 8 px.
             int width = (int)Math.Clamp(Math.Round((x1 - x0) / Math.Max(x1 - x0, y1 - y0) * budget), 8, budget);

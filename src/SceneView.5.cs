@@ -439,7 +439,12 @@ public sealed partial class SceneView : Border
         foreach (var nd in _nodes)
         {
             if (!TryFindIntrinsicDiffNote(nd.Name, out _))
+            {
+                foreach (var old in nd.Mat.Children.OfType<EmissiveMaterial>()
+                             .Where(m => m.Brush is SolidColorBrush sb && sb.Color == ((SolidColorBrush)em.Brush).Color).ToList())
+                    nd.Mat.Children.Remove(old);
                 continue;
+            }
             // A node that already has an emissive layer is skipped, so repeated calls do not stack
             // the glow; one frozen-free material instance is shared by all highlighted nodes.
             if (nd.Mat.Children.OfType<EmissiveMaterial>().Any())

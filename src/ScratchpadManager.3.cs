@@ -103,7 +103,7 @@ namespace HydroStudio
             }
 
             // 2) 地震加速度歷時（雙欄、等步距時間軸）→ 滑面工具掛載 [newmark]
-            if (nameSeismic || (numericCols == 2 && numericRows.Count >= 10
+            if (nameSeismic || (!nameRain && numericCols == 2 && numericRows.Count >= 10
                                 && (numericRows[1][0] - numericRows[0][0]) > 0
                                 && (numericRows[1][0] - numericRows[0][0]) <= 0.1))
             {

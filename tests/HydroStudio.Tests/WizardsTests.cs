@@ -105,4 +105,14 @@ public class WizardsTests : IDisposable
         Assert.Equal(2, ScratchpadManager.GetPreferredPageForTool("inlet"));
         Assert.Equal(5, ScratchpadManager.GetPreferredPageForTool("anything"));
     }
+
+    [Fact]
+    public void TabularDrop_RainHeaderWithHourSteps_IsRainfall()
+    {
+        var csv = Path.Combine(_root, "storm.csv");
+        File.WriteAllLines(csv, new[] { "t_hr,rain_mm" }.Concat(Enumerable.Range(0, 12).Select(i => $"0.{i * 5:00},{10 + i}")));
+        ScratchpadManager.BuildTabularDropToml(csv, Pads, out _, out var page, out var kind);
+        Assert.Equal(TabularDropKind.RainfallHyetograph, kind);
+        Assert.Equal(1, page);
+    }
 }

@@ -41,7 +41,9 @@ namespace HydroStudio
             if (t.Length == 0 || t.Length > 40) return false;
 
             string upper = t.ToUpperInvariant();
-            if (RejectTokens.Any(tok => upper.Contains(tok, System.StringComparison.Ordinal))) return false;
+            string scan = upper.TrimStart('(', '[', '（', '【', ' ');
+            string lead = ElevPrefixes.FirstOrDefault(pf => scan.StartsWith(pf, System.StringComparison.Ordinal)) ?? "";
+            if (RejectTokens.Any(tok => scan[lead.Length..].Contains(tok, System.StringComparison.Ordinal))) return false;
             if (upper.Contains('/')) return false;
 
             // A digit followed by K rejects the text, so a chainage label like "2K+350" is not
@@ -421,6 +423,14 @@ namespace HydroStudio
                             {
                                 working[jj].Reverse();
                                 working[i].AddRange(working[jj].Skip(1));
+                                working.RemoveAt(jj);
+                                summary.GapsStitched++;
+                                stitching = true;
+                            }
+                            else if ((working[jj][^1] - working[i][0]).Length <= gapTol)
+                            {
+                                working[jj].AddRange(working[i].Skip(1));
+                                working[i] = working[jj];
                                 working.RemoveAt(jj);
                                 summary.GapsStitched++;
                                 stitching = true;

@@ -200,7 +200,7 @@ public sealed class SwccMiniChartControl : FrameworkElement
                 new Point(x, mt), new Point(x, mt + ph));
             var at = MakeText($"1/α={lgAlpha:0.##}m", 8.6, altBrush);
             // Keeps the label inside the plot even when the line sits near the right edge.
-            var tx = Math.Clamp(x + 2, ml + 2, ml + pw - at.Width - 2);
+            var tx = Math.Clamp(x + 2, ml + 2, Math.Max(ml + 2, ml + pw - at.Width - 2));
             dc.DrawText(at, new Point(tx, mt + 2));
         }
 

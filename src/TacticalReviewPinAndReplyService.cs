@@ -652,8 +652,10 @@ namespace HydroStudio
                 html.AppendLine($@"<div class=""diff-box"">【重算前後計算數據對照】<br/>{H(r.BeforeAfterWhiteboxMetrics)}</div>");
                 html.AppendLine($@"<div><strong>【對應報告書圖頁碼】</strong>：{H(r.ReportPageReference)}</div>");
                 html.AppendLine(@"</td><td>");
-                // Every row shows the resolved status text regardless of IsResolvedInRev2.
-                html.AppendLine(@"<div><strong>二審同視角複核狀態：🟢 已完成改善銷案</strong></div>");
+                // A row shows the resolved status text only when every source pin IsResolvedInRev2.
+                html.AppendLine(r.SourcePins.All(p => p.IsResolvedInRev2)
+                    ? @"<div><strong>二審同視角複核狀態：🟢 已完成改善銷案</strong></div>"
+                    : @"<div><strong>二審同視角複核狀態：🔴 尚未完成改善</strong></div>");
                 html.AppendLine($@"<div style=""font-size:12px;color:#334e68;margin-top:4px"">相機方位 {r.CameraAzDeg:F0}° / 俯仰 {r.CameraElDeg:F0}° ｜ 二審錨點 ({r.Rev2World.E:F2}, {r.Rev2World.N:F2}, EL.{r.Rev2World.Z:F2}m)</div>");
                 html.AppendLine($@"<div class=""snap"">{BuildTacticalViewportMiniSvg(r, isRev2: true)}</div>");
                 html.AppendLine(@"</td></tr>");
@@ -672,7 +674,7 @@ namespace HydroStudio
             string accentColor = isRev2 ? "#22c55e" : "#ef4444";
             string title = !isRev2
                 ? $"一審委員插旗原視角（EL.{r.Rev1World.Z:F2}m 🔴 待修正）"
-                : $"二審改善後同視角（EL.{r.Rev2World.Z:F2}m 🟢 已修正）";
+                : $"二審改善後同視角（EL.{r.Rev2World.Z:F2}m {(r.SourcePins.All(p => p.IsResolvedInRev2) ? "🟢 已修正" : "🔴 待修正")}）";
             // Numeric values are formatted into the markup; only the title is encoded because it
             // is the only text field.
             return $@"<svg viewBox=""0 0 360 150"" width=""100%"" height=""140"" xmlns=""http://www.w3.org/2000/svg""><defs><linearGradient id=""bg"" x1=""0"" y1=""0"" x2=""0"" y2=""1""><stop offset=""0%"" stop-color=""#090e14""/><stop offset=""100%"" stop-color=""#0d1922""/></linearGradient></defs><rect width=""360"" height=""150"" fill=""url(#bg)""/><path d=""M20,122 L110,92 L255,98 L340,126 Z"" fill=""#123042"" stroke=""#2ad4ff"" stroke-opacity=""0.45""/><polygon points=""95,98 165,58 248,66 235,105"" fill=""#5d6d7e"" stroke=""#90caf9"" stroke-width=""1.2""/>{(isRev2 ? @"<line x1=""155"" y1=""68"" x2=""192"" y2=""60"" stroke=""#94a3b8"" stroke-dasharray=""4,3"" stroke-width=""1.5""/><circle cx=""155"" cy=""68"" r=""4"" fill=""#64748b""/>" : "")}<circle cx=""{(isRev2 ? 192 : 155)}"" cy=""{(isRev2 ? 60 : 68)}"" r=""6.5"" fill=""{accentColor}"" stroke=""#fff"" stroke-width=""1.5""/><text x=""12"" y=""20"" fill=""#d9f2ff"" font-size=""11.5"" font-family=""Microsoft JhengHei"" font-weight=""bold"">{WebUtility.HtmlEncode(title)}</text><text x=""12"" y=""140"" fill=""#7dd3fc"" font-size=""10.5"" font-family=""Consolas"">Az {r.CameraAzDeg:F0} deg / El {r.CameraElDeg:F0} deg | #{r.IndexNo:D2}</text></svg>";

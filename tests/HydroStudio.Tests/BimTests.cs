@@ -124,4 +124,14 @@ public class BimTests
         }
         finally { File.Delete(path); }
     }
+
+    [Fact]
+    public void ReplyHtml_ReportsRowClosedOnlyWhenItsPinsAreResolved()
+    {
+        var row = new TacticalReviewPinAndReplyService.ConsolidatedReviewRow { IndexNo = 1 };
+        row.SourcePins.Add(new TacticalReviewPinAndReplyService.TacticalReviewPin());
+        Assert.DoesNotContain("已完成改善銷案", TacticalReviewPinAndReplyService.ExportThreeColumnOfficialReplyHtml("P", new[] { row }));
+        row.SourcePins[0].IsResolvedInRev2 = true;
+        Assert.Contains("已完成改善銷案", TacticalReviewPinAndReplyService.ExportThreeColumnOfficialReplyHtml("P", new[] { row }));
+    }
 }

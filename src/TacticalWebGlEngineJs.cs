@@ -504,6 +504,14 @@ window.TacticalSandboxEngine = (function() {
     const scale = st.qualityTier === 2 ? 1.0 : 0.5;
     const sw = Math.max(64, Math.floor(w * scale)), sh = Math.max(64, Math.floor(h * scale));
     if (gpu.ssaoFbo && gpu.gbufW === sw && gpu.gbufH === sh) return;
+    if (gpu.ssaoFbo) {
+      gl.bindFramebuffer(gl.FRAMEBUFFER, gpu.gbufFbo);
+      gl.deleteTexture(gl.getFramebufferAttachmentParameter(gl.FRAMEBUFFER, gl.COLOR_ATTACHMENT0, gl.FRAMEBUFFER_ATTACHMENT_OBJECT_NAME));
+      gl.bindFramebuffer(gl.FRAMEBUFFER, null);
+      gl.deleteFramebuffer(gpu.gbufFbo); gl.deleteFramebuffer(gpu.ssaoFbo); gl.deleteFramebuffer(gpu.ssaoBlurFbo);
+      gl.deleteTexture(gpu.normDepthTex); gl.deleteTexture(gpu.ssaoRawTex); gl.deleteTexture(gpu.ssaoBlurTex);
+      gl.deleteRenderbuffer(gpu.gbufDepthRb);
+    }
     gpu.gbufW = sw; gpu.gbufH = sh;
 
     function makeColorTex(intFmt, fmt, type) {

@@ -1075,7 +1075,7 @@ internal sealed class ToolSketchView : FrameworkElement
             var cyS = (top + yb) * 0.52;
             // The front-view aperture radius is held between 15 and 44 px. It shrinks with the
             // free space right of the device, but the lower bound of 15 wins when space is tight.
-            var apx = Math.Clamp(d * k * 0.8, 15, Math.Min(44, (W - fillX - 110) * 0.42));
+            var apx = Math.Clamp(d * k * 0.8, 15, Math.Min(44, Math.Max(15, (W - fillX - 110) * 0.42)));
             dc.DrawEllipse(c.Water, MakePen(c.Stroke, 2.2), new Point(cxS, cyS), apx, apx);
             RenderedShapeCount++;
             DrawHDim(dc, cxS - apx, cxS + apx, cyS + apx + SceneVerticalInset, $"D = {d:0.000} m (n = {n})", c);

@@ -66,7 +66,17 @@ public sealed class TornadoSensitivityPanel : System.Windows.Controls.Border
             Margin = new System.Windows.Thickness(0, 0, 0, 4),
             Cursor = System.Windows.Input.Cursors.Hand,
         };
-        _scanButton.Click += async (_, _) => await RunScanInteractiveAsync();
+        _scanButton.Click += async (_, _) =>
+        {
+            try
+            {
+                await RunScanInteractiveAsync();
+            }
+            catch (Exception ex)
+            {
+                _statusText.Text = ex.Message;
+            }
+        };
         header.Children.Add(_scanButton);
         stack.Children.Add(header);
 
@@ -217,8 +227,8 @@ public sealed class TornadoSensitivityPanel : System.Windows.Controls.Border
         }
 
         // Disabling the button prevents a second concurrent scan. The finally block re-enables it
-        // even if the scan throws. On an exception the status stays at "running" and the old chart
-        // remains.
+        // even if the scan throws. On an exception the old chart remains, and the exception goes to
+        // the caller; the scan button's handler shows it in the status.
         _scanButton.IsEnabled = false;
         _hasScanned = true;
         _statusText.Text = TornadoText.Running;

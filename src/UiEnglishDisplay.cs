@@ -225,10 +225,10 @@ internal static class UiEnglishDisplay
         try
         {
             var inlines = tb.Inlines;
-            // A single inline, or only Runs, is handled here. With one inline, setting Text
+            // Only Runs are handled here. With one inline, setting Text
             // directly also tells UiI18n the old and new strings. Any other inline, such as a Span
             // or a LineBreak, goes through the recursive walk instead.
-            if (inlines.Count <= 1 || inlines.All(i => i is Run))
+            if (inlines.All(i => i is Run))
             {
                 if (inlines.Count > 1)
                 {

@@ -1432,8 +1432,8 @@ public sealed class UpdateCenter : IDisposable
         Directory.CreateDirectory(filesDir);
 
         var exeName = DetectPrimaryExecutableFileName(_options.InstallDirectory);
-        // Only top-level files with the allowed extensions are copied. Files in subfolders are not
-        // part of the backup.
+        // Files with the allowed extensions are copied, including those in subfolders, keeping
+        // their relative paths.
         foreach (var src in EnumerateCoreApplicationFiles(_options.InstallDirectory))
         {
             var rel = Path.GetRelativePath(_options.InstallDirectory, src);
@@ -2582,7 +2582,7 @@ public sealed class UpdateCenter : IDisposable
     {
         if (!Directory.Exists(installDir)) yield break;
         var allowedExts = new[] { ".exe", ".dll", ".json", ".config", ".pdb" };
-        foreach (var file in Directory.EnumerateFiles(installDir, "*.*", SearchOption.TopDirectoryOnly))
+        foreach (var file in Directory.EnumerateFiles(installDir, "*.*", SearchOption.AllDirectories))
         {
             var ext = Path.GetExtension(file).ToLowerInvariant();
             var fileName = Path.GetFileName(file);

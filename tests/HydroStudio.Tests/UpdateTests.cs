@@ -319,4 +319,23 @@ public class UpdateTests : IDisposable
         }
         finally { UiI18n.CurrentLanguage = saved; }
     }
+
+    [Fact]
+    public async Task FailedHealthCheck_RestoresFilesInSubfolders()
+    {
+        using var center = Center();
+        WriteInstall("1.0.0");
+        var lib = Path.Combine(_root, "install", "runtimes", "lib.dll");
+        Directory.CreateDirectory(Path.GetDirectoryName(lib)!);
+        File.WriteAllText(lib, "old");
+        var stage = Path.Combine(_root, "stage_new");
+        Directory.CreateDirectory(Path.Combine(stage, "runtimes"));
+        File.WriteAllText(Path.Combine(stage, "runtimes", "lib.dll"), "new");
+
+        var res = await center.ExecuteAtomicUpgradeWithHealthGuardAsync(stage, "1.1.0", "1.0.0", "2026-01-01",
+            NumericImpactLevel.Green, (_, _) => Task.FromResult(false));
+
+        Assert.True(res.AutoHealedRollback);
+        Assert.Equal("old", File.ReadAllText(lib));
+    }
 }

@@ -321,7 +321,7 @@ public partial class MainWindow : Window
             SetStatus(ParamOpsText.PresetSaved(name), Theme.Success);
             return true;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
         {
             SetStatus(ParamOpsText.PresetSaveFailed(ex.Message), Theme.Danger);
             return false;

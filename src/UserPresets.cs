@@ -240,6 +240,13 @@ internal static class UserPresets
         }
     }
 
+    /// <summary>Like Load, but a read or parse failure of an existing file propagates instead of
+    /// falling back to built-ins, so a later Save cannot overwrite the user's file.</summary>
+    private static List<Preset> LoadForWrite() =>
+        File.Exists(FilePath)
+            ? ParsePresetArray((JsonNode.Parse(File.ReadAllText(FilePath)) as JsonObject)?["items"] as JsonArray)
+            : GetTaiwanBuiltinPresets();
+
     private static JsonArray SerializeItems(IEnumerable<Preset> all)
     {
         var items = new JsonArray();
@@ -274,9 +281,9 @@ internal static class UserPresets
 
     internal static void Add(string arrayPath, string name, JsonObject element)
     {
-        // Add works on whatever Load returns. On the first save with no file this means the
+        // Add works on whatever LoadForWrite returns. On the first save with no file this means the
         // built-ins are written alongside the new preset, not dropped.
-        var all = Load();
+        var all = LoadForWrite();
         var kind = KindOf(arrayPath);
         // Removing before appending keeps one entry per (kind, name), and the replacement moves to
         // the end of the list.
@@ -385,7 +392,7 @@ internal static class UserPresets
     internal static ImportSummary ImportTeamPack(string path, ConflictStrategy conflict)
     {
         var (meta, incoming) = ReadTeamPack(path);
-        var all = Load();
+        var all = LoadForWrite();
         int added = 0, updated = 0, skipped = 0;
         // Imported items lose their own "saved" text and carry the pack label instead, e.g. team
         // "A" with pack_version "2.0" gives "A v2.0". The timestamp is used only when the team

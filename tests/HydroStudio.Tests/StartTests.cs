@@ -53,4 +53,24 @@ public class StartTests
             Directory.Delete(dir, true);
         }
     }
+
+    [Fact]
+    public void PresetAdd_LeavesAnUnparsableFileAlone()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "hs-start-" + Guid.NewGuid().ToString("N"));
+        var file = Path.Combine(dir, "presets.json");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(file, "{ \"version\": 1, \"items\": [ ");
+        UserPresets.PathOverride = file;
+        try
+        {
+            Assert.ThrowsAny<System.Text.Json.JsonException>(() => UserPresets.Add("a.b", "mine", new System.Text.Json.Nodes.JsonObject()));
+            Assert.Equal("{ \"version\": 1, \"items\": [ ", File.ReadAllText(file));
+        }
+        finally
+        {
+            UserPresets.PathOverride = null;
+            Directory.Delete(dir, true);
+        }
+    }
 }

@@ -76,6 +76,8 @@ internal static class WheelGuard
         {
             if (e.Handled || sender is not DataGrid dg) return;
             ScrollViewer? sv = FindDescendantScrollViewer(dg);
+            // 滚轮落在展开的下拉或可滚动的内部编辑器上 → 由其自身处理
+            if (IsOverInnerScrollable(dg, sv, e.OriginalSource)) return;
             // 没有可滚动内容（无 ScrollViewer 或内容装得下）→ 滚轮交给外层
             if (sv is null || sv.ScrollableHeight <= 0.5)
             {
@@ -92,6 +94,19 @@ internal static class WheelGuard
             }
             // 否则不设 Handled，让冒泡的 MouseWheel 自然滚动列表
         };
+    }
+
+    private static bool IsOverInnerScrollable(DataGrid dg, ScrollViewer? gridSv, object? originalSource)
+    {
+        DependencyObject? current = originalSource as DependencyObject;
+        while (current is not null && current != dg && current != gridSv)
+        {
+            if (current is ComboBox { IsDropDownOpen: true }) return true;
+            if (current is ScrollViewer inner && inner.ScrollableHeight > 0.5) return true;
+            current = (current is Visual ? VisualTreeHelper.GetParent(current) : null)
+                      ?? LogicalTreeHelper.GetParent(current);
+        }
+        return false;
     }
 
     /// <summary>深度优先查找第一个子级 ScrollViewer。</summary>

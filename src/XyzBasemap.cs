@@ -430,24 +430,28 @@ internal sealed class XyzBasemap : ITileBasemap
                 _mem[key] = null;
                 return;
             }
-            // The tile is put in memory before the disk write, so a failed write still jumps to
-            // the catch and marks the app Offline.
+            // The tile is put in memory before the disk write, so a failed write still leaves
+            // the tile shown and does not mark the app Offline.
             _mem[key] = img;
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllBytes(path, bytes);
-            File.WriteAllText(path + ".json", JsonSerializer.Serialize(new
+            try
             {
-                exp = ExpiryOf(resp).Ticks,
-            }));
-            // The attribution file is written last; if it is absent, a later read ignores the
-            // cached tile.
-            File.WriteAllText(attributionPath, AttributionText, Encoding.UTF8);
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                File.WriteAllBytes(path, bytes);
+                File.WriteAllText(path + ".json", JsonSerializer.Serialize(new
+                {
+                    exp = ExpiryOf(resp).Ticks,
+                }));
+                // The attribution file is written last; if it is absent, a later read ignores the
+                // cached tile.
+                File.WriteAllText(attributionPath, AttributionText, Encoding.UTF8);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* 寫快取失敗 → 只留在記憶體 */ }
             Interlocked.Increment(ref _downloaded);
             TileArrived?.Invoke();
         }
         catch (Exception)
         {
-            // Any failure lands here, including write errors and the 15-second timeout.
+            // Any other failure lands here, including the 15-second timeout.
             Offline = true;
             // Stale bytes are available only when an expired but attribution-matched cache file
             // was read in step one.

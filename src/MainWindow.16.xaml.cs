@@ -59,7 +59,7 @@ public partial class MainWindow : Window
                 var node = new JsonObject { ["id"] = pick.Value, ["distribution"] = dist };
                 // carry the sibling return-periods list forward so specifying a distribution
                 // does not delete the years a run emits
-                if (NodeAt(doc, p.Path + ".return_periods") is JsonArray rp)
+                if ((NodeAt(doc, p.Path + ".near.return_periods") ?? NodeAt(doc, p.Path + ".return_periods")) is JsonArray rp)
                     node["return_periods"] = rp.DeepClone();
                 var ops = new List<JsonObject>
                 {

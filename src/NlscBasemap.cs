@@ -228,8 +228,12 @@ internal sealed class NlscBasemap : ITileBasemap
             byte[] bytes = resp.IsSuccessStatusCode ? await resp.Content.ReadAsByteArrayAsync(cts.Token) : Array.Empty<byte>();
             if (XyzBasemap.Decode(bytes) is not { } img) { _raw[key] = null; return; }
             _raw[key] = img;
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            await File.WriteAllBytesAsync(path, bytes);
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                await File.WriteAllBytesAsync(path, bytes);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* 寫快取失敗 → 只留在記憶體 */ }
             Interlocked.Increment(ref _downloaded);
             TileArrived?.Invoke();
         }

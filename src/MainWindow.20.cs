@@ -47,9 +47,9 @@ public partial class MainWindow
 
     private sealed partial class LibraryManager
     {
-        private struct kp { internal JsonElement lib; }
+        private struct LibScope { internal JsonElement lib; }
 
-        private static string axe(string k, ref kp s) => ReadLibString(k, s.lib);
+        private static string LibString(string k, ref LibScope s) => ReadLibString(k, s.lib);
 
         /// <summary>Show the update bar for mounted libraries whose source has changed.</summary>
         internal void RefreshUpdateBar()
@@ -110,7 +110,7 @@ public partial class MainWindow
             // libPath is set only after the check succeeds. Every other action depends on this
             // field.
             libPath = path;
-            var scope = new kp { lib = j.RootElement.GetProperty("library") };
+            var scope = new LibScope { lib = j.RootElement.GetProperty("library") };
             string approval = CustomLibText.ApprovalNone;
             // Approval counts only when it is a JSON object. A missing or null value keeps the
             // "none" text.
@@ -130,9 +130,9 @@ public partial class MainWindow
             string confidential = scope.lib.TryGetProperty("confidential", out var conf)
                 && conf.ValueKind == JsonValueKind.String && conf.GetString()!.Length > 0
                 ? CustomLibText.Confidential(conf.GetString()!) : "";
-            libInfo.Text = CustomLibText.LibInfo(axe("name", ref scope), axe("version", ref scope),
-                axe("kind_label", ref scope), scope.lib.GetProperty("count").GetInt32(),
-                axe("encoding", ref scope), approval, confidential, path);
+            libInfo.Text = CustomLibText.LibInfo(LibString("name", ref scope), LibString("version", ref scope),
+                LibString("kind_label", ref scope), scope.lib.GetProperty("count").GetInt32(),
+                LibString("encoding", ref scope), approval, confidential, path);
             recList.ItemsSource = scope.lib.GetProperty("records").EnumerateArray()
                 .Select(r => new LibRecordRow(r.GetProperty("code").GetString() ?? "",
                     r.GetProperty("title").GetString() ?? "", r.GetProperty("basis").GetString() ?? "")).ToList();

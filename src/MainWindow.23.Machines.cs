@@ -1,7 +1,7 @@
 namespace HydroStudio;
 
-/// <summary>The captured state of the async pieces in MainWindow.23.cs: Gate 14's machine `wn` with its
-/// collector `ur`, and the rest of `wr`, whose body stands as RunAllSelfTestsAsync.</summary>
+/// <summary>The captured state of the async pieces in MainWindow.23.cs: Gate 14's machine `Gate14QuantScaleMachine` with its
+/// collector `Gate14Collector`, and the rest of `RunAllSelfTestsMachine`, whose body stands as RunAllSelfTestsAsync.</summary>
 public partial class MainWindow : System.Windows.Window
 {
     /// <summary>GATE 14: quantitative colour scale and member slots, on the desktop card and in the English
@@ -9,68 +9,68 @@ public partial class MainWindow : System.Windows.Window
     private System.Threading.Tasks.Task RunGate14QuantScaleAsync(string outDir, System.Action<string, bool, string> check,
         System.Text.Json.JsonDocument bcEnv, System.Text.Json.Nodes.JsonNode appNode)
     {
-        var machine = new wn
+        var machine = new Gate14QuantScaleMachine
         {
-            gcd = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create(),
-            gce = this,
+            builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create(),
+            owner = this,
             outDir = outDir,
             check = check,
             bcEnv = bcEnv,
             appNode = appNode,
-            gcc = -1
+            machineState = -1
         };
-        machine.gcd.Start(ref machine);
-        return machine.gcd.Task;
+        machine.builder.Start(ref machine);
+        return machine.builder.Task;
     }
 
-    private partial struct wn
+    private partial struct Gate14QuantScaleMachine
     {
-        public int gcc;
-        public System.Runtime.CompilerServices.AsyncTaskMethodBuilder gcd;
-        public MainWindow gce;
+        public int machineState;
+        public System.Runtime.CompilerServices.AsyncTaskMethodBuilder builder;
+        public MainWindow owner;
         public string outDir;
         public System.Action<string, bool, string> check;
         public System.Text.Json.JsonDocument bcEnv;
         public System.Text.Json.Nodes.JsonNode appNode;
-        private MainWindow.ur? gcf;
-        private System.Text.Json.JsonElement gcg;
-        private double gch;
-        private double gci;
-        private double gcj;
-        private System.Runtime.CompilerServices.TaskAwaiter gck;
+        private MainWindow.Gate14Collector? collector;
+        private System.Text.Json.JsonElement scene;
+        private double nuKn;
+        private double nAllKn;
+        private double dcRatio;
+        private System.Runtime.CompilerServices.TaskAwaiter idleAwaiter;
     }
 
     /// <summary>Gate 14's collector: each part adds its detail, and one failed part fails the gate.</summary>
-    private sealed class ur
+    private sealed class Gate14Collector
     {
         public System.Collections.Generic.List<string> parts = new();
         public bool ok;
         public System.Text.Json.JsonElement withVal;
         public System.Text.Json.JsonElement noVal;
 
-        internal void ftm(bool pass, string detail)
+        internal void AddPart(bool pass, string detail)
         {
             ok &= pass;
             parts.Add((pass ? "" : "✗ ") + detail);
         }
 
         // The exporter keys member slots by the mesh named after the member's scene node.
-        internal bool ftn(TacticalBinarySceneCodec.TacticalMeshEntry m) => m.Name == withVal.GetProperty("node_name").GetString();
+        internal bool IsWithValMesh(TacticalBinarySceneCodec.TacticalMeshEntry m) => m.Name == withVal.GetProperty("node_name").GetString();
 
-        internal bool fto(TacticalBinarySceneCodec.TacticalMeshEntry m) => m.Name == noVal.GetProperty("node_name").GetString();
+        internal bool IsNoValMesh(TacticalBinarySceneCodec.TacticalMeshEntry m) => m.Name == noVal.GetProperty("node_name").GetString();
     }
 
     /// <summary>The captured locals of RunAllSelfTestsAsync's wiringAssert (MainWindow.43.xaml.cs).</summary>
-    private sealed class jp
+    private sealed class WiringAssertScope
     {
         public System.Collections.Generic.List<string> wiringLogs = new();
         public int wiringPassed;
         public int wiringFailed;
     }
 
-    private partial struct wr
+    private partial struct RunAllSelfTestsMachine
     {
-        private System.Runtime.CompilerServices.TaskAwaiter<bool> gef;
+        private System.Runtime.CompilerServices.TaskAwaiter<bool> resultAwaiter;
 
         // The body of this machine stands as RunAllSelfTestsAsync (MainWindow.43.xaml.cs): it awaits that
         // method and hands its result on.
@@ -80,38 +80,38 @@ public partial class MainWindow : System.Windows.Window
             try
             {
                 System.Runtime.CompilerServices.TaskAwaiter<bool> awaiter;
-                if (this.gdl != 0)
+                if (this.machineState != 0)
                 {
-                    awaiter = this.gdn.RunAllSelfTestsAsync(this.outDir).GetAwaiter();
+                    awaiter = this.owner.RunAllSelfTestsAsync(this.outDir).GetAwaiter();
                     if (!awaiter.IsCompleted)
                     {
-                        this.gdl = 0;
-                        this.gef = awaiter;
-                        this.gdm.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                        this.machineState = 0;
+                        this.resultAwaiter = awaiter;
+                        this.builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                         return;
                     }
                 }
                 else
                 {
-                    awaiter = this.gef;
-                    this.gef = default;
-                    this.gdl = -1;
+                    awaiter = this.resultAwaiter;
+                    this.resultAwaiter = default;
+                    this.machineState = -1;
                 }
                 result = awaiter.GetResult();
             }
             catch (System.Exception ex)
             {
-                this.gdl = -2;
-                this.gdm.SetException(ex);
+                this.machineState = -2;
+                this.builder.SetException(ex);
                 return;
             }
-            this.gdl = -2;
-            this.gdm.SetResult(result);
+            this.machineState = -2;
+            this.builder.SetResult(result);
         }
 
         void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine)
         {
-            this.gdm.SetStateMachine(stateMachine);
+            this.builder.SetStateMachine(stateMachine);
         }
     }
 }

@@ -155,7 +155,7 @@ namespace HydroStudio
                 // honeycomb drawable when the host is collapsed or very small. The row-click
                 // callback is created once and reused.
                 if (rows.Count > 0)
-                    DrawHoneycomb(comb, rows, Math.Max(200, combHost.ActualWidth - 24), Math.Max(120, combHost.ActualHeight - 8), ewt ??= SelectRow);
+                    DrawHoneycomb(comb, rows, Math.Max(200, combHost.ActualWidth - 24), Math.Max(120, combHost.ActualHeight - 8), selectRowAction ??= SelectRow);
             }
 
             internal void SelectRow(SignoffRow row)
@@ -446,7 +446,7 @@ namespace HydroStudio
             /// A recursive walk, so a very long ditch chain can reach a deep call stack. The same
             /// cycle can be reported more than once when it is reached through several edges.
             /// </summary>
-            internal void Visit(int u, ref MainWindow.iy a)
+            internal void Visit(int u, ref MainWindow.DitchCycleSink sink)
             {
                 color[u] = 1;
                 stack.Add(u);
@@ -459,7 +459,7 @@ namespace HydroStudio
                         // of [0,2,5] with an edge 5→2 gives "n2 → n5 → n2".
                         int num = stack.LastIndexOf(x);
                         string p1 = string.Join(" → ", stack.Skip(Math.Max(0, num)).Select(nameFunc ??= NameAt).Append(dNames[x]));
-                        List<PreflightDiagDto> diags = a.diags;
+                        List<PreflightDiagDto> diags = sink.diags;
                         PreflightDiagDto preflightDiagDto = new PreflightDiagDto();
                         preflightDiagDto.Code = "TOPO-SWC-002";
                         preflightDiagDto.Severity = "error";
@@ -474,7 +474,7 @@ namespace HydroStudio
                     }
                     else if (color[x] == 0)
                     {
-                        Visit(x, ref a);
+                        Visit(x, ref sink);
                     }
                 }
 
@@ -490,7 +490,7 @@ namespace HydroStudio
             }
         }
 
-        private sealed partial class jc
+        private sealed partial class RuleCoachDialogScope
         {
             public GridView gv;
 

@@ -39,19 +39,19 @@ public partial class MainWindow : Window
                 // stored as an empty string, which means "any agency", so detection does not run
                 // again on the next reload.
                 if (MainWindow._ruleAgency == null)
-                    MainWindow._ruleAgency = RuleCoach.DetectAgency(pack, ezr.ProjectLocation()) ?? "";
+                    MainWindow._ruleAgency = RuleCoach.DetectAgency(pack, owner.ProjectLocation()) ?? "";
                 agencyBox.ItemsSource = new[] { anyAgency }.Concat(agencies).ToList();
                 agencyBox.Text = MainWindow._ruleAgency.Length > 0 ? MainWindow._ruleAgency : anyAgency;
                 agencyBusy = false;
                 var agency = SelectedAgency();
-                var advice = RuleCoach.Advise(pack, ezr._checks, ezr.CoachNumbers(), agency);
+                var advice = RuleCoach.Advise(pack, owner._checks, owner.CoachNumbers(), agency);
                 // Counts every rule, band and range the agency filter excludes, so the header can
                 // report how many items were hidden by the current choice.
                 int hidden = pack.Rules.Count(r => !RuleCoach.AgencyApplies(r.Agencies, agency))
                     + pack.Bands.Count(b => !RuleCoach.AgencyApplies(b.Agencies, agency))
                     + pack.Ranges.Count(g => !RuleCoach.AgencyApplies(g.Agencies, agency));
                 list.ItemsSource = advice;
-                int failing = ezr._checks.Count(c => c.Verdict == "NG");
+                int failing = owner._checks.Count(c => c.Verdict == "NG");
                 head.Text = RuleCoachText.PackSummary(pack.Name,
                         pack.Version.Length > 0 ? " " + pack.Version : "", pack.Author,
                         failing, advice.Count,
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
         internal void OnShowCodes(object sender, RoutedEventArgs e)
         {
             MainWindow.ShowTextWindow(win, RuleCoachText.CodeListTitle,
-                ezr._checks.Count == 0 ? RuleCoachText.NoChecksYet : RuleCoach.CodeCatalog(ezr._checks),
+                owner._checks.Count == 0 ? RuleCoachText.NoChecksYet : RuleCoach.CodeCatalog(owner._checks),
                 "check_codes.md");
         }
 
@@ -121,7 +121,7 @@ public partial class MainWindow : Window
         {
             // The work is posted to the dispatcher instead of run here, so the combo box has
             // finished updating its text before SelectedAgency reads it.
-            ezr.Dispatcher.BeginInvoke(new Action(ApplyAgency));
+            owner.Dispatcher.BeginInvoke(new Action(ApplyAgency));
         }
 
         internal void OnAgencyLostFocus(object sender, KeyboardFocusChangedEventArgs e)

@@ -274,7 +274,7 @@ namespace HydroStudio
                 var color = new int[ditches.Count];
                 var stack = new System.Collections.Generic.List<int>();
                 var finder = new DitchCycleFinder { color = color, stack = stack, adj = adj, dNames = dNames };
-                var sink = new iy { diags = diags };
+                var sink = new DitchCycleSink { diags = diags };
                 for (int i = 0; i < ditches.Count; i++)
                     if (color[i] == 0) finder.Visit(i, ref sink);
             }

@@ -6,11 +6,11 @@ namespace HydroStudio;
 
 public partial class MainWindow
 {
-    // The rule-pack coach window's state: the window (ezr), its toolbar, header, advice list and
+    // The rule-pack coach window's state: the window (owner), its toolbar, header, advice list and
     // agency picker. Its handlers are in MainWindow.39.xaml.cs.
     private sealed partial class RuleCoachPanel
     {
-        public MainWindow ezr = null!;
+        public MainWindow owner = null!;
         public Window win = null!;
         public WrapPanel bar = null!;
         public TextBlock head = null!;
@@ -26,12 +26,12 @@ public partial class MainWindow
             return text.Length == 0 || text == anyAgency ? null : text;
         }
 
-        /// <summary>Builds the modeless coach window owned by ezr and loads the current pack.</summary>
+        /// <summary>Builds the modeless coach window owned by owner and loads the current pack.</summary>
         internal void Show()
         {
             win = new Window
             {
-                Title = RuleCoachText.WindowTitle, Owner = ezr, Width = 980, Height = 640,
+                Title = RuleCoachText.WindowTitle, Owner = owner, Width = 980, Height = 640,
                 MinWidth = 720, MinHeight = 420, WindowStartupLocation = WindowStartupLocation.CenterOwner,
             };
             win.SetResourceReference(BackgroundProperty, "Bg");
@@ -78,5 +78,5 @@ public partial class MainWindow
 public partial class MainWindow
 {
     /// <summary>Opens the rule-pack coach window (load/clear pack, check codes, agency filter).</summary>
-    internal void OpenRulePackCoach() => new RuleCoachPanel { ezr = this }.Show();
+    internal void OpenRulePackCoach() => new RuleCoachPanel { owner = this }.Show();
 }

@@ -21,11 +21,11 @@ public partial class MainWindow
     private List<JsonElement> _wallDesigns = new();
 
     /// <summary>Closure of the section context menu: the window and the menu it rebuilds.</summary>
-    private sealed partial class nh
+    private sealed partial class SectionMenuScope
     {
-        internal MainWindow fhs = null!;
+        internal MainWindow owner = null!;
         internal ContextMenu secMenu = null!;
-        internal Action? fht, fhu, fhv, fhw, fhx, fhy;
+        internal Action? toggleSectionEditAction, clearPinnedTrialAction, toggleTrialEnvelopeAction, toggleFsMapAction, resetViewAction, copyFigureAction;
     }
 
     /// <summary>
@@ -34,7 +34,7 @@ public partial class MainWindow
     /// </summary>
     private void InitSectionInteractiveTools()
     {
-        var menu = new nh { fhs = this, secMenu = new ContextMenu() };
+        var menu = new SectionMenuScope { owner = this, secMenu = new ContextMenu() };
         Section.ContextMenu = menu.secMenu;
         Section.ContextMenuOpening += menu.OnSectionMenuOpening;
         Section.VertexMoved += OnSectionVertexMoved;

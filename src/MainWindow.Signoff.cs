@@ -10,7 +10,7 @@ namespace HydroStudio;
 public partial class MainWindow
 {
     /// <summary>The diagnostics list that the ditch-cycle search (DitchCycleFinder.Visit) writes into.</summary>
-    private struct iy
+    private struct DitchCycleSink
     {
         public List<PreflightDiagDto> diags;
     }

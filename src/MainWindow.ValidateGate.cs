@@ -75,7 +75,7 @@ public partial class MainWindow
         public TextBox qcTarget = null!;
         public TextBox qcText = null!;
         /// <summary>The honeycomb's row-click callback, made once on the first redraw after a resize.</summary>
-        public Action<SignoffRow>? ewt;
+        public Action<SignoffRow>? selectRowAction;
 
         internal TextBox AddInput(int col, string label, string value)
         {

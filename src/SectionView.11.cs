@@ -40,7 +40,7 @@ public sealed partial class SectionView : FrameworkElement
         // degenerate or flat cage set.
         double hgt = Math.Max(height, 1.0);
         double baseLength = Math.Max(hi - lo, 1.0);
-        var a = new anc { dc = dc, midThirdFill = midThirdFill, green = green, hgt = hgt };
+        var a = new ResultantScope { dc = dc, midThirdFill = midThirdFill, green = green, hgt = hgt };
         StreamGeometry WorldPolygon(IEnumerable<Point> pts, bool closed) => ResultantGeometry(pts, closed, ref a);
         double eff = Num(g, "effective_height_m");
         // yCut is the ground level in front of the wall. With a 3 m wall and a 2.2 m effective

@@ -283,8 +283,8 @@ public sealed partial class SectionView : FrameworkElement
         }
     }
 
-    Point StressToScreen(double x, double z, ref amw a) => ToScreen(x, z);
-    void DrawStressBand(Func<(double, double, double, double), double> lo, Func<(double, double, double, double), double> hi, Color col, ref amw a)
+    Point StressToScreen(double x, double z, ref StressBandScope a) => ToScreen(x, z);
+    void DrawStressBand(Func<(double, double, double, double), double> lo, Func<(double, double, double, double), double> hi, Color col, ref StressBandScope a)
     {
         // A band needs at least two profile rows to enclose an area.
         if (a.prof.Count < 2 || !_showStress) { return; }
@@ -301,8 +301,8 @@ public sealed partial class SectionView : FrameworkElement
         a.dc.DrawGeometry(new SolidColorBrush(col), new Pen(new SolidColorBrush(Color.FromArgb(0xC8, col.R, col.G, col.B)), 0.8), g);
     }
 
-    Point MirroredToScreen(double x, double z, ref amy a) => ToScreen(-x, z);
-    StreamGeometry MirroredGeometry(IEnumerable<(double, double)> pts, ref amy a)
+    Point MirroredToScreen(double x, double z, ref SedimentSurface a) => ToScreen(-x, z);
+    StreamGeometry MirroredGeometry(IEnumerable<(double, double)> pts, ref SedimentSurface a)
     {
         var g = new StreamGeometry();
         using (StreamGeometryContext k = g.Open())
@@ -312,7 +312,7 @@ public sealed partial class SectionView : FrameworkElement
             return g;
         }
     }
-    double SlopeZ(double x, ref amy a) => a.hm + (a.m2 * a.hm - x) * a.ta;
+    double SlopeZ(double x, ref SedimentSurface a) => a.hm + (a.m2 * a.hm - x) * a.ta;
     Point MirrorToScreen(double x, double z) => ToScreen(-x, z);
     StreamGeometry MirrorGeometry(IEnumerable<(double, double)> pts)
     {
@@ -336,8 +336,8 @@ public sealed partial class SectionView : FrameworkElement
         }
     }
 
-    Point ResultantToScreen(double x, double z, ref anc a) => ToScreen(x, z);
-    StreamGeometry ResultantGeometry(IEnumerable<Point> pts, bool closed, ref anc a)
+    Point ResultantToScreen(double x, double z, ref ResultantScope a) => ToScreen(x, z);
+    StreamGeometry ResultantGeometry(IEnumerable<Point> pts, bool closed, ref ResultantScope a)
     {
         var g = new StreamGeometry();
         using (StreamGeometryContext k = g.Open())
@@ -348,7 +348,7 @@ public sealed partial class SectionView : FrameworkElement
         }
     }
 
-    void DrawResultant(string label, JsonElement an, double xa, double xb, double z, Brush br, ref anc a)
+    void DrawResultant(string label, JsonElement an, double xa, double xb, double z, Brush br, ref ResultantScope a)
     {
         if (!an.TryGetProperty("resultant_point", out JsonElement d) || d.ValueKind != JsonValueKind.Array) { return; }
         // The middle-third band spans from base/3 to 2*base/3 of the footing; for example xa = 0,
@@ -359,11 +359,11 @@ public sealed partial class SectionView : FrameworkElement
     }
 
     /// <summary>Locals that RenderWall's FillEnvelope shares with DrawStressBand.</summary>
-    struct amw { public DrawingContext dc; public List<(double Z, double Earth, double Sur, double Water)> prof; public double xbAll, kscale; }
+    struct StressBandScope { public DrawingContext dc; public List<(double Z, double Earth, double Sur, double Water)> prof; public double xbAll, kscale; }
     /// <summary>Sediment surface of RenderDam: height hm at the upstream face (slope m2), rising at tan ta.</summary>
-    struct amy { public double hm, m2, ta; }
+    struct SedimentSurface { public double hm, m2, ta; }
     /// <summary>Locals that RenderGabion's WorldPolygon and DrawResultant share.</summary>
-    struct anc { public DrawingContext dc; public Brush midThirdFill, green; public double hgt; }
+    struct ResultantScope { public DrawingContext dc; public Brush midThirdFill, green; public double hgt; }
 
     internal static string FormatNum(JsonElement e, string key, string f)
     {

@@ -74,7 +74,7 @@ public sealed partial class SectionView : FrameworkElement
 
         double xOut = _xbAll;  // 土壓外緣
         void FillEnvelope(Func<(double Z, double Earth, double Sur, double Water), double> lo, Func<(double Z, double Earth, double Sur, double Water), double> hi, Color col, DrawingContext d)
-        { var a = new amw { dc = d, prof = prof, xbAll = _xbAll, kscale = _kscale }; DrawStressBand(lo, hi, col, ref a); }
+        { var a = new StressBandScope { dc = d, prof = prof, xbAll = _xbAll, kscale = _kscale }; DrawStressBand(lo, hi, col, ref a); }
         // The three fills stack in order, earth, then surcharge on top of earth, then water on top
         // of both, so each band starts where the one before it ends.
         FillEnvelope(p => 0, p => p.Earth, Color.FromArgb(150, 161, 136, 127), dc);    // 土壓

@@ -232,7 +232,7 @@ public sealed partial class SectionView : FrameworkElement
         // the finite check has to come after it.
         double hm = Math.Min(Num(dc2, "hm"), ha);
         if (!double.IsFinite(hm)) hm = ha;
-        var sed = new amy { hm = hm, m2 = m2, ta = soilTan };
+        var sed = new SedimentSurface { hm = hm, m2 = m2, ta = soilTan };
         double MassWidth(double x) => SlopeZ(x, ref sed);
         dc.DrawGeometry(Fill("sand_gravel", SoilColors[0], HatchInk), new Pen(BrownForceBrush, 0.8),
             Poly(new (double x, double y)[]

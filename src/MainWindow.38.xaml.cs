@@ -457,15 +457,15 @@ namespace HydroStudio
                         // The cycle runs from the last occurrence of x on the stack to the current
                         // node, and the path is closed by repeating x's name. For example, a stack
                         // of [0,2,5] with an edge 5→2 gives "n2 → n5 → n2".
-                        int num = stack.LastIndexOf(x);
-                        string p1 = string.Join(" → ", stack.Skip(Math.Max(0, num)).Select(nameFunc ??= NameAt).Append(dNames[x]));
+                        int cycleStart = stack.LastIndexOf(x);
+                        string cyclePath = string.Join(" → ", stack.Skip(Math.Max(0, cycleStart)).Select(nameFunc ??= NameAt).Append(dNames[x]));
                         List<PreflightDiagDto> diags = sink.diags;
                         PreflightDiagDto preflightDiagDto = new PreflightDiagDto();
                         preflightDiagDto.Code = "TOPO-SWC-002";
                         preflightDiagDto.Severity = "error";
                         preflightDiagDto.Category = "network_topology";
                         preflightDiagDto.Title = RadarText.DitchCycleTitle(dNames[x]);
-                        preflightDiagDto.Message = RadarText.DitchCycleMessage(p1);
+                        preflightDiagDto.Message = RadarText.DitchCycleMessage(cyclePath);
                         // Points at the "from" field of ditch x, the node where the loop closes,
                         // so the parameter view can jump there.
                         preflightDiagDto.ElementPath = $"swc.ditches.{x}.from";

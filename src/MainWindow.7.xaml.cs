@@ -167,11 +167,11 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         List<string> logs = new List<string>();
         // Without an artifact directory a fresh temp folder with an 8-hex-character suffix is
         // used, so repeated runs do not overwrite each other.
-        string text = (string.IsNullOrWhiteSpace(artifactDir) ? Path.Combine(Path.GetTempPath(), "hy_gen2_wave2_" + Guid.NewGuid().ToString("N").Substring(0, 8)) : Path.GetFullPath(artifactDir));
-        Directory.CreateDirectory(text);
+        string workDir = (string.IsNullOrWhiteSpace(artifactDir) ? Path.Combine(Path.GetTempPath(), "hy_gen2_wave2_" + Guid.NewGuid().ToString("N").Substring(0, 8)) : Path.GetFullPath(artifactDir));
+        Directory.CreateDirectory(workDir);
         // The three suites run in sequence and share one pair of counters, so the returned totals
         // cover all of them.
-        await RunSmartGridEngineV4IntegrationSmokeTestAsync(text, Settle, Check);
+        await RunSmartGridEngineV4IntegrationSmokeTestAsync(workDir, Settle, Check);
         await RunEngine5SixRebarModulesSelfTestAsync(Check, Settle);
         await RunEngine2GeometryTooltipSelfTestAsync(Check, Settle);
         return (passed, failed, logs);
@@ -218,13 +218,13 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             }
             for (int j = 0; j < a[i].Length; j++)
             {
-                bool flag = double.IsNaN(a[i][j]);
-                bool flag2 = double.IsNaN(b[i][j]);
-                if (flag != flag2)
+                bool aIsNaN = double.IsNaN(a[i][j]);
+                bool bIsNaN = double.IsNaN(b[i][j]);
+                if (aIsNaN != bIsNaN)
                 {
                     return false;
                 }
-                if (!flag && Math.Abs(a[i][j] - b[i][j]) > tol)
+                if (!aIsNaN && Math.Abs(a[i][j] - b[i][j]) > tol)
                 {
                     return false;
                 }
@@ -241,70 +241,70 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         ShowPage(10);
         SetDisplayUnitSystem("SI", save: false);
         await Settle();
-        // A null core count becomes -1, which fails the num2 > 0 check instead of matching a tool
+        // A null core count becomes -1, which fails the coreToolCount > 0 check instead of matching a tool
         // count of -1.
-        int num2 = ReferralBoardPanel.CoreToolCount().GetValueOrDefault(-1);
-        Check(num2 > 0 && ToolCount == num2 && VisibleToolItemCount == num2, $"工具箱清單相容性：ToolCount={ToolCount}、VisibleToolItemCount={VisibleToolItemCount}（核心清單 {num2} 項）");
+        int coreToolCount = ReferralBoardPanel.CoreToolCount().GetValueOrDefault(-1);
+        Check(coreToolCount > 0 && ToolCount == coreToolCount && VisibleToolItemCount == coreToolCount, $"工具箱清單相容性：ToolCount={ToolCount}、VisibleToolItemCount={VisibleToolItemCount}（核心清單 {coreToolCount} 項）");
         SelectTool("box_culvert");
         ResetActiveToolInputs();
         await Settle();
-        var (visible, num3, num4) = await VisualCount("box_culvert");
-        double value = ToolKg("rebar_kg_per_m").GetValueOrDefault();
-        double value2 = ToolKg("util_moment").GetValueOrDefault();
+        var (culvertPlain, culvertRebar, culvertMoment) = await VisualCount("box_culvert");
+        double culvertKg0 = ToolKg("rebar_kg_per_m").GetValueOrDefault();
+        double culvertUtil0 = ToolKg("util_moment").GetValueOrDefault();
         // Each stopwatch times only the synchronous slider and choice changes, which must
         // recompute within the stated limit, 1000 ms for most tools and 1500 ms for the wall beam.
-        Stopwatch stopwatch = Stopwatch.StartNew();
+        Stopwatch swCulvert = Stopwatch.StartNew();
         SetModularTrialChoice("top_bar", "D22");
         SetModularTrialSlider("top_spacing_cm", 10.0);
         SetModularTrialSlider("top_m", 0.4);
-        stopwatch.Stop();
+        swCulvert.Stop();
         // Missing outputs default to 0, so a vanished key can make a "decreased" comparison pass;
         // the "increased" checks are the ones that catch it.
-        double value3 = ToolKg("rebar_kg_per_m").GetValueOrDefault();
-        double value4 = ToolKg("util_moment").GetValueOrDefault();
-        Check(ToolError == null && WallTrialVisible && visible > 3 && num3 > 10 && num4 > 5 && GetToolInputText("top_bar") == "D22" && GetToolInputText("top_spacing_cm") == "10" && GetToolInputText("top_m") == "0.4" && value3 > value && value4 < value2 && WallTrialChipTexts.ContainsKey("concrete_m3_per_m") && stopwatch.ElapsedMilliseconds < 1000, $"引擎五 ① 單雙孔箱涵剛架：三態圖元({visible}/{num3}/{num4})、換筋鋼筋 {value:0.0}→{value3:0.0} kg/m、Mu/φMn {value2:0.00}→{value4:0.00}（{stopwatch.ElapsedMilliseconds} ms）");
+        double culvertKg1 = ToolKg("rebar_kg_per_m").GetValueOrDefault();
+        double culvertUtil1 = ToolKg("util_moment").GetValueOrDefault();
+        Check(ToolError == null && WallTrialVisible && culvertPlain > 3 && culvertRebar > 10 && culvertMoment > 5 && GetToolInputText("top_bar") == "D22" && GetToolInputText("top_spacing_cm") == "10" && GetToolInputText("top_m") == "0.4" && culvertKg1 > culvertKg0 && culvertUtil1 < culvertUtil0 && WallTrialChipTexts.ContainsKey("concrete_m3_per_m") && swCulvert.ElapsedMilliseconds < 1000, $"引擎五 ① 單雙孔箱涵剛架：三態圖元({culvertPlain}/{culvertRebar}/{culvertMoment})、換筋鋼筋 {culvertKg0:0.0}→{culvertKg1:0.0} kg/m、Mu/φMn {culvertUtil0:0.00}→{culvertUtil1:0.00}（{swCulvert.ElapsedMilliseconds} ms）");
         SelectTool("water_tank");
         ResetActiveToolInputs();
         SetToolInput("crack_method", "ec2_width");
         ToolCompute();
         await Settle();
-        var (visible2, num5, num6) = await VisualCount("water_tank");
+        var (tankPlain, tankRebar, tankMoment) = await VisualCount("water_tank");
         // Spacing is first set to 25 cm to fix a known wide baseline, so the crack width at 10 cm
         // is compared against a denser-to-sparser pair rather than the default.
         SetModularTrialSlider("wall_spacing_cm", 25.0);
-        double value5 = ToolKg("crack_wk_mm").GetValueOrDefault();
-        Stopwatch stopwatch2 = Stopwatch.StartNew();
+        double tankWk0 = ToolKg("crack_wk_mm").GetValueOrDefault();
+        Stopwatch swTank = Stopwatch.StartNew();
         SetModularTrialSlider("wall_spacing_cm", 10.0);
         SetModularTrialSlider("base_m", 0.6);
-        stopwatch2.Stop();
-        double value6 = ToolKg("crack_wk_mm").GetValueOrDefault();
-        Check(ToolError == null && WallTrialVisible && visible2 > 3 && num5 > 8 && num6 > 5 && GetToolInputText("wall_spacing_cm") == "10" && GetToolInputText("base_m") == "0.6" && value6 < value5 && WallTrialChipTexts["util_crack"].Contains("mm") && stopwatch2.ElapsedMilliseconds < 1000, $"引擎五 ② 盛水池體水密結構：三態圖元({visible2}/{num5}/{num6})、加密間距裂縫寬度 wk {value5:0.000}→{value6:0.000} mm（{stopwatch2.ElapsedMilliseconds} ms）");
+        swTank.Stop();
+        double tankWk1 = ToolKg("crack_wk_mm").GetValueOrDefault();
+        Check(ToolError == null && WallTrialVisible && tankPlain > 3 && tankRebar > 8 && tankMoment > 5 && GetToolInputText("wall_spacing_cm") == "10" && GetToolInputText("base_m") == "0.6" && tankWk1 < tankWk0 && WallTrialChipTexts["util_crack"].Contains("mm") && swTank.ElapsedMilliseconds < 1000, $"引擎五 ② 盛水池體水密結構：三態圖元({tankPlain}/{tankRebar}/{tankMoment})、加密間距裂縫寬度 wk {tankWk0:0.000}→{tankWk1:0.000} mm（{swTank.ElapsedMilliseconds} ms）");
         SelectTool("counterfort");
         ResetActiveToolInputs();
         await Settle();
-        var (visible3, num7, num8) = await VisualCount("counterfort");
-        double value7 = ToolKg("util_shear").GetValueOrDefault();
-        double value8 = ToolKg("rebar_kg_per_m").GetValueOrDefault();
-        Stopwatch stopwatch3 = Stopwatch.StartNew();
+        var (cfPlain, cfRebar, cfMoment) = await VisualCount("counterfort");
+        double cfShear0 = ToolKg("util_shear").GetValueOrDefault();
+        double cfKg0 = ToolKg("rebar_kg_per_m").GetValueOrDefault();
+        Stopwatch swCf = Stopwatch.StartNew();
         SetModularTrialSlider("face_spacing_cm", 10.0);
         SetModularTrialSlider("rib_bars", 8.0);
         SetModularTrialSlider("face_t_m", 0.45);
         SetModularTrialSlider("base_t_m", 0.75);
-        stopwatch3.Stop();
-        double value9 = ToolKg("util_shear").GetValueOrDefault();
-        double value10 = ToolKg("rebar_kg_per_m").GetValueOrDefault();
-        Check(ToolError == null && WallTrialVisible && visible3 > 3 && num7 > 8 && num8 > 5 && GetToolInputText("face_spacing_cm") == "10" && GetToolInputText("rib_bars") == "8" && GetToolInputText("face_t_m") == "0.45" && GetToolInputText("base_t_m") == "0.75" && value9 < value7 && value9 <= 1.0 && value10 > value8 && stopwatch3.ElapsedMilliseconds < 1000, $"引擎五 ③ 扶壁式擋土牆（112版剪力）：三態圖元({visible3}/{num7}/{num8})、加厚牆面與底版使單向剪力比 {value7:0.00}→{value9:0.00}（轉綠燈合格）、鋼筋 {value8:0.0}→{value10:0.0} kg/m（{stopwatch3.ElapsedMilliseconds} ms）");
+        swCf.Stop();
+        double cfShear1 = ToolKg("util_shear").GetValueOrDefault();
+        double cfKg1 = ToolKg("rebar_kg_per_m").GetValueOrDefault();
+        Check(ToolError == null && WallTrialVisible && cfPlain > 3 && cfRebar > 8 && cfMoment > 5 && GetToolInputText("face_spacing_cm") == "10" && GetToolInputText("rib_bars") == "8" && GetToolInputText("face_t_m") == "0.45" && GetToolInputText("base_t_m") == "0.75" && cfShear1 < cfShear0 && cfShear1 <= 1.0 && cfKg1 > cfKg0 && swCf.ElapsedMilliseconds < 1000, $"引擎五 ③ 扶壁式擋土牆（112版剪力）：三態圖元({cfPlain}/{cfRebar}/{cfMoment})、加厚牆面與底版使單向剪力比 {cfShear0:0.00}→{cfShear1:0.00}（轉綠燈合格）、鋼筋 {cfKg0:0.0}→{cfKg1:0.0} kg/m（{swCf.ElapsedMilliseconds} ms）");
         SelectTool("pile_cap");
         ResetActiveToolInputs();
         await Settle();
-        var (visible4, num9, num10) = await VisualCount("pile_cap");
-        double value11 = ToolKg("util_punch").GetValueOrDefault();
-        Stopwatch stopwatch4 = Stopwatch.StartNew();
+        var (capPlain, capRebar, capMoment) = await VisualCount("pile_cap");
+        double capPunch0 = ToolKg("util_punch").GetValueOrDefault();
+        Stopwatch swCap = Stopwatch.StartNew();
         SetModularTrialSlider("bar_spacing_cm", 12.5);
         SetModularTrialSlider("thickness_m", 1.35);
-        stopwatch4.Stop();
-        double value12 = ToolKg("util_punch").GetValueOrDefault();
-        Check(ToolError == null && WallTrialVisible && HasCompanionToolSwitch && visible4 > 3 && num9 > 8 && num10 > 4 && GetToolInputText("thickness_m") == "1.35" && value12 < value11 && stopwatch4.ElapsedMilliseconds < 1000, $"引擎五 ④a 剛性群樁樁帽：三態圖元({visible4}/{num9}/{num10})、加厚樁帽雙向沖切比 {value11:0.00}→{value12:0.00}（{stopwatch4.ElapsedMilliseconds} ms）");
+        swCap.Stop();
+        double capPunch1 = ToolKg("util_punch").GetValueOrDefault();
+        Check(ToolError == null && WallTrialVisible && HasCompanionToolSwitch && capPlain > 3 && capRebar > 8 && capMoment > 4 && GetToolInputText("thickness_m") == "1.35" && capPunch1 < capPunch0 && swCap.ElapsedMilliseconds < 1000, $"引擎五 ④a 剛性群樁樁帽：三態圖元({capPlain}/{capRebar}/{capMoment})、加厚樁帽雙向沖切比 {capPunch0:0.00}→{capPunch1:0.00}（{swCap.ElapsedMilliseconds} ms）");
         // The sketch variant is set before the jump so the test can confirm the companion tool
         // keeps the "moment" variant.
         SetToolSketchVariant("moment");
@@ -328,38 +328,38 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         double pmUtil1 = ToolKg("util_pm").GetValueOrDefault();
         double pmKg1 = ToolKg("rebar_kg_per_m").GetValueOrDefault();
         string pmSceneAfter = Native.ToolSketch("pile_section:moment", _toolLastInputJson, 520.0, 340.0);
-        var (visible5, num11, num12) = await VisualCount("pile_section");
-        Check(jumpedToPileSec && ToolError == null && WallTrialVisible && visible5 > 2 && num11 > 10 && num12 > 5 && GetToolInputText("bars") == "20" && pmKg1 > pmKg0 && pmUtil1 < pmUtil0 && pmSceneBefore != pmSceneAfter && swPs.ElapsedMilliseconds < 1000, $"引擎五 ④b 圓形基樁 P-M 動態包絡：互跳成功={jumpedToPileSec}、三態圖元({visible5}/{num11}/{num12})、主筋增至 20 支 P-M 利用率 {pmUtil0:0.00}→{pmUtil1:0.00} 且包絡曲線即時縮放（{swPs.ElapsedMilliseconds} ms）");
+        var (psPlain, psRebar, psMoment) = await VisualCount("pile_section");
+        Check(jumpedToPileSec && ToolError == null && WallTrialVisible && psPlain > 2 && psRebar > 10 && psMoment > 5 && GetToolInputText("bars") == "20" && pmKg1 > pmKg0 && pmUtil1 < pmUtil0 && pmSceneBefore != pmSceneAfter && swPs.ElapsedMilliseconds < 1000, $"引擎五 ④b 圓形基樁 P-M 動態包絡：互跳成功={jumpedToPileSec}、三態圖元({psPlain}/{psRebar}/{psMoment})、主筋增至 20 支 P-M 利用率 {pmUtil0:0.00}→{pmUtil1:0.00} 且包絡曲線即時縮放（{swPs.ElapsedMilliseconds} ms）");
         SelectTool("wall_beam");
         ResetActiveToolInputs();
         await Settle();
-        var (visible6, num13, num14) = await VisualCount("wall_beam");
-        double value13 = ToolKg("util_moment").GetValueOrDefault();
-        double value14 = ToolKg("max_deflection_mm").GetValueOrDefault();
-        string text = Native.ToolSketch("wall_beam:moment", _toolLastInputJson, 540.0, 360.0);
-        Stopwatch stopwatch5 = Stopwatch.StartNew();
+        var (beamPlain, beamRebar, beamMoment) = await VisualCount("wall_beam");
+        double beamUtil0 = ToolKg("util_moment").GetValueOrDefault();
+        double beamDefl0 = ToolKg("max_deflection_mm").GetValueOrDefault();
+        string beamSceneBefore = Native.ToolSketch("wall_beam:moment", _toolLastInputJson, 540.0, 360.0);
+        Stopwatch swBeam = Stopwatch.StartNew();
         SetModularTrialSlider("wall_t_m", 1.0);
         SetModularTrialSlider("main_spacing_cm", 10.0);
-        stopwatch5.Stop();
-        double value15 = ToolKg("util_moment").GetValueOrDefault();
-        double value16 = ToolKg("max_deflection_mm").GetValueOrDefault();
-        string text2 = Native.ToolSketch("wall_beam:moment", _toolLastInputJson, 540.0, 360.0);
-        Check(ToolError == null && WallTrialVisible && visible6 > 4 && num13 > 10 && num14 > 6 && GetToolInputText("wall_t_m") == "1" && GetToolInputText("main_spacing_cm") == "10" && value15 < value13 && value16 < value14 && text2.Contains("φMn") && text != text2 && stopwatch5.ElapsedMilliseconds < 1500, $"引擎五 ⑤ 彈塑性連續壁開挖：三態圖元({visible6}/{num13}/{num14})、壁厚與主筋加密使 Mu/φMn {value13:0.00}→{value15:0.00}、最大側移 {value14:0.0}→{value16:0.0} mm 且抵抗虛線即時套疊（{stopwatch5.ElapsedMilliseconds} ms）");
+        swBeam.Stop();
+        double beamUtil1 = ToolKg("util_moment").GetValueOrDefault();
+        double beamDefl1 = ToolKg("max_deflection_mm").GetValueOrDefault();
+        string beamSceneAfter = Native.ToolSketch("wall_beam:moment", _toolLastInputJson, 540.0, 360.0);
+        Check(ToolError == null && WallTrialVisible && beamPlain > 4 && beamRebar > 10 && beamMoment > 6 && GetToolInputText("wall_t_m") == "1" && GetToolInputText("main_spacing_cm") == "10" && beamUtil1 < beamUtil0 && beamDefl1 < beamDefl0 && beamSceneAfter.Contains("φMn") && beamSceneBefore != beamSceneAfter && swBeam.ElapsedMilliseconds < 1500, $"引擎五 ⑤ 彈塑性連續壁開挖：三態圖元({beamPlain}/{beamRebar}/{beamMoment})、壁厚與主筋加密使 Mu/φMn {beamUtil0:0.00}→{beamUtil1:0.00}、最大側移 {beamDefl0:0.0}→{beamDefl1:0.0} mm 且抵抗虛線即時套疊（{swBeam.ElapsedMilliseconds} ms）");
         SelectTool("slit_dam");
         ResetActiveToolInputs();
         await Settle();
         // The dam post starts as plain concrete; the check requires that dragging a rebar slider
         // alone switches it to reinforced.
         bool initPlain = GetToolInputText("post_material") == "plain";
-        Stopwatch stopwatch6 = Stopwatch.StartNew();
+        Stopwatch swDam = Stopwatch.StartNew();
         SetModularTrialSlider("post_bars", 10.0);
         SetModularTrialSlider("tie_spacing_cm", 12.5);
-        stopwatch6.Stop();
+        swDam.Stop();
         bool autoSwitchedRc = GetToolInputText("post_material") == "reinforced";
-        double value17 = ToolKg("rebar_kg").GetValueOrDefault();
-        double value18 = ToolKg("util_moment").GetValueOrDefault();
-        var (visible7, num15, num16) = await VisualCount("slit_dam");
-        Check(initPlain && autoSwitchedRc && ToolError == null && WallTrialVisible && visible7 > 3 && num15 > 8 && num16 > 5 && GetToolInputText("post_bars") == "10" && value17 > 50.0 && value18 > 0.0 && stopwatch6.ElapsedMilliseconds < 1000, $"引擎五 ⑥ 透過型砂防梳子壩：拖動滑桿自動啟用配筋壩柱={autoSwitchedRc}、三態圖元({visible7}/{num15}/{num16})、單柱鋼筋={value17:0.0} kg、抗彎比={value18:0.00}（{stopwatch6.ElapsedMilliseconds} ms）");
+        double damKg = ToolKg("rebar_kg").GetValueOrDefault();
+        double damUtil = ToolKg("util_moment").GetValueOrDefault();
+        var (damPlain, damRebar, damMoment) = await VisualCount("slit_dam");
+        Check(initPlain && autoSwitchedRc && ToolError == null && WallTrialVisible && damPlain > 3 && damRebar > 8 && damMoment > 5 && GetToolInputText("post_bars") == "10" && damKg > 50.0 && damUtil > 0.0 && swDam.ElapsedMilliseconds < 1000, $"引擎五 ⑥ 透過型砂防梳子壩：拖動滑桿自動啟用配筋壩柱={autoSwitchedRc}、三態圖元({damPlain}/{damRebar}/{damMoment})、單柱鋼筋={damKg:0.0} kg、抗彎比={damUtil:0.00}（{swDam.ElapsedMilliseconds} ms）");
         await WallRebarInteractiveTestsAsync(Check, Settle, _ => Task.CompletedTask);
     }
 
@@ -390,41 +390,41 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             "wall_beam.wall_t_m", "bearing.ex_m", "wall.stem_cover_cm"
         };
         // Resolve must return a card for every path; any null leaves the count below 13.
-        int num = requiredPaths.Count((string p) => ParamGeometryTooltipCard.Resolve(p) != null);
-        Check(num == requiredPaths.Length, $"引擎二易混淆幾何參數覆蓋率：{num}/{requiredPaths.Length} 項核心欄位全數命中專屬向量圖卡");
+        int coveredCount = requiredPaths.Count((string p) => ParamGeometryTooltipCard.Resolve(p) != null);
+        Check(coveredCount == requiredPaths.Length, $"引擎二易混淆幾何參數覆蓋率：{coveredCount}/{requiredPaths.Length} 項核心欄位全數命中專屬向量圖卡");
         ShowPage(10);
         SelectTool("counterfort");
         await Settle();
-        int num2 = CountQuestionButtons(ToolFormHost);
-        Check(num2 >= 8, $"引擎二工具箱表單 `?` 微型按鈕自動掛載：扶壁式擋土牆表單共掛載 {num2} 顆幾何圖解問號鈕");
-        bool flag = true;
+        int questionButtonCount = CountQuestionButtons(ToolFormHost);
+        Check(questionButtonCount >= 8, $"引擎二工具箱表單 `?` 微型按鈕自動掛載：扶壁式擋土牆表單共掛載 {questionButtonCount} 顆幾何圖解問號鈕");
+        bool allCardsHaveArrow = true;
         string[] array = requiredPaths;
         foreach (string path in array)
         {
-            ParamGeometryTooltipCard.GeometryCardSpec geometryCardSpec = ParamGeometryTooltipCard.Resolve(path);
-            ParamGeometryTooltipCard.BuildCardElement(geometryCardSpec, "TW");
+            ParamGeometryTooltipCard.GeometryCardSpec card = ParamGeometryTooltipCard.Resolve(path);
+            ParamGeometryTooltipCard.BuildCardElement(card, "TW");
             // One card with no orange arrow stops the loop and fails the combined check.
             if (ParamGeometryTooltipCard.LastRenderedOrangeArrowCount < 1)
             {
-                flag = false;
+                allCardsHaveArrow = false;
                 break;
             }
         }
-        ParamGeometryTooltipCard.GeometryCardSpec geometryCardSpec2 = ParamGeometryTooltipCard.Resolve("slit_dam.opening_m");
-        string c;
-        string c2;
-        string c3;
-        string c4;
+        ParamGeometryTooltipCard.GeometryCardSpec slitDamCard = ParamGeometryTooltipCard.Resolve("slit_dam.opening_m");
+        string twCitation;
+        string usCitation;
+        string jpCitation;
+        string euCitation;
         try
         {
             SetJurisdictionOverrideForTest("TW");
-            c = geometryCardSpec2.GetCitation(ParamGeometryTooltipCard.DetectJurisdiction(this));
+            twCitation = slitDamCard.GetCitation(ParamGeometryTooltipCard.DetectJurisdiction(this));
             SetJurisdictionOverrideForTest("US");
-            c2 = geometryCardSpec2.GetCitation(ParamGeometryTooltipCard.DetectJurisdiction(this));
+            usCitation = slitDamCard.GetCitation(ParamGeometryTooltipCard.DetectJurisdiction(this));
             SetJurisdictionOverrideForTest("JP");
-            c3 = geometryCardSpec2.GetCitation(ParamGeometryTooltipCard.DetectJurisdiction(this));
+            jpCitation = slitDamCard.GetCitation(ParamGeometryTooltipCard.DetectJurisdiction(this));
             SetJurisdictionOverrideForTest("EU");
-            c4 = geometryCardSpec2.GetCitation(ParamGeometryTooltipCard.DetectJurisdiction(this));
+            euCitation = slitDamCard.GetCitation(ParamGeometryTooltipCard.DetectJurisdiction(this));
         }
         finally
         {
@@ -432,8 +432,8 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             // window pinned to the last test jurisdiction.
             SetJurisdictionOverrideForTest(null);
         }
-        bool num3 = new HashSet<string> { c, c2, c3, c4 }.Count == 4 && c.Contains("臺灣") && c2.Contains("美國") && c3.Contains("日本") && c4.Contains("歐盟");
-        Check(flag && num3, $"引擎二橘色雙箭頭向量圖與四法域條號切換：全圖卡皆含 #EA580C 橘色雙箭頭={flag}、臺/美/日/歐條號動態連動={num3}");
+        bool citationsSwitch = new HashSet<string> { twCitation, usCitation, jpCitation, euCitation }.Count == 4 && twCitation.Contains("臺灣") && usCitation.Contains("美國") && jpCitation.Contains("日本") && euCitation.Contains("歐盟");
+        Check(allCardsHaveArrow && citationsSwitch, $"引擎二橘色雙箭頭向量圖與四法域條號切換：全圖卡皆含 #EA580C 橘色雙箭頭={allCardsHaveArrow}、臺/美/日/歐條號動態連動={citationsSwitch}");
     }
 
     /// <summary>
@@ -446,18 +446,18 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         {
             return 0;
         }
-        int num = 0;
+        int count = 0;
         int childrenCount = VisualTreeHelper.GetChildrenCount(root);
         for (int i = 0; i < childrenCount; i++)
         {
             DependencyObject child = VisualTreeHelper.GetChild(root, i);
             if (child is Button button && object.Equals(button.Content, "?"))
             {
-                num++;
+                count++;
             }
-            num += CountQuestionButtons(child);
+            count += CountQuestionButtons(child);
         }
-        return num;
+        return count;
     }
 
     internal async Task RunGen2Wave3SelfTestBootAsync(string outputDir)
@@ -480,19 +480,19 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         }
         // An empty result list counts as failure, so a suite that asserts nothing cannot report
         // all passed.
-        bool flag = !fatalError && results.Count > 0 && results.All((Gen2Wave3AssertionResult r) => r.Passed);
-        object value = new
+        bool allPassed = !fatalError && results.Count > 0 && results.All((Gen2Wave3AssertionResult r) => r.Passed);
+        object report = new
         {
             suite = "Gen2Wave3_Engine6_Engine7_Engine8_SelfTest",
             timestamp = DateTimeOffset.Now.ToString("O"),
-            allPassed = flag,
+            allPassed = allPassed,
             totalAssertions = results.Count,
             passedCount = results.Count((Gen2Wave3AssertionResult r) => r.Passed),
             failedCount = results.Count((Gen2Wave3AssertionResult r) => !r.Passed),
             fatalDetail = fatalDetail,
             results = results
         };
-        File.WriteAllText(Path.Combine(outputDir, "gen2_wave3_selftest_report.json"), JsonSerializer.Serialize(value, new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }), System.Text.Encoding.UTF8);
+        File.WriteAllText(Path.Combine(outputDir, "gen2_wave3_selftest_report.json"), JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }), System.Text.Encoding.UTF8);
         StringBuilder stringBuilder = new StringBuilder();
         stringBuilder.AppendLine("═══════════════════════════════════════════════════════════════════════");
         stringBuilder.AppendLine(" 第二代前端極致互動【第三波：引擎六、引擎七、引擎八】自動化驗收自測報告");
@@ -503,7 +503,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             stringBuilder.AppendLine("       └─ " + item.Detail);
         }
         stringBuilder.AppendLine("───────────────────────────────────────────────────────────────────────");
-        stringBuilder.AppendLine($"總計：{results.Count((Gen2Wave3AssertionResult r) => r.Passed)} / {results.Count} 項通過｜總體判定：{(flag ? "✅ ALL PASSED" : "❌ FAILED")}");
+        stringBuilder.AppendLine($"總計：{results.Count((Gen2Wave3AssertionResult r) => r.Passed)} / {results.Count} 項通過｜總體判定：{(allPassed ? "✅ ALL PASSED" : "❌ FAILED")}");
         if (!string.IsNullOrEmpty(fatalDetail))
         {
             stringBuilder.AppendLine(fatalDetail);
@@ -511,6 +511,6 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         File.WriteAllText(Path.Combine(outputDir, "gen2_wave3_selftest_summary.txt"), stringBuilder.ToString(), System.Text.Encoding.UTF8);
         // Exit code 0 only when every assertion passed; the process ends here, so both reports
         // must be written first.
-        Environment.Exit(flag ? 0 : 1);
+        Environment.Exit(allPassed ? 0 : 1);
     }
 }

@@ -91,12 +91,12 @@ partial class MainWindow
 		MapProfileChart.Refresh();
 		var valid = zg.Where(v => !double.IsNaN(v)).ToList();
 		// Etapa 3.7.11: a célula usada na amostragem e, se diferente, a célula cheia do DEM.
-		var celula = Map.DemFullCell is double m && Math.Abs(m - Map.DemCell) > 1e-6
+		var cellText = Map.DemFullCell is double m && Math.Abs(m - Map.DemCell) > 1e-6
 			? MapToolText.DemCellAveraged(Map.DemCell, m) : MapToolText.DemCell(Map.DemCell);
 		// If every sample falls outside the DEM, only the outside-DEM message is shown, since Max
 		// and Min would throw on an empty list.
 		MapProfileInfo.Text = valid.Count == 0 ? MapToolText.ProfileOutsideDem
-			: MapToolText.ProfileInfo(celula, valid.Max(), valid.Min(), vy[0], vy[vy.Count - 2], zg.Any(double.IsNaN));
+			: MapToolText.ProfileInfo(cellText, valid.Max(), valid.Min(), vy[0], vy[vy.Count - 2], zg.Any(double.IsNaN));
 		MapProfilePanel.Visibility = Visibility.Visible;
 		MapHover.Text = MapToolText.ProfileHover(len[^1]);
 	}

@@ -220,9 +220,9 @@ public partial class MainWindow
             };
         // Dry-runs all pending ops plus the new change against the editor text before anything is
         // committed, so a rejected edit leaves _ops and the parameters as they were.
-        if (!TryEdit(Editor.Text, OpsArray(_ops.Append(change)), out var _, out var een))
+        if (!TryEdit(Editor.Text, OpsArray(_ops.Append(change)), out var _, out var err))
         {
-            SetStatus(MapToolText.WriteCrsFailed(een), Theme.Danger);
+            SetStatus(MapToolText.WriteCrsFailed(err), Theme.Danger);
             return false;
         }
         using (BatchEdit(MapToolText.UndoCrs))

@@ -56,8 +56,8 @@ partial class MainWindow
 		}
 	}
 
-	// Etapa 12 — o gráfico do perfil do terreno fica no próprio mapa.
-	// Etapa 11: gráfico interativo (ChartView, cruz de leitura).
+	// O gráfico do perfil do terreno fica no próprio mapa.
+	// Gráfico interativo (ChartView, cruz de leitura).
 	internal void ShowTerrainProfile(System.Collections.Generic.IReadOnlyList<Point> pts)
 	{
 		if (!Map.HasDem) { SetStatus(MapToolText.ProfileNeedsDemStatus, Theme.Warning); MapHover.Text = MapToolText.ProfileNeedsDemHover; return; }
@@ -90,7 +90,7 @@ partial class MainWindow
 		MapProfileChart.Y2Title = ""; MapProfileChart.YFromZero = false;
 		MapProfileChart.Refresh();
 		var valid = zg.Where(v => !double.IsNaN(v)).ToList();
-		// Etapa 3.7.11: a célula usada na amostragem e, se diferente, a célula cheia do DEM.
+		// A célula usada na amostragem e, se diferente, a célula cheia do DEM.
 		var cellText = Map.DemFullCell is double m && Math.Abs(m - Map.DemCell) > 1e-6
 			? MapToolText.DemCellAveraged(Map.DemCell, m) : MapToolText.DemCell(Map.DemCell);
 		// If every sample falls outside the DEM, only the outside-DEM message is shown, since Max
@@ -107,7 +107,7 @@ partial class MainWindow
 		if (_activeFloodProbe != null) { _activeFloodProbe = null; Map.SetFloodProbeMarker(null); }
 	}
 
-	// Etapa 13: a caixinha de camadas reserva no mapa o espaço que ocupa.
+	// A caixinha de camadas reserva no mapa o espaço que ocupa.
 	private void OnLayerHudSize(object? sender, SizeChangedEventArgs e)
 	{
 		// The 8 adds a gap below the layer box; a hidden box reserves nothing.
@@ -115,7 +115,7 @@ partial class MainWindow
 		Map.ReservedLeft = LayerHud.IsVisible ? LayerHud.Margin.Left + LayerHud.ActualWidth : 0;
 	}
 
-	// Etapa 14e: liga ou desliga os rótulos do mapa.
+	// Liga ou desliga os rótulos do mapa.
 	private void OnLabelsToggle(object sender, RoutedEventArgs e) => Map.ShowCallouts = LyrLabels.IsChecked == true;
 
 	private void OnLayerHudToggle(object? sender, RoutedEventArgs e)
@@ -189,7 +189,7 @@ partial class MainWindow
 			SetStatus(MapToolText.Applied(string.Join(MapToolText.ListSep, chosen.Select(c => c.Title))), Theme.Success);
 	}
 
-	// Etapa 13: o que aparece na janelinha ao encerrar um desenho — tipo, tamanho e, em linha/ponto, de onde prende.
+	// O que aparece na janelinha ao encerrar um desenho — tipo, tamanho e, em linha/ponto, de onde prende.
 	private string DrawSummary(M.Tool tool, System.Collections.Generic.IReadOnlyList<System.Windows.Point> pts, System.Collections.Generic.IReadOnlyList<M.SnapTarget?> snaps)
 	{
 		// A missing snap gives an empty note.
@@ -315,7 +315,7 @@ partial class MainWindow
 								() => AddListItem(ap, rpre), true, ap));
 						}
 					}
-					// Etapa 14b: o trajeto desenhado como caminho de drenagem de um canal de superfície.
+					// O trajeto desenhado como caminho de drenagem de um canal de superfície.
 					foreach (var l in _allParams.Where(p => p.Kind == ParamKind.Table && p.Columns == 2 && Last(p.Path) == "path"))
 					{
 						var path = l.Path;

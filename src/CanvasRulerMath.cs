@@ -59,7 +59,7 @@ namespace HydroStudio
             {
                 var z0 = elevationSampler?.Invoke(pts[0]);
                 var sample0 = z0.HasValue
-                    ? new[] { (0.0, (double)z0.Value) }
+                    ? new[] { (0.0, z0.Value) }
                     : Array.Empty<(double, double)>();
                 return new PlanRulerResult(
                     SegmentHorizontalDistM: 0,
@@ -454,7 +454,7 @@ namespace HydroStudio
             // A blank or whitespace label draws only the rings and no badge.
             if (!string.IsNullOrWhiteSpace(label))
             {
-                var crim = CanvasThemePalette.Brush(235, (byte)127, (byte)29, (byte)29);
+                var crim = CanvasThemePalette.Brush(235, 127, 29, 29);
                 var crimEdge = CanvasThemePalette.Brush(Color.FromRgb(248, 113, 113));
                 var crimText = CanvasThemePalette.Brush(Color.FromRgb(254, 242, 242));
 

@@ -228,8 +228,8 @@ internal sealed class LocalOverlay
         }
         o.Image.Freeze();
         // ModelTiepoint (33922) 與 ModelPixelScale (33550) 推得左上角原點。
-        var ox = (double)g2[3] - g2[0] * g1[0];
-        var oy = (double)g2[4] + g2[1] * g1[1];
+        var ox = g2[3] - g2[0] * g1[0];
+        var oy = g2[4] + g2[1] * g1[1];
         // A WPF Rect needs its smallest Y, so the top edge in world terms is the bottom of the
         // image, one full raster height below the origin.
         o.ImageWorld = new Rect(ox, oy - frame.PixelHeight * g1[1],

@@ -50,9 +50,7 @@ public partial class MainWindow : System.Windows.Window
                     // state 0 is recorded. The method then returns and resumes in the else branch.
                     if (!awaiter.IsCompleted)
                     {
-                        int awaitingState = 0;
-                        state = awaitingState;
-                        this.machineState = awaitingState;
+                        this.machineState = 0;
                         this.idleAwaiter = awaiter;
                         this.builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                         return;
@@ -64,9 +62,7 @@ public partial class MainWindow : System.Windows.Window
                     // state returns to -1 (running).
                     awaiter = this.idleAwaiter;
                     this.idleAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
-                    int runningState = -1;
-                    state = runningState;
-                    this.machineState = runningState;
+                    this.machineState = -1;
                 }
 
                 // GetResult rethrows any failure from the awaited operation into the catch below.

@@ -459,7 +459,6 @@ namespace HydroStudio
                         // of [0,2,5] with an edge 5→2 gives "n2 → n5 → n2".
                         int cycleStart = stack.LastIndexOf(x);
                         string cyclePath = string.Join(" → ", stack.Skip(Math.Max(0, cycleStart)).Select(nameFunc ??= NameAt).Append(dNames[x]));
-                        List<PreflightDiagDto> diags = sink.diags;
                         PreflightDiagDto preflightDiagDto = new PreflightDiagDto();
                         preflightDiagDto.Code = "TOPO-SWC-002";
                         preflightDiagDto.Severity = "error";
@@ -470,7 +469,7 @@ namespace HydroStudio
                         // so the parameter view can jump there.
                         preflightDiagDto.ElementPath = $"swc.ditches.{x}.from";
                         preflightDiagDto.TargetView = "param";
-                        diags.Add(preflightDiagDto);
+                        sink.diags.Add(preflightDiagDto);
                     }
                     else if (color[x] == 0)
                     {

@@ -84,8 +84,7 @@ namespace HydroStudio
 
             // 執行引擎 1, 3, 9 報告
             var w1dir = System.IO.Path.Combine(outDir, "wave1");
-            var (w1passed, rep) = await RunGen2Wave1SelfTestAsync(w1dir);
-            var wave1Logs = rep;
+            var (w1passed, wave1Logs) = await RunGen2Wave1SelfTestAsync(w1dir);
 
             // Wave 1 returns only log lines, so its counts come from the line prefixes. Lines with
             // neither prefix are counted in neither total.

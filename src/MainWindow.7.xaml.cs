@@ -41,7 +41,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
                 // return and the normal return.
                 if (jsonDocument != null)
                 {
-                    ((IDisposable)jsonDocument).Dispose();
+                    jsonDocument.Dispose();
                 }
             }
         }
@@ -383,7 +383,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
     private async Task RunEngine2GeometryTooltipSelfTestAsync(Action<bool, string> Check, Func<Task> Settle)
     {
         // This assertion always passes; it only records the hover delay constant in the log.
-        Check(true, $"引擎二懸停觸發延遲常數：{400} ms（嚴格符合 0.4 秒規格）");
+        Check(true, $"引擎二懸停觸發延遲常數：{ParamGeometryTooltipCard.HoverDelayMs} ms（嚴格符合 0.4 秒規格）");
         string[] requiredPaths = new string[13]
         {
             "counterfort.heel_m", "counterfort.toe_m", "counterfort.clear_spacing_m", "slit_dam.opening_m", "swc.bridges.0.attack_deg", "manning_flow.side_slope", "manning_flow.slope", "box_culvert.fill_m", "water_tank.wall_m", "pile_cap.thickness_m",
@@ -398,8 +398,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         int questionButtonCount = CountQuestionButtons(ToolFormHost);
         Check(questionButtonCount >= 8, $"引擎二工具箱表單 `?` 微型按鈕自動掛載：扶壁式擋土牆表單共掛載 {questionButtonCount} 顆幾何圖解問號鈕");
         bool allCardsHaveArrow = true;
-        string[] array = requiredPaths;
-        foreach (string path in array)
+        foreach (string path in requiredPaths)
         {
             ParamGeometryTooltipCard.GeometryCardSpec card = ParamGeometryTooltipCard.Resolve(path);
             ParamGeometryTooltipCard.BuildCardElement(card, "TW");

@@ -41,9 +41,9 @@ namespace HydroStudio
             var bounds = new Rect(8, 8, W - 16, H - 16);
             var leaderPen = new Pen(CanvasThemePalette.Brush(dark ? (byte)200 : (byte)200, dark ? (byte)148 : (byte)55, dark ? (byte)163 : (byte)71, dark ? (byte)184 : (byte)79), 0.9);
             var warnInk = dark ? CanvasThemePalette.Brush(255, 107, 107) : CanvasThemePalette.Brush(183, 28, 28);
-            var cardFill = dark ? CanvasThemePalette.Brush((byte)236, (byte)22, (byte)34, (byte)49) : CanvasThemePalette.Brush((byte)230, (byte)255, (byte)255, (byte)255);
-            var cardPen = new Pen(dark ? CanvasThemePalette.Brush((byte)58, (byte)76, (byte)97) : CanvasThemePalette.Brush((byte)176, (byte)190, (byte)197), 1);
-            var cardPenHigh = new Pen(dark ? CanvasThemePalette.Brush((byte)255, (byte)82, (byte)82) : CanvasThemePalette.Brush((byte)198, (byte)40, (byte)40), 1);
+            var cardFill = dark ? CanvasThemePalette.Brush(236, 22, 34, 49) : CanvasThemePalette.Brush(230, 255, 255, 255);
+            var cardPen = new Pen(dark ? CanvasThemePalette.Brush(58, 76, 97) : CanvasThemePalette.Brush(176, 190, 197), 1);
+            var cardPenHigh = new Pen(dark ? CanvasThemePalette.Brush(255, 82, 82) : CanvasThemePalette.Brush(198, 40, 40), 1);
             // Greedy placement in rank order: a lower-ranked callout is dropped rather than
             // allowed to overlap one already placed.
             foreach (var c in cand.OrderByDescending(x => x.rank))
@@ -91,7 +91,7 @@ namespace HydroStudio
             // becomes the title and there are no rows.
             string[] head = _hoverCard.Split('：', 2);
             FormattedText title = Text(head[0], 12, System.Windows.Media.Brushes.White, true);
-            var rows = head.Length > 1 ? head[1].Split('、').Select(s => Text(s, 11.5, CanvasThemePalette.Brush((byte)236, (byte)239, (byte)241), false)).ToList() : new System.Collections.Generic.List<FormattedText>();
+            var rows = head.Length > 1 ? head[1].Split('、').Select(s => Text(s, 11.5, CanvasThemePalette.Brush(236, 239, 241), false)).ToList() : new System.Collections.Generic.List<FormattedText>();
             // DefaultIfEmpty keeps Max from throwing when there are no rows.
             double w = Math.Max(title.Width, rows.Select(b => b.Width).DefaultIfEmpty(0).Max()) + 20;
             double h = title.Height + rows.Sum(b => b.Height + 2) + 12;
@@ -100,8 +100,8 @@ namespace HydroStudio
             // it is not clamped, so it can still go off-screen on the opposite side.
             if (x + w > W - 8) x = _hoverCardAt.X - w - 16;
             if (y + h > H - 8) y = _hoverCardAt.Y - h - 16;
-            var cardFill = dark ? CanvasThemePalette.Brush((byte)242, (byte)20, (byte)31, (byte)46) : CanvasThemePalette.Brush((byte)232, (byte)38, (byte)50, (byte)56);
-            var cardPen = dark ? new Pen(CanvasThemePalette.Brush((byte)61, (byte)82, (byte)107), 1) : null;
+            var cardFill = dark ? CanvasThemePalette.Brush(242, 20, 31, 46) : CanvasThemePalette.Brush(232, 38, 50, 56);
+            var cardPen = dark ? new Pen(CanvasThemePalette.Brush(61, 82, 107), 1) : null;
             dc.DrawRoundedRectangle(cardFill, cardPen, new Rect(x, y, w, h), 5, 5);
             dc.DrawText(title, new Point(x + 10, y + 6));
             double ty = y + 6 + title.Height + 2;
@@ -208,7 +208,7 @@ namespace HydroStudio
             string title;
             var entries = new List<(double y, string label)>();
             Box(dc, new Rect(x - 10, top - 28, 104, bh + 40));
-            var box = dark ? CanvasThemePalette.Brush((byte)27, (byte)40, (byte)56) : CanvasThemePalette.Brush((byte)250, (byte)250, (byte)250);
+            var box = dark ? CanvasThemePalette.Brush(27, 40, 56) : CanvasThemePalette.Brush(250, 250, 250);
             dc.DrawRectangle(box, null, new Rect(x, top, bw, bh));
             switch (_mode)
             {
@@ -282,11 +282,11 @@ namespace HydroStudio
         private void Box(DrawingContext dc, Rect r)
         {
             if (IsDarkCanvas)
-                dc.DrawRoundedRectangle(CanvasThemePalette.Brush((byte)234, (byte)20, (byte)31, (byte)46),
-                    new Pen(CanvasThemePalette.Brush((byte)45, (byte)63, (byte)84), 1), r, 6, 6);
+                dc.DrawRoundedRectangle(CanvasThemePalette.Brush(234, 20, 31, 46),
+                    new Pen(CanvasThemePalette.Brush(45, 63, 84), 1), r, 6, 6);
             else
-                dc.DrawRoundedRectangle(CanvasThemePalette.Brush((byte)232, (byte)255, (byte)255, (byte)255),
-                    new Pen(CanvasThemePalette.Brush((byte)221, (byte)227, (byte)234), 1), r, 6, 6);
+                dc.DrawRoundedRectangle(CanvasThemePalette.Brush(232, 255, 255, 255),
+                    new Pen(CanvasThemePalette.Brush(221, 227, 234), 1), r, 6, 6);
         }
     }
 }

@@ -81,11 +81,11 @@ public sealed partial class SceneView : Border
                     if (iz > baseZ && iz < Math.Min(pa.Z, pb.Z))
                         Quad(iso, new Point3D(pa.X, pa.Y, iz + 0.08), new Point3D(pb.X, pb.Y, iz + 0.08), new Point3D(pb.X, pb.Y, iz - 0.08), new Point3D(pa.X, pa.Y, iz - 0.08));
                 }
-                if (rock.TriangleIndices.Count > 0) mg.Children.Add(Model(rock, System.Windows.Media.Color.FromRgb((byte)141, (byte)110, (byte)83)));
-                if (soil.TriangleIndices.Count > 0) mg.Children.Add(Model(soil, System.Windows.Media.Color.FromRgb((byte)97, (byte)88, (byte)79)));
-                if (repair.TriangleIndices.Count > 0) mg.Children.Add(Model(repair, System.Windows.Media.Color.FromRgb((byte)61, (byte)74, (byte)84)));
+                if (rock.TriangleIndices.Count > 0) mg.Children.Add(Model(rock, System.Windows.Media.Color.FromRgb(141, 110, 83)));
+                if (soil.TriangleIndices.Count > 0) mg.Children.Add(Model(soil, System.Windows.Media.Color.FromRgb(97, 88, 79)));
+                if (repair.TriangleIndices.Count > 0) mg.Children.Add(Model(repair, System.Windows.Media.Color.FromRgb(61, 74, 84)));
             }
-            if (iso.TriangleIndices.Count > 0) mg.Children.Add(Model(iso, System.Windows.Media.Color.FromRgb((byte)41, (byte)182, (byte)246)));
+            if (iso.TriangleIndices.Count > 0) mg.Children.Add(Model(iso, System.Windows.Media.Color.FromRgb(41, 182, 246)));
         }
 
         var bad = NewMesh();
@@ -104,7 +104,7 @@ public sealed partial class SceneView : Border
                 CapQuads++;
             }
         }
-        if (bad.TriangleIndices.Count > 0) mg.Children.Add(Model(bad, System.Windows.Media.Color.FromRgb((byte)144, (byte)158, (byte)171)));
+        if (bad.TriangleIndices.Count > 0) mg.Children.Add(Model(bad, System.Windows.Media.Color.FromRgb(144, 158, 171)));
         if (mg.Children.Count > 0) _cap.Content = mg;
     }
 
@@ -269,7 +269,7 @@ public sealed partial class SceneView : Border
             _picked.Mat.Children.Remove(_glow);
         _picked = n; _glow = null;
         if (n is null) return;
-        _glow = new EmissiveMaterial(new SolidColorBrush(System.Windows.Media.Color.FromArgb(150, (byte)0x00, (byte)0xE5, (byte)0xFF)));
+        _glow = new EmissiveMaterial(new SolidColorBrush(System.Windows.Media.Color.FromArgb(150, 0x00, 0xE5, 0xFF)));
         n.Mat.Children.Add(_glow);
     }
 

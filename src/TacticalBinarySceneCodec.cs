@@ -962,13 +962,12 @@ namespace HydroStudio
                 }
 
                 var indicesArr = nd.OtherData.Tris.ToArray();
-                var mkind = kindCode;
                 // Terrain-like materials are oriented so they face up even when they form a closed
                 // mesh.
-                bool preferUpwardForOpenSurface = mkind == TacticalMaterialKind.NativeTerrain ||
-                                                 mkind == TacticalMaterialKind.GradedSlope ||
-                                                 mkind == TacticalMaterialKind.AsphaltRoad ||
-                                                 mkind == TacticalMaterialKind.WaterSurface;
+                bool preferUpwardForOpenSurface = kindCode == TacticalMaterialKind.NativeTerrain ||
+                                                 kindCode == TacticalMaterialKind.GradedSlope ||
+                                                 kindCode == TacticalMaterialKind.AsphaltRoad ||
+                                                 kindCode == TacticalMaterialKind.WaterSurface;
                 var normals = RepairWindingAndComputeNormals(localVerts, indicesArr, preferUpwardForOpenSurface);
                 
                 pkg.Meshes.Add(new TacticalMeshEntry

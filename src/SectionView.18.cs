@@ -1,7 +1,0 @@
-using System.Windows;
-
-namespace HydroStudio;
-
-public sealed partial class SectionView : FrameworkElement
-{
-}

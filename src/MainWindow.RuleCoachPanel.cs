@@ -7,7 +7,7 @@ namespace HydroStudio;
 public partial class MainWindow
 {
     // The rule-pack coach window's state: the window (owner), its toolbar, header, advice list and
-    // agency picker. Its handlers are in MainWindow.39.xaml.cs.
+    // agency picker. Its handlers are in MainWindow.PanelClosures.cs.
     private sealed partial class RuleCoachPanel
     {
         public MainWindow owner = null!;

@@ -6,7 +6,7 @@ using System.Windows.Controls;
 namespace HydroStudio;
 
 /// <summary>The parameter sign-off / QC window and the submission version tree (their handlers are in
-/// MainWindow.38.xaml.cs and MainWindow.ValidateGate.cs).</summary>
+/// MainWindow.SignoffSnapshotPanels.cs and MainWindow.ValidateGate.cs).</summary>
 public partial class MainWindow
 {
     /// <summary>The diagnostics list that the ditch-cycle search (DitchCycleFinder.Visit) writes into.</summary>

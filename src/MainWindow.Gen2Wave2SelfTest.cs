@@ -153,7 +153,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         }
     }
 
-    // The suite, its report and the exit code stand in Gen2Wave2Btn_Click (MainWindow.41.xaml.cs),
+    // The suite, its report and the exit code stand in Gen2Wave2Btn_Click (MainWindow.OfflineBimAudit.cs),
     // which runs once per process and only when the variable is set.
     private static void OnMainWindowLoadedForGen2Wave2(object sender, RoutedEventArgs e)
     {

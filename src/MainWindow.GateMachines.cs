@@ -1,6 +1,6 @@
 namespace HydroStudio;
 
-/// <summary>The captured state of the async pieces in MainWindow.23.cs: Gate 14's machine `Gate14QuantScaleMachine` with its
+/// <summary>The captured state of the async pieces in MainWindow.Gate14QuantScale.cs: Gate 14's machine `Gate14QuantScaleMachine` with its
 /// collector `Gate14Collector`, and the rest of `RunAllSelfTestsMachine`, whose body stands as RunAllSelfTestsAsync.</summary>
 public partial class MainWindow : System.Windows.Window
 {
@@ -60,7 +60,7 @@ public partial class MainWindow : System.Windows.Window
         internal bool IsNoValMesh(TacticalBinarySceneCodec.TacticalMeshEntry m) => m.Name == noVal.GetProperty("node_name").GetString();
     }
 
-    /// <summary>The captured locals of RunAllSelfTestsAsync's wiringAssert (MainWindow.43.xaml.cs).</summary>
+    /// <summary>The captured locals of RunAllSelfTestsAsync's wiringAssert (MainWindow.AllSelfTests.cs).</summary>
     private sealed class WiringAssertScope
     {
         public System.Collections.Generic.List<string> wiringLogs = new();
@@ -72,7 +72,7 @@ public partial class MainWindow : System.Windows.Window
     {
         private System.Runtime.CompilerServices.TaskAwaiter<bool> resultAwaiter;
 
-        // The body of this machine stands as RunAllSelfTestsAsync (MainWindow.43.xaml.cs): it awaits that
+        // The body of this machine stands as RunAllSelfTestsAsync (MainWindow.AllSelfTests.cs): it awaits that
         // method and hands its result on.
         void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
         {

@@ -7,7 +7,7 @@ using System.Windows.Threading;
 
 namespace HydroStudio;
 
-/// <summary>What MainWindow.31.xaml.cs calls: the helpers of snapshot mode (SnapshotAsync) and the animation time text.</summary>
+/// <summary>What MainWindow.SnapshotAndSignoff.cs calls: the helpers of snapshot mode (SnapshotAsync) and the animation time text.</summary>
 public partial class MainWindow
 {
     /// <summary>True while the slice pane still shows its default hint, so a language switch re-words it.</summary>

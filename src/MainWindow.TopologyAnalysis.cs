@@ -320,7 +320,7 @@ public partial class MainWindow : Window
         return (siteRings, covRings, links, nodes, items);
     }
 
-    // ParsedNetNode and ParsedNetLink are built in MainWindow.19.cs and MainWindow.35.xaml.cs.
+    // ParsedNetNode and ParsedNetLink are built in MainWindow.Records.cs and MainWindow.HelperTypes.cs.
 
     /// <summary>
     /// Only the first source that yields rings is used: site_polygon, then the slope-analysis

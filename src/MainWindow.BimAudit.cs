@@ -384,7 +384,7 @@ public partial class MainWindow
         string dir = Path.Combine(outDir, "bim_audit");
         Directory.CreateDirectory(dir);
         RunBimAssetTextureAnimGates(dir, check);
-        RunGltfBacklog1119Gates(dir, check);
+        RunGltfImportGates(dir, check);
     }
 
     /// <summary>重新載入與熱替換（含移除再匯入）之桌面稽核。</summary>

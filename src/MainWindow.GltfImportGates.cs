@@ -13,7 +13,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// 以暫存 glTF 檔驗證 sparse accessor（有／無底值）、KHR_texture_transform 與 morph 權重（預設及動畫）的匯入結果。
     /// </summary>
-    private static void RunGltfBacklog1119Gates(string outDir, Action<string, bool, string> check)
+    private static void RunGltfImportGates(string outDir, Action<string, bool, string> check)
     {
         // sparse POSITION accessor：無底值時 2 個非零位移，有底值時 1 個
         string Tri(int pos) =>

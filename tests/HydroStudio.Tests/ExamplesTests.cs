@@ -10,7 +10,7 @@ namespace HydroStudio.Tests;
 /// beside the tests.</summary>
 public class ExamplesTests
 {
-    // Every example the first commit opens or names: the welcome buttons and demo cards, the
+    // Every example the program opens or names: the welcome buttons and demo cards, the
     // catalog's cards, the new-project templates, the --wave1-selftest project and the shots' copies.
     private static readonly string[] Named =
     {

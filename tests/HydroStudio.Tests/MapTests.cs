@@ -4,7 +4,7 @@ using Xunit;
 
 namespace HydroStudio.Tests;
 
-/// <summary>Map part: tile math, basemap settings, CAD file sniffing and the sewer live-drag solver.</summary>
+/// <summary>Map: tile math, basemap settings, CAD file sniffing and the sewer live-drag solver.</summary>
 public class MapTests
 {
     [Fact]

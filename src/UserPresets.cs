@@ -225,12 +225,7 @@ internal static class UserPresets
         // caller.
         try
         {
-            if (!File.Exists(FilePath))
-                return GetTaiwanBuiltinPresets();
-            // A file that parses but has no "items" array, or a root that is not an object, yields
-            // an empty list rather than the built-ins. Only a missing file or a read/parse failure
-            // falls back.
-            return ParsePresetArray((JsonNode.Parse(File.ReadAllText(FilePath)) as JsonObject)?["items"] as JsonArray);
+            return LoadForWrite();
         }
         catch (Exception ex) when (ex is IOException or JsonException or InvalidOperationException or UnauthorizedAccessException)
         {
@@ -241,7 +236,9 @@ internal static class UserPresets
     }
 
     /// <summary>Like Load, but a read or parse failure of an existing file propagates instead of
-    /// falling back to built-ins, so a later Save cannot overwrite the user's file.</summary>
+    /// falling back to built-ins, so a later Save cannot overwrite the user's file. A file that
+    /// parses but has no "items" array, or a root that is not an object, yields an empty list rather
+    /// than the built-ins.</summary>
     private static List<Preset> LoadForWrite() =>
         File.Exists(FilePath)
             ? ParsePresetArray((JsonNode.Parse(File.ReadAllText(FilePath)) as JsonObject)?["items"] as JsonArray)

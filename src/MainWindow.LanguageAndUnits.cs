@@ -67,7 +67,8 @@ public partial class MainWindow : Window
 
         var AnyAgency = RuleCoachText.AnyAgency;
         var agencyBox = new ComboBox { IsEditable = true, MinWidth = 240, Margin = new Thickness(0, 0, 8, 0),
-            VerticalAlignment = VerticalAlignment.Center, ToolTip = RuleCoachText.AgencyTip };
+            VerticalAlignment = VerticalAlignment.Center, ToolTip = RuleCoachText.AgencyTip,
+            ItemsSource = new[] { AnyAgency }.Concat(RuleCoach.AgencyNames()).ToList() };
         bool agencyBusy = false;
 
         void LoadRules()
@@ -128,29 +129,40 @@ public partial class MainWindow : Window
             bar.Children.Add(b);
             return b;
         }
-        Btn(RuleCoachText.LoadButton, (_, _) => LoadRules());
+        Btn(RuleCoachText.LoadButton, (_, _) =>
+        {
+            var dlg = new OpenFileDialog { Filter = RuleCoachText.PackFilter, Title = RuleCoachText.PackDialogTitle };
+            if (UiFileDialogs.Show(dlg, win) != true) return;
+            _rulePackPath = dlg.FileName;
+            _ruleAgency = null;
+            agencyBox.ItemsSource = new[] { AnyAgency }.Concat(RuleCoach.AgencyNames()).ToList();
+            LoadRules();
+        });
         Btn(RuleCoachText.StatutoryButton, (_, _) =>
         {
-            if (string.IsNullOrWhiteSpace(agencyBox.Text) || agencyBox.Text == AnyAgency) LoadRules();
-            else LoadAgency(agencyBox.Text);
+            _rulePackPath = null;
+            list.ItemsSource = null;
+            head.Text = RuleCoachText.StatutoryOnly;
         });
         Btn(RuleCoachText.RefreshButton, (_, _) =>
         {
             agencyBox.Text = AnyAgency;
             LoadRules();
         });
-        Btn(RuleCoachText.CodeListButton, (_, _) =>
-        {
-            if (string.IsNullOrWhiteSpace(agencyBox.Text) || agencyBox.Text == AnyAgency) LoadRules();
-            else LoadAgency(agencyBox.Text);
-        });
+        Btn(RuleCoachText.CodeListButton, (_, _) => ShowTextWindow(win, RuleCoachText.CodeListTitle,
+            _checks.Count == 0 ? RuleCoachText.NoChecksYet : RuleCoach.CodeCatalog(_checks), "check_codes.md"));
         bar.Children.Add(new TextBlock { Text = RuleCoachText.AgencyLabel,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 4, 0) });
         bar.Children.Add(agencyBox);
 
         // The filter is applied on selection, on losing focus and on Enter, so typed text takes
         // effect without picking from the list.
-        agencyBox.SelectionChanged += (_, _) => ApplyAgencyFilter();
+        agencyBox.SelectionChanged += (_, _) =>
+        {
+            // Text still holds the previous entry while SelectionChanged is raised.
+            if (agencyBox.SelectedItem is string picked) agencyBox.Text = picked;
+            ApplyAgencyFilter();
+        };
         agencyBox.LostKeyboardFocus += (_, _) => ApplyAgencyFilter();
         agencyBox.KeyDown += (_, ke) =>
         {

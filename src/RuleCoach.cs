@@ -270,6 +270,9 @@ namespace HydroStudio
                 : Listing(pack, a => agency != null ? AgencyApplies(a, agency) : string.IsNullOrEmpty(city) || AgencyApplies(a, city));
         }
 
+        /// <summary>目前法則庫所列之機關名稱（機關下拉選單之項目）；無法則庫回空清單。</summary>
+        public static List<string> AgencyNames() => ActivePack()?.AgencyNames() ?? new();
+
         /// <summary>
         /// Text typed into the agency box that looks like a check code (e.g. "swc.wall.sliding",
         /// "GEOM-WALL-001", "swc.wall.*", "§5.3") rather than an agency name; returns the code, or null.

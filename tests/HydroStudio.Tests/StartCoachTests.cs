@@ -29,6 +29,8 @@ public class StartCoachTests
             // In Taipei the rule whose code pattern names the current tool is listed instead.
             Assert.Equal("heel", Assert.Single(RuleCoach.RulesForContext(nums, "台北市", "wall_rebar").rules).Title[^4..]);
 
+            // The agency drop-down offers the pack's agencies.
+            Assert.Equal(new[] { "臺北市政府工務局", "新北市政府" }, RuleCoach.AgencyNames());
             Assert.Equal(2, RuleCoach.ForAgency("臺北市政府工務局", "").Count);
             Assert.Equal(new[] { "rule", "range" }, RuleCoach.ForAgency(null, RuleCoach.CityFrom("新北市板橋區")).Select(a => a.Kind));
             Assert.Equal(3, RuleCoach.ForAgency(null, "").Count);

@@ -92,56 +92,50 @@ public partial class MainWindow
         void Soft(JsonElement n, (double x, double y, double z)[] verts, bool terrain,
             (double r, double g, double b, double a) col)
         {
-            // Vertices are read as a regular (W+1)×(H+1) grid in row-major order, and each quad is
-            // split into two triangles.
-            var cols = W + 1; var rows = H + 1;
-            for (int j = 0; j < rows - 1; j++)
-                for (int i = 0; i < cols - 1; i++)
-                {
-                    (double x, double y, double z) P(int ii) => verts[j * cols + ii];
-                    double Area((double x, double y, double z) a, (double x, double y, double z) b, (double x, double y, double z) c)
-                        => Math.Abs((b.x - a.x) * (c.y - a.y) - (c.x - a.x) * (b.y - a.y)) / 2;
-                    var cand = new[] { (P(i), P(i + 1), P(cols + i)), (P(i + 1), P(cols + i + 1), P(cols + i)) };
-                    foreach (var t in cand)
+            // The node's own triangles index its vertices.
+            foreach (var tri in n.GetProperty("mesh").GetProperty("triangles").EnumerateArray())
+            {
+                (double x, double y, double z) P(int ii) => verts[tri[ii].GetInt32()];
+                double Area((double x, double y, double z) a, (double x, double y, double z) b, (double x, double y, double z) c)
+                    => Math.Abs((b.x - a.x) * (c.y - a.y) - (c.x - a.x) * (b.y - a.y)) / 2;
+                var t = (P(0), P(1), P(2));
+                var ei = (int)Math.Floor((Math.Min(t.Item1.x, Math.Min(t.Item2.x, t.Item3.x)) - minE) / 0.5);
+                var wi = (int)Math.Floor((Math.Max(t.Item1.x, Math.Max(t.Item2.x, t.Item3.x)) - minE) / 0.5);
+                var sn = (int)Math.Floor((Math.Min(t.Item1.y, Math.Min(t.Item2.y, t.Item3.y)) - minN) / 0.5);
+                var nn = (int)Math.Floor((Math.Max(t.Item1.y, Math.Max(t.Item2.y, t.Item3.y)) - minN) / 0.5);
+                for (int r = Math.Max(0, sn); r < Math.Min(H, nn + 1); r++)
+                    for (int c = Math.Max(0, ei); c < Math.Min(W, wi + 1); c++)
                     {
-                        var ei = (int)Math.Floor((Math.Min(t.Item1.x, Math.Min(t.Item2.x, t.Item3.x)) - minE) / 0.5);
-                        var wi = (int)Math.Floor((Math.Max(t.Item1.x, Math.Max(t.Item2.x, t.Item3.x)) - minE) / 0.5);
-                        var sn = (int)Math.Floor((Math.Min(t.Item1.y, Math.Min(t.Item2.y, t.Item3.y)) - minN) / 0.5);
-                        var nn = (int)Math.Floor((Math.Max(t.Item1.y, Math.Max(t.Item2.y, t.Item3.y)) - minN) / 0.5);
-                        for (int r = Math.Max(0, sn); r < Math.Min(H, nn + 1); r++)
-                            for (int c = Math.Max(0, ei); c < Math.Min(W, wi + 1); c++)
-                            {
-                                int k = r * W + c;
-                                if (!terrain && double.IsNaN(zt[k])) continue;          // 非地形網格：沒地形處不畫
-                                var px = (minE + (c + 0.5) * 0.5, minN + (r + 0.5) * 0.5);
-                                var area = Area(t.Item1, t.Item2, t.Item3);
-                                var a1 = Area(t.Item1, t.Item2, (px.Item1, px.Item2, 0));
-                                var a2 = Area(t.Item2, t.Item3, (px.Item1, px.Item2, 0));
-                                var a3 = Area(t.Item3, t.Item1, (px.Item1, px.Item2, 0));
-                                // This is an inside test by area sum with a 0.35 slack, so cell
-                                // centres a little outside a triangle still count.
-                                if (a1 > area + 0.35 || a2 > area + 0.35 || a3 > area + 0.35) continue;
-                                // The barycentric weights are the sub-area opposite each vertex
-                                // divided by the full area.
-                                var w0 = a2 / area; var w1 = a3 / area; var w2 = a1 / area;
-                                var zInt = w0 * t.Item1.z + w1 * t.Item2.z + w2 * t.Item3.z;
-                                // 全部網格共用同一最高曲面比較。
-                                if (zInt <= zc[k]) continue;
-                                zc[k] = zInt;
-                                if (terrain && (UseTerrain(zInt, k)))
-                                {
-                                    if (zInt > zt[k]) zt[k] = zInt;            // 地形取最高
-                                }
-                                else
-                                {
-                                    // Alpha 0.62 maps to weight 0 and alpha 1 maps to 1; alphas
-                                    // below 0.62 give a negative weight and are never painted.
-                                    var wgt = 1 - (1 - Math.Clamp(col.a, 0, 1)) / (1 - 0.62);
-                                    if (wgt > cc[k].a) cc[k] = (col.r, col.g, col.b, wgt);  // 畫元件不重疊
-                                }
-                            }
+                        int k = r * W + c;
+                        if (!terrain && double.IsNaN(zt[k])) continue;          // 非地形網格：沒地形處不畫
+                        var px = (minE + (c + 0.5) * 0.5, minN + (r + 0.5) * 0.5);
+                        var area = Area(t.Item1, t.Item2, t.Item3);
+                        var a1 = Area(t.Item1, t.Item2, (px.Item1, px.Item2, 0));
+                        var a2 = Area(t.Item2, t.Item3, (px.Item1, px.Item2, 0));
+                        var a3 = Area(t.Item3, t.Item1, (px.Item1, px.Item2, 0));
+                        // This is an inside test by area sum with a 0.35 slack, so cell
+                        // centres a little outside a triangle still count.
+                        if (a1 > area + 0.35 || a2 > area + 0.35 || a3 > area + 0.35) continue;
+                        // The barycentric weights are the sub-area opposite each vertex
+                        // divided by the full area.
+                        var w0 = a2 / area; var w1 = a3 / area; var w2 = a1 / area;
+                        var zInt = w0 * t.Item1.z + w1 * t.Item2.z + w2 * t.Item3.z;
+                        // 全部網格共用同一最高曲面比較。
+                        if (zInt <= zc[k]) continue;
+                        zc[k] = zInt;
+                        if (terrain && (UseTerrain(zInt, k)))
+                        {
+                            if (zInt > zt[k]) zt[k] = zInt;            // 地形取最高
+                        }
+                        else
+                        {
+                            // Alpha 0.62 maps to weight 0 and alpha 1 maps to 1; alphas
+                            // below 0.62 give a negative weight and are never painted.
+                            var wgt = 1 - (1 - Math.Clamp(col.a, 0, 1)) / (1 - 0.62);
+                            if (wgt > cc[k].a) cc[k] = (col.r, col.g, col.b, wgt);  // 畫元件不重疊
+                        }
                     }
-                }
+            }
         }
         Soft(body, bv, terrain: true, (0, 0, 0, 0));                        // 本體＝地形
         foreach (var n in nodes)
@@ -213,7 +207,7 @@ public partial class MainWindow
         // The world file lines are pixel x size, two rotations, negative y size, and the centre of
         // the top-left pixel, which is half a cell (0.25 m) inside the extent.
         File.WriteAllText(Path.ChangeExtension(png, ".pgw"),
-            string.Join("\n", new[] { 0.5, 0, 0, -0.5, minE + 0.25, maxN - 0.25 }.Select(v => v.ToString("R", CultureInfo.InvariantCulture))));
+            string.Join("\n", new[] { 0.5, 0, 0, -0.5, minE + 0.25, minN + H * 0.5 - 0.25 }.Select(v => v.ToString("R", CultureInfo.InvariantCulture))));
         // 以 CRS 代碼寫最簡 .prj。
         var ansiCode = crsCode.StartsWith("EPSG:", StringComparison.OrdinalIgnoreCase)
             ? crsCode[5..] : crsCode;

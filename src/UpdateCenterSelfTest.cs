@@ -307,6 +307,9 @@ public static class UpdateCenterSelfTest
     private static Task RunTest2PerpetualMaintenanceAntiLockGateAsync(string sandboxRoot, Action<bool, string> check)
     {
         var root = Path.Combine(sandboxRoot, "test2_antilock");
+        // As in tests ① and ④, the machine's own sealed state is kept out: a sealed program hides
+        // the title-bar capsule that check ②-8 expects to see.
+        using var unsealedScope = NetGuard.EnterTestScope(false, Path.Combine(root, "no_policy"));
         var installDir = CreateMockInstallDir(Path.Combine(root, "install"), "1.0.0", "2026-03-01");
 
         var mockPackageZip = CreateMockAppBundleZip("2.1.0", "2027-06-15");
